@@ -1,0 +1,12 @@
+namespace SydeTor.Chat.Components;
+
+public sealed record ChangedFile(string Path, string Status)
+{
+    public string Kind =>
+        (Status ?? "").Trim() switch
+        {
+            var s when s.Contains('?') || s.Contains('A') => "add",
+            var s when s.Contains('D') => "del",
+            _ => "mod",
+        };
+}

@@ -1,0 +1,52 @@
+namespace SydeTor.Chat.Components;
+
+public enum ToolResultDisplay
+{
+    Parsed,
+    Raw
+}
+
+public enum ToolCallCardState
+{
+    Running,
+    Completed,
+    Failed,
+    Unknown
+}
+
+public enum ChatIcon
+{
+    /// <summary>
+    /// The four Tool* icons line up with the four ToolCallCardState values.
+    /// </summary>
+    ToolRunning,
+    ToolCompleted,
+    ToolFailed,
+    ToolUnknown,
+    Expand,
+    Collapse,
+    StopStep,
+    Reasoning,
+    ReasoningActive,
+    Permission,
+    PermissionApproved,
+    PermissionDenied,
+    RecoveryFailed,
+    RecoveryPaused
+}
+
+public enum ChatNoticeActionStyle
+{
+    Default,
+    Primary,
+    Ghost
+}
+
+public enum DiffLineKind
+{
+    Context,
+    Add,
+    Delete,
+    Hunk,
+    Meta
+}

@@ -1,0 +1,30 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace SydeTor.Coding.SelfImprovement;
+
+/// <summary>
+/// The string enum converter stores names rather than numbers, so renaming a member changes
+/// persisted data while reordering it does not.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<SelfImprovementKind>))]
+public enum SelfImprovementKind
+{
+    Defect = 0,
+    FeatureRequest = 1,
+}
+
+/// <summary>
+/// Stored by name through the string converter, so renaming a stage breaks reading previously saved
+/// items.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<SelfImprovementStage>))]
+public enum SelfImprovementStage
+{
+    Queued = 0,
+    InProgress = 1,
+    Verified = 2,
+    Merged = 3,
+    NeedsHuman = 4,
+    Dismissed = 5,
+}

@@ -1,0 +1,8 @@
+namespace MileVan.App.Components;
+
+/// <summary>
+/// Empty class that only gives the imports file a type in this namespace.
+/// </summary>
+public class _Imports
+{
+}

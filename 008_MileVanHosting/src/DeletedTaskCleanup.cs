@@ -1,0 +1,55 @@
+using System.Text.Json;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace MileVan.Hosting;
+
+internal sealed class DeletedTaskCleanup : IHostedService
+{
+    private WorkspaceSessionCatalog _catalog;
+
+    private ILogger<DeletedTaskCleanup> _logger;
+
+    public DeletedTaskCleanup(WorkspaceSessionCatalog catalog, ILogger<DeletedTaskCleanup> logger)
+    {
+        _catalog = catalog;
+        _logger = logger;
+    }
+
+    public Task StartAsync(CancellationToken ct)
+    {
+        // The returned task is this whole pass, so the host awaits it before startup goes on.
+        // Cancelling ct cancels the pass.
+        Task item = Task.Run(async delegate
+        {
+            try
+            {
+                foreach (string taskId in await _catalog.PendingCleanupAsync(ct).ConfigureAwait(continueOnCapturedContext: false))
+                {
+                    // A failure of one of these three kinds leaves that task pending and moves on
+                    // to the next one. Any other exception ends the pass.
+                    try
+                    {
+                        await _catalog.FinishDeletedTaskCleanupAsync(taskId, null, ct).ConfigureAwait(continueOnCapturedContext: false);
+                    }
+                    catch (Exception ex3) when ((ex3 is IOException || ex3 is UnauthorizedAccessException || ex3 is TaskOwnedElsewhereException))
+                    {
+                        _logger.LogWarning(ex3, "Cleanup remains pending for deleted task {Task}.", taskId);
+                    }
+                }
+            }
+            catch (Exception ex4) when ((ex4 is IOException || ex4 is JsonException || ex4 is InvalidDataException))
+            {
+                // If the inventory cannot be read, the whole pass is skipped, and this service
+                // makes no retry.
+                _logger.LogWarning(ex4, "The deleted task inventory could not be read.", Array.Empty<object>());
+            }
+        }, ct);
+        return item;
+    }
+
+    public Task StopAsync(CancellationToken ct)
+    {
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,17 @@
+using Microsoft.Extensions.Logging;
+
+namespace MileVan.Hosting;
+
+/// <summary>Lifecycle of a model download job.</summary>
+public enum OllamaDownloadPhase
+{
+    /// <summary>
+    /// Cancelling comes before Cancelled; Downloaded, Cancelled and Failed are outcomes.
+    /// </summary>
+    Preparing,
+    Downloading,
+    Cancelling,
+    Downloaded,
+    Cancelled,
+    Failed,
+}
