@@ -1,11 +1,8 @@
 global using SydeTor.Chat.Display;
 global using SydeTor.Chat.Navigation;
-global using SydeTor.Chat.Mermaid;
 global using SydeTor.Chat.MessageViews;
-global using SydeTor.Chat.Prepass;
 global using SydeTor.Chat.Rendering;
 global using System.Reflection;
 global using System.Text;
 global using System.Text.Json;
-global using ElmeLin.Chat.Protocol;
-global using ElmeLin.Protocol;
+global using SydeTor.Chat;

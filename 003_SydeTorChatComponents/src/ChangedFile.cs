@@ -1,6 +1,6 @@
 namespace SydeTor.Chat.Components;
 
-public sealed record ChangedFile(string Path, string Status)
+public sealed record ChangedFile(string Path, string Status, string? OriginalPath = null)
 {
     public string Kind =>
         (Status ?? "").Trim() switch

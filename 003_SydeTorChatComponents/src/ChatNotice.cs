@@ -130,7 +130,7 @@ public class ChatNotice : ComponentBase
             // Paused picks the blocked icon and soft style, otherwise the retrying icon; the
             // per-notice icon set wins over the cascading one.
             builder.AddContent(3, ChatGlyphs.Resolve(
-                Paused ? ChatIcon.NoticeBlocked : ChatIcon.NoticeRetrying,
+                Paused ? ChatIcon.RecoveryPaused : ChatIcon.RecoveryFailed,
                 "chat-msg__recovery-icon",
                 ResolvedIcons));
             builder.AddMarkupContent(4, "\n        ");

@@ -1,0 +1,20 @@
+namespace SydeTor.Chat.Display;
+
+/// <summary>
+/// How a chat notice reads: a one-line summary, with anything longer folded into details.
+/// </summary>
+/// <param name="Summary">The first non-blank line of the notice text.</param>
+/// <param name="Details">The rest of the text followed by the given details, or null when there is none.</param>
+public sealed record ChatNoticePresentation(string Summary, string? Details)
+{
+    /// <summary>Splits notice text into its summary line and details.</summary>
+    public static ChatNoticePresentation Create(string text, string? details)
+    {
+        var lines = (text ?? "").Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        var first = Array.FindIndex(lines, line => !string.IsNullOrWhiteSpace(line));
+        var summary = first < 0 ? "" : lines[first].Trim();
+        var rest = first < 0 ? "" : string.Join('\n', lines.Skip(first + 1)).Trim();
+        var more = string.Join("\n\n", new[] { rest, details?.Trim() ?? "" }.Where(part => part.Length > 0));
+        return new(summary, more.Length == 0 ? null : more);
+    }
+}
