@@ -1,0 +1,169 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.LlmRouting.Configuration;
+using SydeTor.LlmRouting.Providers;
+
+namespace SydeTor.LlmRouting.LocalRuntime;
+
+/// <summary>A local Ollama server through its native API (/api/tags, /api/chat with tools), at
+/// LlmProviders:Ollama:Endpoint. It needs no key; with AutoPullMissingModels a missing model is pulled first.
+/// Without native tools it is used for plain chat and is sent no tool definitions.</summary>
+public sealed class OllamaProvider(
+    IOptions<OllamaProviderOptions> options,
+    IHttpClientFactory http,
+    OllamaSetupClient setup,
+    ILogger<OllamaProvider>? logger = null,
+    bool nativeTools = true) : ILlmProvider, ICredentialFreeLlmProvider
+{
+    /// <inheritdoc />
+    public string ProviderName => "Ollama";
+
+    private string Endpoint => OllamaSetupClient.ValidateEndpoint(options.Value.Endpoint);
+
+    /// <inheritdoc />
+    public async Task<(bool Success, string Message)> TestConnectivityAsync()
+    {
+        try
+        {
+            var version = await LlmHttp.SendAsync(http.CreateClient(ProviderName), ProviderName, HttpMethod.Get,
+                LlmHttp.Combine(Endpoint, "api/version"), null, null, CancellationToken.None).ConfigureAwait(false);
+            return (true, $"Ollama {(string?)version["version"]} at {Endpoint}");
+        }
+        catch (Exception ex) when (ex is LlmProviderException or ArgumentException)
+        {
+            return (false, ex.Message);
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task<List<string>> GetAvailableModelsAsync()
+    {
+        var tags = await LlmHttp.SendAsync(http.CreateClient(ProviderName), ProviderName, HttpMethod.Get,
+            LlmHttp.Combine(Endpoint, "api/tags"), null, null, CancellationToken.None).ConfigureAwait(false);
+        return (tags["models"] as JsonArray ?? [])
+            .Select(m => (string?)m?["name"])
+            .OfType<string>()
+            .ToList();
+    }
+
+    /// <inheritdoc />
+    public bool SupportsVision(string model) => VisionModelFamilies.SupportsVision(ProviderName, model);
+
+    /// <inheritdoc />
+    public async Task<ChatToolUseResponse> ChatWithToolsAsync(ChatToolUseRequest request, CancellationToken ct = default)
+    {
+        var model = request.Options?.OverrideModel ?? options.Value.DefaultModel;
+        if (string.IsNullOrWhiteSpace(model))
+            throw new LlmProviderException(ProviderName, LlmFailureCategory.InvalidRequest, "No Ollama model is set.");
+
+        var body = new JsonObject
+        {
+            ["model"] = model,
+            ["stream"] = false,
+            ["messages"] = Messages(request),
+        };
+        if (nativeTools && !request.DisableToolCalls && request.Tools.Count > 0)
+        {
+            body["tools"] = new JsonArray([.. request.Tools.Select(t => (JsonNode)new JsonObject
+            {
+                ["type"] = "function",
+                ["function"] = new JsonObject
+                {
+                    ["name"] = t.Name,
+                    ["description"] = t.Description,
+                    ["parameters"] = t.InputSchema.DeepClone(),
+                },
+            })]);
+        }
+        var sampling = new JsonObject();
+        if (request.Options?.MaxTokens is { } maxTokens) sampling["num_predict"] = maxTokens;
+        if (request.Options?.Temperature is { } temperature) sampling["temperature"] = temperature;
+        if (sampling.Count > 0) body["options"] = sampling;
+
+        JsonNode answer;
+        try
+        {
+            answer = await PostChatAsync(body, ct).ConfigureAwait(false);
+        }
+        catch (LlmProviderException ex) when (ex.Status == HttpStatusCode.NotFound && options.Value.AutoPullMissingModels)
+        {
+            logger?.LogInformation("Ollama lacks {Model}; pulling it first.", model);
+            await foreach (var _ in setup.PullAsync(Endpoint, model, ct).ConfigureAwait(false)) { }
+            answer = await PostChatAsync(body, ct).ConfigureAwait(false);
+        }
+
+        var message = answer["message"];
+        var calls = (message?["tool_calls"] as JsonArray ?? [])
+            .Where(c => c?["function"] is not null)
+            .Select(c => new ToolUsePart(
+                (string?)c!["id"] ?? "call_" + Guid.NewGuid().ToString("N"),
+                (string?)c["function"]!["name"] ?? "",
+                LlmHttp.Arguments(c["function"]!["arguments"])))
+            .ToList();
+        return new ChatToolUseResponse
+        {
+            Text = (string?)message?["content"],
+            Reasoning = (string?)message?["thinking"],
+            ToolCalls = calls,
+            StopReason = calls.Count > 0 ? "tool_calls" : (string?)answer["done_reason"],
+            Provider = ProviderName,
+            Model = (string?)answer["model"] ?? model,
+            InputTokens = (int?)answer["prompt_eval_count"] ?? 0,
+            OutputTokens = (int?)answer["eval_count"] ?? 0,
+        };
+    }
+
+    private Task<JsonNode> PostChatAsync(JsonObject body, CancellationToken ct) =>
+        LlmHttp.SendAsync(http.CreateClient(ProviderName), ProviderName, HttpMethod.Post,
+            LlmHttp.Combine(Endpoint, "api/chat"), body, null, ct);
+
+    /// <summary>The conversation in Ollama's form: images as base64 lists, tool calls with object arguments,
+    /// tool results as tool-role messages naming their tool.</summary>
+    private static JsonArray Messages(ChatToolUseRequest request)
+    {
+        var names = request.Messages.SelectMany(m => m.Parts.OfType<ToolUsePart>())
+            .GroupBy(c => c.Id).ToDictionary(g => g.Key, g => g.First().Name);
+        var messages = new JsonArray();
+        if (!string.IsNullOrWhiteSpace(request.SystemPrompt))
+            messages.Add(new JsonObject { ["role"] = "system", ["content"] = request.SystemPrompt });
+        foreach (var message in request.Messages)
+        {
+            foreach (var result in message.Parts.OfType<ToolResultPart>())
+            {
+                messages.Add(new JsonObject
+                {
+                    ["role"] = "tool",
+                    ["content"] = result.Content,
+                    ["tool_name"] = names.GetValueOrDefault(result.ToolUseId, ""),
+                });
+            }
+
+            var text = LlmHttp.TextOf(message);
+            var images = message.Parts.OfType<ImagePart>().ToList();
+            var calls = message.Parts.OfType<ToolUsePart>().ToList();
+            if (text.Length == 0 && images.Count == 0 && calls.Count == 0)
+                continue;
+            var item = new JsonObject
+            {
+                ["role"] = ChatTranscriptJson.RoleToString(message.Role == ChatRole.Tool ? ChatRole.User : message.Role),
+                ["content"] = text,
+            };
+            if (images.Count > 0)
+                item["images"] = new JsonArray([.. images.Select(i => (JsonNode)i.Base64Data)]);
+            if (calls.Count > 0)
+            {
+                item["tool_calls"] = new JsonArray([.. calls.Select(c => (JsonNode)new JsonObject
+                {
+                    ["id"] = c.Id,
+                    ["function"] = new JsonObject { ["name"] = c.Name, ["arguments"] = c.Input.DeepClone() },
+                })]);
+            }
+            messages.Add(item);
+        }
+
+        return messages;
+    }
+}
