@@ -176,6 +176,7 @@ public sealed partial class AgentTeam
         {
             tcs = _signal;
             _signal = NewSignal();
+            SyncRuntimeWorkUnlocked();
             if (_settled.Count > 0)
             {
                 toSettle = _settled.ToList();

@@ -191,7 +191,7 @@ public sealed partial class AgentTeam
                     .Where(r => r.State == AgentState.Queued && r.Owner == _instance && r.Pending.Count > 0)
                     .OrderBy(r => r.UpdatedUtc)
                     .FirstOrDefault();
-                if (next is null)
+                if (next is null || !TryAdmitWorkUnlocked(next.Id))
                     return;
 
                 // The first pending prompt is the brief or first message; the rest go to the host
@@ -355,6 +355,7 @@ public sealed partial class AgentTeam
         Notify();
 
         bool accepted;
+        string reason = "The conversation did not take the results.";
         try
         {
             // The host is called outside the lock; false, or any failure other than cancellation,
@@ -368,10 +369,14 @@ public sealed partial class AgentTeam
                 "Could not hand agent results back to {Conversation} ({Error}).",
                 conversationId, ex.GetType().Name);
             accepted = false;
+            reason = ex.Message;
         }
 
         if (accepted)
+        {
+            MarkHandedBack(finished);
             return;
+        }
 
         // Undone only when DeliverAsync returns false or throws something other than cancellation.
         // A cancellation propagates and leaves the children marked delivered.
@@ -381,7 +386,11 @@ public sealed partial class AgentTeam
             {
                 if (_records.TryGetValue(child.Id, out var current))
                 {
-                    current = current with { ResultDelivered = false };
+                    current = current with
+                    {
+                        ResultDelivered = false,
+                        Handoff = NextHandoff(current, AgentHandoffState.Blocked, reason),
+                    };
                     _records[child.Id] = current;
                     SaveUnlocked(current);
                 }
@@ -389,5 +398,6 @@ public sealed partial class AgentTeam
         }
 
         Notify();
+        await RaiseHandoffBlockedAsync(finished).ConfigureAwait(false);
     }
 }
