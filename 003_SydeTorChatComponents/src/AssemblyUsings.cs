@@ -1,4 +1,3 @@
-global using SydeTor.Chat.Display;
 global using SydeTor.Chat.Navigation;
 global using SydeTor.Chat.MessageViews;
 global using SydeTor.Chat.Rendering;

@@ -35,6 +35,10 @@ public class ChatComposer : ComponentBase
     [Parameter] public RenderFragment? Toolbar { get; set; }
     [Parameter] public RenderFragment? Hint { get; set; }
     [Parameter] public IReadOnlyList<SlashCommand>? SlashCommands { get; set; }
+    /// <summary>A smaller composer, e.g. beside other panels.</summary>
+    [Parameter] public bool Compact { get; set; }
+    /// <summary>Blocks sending only; the text can still be edited.</summary>
+    [Parameter] public bool SendDisabled { get; set; }
 
     /// <summary>Empty until a <c>/</c> opens the commands popup while typing;
     /// the popup renders prefix matches first, then substring matches.</summary>
@@ -43,6 +47,7 @@ public class ChatComposer : ComponentBase
     private string RootClass =>
         "chat-composer" +
         (Disabled ? " chat-composer--disabled" : "") +
+        (Compact ? " chat-composer--compact" : "") +
         (IsRunning ? " chat-composer--running" : "");
 
     private bool PopupOpen => !Disabled && !_slashDismissed && _matches.Count > 0;
@@ -185,7 +190,7 @@ public class ChatComposer : ComponentBase
     {
         var text = (_value ?? "").Trim();
         // With attachments, an empty message is still sent, and OnSend receives "".
-        if ((text.Length == 0 && !HasAttachments) || Disabled) return;
+        if ((text.Length == 0 && !HasAttachments) || Disabled || SendDisabled) return;
         _slashDismissed = false;
         // Clear the box and notify the binding before raising OnSend, so the send handler sees an
         // empty composer.
@@ -285,7 +290,7 @@ public class ChatComposer : ComponentBase
             builder.AddAttribute(52, "aria-label", SendLabel);
             // Matches the guard in SendAsync: whitespace-only text without attachments can't be
             // sent.
-            builder.AddAttribute(53, "disabled", Disabled || (!HasAttachments && string.IsNullOrWhiteSpace(_value)));
+            builder.AddAttribute(53, "disabled", Disabled || SendDisabled || (!HasAttachments && string.IsNullOrWhiteSpace(_value)));
             builder.AddAttribute(54, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SendAsync));
             builder.OpenElement(55, "span");
             builder.AddContent(56, SendLabel);

@@ -76,7 +76,7 @@ public class ChatNotice : ComponentBase
     /// <summary>The classes for one action button. Styling stays the kit's; the consumer names intent only.</summary>
     private static string ActionClass(ChatNoticeActionStyle style) => style switch
     {
-        ChatNoticeActionStyle.Primary => "chat-msg__error-btn chat-msg__error-btn--primary",
+        ChatNoticeActionStyle.Primary or ChatNoticeActionStyle.Accent or ChatNoticeActionStyle.Flexible => "chat-msg__error-btn chat-msg__error-btn--primary",
         ChatNoticeActionStyle.Ghost => "chat-msg__error-btn chat-msg__error-btn--ghost",
         _ => "chat-msg__error-btn",
     };

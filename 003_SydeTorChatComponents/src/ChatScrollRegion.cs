@@ -27,6 +27,30 @@ public class ChatScrollRegion : ComponentBase, IAsyncDisposable
 
     [Parameter] public RenderFragment? ChildContent { get; set; }
     [Parameter] public bool AutoFollow { get; set; } = true;
+    /// <summary>Identifies the conversation shown; another one starts following its latest message.</summary>
+    [Parameter] public string? ConversationKey { get; set; }
+    /// <summary>Changes whenever the content changes, so a following reader stays at the bottom.</summary>
+    [Parameter] public object? ContentRevision { get; set; }
+    [Parameter] public string JumpLabel { get; set; } = "Jump to latest";
+
+    private string? _conversationSeen;
+    private object? _revisionSeen;
+    private bool _scrollPending;
+
+    protected override void OnParametersSet()
+    {
+        if (!string.Equals(ConversationKey, _conversationSeen, StringComparison.Ordinal))
+        {
+            _conversationSeen = ConversationKey;
+            _following = true;
+            _scrollPending = true;
+        }
+        if (!Equals(ContentRevision, _revisionSeen))
+        {
+            _revisionSeen = ContentRevision;
+            _scrollPending = true;
+        }
+    }
 
     /// <summary>
     /// Follows the newest transcript growth when the reader has not opted out. A focused send
@@ -60,6 +84,11 @@ public class ChatScrollRegion : ComponentBase, IAsyncDisposable
             _self = DotNetObjectReference.Create(this);
             _observing = true;
             await ChatJs.InvokeVoidAsync(JS, "observeScroll", _element, _self);
+        }
+        if (_scrollPending && !_disposed)
+        {
+            _scrollPending = false;
+            await ScrollToBottomAsync();
         }
     }
 
@@ -121,7 +150,9 @@ public class ChatScrollRegion : ComponentBase, IAsyncDisposable
             builder.AddAttribute(9, "class", "chat-jump");
             builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, JumpAsync));
             builder.AddMarkupContent(11, "<span aria-hidden=\"true\">↓</span>");
-            builder.AddMarkupContent(12, "<span>Jump to latest</span>");
+            builder.OpenElement(12, "span");
+            builder.AddContent(13, JumpLabel);
+            builder.CloseElement();
             builder.CloseElement();
         }
 

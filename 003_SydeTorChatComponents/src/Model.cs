@@ -39,7 +39,10 @@ public enum ChatNoticeActionStyle
 {
     Default,
     Primary,
-    Ghost
+    Ghost,
+    Secondary,
+    Accent,
+    Flexible
 }
 
 public enum DiffLineKind
