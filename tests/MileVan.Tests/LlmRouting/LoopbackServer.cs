@@ -1,0 +1,63 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace MileVan.Tests.LlmRouting;
+
+/// <summary>A loopback HTTP server for one test: answers each request with the JSON its handler returns and keeps the requests.</summary>
+internal sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Func<string, JsonObject?, string> _handler;
+
+    public LoopbackServer(Func<string, JsonObject?, string> handler)
+    {
+        _handler = handler;
+        var port = FreePort();
+        Endpoint = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(Endpoint + "/");
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public string Endpoint { get; }
+
+    public List<(string Path, JsonObject? Body, string? Authorization)> Requests { get; } = [];
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception) { return; }
+            using var reader = new StreamReader(context.Request.InputStream);
+            var text = await reader.ReadToEndAsync();
+            var body = text.Length == 0 ? null : JsonNode.Parse(text) as JsonObject;
+            var path = context.Request.Url!.AbsolutePath;
+            lock (Requests) Requests.Add((path, body, context.Request.Headers["Authorization"]));
+            var answer = Encoding.UTF8.GetBytes(_handler(path, body));
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(answer);
+            context.Response.Close();
+        }
+    }
+
+    private static int FreePort()
+    {
+        var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+        socket.Stop();
+        return port;
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+/// <summary>A client factory handing out plain clients.</summary>
+internal sealed class PlainHttpClientFactory : IHttpClientFactory
+{
+    public HttpClient CreateClient(string name) => new();
+}
