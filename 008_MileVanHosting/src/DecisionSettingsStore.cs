@@ -1,5 +1,4 @@
 using System.Text.Json;
-using MileVan.Commands;
 
 namespace MileVan.Hosting;
 
