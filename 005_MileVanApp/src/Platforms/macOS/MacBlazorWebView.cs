@@ -86,7 +86,7 @@ public sealed class MacBlazorWebView : IAsyncDisposable
     }
 
     private sealed class Manager(IServiceProvider services, WKWebView view, IFileProvider files)
-        : WebViewManager(services, new MacDispatcher(), Origin, files, Accessors.Blazor, string.Empty)
+        : WebViewManager(services, new MacDispatcher(), Origin, files, Accessors.Blazor, "index.html")
     {
         protected override void NavigateCore(Uri absoluteUri)
         {
