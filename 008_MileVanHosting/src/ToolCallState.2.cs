@@ -26,4 +26,6 @@ public enum ToolCallState
     /// with no lifecycle events.
     /// </summary>
     Unknown,
+    InProgress = Running,
+    Succeeded = Completed,
 }

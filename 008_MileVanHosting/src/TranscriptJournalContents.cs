@@ -1,5 +1,3 @@
-using SydeTor.Agent.Services;
-
 namespace MileVan.Hosting;
 
 /// <summary>

@@ -1,0 +1,4 @@
+namespace SydeTor.Coding.Planning;
+
+/// <summary>One step of a conversation's plan.</summary>
+public sealed record PlanItem(string Content, PlanItemStatus Status);
