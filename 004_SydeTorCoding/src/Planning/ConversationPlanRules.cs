@@ -17,7 +17,7 @@ public static class ConversationPlanRules
     /// </summary>
     /// <returns>The steps, or null with the reason when a strict read fails.</returns>
     public static (IReadOnlyList<PlanItem>? Items, string? Error) Normalize(
-        IEnumerable<(string? Content, string? Status)> items, bool strict)
+        IEnumerable<(string Content, string Status)> items, bool strict)
     {
         var result = new List<PlanItem>();
         foreach (var (content, status) in items)
