@@ -1,4 +1,3 @@
-using SydeTor.Coding.Logging;
 using SydeTor.Services;
 
 namespace SydeTor.Coding.SelfImprovement;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using SydeTor.Agent.Models;
 using SydeTor.Skills;
 
 namespace SydeTor.Coding.Tools.BackgroundShell;
