@@ -5,7 +5,7 @@ namespace MileVan.Hosting;
 /// <summary>
 /// Outcome of one turn. LanesUsed cannot be replaced, only added to.
 /// </summary>
-public sealed class TurnResult
+public sealed record TurnResult
 {
     internal bool RuntimeYielded { get; set; }
 
