@@ -1,0 +1,27 @@
+namespace SydeTor.Coding.Actions;
+
+/// <summary>An action as listed: its definition with the placements in effect, personal hiding and the project approval state.</summary>
+public sealed record CodingActionResolved(
+    CodingActionDefinition Definition,
+    IReadOnlyList<CodingActionPlacement> EffectivePlacements,
+    bool HasPersonalOverride,
+    bool Hidden,
+    bool NeedsRepoApproval,
+    string ContentSha256)
+{
+    public string Id => Definition.Id;
+
+    public string Name => Definition.Name;
+
+    public string? Description => Definition.Description;
+
+    public CodingActionScope Scope => Definition.Scope;
+
+    public CodingActionKind Kind => Definition.Kind;
+
+    public bool IsDefaultInstalled => Definition.IsDefaultInstalled;
+
+    /// <summary>The first effective placement on <paramref name="surface"/>, or null when the action is not pinned there.</summary>
+    public CodingActionPlacement? FindPlacement(CodingActionPlacementSurface surface)
+        => EffectivePlacements.FirstOrDefault(p => p.Surface == surface);
+}
