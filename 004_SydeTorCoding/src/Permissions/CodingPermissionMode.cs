@@ -1,0 +1,22 @@
+namespace SydeTor.Coding.Permissions;
+
+/// <summary>
+/// How much a turn asks before its tools act, loosest first. <see cref="Default"/>,
+/// <see cref="Never"/> (the legacy "no approval") and <see cref="Shared"/> (no mode of the turn's
+/// own) all read as <see cref="Auto"/>, so the stricter of two modes is the larger value.
+/// </summary>
+public enum CodingPermissionMode
+{
+    /// <summary>Tools run without asking; the deny rules still apply.</summary>
+    Auto = 0,
+
+    /// <summary>Calls that change the workspace, run processes or reach out ask first.</summary>
+    AskRisky = 1,
+
+    /// <summary>Every call that is not read-only asks first.</summary>
+    Ask = 2,
+
+    Default = Auto,
+    Never = Auto,
+    Shared = Auto
+}
