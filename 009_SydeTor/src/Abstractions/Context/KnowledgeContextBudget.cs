@@ -1,23 +1,24 @@
 namespace SydeTor.Abstractions.Context;
 
-/// <summary>Fits a finished pack to its rendered wire size.</summary>
+/// <summary>Fits a finished pack to the ceiling on its rendered (wire) size.</summary>
 public static class KnowledgeContextBudget
 {
-    /// <summary>Characters per token for the wire budget.</summary>
-    public const int CharactersPerToken = 4;
+    /// <summary>
+    /// Most characters one rendered pack may take on the wire, markup included. The item token
+    /// budget is enforced earlier by trimming; this ceiling bounds what is sent.
+    /// </summary>
+    public const int MaximumWireCharacters = 48_000;
 
     /// <summary>
-    /// Drops items from the end (the lowest-ranked) until the rendered pack, as measured, fits
-    /// <see cref="ContextPolicy.MaxTokens"/> × <see cref="CharactersPerToken"/> characters; sources
-    /// no kept item cites go with them. A zero or negative budget fits everything; the first item
-    /// is always kept.
+    /// Drops items from the end (the lowest-ranked) until the pack, as <paramref name="measure"/>
+    /// renders it, fits <see cref="MaximumWireCharacters"/>; sources no kept item cites go with
+    /// them and the coverage records a <c>wire-limited</c> gap. The first item is always kept.
     /// </summary>
     public static ContextPack Fit(ContextPack pack, Func<ContextPack, int> measure)
     {
         ArgumentNullException.ThrowIfNull(pack);
         ArgumentNullException.ThrowIfNull(measure);
-        var limit = (long)pack.Policy.MaxTokens * CharactersPerToken;
-        if (limit <= 0 || measure(pack) <= limit)
+        if (measure(pack) <= MaximumWireCharacters)
             return pack;
 
         var fitted = pack;
@@ -29,12 +30,10 @@ public static class KnowledgeContextBudget
             {
                 Items = items,
                 Sources = [.. pack.Sources.Where(s => cited.Contains(s.Id))],
-                EstimatedTokens = Math.Max(1, items.Sum(static i => i.Text.Length) / CharactersPerToken),
-                Coverage = pack.Coverage.Gaps.Contains("budget-limited")
-                    ? pack.Coverage
-                    : pack.Coverage with { Gaps = [.. pack.Coverage.Gaps, "budget-limited"] }
+                EstimatedTokens = Math.Max(1, items.Sum(static i => i.Text.Length) / 4),
+                Coverage = pack.Coverage with { Gaps = [.. pack.Coverage.Gaps.Where(static g => g != "wire-limited"), "wire-limited"] }
             };
-            if (measure(fitted) <= limit)
+            if (measure(fitted) <= MaximumWireCharacters)
                 break;
         }
         return fitted;
