@@ -59,12 +59,14 @@ public sealed class OllamaProvider(
         if (string.IsNullOrWhiteSpace(model))
             throw new LlmProviderException(ProviderName, LlmFailureCategory.InvalidRequest, "No Ollama model is set.");
 
+        var (baseModel, effort) = ModelReasoningSelection.Split(model);
         var body = new JsonObject
         {
-            ["model"] = model,
+            ["model"] = baseModel,
             ["stream"] = false,
             ["messages"] = Messages(request),
         };
+        if (effort.Length > 0) body["think"] = effort;
         if (nativeTools && !request.DisableToolCalls && request.Tools.Count > 0)
         {
             body["tools"] = new JsonArray([.. request.Tools.Select(t => (JsonNode)new JsonObject
@@ -91,7 +93,7 @@ public sealed class OllamaProvider(
         catch (LlmProviderException ex) when (ex.Status == HttpStatusCode.NotFound && options.Value.AutoPullMissingModels)
         {
             logger?.LogInformation("Ollama lacks {Model}; pulling it first.", model);
-            await foreach (var _ in setup.PullAsync(Endpoint, model, ct).ConfigureAwait(false)) { }
+            await foreach (var _ in setup.PullAsync(Endpoint, baseModel, ct).ConfigureAwait(false)) { }
             answer = await PostChatAsync(body, ct).ConfigureAwait(false);
         }
 

@@ -56,7 +56,7 @@ public sealed class ClaudeProvider(
 
         var body = new JsonObject
         {
-            ["model"] = model,
+            ["model"] = ModelReasoningSelection.Split(model).Base,
             ["max_tokens"] = request.Options?.MaxTokens ?? DefaultMaxTokens,
             ["messages"] = Messages(request.Messages),
         };

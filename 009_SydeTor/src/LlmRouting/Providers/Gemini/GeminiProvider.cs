@@ -106,7 +106,7 @@ public sealed class GeminiProvider(
         if (generation.Count > 0) body["generationConfig"] = generation;
 
         var node = await LlmHttp.SendAsync(http.CreateClient(ProviderName), ProviderName, HttpMethod.Post,
-            LlmHttp.Combine(options.Value.Endpoint, $"models/{Uri.EscapeDataString(model)}:generateContent"), body,
+            LlmHttp.Combine(options.Value.Endpoint, $"models/{Uri.EscapeDataString(ModelReasoningSelection.Split(model).Base)}:generateContent"), body,
             h => h.Add("x-goog-api-key", key), ct).ConfigureAwait(false);
         var candidate = (node["candidates"] as JsonArray)?.FirstOrDefault();
         var answer = candidate?["content"]?["parts"] as JsonArray ?? [];

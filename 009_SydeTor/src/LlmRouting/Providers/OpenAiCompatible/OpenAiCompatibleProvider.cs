@@ -87,11 +87,13 @@ public class OpenAiCompatibleProvider : ILlmProvider
             throw new LlmProviderException(ProviderName, LlmFailureCategory.InvalidRequest, "No model is set for this provider.");
         var key = await ApiKeyAsync().ConfigureAwait(false);
 
+        var (baseModel, effort) = ModelReasoningSelection.Split(model);
         var body = new JsonObject
         {
-            ["model"] = model,
+            ["model"] = baseModel,
             ["messages"] = Messages(request),
         };
+        if (effort.Length > 0) body["reasoning_effort"] = effort;
         if (!request.DisableToolCalls && request.Tools.Count > 0)
         {
             body["tools"] = new JsonArray([.. request.Tools.Select(t => (JsonNode)new JsonObject

@@ -1,0 +1,15 @@
+namespace SydeTor.Abstractions.LlmRouting;
+
+/// <summary>A model id with an optional reasoning effort after "@", e.g. "gpt-5@high".</summary>
+public sealed record ModelReasoningSelection(string Base, string Effort)
+{
+    /// <summary>The model id without the effort.</summary>
+    public string Model => Base;
+
+    /// <summary>Splits at the last "@"; with none, or nothing after it, the effort is empty.</summary>
+    public static ModelReasoningSelection Split(string model)
+    {
+        var at = model.LastIndexOf('@');
+        return at <= 0 || at == model.Length - 1 ? new(model, "") : new(model[..at], model[(at + 1)..]);
+    }
+}
