@@ -19,10 +19,10 @@ public sealed record SecretEntry
     public bool IsEncrypted { get; init; }
 
     /// <summary>When the row was created.</summary>
-    public DateTimeOffset CreatedAt { get; init; }
+    public DateTimeOffset CreatedUtc { get; init; }
 
     /// <summary>When the row was last written.</summary>
-    public DateTimeOffset UpdatedAt { get; init; }
+    public DateTimeOffset UpdatedUtc { get; init; }
 }
 
 /// <summary>A secret's value and the fields that describe it, for a write.</summary>

@@ -73,8 +73,8 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
                 notes = $notes, encrypted = $encrypted, updated_at = MAX($now, updated_at + 1)
             WHERE name = $name AND created_at = $expectedCreated AND updated_at = $expectedUpdated
             """, row);
-        command.Parameters.AddWithValue("$expectedCreated", expected.CreatedAt.UtcTicks);
-        command.Parameters.AddWithValue("$expectedUpdated", expected.UpdatedAt.UtcTicks);
+        command.Parameters.AddWithValue("$expectedCreated", expected.CreatedUtc.UtcTicks);
+        command.Parameters.AddWithValue("$expectedUpdated", expected.UpdatedUtc.UtcTicks);
         return await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false) == 1;
     }
 
@@ -85,8 +85,8 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
         await using var command = connection.CreateCommand();
         command.CommandText = "DELETE FROM secrets WHERE name = $name AND created_at = $created AND updated_at = $updated";
         command.Parameters.AddWithValue("$name", Key(expected.Name));
-        command.Parameters.AddWithValue("$created", expected.CreatedAt.UtcTicks);
-        command.Parameters.AddWithValue("$updated", expected.UpdatedAt.UtcTicks);
+        command.Parameters.AddWithValue("$created", expected.CreatedUtc.UtcTicks);
+        command.Parameters.AddWithValue("$updated", expected.UpdatedUtc.UtcTicks);
         return await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false) == 1;
     }
 
@@ -218,8 +218,8 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
         Site = reader.IsDBNull(2) ? null : reader.GetString(2),
         UsernameHint = reader.IsDBNull(3) ? null : reader.GetString(3),
         IsEncrypted = reader.GetBoolean(4),
-        CreatedAt = new DateTimeOffset(reader.GetInt64(5), TimeSpan.Zero),
-        UpdatedAt = new DateTimeOffset(reader.GetInt64(6), TimeSpan.Zero),
+        CreatedUtc = new DateTimeOffset(reader.GetInt64(5), TimeSpan.Zero),
+        UpdatedUtc = new DateTimeOffset(reader.GetInt64(6), TimeSpan.Zero),
     };
 
     private async Task<SqliteConnection> OpenAsync(CancellationToken ct)

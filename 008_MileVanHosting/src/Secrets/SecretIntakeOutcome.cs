@@ -12,7 +12,8 @@ public sealed record SecretIntakeOutcome(
     IReadOnlyList<string> StoredNames,
     bool HandledAsCommand,
     string? Message,
-    string? PromptForValueName = null)
+    string? PromptForValueName = null,
+    string? PromptForValueSite = null)
 {
     /// <summary>The text is not a command and holds no credential: send it on unchanged.</summary>
     public static SecretIntakeOutcome PassThrough(string? text) =>
