@@ -1,6 +1,6 @@
 using SydeTor.Secrets;
 
-namespace SydeTor.Coding.Routing;
+namespace SydeTor.Coding;
 
 /// <summary>
 /// Checks and credentials for an HTTP-transport MCP server (<see cref="McpServerLaunch.Url"/>).
