@@ -51,7 +51,8 @@ public static class LlmRoutingServiceCollectionExtensions
                 sp.GetRequiredService<IHttpClientFactory>(),
                 sp.GetRequiredService<OllamaSetupClient>(),
                 sp.GetService<ILogger<OllamaProvider>>(),
-                nativeTools));
+                nativeTools,
+                sp.GetService<IOllamaArtifactAdmission>()));
         }
 
         services.TryAddSingleton<ILlmProviderRegistry>(sp => new LlmProviderRegistry(sp.GetServices<ILlmProvider>()));

@@ -10,13 +10,15 @@ namespace SydeTor.LlmRouting.LocalRuntime;
 
 /// <summary>A local Ollama server through its native API (/api/tags, /api/chat with tools), at
 /// LlmProviders:Ollama:Endpoint. It needs no key; with AutoPullMissingModels a missing model is pulled first.
-/// Without native tools it is used for plain chat and is sent no tool definitions.</summary>
+/// Without native tools it is used for plain chat and is sent no tool definitions. With an admission, each
+/// request first admits the installed artifact it will run on.</summary>
 public sealed class OllamaProvider(
     IOptions<OllamaProviderOptions> options,
     IHttpClientFactory http,
     OllamaSetupClient setup,
     ILogger<OllamaProvider>? logger = null,
-    bool nativeTools = true) : ILlmProvider, ICredentialFreeLlmProvider
+    bool nativeTools = true,
+    IOllamaArtifactAdmission? admission = null) : ILlmProvider, ICredentialFreeLlmProvider
 {
     /// <inheritdoc />
     public string ProviderName => "Ollama";
@@ -85,6 +87,9 @@ public sealed class OllamaProvider(
         if (request.Options?.Temperature is { } temperature) sampling["temperature"] = temperature;
         if (sampling.Count > 0) body["options"] = sampling;
 
+        using var lease = admission is null
+            ? null
+            : await admission.AdmitAsync(Endpoint, async () => (baseModel, await DigestAsync(baseModel, ct).ConfigureAwait(false)), ct).ConfigureAwait(false);
         JsonNode answer;
         try
         {
@@ -116,6 +121,17 @@ public sealed class OllamaProvider(
             InputTokens = (int?)answer["prompt_eval_count"] ?? 0,
             OutputTokens = (int?)answer["eval_count"] ?? 0,
         };
+    }
+
+    /// <summary>The installed digest of <paramref name="model"/>, or null when the server lists no such model.</summary>
+    private async Task<string?> DigestAsync(string model, CancellationToken ct)
+    {
+        var tags = await LlmHttp.SendAsync(http.CreateClient(ProviderName), ProviderName, HttpMethod.Get,
+            LlmHttp.Combine(Endpoint, "api/tags"), null, null, ct).ConfigureAwait(false);
+        return (tags["models"] as JsonArray ?? [])
+            .Where(m => ManagedOllamaArtifact.ModelKey((string?)m?["name"] ?? "") == ManagedOllamaArtifact.ModelKey(model))
+            .Select(m => (string?)m!["digest"])
+            .FirstOrDefault();
     }
 
     private Task<JsonNode> PostChatAsync(JsonObject body, CancellationToken ct) =>

@@ -106,5 +106,48 @@ public sealed class OllamaSetupClient(IHttpClientFactory? httpClientFactory = nu
         }
     }
 
+    /// <summary>Tests whether the installed artifact with <paramref name="expectedDigest"/> makes a real tool call:
+    /// offers one tool, asks the model to call it with a fresh value, and checks the call it makes.
+    /// <paramref name="checkSource"/> runs before the request and may throw to stop the test.</summary>
+    public async Task<OllamaToolProbeResult> ProbeExactAsync(
+        string endpoint, string model, string expectedDigest, Action checkSource, CancellationToken ct = default)
+    {
+        endpoint = ValidateEndpoint(endpoint);
+        var installed = (await InventoryAsync(endpoint, ct).ConfigureAwait(false)).Models
+            .SingleOrDefault(m => ManagedOllamaArtifact.ModelKey(m.Name) == ManagedOllamaArtifact.ModelKey(model));
+        if (installed is null || !ManagedOllamaArtifact.SameDigest(installed.Digest, expectedDigest))
+            return new(OllamaToolProbeVerdict.Unavailable, $"{model} is not installed at the tested version.", DateTimeOffset.UtcNow);
+        checkSource();
+
+        var nonce = Guid.NewGuid().ToString("N")[..8];
+        using var response = await Client().PostAsJsonAsync(endpoint + "/api/chat", new
+        {
+            model = installed.Name,
+            stream = false,
+            messages = new[] { new { role = "user", content = $"Call record_value {{\"value\": \"{nonce}\"}} and nothing else." } },
+            tools = new[]
+            {
+                new
+                {
+                    type = "function",
+                    function = new
+                    {
+                        name = "record_value",
+                        description = "Records one value.",
+                        parameters = new { type = "object", properties = new { value = new { type = "string" } }, required = new[] { "value" } },
+                    },
+                },
+            },
+        }, ct).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            return new(OllamaToolProbeVerdict.Unavailable, $"{model} did not answer ({(int)response.StatusCode}).", DateTimeOffset.UtcNow);
+        var answer = await response.Content.ReadFromJsonAsync<JsonObject>(ct).ConfigureAwait(false);
+        var call = (answer?["message"]?["tool_calls"] as JsonArray)?.FirstOrDefault()?["function"];
+        var arguments = call?["arguments"] is JsonValue text && text.TryGetValue<string>(out var raw) ? JsonNode.Parse(raw) : call?["arguments"];
+        return (string?)call?["name"] == "record_value" && (string?)arguments?["value"] == nonce
+            ? new(OllamaToolProbeVerdict.Passed, $"{model} made a correct tool call.", DateTimeOffset.UtcNow)
+            : new(OllamaToolProbeVerdict.Failed, $"{model} did not make the requested tool call.", DateTimeOffset.UtcNow);
+    }
+
     private HttpClient Client() => httpClientFactory?.CreateClient("Ollama") ?? Shared;
 }
