@@ -15,6 +15,9 @@ public sealed class LlmProviderSettings
     /// <summary>The model used when a call names none.</summary>
     public string? DefaultModel { get; set; }
 
+    /// <summary>Whether a failed health check turned the provider off until it passes again.</summary>
+    public bool DisabledByHealthCheck { get; set; }
+
     /// <summary>A key saved with the settings (older hosts kept keys here).</summary>
     public string? ApiKey { get; set; }
 }
