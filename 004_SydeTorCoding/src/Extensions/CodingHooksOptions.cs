@@ -11,4 +11,13 @@ public sealed class CodingHooksOptions
 
     /// <summary>Command run when a turn is about to stop, or null for none.</summary>
     public string? StopHook { get; set; }
+
+    /// <summary>The user's hooks, one entry per event, matcher and command.</summary>
+    public List<CodingHookConfiguration> Entries { get; set; } = [];
+
+    /// <summary>Every configured hook: the entries, then <see cref="StopHook"/> as a Stop hook.</summary>
+    public IEnumerable<CodingHookConfiguration> All()
+        => string.IsNullOrWhiteSpace(StopHook)
+            ? Entries
+            : Entries.Append(new CodingHookConfiguration { Event = CodingHookEvent.Stop, Command = StopHook });
 }
