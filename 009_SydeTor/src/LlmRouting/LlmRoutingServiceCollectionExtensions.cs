@@ -55,6 +55,18 @@ public static class LlmRoutingServiceCollectionExtensions
                 sp.GetService<IOllamaArtifactAdmission>()));
         }
 
+        services.TryAddSingleton<SubscriptionCliSetupService>();
+        if (options.IncludeSubscriptionCliProviders)
+        {
+            foreach (var name in SubscriptionCliProviders.Names)
+            {
+                services.AddSingleton<ILlmProvider>(sp => new SubscriptionCliProvider(
+                    name,
+                    sp.GetRequiredService<SubscriptionCliSetupService>(),
+                    sp.GetRequiredService<IOptions<SubscriptionCliProviderOptions>>()));
+            }
+        }
+
         services.TryAddSingleton<ILlmProviderRegistry>(sp => new LlmProviderRegistry(sp.GetServices<ILlmProvider>()));
         if (options.IncludeToolUseProviders)
         {
