@@ -46,13 +46,15 @@ public static class LlmRoutingServiceCollectionExtensions
         if (options.Ollama != OllamaRegistration.None)
         {
             var nativeTools = options.Ollama == OllamaRegistration.NativeToolsAndAdvisor;
+            services.TryAddSingleton<ILocalLlmRuntimeManager, LocalLlmRuntimeManager>();
             services.AddSingleton<ILlmProvider>(sp => new OllamaProvider(
                 sp.GetRequiredService<IOptions<OllamaProviderOptions>>(),
                 sp.GetRequiredService<IHttpClientFactory>(),
                 sp.GetRequiredService<OllamaSetupClient>(),
                 sp.GetService<ILogger<OllamaProvider>>(),
                 nativeTools,
-                sp.GetService<IOllamaArtifactAdmission>()));
+                sp.GetService<IOllamaArtifactAdmission>(),
+                sp.GetRequiredService<ILocalLlmRuntimeManager>()));
         }
 
         services.TryAddSingleton<SubscriptionCliSetupService>();

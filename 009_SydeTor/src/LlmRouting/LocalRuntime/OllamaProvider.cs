@@ -11,14 +11,15 @@ namespace SydeTor.LlmRouting.LocalRuntime;
 /// <summary>A local Ollama server through its native API (/api/tags, /api/chat with tools), at
 /// LlmProviders:Ollama:Endpoint. It needs no key; with AutoPullMissingModels a missing model is pulled first.
 /// Without native tools it is used for plain chat and is sent no tool definitions. With an admission, each
-/// request first admits the installed artifact it will run on.</summary>
+/// request first admits the installed artifact it will run on; with a runtime manager, it waits its turn on the runtime.</summary>
 public sealed class OllamaProvider(
     IOptions<OllamaProviderOptions> options,
     IHttpClientFactory http,
     OllamaSetupClient setup,
     ILogger<OllamaProvider>? logger = null,
     bool nativeTools = true,
-    IOllamaArtifactAdmission? admission = null) : ILlmProvider, ICredentialFreeLlmProvider
+    IOllamaArtifactAdmission? admission = null,
+    ILocalLlmRuntimeManager? runtime = null) : ILlmProvider, ICredentialFreeLlmProvider
 {
     /// <inheritdoc />
     public string ProviderName => "Ollama";
@@ -90,6 +91,18 @@ public sealed class OllamaProvider(
         using var lease = admission is null
             ? null
             : await admission.AdmitAsync(Endpoint, async () => (baseModel, await DigestAsync(baseModel, ct).ConfigureAwait(false)), ct).ConfigureAwait(false);
+        using var turn = runtime is null
+            ? null
+            : await runtime.EnterAsync(new LocalLlmRuntimeQueueItem
+            {
+                Application = "MileVan",
+                Provider = ProviderName,
+                Model = baseModel,
+                Interactivity = request.Options?.Interactivity ?? LlmInteractivity.Interactive,
+                SchedulingClass = request.Options?.Interactivity == LlmInteractivity.Background
+                    ? LocalLlmSchedulingClass.Background
+                    : LocalLlmSchedulingClass.Interactive,
+            }, ct).ConfigureAwait(false);
         JsonNode answer;
         try
         {
