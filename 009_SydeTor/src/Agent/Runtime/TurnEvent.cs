@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Agent.Catalog;
 
 namespace SydeTor.Agent.Runtime;
 
@@ -19,7 +21,11 @@ public sealed record ReasoningChunk(string TurnId, string Delta) : TurnEvent(Tur
 
 /// <summary>A tool call began with its full input.</summary>
 public sealed record ToolCallStarted(string TurnId, string ToolCallId, string ToolName, JsonObject Input)
-    : TurnEvent(TurnId);
+    : TurnEvent(TurnId)
+{
+    /// <summary>What the call may change, when the lane knows it.</summary>
+    public ToolSideEffect? SideEffect { get; init; }
+}
 
 /// <summary>A fragment of a tool call's input JSON while the model is still writing it.</summary>
 public sealed record ToolCallInputDelta(string TurnId, string ToolCallId, string JsonFragment) : TurnEvent(TurnId);
@@ -27,7 +33,11 @@ public sealed record ToolCallInputDelta(string TurnId, string ToolCallId, string
 /// <summary>A tool call finished; <paramref name="Result"/> is its text or error.</summary>
 public sealed record ToolCallCompleted(
     string TurnId, string ToolCallId, string ToolName, string Result, bool IsError, TimeSpan Elapsed)
-    : TurnEvent(TurnId);
+    : TurnEvent(TurnId)
+{
+    /// <summary>What the call may have changed, when the lane knows it.</summary>
+    public ToolSideEffect? SideEffect { get; init; }
+}
 
 /// <summary>Tokens one model call used, and its cost when known.</summary>
 public sealed record TurnUsageReported(
@@ -43,13 +53,17 @@ public sealed record TurnUsageReported(
 
 /// <summary>
 /// The turn ended. <paramref name="Aborted"/> marks a cancelled turn; <paramref name="Error"/> a
-/// failed one, with the provider's own words in <paramref name="ErrorMessage"/>.
+/// failed one, with the provider's own words in <paramref name="ErrorMessage"/>, the kind of
+/// failure, whether trying again may help, and what the person can do about it.
 /// </summary>
 public sealed record TurnCompleted(
     string TurnId,
     bool Aborted = false,
     string? Error = null,
-    string? ErrorMessage = null) : TurnEvent(TurnId)
+    string? ErrorMessage = null,
+    LlmFailureCategory? Category = null,
+    LlmFailureRetryability? Retryability = null,
+    string? Remediation = null) : TurnEvent(TurnId)
 {
     /// <summary>The final answer, when the lane reports it apart from the streamed text.</summary>
     public string? FinalText { get; init; }
@@ -62,6 +76,17 @@ public sealed record TurnCompleted(
 
 /// <summary>The turn failed outside the model: a message for the person and optional details.</summary>
 public sealed record TurnErrored(string TurnId, string Message, string? Details = null) : TurnEvent(TurnId);
+
+/// <summary>A turn is about to start on an agent surface.</summary>
+public sealed record TurnStartingEvent(string TurnId, TurnStartingEvent.AgentSurfaceKind Surface) : TurnEvent(TurnId)
+{
+    /// <summary>Where the agent runs: a chat conversation or a coding session.</summary>
+    public enum AgentSurfaceKind
+    {
+        Chat,
+        Code
+    }
+}
 
 /// <summary>The turn was given up without an answer, with the reason.</summary>
 public sealed record TurnAbandoned(string TurnId, string Reason) : TurnEvent(TurnId);
