@@ -1,0 +1,88 @@
+using Microsoft.Extensions.DependencyInjection;
+using MileVan.Hosting.Memory;
+using SydeTor.PersonalMemory;
+
+namespace MileVan.Tests.Hosting;
+
+public sealed class PersonalMemoryTests
+{
+    private sealed class Switch(bool on) : IPersonalMemoryAvailability
+    {
+        public ValueTask<bool> IsEnabledAsync(MemoryScope scope, CancellationToken ct = default) => ValueTask.FromResult(on);
+    }
+
+    private static async Task<PersonalMemoryTools.MemoryToolResult> CallAsync(MileVanMemoryTools tools, string id, object input)
+        => (PersonalMemoryTools.MemoryToolResult)(await tools.Find(id)!.Invoke(input, default))!;
+
+    [Fact]
+    public async Task The_memory_tools_store_and_recall_across_hosts_and_forget_only_when_asked()
+    {
+        using var profile = new TempProfile();
+        var scope = MileVanMemoryScope.ForCurrentUser();
+        var turns = new MileVanMemoryTurns(scope);
+        var tools = new MileVanMemoryTools(new FilePersonalMemoryStore(profile.Paths), new PersonalMemoryOptions(), new Switch(true), turns, new PersonalMemoryWriteGate());
+
+        Assert.False((await CallAsync(tools, "memory.remember", new PersonalMemoryTools.RememberInput("I prefer tabs"))).Ok);
+        using (turns.Begin(turns.Create("c1", temporary: false, "Please note I prefer tabs", "t1")))
+        {
+            Assert.True((await CallAsync(tools, "memory.remember", new PersonalMemoryTools.RememberInput("I prefer tabs over spaces"))).Ok);
+            Assert.Equal("Already remembered.", (await CallAsync(tools, "memory.remember", new PersonalMemoryTools.RememberInput("i prefer  TABS over spaces."))).Message);
+            Assert.False((await CallAsync(tools, "memory.forget", new PersonalMemoryTools.ChangeInput("m1"))).Ok);
+        }
+
+        var again = new MileVanMemoryTools(new FilePersonalMemoryStore(profile.Paths), new PersonalMemoryOptions(), new Switch(true), turns, new PersonalMemoryWriteGate());
+        using (turns.Begin(turns.Create("c2", temporary: false, "forget that I like tabs", "t2")))
+        {
+            var recalled = await CallAsync(again, "memory.recall", new PersonalMemoryTools.RecallInput("tabs"));
+            Assert.Equal("I prefer tabs over spaces.", Assert.Single(recalled.Memories).Text);
+            Assert.True((await CallAsync(again, "memory.forget", new PersonalMemoryTools.ChangeInput("m1"))).Ok);
+            Assert.Empty((await CallAsync(again, "memory.recall", new PersonalMemoryTools.RecallInput(""))).Memories);
+        }
+    }
+
+    [Fact]
+    public async Task Temporary_turns_and_switched_off_memory_learn_nothing_and_forgotten_words_are_not_captured_again()
+    {
+        using var profile = new TempProfile();
+        var scope = MileVanMemoryScope.ForCurrentUser();
+        var store = new FilePersonalMemoryStore(profile.Paths);
+        var service = new MileVanMemoryTools(store, new PersonalMemoryOptions(), new Switch(true), new MileVanMemoryTurns(scope), new PersonalMemoryWriteGate()).Service;
+        var off = new MileVanMemoryTools(store, new PersonalMemoryOptions(), new Switch(false), new MileVanMemoryTurns(scope), new PersonalMemoryWriteGate()).Service;
+
+        Assert.Empty(await service.CaptureTurnAsync(new MemoryTurnContext(scope, true, "remember that I use vim")));
+        Assert.False(Assert.Single(await off.CaptureTurnAsync(new MemoryTurnContext(scope, false, "remember that I use vim"))).Captured);
+
+        var captured = Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "Remember that I use vim. Now fix the bug.")));
+        Assert.Equal("I use vim.", captured.Fact!.Text);
+        Assert.True((await service.ForgetAsync(scope, captured.Fact.Id, captured.Fact.Version)).Succeeded);
+        Assert.Equal(MemoryEditOutcome.NotFound, (await service.ForgetAsync(scope, captured.Fact.Id, captured.Fact.Version)).Outcome);
+        Assert.True(Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "remember that I use vim"))).Captured);
+    }
+
+    [Fact]
+    public async Task Maintenance_merges_facts_with_the_same_words_once_memory_changed()
+    {
+        using var profile = new TempProfile();
+        var scope = MileVanMemoryScope.ForCurrentUser();
+        var store = new FilePersonalMemoryStore(profile.Paths);
+        var now = DateTimeOffset.UtcNow;
+        await store.WriteAsync(scope, PersonalMemoryDocument.Empty with
+        {
+            Revision = 2,
+            Facts =
+            [
+                new MemoryFact { Id = "a", Text = "I work on MileVan.", CreatedAt = now, UpdatedAt = now },
+                new MemoryFact { Id = "b", Text = "i work on milevan", CreatedAt = now.AddMinutes(1), UpdatedAt = now, Authority = MemoryAuthority.Inferred },
+            ],
+        });
+        var services = new ServiceCollection()
+            .AddSingleton<IPersonalMemoryStore>(store).AddSingleton(new PersonalMemoryOptions()).AddSingleton<IPersonalMemoryAvailability>(new Switch(true))
+            .AddSwarmPersonalMemory().BuildServiceProvider();
+        var maintenance = new MileVanMemoryMaintenance(services.GetRequiredService<IServiceScopeFactory>(), new MileVanMemoryTurns(scope), new PersonalMemoryOptions(), new MileVanDreamingOptions());
+
+        var report = Assert.Single(await maintenance.RunOnceAsync(default));
+        Assert.Equal(1, report.Superseded);
+        Assert.Equal("a", Assert.Single((await store.ReadAsync(scope)).Facts).Id);
+        Assert.True(Assert.Single(await maintenance.RunOnceAsync(default)).Skipped);
+    }
+}
