@@ -21,6 +21,9 @@ public sealed record CodingLane(string Name, string Provider, string Model)
     /// <summary>The model is known to refuse less often than the default lanes.</summary>
     public bool ReducedRefusal { get; init; }
 
+    /// <summary>Where the lane's model runs, as its reviewed endpoint tells.</summary>
+    public CodingModelLocation ModelLocation { get; init; }
+
     /// <summary>Group the lane is listed under in pickers (for example "Venice API"), or null.</summary>
     public string? SelectionGroup { get; init; }
 
