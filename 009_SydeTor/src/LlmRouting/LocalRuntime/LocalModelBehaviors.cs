@@ -27,4 +27,15 @@ public static class LocalModelBehaviors
             ? $"{uri.Scheme}://{uri.IdnHost.ToLowerInvariant()}:{uri.Port}{uri.AbsolutePath.TrimEnd('/')}"
             : text.TrimEnd('/');
     }
+
+    /// <summary>The saved preference for exactly this installed artifact (endpoint, model and digest), or null.</summary>
+    public static LocalModelPreference? Preference(string? endpoint, OllamaInstalledModel model, IReadOnlyList<LocalModelPreference>? preferences)
+        => preferences?.LastOrDefault(p => p is not null
+            && EndpointKey(p.Endpoint) == EndpointKey(endpoint)
+            && string.Equals(p.Model, model.Name, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(p.Digest, model.Digest, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The person's classification of the installed artifact when saved, else the one its name implies.</summary>
+    public static LocalModelClassification Classify(string? endpoint, OllamaInstalledModel model, IReadOnlyList<LocalModelPreference>? preferences)
+        => Preference(endpoint, model, preferences) is { } saved ? new(saved.Behavior) : Classify(model.Name);
 }
