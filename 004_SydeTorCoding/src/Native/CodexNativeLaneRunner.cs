@@ -85,7 +85,7 @@ public sealed class CodexNativeLaneRunner(
 		var turnId = turn.TurnId ?? Guid.NewGuid().ToString("N");
 		// Count of messages already stored before this turn; FlushAsync starts after this offset
 		// so earlier history is never written again.
-		var persistedCount = (await conversations.ListAsync(turn.ConversationId, int.MaxValue).ConfigureAwait(false)).Count;
+		var persistedCount = (await sessions.LoadAsync(turn.ConversationId, ct).ConfigureAwait(false)).Count;
 
 		yield return new TurnStarted(turnId, ProviderId, turn.Lane.Model);
 

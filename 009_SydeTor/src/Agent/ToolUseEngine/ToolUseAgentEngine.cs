@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace SydeTor.Agent.ToolUseEngine;
 
@@ -16,5 +17,6 @@ public static class ToolUseAgentEngine
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         NumberHandling = JsonNumberHandling.AllowReadingFromString,
         MaxDepth = 64,
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver(),
     };
 }
