@@ -1,0 +1,18 @@
+namespace SydeTor.Coding.Agents;
+
+/// <summary>
+/// The checkout a task is bound to: the worktree and the repository's shared git folder, who owns it, and
+/// the identities checked when it was chosen. Bindings compare by value, so any change to a task's checkout
+/// shows as a different binding.
+/// </summary>
+public sealed record TaskWorktreeBinding(AgentWorktree Worktree, string CommonGitDirectory, TaskWorktreeOwnership Ownership)
+{
+    /// <summary>The process copying current changes into the worktree, while it does.</summary>
+    public TaskWorktreeSnapshotOwner? SnapshotOwner { get; init; }
+
+    /// <summary>Identity of the project, destination and git folder checked at creation.</summary>
+    public string? CheckedSourceIdentity { get; init; }
+
+    /// <summary>The project folder checked at creation.</summary>
+    public string? CheckedProjectPath { get; init; }
+}
