@@ -19,7 +19,7 @@ public sealed class OllamaProvider(
     ILogger<OllamaProvider>? logger = null,
     bool nativeTools = true,
     IOllamaArtifactAdmission? admission = null,
-    ILocalLlmRuntimeManager? runtime = null) : ILlmProvider, ICredentialFreeLlmProvider
+    ILocalLlmRuntimeManager? runtime = null) : ILlmProvider, ICredentialFreeLlmProvider, ILlmModelCatalogProvider
 {
     /// <inheritdoc />
     public string ProviderName => "Ollama";
@@ -50,6 +50,16 @@ public sealed class OllamaProvider(
             .Select(m => (string?)m?["name"])
             .OfType<string>()
             .ToList();
+    }
+
+    /// <summary>The installed models with the capabilities the server reports for each.</summary>
+    public async Task<LlmModelCatalog> GetModelCatalogAsync(CancellationToken ct = default)
+    {
+        var inventory = await setup.InventoryAsync(Endpoint, ct).ConfigureAwait(false);
+        return new LlmModelCatalog([.. inventory.Models.Select(m => m.Name)], "ollama-installed")
+        {
+            Details = [.. inventory.Models.Select(m => new LlmCatalogModel(m.Name) { SupportsTools = m.SupportsTools })],
+        };
     }
 
     /// <inheritdoc />

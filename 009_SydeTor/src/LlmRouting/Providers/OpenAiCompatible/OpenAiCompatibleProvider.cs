@@ -7,7 +7,7 @@ namespace SydeTor.LlmRouting.Providers.OpenAiCompatible;
 
 /// <summary>A client of an OpenAI-style chat completions API (/models, /chat/completions with tools).
 /// OpenAI, DeepSeek, OpenRouter, Grok, Hugging Face, Venice, LM Studio and added sources all speak it.</summary>
-public class OpenAiCompatibleProvider : ILlmProvider
+public class OpenAiCompatibleProvider : ILlmProvider, ILlmModelCatalogProvider
 {
     private readonly IHttpClientFactory _http;
     private readonly ILlmApiKeyProvider? _keys;
@@ -64,17 +64,32 @@ public class OpenAiCompatibleProvider : ILlmProvider
     }
 
     /// <inheritdoc />
-    public async Task<List<string>> GetAvailableModelsAsync()
+    public async Task<List<string>> GetAvailableModelsAsync() =>
+        [.. (await GetModelCatalogAsync().ConfigureAwait(false)).Models];
+
+    /// <summary>The /models listing, with context size, prices (per token, as OpenRouter gives them) and tool support where the server says.</summary>
+    public async Task<LlmModelCatalog> GetModelCatalogAsync(CancellationToken ct = default)
     {
         var key = await ApiKeyAsync().ConfigureAwait(false);
         var node = await LlmHttp.SendAsync(CreateClient(), ProviderName, HttpMethod.Get,
-            LlmHttp.Combine(Endpoint, "models"), null, h => Authorize(h, key), CancellationToken.None).ConfigureAwait(false);
-        return (node["data"] as JsonArray ?? [])
-            .Select(m => (string?)m?["id"])
-            .Where(id => !string.IsNullOrWhiteSpace(id))
-            .Select(id => id!)
+            LlmHttp.Combine(Endpoint, "models"), null, h => Authorize(h, key), ct).ConfigureAwait(false);
+        var details = (node["data"] as JsonArray ?? [])
+            .Where(m => !string.IsNullOrWhiteSpace((string?)m?["id"]))
+            .Select(m => new LlmCatalogModel((string)m!["id"]!)
+            {
+                ContextTokens = (int?)m["context_length"],
+                InputPricePerMillionUsd = PerMillion(m["pricing"]?["prompt"]),
+                OutputPricePerMillionUsd = PerMillion(m["pricing"]?["completion"]),
+                SupportsTools = (m["supported_parameters"] as JsonArray)?.Any(p => (string?)p == "tools") ?? false,
+            })
             .ToList();
+        return new LlmModelCatalog([.. details.Select(d => d.Id)], ProviderName + "-models") { Details = details };
     }
+
+    private static decimal? PerMillion(JsonNode? perToken) =>
+        decimal.TryParse((string?)perToken, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var price)
+            ? price * 1_000_000m
+            : null;
 
     /// <inheritdoc />
     public virtual bool SupportsVision(string model) => VisionModelFamilies.SupportsVision(ProviderName, model);
