@@ -73,7 +73,7 @@ public static class LlmRoutingServiceCollectionExtensions
         if (options.IncludeToolUseProviders)
         {
             var advised = options.IncludeDynamicRoutingAdvisors;
-            services.TryAddScoped<ILlmRouter>(sp => new LlmRouter(
+            services.TryAddSingleton<ILlmRouter>(sp => new LlmRouter(
                 sp.GetRequiredService<ILlmProviderRegistry>(),
                 advised ? sp.GetService<ILlmSettingsProvider>() : null,
                 sp.GetService<ILlmUsageTracker>(),
