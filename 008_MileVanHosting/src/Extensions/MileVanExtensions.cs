@@ -31,9 +31,10 @@ public static class MileVanExtensions
         // Coding's user roots: custom commands/skills at the MileVan data directory.
         services.PostConfigure<CodingOptions>(coding =>
         {
-            // ??= keeps a directory set by configuration; only an unset value falls back to the
-            // data folder.
-            coding.UserExtensionsDirectory ??= paths.RootDirectory;
+            // A directory set by configuration is kept; only an unset (empty) value falls back to
+            // the data folder.
+            if (string.IsNullOrEmpty(coding.UserExtensionsDirectory))
+                coding.UserExtensionsDirectory = paths.RootDirectory;
             // The check keeps repeated calls from adding the injector name twice.
             if (!coding.AdditionalInjectorNames.Contains("codingSkills", StringComparer.OrdinalIgnoreCase))
                 coding.AdditionalInjectorNames.Add("codingSkills");
