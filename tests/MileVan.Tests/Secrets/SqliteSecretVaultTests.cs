@@ -58,4 +58,21 @@ public class SqliteSecretVaultTests
             Open(root, new NoOpKeyStore(), requireEncryption: true).SetAsync(new SecretWriteRequest { Name = "x", Value = "v" }));
         Assert.False(await Open(root, new NoOpKeyStore()).HasAsync("x"));
     }
+    [Fact]
+    public void A_tampered_value_or_a_replaced_key_file_is_refused_and_a_broken_key_file_disables_encryption()
+    {
+        using var profile = new TempProfile();
+        var root = profile.Paths.RootDirectory;
+        var protector = new EnvelopeSecretProtector(new FileKeyStore(root), NullLogger<EnvelopeSecretProtector>.Instance);
+        var sealedValue = protector.Protect("value");
+        var bytes = Convert.FromBase64String(sealedValue[EnvelopeSecretProtector.EncryptedPrefix.Length..]);
+        bytes[^1] ^= 1;
+
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => protector.Unprotect(EnvelopeSecretProtector.EncryptedPrefix + Convert.ToBase64String(bytes)));
+        File.Delete(Path.Combine(root, "keystore.key"));
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() =>
+            new EnvelopeSecretProtector(new FileKeyStore(root), NullLogger<EnvelopeSecretProtector>.Instance).Unprotect(sealedValue));
+        File.WriteAllText(Path.Combine(root, "keystore.key"), "short");
+        Assert.False(new FileKeyStore(root).IsAvailable);
+    }
 }
