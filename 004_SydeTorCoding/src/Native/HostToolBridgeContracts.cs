@@ -69,7 +69,7 @@ internal static class HostToolBridgeCatalog
     public static HostToolManifest Manifest(string name, ToolDescriptor tool) => new(
         name,
         tool.Description,
-        System.Text.Json.Schema.JsonSchemaExporter.GetJsonSchemaAsNode(ToolJson, tool.InputType),
+        System.Text.Json.Schema.JsonSchemaExporter.GetJsonSchemaAsNode(ToolJson, tool.InputType, new() { TreatNullObliviousAsNonNullable = true }),
         IsReadOnly(tool));
 
     private static string Name(string toolId) =>
