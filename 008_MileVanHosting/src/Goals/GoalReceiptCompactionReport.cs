@@ -1,3 +1,5 @@
+using SydeTor.Agent.Continual;
+
 namespace MileVan.Hosting.Goals;
 
 /// <summary>One compaction pass, across every touched goal.</summary>
@@ -21,6 +23,6 @@ public sealed record GoalReceiptCompactionReport(
     /// <summary>
     /// Every hold kind other than None counts as held.
     /// </summary>
-    public int GoalsHeld => Goals.Count(goal => goal.GoalHold is not GoalReceiptCompactionHold.None);
+    public int GoalsHeld => Goals.Count(goal => goal.GoalHold is not ContinualReceiptRetentionHold.None);
     public int GoalsChanged => Goals.Count(goal => goal.Changed);
 }
