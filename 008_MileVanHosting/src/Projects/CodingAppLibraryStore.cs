@@ -104,7 +104,7 @@ public sealed class CodingAppLibraryStore
             Directory.CreateDirectory(path);
             // The "N" form gives 32 hex digits with no dashes, the only form AcquireRunLease
             // accepts.
-            var result = new CodingAppProject(Guid.NewGuid().ToString("N"), name, description.Trim(), path, DateTime.UtcNow, CodingProjectKind.App);
+            var result = new CodingAppProject(Guid.NewGuid().ToString("N"), name, description.Trim(), path, DateTime.UtcNow, CodingProjectKind.ManagedApp);
             apps.Add(JsonSerializer.SerializeToNode(result, SettingsJsonFile.Json));
             return result;
         });
