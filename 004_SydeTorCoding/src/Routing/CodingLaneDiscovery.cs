@@ -1,3 +1,5 @@
+using SydeTor.LlmRouting.Services;
+
 namespace SydeTor.Coding.Routing;
 
 /// <summary>
@@ -10,10 +12,10 @@ public static class CodingLaneDiscovery
     /// <summary>The known subscription CLIs, in the order their lanes are seeded.</summary>
     public static IReadOnlyList<SubscriptionCliLaneDescriptor> SubscriptionCliLanes { get; } =
     [
-        new("ClaudeCode", "ClaudeCodeNative", "claude", "claude-tools", "Claude Code", "@anthropic-ai/claude-code", "claude", "claude /login", "sonnet", "Claude"),
-        new("CodexCli", "CodexNative", "codex", "codex-tools", "Codex", "@openai/codex", "codex", "codex login", "gpt-5-codex", "OpenAI"),
-        new("GeminiCli", "GeminiCliNative", "gemini-cli", "gemini-tools", "Gemini CLI", "@google/gemini-cli", "gemini", "gemini", "gemini-2.5-pro", "Gemini"),
-        new("GrokCli", "GrokBuildNative", "grok-build", "grok-tools", "Grok Build", "@vibe-kit/grok-cli", "grok", "grok", "grok-code-fast-1", "Grok"),
+        new("ClaudeCode", "ClaudeCodeNative", "claude", "claude-tools", "Claude Code", "claude /login", "sonnet", "Claude"),
+        new("CodexCli", "CodexNative", "codex", "codex-tools", "Codex", "codex login", "gpt-5-codex", "OpenAI"),
+        new("GeminiCli", "GeminiCliNative", "gemini-cli", "gemini-tools", "Gemini CLI", "gemini", "gemini-2.5-pro", "Gemini"),
+        new("GrokCli", "GrokBuildNative", "grok-build", "grok-tools", "Grok Build", "grok", "grok-code-fast-1", "Grok"),
     ];
 
     /// <summary>Provider ids of the CLIs' tool-loop providers (ClaudeCode, CodexCli, GeminiCli, GrokCli).</summary>
@@ -36,9 +38,9 @@ public static class CodingLaneDiscovery
     public static string? SubscriptionModel(string provider)
         => TryResolveSubscriptionCli(provider, out var cli) ? cli.DefaultModel : null;
 
-    /// <summary>Whether the CLI of <paramref name="provider"/> is on the PATH.</summary>
+    /// <summary>Whether a usable CLI of <paramref name="provider"/> is on this computer.</summary>
     public static bool IsCliInstalled(string provider)
-        => TryResolveSubscriptionCli(provider, out var cli) && FindOnPath(cli.Executable) is not null;
+        => TryResolveSubscriptionCli(provider, out var cli) && SubscriptionCliDiscovery.ResolveExecutable(cli.ProviderName) is not null;
 
     /// <summary>One native lane per installed CLI, tried before the API lanes (priorities 0 up).</summary>
     public static IReadOnlyList<CodingLane> NativeLanes(Func<string, bool> cliInstalled)
@@ -85,19 +87,5 @@ public static class CodingLaneDiscovery
             if (!merged.Any(existing => existing.Name.Equals(lane.Name, StringComparison.OrdinalIgnoreCase)))
                 merged.Add(lane);
         return merged;
-    }
-
-    private static string? FindOnPath(string executable)
-    {
-        var extensions = OperatingSystem.IsWindows()
-            ? (Environment.GetEnvironmentVariable("PATHEXT") ?? ".EXE;.CMD;.BAT").Split(';', StringSplitOptions.RemoveEmptyEntries).Prepend("")
-            : [""];
-        foreach (var directory in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-            foreach (var extension in extensions)
-            {
-                var candidate = Path.Combine(directory, executable + extension);
-                if (File.Exists(candidate)) return candidate;
-            }
-        return null;
     }
 }
