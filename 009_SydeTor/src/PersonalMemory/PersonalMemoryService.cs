@@ -61,6 +61,17 @@ public sealed partial class PersonalMemoryService
         return results;
     }
 
+    /// <summary>Offers the facts the routed model finds in <paramref name="text"/> (the person's own words) as inferred memories.</summary>
+    public async Task<IReadOnlyList<MemoryCaptureResult>> CaptureFromTextAsync(MemoryTurnContext turn, string text, CancellationToken ct = default)
+    {
+        if (turn.Incognito)
+            return [];
+        var results = new List<MemoryCaptureResult>();
+        foreach (var fact in await ExtractAsync(text, ct).ConfigureAwait(false))
+            results.Add(await AddAsync(turn, fact, null, MemoryAuthority.Inferred, 0.6, explicitRequest: false, ct).ConfigureAwait(false));
+        return results;
+    }
+
     /// <summary>The facts that best match <paramref name="query"/> (words in common), newest first on ties; suppressed and expired facts are never recalled.</summary>
     public async Task<IReadOnlyList<MemoryFact>> RecallAsync(MemoryScope scope, string? query, int? limit = null, CancellationToken ct = default)
     {

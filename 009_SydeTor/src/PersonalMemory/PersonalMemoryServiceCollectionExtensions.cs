@@ -9,7 +9,8 @@ namespace SydeTor.PersonalMemory;
 public static class PersonalMemoryServiceCollectionExtensions
 {
     /// <summary>
-    /// Adds <see cref="MemoryConsolidationService"/>, <see cref="PersonalMemoryService"/> and, when the
+    /// Adds <see cref="MemoryConsolidationService"/>, <see cref="PersonalMemoryService"/>, the
+    /// <see cref="MemoryConversationSummarizer"/> and, when the
     /// host registered none, the ambient turn provider and one write gate. The host registers
     /// <see cref="IPersonalMemoryStore"/>, <see cref="PersonalMemoryOptions"/> and
     /// <see cref="IPersonalMemoryAvailability"/>; the router is used when one is registered.
@@ -18,6 +19,7 @@ public static class PersonalMemoryServiceCollectionExtensions
     {
         services.TryAddSingleton<PersonalMemoryWriteGate>();
         services.TryAddSingleton<IPersonalMemoryTurnContextProvider, AmbientPersonalMemoryTurnContextProvider>();
+        services.TryAddSingleton(_ => new MemoryConversationSummarizer());
         services.TryAddSingleton(sp => new MemoryConsolidationService(
             sp.GetRequiredService<IPersonalMemoryStore>(),
             sp.GetRequiredService<PersonalMemoryOptions>(),

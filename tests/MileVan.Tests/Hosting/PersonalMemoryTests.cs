@@ -85,4 +85,24 @@ public sealed class PersonalMemoryTests
         Assert.Equal("a", Assert.Single((await store.ReadAsync(scope)).Facts).Id);
         Assert.True(Assert.Single(await maintenance.RunOnceAsync(default)).Skipped);
     }
+
+    [Fact]
+    public async Task A_finished_turn_is_learned_in_the_background_and_marks_memory_for_maintenance()
+    {
+        using var profile = new TempProfile();
+        var scope = MileVanMemoryScope.ForCurrentUser();
+        var store = new FilePersonalMemoryStore(profile.Paths);
+        var services = new ServiceCollection()
+            .AddSingleton<IPersonalMemoryStore>(store).AddSingleton(new PersonalMemoryOptions()).AddSingleton<IPersonalMemoryAvailability>(new Switch(true))
+            .AddSwarmPersonalMemory().BuildServiceProvider();
+        var turns = new MileVanMemoryTurns(scope);
+        using var capture = new MileVanMemoryCapture(services.GetRequiredService<IServiceScopeFactory>(), turns);
+
+        await capture.Schedule(turns.Create("c1", temporary: true, "remember that I deploy on Fridays", "t1"));
+        await capture.Schedule(turns.Create("c1", temporary: false, "remember that I deploy on Fridays", "t2"));
+        await capture.DrainAsync();
+
+        Assert.Equal("I deploy on Fridays.", Assert.Single((await store.ReadAsync(scope)).Facts).Text);
+        Assert.Equal(1, turns.DirtyGeneration);
+    }
 }
