@@ -105,4 +105,24 @@ public sealed class PersonalMemoryTests
         Assert.Equal("I deploy on Fridays.", Assert.Single((await store.ReadAsync(scope)).Facts).Text);
         Assert.Equal(1, turns.DirtyGeneration);
     }
+
+    [Fact]
+    public async Task The_registration_puts_the_memory_and_repository_memory_tools_on_the_catalog_and_follows_the_preference()
+    {
+        using var profile = new TempProfile();
+        var preferences = new MileVan.Hosting.AppPreferencesStore(profile.Paths);
+        var services = new ServiceCollection().AddLogging().AddSingleton(preferences)
+            .AddSingleton<SydeTor.Agent.Abstractions.ICapabilityCatalog, SydeTor.Agent.Catalog.CapabilityCatalog>()
+            .AddMileVanPersonalMemory(profile.Paths, null).BuildServiceProvider();
+
+        await services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<MileVanMemoryToolRegistration>().Single().StartAsync(default);
+        var ids = services.GetRequiredService<SydeTor.Agent.Abstractions.ICapabilityCatalog>().All().Select(t => t.ToolId).ToList();
+        Assert.Contains("memory.remember", ids);
+        Assert.Contains("repo_memory.propose", ids);
+
+        var availability = services.GetRequiredService<IPersonalMemoryAvailability>();
+        Assert.True(await availability.IsEnabledAsync(MileVanMemoryScope.ForCurrentUser()));
+        preferences.Update(p => p.PersonalMemoryEnabled = false);
+        Assert.False(await availability.IsEnabledAsync(MileVanMemoryScope.ForCurrentUser()));
+    }
 }
