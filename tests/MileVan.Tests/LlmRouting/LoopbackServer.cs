@@ -8,16 +8,21 @@ namespace MileVan.Tests.LlmRouting;
 /// <summary>A loopback HTTP server for one test: answers each request with the JSON its handler returns and keeps the requests.</summary>
 internal sealed class LoopbackServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly Func<string, JsonObject?, string> _handler;
 
     public LoopbackServer(Func<string, JsonObject?, string> handler)
     {
         _handler = handler;
-        var port = FreePort();
-        Endpoint = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(Endpoint + "/");
-        _listener.Start();
+        // Tests run side by side: a port found free may be taken before the listener starts, so try again.
+        for (var attempt = 0; ; attempt++)
+        {
+            Endpoint = $"http://127.0.0.1:{FreePort()}";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(Endpoint + "/");
+            try { _listener.Start(); break; }
+            catch (HttpListenerException) when (attempt < 20) { _listener.Close(); }
+        }
         _ = Task.Run(ServeAsync);
     }
 
