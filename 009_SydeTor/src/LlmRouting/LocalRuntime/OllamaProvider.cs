@@ -126,13 +126,7 @@ public sealed class OllamaProvider(
         }
 
         var message = answer["message"];
-        var calls = (message?["tool_calls"] as JsonArray ?? [])
-            .Where(c => c?["function"] is not null)
-            .Select(c => new ToolUsePart(
-                (string?)c!["id"] ?? "call_" + Guid.NewGuid().ToString("N"),
-                (string?)c["function"]!["name"] ?? "",
-                LlmHttp.Arguments(c["function"]!["arguments"])))
-            .ToList();
+        var calls = LlmHttp.ToolCalls(message);
         return new ChatToolUseResponse
         {
             Text = (string?)message?["content"],

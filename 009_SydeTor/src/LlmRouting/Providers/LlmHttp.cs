@@ -112,4 +112,14 @@ internal static class LlmHttp
             => JsonNode.Parse(text) as JsonObject ?? new JsonObject(),
         _ => new JsonObject(),
     };
+
+    /// <summary>The tool calls of an OpenAI-style message (<c>tool_calls</c> with <c>function</c> name and arguments).</summary>
+    public static List<ToolUsePart> ToolCalls(JsonNode? message) =>
+        (message?["tool_calls"] as JsonArray ?? [])
+            .Where(c => c?["function"] is not null)
+            .Select(c => new ToolUsePart(
+                (string?)c!["id"] ?? "call_" + Guid.NewGuid().ToString("N"),
+                (string?)c["function"]!["name"] ?? "",
+                Arguments(c["function"]!["arguments"])))
+            .ToList();
 }

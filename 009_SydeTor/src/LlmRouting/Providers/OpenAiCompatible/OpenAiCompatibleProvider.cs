@@ -130,13 +130,7 @@ public class OpenAiCompatibleProvider : ILlmProvider, ILlmModelCatalogProvider
         var choice = (node["choices"] as JsonArray)?.FirstOrDefault()
             ?? throw new LlmProviderException(ProviderName, LlmFailureCategory.ServerError, "The answer has no choices.");
         var message = choice["message"];
-        var calls = (message?["tool_calls"] as JsonArray ?? [])
-            .Where(c => c?["function"] is not null)
-            .Select(c => new ToolUsePart(
-                (string?)c!["id"] ?? "call_" + Guid.NewGuid().ToString("N"),
-                (string?)c["function"]!["name"] ?? "",
-                LlmHttp.Arguments(c["function"]!["arguments"])))
-            .ToList();
+        var calls = LlmHttp.ToolCalls(message);
         return new ChatToolUseResponse
         {
             Text = (string?)message?["content"],
