@@ -168,6 +168,11 @@ public sealed class CodingOptions
     public int MaxNativeHostContextCharacters { get; set; } = 262_144;
 
     /// <summary>
+    /// The shared context engine (<c>Coding:ContextEngine</c>).
+    /// </summary>
+    public Context.CodingContextEngineOptions ContextEngine { get; set; } = new();
+
+    /// <summary>
     /// Model-initiated repo-scoped memory. Off by default: an explicit host switch,
     /// entries only land under the repository's canonical invocation context, and
     /// nothing is ever auto-watched.

@@ -85,6 +85,7 @@ public static class MileVanContextEngineExtensions
         services.TryAddSingleton<ICodingContextEngineAvailability>(sp =>
             new MileVanContextEngineAvailability(sp.GetService<AppPreferencesStore>()!,
                 sp.GetService<IConfiguration>()));
+        services.TryAddSingleton<ICodingContextPackEngine, CodingContextPackEngine>();
         services.AddHostedService<MileVanContextToolRegistration>();
         // PostConfigure runs after every Configure, so these names are added whatever the
         // configuration sets.
