@@ -15,6 +15,8 @@ public enum CodingRefusalFallbackState
     NotConfigured,
     Unavailable,
     Configured,
+    /// <summary>The name the setup projection reads a configured, reachable fallback under.</summary>
+    Reachable = Configured,
 }
 
 /// <summary>

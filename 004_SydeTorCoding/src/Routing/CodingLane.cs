@@ -1,3 +1,5 @@
+using SydeTor.LlmRouting.LocalRuntime;
+
 namespace SydeTor.Coding.Routing;
 
 /// <summary>
@@ -26,6 +28,9 @@ public sealed record CodingLane(string Name, string Provider, string Model)
 
     /// <summary>Group the lane is listed under in pickers (for example "Venice API"), or null.</summary>
     public string? SelectionGroup { get; init; }
+
+    /// <summary>The exact installed model artifact the lane is bound to, when it is one.</summary>
+    public OllamaArtifactBinding? ArtifactBinding { get; init; }
 
     /// <summary>True when the provider runs its own CLI agent loop instead of the harness's.</summary>
     public bool IsNative => Provider.EndsWith(NativeProviderSuffix, StringComparison.OrdinalIgnoreCase);

@@ -1,4 +1,6 @@
+using SydeTor.Agent.Runtime;
 using SydeTor.Coding.Files;
+using SydeTor.Coding.Permissions;
 
 namespace SydeTor.Coding.Routing;
 
@@ -65,6 +67,12 @@ public sealed record CodingTurnRequest
 
     /// <summary>No host tool is offered to the lane for this turn.</summary>
     public bool HostToolsWithheld { get; init; }
+
+    /// <summary>Who the turn speaks for; null when the caller set no scope.</summary>
+    public AgentCommunicationScope? CommunicationScope { get; init; }
+
+    /// <summary>What the turn's tool calls may do without asking; null runs them under the configured mode.</summary>
+    public CodingPermissionPolicy? Permissions { get; init; }
 
     /// <summary>End the turn at a refusal instead of handing it on.</summary>
     public bool StopOnRefusal { get; init; }

@@ -2,13 +2,6 @@ using System.Text.Json.Nodes;
 
 namespace SydeTor.LlmRouting.LocalRuntime;
 
-/// <summary>Where Ollama keeps its models on this machine (LlmProviders:Ollama:Vision); null means OLLAMA_MODELS or ~/.ollama/models.</summary>
-public sealed class OllamaVisionStorageOptions
-{
-    /// <summary>The models folder.</summary>
-    public string? ModelsDirectory { get; set; }
-}
-
 /// <summary>One weight file of an installed model: its source file name, digest and size.</summary>
 public sealed record OllamaWeight(string Name, string Digest, long Size);
 
