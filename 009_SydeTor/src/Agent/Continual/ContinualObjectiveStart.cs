@@ -1,0 +1,16 @@
+namespace SydeTor.Agent.Continual;
+
+/// <summary>What starts an objective; a retried start with the same idempotency key joins the first.</summary>
+/// <param name="PartitionKey">The product area that owns the objective.</param>
+/// <param name="ConversationId">The conversation it works in.</param>
+/// <param name="IdempotencyKey">Identifies one start request across retries.</param>
+/// <param name="ExecutorKey">The executor that runs its attempts.</param>
+/// <param name="ObjectiveText">The objective in full.</param>
+/// <param name="ExecutorPayloadJson">The executor's own saved state.</param>
+public sealed record ContinualObjectiveStart(
+    string PartitionKey,
+    string ConversationId,
+    string IdempotencyKey,
+    string ExecutorKey,
+    string ObjectiveText,
+    string? ExecutorPayloadJson = null);
