@@ -76,7 +76,7 @@ public sealed class FileAgentSessionStore : IAgentSessionStore, ITranscriptRewri
 
     public Task ClearAsync(string conversationId)
     {
-        using var _ = _ownership.Write(conversationId, clear: true);
+        using var _ = _ownership.Write(conversationId, cleanup: true);
         lock (_gate)
         {
             _cache.Remove(conversationId);

@@ -73,7 +73,7 @@ public sealed class FileConversationJobStore
     }
     public void Delete(string conversationId)
     {
-        using var write = _ownership.Write(conversationId, clear: true);
+        using var write = _ownership.Write(conversationId, cleanup: true);
         lock (_gate)
         {
             var path = PathFor(conversationId);

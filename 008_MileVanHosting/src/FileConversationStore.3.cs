@@ -6,8 +6,6 @@ namespace MileVan.Hosting;
 
 public sealed partial class FileConversationStore : IConversationStore
 {
-    private sealed partial record Conversation(Header Header, List<ChatTurnInfo> Turns);
-
     /// <summary>
     /// Serialized via HeaderJsonContext, so names are camel-case and a null Info or Turns is left
     /// out of the JSON.

@@ -241,8 +241,8 @@ public sealed partial class FileConversationStore : IConversationStore
 
     public Task DeleteAsync(string conversationId, CancellationToken ct = default)
     {
-        // Deletion takes the exclusive gate, unlike the other writes.
-        using var _ = _ownership.Write(conversationId, exclusive: true);
+        // Deletion takes the gate as a cleanup write, so a deleted task's files can still go.
+        using var _ = _ownership.Write(conversationId, cleanup: true);
         lock (_gate)
         {
             _cache.Remove(conversationId);

@@ -70,9 +70,9 @@ public sealed class FilePendingToolCallJournal : IPendingToolCallJournal
         // Shares the body's one per-conversation lock with every other writer that would harm this record on a
         // concurrent rewind — that is the point of taking it, see [FileTaskOwnership.Write]. [ConversationBusySet]
         // only excludes two bodies running the same *turn*, not one turn's appender racing a rewind's clear.
-        using var _ = _ownership.Write(conversationId, deleteIfAbandoned: false, exclusive: false);
+        using var _ = _ownership.Write(conversationId);
 
-        // The ownership lock above is taken with exclusive: false; _gate is what keeps this
+        // The ownership lock above is the task's write gate; _gate is what keeps this
         // instance's appends from interleaving.
         lock (_gate)
         {
@@ -158,9 +158,9 @@ public sealed class FilePendingToolCallJournal : IPendingToolCallJournal
     /// which is exactly the cross-rewind corruption [FileTaskOwnership] was added to rule out.</summary>
     public Task ClearAsync(string conversationId, CancellationToken ct = default)
     {
-        // Exclusive here, unlike the appenders; ownership is taken before _gate, the same order
+        // A cleanup write, so a deleted task's record can still be cleared; ownership is taken before _gate, the same order
         // AppendLines uses.
-        using var _ = _ownership.Write(conversationId, deleteIfAbandoned: false, exclusive: true);
+        using var _ = _ownership.Write(conversationId, cleanup: true);
         lock (_gate)
         {
             var path = PathFor(conversationId);
