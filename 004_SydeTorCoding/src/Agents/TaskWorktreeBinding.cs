@@ -15,4 +15,16 @@ public sealed record TaskWorktreeBinding(AgentWorktree Worktree, string CommonGi
 
     /// <summary>The project folder checked at creation.</summary>
     public string? CheckedProjectPath { get; init; }
+
+    /// <summary>Identity of the shared git folder once the task was published.</summary>
+    public string? CheckedCommonIdentity { get; init; }
+
+    /// <summary>Identity of the worktree and its working folder once the task was published.</summary>
+    public string? CheckedWorkingIdentity { get; init; }
+
+    /// <summary>The checkout the task's work is integrated into.</summary>
+    public required string DestinationPath { get; init; }
+
+    /// <summary>The ref checked out in <see cref="DestinationPath"/> when the task was made (<c>HEAD</c> when detached).</summary>
+    public required string DestinationRef { get; init; }
 }

@@ -11,4 +11,10 @@ public enum TaskWorktreeOwnership
 
     /// <summary>The project's own checkout.</summary>
     Local,
+
+    /// <summary>A fork's use of its source task's worktree; the source keeps owning it.</summary>
+    Child,
+
+    /// <summary>The name the app's panel uses for <see cref="Managed"/>.</summary>
+    Owned = Managed,
 }
