@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using SydeTor.Abstractions.Storage;
 using SydeTor.Coding.Checkpoints;
+using SydeTor.Coding.Comparison;
 using SydeTor.Coding.Files;
 using SydeTor.Skills.Models;
 
@@ -203,6 +204,7 @@ public sealed class FileTranscriptJournal
         public string? Answer { get; set; }
         public IReadOnlyList<string>? Selected { get; set; }
         public bool? Answered { get; set; }
+        public SideBySideComparisonRecord? Comparison { get; set; }
 
         /// <summary>
         /// Each entry maps to one row, and defaults are written as null so WhenWritingNull drops
@@ -299,6 +301,13 @@ public sealed class FileTranscriptJournal
                 Answer = question.Answer,
                 Selected = question.Selected.Count > 0 ? question.Selected : null,
                 Answered = question.Answered ?? false,
+            },
+            SideBySideComparisonEntry comparison => new()
+            {
+                Kind = LineKind.Comparison,
+                Id = comparison.Id,
+                AtUtc = comparison.AtUtc,
+                Comparison = comparison.Comparison,
             },
             _ => throw new NotSupportedException(
                 $"Unknown transcript entry {entry.GetType().Name}."),
@@ -398,6 +407,12 @@ public sealed class FileTranscriptJournal
                     Selected = Selected ?? [],
                     Answered = Answered ?? false,
                 },
+                LineKind.Comparison when Comparison is not null => new SideBySideComparisonEntry
+                {
+                    Id = Id,
+                    AtUtc = AtUtc,
+                    Comparison = Comparison,
+                },
                 _ => null,
             };
         }
@@ -416,5 +431,6 @@ public sealed class FileTranscriptJournal
         Clear,
         Changes,
         Question,
+        Comparison,
     }
 }

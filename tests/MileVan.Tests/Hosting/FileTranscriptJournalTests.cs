@@ -1,4 +1,5 @@
 using MileVan.Hosting;
+using SydeTor.Coding.Comparison;
 
 namespace MileVan.Tests.Hosting;
 
@@ -39,5 +40,30 @@ public sealed class FileTranscriptJournalTests
 
         Assert.Equal(7, contents.ReconcileFromMessage);
         Assert.Equal("after", Assert.IsType<NoticeEntry>(Assert.Single(contents.Entries!)).Text);
+    }
+
+    [Fact]
+    public void A_side_by_side_comparison_replays_with_both_sides()
+    {
+        using var profile = new TempProfile();
+        var record = new SideBySideComparisonRecord
+        {
+            Id = "42",
+            StartedUtc = DateTimeOffset.UtcNow,
+            ModeLabel = "Versus",
+            Prompt = "explain the cache",
+            Left = new() { Label = "Left", Text = "a b c", Status = SideBySidePaneStatus.Done, Tools = [new("code.grep", false, false)] },
+            Right = new() { Label = "Right", Status = SideBySidePaneStatus.Stopped },
+        };
+        new FileTranscriptJournal(profile.Paths).Append("task-1", new SideBySideComparisonEntry { Comparison = record });
+
+        var replayed = Assert.IsType<SideBySideComparisonEntry>(
+            Assert.Single(new FileTranscriptJournal(profile.Paths).Load("task-1").Entries!)).Comparison;
+
+        Assert.Equal("explain the cache", replayed.Prompt);
+        Assert.Equal((3, 1), (replayed.Left.WordCount, replayed.Left.FailedToolCalls));
+        Assert.Equal(SideBySidePaneStatus.Stopped, replayed.Right.Status);
+        Assert.True(replayed.CanContinue(SideBySideContinueChoice.Left));
+        Assert.False(replayed.CanContinue(SideBySideContinueChoice.Combine));
     }
 }
