@@ -5,8 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace SydeTor.LlmRouting.LocalRuntime;
 
 /// <summary>
-/// Holds every model request the host's HTTP clients send to an Ollama server it manages (native
-/// /api/chat and /api/generate, and the OpenAI-compatible /v1 routes) to the admission rules of
+/// Holds every model request the host's HTTP clients send to the OpenAI-compatible /v1 routes of an
+/// Ollama server it manages (the native provider admits its own requests) to the admission rules of
 /// <see cref="IOllamaArtifactAdmission"/>: a request for a held model version is refused before it
 /// is sent, and pulls and activations of the model wait until its response has been read.
 /// </summary>
@@ -39,9 +39,7 @@ public sealed class ManagedOllamaCompatibleHandler(IOllamaArtifactAdmission admi
 
     private static bool IsModelRoute(Uri uri) =>
         uri.AbsolutePath.TrimEnd('/') is var path
-        && (path.EndsWith("/api/chat", StringComparison.OrdinalIgnoreCase)
-            || path.EndsWith("/api/generate", StringComparison.OrdinalIgnoreCase)
-            || path.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase)
+        && (path.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase)
             || path.EndsWith("/v1/completions", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>The digest the server now lists for <paramref name="model"/>, or null when it lists none.</summary>

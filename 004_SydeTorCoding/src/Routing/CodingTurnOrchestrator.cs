@@ -1,0 +1,329 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Schema;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Agent.Catalog;
+using SydeTor.Agent.Runtime;
+using SydeTor.Agent.ToolUseEngine;
+using SydeTor.Coding.Agents;
+using SydeTor.Coding.Native;
+using SydeTor.Coding.Permissions;
+using SydeTor.LlmRouting.Providers;
+using SydeTor.Skills.Models;
+
+namespace SydeTor.Coding.Routing;
+
+/// <summary>
+/// Runs a coding turn on a lane: the model is called through the router with the tools the turn's
+/// profile offers, every tool call it asks for passes the turn's permission policy and runs in the
+/// turn's workspace, the results go back to the model, and the turn ends with the model's answer.
+/// A lane that fails hands the turn to the next one when hand-off is allowed; a native lane runs
+/// its own agent loop.
+/// </summary>
+public sealed class CodingTurnOrchestrator(
+    ICodingLaneSource laneSource,
+    ILlmRouter router,
+    IProfileResolver profiles,
+    IOptions<CodingOptions> options,
+    ActiveCodingWorkspaces workspaces,
+    ActiveCodingPermissions permissions,
+    ICurrentTurnContextAccessor turns,
+    ICodingWorkspaceResolver? workspaceResolver = null,
+    IPermissionBroker? permissionBroker = null,
+    IAgentSessionStore? sessions = null,
+    IServiceScopeFactory? scopes = null,
+    IEnumerable<INativeLaneRunner>? nativeRunners = null) : ICodingTurnOrchestrator
+{
+    /// <summary>The kind of work the router is told a coding turn's model calls are.</summary>
+    public const string FunctionType = "coding-assistant";
+
+    /// <summary>Tools whose successful call changes the workspace.</summary>
+    public static IReadOnlySet<string> MutatingToolIds { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    {
+        "code.edit_file", "notebook.edit", "git.commit", "shell.exec",
+    };
+
+    private static readonly JsonSerializerOptions ToolJson = ToolUseAgentEngine.CreateToolJsonOptions();
+
+    public IReadOnlyList<CodingLane> Lanes => laneSource.GetLanes().Lanes;
+
+    public CodingLane ResolveLane(string name) =>
+        laneSource.GetLanes().Resolve(name) ?? throw new InvalidOperationException("No coding lane is configured.");
+
+    public async IAsyncEnumerable<TurnEvent> RunAsync(
+        CodingTurnRequest request,
+        [EnumeratorCancellation] CancellationToken ct = default)
+    {
+        var turnId = Guid.NewGuid().ToString("N");
+        var clock = Stopwatch.StartNew();
+        var coding = options.Value;
+        var set = await laneSource.GetLanesAsync(request.ConversationId, ct).ConfigureAwait(false);
+        var route = Route(request, set);
+        if (route.Count == 0)
+        {
+            yield return new CodingLanesExhausted(turnId, "No coding lane is configured. Add a lane or a model source.");
+            yield return new TurnCompleted(turnId, Error: "no-lane", ErrorMessage: "No coding lane is configured.") { Duration = clock.Elapsed };
+            yield break;
+        }
+
+        var workspace = request.Workspace
+            ?? (workspaceResolver is null ? null : await workspaceResolver.ResolveAsync(request.ConversationId, ct).ConfigureAwait(false))
+            ?? new CodingWorkspace { RepositoryRoot = coding.RepositoryRoot ?? Directory.GetCurrentDirectory() };
+        var policy = request.Permissions ?? CodingPermissionPolicy.From(CodingPermissionMode.Default, coding.Permissions);
+        var profile = await profiles.ResolveAsync(request.ConversationId, null, ct).ConfigureAwait(false);
+        var tools = OfferedTools(request, profile.Tools);
+        var names = tools.ToDictionary(ModelToolName, StringComparer.Ordinal);
+        var definitions = names.Select(pair => new ChatToolDefinition(pair.Key, pair.Value.Description, Schema(pair.Value.InputType))).ToArray();
+        var context = new CurrentTurnContext
+        {
+            ConversationId = request.ConversationId,
+            WorkspaceRoot = workspace.FullRoot,
+            IsUnattended = request.UnattendedAgentTurn,
+            CommunicationScopeUserInitiated = request.CommunicationScope?.Origin == AgentCommunicationScope.UserRequestedOrigin,
+        };
+        var limits = request.ExecutionLimits ?? coding.ExecutionLimits;
+        var maxIterations = limits.MaxIterations > 0 ? limits.MaxIterations : coding.MaxIterations;
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(limits.Timeout != Timeout.InfiniteTimeSpan ? limits.Timeout : coding.HardTimeout);
+        using var active = workspaces.Enter(request.ConversationId, workspace, request.PlanMode, [.. tools.Select(t => t.ToolId)], request.UnattendedAgentTurn);
+        using var permitted = permissions.Enter(request.ConversationId, policy);
+        var inspector = new CodingHostToolBridgeHost(workspaces, profiles, options, turns, permissions);
+
+        var history = sessions is null ? [] : await sessions.LoadAsync(request.ConversationId, ct).ConfigureAwait(false);
+        var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, request.UserMessage) };
+        var toolCalls = 0;
+        long tokens = 0;
+        var changed = false;
+        for (var attempt = 0; attempt < route.Count; attempt++)
+        {
+            var lane = route[attempt];
+            if (attempt > 0)
+                yield return new CodingLaneHandOff(turnId, route[attempt - 1], lane, "The previous lane failed.");
+            yield return new CodingLaneSelected(turnId, lane, attempt + 1);
+            yield return new TurnStarted(turnId, lane.Provider, lane.Model);
+            if (lane.IsNative)
+            {
+                var runner = nativeRunners?.FirstOrDefault(r => r.Supports(lane));
+                if (runner is null)
+                {
+                    yield return new CodingLaneSkipped(turnId, lane, "No native runner supports this lane.");
+                    continue;
+                }
+                await foreach (var native in runner.RunAsync(new NativeLaneTurn
+                {
+                    TurnId = turnId,
+                    ConversationId = request.ConversationId,
+                    Lane = lane,
+                    RepositoryRoot = workspace.FullRoot,
+                    Messages = [.. history, .. added],
+                    NewMessageCount = added.Count,
+                    Attachments = request.Attachments,
+                    ExternalCancellation = ct,
+                }, deadline.Token).ConfigureAwait(false))
+                    yield return native;
+                yield break;
+            }
+
+            Exception? failure = null;
+            for (var iteration = 0; ; iteration++)
+            {
+                if (iteration >= maxIterations)
+                {
+                    yield return new CodingTurnLimitReached(turnId, $"The turn reached its limit of {maxIterations} model calls.");
+                    yield return new TurnCompleted(turnId, Error: "limit", ErrorMessage: "The turn stopped at its model-call limit.") { Duration = clock.Elapsed };
+                    yield break;
+                }
+                ChatToolUseResponse? response = null;
+                try
+                {
+                    response = await router.ChatWithToolsAsync(FunctionType, new ChatToolUseRequest
+                    {
+                        Options = new LlmRouterOptions
+                        {
+                            SourceType = request.CommunicationScope?.Authority,
+                            OverrideProvider = lane.Provider,
+                            OverrideModel = string.IsNullOrWhiteSpace(lane.Model) ? null : lane.Model,
+                            OverrideProvenance = request.LaneName is null ? LlmOverrideProvenance.Automatic : LlmOverrideProvenance.User,
+                            Interactivity = request.UnattendedAgentTurn ? LlmInteractivity.Background : LlmInteractivity.Interactive,
+                        },
+                        SystemPrompt = profile.Profile.SystemPrompt,
+                        Messages = [.. history, .. added],
+                        Tools = definitions,
+                        DisableToolCalls = request.HostToolsWithheld,
+                    }, deadline.Token).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (!ct.IsCancellationRequested)
+                {
+                    failure = exception;
+                }
+                if (ct.IsCancellationRequested)
+                {
+                    yield return new TurnCompleted(turnId, Aborted: true) { Duration = clock.Elapsed };
+                    yield break;
+                }
+                if (response is null) break;
+
+                tokens += response.InputTokens + response.OutputTokens;
+                yield return new TurnUsageReported(turnId, lane.Provider, response.Model.Length > 0 ? response.Model : lane.Model,
+                    response.InputTokens, response.OutputTokens);
+                if (!string.IsNullOrEmpty(response.Reasoning)) yield return new ReasoningChunk(turnId, response.Reasoning);
+                if (!string.IsNullOrEmpty(response.Text)) yield return new TextChunk(turnId, response.Text);
+                added.Add(response.ToMessage());
+                if (response.ToolCalls.Count == 0 || request.HostToolsWithheld)
+                {
+                    await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
+                    if (request.RequireWorkspaceChange && !changed)
+                        yield return new CodingLaneNotice(turnId, lane.Name, "The request asked for a change, but no file was changed.", null);
+                    if (changed && await VerifyAsync(request.ConversationId, workspace, ct).ConfigureAwait(false) is { } verdict)
+                        yield return new CodingAcceptanceEvaluated(turnId, verdict);
+                    yield return new TurnCompleted(turnId) { FinalText = response.Text, Duration = clock.Elapsed };
+                    yield break;
+                }
+
+                var results = new List<ChatContentPart>();
+                foreach (var call in response.ToolCalls)
+                {
+                    var started = Stopwatch.StartNew();
+                    names.TryGetValue(call.Name, out var tool);
+                    yield return new ToolCallStarted(turnId, call.Id, tool?.ToolId ?? call.Name, call.Input) { SideEffect = tool?.SideEffect };
+                    var (text, isError) = limits.MaxToolCalls > 0 && ++toolCalls > limits.MaxToolCalls
+                        ? ($"The turn reached its limit of {limits.MaxToolCalls} tool calls.", true)
+                        : tool is null
+                            ? ($"No tool named {call.Name} is offered in this turn.", true)
+                            : await RunToolAsync(tool, call.Input, context, inspector, deadline.Token).ConfigureAwait(false);
+                    changed |= !isError && tool is not null && MutatingToolIds.Contains(tool.ToolId);
+                    yield return new ToolCallCompleted(turnId, call.Id, tool?.ToolId ?? call.Name, text, isError, started.Elapsed) { SideEffect = tool?.SideEffect };
+                    results.Add(new ToolResultPart(call.Id, text, isError));
+                }
+                added.Add(new ChatMessage(ChatRole.Tool, results));
+                if (limits.MaxCumulativeTokens > 0 && tokens > limits.MaxCumulativeTokens)
+                {
+                    await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
+                    yield return new CodingTurnLimitReached(turnId, $"The turn used more than {limits.MaxCumulativeTokens} tokens.");
+                    yield return new TurnCompleted(turnId, Error: "limit", ErrorMessage: "The turn stopped at its token limit.") { Duration = clock.Elapsed };
+                    yield break;
+                }
+            }
+
+            // The lane failed before answering; the next lane in the route (if any) takes the turn.
+            if (attempt + 1 < route.Count) continue;
+            await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
+            yield return new TurnCompleted(turnId,
+                Error: "provider-error",
+                ErrorMessage: failure?.Message,
+                Category: (failure as LlmProviderException)?.Category ?? LlmFailureCategory.Unknown)
+            { Duration = clock.Elapsed };
+            yield break;
+        }
+
+        yield return new CodingLanesExhausted(turnId, "No lane could take the turn.");
+        yield return new TurnCompleted(turnId, Error: "lanes-exhausted", ErrorMessage: "No lane could take the turn.") { Duration = clock.Elapsed };
+    }
+
+    /// <summary>
+    /// The lanes the turn may use, in order: the fixed route or the requested (else default) lane,
+    /// then, unless route fallback is off or hand-off is not allowed, the hand-off candidates, up to the
+    /// lanes' per-request limit.
+    /// A local-only turn keeps the lanes that run on this computer.
+    /// </summary>
+    private static List<CodingLane> Route(CodingTurnRequest request, CodingLaneSet set)
+    {
+        var start = request.RouteProvider is { Length: > 0 } provider
+            ? new CodingLane(request.LaneName ?? provider, provider, request.RouteModel ?? "")
+            : set.Resolve(request.LaneName);
+        if (start is null) return [];
+        if (!string.IsNullOrWhiteSpace(request.ModelOverride)) start = start with { Model = request.ModelOverride };
+        var route = new List<CodingLane> { start };
+        if (!request.DisableRouteFallback && (request.AllowHandOff ?? set.HandOffOnRefusal))
+            route.AddRange(CodingRoutingPolicy.HandOffCandidates(set.Lanes, route, LaneOutcomeKind.Failed));
+        return [.. route
+            .Where(lane => !request.LocalInferenceOnly || lane.ModelLocation == CodingModelLocation.ThisComputer)
+            .Take(Math.Max(1, set.MaxLanesPerRequest))];
+    }
+
+    /// <summary>The profile's tools this turn offers: none when host tools are withheld, the agent's allowed ones when it names them, read-only ones in a planning turn.</summary>
+    private static List<ToolDescriptor> OfferedTools(CodingTurnRequest request, IReadOnlyList<ToolDescriptor> tools)
+    {
+        if (request.HostToolsWithheld) return [];
+        var allowed = CodingAgentTools.FromMetadata(request.Metadata);
+        return [.. tools.Where(tool =>
+            (allowed is null || CodingAgentTools.Admits(allowed, tool.ToolId))
+            && (!request.PlanMode || tool.ResolveSideEffect is null && tool.SideEffect is ToolSideEffect.None or ToolSideEffect.ReadOnly or ToolSideEffect.Read))];
+    }
+
+    /// <summary>Runs one call: input read into the tool's type, the permission check (asking the person when it must), then the tool in the turn's context.</summary>
+    private async Task<(string Text, bool IsError)> RunToolAsync(
+        ToolDescriptor tool, JsonObject input, CurrentTurnContext context, CodingHostToolBridgeHost inspector, CancellationToken ct)
+    {
+        object parsed;
+        try
+        {
+            parsed = input.Deserialize(tool.InputType, ToolJson) ?? throw new JsonException("The input is empty.");
+        }
+        catch (Exception exception) when (exception is JsonException or NotSupportedException or ArgumentException)
+        {
+            return ($"The input for {tool.ToolId} is not valid: {exception.Message}", true);
+        }
+
+        var effect = tool.EffectiveSideEffect(parsed);
+        var decision = await inspector.InspectAsync(new ToolInvocationRequest(tool.ToolId, effect, parsed, context.ConversationId), ct).ConfigureAwait(false);
+        if (!decision.Allowed)
+            return (decision.BlockReason ?? $"{tool.ToolId} is not allowed in this turn.", true);
+        if (decision.RequiresApproval)
+        {
+            if (permissionBroker is null || context.IsUnattended)
+                return ($"{decision.BlockReason} Nobody can approve it in this turn.", true);
+            var consent = await permissionBroker.RequestAsync(new PermissionConsentRequest
+            {
+                SkillId = "coding",
+                SkillName = "Coding",
+                FunctionName = tool.ToolId,
+                MissingPermissions = [new SkillPermission { PermissionId = tool.ToolId, Name = effect.ToString(), Description = tool.Description }],
+                SessionId = context.ConversationId,
+            }, ct).ConfigureAwait(false);
+            if (!consent.Approved)
+                return ($"The person did not allow {tool.ToolId}.", true);
+        }
+
+        var previous = turns.Current;
+        turns.Current = context;
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            if (tool.Timeout is { } limit) timeout.CancelAfter(limit);
+            var output = await tool.Invoke(parsed, timeout.Token).ConfigureAwait(false);
+            return (output as string ?? JsonSerializer.Serialize(output, tool.OutputType, ToolJson), false);
+        }
+        catch (Exception exception) when (!ct.IsCancellationRequested)
+        {
+            return (exception.Message, true);
+        }
+        finally
+        {
+            turns.Current = previous;
+        }
+    }
+
+    /// <summary>The repository's acceptance checks on the changed workspace, through the verifier the host registers (scoped); null when it registers none.</summary>
+    private async Task<CodingAcceptanceResult?> VerifyAsync(string conversationId, CodingWorkspace workspace, CancellationToken ct)
+    {
+        if (scopes is null) return null;
+        await using var scope = scopes.CreateAsyncScope();
+        return scope.ServiceProvider.GetService<ICodingAcceptanceVerifier>() is { } verifier
+            ? await verifier.VerifyAsync(new CodingAcceptanceContext { ConversationId = conversationId, Workspace = workspace }, ct).ConfigureAwait(false)
+            : null;
+    }
+
+    private Task SaveAsync(string conversationId, IReadOnlyList<ChatMessage> messages) =>
+        sessions?.AppendRangeAsync(conversationId, messages, CancellationToken.None) ?? Task.CompletedTask;
+
+    /// <summary>The name a model sees for a tool: providers take letters, digits, '_' and '-' only.</summary>
+    private static string ModelToolName(ToolDescriptor tool) => tool.ToolId.Replace('.', '_');
+
+    private static JsonObject Schema(Type type) =>
+        ToolJson.GetJsonSchemaAsNode(type) as JsonObject ?? new JsonObject { ["type"] = "object" };
+}
