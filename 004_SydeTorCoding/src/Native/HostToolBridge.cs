@@ -120,6 +120,7 @@ public sealed class HostToolBridgeBroker : IAsyncDisposable, IDisposable
     public async Task<IReadOnlyList<HostToolManifest>?> ListAsync(string conversationId,
         CancellationToken ct)
     {
+        using var bridged = HostToolBridgeScope.Enter();
         // Malformed ids are rejected before the host is consulted. `null` means the conversation
         // is not mid-turn.
         if (!AgentIds.IsValid(conversationId)
@@ -136,6 +137,7 @@ public sealed class HostToolBridgeBroker : IAsyncDisposable, IDisposable
     public async Task<HostToolResult> CallAsync(string conversationId, string name, JsonElement? arguments,
         CancellationToken ct)
     {
+        using var bridged = HostToolBridgeScope.Enter();
         if (!AgentIds.IsValid(conversationId)
             || _host.Admit(conversationId) is not { } profile)
         {

@@ -7,6 +7,9 @@ public interface ICapabilityCatalog
 {
     void Register(ToolDescriptor descriptor);
 
+    /// <summary>Withdraws the tool of this id; false when none is registered.</summary>
+    bool Unregister(string toolId);
+
     /// <summary>A snapshot of every registered tool, in registration order.</summary>
     IReadOnlyList<ToolDescriptor> All();
 }

@@ -20,6 +20,12 @@ public sealed class CapabilityCatalog : ICapabilityCatalog
         }
     }
 
+    public bool Unregister(string toolId)
+    {
+        lock (_gate)
+            return _tools.RemoveAll(t => string.Equals(t.ToolId, toolId, StringComparison.OrdinalIgnoreCase)) > 0;
+    }
+
     public IReadOnlyList<ToolDescriptor> All()
     {
         lock (_gate)
