@@ -12,7 +12,7 @@ namespace MileVan.Hosting;
 
 public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
 {
-    public async Task<OwnedTaskControl> StartTaskControlAsync(string checkout, CancellationToken ct = default(CancellationToken), bool alreadyRestored = false)
+    internal async Task<OwnedTaskControl> StartTaskControlAsync(string checkout, CancellationToken ct = default(CancellationToken), bool alreadyRestored = false)
     {
         MileVanDataPaths paths = _services.GetRequiredService<MileVanDataPaths>();
         WorkspaceSessionCatalog workspaces = _services.GetRequiredService<WorkspaceSessionCatalog>();

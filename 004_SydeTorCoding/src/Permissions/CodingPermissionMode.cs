@@ -18,5 +18,7 @@ public enum CodingPermissionMode
 
     Default = Auto,
     Never = Auto,
-    Shared = Auto
+    Shared = Auto,
+    Autonomous = Auto,
+    Guided = Auto
 }
