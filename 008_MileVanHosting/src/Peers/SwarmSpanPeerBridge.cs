@@ -6,7 +6,7 @@ namespace MileVan.Hosting.Peers;
 
 /// <summary>Outbound pairful authority: SwarmSpan listens only on loopback; this side stays outbound and uses its local token.</summary>
 public sealed class SwarmSpanPeerBridge(HttpClient http, Func<string?> tokenPath)
-    : IPeerWorkBridge, IPeerFileBridge, IDisposable
+    : IPeerWorkBridge, IPeerFileBridge, IPeerCollaborationBridge, IDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private const string Setup = "Start SwarmSpan on this computer and enable its MCP bridge. Pair the devices in SwarmSpan. If installed in a custom location, set Peers:SwarmSpanDataDirectory.";
@@ -32,6 +32,12 @@ public sealed class SwarmSpanPeerBridge(HttpClient http, Func<string?> tokenPath
         Send<JsonElement>(HttpMethod.Post, "/v1/pull", new { peer, remotePath, localDest }, ct);
     public Task<JsonElement> TransferAsync(string transferId, CancellationToken ct) =>
         Send<JsonElement>(HttpMethod.Get, "/v1/transfers/" + Uri.EscapeDataString(transferId), null, ct);
+    public Task<JsonElement> SendMessageAsync(string peer, string threadId, string text, CancellationToken ct) =>
+        Send<JsonElement>(HttpMethod.Post, "/v1/messages", new { peer, threadId, text }, ct);
+    public Task<JsonElement> MessagesAsync(string threadId, long since, CancellationToken ct) =>
+        Send<JsonElement>(HttpMethod.Get, "/v1/messages?threadId=" + Uri.EscapeDataString(threadId) + "&since=" + since, null, ct);
+    public Task<JsonElement> ScreenAsync(string peer, string command, CancellationToken ct) =>
+        Send<JsonElement>(HttpMethod.Post, "/v1/screen", new { peer, command }, ct);
 
     /// <summary>
     /// Ids are escaped so a value containing '/' or '?' cannot change the route; for example "a/b"
