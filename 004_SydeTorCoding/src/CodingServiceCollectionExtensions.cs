@@ -4,6 +4,7 @@ using Microsoft.Extensions.Options;
 using SydeTor.Agent.Abstractions;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Runtime;
+using SydeTor.Coding.Checkpoints;
 using SydeTor.Coding.Routing;
 using SydeTor.Coding.Tools;
 using SydeTor.Missions;
@@ -17,7 +18,7 @@ public static class CodingServiceCollectionExtensions
     /// Adds the coding options (<paramref name="configure"/>) and lane options (<paramref name="configureLanes"/>),
     /// the capability catalog with the coding tools (registered when the host starts), the turn context,
     /// active workspaces and permissions, the profile and workspace resolvers, the configured lanes as
-    /// the lane source (a later registration may replace it), the catalog lifetime and the turn orchestrator.
+    /// the lane source (a later registration may replace it), the catalog lifetime, the turn orchestrator and the turn checkpoints that undo reads.
     /// </summary>
     public static IServiceCollection AddSydeTorCoding(
         this IServiceCollection services,
@@ -37,6 +38,7 @@ public static class CodingServiceCollectionExtensions
         services.TryAdd(ServiceDescriptor.Singleton<ICodingLaneSource, OptionsCodingLaneSource>());
         services.TryAddSingleton<CodingCatalogLifetime>();
         services.TryAddSingleton<ICodingTurnOrchestrator, CodingTurnOrchestrator>();
+        services.TryAddSingleton<TurnCheckpointService>();
         foreach (var tool in new[]
                  {
                      typeof(EditFileTool), typeof(GrepTool), typeof(GlobTool), typeof(GitStatusTool), typeof(GitDiffTool),

@@ -30,3 +30,6 @@ public sealed record CodingTurnLimitReached(string TurnId, string Reason) : Turn
 /// <summary>Periodic progress: elapsed time, phase, the lane at work and tokens reported so far.</summary>
 public sealed record CodingTurnProgress(
     string TurnId, string? Lane, string Phase, TimeSpan Elapsed, long? ReportedTokens) : TurnEvent(TurnId);
+
+/// <summary>Second opinions on the job were obtained from other lanes; a continuation of the job does not ask again.</summary>
+public sealed record CodingOpinionsObtained(string TurnId) : TurnEvent(TurnId);
