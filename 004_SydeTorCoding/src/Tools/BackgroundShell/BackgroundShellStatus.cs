@@ -12,5 +12,7 @@ public enum BackgroundShellStatus
 {
     Running = 0,
     Exited = 1,
-    Stopped = 2
+    Stopped = 2,
+    Stopping = 3,
+    CleanupPending = 4
 }
