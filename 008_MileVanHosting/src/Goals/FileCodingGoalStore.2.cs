@@ -171,7 +171,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
             // These watermarks record the attempt count and mailbox instruction count at the
             // moment of this edit.
             payload["RepairObservationAfterAttempt"] = row.AttemptCount;
-            payload["AuthorityAfterMessageCount"] = FileGoalMailbox.InstructionCount(byw, id);
+            payload["AuthorityAfterMessageCount"] = FileGoalMailbox.InstructionCount(paths, id);
             return row with
             {
                 ObjectiveText = objective,
@@ -255,7 +255,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
         {
             ContinualObjectiveSnapshot? row = document.Rows.SingleOrDefault(candidate => candidate.Id == id);
             if (row is null || row.Version != expectedVersion ||
-                (requireCurrentGoal && FileGoalMailbox.HasPending(byw, id)))
+                (requireCurrentGoal && FileGoalMailbox.HasPending(paths, id)))
                 return Task.FromResult(false);
             // The mutation lambdas return null to refuse. Only the touched row is copied back, so
             // other rows keep their instances for the change check.
@@ -283,8 +283,8 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
             ContinualObjectiveSnapshot? row = document.Rows.SingleOrDefault(candidate => candidate.Id == id);
             if (row is null || row.Version != expectedVersion)
                 throw new InvalidOperationException("The saved worker changed or was removed. Refresh before checking its result.");
-            if (FileGoalMailbox.HasPending(byw, id) ||
-                !FileGoalMailbox.HasOnlyInitialInstructionSource(byw, row))
+            if (FileGoalMailbox.HasPending(paths, id) ||
+                !FileGoalMailbox.HasOnlyInitialInstructionSource(paths, row))
                 throw new InvalidOperationException("The saved worker has pending human input. Open its conversation before checking completion.");
             return localCommit(row);
         }, false, ct);
@@ -474,7 +474,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
             document.Bodies[key] = replacement;
             // Marks the repaired reference to be saved even though no row changed.
             document.Dirty = true;
-            byx?.LogInformation(
+            logger?.LogInformation(
                 "Retained receipt text {Key} was found at another position in the body log; its reference is repaired.",
                 key);
         }

@@ -23,7 +23,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
     string Diagnose(string key, string reason)
     {
         if (Unavailable.TryAdd(key, 0))
-            byx?.LogWarning("Retained receipt text {Key} is unavailable: {Reason}. " +
+            logger?.LogWarning("Retained receipt text {Key} is unavailable: {Reason}. " +
                 "The receipt keeps a null text and its reference until the body log is restored.",
                 key, reason);
         return null!;
@@ -63,7 +63,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
                 // the move has already happened, and another attempt would fail.
                 ct.ThrowIfCancellationRequested();
                 if (!File.Exists(temporary)) return false;
-                byx?.LogDebug(new EventId(487, "GoalInventoryPublicationRetry"),
+                logger?.LogDebug(new EventId(487, "GoalInventoryPublicationRetry"),
                     "Goal inventory publication is briefly busy; retrying the same checked write.");
                 return true;
             }), ct).ConfigureAwait(false);
@@ -336,7 +336,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
         }, true, ct, false);
 
     public string EmailOwnerProfileIdentity =>
-        GoalEmailOwnerIdentity.ForProfile(byw.RootDirectory);
+        GoalEmailOwnerIdentity.ForProfile(paths.RootDirectory);
 
     public System.Threading.Tasks.Task<CodingGoalEmailWait> RegisterEmailWaitAsync(Guid id,
         string leaseToken, string key, string app, string profileIdentity, SydeTor.Agent.Communication.ExternalMessageWaitCriteria criteria,

@@ -4,11 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MileVan.Hosting;
 using SydeTor.Agent.Continual;
-using SydeTor.Abstractions.Llm;
 using SydeTor.Abstractions.Processes;
 using SydeTor.Coding.Goals;
 using SydeTor.Coding.Supervision;
-using SydeTor.Abstractions.Files;
 using SydeTor.HarnessLearning;
 
 namespace MileVan.Hosting.Goals;
@@ -211,9 +209,9 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, SydeTor.Agen
                     return null;
                 CodingGoalTransferOwnership? ownership = CodingGoalTransferPolicy.Ownership(row);
                 // A goal under transfer ownership resumes only while that ownership is Active and
-                // names the digest of byw.RootDirectory as destination.
+                // names the digest of paths.RootDirectory as destination.
                 if (ownership is not null && (ownership.State != "Active" ||
-                    ownership.DestinationProfileDigest != CodingGoalTransferPolicy.ProfileDigest(byw.RootDirectory)))
+                    ownership.DestinationProfileDigest != CodingGoalTransferPolicy.ProfileDigest(paths.RootDirectory)))
                     return null;
                 JsonObject restored = ReadPayloadObject(row);
                 restored.Remove("HostSuspension");
@@ -254,12 +252,12 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, SydeTor.Agen
     }, ct, true);
 
     /// <summary>
-    /// A host exit counts only with an "N"-format GUID id, the digest of byw.RootDirectory as
+    /// A host exit counts only with an "N"-format GUID id, the digest of paths.RootDirectory as
     /// profile, a positive process id, a set start time and a fully qualified executable path.
     /// </summary>
     private bool ValidHost(CodingGoalHostExit host) =>
         Guid.TryParseExact(host.Id, "N", out _) &&
-        host.ProfileIdentity == CodingGoalTransferPolicy.ProfileDigest(byw.RootDirectory) &&
+        host.ProfileIdentity == CodingGoalTransferPolicy.ProfileDigest(paths.RootDirectory) &&
         host.Process.ProcessId > 0 &&
         host.Process.StartedAtUtc != default &&
         Path.IsPathFullyQualified(host.Process.ExecutablePath);
@@ -282,7 +280,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, SydeTor.Agen
         if (CodingGoalPayload.Read(row).EmailWaits.Any(wait => !wait.Acknowledged && wait.State == "Armed" &&
             wait.OwnerProfileIdentity is not null && wait.OwnerProfileIdentity != EmailOwnerProfileIdentity))
             throw new InvalidOperationException("An armed email dependency belongs to a different source host profile.");
-        var snapshot = new CodingGoalTransferSnapshot(transferId, byw.RootDirectory,
+        var snapshot = new CodingGoalTransferSnapshot(transferId, paths.RootDirectory,
             Path.GetFullPath(destinationProfile), row, CodingGoalTransferPolicy.Digest(row), _time.GetUtcNow());
         CodingGoalTransferPolicy.ValidateSnapshot(snapshot);
         return Task.FromResult(snapshot);

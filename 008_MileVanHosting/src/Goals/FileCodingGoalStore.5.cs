@@ -72,7 +72,7 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
         CodingGoalTransferPolicy.ValidateSnapshot(snapshot);
         // Staging only happens in the store whose profile digest matches the snapshot's declared
         // destination.
-        if (CodingGoalTransferPolicy.ProfileDigest(byw.RootDirectory) != CodingGoalTransferPolicy.ProfileDigest(snapshot.DestinationProfile))
+        if (CodingGoalTransferPolicy.ProfileDigest(paths.RootDirectory) != CodingGoalTransferPolicy.ProfileDigest(snapshot.DestinationProfile))
             throw new InvalidOperationException("This is not the declared destination profile.");
         // A deleted conversation stays deleted, even for a transfer that targets it.
         if (document.DeletedConversations.Contains(snapshot.Goal.ConversationId))

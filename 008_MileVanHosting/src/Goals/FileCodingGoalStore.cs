@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using SydeTor.Agent.Continual;
 using SydeTor.Coding.Goals;
 using SydeTor.Coding.SelfImprovement;
-using SydeTor.Services;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Security.Cryptography;

@@ -9,7 +9,7 @@ public static class ContinualReceiptResolutionPolicy
 {
     /// <summary>
     /// The SHA-256 (lowercase hex) of what identifies a receipt's call: objective, attempt, call, tool,
-    /// side effect, input, start time and dispatch. The outcome fields are left out, so a settled
+    /// side effect, the hash of its input (kept through compaction), start time and dispatch. The outcome fields are left out, so a settled
     /// receipt keeps the fingerprint it was settled under.
     /// </summary>
     public static string Fingerprint(ContinualToolReceipt receipt)
@@ -18,7 +18,7 @@ public static class ContinualReceiptResolutionPolicy
         var identity = JsonSerializer.Serialize(new object?[]
         {
             receipt.ObjectiveId, receipt.Attempt, receipt.ToolCallId, receipt.ToolName, receipt.SideEffect.ToString(),
-            receipt.InputJson ?? receipt.CompactedInput?.Sha256, receipt.StartedAtUtc, receipt.WasDispatched,
+            receipt.InputJson is null ? receipt.CompactedInput?.Sha256 : ContinualReceiptRetentionPolicy.Hash(receipt.InputJson), receipt.StartedAtUtc, receipt.WasDispatched,
         });
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(identity)));
     }
