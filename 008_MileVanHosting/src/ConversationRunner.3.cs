@@ -357,7 +357,7 @@ public sealed partial class ConversationRunner
         // edited item local-only as well.
         using var inference = LocalInferenceTaskScope.Enter(localRequired);
         return (
-            await IntakeSecretsAsync(text, CancellationToken.None, exactAllow: true)
+            await IntakeSecretsAsync(text, CancellationToken.None, overwriteExisting: true)
                 .ConfigureAwait(false),
             localRequired);
     }

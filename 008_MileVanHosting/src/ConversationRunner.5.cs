@@ -700,7 +700,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 // Only two versions may be paused. One is the version seen before the repair. The
                 // other is exactly one higher, and only when its repair continuation was scheduled
                 // for that version with the same intent digest. For example, with before at 7,
-                // version 8 qualifies only if ScheduledVersion is 8; version 9 stops the loop.
+                // version 8 qualifies only if GoalVersion is 8; version 9 stops the loop.
                 if (current.Version != before.Version)
                 {
                     if (current.Version != before.Version + 1)
@@ -710,7 +710,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
 
                     var continuation = CodingGoalPayload.Read(current).RepairContinuation;
                     if (continuation is null ||
-                        continuation.ScheduledVersion != current.Version ||
+                        continuation.GoalVersion != current.Version ||
                         continuation.IntentDigest != capturedIntent)
                     {
                         break;

@@ -41,9 +41,12 @@ public sealed class UiPermissionBroker : IPermissionBroker
         return new Unsubscriber(this, onRequest);
     }
 
-    public void Respond(string requestId, bool approved, PermissionGrantScope scope)
+    public void Respond(string requestId, bool approved, PermissionGrantScope scope) => TryRespond(requestId, approved, scope);
+
+    /// <summary>Answers a pending request; false when it is no longer pending (answered, cancelled or unknown).</summary>
+    public bool TryRespond(string requestId, bool approved, PermissionGrantScope scope)
     {
-        if (!_pending.TryRemove(requestId, out var waiter)) return;
+        if (!_pending.TryRemove(requestId, out var waiter)) return false;
         // The request entry is removed before the grant is recorded, so a late duplicate Respond
         // finds neither dictionary entry and returns at the first check. Only a
         // conversation-scoped approval with a session id is remembered.
@@ -59,7 +62,7 @@ public sealed class UiPermissionBroker : IPermissionBroker
                 _grantsByRequest[requestId] = (request.SessionId, keys);
             }
         }
-        waiter.TrySetResult((approved, scope));
+        return waiter.TrySetResult((approved, scope));
     }
 
     public bool IsGranted(PermissionConsentRequest request)

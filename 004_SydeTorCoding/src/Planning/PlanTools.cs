@@ -1,4 +1,7 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using SydeTor.Agent.Catalog;
+using SydeTor.Agent.ToolUseEngine;
 
 namespace SydeTor.Coding.Planning;
 
@@ -38,6 +41,28 @@ public static class PlanTools
             "plan.read", "planning", "Read this conversation's step plan.",
             ToolCostClass.Free, ToolSideEffect.ReadOnly,
             async (_, ct) => Output(await store.GetAsync(Conversation(), ct).ConfigureAwait(false)));
+    }
+
+    private static readonly JsonSerializerOptions FocusJson = ToolUseAgentEngine.CreateToolJsonOptions();
+
+    /// <summary>
+    /// The step a <c>plan.update</c> call marks in progress: what the worker is doing now, for the
+    /// live view. Null for any other call, or a plan with no step in progress.
+    /// </summary>
+    public static string? FromNativeFocusCall(string toolName, JsonObject? input)
+    {
+        if (toolName != "plan.update" || input is null)
+            return null;
+        try
+        {
+            var steps = input.Deserialize<UpdateInput>(FocusJson)?.Steps ?? [];
+            var (items, _) = ConversationPlanRules.Normalize(steps.Select(s => (s.Content, s.Status)), strict: false);
+            return items!.FirstOrDefault(item => item.Status == PlanItemStatus.InProgress)?.Content;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     private static PlanOutput Output(ConversationPlan plan) => new(

@@ -23,6 +23,7 @@ public sealed class UiPermissionBrokerTests
         Assert.Equal(["Run Shell Commands"], shown!.Permissions);
         broker.Respond(shown.RequestId, true, PermissionGrantScope.Conversation);
         Assert.True((await first).Approved);
+        Assert.False(broker.TryRespond(shown.RequestId, false, PermissionGrantScope.Once));
 
         Assert.True((await broker.RequestAsync(Request("c1"))).AlreadyGranted);
         Assert.False(broker.IsGranted(Request("c2")));
