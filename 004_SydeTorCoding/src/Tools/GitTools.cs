@@ -13,7 +13,20 @@ public sealed class GitStatusTool(IOptions<CodingOptions> options, ICurrentTurnC
     /// <summary>One changed file: its path, the two-letter short status (index, then worktree), and the path it was renamed from.</summary>
     public sealed record Entry(string Path, string Status, string? OriginalPath = null);
 
-    public sealed record Output(string? Branch, IReadOnlyList<Entry> Entries);
+    public sealed record Output(string? Branch, IReadOnlyList<Entry> Entries)
+    {
+        /// <summary>The branch's upstream, when it has one.</summary>
+        public string? Upstream { get; init; }
+
+        /// <summary>Commits the branch has that its upstream lacks.</summary>
+        public int Ahead { get; init; }
+
+        /// <summary>Commits the upstream has that the branch lacks.</summary>
+        public int Behind { get; init; }
+
+        /// <summary>Why the status could not be read; the other members are then empty.</summary>
+        public string? Error { get; init; }
+    }
 
     private readonly CodingToolWorkspace _workspace = new(options, turns);
 
