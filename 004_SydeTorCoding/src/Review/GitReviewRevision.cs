@@ -1,0 +1,16 @@
+namespace SydeTor.Coding.Review;
+
+/// <summary>The checkout a reviewed change was read from: its working folder and HEAD commit (null while unborn).</summary>
+public sealed record GitReviewSource(string WorkingRoot, string? Commit);
+
+/// <summary>
+/// One revision of one changed path: the checkout, the path (and its name before a rename), the
+/// index entry and the hash of the working file's bytes (null when absent). Equal revisions mean
+/// the same content was reviewed.
+/// </summary>
+public sealed record GitReviewRevision(
+    GitReviewSource Source,
+    string Path,
+    string? OriginalPath,
+    string? IndexEntry,
+    string? WorktreeHash);
