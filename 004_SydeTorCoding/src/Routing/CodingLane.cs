@@ -32,6 +32,12 @@ public sealed record CodingLane(string Name, string Provider, string Model)
     /// <summary>The exact installed model artifact the lane is bound to, when it is one.</summary>
     public OllamaArtifactBinding? ArtifactBinding { get; init; }
 
+    /// <summary>Key under which lanes that share one backend share their health, or null for the lane alone.</summary>
+    public string? HealthKey { get; init; }
+
+    /// <summary>The key a health tracker files this lane under: <see cref="HealthKey"/>, else the lane name.</summary>
+    public string HealthKeyOrName => string.IsNullOrWhiteSpace(HealthKey) ? Name : HealthKey;
+
     /// <summary>True when the provider runs its own CLI agent loop instead of the harness's.</summary>
     public bool IsNative => Provider.EndsWith(NativeProviderSuffix, StringComparison.OrdinalIgnoreCase);
 

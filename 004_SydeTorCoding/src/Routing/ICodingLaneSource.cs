@@ -9,6 +9,9 @@ public sealed record CodingLaneSet(
 {
     public static CodingLaneSet Empty { get; } = new([]);
 
+    /// <summary>The scope lane health is tracked in for this set (for example a profile), or null for the process-wide scope.</summary>
+    public string? HealthScope { get; init; }
+
     /// <summary>The configured lanes as they stand in <paramref name="options"/>.</summary>
     public static CodingLaneSet From(CodingLaneOptions options)
         => new([.. options.Lanes], options.DefaultLane, options.HandOffOnRefusal, options.MaxLanesPerRequest);
