@@ -32,7 +32,7 @@ public static class McpHttpLaunch
             return "The URL must not carry a query or fragment.";
         if (!https && !IsLoopback(authority))
             return "Plain http is allowed only for servers on this computer; use https.";
-        if (launch.BearerTokenReference is { } reference && !IsVariableName(reference))
+        if (launch.BearerTokenReference is { } reference && !IsVariableName(reference) && StoredSecretName(reference) is null)
             return "The bearer token reference must name an environment variable or stored secret, not hold the token.";
         return null;
     }
@@ -46,6 +46,9 @@ public static class McpHttpLaunch
     {
         if (launch.BearerTokenReference is not { Length: > 0 } reference)
             return null;
+        // A saved-credential placeholder ({{secret:name}}) names the stored secret directly.
+        if (StoredSecretName(reference) is { } secret)
+            return vault is null ? null : await vault.GetValueAsync(secret, ct).ConfigureAwait(false);
         if (Environment.GetEnvironmentVariable(reference) is { Length: > 0 } value)
             return value;
         return vault is null ? null : await vault.GetValueAsync(reference, ct).ConfigureAwait(false);
@@ -60,6 +63,10 @@ public static class McpHttpLaunch
             || host.StartsWith("127.", StringComparison.Ordinal)
             || host == "[::1]";
     }
+
+    /// <summary>The secret a whole-text <c>{{secret:name}}</c> reference names, or null.</summary>
+    private static string? StoredSecretName(string reference) =>
+        SecretReference.Names(reference) is [var name] && reference.Trim() == SecretReference.Placeholder(name) ? name : null;
 
     private static bool IsVariableName(string text) =>
         text.Length is > 0 and <= 128

@@ -55,7 +55,7 @@ public sealed record ExternalMcpServersSnapshot(
 /// Reads and writes the external MCP server list, a standard client file with a root
 /// <c>mcpServers</c> object, through the client config file store.
 /// </summary>
-public sealed class ExternalMcpServersFile
+public sealed partial class ExternalMcpServersFile
 {
     private readonly MileVanDataPaths _paths;
     private readonly McpClientConfigFileStore _store = new("milevan");

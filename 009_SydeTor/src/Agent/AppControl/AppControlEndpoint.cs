@@ -21,4 +21,7 @@ public sealed record AppControlEndpoint(
 {
     /// <summary>When the serving process started, so a record of an exited process whose PID was reused is not trusted.</summary>
     public DateTimeOffset? ProcessStartUtc { get; init; }
+
+    /// <summary>The profile the app currently serves, when it names one.</summary>
+    public string? Profile { get; init; }
 }

@@ -22,4 +22,8 @@ public static class AgentInstructionRevisionPolicy
         if (!string.IsNullOrWhiteSpace(replaced)) kept.Add(new AgentInstructionRevision(replaced, now));
         return kept.Count <= MaximumRevisions ? kept : kept[^MaximumRevisions..];
     }
+
+    /// <summary>The lowercase hex SHA-256 of <paramref name="text"/>'s UTF-8 bytes.</summary>
+    public static string Hash(string text) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 }
