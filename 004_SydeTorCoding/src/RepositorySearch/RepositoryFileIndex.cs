@@ -18,7 +18,7 @@ public sealed class RepositoryFileIndex(IRepositoryFileIndexCache cache, string 
     private const long MaxTotalBytes = 256L * 1024 * 1024;
     private const int MaxMatches = 200;
     private const int MaxExamples = 8;
-    private static readonly string[] GeneratedFolders = ["bin", "obj", "node_modules"];
+    internal static readonly string[] GeneratedFolders = ["bin", "obj", "node_modules"];
     private static readonly string[] GeneratedSuffixes = [".g.cs", ".g.i.cs", ".min.js", ".min.css"];
 
     /// <summary>Matches <paramref name="query"/> against the saved index; the matches shown are checked on disk first.</summary>
@@ -147,7 +147,7 @@ public sealed class RepositoryFileIndex(IRepositoryFileIndexCache cache, string 
     }
 
     /// <summary>The checkout's identity: its physical top folder (hashed into the key), branch and commit.</summary>
-    private static async Task<RepositoryIndexSource> ReadSourceAsync(CodingWorkspace workspace, CancellationToken ct)
+    internal static async Task<RepositoryIndexSource> ReadSourceAsync(CodingWorkspace workspace, CancellationToken ct)
     {
         var folder = workspace.FullRoot;
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("The working folder is missing.");
@@ -161,12 +161,12 @@ public sealed class RepositoryFileIndex(IRepositoryFileIndexCache cache, string 
             headExit == 0 ? TaskWorktrees.Text(head).Trim() : null);
     }
 
-    private static async Task<IReadOnlyList<string>> ListAsync(string root, CancellationToken ct, params string[] args)
+    internal static async Task<IReadOnlyList<string>> ListAsync(string root, CancellationToken ct, params string[] args)
         => (await TaskWorktrees.GitAsync(root, ct, ["-c", "core.quotepath=off", .. args]).ConfigureAwait(false))
             .Split('\0', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>Text is valid UTF-8 without NUL bytes.</summary>
-    private static bool IsText(byte[] bytes)
+    internal static bool IsText(byte[] bytes)
     {
         if (Array.IndexOf(bytes, (byte)0) >= 0) return false;
         try { _ = new UTF8Encoding(false, true).GetCharCount(bytes); return true; }
