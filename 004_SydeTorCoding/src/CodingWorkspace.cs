@@ -18,6 +18,9 @@ public sealed record CodingWorkspace
     /// </summary>
     public string FullRoot => Path.GetFullPath(RepositoryRoot);
 
+    /// <summary>The task checkout the turn runs in, when the conversation is bound to one.</summary>
+    public Agents.TaskWorktreeBinding? TaskWorktree { get; init; }
+
     /// <summary>Harness worktree lane for mutating execution when selected.</summary>
     public string? LaneName { get; init; }
 

@@ -221,10 +221,10 @@ public sealed class TaskWorkspaceService
             TaskWorktreeSnapshot.Publication? publication = null;
             // Inside the callback, order matters: the source is verified before materialization,
             // and changes are applied only after the worktree exists.
-            try { return await _sessions.PublishTaskWorktreeAsync(id, choices.ProjectPath, lane, model, userSelected, binding, branch is null ? null : async selected =>
+            try { return await _sessions.PublishTaskWorktreeAsync(id, choices.ProjectPath, lane, model, userSelected, binding, branch is null ? null : async () =>
             {
-                if (captured is not null) await captured.VerifySourceAsync(choices, selected, ct).ConfigureAwait(false);
-                await TaskWorktrees.MaterializeAsync(choices, selected, binding, ct).ConfigureAwait(false);
+                if (captured is not null) await captured.VerifySourceAsync(choices, branch, ct).ConfigureAwait(false);
+                await TaskWorktrees.MaterializeAsync(choices, branch, binding, ct).ConfigureAwait(false);
                 if (captured is not null) publication = await captured.ApplyAsync(binding, ct).ConfigureAwait(false);
             }, ct, captured is null ? null : () => publication!.VerifyAsync(ct)).ConfigureAwait(false); }
             catch (Exception publishError)
@@ -276,5 +276,5 @@ public sealed class TaskWorkspaceService
         _sessions.IntegrateTaskWorktreeAsync(id, expected, reviewed, Path.Combine(_paths.RootDirectory, "task-worktree-scratch"), ct);
     /// <summary>Removes metadata and files with the exact owner lock that forbids a concurrent prompt action.</summary>
     public Task<AgentWorktreeCleanup> RemoveAsync(string id, TaskWorktreeBinding expected, CancellationToken ct = default) =>
-        _sessions.RunTaskWorktreeActionAsync(id, expected, busy: true, () => TaskWorktrees.TryRemoveAsync(expected, ct), ct);
+        _sessions.RunTaskWorktreeActionAsync(id, expected, removing: true, () => TaskWorktrees.TryRemoveAsync(expected, ct), ct);
 }

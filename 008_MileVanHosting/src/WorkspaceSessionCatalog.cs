@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SydeTor.Abstractions.LlmRouting.Decisions;
-using SydeTor.Abstractions.Agents;
 using SydeTor.Abstractions.Collaboration;
 using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.Storage;
@@ -327,7 +326,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     /// </summary>
     public async Task FinishDeletedTaskCleanupAsync(string id, IServiceProvider? services = null, CancellationToken ct = default)
     {
-        using var ownership = new FileTaskOwnership(_paths).Write(id, true, allowOwnerMissing: true);
+        using var ownership = new FileTaskOwnership(_paths).Write(id, true, cleanup: true);
         var checkpoint = await ParseAsync(ct).ConfigureAwait(false);
         if (!checkpoint.DeletedSessionIds.Contains(id) || !checkpoint.PendingPayloadCleanup.Contains(id)) return;
         await (services?.GetService<IConversationStore>() ?? new FileConversationStore(_paths)).DeleteAsync(id, ct).ConfigureAwait(false);
@@ -460,7 +459,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
                 ? ModelSelectionPolicy.UserChoice(new(), laneName, model)
                 : new() { Route = laneName, Model = model },
             ModelChoices = string.IsNullOrWhiteSpace(laneName) || string.IsNullOrWhiteSpace(model)
-                ? [] : new(StringComparer.OrdinalIgnoreCase) { [laneName] = model.Trim() },
+                ? new Dictionary<string, string>() : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [laneName] = model.Trim() },
             ParentSessionId = parentSessionId,
             Temporary = parentSessionId is not null,
             WorkingRoot = string.IsNullOrWhiteSpace(workingRoot) ? null : Normalize(workingRoot),
@@ -568,7 +567,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
                 var remaining = (await LoadBudgetUnderLeaseAsync(source.Id, ct).ConfigureAwait(false)).View(source.Id).RemainingUsd;
                 // The local-only flag is copied but not marked inherited, so the fork, being a
                 // root, may change it. DestinationRevision restarts at 0.
-                fork = source with { Id = Guid.NewGuid().ToString("N"), Title = $"Fork: {source.Title}", CreationFingerprint = null, CreationSelection = null, CreatedUtc = now, LastActivityUtc = now, ForkedFromSessionId = source.Id, DestinationRevision = 0, HasModelBudgetAccount = remaining is not null, InitialForkBudgetUsd = remaining, InheritedLocalInferenceOnly = false, ModelChoices = new(source.ModelChoices, StringComparer.OrdinalIgnoreCase), TaskWorktree = source.TaskWorktree is { } taskWorktree ? taskWorktree with { Ownership = TaskWorktreeOwnership.Child } : null };
+                fork = source with { Id = Guid.NewGuid().ToString("N"), Title = $"Fork: {source.Title}", CreationFingerprint = null, CreationSelection = null, CreatedUtc = now, LastActivityUtc = now, ForkedFromSessionId = source.Id, DestinationRevision = 0, HasModelBudgetAccount = remaining is not null, InitialForkBudgetUsd = remaining, InheritedLocalInferenceOnly = false, ModelChoices = new Dictionary<string, string>(source.ModelChoices, StringComparer.OrdinalIgnoreCase), TaskWorktree = source.TaskWorktree is { } taskWorktree ? taskWorktree with { Ownership = TaskWorktreeOwnership.Child } : null };
                 await prepare(source, fork).ConfigureAwait(false);
                 ct.ThrowIfCancellationRequested();
                 doc.Sessions.Add(fork);
@@ -619,7 +618,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     public async Task DeleteAsync(string id, CancellationToken ct = default)
     {
         var ownership = new FileTaskOwnership(_paths);
-        using var owner = ownership.Write(id, true, allowOwnerMissing: true);
+        using var owner = ownership.Write(id, true, cleanup: true);
         // If a crash occurs after this durable repository commit, the
         // pending ID lets later startup continue cleanup rather than
         // reporting an orphan from the retained directories.
@@ -728,7 +727,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
             if (route is not null && inherited is not null) choices[route] = inherited;
             var updated = current with { LaneName = route, ModelChoices = choices };
             // Selection is assigned on the copy made by with, not on the stored record.
-            updated.Selection = new() { Route = route, Model = inherited, InitialAssessmentComplete = true };
+            updated = updated with { Selection = new() { Route = route, Model = inherited, InitialAssessmentComplete = true } };
             return session = updated;
         }, ct).ConfigureAwait(false);
         return session;
@@ -1115,7 +1114,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     /// worktrees another session uses, are kept. Others are discarded and dropped. The index is
     /// saved only if a record was removed. Returns one message per worktree it kept.
     /// </summary>
-    internal async Task<IReadOnlyList<string>> ReconcileTaskWorktreesAsync(string commonGitDirectory, string? onlyTaskId, CancellationToken ct)
+    internal async Task<IReadOnlyList<string>> ReconcileTaskWorktreesAsync(string commonGitDirectory, string? onlyTaskId = null, CancellationToken ct = default)
     {
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try

@@ -4,12 +4,12 @@ namespace SydeTor.Abstractions.LlmRouting.Decisions;
 public static class ModelSelectionPolicy
 {
     /// <summary>Whether the decision model should choose: never over a person's or a pinned choice; otherwise
-    /// when nothing has chosen yet or a reassessment is pending.</summary>
+    /// when nothing has chosen yet (and no carried-over choice completed the first assessment) or a reassessment is pending.</summary>
     public static bool ShouldAssess(SessionModelSelection? state) =>
         state is not null
         && !state.UserSelected
         && state.Origin is not (ModelSelectionOrigin.User or ModelSelectionOrigin.Pinned)
-        && (state.Origin is null || state.Reassessment != ModelReassessment.None);
+        && (state.Origin is null && !state.InitialAssessmentComplete || state.Reassessment != ModelReassessment.None);
 
     /// <summary>The person's choice of <paramref name="lane"/> and <paramref name="model"/>.</summary>
     public static SessionModelSelection UserChoice(SessionModelSelection current, string lane, string? model) =>

@@ -23,6 +23,10 @@ public sealed record SessionModelSelection
         init;
     }
 
+    /// <summary>Set on a session whose choice was carried over from before selections were recorded, so it is not
+    /// sent for a first assessment.</summary>
+    public bool InitialAssessmentComplete { get; init; }
+
     /// <summary>Why the next turn should choose again, or None.</summary>
     public ModelReassessment Reassessment { get; init; }
 
