@@ -108,4 +108,16 @@ public static class CodingGoalTransferPolicy
             UpdatedAtUtc = now,
         };
     }
+
+    /// <summary>
+    /// The path that <paramref name="path"/>, inside the source profile, has in the destination profile.
+    /// </summary>
+    /// <exception cref="InvalidDataException"><paramref name="path"/> lies outside the source profile.</exception>
+    public static string Rebase(string path, string sourceProfile, string destinationProfile)
+    {
+        var relative = Path.GetRelativePath(Path.GetFullPath(sourceProfile), Path.GetFullPath(path));
+        if (Path.IsPathRooted(relative) || relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            throw new InvalidDataException("A transferred file lies outside its source profile.");
+        return Path.Combine(Path.GetFullPath(destinationProfile), relative);
+    }
 }

@@ -332,4 +332,48 @@ public sealed partial class FileCodingGoalStore
         document.Rows[index] = resumed;
         return Task.FromResult(resumed);
     }
+
+    /// <summary>
+    /// Recovers a goal whose worker left it in an email wait: once no live lease holds it, a pending notice
+    /// wakes it (running, due now) and an armed wait that suspends when idle parks it (waiting for the dependency, no next
+    /// attempt). A goal already in that state, finished, blocked or paused by a parent is left alone.
+    /// </summary>
+    public Task<bool> RecoverEmailWaitAsync(Guid id, CancellationToken ct = default) => Access((document, _) =>
+    {
+        var index = document.Rows.FindIndex(row => row.Id == id);
+        if (index < 0) return Task.FromResult(false);
+        var row = document.Rows[index];
+        var now = _time.GetUtcNow();
+        if (ContinualObjectiveStateMachine.IsTerminal(row.Status) ||
+            row.Status is not (ContinualObjectiveStatus.Running or ContinualObjectiveStatus.WaitingForDependency or ContinualObjectiveStatus.WaitingForUser) ||
+            row.LeaseExpiresAtUtc > now || row.Mission is not null || row.PausedByParentId is not null ||
+            row.ExternalDependency is not null || row.TargetClarification is not null || row.ConstraintConflict is not null ||
+            row.IntegrationConflict is not null)
+            return Task.FromResult(false);
+        var payload = CodingGoalPayload.Read(row);
+        var waits = payload.EmailWaits.Where(w => w.OwnerProfileIdentity == EmailOwnerProfileIdentity &&
+            w.Intent == CodingGoalEmailWait.IntentFor(row)).ToArray();
+        var wake = waits.Any(CodingGoalEmailWait.HasNotice);
+        var park = !wake && waits.Any(w => w.State == "Armed" && w.SuspendWhenIdle);
+        if ((!wake && !park) ||
+            (wake && payload.EmailWakePending && row.Status == ContinualObjectiveStatus.Running && row.LeaseToken is null && row.NextAttemptAtUtc is not null) ||
+            (park && payload.EmailWaitParked && row.Status == ContinualObjectiveStatus.WaitingForDependency && row.LeaseToken is null))
+            return Task.FromResult(false);
+        var node = ReadPayloadObject(row);
+        node["EmailWaitParked"] = !wake;
+        node["EmailWakePending"] = wake;
+        document.Rows[index] = row with
+        {
+            ExecutorPayloadJson = node.ToJsonString(),
+            Status = wake ? ContinualObjectiveStatus.Running : ContinualObjectiveStatus.WaitingForDependency,
+            NextAttemptAtUtc = wake ? now : null,
+            LeaseOwner = null,
+            LeaseToken = null,
+            LeaseExpiresAtUtc = null,
+            CurrentToolName = null,
+            Version = row.Version + 1,
+            UpdatedAtUtc = now,
+        };
+        return Task.FromResult(true);
+    }, true, ct, false);
 }
