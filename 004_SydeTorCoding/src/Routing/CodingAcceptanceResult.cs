@@ -25,6 +25,9 @@ public sealed record CodingAcceptanceCheck
 
     /// <summary>Tail of the command's output, kept as evidence.</summary>
     public string Evidence { get; init; } = "";
+
+    /// <summary>What the test report proved, when the command is a test run; null for a plain command check.</summary>
+    public CodingTestEvidence? TestEvidence { get; init; }
 }
 
 /// <summary>The acceptance verdict for one turn: a status, a one-line summary and each check.</summary>

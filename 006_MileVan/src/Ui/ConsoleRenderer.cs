@@ -467,16 +467,16 @@ public sealed class ConsoleRenderer
         var status = evidence.Status switch
         {
             CodingTestRunStatus.Passed => "tests passed at recorded source",
-            CodingTestRunStatus.Failed => "tests failed",
+            CodingTestRunStatus.TestFailures => "tests failed",
             CodingTestRunStatus.NoTests => evidence.Counts is { Total: > 0, Executed: 0 }
                 ? "no tests executed"
                 : "no tests discovered",
             CodingTestRunStatus.CommandFailed => "test command failed",
-            CodingTestRunStatus.ResultMissing => "test report missing",
-            CodingTestRunStatus.ResultUnreadable => "test report unreadable",
-            CodingTestRunStatus.ResultMismatch => "test report disagrees with the run",
+            CodingTestRunStatus.ArtifactMissing => "test report missing",
+            CodingTestRunStatus.ArtifactInvalid => "test report unreadable",
+            CodingTestRunStatus.Inconsistent => "test report disagrees with the run",
             CodingTestRunStatus.SourceUnavailable => "test source unavailable",
-            CodingTestRunStatus.SourceChanged => "source changed during tests",
+            CodingTestRunStatus.SourceChangedDuringTests => "source changed during tests",
             _ => "test result unavailable"
         };
         _diag.WriteLine($"  {name}: {status} · {exit}");
