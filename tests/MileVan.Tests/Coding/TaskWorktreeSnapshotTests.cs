@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using MileVan.Tests.Hosting;
+using SydeTor.Coding.Agents;
+
+namespace MileVan.Tests.Coding;
+
+public sealed class TaskWorktreeSnapshotTests
+{
+    private static string Git(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, process.StandardError.ReadToEnd());
+        return output.Trim();
+    }
+
+    private static string Repository()
+    {
+        var repo = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "milevan-repo-" + Guid.NewGuid().ToString("N"))).FullName;
+        Git(repo, "init", "-q", "-b", "main");
+        Git(repo, "config", "user.email", "t@example.invalid");
+        Git(repo, "config", "user.name", "t");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "one\n");
+        Git(repo, "add", ".");
+        Git(repo, "commit", "-qm", "first");
+        return repo;
+    }
+
+    [Fact]
+    public async Task Current_changes_are_copied_into_a_new_worktree_only_as_previewed()
+    {
+        using var profile = new TempProfile();
+        var repo = Repository();
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "edited\n");
+        File.WriteAllText(Path.Combine(repo, "new.txt"), "untracked\n");
+        var choices = await TaskWorktrees.ListAsync(repo, default);
+        var branch = Assert.Single(choices.Branches);
+        var scratch = Path.Combine(profile.Paths.RootDirectory, "snapshots");
+        var preview = await TaskWorktreeSnapshot.PreviewAsync(choices, branch, scratch, default);
+        Assert.Equal([new TaskWorktreeSnapshotFile("a.txt", '.', 'M', false), new TaskWorktreeSnapshotFile("new.txt", '?', '?', true)], preview.Files);
+        var binding = (await TaskWorktrees.PrepareNewAsync(choices, branch, profile.Paths.WorktreesDirectory, "t1", default)) with { SnapshotOwner = TaskWorktreeSnapshotOwner.CurrentProcess() };
+        using var snapshot = await TaskWorktreeSnapshot.CaptureAsync(choices, branch, new(preview, ["new.txt"]), scratch, default);
+
+        await snapshot.VerifySourceAsync(choices, branch, default);
+        await TaskWorktrees.MaterializeAsync(choices, branch, binding, default);
+        using (var publication = await snapshot.ApplyAsync(binding, default))
+        {
+            await publication.VerifyAsync(default);
+            await TaskWorktrees.ValidateBindingAsync(binding, default);
+        }
+
+        Assert.Equal("edited", File.ReadAllText(Path.Combine(binding.Worktree.Path, "a.txt")).Trim());
+        Assert.Equal("untracked", File.ReadAllText(Path.Combine(binding.Worktree.Path, "new.txt")).Trim());
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "changed again\n");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => snapshot.VerifySourceAsync(choices, branch, default));
+        Directory.Delete(repo, true);
+    }
+}
