@@ -89,4 +89,17 @@ public sealed class TurnCheckpointServiceTests : IDisposable
         Assert.Equal(TurnUndoStatus.Unavailable,
             (await _service.PreviewUndoAsync(_root, "conv1", record.CheckpointId)).Status);
     }
+
+    [Fact]
+    public async Task Only_the_newest_turns_of_a_conversation_keep_their_checkpoint()
+    {
+        var first = await TurnAsync();
+        var service = new TurnCheckpointService(Options.Create(new CodingOptions { Checkpoints = { MaxTurns = 1 } }));
+        var start = await service.BeginAsync(_root, "conv1", CancellationToken.None);
+        File.WriteAllText(FilePath("c.txt"), "second turn\n");
+        var second = await service.CompleteAsync(start.Checkpoint!, CancellationToken.None);
+
+        Assert.Equal(TurnUndoStatus.Unavailable, (await service.PreviewUndoAsync(_root, "conv1", first.CheckpointId)).Status);
+        Assert.Equal(TurnUndoStatus.Ready, (await service.PreviewUndoAsync(_root, "conv1", second.CheckpointId)).Status);
+    }
 }
