@@ -1,10 +1,11 @@
 using System.Diagnostics;
 using MileVan.Tests.Hosting;
 using SydeTor.Coding.Agents;
+using SydeTor.Coding.Ide;
 
 namespace MileVan.Tests.Coding;
 
-public sealed class TaskWorktreeSnapshotTests
+public sealed class TaskWorktreesTests
 {
     private static string Git(string dir, params string[] args)
     {
@@ -27,6 +28,30 @@ public sealed class TaskWorktreeSnapshotTests
         Git(repo, "add", ".");
         Git(repo, "commit", "-qm", "first");
         return repo;
+    }
+
+    [Fact]
+    public async Task A_checked_worktree_stays_valid_as_files_change_but_not_once_replaced_or_moved_off_its_branch()
+    {
+        using var profile = new TempProfile();
+        var repo = Repository();
+        var choices = await TaskWorktrees.ListAsync(repo, default);
+        var branch = Assert.Single(choices.Branches);
+        var prepared = await TaskWorktrees.PrepareNewAsync(choices, branch, profile.Paths.WorktreesDirectory, "t2", default);
+        await TaskWorktrees.MaterializeAsync(choices, branch, prepared, default);
+        var binding = prepared with { CheckedCommonIdentity = TaskCreationIdentity.Capture(prepared.CommonGitDirectory), CheckedWorkingIdentity = TaskCreationIdentity.Capture(prepared.Worktree.Path, prepared.Worktree.WorkingRoot) };
+
+        File.WriteAllText(Path.Combine(binding.Worktree.Path, "b.txt"), "new\n");
+        Directory.CreateDirectory(Path.Combine(binding.Worktree.Path, "sub"));
+        await TaskWorktrees.ValidateBindingAsync(binding, default);
+
+        Git(binding.Worktree.Path, "checkout", "-q", "-b", "elsewhere");
+        await Assert.ThrowsAsync<TaskWorktreeUnavailableException>(() => TaskWorktrees.ValidateBindingAsync(binding, default));
+        Git(binding.Worktree.Path, "checkout", "-q", binding.Worktree.Branch);
+        Directory.Move(binding.Worktree.Path, binding.Worktree.Path + "-old");
+        Git(repo, "worktree", "add", "-q", "--force", binding.Worktree.Path, binding.Worktree.Branch);
+        await Assert.ThrowsAsync<TaskWorktreeUnavailableException>(() => TaskWorktrees.ValidateBindingAsync(binding, default));
+        Directory.Delete(repo, true);
     }
 
     [Fact]
