@@ -532,4 +532,20 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         if (_streaming is null) { _streaming = new AssistantEntry { LaneName = ActiveLane }; AddEntry(_streaming); }
         return _streaming;
     }
+
+    /// <summary>
+    /// Adds the route that reported usage to the observed routes (the 12 most recent), unless it
+    /// is the route observed last. Called under <c>_gate</c>.
+    /// </summary>
+    private void ObserveRouteUsage(TurnUsageReported usage)
+    {
+        if (_observedModelRoutes.LastOrDefault() is { } last && last.Provider == usage.Provider && last.Model == usage.Model)
+            return;
+        _observedModelRoutes = _observedModelRoutes.Append(new AgentModelRoute(ActiveLane, usage.Provider, usage.Model, CodingModelLocation.Unknown, DateTime.UtcNow, "Reported usage on this route")).TakeLast(12).ToArray();
+    }
+
+    /// <summary>The PreCompact hooks, told whether the user asked for the compaction ("manual") or it came on its own ("auto").</summary>
+    private Task<IReadOnlyList<string>> RunPreCompactHooksAsync(WorkingContextCompactionReason reason) =>
+        MileVan.Hosting.Extensions.MileVanTurnHooks.PreCompactAsync(
+            _services, ConversationId, reason == WorkingContextCompactionReason.UserRequested ? "manual" : "auto");
 }

@@ -359,7 +359,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                     _services, ConversationId, "closed"));
         }
         // The drain runs without being awaited, so Dispose returns at once.
-        _ = DrainAndReleaseAsync();
+        _ = DisposeCoreAsync();
     }
 
     public async ValueTask DisposeAsync()
