@@ -25,7 +25,11 @@ public sealed class BackgroundShellOwnership
     /// <summary>Notes a started shell process for <paramref name="owner"/>.</summary>
     public void Record(string owner, Process process)
     {
-        var worker = new Worker(process.Id, process.StartTime.ToUniversalTime());
+        DateTime started;
+        // A process that already exited (and was reaped) has no start time left to read, and no process to track.
+        try { started = process.StartTime.ToUniversalTime(); }
+        catch (InvalidOperationException) { return; }
+        var worker = new Worker(process.Id, started);
         lock (_gate)
         {
             var workers = Read(owner);
