@@ -18,7 +18,7 @@ public sealed record CurrentTurnContext
     public bool? ContextEngineEnabled { get; init; }
 
     /// <summary>The goal this turn works for, when a goal worker runs it.</summary>
-    public string? GoalMessageGoalId { get; init; }
+    public Guid? GoalMessageGoalId { get; init; }
 
     /// <summary>The lease the goal worker holds, proving it is the live worker.</summary>
     public string? GoalMessageLeaseToken { get; init; }
