@@ -1,5 +1,4 @@
 using SydeTor.Coding.Goals;
-using MileVan.Hosting.Host;
 using SydeTor.Agent.Continual;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -18,7 +18,7 @@ public static class ContinualReceiptResolutionPolicy
         var identity = JsonSerializer.Serialize(new object?[]
         {
             receipt.ObjectiveId, receipt.Attempt, receipt.ToolCallId, receipt.ToolName, receipt.SideEffect.ToString(),
-            receipt.InputJson is null ? receipt.CompactedInput?.Sha256 : ContinualReceiptRetentionPolicy.Hash(receipt.InputJson), receipt.StartedAtUtc, receipt.WasDispatched,
+            receipt.CompactedInput?.Sha256 ?? (receipt.InputJson is null ? null : ContinualReceiptRetentionPolicy.Hash(receipt.InputJson)), receipt.StartedAtUtc, receipt.WasDispatched,
         });
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(identity)));
     }

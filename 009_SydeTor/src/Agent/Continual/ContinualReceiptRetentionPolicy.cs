@@ -50,8 +50,8 @@ public static class ContinualReceiptRetentionPolicy
     }
 
     /// <summary>
-    /// The receipt with each text longer than the minimum replaced by its excerpt, length and hash; the same
-    /// instance when nothing is left to shrink.
+    /// The receipt with each text longer than the minimum cut to its excerpt, its full length and hash kept
+    /// beside it; the same instance when nothing is left to shrink.
     /// </summary>
     public static ContinualToolReceipt Compact(ContinualToolReceipt receipt, ContinualReceiptRetentionOptions retention, DateTimeOffset now)
     {
@@ -60,9 +60,9 @@ public static class ContinualReceiptRetentionPolicy
         if (result is null && input is null) return receipt;
         return receipt with
         {
-            Result = result is null ? receipt.Result : null,
+            Result = result is null ? receipt.Result : result.Excerpt,
             CompactedResult = result ?? receipt.CompactedResult,
-            InputJson = input is null ? receipt.InputJson : null,
+            InputJson = input is null ? receipt.InputJson : input.Excerpt,
             CompactedInput = input ?? receipt.CompactedInput,
         };
     }
