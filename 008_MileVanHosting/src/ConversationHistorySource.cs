@@ -22,7 +22,7 @@ public sealed class ConversationHistorySource : IConversationHistorySource
     public async Task<IReadOnlyList<HistorySessionDocument>> LoadAsync(HistoryScope scope, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(scope);
-        var all = await _catalog.ListAsync(prefix: null, ct).ConfigureAwait(false);
+        var all = await _catalog.ListAsync(repositoryRoot: null, ct).ConfigureAwait(false);
         var store = new FileConversationStore(_paths, null);
         var results = new List<HistorySessionDocument>();
         foreach (var s in all)
