@@ -42,7 +42,7 @@ public sealed class CrmRateLimitOutcomeInspector : ICodingGoalOutcomeInspector
         // succeeded as a call while reporting an error. Anything else gives no verdict.
         if (target.ObjectiveId != goal.Id || target.ToolName != "codex.mcp_tool" ||
             target.State != ContinualToolReceiptState.Succeeded || !target.WasDispatched || !target.IsError ||
-            target.CompletedAtUtc is null || target.SideEffect != ContinualToolSideEffect.Mutating ||
+            target.CompletedAtUtc is null || target.SideEffect != ContinualSideEffectClass.ExternalAction ||
             target.InputJson is null || target.Result is null) return null;
         try
         {

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using MileVan.Hosting.Agents;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Coding;
 using SydeTor.Coding.Goals;
