@@ -37,6 +37,7 @@ public static class CodingServiceCollectionExtensions
             new SandboxPathResolver(sp.GetRequiredService<IOptions<CodingOptions>>().Value.RepositoryRoot ?? Directory.GetCurrentDirectory()));
         services.TryAdd(ServiceDescriptor.Singleton<ICodingLaneSource, OptionsCodingLaneSource>());
         services.TryAddSingleton<CodingCatalogLifetime>();
+        services.TryAddSingleton<CodingModelCatalog>();
         services.TryAddSingleton<ICodingTurnOrchestrator, CodingTurnOrchestrator>();
         services.TryAddSingleton<TurnCheckpointService>();
         foreach (var tool in new[]
