@@ -303,7 +303,10 @@ public sealed partial class BackgroundShellManager : IDisposable
         _ownership?.Record(shell.Owner, shell.Process);
         // A command reads no input: its stdin is closed so a prompt ends instead of waiting forever.
         if (shell.Kind != BackgroundShellKind.Terminal)
-            shell.Process.StandardInput.Close();
+        {
+            try { shell.Process.StandardInput.Close(); }
+            catch (IOException) { /* the process already exited */ }
+        }
         var readers = new[]
         {
             PumpAsync(shell, shell.Process.StandardOutput.BaseStream),

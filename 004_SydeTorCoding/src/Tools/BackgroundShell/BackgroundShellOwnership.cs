@@ -22,13 +22,13 @@ public sealed class BackgroundShellOwnership
 
     private sealed record Worker(int ProcessId, DateTime StartedUtc);
 
-    /// <summary>Notes a started shell process for <paramref name="owner"/>.</summary>
+    /// <summary>Notes a started shell process for <paramref name="owner"/>; one that already exited needs no record.</summary>
     public void Record(string owner, Process process)
     {
         DateTime started;
         // A process that already exited (and was reaped) has no start time left to read, and no process to track.
         try { started = process.StartTime.ToUniversalTime(); }
-        catch (InvalidOperationException) { return; }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { return; }
         var worker = new Worker(process.Id, started);
         lock (_gate)
         {
