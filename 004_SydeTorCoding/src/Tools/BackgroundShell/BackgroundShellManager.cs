@@ -262,7 +262,7 @@ public sealed partial class BackgroundShellManager : IDisposable
 
     private Shell Prepare(
         string owner, string command, string workingDirectory, string? name, BackgroundShellKind kind,
-        TaskCommandBinding? binding, ProcessStartInfo? start)
+        TaskCommandBinding? binding, ProcessStartInfo? start, Guid? invocation = null, Action? onExit = null)
     {
         if (!Directory.Exists(workingDirectory))
             throw new InvalidOperationException("The working folder does not exist.");
@@ -279,7 +279,11 @@ public sealed partial class BackgroundShellManager : IDisposable
         start.UseShellExecute = false;
         start.CreateNoWindow = true;
         var id = "sh-" + Interlocked.Increment(ref _nextId).ToString("D4");
-        return new Shell(id, owner, name, command, workingDirectory, kind, binding, new Process { StartInfo = start, EnableRaisingEvents = true });
+        return new Shell(id, owner, name, command, workingDirectory, kind, binding, new Process { StartInfo = start, EnableRaisingEvents = true })
+        {
+            ProjectInvocation = invocation,
+            OnExit = onExit ?? (() => { }),
+        };
     }
 
     private BackgroundShellInfo Launch(Shell shell, Action<Action>? resume)
