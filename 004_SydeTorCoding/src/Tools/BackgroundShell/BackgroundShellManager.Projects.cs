@@ -94,7 +94,7 @@ public sealed partial class BackgroundShellManager
             var output = Encoding.UTF8.GetBytes(shell.Output.ToString());
             _ = Task.Run(async () =>
             {
-                var kept = evidence;
+                var kept = evidence with { CommandOutputSha256 = Convert.ToHexString(SHA256.HashData(output)) };
                 if (artifacts is not null)
                 {
                     var bytes = File.Exists(report) ? await File.ReadAllBytesAsync(report).ConfigureAwait(false) : [];
