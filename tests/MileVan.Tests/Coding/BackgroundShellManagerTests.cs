@@ -76,4 +76,23 @@ public sealed class BackgroundShellManagerTests : IDisposable
         manager.StopAll("task");
         Assert.True(manager.ForgetForTask("task", running.Id));
     }
+
+    [Fact]
+    public async Task A_terminal_takes_input_and_its_output_is_read_from_a_cursor()
+    {
+        using var services = Services();
+        var manager = services.GetRequiredService<BackgroundShellManager>();
+        var binding = new TaskCommandBinding("task", Guid.NewGuid(), _root, DateTime.UtcNow, _root, null, null, "id");
+        var terminal = await manager.StartTerminalAsync(binding, 80, 24, _ => Task.CompletedTask, resume => resume());
+
+        await manager.WriteTerminalAsync(binding, terminal.Id, "echo $((6*7))\r"u8.ToArray(), default);
+        await Until(() => System.Text.Encoding.UTF8.GetString(manager.ReadTerminal(binding, terminal.Id, 0).Bytes).Contains("42"));
+        var all = manager.ReadTerminal(binding, terminal.Id, 0);
+        Assert.Empty(manager.ReadTerminal(binding, terminal.Id, all.Next).Bytes);
+        Assert.Equal(terminal.Id, Assert.Single(manager.ListTerminals("task", binding.OwnerGeneration)).Terminal.Id);
+        Assert.Throws<InvalidOperationException>(() => manager.ReadTerminal(binding with { OwnerGeneration = Guid.NewGuid() }, terminal.Id, 0));
+
+        Assert.Equal(BackgroundShellStatus.Stopped, (await manager.StopTerminalAsync(binding, terminal.Id, default)).Status);
+        Assert.True(manager.RemoveTerminal(binding, terminal.Id));
+    }
 }
