@@ -40,4 +40,6 @@ public enum OsKeyStoreUnavailableReason
     /// apart from a store that cannot be used at all.
     /// </summary>
     MissingAppEntitlement = 2,
+    /// <summary>Not known yet: the store has not finished checking whether it can be used.</summary>
+    Unknown = 3,
 }

@@ -25,14 +25,16 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
     private const int TagSizeBytes = 16;
 
     private readonly ILogger<MacKeychainKeyStore> _logger;
+    private readonly string _serviceName;
     private readonly bool _available;
     private byte[]? _kek;
     private readonly object _kekLock = new();
     private OsKeyStoreUnavailableReason _unavailableReason = OsKeyStoreUnavailableReason.Unknown;
 
-    public MacKeychainKeyStore(ILogger<MacKeychainKeyStore> logger)
+    public MacKeychainKeyStore(ILogger<MacKeychainKeyStore> logger, string serviceName = ServiceName)
     {
         _logger = logger;
+        _serviceName = serviceName;
         try
         {
             // A null result or a thrown exception both leave the store unavailable; the
@@ -189,7 +191,7 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
         if (status == SecStatusCode.MissingEntitlement)
         {
             // Other failures leave the reason as Unknown.
-            _unavailableReason = OsKeyStoreUnavailableReason.MissingEntitlement;
+            _unavailableReason = OsKeyStoreUnavailableReason.MissingAppEntitlement;
         }
 
         var remediation = status == SecStatusCode.MissingEntitlement
@@ -202,11 +204,11 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
         return null;
     }
 
-    private static SecRecord BaseQuery()
+    private SecRecord BaseQuery()
     {
         var record = new SecRecord(SecKind.GenericPassword)
         {
-            Service = ServiceName,
+            Service = _serviceName,
             Account = AccountName
         };
         // The data-protection flag is looked up by name at run time and set on the query
@@ -230,7 +232,7 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
     /// <summary>
     /// Query the KEK value. Returns null with a non-success status (e.g. ItemNotFound).
     /// </summary>
-    private static byte[]? QueryKek(out SecStatusCode status)
+    private byte[]? QueryKek(out SecStatusCode status)
     {
         using var query = BaseQuery();
         using var record = SecKeyChain.QueryAsRecord(query, out status);
@@ -241,7 +243,7 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
     /// Add the 32-byte random KEK as a generic password in the data-protection
     /// keychain with the "When Unlocked, This Device Only" accessibility class (no iCloud sync).
     /// </summary>
-    private static SecStatusCode StoreKek(byte[] kek)
+    private SecStatusCode StoreKek(byte[] kek)
     {
         using var record = BaseQuery();
         record.ValueData = NSData.FromArray(kek);
