@@ -51,6 +51,9 @@ public sealed class FileGoalMailbox : IGoalMailbox
         Load(paths).Messages.Any(message => message.GoalId == goalId &&
             message.State is GoalDeliveryState.Pending or GoalDeliveryState.Delivered);
 
+    /// <summary>Whether the goal has messages that its worker has not yet read.</summary>
+    public Task<bool> HasPendingAsync(Guid goalId, CancellationToken ct = default) => Task.FromResult(HasPending(_paths, goalId));
+
     /// <summary>Whether the goal's objective is still its only instruction: no message has instructed it since.</summary>
     public static bool HasOnlyInitialInstructionSource(MileVanDataPaths paths, ContinualObjectiveSnapshot goal) =>
         InstructionCount(paths, goal.Id) == 0;
