@@ -55,6 +55,35 @@ public sealed class TaskWorktreesTests
     }
 
     [Fact]
+    public async Task A_reviewed_task_commit_fast_forwards_its_destination_only_while_the_review_holds()
+    {
+        using var profile = new TempProfile();
+        var repo = Repository();
+        var choices = await TaskWorktrees.ListAsync(repo, default);
+        var branch = Assert.Single(choices.Branches);
+        var binding = await TaskWorktrees.PrepareNewAsync(choices, branch, profile.Paths.WorktreesDirectory, "t3", default);
+        await TaskWorktrees.MaterializeAsync(choices, branch, binding, default);
+        File.WriteAllText(Path.Combine(binding.Worktree.Path, "a.txt"), "two\n");
+        Git(binding.Worktree.Path, "commit", "-qam", "task work");
+        var scratch = Path.Combine(profile.Paths.RootDirectory, "scratch");
+
+        var review = await TaskWorktrees.ReviewAsync(binding, default);
+        Assert.True(review.CanIntegrate, review.Summary);
+        File.WriteAllText(Path.Combine(binding.Worktree.Path, "a.txt"), "three\n");
+        Git(binding.Worktree.Path, "commit", "-qam", "more work");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => TaskWorktrees.IntegrateAsync(binding, review, scratch, "op1", default));
+        Assert.True(await TaskWorktrees.IntegrationIsSettledAsync(binding, review, "op1", default));
+
+        review = await TaskWorktrees.ReviewAsync(binding, default);
+        await TaskWorktrees.IntegrateAsync(binding, review, scratch, "op2", default);
+        Assert.Equal("three", File.ReadAllText(Path.Combine(repo, "a.txt")).Trim());
+        Assert.True(await TaskWorktrees.IntegrationIsSettledAsync(binding, review, "op2", default));
+        Assert.True((await TaskWorktrees.TryRemoveAsync(binding, default)).Removed);
+        Assert.False(Directory.Exists(binding.Worktree.Path));
+        Directory.Delete(repo, true);
+    }
+
+    [Fact]
     public async Task Current_changes_are_copied_into_a_new_worktree_only_as_previewed()
     {
         using var profile = new TempProfile();
