@@ -98,6 +98,7 @@ public sealed class CodingTurnOrchestrator(
         var toolCalls = 0;
         long tokens = 0;
         var changed = false;
+        var discovered = false;
         for (var attempt = 0; attempt < route.Count; attempt++)
         {
             var lane = route[attempt];
@@ -209,7 +210,16 @@ public sealed class CodingTurnOrchestrator(
                 }
             }
 
-            // The lane failed before answering; the next lane in the route (if any) takes the turn.
+            // The lane failed before answering; the next lane in the route (if any) takes the turn,
+            // and once the route is spent the fallback discovery may add lanes, once.
+            if (attempt + 1 == route.Count && !discovered && HandsOff(request, set))
+            {
+                discovered = true;
+                route.AddRange((await DiscoverAsync(set, route, request, ct).ConfigureAwait(false))
+                    .Where(lane => !route.Any(r => r.Name.Equals(lane.Name, StringComparison.OrdinalIgnoreCase))
+                        && (!request.LocalInferenceOnly || lane.ModelLocation == CodingModelLocation.ThisComputer))
+                    .Take(Math.Max(0, set.MaxLanesPerRequest - route.Count)));
+            }
             if (attempt + 1 < route.Count) continue;
             await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
             yield return new TurnCompleted(turnId,
@@ -238,11 +248,25 @@ public sealed class CodingTurnOrchestrator(
         if (start is null) return [];
         if (!string.IsNullOrWhiteSpace(request.ModelOverride)) start = start with { Model = request.ModelOverride };
         var route = new List<CodingLane> { start };
-        if (!request.DisableRouteFallback && (request.AllowHandOff ?? set.HandOffOnRefusal))
+        if (HandsOff(request, set))
             route.AddRange(CodingRoutingPolicy.HandOffCandidates(set.Lanes, route, LaneOutcomeKind.Failed));
         return [.. route
             .Where(lane => !request.LocalInferenceOnly || lane.ModelLocation == CodingModelLocation.ThisComputer)
             .Take(Math.Max(1, set.MaxLanesPerRequest))];
+    }
+
+    private static bool HandsOff(CodingTurnRequest request, CodingLaneSet set) =>
+        !request.DisableRouteFallback && (request.AllowHandOff ?? set.HandOffOnRefusal);
+
+    /// <summary>Lanes the host's fallback discovery (scoped) finds after the route failed; none when it registers none.</summary>
+    private async Task<IReadOnlyList<CodingLane>> DiscoverAsync(CodingLaneSet set, IReadOnlyList<CodingLane> tried, CodingTurnRequest request, CancellationToken ct)
+    {
+        if (scopes is null) return [];
+        await using var scope = scopes.CreateAsyncScope();
+        return scope.ServiceProvider.GetService<ICodingFallbackDiscovery>() is { } discovery
+            ? (await discovery.DiscoverAsync(set.Lanes, tried,
+                new CodingFallbackContext(request.ConversationId, request.UserMessage, LaneOutcomeKind.Failed), ct).ConfigureAwait(false)).Lanes
+            : [];
     }
 
     /// <summary>The profile's tools this turn offers: none when host tools are withheld, the agent's allowed ones when it names them, read-only ones in a planning turn.</summary>
