@@ -401,8 +401,8 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             var selection = new ContextSelection(
                 validated.Checkout, exclusions, allowed);
             if (!TrySendCore(text, laneName, permissionMode, allowHandOff, modelOverride,
-                confirmDanger: false, attachments, send: send,
-                context: selection))
+                isContinuation: false, attachments, origin: null, reportIntake: send,
+                contextSelection: selection))
                 return Task.FromResult(false);
             // The preview is consumed only after a successful send, so one preview can be sent
             // once. A refused send leaves it usable.
