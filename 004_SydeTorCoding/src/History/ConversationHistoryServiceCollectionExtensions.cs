@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using SydeTor.Agent.Abstractions;
@@ -21,12 +22,13 @@ public sealed class ConversationHistoryOptions
 /// <summary>Registers history.search and history.summary over the saved sessions of every repository.</summary>
 public static class ConversationHistoryServiceCollectionExtensions
 {
-    /// <summary>Adds the history options (<paramref name="configure"/>) and the two tools, registered when the host starts.</summary>
+    /// <summary>Adds the history options (<paramref name="configure"/>), the two tools, registered when the host starts, and the work summaries.</summary>
     public static IServiceCollection AddSydeTorConversationHistory(
         this IServiceCollection services, Action<ConversationHistoryOptions>? configure = null)
     {
         services.AddOptions<ConversationHistoryOptions>().Configure(configure ?? (_ => { }));
         services.AddHostedService<ConversationHistoryTools>();
+        services.TryAddSingleton<WorkSummaryService>();
         return services;
     }
 }
