@@ -28,6 +28,12 @@ namespace MileVan.Hosting;
 
 public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
 {
+    /// <summary>Whether this task's endpoint is published for editor companions.</summary>
+    public bool HasPublishedDesktopControl
+    {
+        get { lock (_gate) return _desktopEndpoint is not null; }
+    }
+
     public async Task PublishDesktopControlAsync(
         CancellationToken ct = default,
         string? discoveryDirectory = null)
@@ -44,7 +50,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 return;
         }
         else return;
-        var control = await AttachLocalControlAsync(laneWorkspace.FullRoot, ct, alreadyRestored: true).ConfigureAwait(false);
+        var control = await StartTaskControlAsync(laneWorkspace.FullRoot, ct, alreadyRestored: true).ConfigureAwait(false);
         var endpoint = new LocalTaskControlServer(
             control, discoveryDirectory ?? HeadlessTaskHost.DiscoveryDirectory, _logger);
         lock (_gate)
@@ -249,6 +255,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     private Task<IReadOnlyList<string>> SessionEndFeedbackAsync()
         => MileVanTurnHooks.SessionEndAsync(_services, ConversationId, "closed");
+
+    /// <summary>Stops this task's shells; throws while a process tree has not exited, so closing retries.</summary>
+    private void StopOwnedShells(BackgroundShellManager shells) => shells.StopAll(ConversationId);
 
     /// <summary>
     /// Several checks can share one RunId; DistinctBy keeps ToDictionary from throwing on the
