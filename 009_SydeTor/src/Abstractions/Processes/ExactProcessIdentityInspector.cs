@@ -36,6 +36,9 @@ public static class ExactProcessIdentityInspector
         }
     }
 
+    /// <summary>Same as <see cref="InspectInstance"/>.</summary>
+    public static ExactProcessInspection Inspect(ExactProcessInstance instance) => InspectInstance(instance);
+
     /// <summary>Finds whether the recorded instance still runs, is gone, or its PID was reused.</summary>
     public static ExactProcessInspection InspectInstance(ExactProcessInstance instance)
     {

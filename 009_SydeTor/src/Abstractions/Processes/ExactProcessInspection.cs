@@ -7,14 +7,20 @@ public enum ExactProcessInspectionState
 {
     /// <summary>The recorded instance is still running.</summary>
     Running,
+    /// <summary>Alias of <see cref="Running"/>: the process is the recorded instance.</summary>
+    Match = Running,
     /// <summary>No process has the recorded PID.</summary>
     Absent,
     /// <summary>Alias of <see cref="Absent"/>: the recorded instance has stopped.</summary>
     Stopped = Absent,
+    /// <summary>Alias of <see cref="Absent"/>.</summary>
+    Missing = Absent,
     /// <summary>The PID now belongs to a different process (another start time or executable).</summary>
     Reused,
     /// <summary>Alias of <see cref="Reused"/>: the PID is held by an unrelated process.</summary>
     Unrelated = Reused,
+    /// <summary>Alias of <see cref="Reused"/>.</summary>
+    Mismatch = Reused,
     /// <summary>A process has the PID but its start time or executable cannot be read.</summary>
     Unknown,
 }
