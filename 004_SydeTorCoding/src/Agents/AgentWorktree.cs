@@ -116,34 +116,6 @@ public static class AgentWorktrees
         new(false, $"Kept the agent's worktree {worktree.Path} (branch {worktree.Branch}): {reason}.");
 
     /// <summary>Runs git and returns its output; a non-zero exit throws <see cref="InvalidOperationException"/> with git's message.</summary>
-    internal static async Task<string> GitAsync(string directory, CancellationToken ct, params string[] args)
-    {
-        var start = new System.Diagnostics.ProcessStartInfo("git")
-        {
-            WorkingDirectory = directory,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        foreach (var arg in args)
-            start.ArgumentList.Add(arg);
-        using var process = System.Diagnostics.Process.Start(start)
-            ?? throw new InvalidOperationException("git could not be started.");
-        var output = process.StandardOutput.ReadToEndAsync(ct);
-        var error = process.StandardError.ReadToEndAsync(ct);
-        try
-        {
-            await process.WaitForExitAsync(ct).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(true); } catch (InvalidOperationException) { }
-            throw;
-        }
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException((await error.ConfigureAwait(false)).Trim() is { Length: > 0 } message
-                ? message
-                : $"git {args[0]} exited with status {process.ExitCode}.");
-        return await output.ConfigureAwait(false);
-    }
+    internal static Task<string> GitAsync(string directory, CancellationToken ct, params string[] args) =>
+        TaskWorktrees.GitAsync(directory, ct, args);
 }
