@@ -14,24 +14,12 @@ using SydeTor.Agent.Runtime;
 using SydeTor.Agent.ToolUseEngine;
 using SydeTor.Coding;
 using SydeTor.Coding.Agents;
-using SydeTor.Coding.Audit;
-using SydeTor.Coding.Dispatch;
-using SydeTor.Coding.Dispatching;
-using SydeTor.Coding.Executors;
 using SydeTor.Coding.Files;
-using SydeTor.Coding.Indexing;
-using SydeTor.Coding.Guard;
 using SydeTor.Coding.Interaction;
-using SydeTor.Coding.Consistency;
-using SydeTor.Coding.Contracts;
-using SydeTor.Coding.Handoff;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Planning;
 using SydeTor.Coding.Routing;
-using SydeTor.Coding.Sanitizing;
-using SydeTor.Coding.Search;
 using SydeTor.Coding.Tools;
-using SydeTor.Coding.Verification;
 
 /// <summary>
 /// The per-conversation execution engine: a FIFO queue of turns run one at a time, with the

@@ -31,7 +31,7 @@ private sealed partial class RunnerCommands
         CancellationToken ct)
     {
         using var scope = _runner._services.CreateScope();
-        var resolution = (await ResolveAsync(ct).ConfigureAwait(false)).Resolution;
+        var resolution = (await ResolveAsync(ct).ConfigureAwait(false)).Session;
         var preferences = new AppPreferencesStore(_paths).ReadForTaskControl();
         var request = await MileVanPermissions.BindTaskTurnAsync(
             new CodingTurnRequest
@@ -157,18 +157,6 @@ private sealed partial class RunnerCommands
             using var owner = EnterOwner(start: true);
             return (await ResolveAsync(ct).ConfigureAwait(false)).Binding;
         }, ct);
-
-    private async Task<(WorkspaceSessionInfo Resolution, TaskCommandBinding Binding)> ResolveAsync(CancellationToken ct)
-    {
-        // A missing catalog row means the task was removed, and that is reported rather than
-        // returned as null.
-        var row = await _catalog.GetOwnedRowAsync(TaskId, ct).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("This task is no longer available.");
-        var resolution = await _catalog.ResolveForTurnAsync(row.Workspace, ct).ConfigureAwait(false);
-        // The binding records the row generation, so a reopened task yields a binding that
-        // compares unequal.
-        return (resolution, TaskCommandBinding.FromResolution(TaskId, row.Generation, resolution));
-    }
 
     public Task<BackgroundShellInfo> StartAsync(
         TaskCommandBinding expected, string command, CancellationToken ct = default)

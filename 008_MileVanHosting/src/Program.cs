@@ -22,25 +22,14 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using SydeTor.Coding;
-using SydeTor.Coding.Diagnostics;
 using SydeTor.Coding.Ide;
 using MileVan.Hosting;
-using MileVan.Web;
-using SydeTor.Coding.Smoke;
-using SydeTor.Coding.Tui;
-using SydeTor.Abstractions.HarnessLearning;
-using SydeTor.Agent.HarnessLearning;
-using SydeTor.Agent.Routing;
 using SydeTor.Agent.Runtime;
-using SydeTor.Harness.Learning;
 using ModelContextProtocol.Protocol;
-using SydeTor.Mcp.Client;
-using SydeTor.Mcp.Git;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using MileVan.SourceTooling;
 
 namespace MileVan.Hosting
 {

@@ -6,7 +6,6 @@ using SydeTor.Coding;
 using SydeTor.Coding.Agents;
 using SydeTor.Coding.Ide;
 using SydeTor.Coding.Commands;
-using SydeTor.Coding.Enrichment;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Projects;
 using SydeTor.Coding.Routing;
