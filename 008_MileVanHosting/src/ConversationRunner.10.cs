@@ -12,18 +12,18 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         public async Task CloseAsync()
         {
             Task[] pending;
-            lock (_owner._gate)
+            lock (cms._gate)
             {
                 _closed = true;
                 _debugger?.Close();
                 // Clear the owner only while it still points at this instance, so closing never
                 // releases a debugger another control holds.
-                if (ReferenceEquals(_owner._debuggerOwner, this))
-                    _owner._debuggerOwner = null;
+                if (ReferenceEquals(cms._debuggerOwner, this))
+                    cms._debuggerOwner = null;
                 EditorSelections.TokenRetired -= RetireSelection;
                 _editResult = null;
-                if (_owner._running)
-                    _owner.Cancel();
+                if (cms._running)
+                    cms.Cancel();
                 // Snapshot the pending work while holding the gate, then wait for it outside the
                 // lock, because await cannot be used inside a lock block.
                 pending = _pending.Values.ToArray();

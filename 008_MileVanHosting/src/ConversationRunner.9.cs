@@ -96,18 +96,18 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable {
         TaskEditorContextRef? _editSelection;
         bool _listeningForStage;
         bool _editLocalOnly;
-        private ConversationRunner _runner;
-        private TaskControlBinding _binding;
-        private IdeCompanionTasks _tasks;
-        private WorkspaceSessionCatalog _sessions;
-        private string _hostOrigin;
-        private TaskObservation _observation;
-        private string _installationId;
-        private string _companionSha;
+        private ConversationRunner cms;
+        private TaskControlBinding cmt;
+        private IdeCompanionTasks cmu;
+        private WorkspaceSessionCatalog cmv;
+        private string? cmw;
+        private TaskObservation? cmx;
+        private string? cmy;
+        private string cmz;
         /// <summary>
         /// Only the journal, the preferences store and the pending map are readonly. The runner,
-        /// binding, tasks, sessions, origin, observation, installation and companion fields above
-        /// can be reassigned after construction.
+        /// binding, tasks, sessions, recovery hold, held observation, held last run and owner kind
+        /// fields above can be reassigned after construction.
         /// </summary>
         private readonly FileTaskControlJournal _journal;
         private readonly AppPreferencesStore _preferences;

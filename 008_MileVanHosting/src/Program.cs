@@ -299,7 +299,7 @@ namespace MileVan.Hosting
                     {
                         var (glyph, enabled, disabled, blockedEnabled, limitEnabled) = CodingRouteMenuPresenter.Cell(lane, localOnlyActive: activeLocal);
                         var selection = (activeLocal && local ? CodingRouteMenuPresenter.EffectiveAvailability(lane) : lane.Availability) == CodingRouteAvailability.ConnectionAvailableFreeUpdating;
-                        return new SydeTor.Coding.TaskControl.TaskControlOption(lane.Key, Clip($"{glyph} {lane.Label}", 128), Clip(CodingRouteMenuPresenter.Subline(lane), 256),
+                        return new SydeTor.Coding.TaskControl.TaskControlOption(lane.Name, Clip($"{glyph} {lane.SelectionLabel}", 128), Clip(CodingRouteMenuPresenter.Subline(lane), 256),
                             local ? enabled : blockedEnabled, !(activeLocal || selection), limitEnabled,
                             Clip(disabled, 512), Clip(CodingRouteMenuPresenter.RuntimeBadge(lane, local), 48));
                     }).ToArray();

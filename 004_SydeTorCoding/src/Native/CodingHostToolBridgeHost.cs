@@ -45,10 +45,10 @@ public sealed class CodingHostToolBridgeHost(
     {
         var id = request.ConversationId;
         var policy = permissions?.Get(id) ?? CodingPermissionPolicy.From(CodingPermissionMode.Default, options.Value.Permissions);
-        bool Matched(IEnumerable<string> patterns) => patterns.Any(p => CodingPermissionPolicy.Matches(p, request.ToolId));
+        var decision = policy.Decide(request.ToolId, request.SideEffect);
 
-        if (Matched(policy.Deny))
-            return Decide(false, false, $"{request.ToolId} is turned off (Coding:Permissions:Deny).");
+        if (decision.Verdict == CodingPermissionVerdict.Deny)
+            return Decide(false, false, decision.Reason);
         if (!workspaces.AdmitsTool(id, request.ToolId))
             return Decide(false, false, $"{request.ToolId} is not admitted in this turn.");
 
@@ -56,13 +56,7 @@ public sealed class CodingHostToolBridgeHost(
         if (!readOnly && workspaces.IsPlanTurn(id))
             return Decide(false, false, "This is a planning turn; nothing may be changed.");
 
-        var risky = !readOnly && request.SideEffect != ToolSideEffect.AgentStateChange;
-        var asks = Matched(policy.Rules.Ask)
-            || policy.Mode == CodingPermissionMode.Ask && !readOnly
-            || policy.Mode == CodingPermissionMode.AskRisky && risky;
-        return asks && !Matched(policy.Rules.Allow)
-            ? Decide(true, true, $"{request.ToolId} needs the person's approval (permission mode {CodingPermissionPolicy.Name(policy.Mode)}).")
-            : Decide(true, false, null);
+        return Decide(true, decision.Verdict == CodingPermissionVerdict.Ask, decision.Reason);
     }
 
     private static Task<HostToolDecision> Decide(bool allowed, bool approval, string? reason) =>

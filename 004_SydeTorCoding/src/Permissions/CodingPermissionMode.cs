@@ -2,8 +2,10 @@ namespace SydeTor.Coding.Permissions;
 
 /// <summary>
 /// How much a turn asks before its tools act, loosest first. <see cref="Default"/>,
-/// <see cref="Never"/> (the legacy "no approval") and <see cref="Shared"/> (no mode of the turn's
-/// own) all read as <see cref="Auto"/>, so the stricter of two modes is the larger value.
+/// <see cref="Never"/> (the legacy "no approval"), <see cref="Allow"/>, <see cref="ReadOnly"/> (the
+/// mode rules are read under, where only a deny rule refuses) and <see cref="Shared"/> (no mode of the
+/// turn's own) all read as <see cref="Auto"/>, and <see cref="Strict"/> as <see cref="Ask"/>, so the
+/// stricter of two modes is the larger value.
 /// </summary>
 public enum CodingPermissionMode
 {
@@ -20,5 +22,8 @@ public enum CodingPermissionMode
     Never = Auto,
     Shared = Auto,
     Autonomous = Auto,
-    Guided = Auto
+    Guided = Auto,
+    Allow = Auto,
+    ReadOnly = Auto,
+    Strict = Ask
 }

@@ -1,3 +1,5 @@
+using SydeTor.Agent.Catalog;
+
 namespace SydeTor.Coding.Permissions;
 
 /// <summary>
@@ -12,11 +14,34 @@ public sealed record CodingPermissionPolicy
     /// <summary>Tool-id patterns switched off for the turn.</summary>
     public IReadOnlyList<string> Deny => Rules.Deny;
 
+    /// <summary>Tool-id patterns whose calls run without asking.</summary>
+    public IReadOnlyList<string> Allow => Rules.Allow;
+
     /// <summary>
     /// True when the policy leaves some call to the person or forbids it, which a native CLI lane
     /// (running its own tools) cannot honour.
     /// </summary>
     public bool Restricts => Mode != CodingPermissionMode.Auto || Rules.Ask.Count > 0 || Rules.Deny.Count > 0;
+
+    /// <summary>
+    /// The verdict on a call of <paramref name="toolId"/> with <paramref name="effect"/>: a deny rule
+    /// refuses it; an ask rule, <see cref="CodingPermissionMode.Ask"/> for any call that changes
+    /// something, or <see cref="CodingPermissionMode.AskRisky"/> for one that changes more than the
+    /// agent's own state asks first, unless an allow rule matches; anything else runs.
+    /// </summary>
+    public CodingPermissionDecision Decide(string toolId, ToolSideEffect effect)
+    {
+        bool Matched(IEnumerable<string> patterns) => patterns.Any(p => Matches(p, toolId));
+        if (Matched(Deny))
+            return new(CodingPermissionVerdict.Deny, $"{toolId} is turned off (Coding:Permissions:Deny).");
+        var readOnly = effect is ToolSideEffect.None or ToolSideEffect.ReadOnly or ToolSideEffect.Read;
+        var asks = Matched(Rules.Ask)
+            || Mode == CodingPermissionMode.Ask && !readOnly
+            || Mode == CodingPermissionMode.AskRisky && !readOnly && effect != ToolSideEffect.AgentStateChange;
+        return asks && !Matched(Allow)
+            ? new(CodingPermissionVerdict.Ask, $"{toolId} needs the person's approval (permission mode {Name(Mode)}).")
+            : new(CodingPermissionVerdict.Allow, null);
+    }
 
     /// <summary>The policy for <paramref name="mode"/> under <paramref name="rules"/> (none when null).</summary>
     public static CodingPermissionPolicy From(CodingPermissionMode mode, CodingPermissionRules? rules) =>

@@ -38,6 +38,9 @@ public sealed record CodingLane(string Name, string Provider, string Model)
     /// <summary>The key a health tracker files this lane under: <see cref="HealthKey"/>, else the lane name.</summary>
     public string HealthKeyOrName => string.IsNullOrWhiteSpace(HealthKey) ? Name : HealthKey;
 
+    /// <summary>Whether the lane can start a turn now; the route status sets it when it lists the lanes.</summary>
+    public CodingRouteAvailability Availability { get; init; }
+
     /// <summary>True when the provider runs its own CLI agent loop instead of the harness's.</summary>
     public bool IsNative => Provider.EndsWith(NativeProviderSuffix, StringComparison.OrdinalIgnoreCase);
 
