@@ -44,7 +44,7 @@ public static class SessionOpenBenchmark
         services.AddSingleton(journal);
         using ServiceProvider provider = services.BuildServiceProvider();
 
-        using var runner = new ConversationRunner(provider, conversationId, replaySideEffects: true);
+        using var runner = new ConversationRunner(provider, conversationId, allowInstalledRepair: true);
         sw.Restart();
         await runner.LoadHistoryAsync(ct).ConfigureAwait(false);
         double historyMs = sw.Elapsed.TotalMilliseconds;

@@ -51,6 +51,15 @@ public sealed record StructuredReviewState(
             : this with { RunVersion = next, LatestRun = result, Running = false };
 
     /// <summary>
+    /// Marks <paramref name="revision"/> viewed at <paramref name="next"/>, or clears the mark when it is null; the
+    /// caller must have seen <paramref name="expectedViewedVersion"/>.
+    /// </summary>
+    public StructuredReviewState MarkViewed(long expectedViewedVersion, long next, GitReviewRevision? revision)
+        => ViewedVersion != expectedViewedVersion
+            ? throw new InvalidOperationException("The saved review changed. Refresh Changes and try again.")
+            : this with { ViewedVersion = next, ViewedRevision = revision };
+
+    /// <summary>
     /// The view against <paramref name="current"/>. Only a <paramref name="verified"/> revision is shown; viewed
     /// holds while the marked revision is the current one and a finished run exists.
     /// </summary>

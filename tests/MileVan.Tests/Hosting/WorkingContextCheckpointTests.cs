@@ -66,4 +66,23 @@ public sealed class WorkingContextCheckpointTests
         Assert.Equal((false, "checkpoint-source-changed-or-unavailable"), (changed.Accepted, changed.Reason));
         Assert.Equal(["notes.md"], changed.InvalidatedSources!);
     }
+
+    [Fact]
+    public async Task The_manager_restores_a_checkpoint_that_holds_and_falls_back_to_the_transcript_under_another_authority()
+    {
+        using var profile = new TempProfile();
+        var store = new FileWorkingContextCheckpointStore(profile.Paths);
+        var manager = new WorkingContextCheckpointManager(store, new CodingWorkingContextSourceValidator());
+        List<ChatMessage> transcript = [ChatMessage.Text(ChatRole.User, "full")];
+        var missing = await manager.RestoreAsync(new(Identity, new("digest", 1)), transcript);
+        Assert.True(await store.TrySaveAsync(Checkpoint(1), expectedGeneration: 0));
+
+        var restored = await manager.RestoreAsync(new(Identity, new("digest", 1)), transcript);
+        var rejected = await manager.RestoreAsync(new(Identity, new() { Objective = "other", Digest = "other" }), transcript);
+
+        Assert.Equal((WorkingContextRestoreStatus.Missing, "full"), (missing.Status, ((TextPart)missing.Messages[0].Parts[0]).Text));
+        Assert.Equal((WorkingContextRestoreStatus.Restored, "compacted"), (restored.Status, ((TextPart)restored.Messages[0].Parts[0]).Text));
+        Assert.Equal((WorkingContextRestoreStatus.Rejected, "checkpoint-authority-changed", "full"),
+            (rejected.Status, rejected.Reason, ((TextPart)rejected.Messages[0].Parts[0]).Text));
+    }
 }
