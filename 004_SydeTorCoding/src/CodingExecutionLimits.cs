@@ -35,4 +35,7 @@ public sealed record CodingExecutionLimits
     /// means unlimited.
     /// </summary>
     public long MaxCumulativeTokens { get; init; } = 0;
+
+    /// <summary>These limits with <see cref="MaxIterations"/> set to <paramref name="maxIterations"/>.</summary>
+    public CodingExecutionLimits WithMaxIterations(int maxIterations) => this with { MaxIterations = maxIterations };
 }

@@ -6,26 +6,15 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using MileVan;
 using MileVan.Hosting;
-using MileVan.Hosting.Audit;
-using MileVan.Hosting.BrowserApproval;
-using MileVan.Hosting.Control;
 using MileVan.Hosting.Extensions;
-using MileVan.Hosting.Hooks;
 using MileVan.Hosting.Mcp;
 using MileVan.Hosting.Secrets;
 using MileVan.Ui;
 using SydeTor.Agent.Runtime;
 using SydeTor.Coding;
-using SydeTor.Coding.Configuration;
 using SydeTor.Coding.Interaction;
 using SydeTor.Coding.Permissions;
-using SydeTor.Coding.RemoteControl;
 using SydeTor.Coding.Routing;
-using SydeTor.Coding.Sessions;
-using SydeTor.Coding.Tasks;
-using SydeTor.Coding.Workspace;
-using SydeTor.RemoteControl;
-using SydeTor.RemoteControl.Authentication;
 
 /// <summary>
 /// Starts without waiting and stops without doing anything, so the host adds no console shutdown
@@ -44,7 +33,7 @@ internal sealed class NoopHostLifetime : IHostLifetime
     }
 }
 
-internal class Program
+internal partial class Program
 {
     /// <summary>
     /// Discovery is bounded to six seconds and can be cut short with Ctrl+C. Cancellation and read

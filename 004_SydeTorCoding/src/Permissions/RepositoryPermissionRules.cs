@@ -22,11 +22,12 @@ public static class RepositoryPermissionRules
         var content = await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
         var sha256 = Convert.ToHexStringLower(SHA256.HashData(content));
         var permissions = JsonNode.Parse(content)?["permissions"];
-        var allow = Rules(permissions?["allow"]);
-        var deny = Rules(permissions?["deny"]);
+        var problems = new List<string>();
+        var allow = Rules(permissions?["allow"], "allow", problems);
+        var deny = Rules(permissions?["deny"], "deny", problems);
         var approved = allow.Count > 0 && approvals is not null
             && await approvals.IsApprovedAsync(repositoryRoot, sha256, ct).ConfigureAwait(false);
-        return new RepositoryPermissionInspection(path, sha256, allow, deny, approved);
+        return new RepositoryPermissionInspection(path, sha256, allow, deny, approved) { Problems = problems };
     }
 
     /// <summary>The user's rules plus the repository's deny rules, and its allow rules once approved.</summary>
@@ -41,9 +42,20 @@ public static class RepositoryPermissionRules
         };
     }
 
-    private static IReadOnlyList<string> Rules(JsonNode? node)
-        => node is JsonArray array
-            ? [.. array.Select(item => item is JsonValue value && value.TryGetValue<string>(out var text) ? text.Trim() : null)
-                .OfType<string>().Where(text => text.Length > 0).Distinct(StringComparer.Ordinal)]
-            : [];
+    private static IReadOnlyList<string> Rules(JsonNode? node, string name, List<string> problems)
+    {
+        if (node is null) return [];
+        if (node is not JsonArray array)
+        {
+            problems.Add($"permissions.{name} is not a list.");
+            return [];
+        }
+        var rules = new List<string>();
+        foreach (var item in array)
+        {
+            if (item is JsonValue value && value.TryGetValue<string>(out var text) && text.Trim().Length > 0) rules.Add(text.Trim());
+            else problems.Add($"permissions.{name} entry {item?.ToJsonString() ?? "null"} is not a rule.");
+        }
+        return [.. rules.Distinct(StringComparer.Ordinal)];
+    }
 }

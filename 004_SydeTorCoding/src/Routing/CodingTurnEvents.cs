@@ -18,8 +18,9 @@ public sealed record CodingLaneSkipped(string TurnId, CodingLane Lane, string Re
 /// <summary>Something a lane reports along the way (a diagnostic, a reach notice), by lane name.</summary>
 public sealed record CodingLaneNotice(string TurnId, string Lane, string Message, string? Details) : TurnEvent(TurnId);
 
-/// <summary>Every lane the turn could use was tried or skipped.</summary>
-public sealed record CodingLanesExhausted(string TurnId, string Reason) : TurnEvent(TurnId);
+/// <summary>Every lane the turn could use was tried or skipped; <paramref name="ReassessModel"/> is false when no
+/// lane ran or hand-off was off, so the exhaustion says nothing about the chosen model.</summary>
+public sealed record CodingLanesExhausted(string TurnId, string Reason, bool ReassessModel = true) : TurnEvent(TurnId);
 
 /// <summary>The repository's acceptance checks ran on the turn's result.</summary>
 public sealed record CodingAcceptanceEvaluated(string TurnId, CodingAcceptanceResult Result) : TurnEvent(TurnId);

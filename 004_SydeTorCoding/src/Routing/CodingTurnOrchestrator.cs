@@ -65,7 +65,7 @@ public sealed class CodingTurnOrchestrator(
         var route = Route(request, set);
         if (route.Count == 0)
         {
-            yield return new CodingLanesExhausted(turnId, "No coding lane is configured. Add a lane or a model source.");
+            yield return new CodingLanesExhausted(turnId, "No coding lane is configured. Add a lane or a model source.", ReassessModel: false);
             yield return new TurnCompleted(turnId, Error: "no-lane", ErrorMessage: "No coding lane is configured.") { Duration = clock.Elapsed };
             yield break;
         }
@@ -230,7 +230,7 @@ public sealed class CodingTurnOrchestrator(
             yield break;
         }
 
-        yield return new CodingLanesExhausted(turnId, "No lane could take the turn.");
+        yield return new CodingLanesExhausted(turnId, "No lane could take the turn.", HandsOff(request, set));
         yield return new TurnCompleted(turnId, Error: "lanes-exhausted", ErrorMessage: "No lane could take the turn.") { Duration = clock.Elapsed };
     }
 

@@ -1126,7 +1126,7 @@ public sealed class Repl
         try
         {
             if (await _runner.RunGoalAsync(
-                command, _conversationId, _lane, _runner.PermissionMode,
+                command, _conversationId, _lane, _runner.PermissionMode, null,
                 model: _runner.ModelOverride, ct: cts.Token,
                 explicitLane: _explicitLane).ConfigureAwait(false))
             {
@@ -1412,25 +1412,15 @@ public sealed class Repl
             Console.WriteLine("This session has nothing to export yet.");
             return;
         }
-        // With no path given, the default file in the working folder is used and overwrite stays
-        // false. An explicit path may replace an existing file.
-        var destination = path ?? Path.Combine(
-            await CurrentRootAsync().ConfigureAwait(false), MileVan.Hosting.SessionTranscriptExport.DefaultFileName);
+        // With no path given, the default file in the working folder is used. A relative path is
+        // resolved against the task's working folder.
         try
         {
-            var result = await new MileVan.Hosting.SessionTranscriptExporter(
-                    exporter, (exportResult, write) => SydeTor.Agent.Io.AtomicFile.WriteAllTextAsync(
-                        exportResult.Path,
-                        exportResult.Body,
-                        overwrite: write.Overwrite,
-                        expectedBaselineSha256: write.ExpectedExistingSha256))
-                .ExportToFileAsync(
-                    _conversationId,
-                    destination,
-                    overwrite: path is not null,
-                    options: new() { SessionName = info.Title })
+            var result = await MileVan.Hosting.SessionTranscriptExport.WriteAsync(
+                    catalog, exporter, _conversationId, path ?? "", await CurrentRootAsync().ConfigureAwait(false),
+                    ct => _runner.ReadSelectedWorkspaceAsync(_conversationId, ct)!)
                 .ConfigureAwait(false);
-            Console.WriteLine($"Saved {result.MessageCount} message(s) to {result.Path}");
+            Console.WriteLine(result is null ? "This session has nothing to export yet." : $"Saved {result.MessageCount} message(s) to {result.Path}");
         }
         catch (Exception exception)
         {
@@ -1757,7 +1747,7 @@ public sealed class Repl
                     _conversationId).ConfigureAwait(false)
 #pragma warning disable CS0618
                 : await store.RestoreLegacySelectionAsync(
-                    _conversationId).ConfigureAwait(false);
+                    _conversationId, null, null).ConfigureAwait(false);
 #pragma warning restore CS0618
             var selection = restored?.Selection;
             if (selection is null)
@@ -1990,7 +1980,7 @@ public sealed class Repl
             : $"Could not start sign-in automatically. Run `{descriptor.LoginCommandHint}` in a terminal.");
     }
 
-    private static async Task<bool> RunCliInstallAsync(
+    internal static async Task<bool> RunCliInstallAsync(
         MileVan.Hosting.SubscriptionCliInstaller installer,
         string providerName)
     {

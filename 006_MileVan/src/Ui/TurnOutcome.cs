@@ -12,5 +12,6 @@ public enum TurnOutcome
     Completed,
     Errored,
     Exhausted,
-    Abandoned
+    Abandoned,
+    AcceptanceFailed
 }

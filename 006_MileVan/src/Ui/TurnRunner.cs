@@ -361,7 +361,7 @@ public sealed partial class TurnRunner : IDisposable
                 conversationId,
                 command.Kind == CodingGoalCommandKind.Pause
                     ? CodingGoalControl.Pause
-                    : CodingGoalControl.Discontinue,
+                    : CodingGoalControl.Cancel,
                 ct).ConfigureAwait(false)));
             return false;
         }
@@ -648,7 +648,7 @@ public sealed partial class TurnRunner : IDisposable
         // later fails.
         var context = PendingContext;
         PendingContext = null;
-        effectiveMessage = effectiveMessage.WithSessionContext(context);
+        effectiveMessage = CodingHooks.WithSessionContext(effectiveMessage, context);
 
         // Without Services, the policy comes from mode and rules only. The hosted policy is also
         // given the workspace root.

@@ -1,0 +1,90 @@
+using MileVan.Hosting;
+using SydeTor.Coding.Ide;
+
+namespace MileVan;
+
+/// <summary>The task-creation form of the command line (--preview-task, --create-task) that TaskCreationCommand reads.</summary>
+public sealed partial class CliOptions
+{
+    /// <summary>Prepare for --preview-task, Create for --create-task.</summary>
+    public IdeTaskCreationAction Action => PreviewTask ? IdeTaskCreationAction.Prepare : IdeTaskCreationAction.Create;
+
+    /// <summary>The absolute project folder given with --repo.</summary>
+    public string? Workspace => Repo;
+
+    /// <summary>The profile folder the task is saved in (MILEVAN_HOME, else ~/.milevan).</summary>
+    public string? DataDirectory { get; private set; }
+
+    /// <summary>The --operation-id, which names the task so a repeated request after a lost reply finds it again.</summary>
+    public Guid? ConversationId => CreationOperation;
+
+    /// <summary>The new task's title; no flag of the command line sets it.</summary>
+    public string? Title { get; private set; }
+
+    /// <summary>Whether the task gets a new worktree on a branch of its own (--from-branch and --base without --checkout).</summary>
+    public bool NewBranch => StartingBranch is not null && ExistingCheckout is null;
+
+    /// <summary>
+    /// Parses --preview-task --repo &lt;absolute-folder&gt; or --create-task --repo &lt;absolute-folder&gt;
+    /// [--operation-id &lt;UUID&gt;] [--from-branch &lt;refs/heads/name&gt; --base &lt;commit&gt;] [--checkout &lt;path&gt;].
+    /// Like Parse, the first problem sets Error and returns.
+    /// </summary>
+    private static CliOptions ParseCreation(string[] args, CliOptions o)
+    {
+        for (int i = 0; i < args.Length; i++)
+        {
+            string arg = args[i];
+            string value;
+            switch (arg)
+            {
+                case "--preview-task": o.PreviewTask = true; break;
+                case "--create-task": o.CreateTask = true; break;
+                case "--repo":
+                    if (!TakeValue(args, ref i, arg, o, out value)) return o;
+                    o.Repo = value;
+                    break;
+                case "--operation-id":
+                    if (!TakeValue(args, ref i, arg, o, out value)) return o;
+                    if (!Guid.TryParse(value, out Guid operation))
+                    {
+                        o.Error = "--operation-id requires a UUID.";
+                        return o;
+                    }
+                    o.CreationOperation = operation;
+                    break;
+                case "--from-branch":
+                    if (!TakeValue(args, ref i, arg, o, out value)) return o;
+                    if (!value.StartsWith("refs/heads/", StringComparison.Ordinal))
+                    {
+                        o.Error = "--from-branch requires a full branch name such as refs/heads/main.";
+                        return o;
+                    }
+                    o.StartingBranch = value;
+                    break;
+                case "--base":
+                    if (!TakeValue(args, ref i, arg, o, out value)) return o;
+                    o.BaseCommit = value;
+                    break;
+                case "--checkout":
+                    if (!TakeValue(args, ref i, arg, o, out value)) return o;
+                    o.ExistingCheckout = value;
+                    break;
+                default:
+                    o.Error = $"Unknown argument '{arg}'. Use --help.";
+                    return o;
+            }
+        }
+
+        if (o.PreviewTask == o.CreateTask)
+            o.Error = "Use either --preview-task or --create-task.";
+        else if (o.Repo is null || !Path.IsPathFullyQualified(o.Repo))
+            o.Error = "Give the project folder as --repo <absolute-folder>.";
+        else if (o.PreviewTask && (o.CreationOperation ?? (object?)o.StartingBranch ?? o.BaseCommit ?? o.ExistingCheckout) is not null)
+            o.Error = "--preview-task takes only --repo <absolute-folder>.";
+        else if ((o.StartingBranch is null) != (o.BaseCommit is null))
+            o.Error = "Use --from-branch <refs/heads/name> and --base <commit> together.";
+        else
+            o.DataDirectory = new MileVanDataPaths().RootDirectory;
+        return o;
+    }
+}
