@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using SydeTor.Coding.SelfImprovement;
 
 namespace MileVan.Hosting.Improvement;
 
@@ -17,5 +18,19 @@ public static class SelfImprovementCapture
         return reason is JsonValue value && value.TryGetValue<string>(out var text) && !string.IsNullOrWhiteSpace(text)
             ? text.Trim()
             : null;
+    }
+
+    /// <summary>
+    /// A command that no built-in or custom command handles, filed in the background as a feature request (its
+    /// name only, never the rest of the line) while self-improvement is on; a repeat counts on the same item.
+    /// </summary>
+    public static void UnknownCommand(SelfImprovementReporter? reporter, string text, IEnumerable<string> builtIns, string? conversationId)
+    {
+        var name = text.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.TrimStart('/').ToLowerInvariant();
+        if (reporter is null || !reporter.Options.Enabled || string.IsNullOrEmpty(name)) return;
+        var known = string.Join(" ", builtIns.Select(c => "/" + c.TrimStart('/')).Order(StringComparer.Ordinal));
+        reporter.Report(new SelfImprovementReport(SelfImprovementKind.FeatureRequest, $"Unknown command /{name}",
+            $"A person typed the command /{name}, which no command handles. The commands offered were: {known}.",
+            "unknown-command:" + name, "unknown-command", conversationId));
     }
 }

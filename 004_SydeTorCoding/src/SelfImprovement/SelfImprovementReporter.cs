@@ -1,0 +1,64 @@
+using Microsoft.Extensions.Logging;
+
+namespace SydeTor.Coding.SelfImprovement;
+
+/// <summary>One observation for the backlog: what kind, its title and details, the fingerprint repeats merge on,
+/// where it came from and the conversation it was made in.</summary>
+public sealed record SelfImprovementReport(
+    SelfImprovementKind Kind,
+    string Title,
+    string Details,
+    string Fingerprint,
+    string Source,
+    string? ConversationId);
+
+/// <summary>
+/// Files what the harness observes about itself into the self-improvement backlog: a new fingerprint becomes a
+/// queued item, a repeat counts another occurrence. <see cref="Reported"/> is raised after each filing.
+/// </summary>
+public sealed class SelfImprovementReporter(
+    ISelfImprovementBacklog backlog,
+    Func<SelfImprovementOptions> options,
+    ILogger<SelfImprovementReporter>? logger = null)
+{
+    /// <summary>The backlog reports are filed in.</summary>
+    public ISelfImprovementBacklog Backlog { get; } = backlog;
+
+    /// <summary>The settings as they stand now.</summary>
+    public SelfImprovementOptions Options => options();
+
+    /// <summary>Raised after a report is filed; the flag tells an automatic report (true) from one a person made.</summary>
+    public event EventHandler<bool>? Reported;
+
+    /// <summary>Files an automatic report and returns the backlog item it created or counted again.</summary>
+    public async Task<SelfImprovementItem> ReportAsync(SelfImprovementReport report, CancellationToken ct = default)
+    {
+        var now = DateTime.UtcNow;
+        var (item, _) = await Backlog.UpsertByFingerprintAsync(
+            report.Fingerprint,
+            () => new SelfImprovementItem
+            {
+                Id = Guid.NewGuid().ToString("N"),
+                Fingerprint = report.Fingerprint,
+                Kind = report.Kind,
+                Stage = SelfImprovementStage.Queued,
+                Title = report.Title,
+                Details = report.Details,
+                Source = report.Source,
+                ConversationId = report.ConversationId,
+                CreatedUtc = now,
+                LastSeenUtc = now,
+            },
+            current => current with { Occurrences = current.Occurrences + 1, LastSeenUtc = now },
+            ct).ConfigureAwait(false);
+        Reported?.Invoke(this, true);
+        return item;
+    }
+
+    /// <summary>Files an automatic report in the background; a failure is logged, not thrown.</summary>
+    public void Report(SelfImprovementReport report) => _ = Task.Run(async () =>
+    {
+        try { await ReportAsync(report).ConfigureAwait(false); }
+        catch (Exception ex) { logger?.LogWarning(ex, "Could not file the self-improvement report {Title}.", report.Title); }
+    });
+}
