@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using MileVan.App.Models;
 using SydeTor.Coding.Files;
 using SydeTor.Coding.Planning;
 
@@ -51,6 +50,10 @@ public partial class SessionActivity : ComponentBase
 
 	private bool HasPlan => Plan is { Total: > 0 };
 	private bool HasFiles => LiveFiles is { Count: > 0 };
+	/// <summary>Whether the live telemetry row (plan, files, step, model, cost, elapsed time) has anything to show.</summary>
+	private bool HasLiveProgress =>
+		HasPlan || HasFiles || CompletedTools > 0 || !string.IsNullOrWhiteSpace(ModelName)
+		|| ReportedCostUsd is not null || Elapsed is { TotalSeconds: >= 1 };
 
 	/// <summary>
 	/// Must match the markup's render conditions, including the placeholder update text. Otherwise
