@@ -23,6 +23,9 @@ public sealed class RuntimeWorkAdmission
     /// <summary>Whether any admitted work still holds its reservation.</summary>
     public bool HasReservations { get { lock (_gate) return _reservations > 0; } }
 
+    /// <summary>Raises <see cref="ActivityChanged"/> for work that became busy or idle without entering or leaving here.</summary>
+    public void NotifyActivity() => ActivityChanged?.Invoke();
+
     /// <summary>Admits work now, or returns null while a committed change holds the runtime.</summary>
     public IDisposable? TryEnter()
     {
