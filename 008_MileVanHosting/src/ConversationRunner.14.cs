@@ -104,15 +104,15 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                         PermissionMode = CodingPermissionPolicy.Name(permissionMode),
                         ModelOverride = modelOverride,
                         IsSteering = true,
-                        OriginalTask = _jobRequest
+                        OriginalTask = _jobRequest,
+                        // Stays local-only if any source required it: files mentioned in the
+                        // correction, the job itself, or the re-queued entry.
+                        LocalInferenceOnly = coversMentionedFiles || _jobLocalInferenceOnly || removed?.LocalInferenceOnly == true,
+                        Continuation = (_jobContinuation ?? new CodingContinuationContext(_jobRequest, Array.Empty<string>())).WithUpdate(protectedText),
+                        GoalId = _runningGoal ? _goal?.Id : null,
+                        // Job attachments come first; with duplicate Ids the first occurrence wins.
+                        Attachments = _jobAttachments.Concat(removed?.Attachments ?? attachments ?? Array.Empty<CodingAttachment>()).DistinctBy((CodingAttachment a) => a.Id).ToArray()
                     };
-                    // Stays local-only if any source required it: files mentioned in the
-                    // correction, the job itself, or the re-queued entry.
-                    queuedTurn.LocalInferenceOnly = coversMentionedFiles || _jobLocalInferenceOnly || removed?.LocalInferenceOnly == true;
-                    queuedTurn.Continuation = (_jobContinuation ?? new CodingContinuationContext(_jobRequest, Array.Empty<string>())).WithUpdate(protectedText);
-                    queuedTurn.GoalId = _runningGoal ? _goal?.Id : null;
-                    // Job attachments come first; with duplicate Ids the first occurrence wins.
-                    queuedTurn.Attachments = _jobAttachments.Concat(removed?.Attachments ?? attachments ?? Array.Empty<CodingAttachment>()).DistinctBy((CodingAttachment a) => a.Id).ToArray();
                     queuedEntry = queuedTurn;
                     _queue.Insert(0, queuedEntry);
                 }

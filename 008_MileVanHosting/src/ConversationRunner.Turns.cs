@@ -277,7 +277,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                         : Array.Empty<SavedTranscriptEntry>(),
                 };
             }
-            await Task.Run(() => _jobs.SaveAsync(snapshot)).ConfigureAwait(false);
+            await Task.Run(() => _jobs.Save(ConversationId, snapshot)).ConfigureAwait(false);
             if (planChange is { } change)
             {
                 lock (_gate) ChangePlanMode(change, planOperation);

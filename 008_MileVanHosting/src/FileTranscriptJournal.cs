@@ -9,7 +9,7 @@ using SydeTor.Skills.Models;
 namespace MileVan.Hosting;
 
 /// <summary>Durable presentation transcript. This is not agent memory.</summary>
-public sealed class FileTranscriptJournal
+public sealed partial class FileTranscriptJournal
 {
     /// <summary>
     /// Enums are stored by name, so renaming a LineKind, state, notice or permission member stops
@@ -24,9 +24,11 @@ public sealed class FileTranscriptJournal
     };
     private readonly string _directory;
     private readonly object _gate = new();
+    private readonly MileVanDataPaths _paths;
 
     public FileTranscriptJournal(MileVanDataPaths paths)
     {
+        _paths = paths;
         // All journals live in one folder under the sessions directory, one .jsonl file per
         // conversation. The folder is created on construction.
         _directory = Path.Combine(paths.SessionsDirectory, "presentation");

@@ -37,8 +37,9 @@ public static partial class FileMentions
         return match.Success && match.Index == 0 ? Trim(match.Groups["path"].Value) : null;
     }
 
-    /// <summary>Resolves the message's mentions under <paramref name="root"/>; with no root, nothing is attached.</summary>
-    public static FileMentionExpansion Expand(string message, string? root)
+    /// <summary>Resolves the message's mentions under <paramref name="root"/>; with no root, nothing is attached.
+    /// A file or folder whose key <paramref name="attach"/> refuses is listed as excluded and not attached.</summary>
+    public static FileMentionExpansion Expand(string message, string? root, Func<string, bool>? attach = null)
     {
         var mentions = new List<FileMention>();
         var notes = new List<string>();
@@ -58,6 +59,11 @@ public static partial class FileMentions
             {
                 notes.Add($"{path} is outside the workspace, so it was not attached.");
                 sources.Add(new ContextSourceView("File", "Skipped: outside the workspace", Label: path));
+            }
+            else if (attach is not null && (Directory.Exists(target) ? "folder:" : "file:") + relative is var key
+                && (Directory.Exists(target) || File.Exists(target)) && !attach(key))
+            {
+                sources.Add(new ContextSourceView(Directory.Exists(target) ? "Folder" : "File", "Excluded", key, relative));
             }
             else if (Directory.Exists(target))
             {
@@ -93,8 +99,9 @@ public static partial class FileMentions
     }
 
     /// <summary><see cref="Expand"/> off the calling thread.</summary>
-    public static Task<FileMentionExpansion> ExpandAsync(string message, string? root, CancellationToken cancellationToken = default)
-        => Task.Run(() => Expand(message, root), cancellationToken);
+    public static Task<FileMentionExpansion> ExpandAsync(string message, string? root, CancellationToken cancellationToken = default,
+        Func<string, bool>? attach = null)
+        => Task.Run(() => Expand(message, root, attach), cancellationToken);
 
     /// <summary>Sentence punctuation right after a path is not part of it.</summary>
     private static string Trim(string path) => path.TrimEnd('.', ',', ';', ':', '!', '?', ')', ']', '"', '\'');

@@ -23,4 +23,17 @@ public sealed class FileMentionsTests : IDisposable
         Assert.Equal(["file:src/App.cs", "folder:src", null], expansion.Sources.Select(s => s.Key));
         Assert.Equal("src/App.cs", FileMentions.LeadingReference("@src/App.cs what does it do?"));
     }
+
+    [Fact]
+    public void A_file_the_sender_excluded_is_listed_but_not_attached()
+    {
+        File.WriteAllText(Path.Combine(_root, "a.txt"), "alpha");
+        File.WriteAllText(Path.Combine(_root, "b.txt"), "beta");
+
+        var expansion = FileMentions.Expand("Compare @a.txt and @b.txt", _root, key => key != "file:b.txt");
+
+        Assert.Equal([new FileMention("a.txt", false)], expansion.Mentions);
+        Assert.DoesNotContain("beta", expansion.LaneMessage);
+        Assert.Equal(["Included", "Excluded"], expansion.Sources.Select(s => s.Decision));
+    }
 }
