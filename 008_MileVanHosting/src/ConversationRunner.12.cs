@@ -213,7 +213,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 bool taskShutdownRequested = _taskOwner != null && _taskReady && !_replacingEditorRuntime && (!RequireOpenedHookSession || _hookSessionOpened);
                 if (taskShutdownRequested)
                 {
-                    await Task.Run(() => _services.SessionEndAsync(ConversationId, "closed")).ConfigureAwait(continueOnCapturedContext: false);
+                    await Task.Run(() => MileVan.Hosting.Extensions.MileVanTurnHooks.SessionEndAsync(_services, ConversationId, "closed")).ConfigureAwait(continueOnCapturedContext: false);
                 }
             }
             catch (Exception exception)

@@ -121,6 +121,42 @@ public sealed partial class ConversationRunner
 		}
 	}
 
+	/// <summary>
+	/// Spends the host's admitted continuation: only the admission that names this token and goal,
+	/// still admitted and at the goal's admitted version and intent, lets the goal continue.
+	/// </summary>
+	private async Task<ContinualObjectiveSnapshot?> AdmitHostContinuationAsync(
+		string token,
+		Guid? goalId,
+		CodingGoalOrchestrator orchestrator,
+		CancellationToken ct)
+	{
+		HostContinuationAdmission? admission;
+		lock (_gate)
+		{
+			// One admission is spent by one continuation.
+			admission = _hostContinuation;
+			if (admission?.Token == token) _hostContinuation = null;
+		}
+		if (admission == null || admission.Token != token || admission.GoalId != goalId)
+		{
+			throw new InvalidOperationException("This host continuation was not admitted. The saved goal was retained.");
+		}
+		if (!await admission.IsStillAdmitted(ct).ConfigureAwait(false))
+		{
+			throw new InvalidOperationException("The host continuation was withdrawn before it started. The saved goal was retained.");
+		}
+		var snapshot = await orchestrator.GetAsync(ConversationId, ct).ConfigureAwait(false);
+		if (snapshot == null ||
+			snapshot.Id != admission.GoalId ||
+			snapshot.Version != admission.Version ||
+			GoalRepairLink.Intent(snapshot) != admission.Intent)
+		{
+			throw new InvalidOperationException("The goal changed before the host continued it. Its saved progress was retained.");
+		}
+		return snapshot;
+	}
+
 	public async Task<(bool, string)> TryRetryGoalAsync(Guid expectedGoalId, string laneName,
 		SydeTor.Coding.Permissions.CodingPermissionMode permissionMode, bool? allowHandOff,
 		string? modelOverride, CancellationToken ct)

@@ -86,6 +86,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         _runAdmission = services.GetService<ConversationRunAdmission>()
             ?? ConversationRunAdmission.Shared;
         _runtimeWork = services.GetService<RuntimeWorkAdmission>();
+        _goals = services.GetService<SydeTor.Coding.Goals.ICodingGoalStore>();
         // The owner is opened before the try. Any failure in the try undoes the subscriptions and
         // disposes the owner before rethrowing. Removing a handler that was never added is a
         // no-op.

@@ -435,7 +435,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
     /// only when a write may have changed it out-of-band — the runner's own setters keep the
     /// cache coherent because they persist through the coordinator this instance still holds.</summary>
     public SydeTor.Agent.Continual.ContinualObjectiveSnapshot? Goal
-    { get { lock (_gate) { return _goal; } } }
+    { get { lock (_gate) { return _goal; } } private set { lock (_gate) { _goal = value; } } }
 
     /// Liveness for the durable task page. Deliberately local and synchronous:
     /// it never awaits the worker-owned goal mutation gate. A running runner owns

@@ -319,12 +319,26 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         }
         catch (OperationCanceledException) { return (false, null); }
         using var lease = taskOwner;
-        var goal = await store.ReadAsync(expectedGoalId, ct).ConfigureAwait(false);
+        var goal = await store.GetAsync(expectedGoalId, ct).ConfigureAwait(false);
         // A missing goal or a Released goal is not reattached.
         if (goal is not { Status: not ContinualObjectiveStatus.Released })
             return (false, null);
         FreezeGoalRuntimeSettings(laneName, permissionMode, allowHandOff, modelOverride);
         Goal = goal;
-        return (true, $"Resumed goal {goal.ObjectiveId}: {goal.Instructions}");
+        return (true, $"Resumed goal {goal.Id}: {goal.ObjectiveText}");
+    }
+
+    /// <summary>
+    /// Keeps the route that a reattached goal continues on: the given lane and model become the
+    /// runner's active ones; the permission mode and hand-off stay with each continuation's send.
+    /// </summary>
+    private void FreezeGoalRuntimeSettings(string? laneName, CodingPermissionMode permissionMode, bool? allowHandOff,
+        string? modelOverride)
+    {
+        lock (_gate)
+        {
+            if (laneName is not null) _chatLane = laneName;
+            if (modelOverride is not null) _chatModel = modelOverride;
+        }
     }
 }

@@ -112,6 +112,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
     private OwnedTaskControl? _debuggerOwner;
     private EditActivity? _editActivity;
     private ContinualObjectiveSnapshot? _goal;
+    private readonly SydeTor.Coding.Goals.ICodingGoalStore? _goals;
     private bool _runningGoal;
     private bool _jobIsGoal;
     private const string HostContinuationMetadata = "milevan.host-continuation";

@@ -11,4 +11,6 @@ public enum CodingGoalControl
     Cancel,
     /// <summary>Continue a goal whose attempt stopped, without a pause.</summary>
     Continue,
+    /// <summary>Clear the goal: it ends unfinished.</summary>
+    Discontinue,
 }

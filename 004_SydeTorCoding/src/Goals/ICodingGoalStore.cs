@@ -15,6 +15,13 @@ public interface ICodingGoalStore : IContinualObjectiveStore
     Task<bool> TryResumeAfterRepairAsync(GoalRepairLink baseline, string repairItemId, string installedFixEvidence,
         DateTimeOffset now, CancellationToken ct = default);
 
+    /// <summary>Replaces the objective (and, when given, its attachments) at <paramref name="expectedVersion"/>; the goal is queued again.</summary>
+    Task<bool> UpdateAsync(Guid id, long expectedVersion, string objective, DateTimeOffset now, CancellationToken ct = default,
+        IReadOnlyList<SydeTor.Coding.Files.CodingAttachment>? attachments = null);
+
+    /// <summary>Settles the receipts that earlier attempts left in flight through read-only <paramref name="evidence"/>, under the live lease.</summary>
+    Task<bool> ReconcileAsync(Guid id, string leaseToken, string evidence, DateTimeOffset now, CancellationToken ct = default);
+
     /// <summary>Removes the conversation's goals; it can never have a goal again.</summary>
     Task DeleteConversationAsync(string conversationId, CancellationToken ct = default);
 }

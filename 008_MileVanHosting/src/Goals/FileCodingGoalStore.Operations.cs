@@ -167,6 +167,7 @@ public sealed partial class FileCodingGoalStore
         {
             CodingGoalControl.Resume or CodingGoalControl.Continue => ContinualObjectiveStatus.Queued,
             CodingGoalControl.Cancel => ContinualObjectiveStatus.Cancelled,
+            CodingGoalControl.Discontinue => ContinualObjectiveStatus.Discontinued,
             _ => ContinualObjectiveStatus.Paused,
         };
         var payload = ReadPayloadObject(row);
@@ -186,7 +187,8 @@ public sealed partial class FileCodingGoalStore
             NextAttemptAtUtc = resumes ? now : null,
             ContinuationFeedback = resumes
                 ? row.ContinuationFeedback == "Paused by the user." ? null : row.ContinuationFeedback
-                : control == CodingGoalControl.Cancel ? "Cancelled by the user." : "Paused by the user.",
+                : control == CodingGoalControl.Cancel ? "Cancelled by the user."
+                : control == CodingGoalControl.Discontinue ? "Cleared by the user." : "Paused by the user.",
             UpdatedAtUtc = now,
             LeaseOwner = null,
             LeaseToken = null,

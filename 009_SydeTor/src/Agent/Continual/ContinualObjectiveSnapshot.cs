@@ -30,6 +30,12 @@ public sealed record ContinualObjectiveSnapshot
     /// <summary>The executor's own saved state.</summary>
     public string? ExecutorPayloadJson { get; init; }
 
+    /// <summary>The model the objective was started on, when one was chosen.</summary>
+    public string? Model { get; init; }
+
+    /// <summary>Who the objective works for.</summary>
+    public ContinualObjectiveAuthority Authority { get; init; } = ContinualObjectiveAuthority.User;
+
     /// <summary>Where it stands.</summary>
     public ContinualObjectiveStatus Status { get; init; }
 

@@ -13,4 +13,11 @@ public sealed record ContinualObjectiveStart(
     string IdempotencyKey,
     string ExecutorKey,
     string ObjectiveText,
-    string? ExecutorPayloadJson = null);
+    string? ExecutorPayloadJson = null)
+{
+    /// <summary>The model the objective starts on, when one was chosen.</summary>
+    public string? Model { get; init; }
+
+    /// <summary>Who the objective works for.</summary>
+    public ContinualObjectiveAuthority Authority { get; init; } = ContinualObjectiveAuthority.User;
+}

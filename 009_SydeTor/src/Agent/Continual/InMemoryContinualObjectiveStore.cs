@@ -106,6 +106,8 @@ public sealed class InMemoryContinualObjectiveStore : IContinualObjectiveStore
                 ObjectiveText = start.ObjectiveText,
                 ObjectiveSummary = start.ObjectiveText.Length <= 300 ? start.ObjectiveText : start.ObjectiveText[..300],
                 ExecutorPayloadJson = start.ExecutorPayloadJson,
+                Model = start.Model,
+                Authority = start.Authority,
                 Status = ContinualObjectiveStatus.Queued,
                 Version = 1,
                 NextAttemptAtUtc = nowUtc,
