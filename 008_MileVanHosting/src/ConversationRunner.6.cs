@@ -174,9 +174,11 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 ?? throw new InvalidOperationException("Local Coding workspace resolution is unavailable.");
             var workspace = await resolver.ResolveAsync(ConversationId, ct).ConfigureAwait(false)
                 ?? throw new InvalidOperationException("No local Coding workspace is selected.");
-            var bytes = output
-                ? await CodingTestEvidenceSource.ReadCommandOutputAsync(workspace.FullRoot, item, ct).ConfigureAwait(false)
-                : await CodingTestEvidenceSource.ReadPreflightReportAsync(workspace.FullRoot, item, ct).ConfigureAwait(false);
+            var store = _services.GetRequiredService<AttachmentStore>();
+            var bytes = (output
+                ? await store.ReadTestCommandOutputAsync(ConversationId, item, ct).ConfigureAwait(false)
+                : await store.ReadTestReportAsync(ConversationId, item, ct).ConfigureAwait(false))
+                ?? throw new InvalidOperationException("This test artifact is no longer kept.");
             var after = await resolver.ResolveAsync(ConversationId, ct).ConfigureAwait(false);
             return IsCurrentTestEvidence(expected) && SameBinding(workspace, after)
                 ? bytes : throw new InvalidOperationException("The workspace changed while reading the test artifact.");
@@ -297,19 +299,19 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             if (prepare.Verdict == CodingPermissionVerdict.Deny ||
                 (agent && !shell.Runs))
                 throw new InvalidOperationException("The current permissions do not authorize checkout preparation.");
-            var locator = await _runner._services.GetRequiredService<IWorkingDirectoryResolver>()
-                .ResolveAsync(ct).ConfigureAwait(false) ??
+            var locator = await _runner._services.GetRequiredService<ICodingWorkspaceResolver>()
+                .ResolveAsync(TaskId, ct).ConfigureAwait(false) ??
                 throw new InvalidOperationException("Preparation has no selected working folder.");
             // A null directory means the selected working folder itself.
             var resolved = CodingPath.CheckExistingDirectory(locator, directory ?? ".", ct);
-            var commands = await new ProjectCommandStore(_paths, TaskId)
-                .ReadAsync(locator, ct).ConfigureAwait(false);
+            var commands = await new TaskProjectCommandStore(_paths, expected)
+                .ReadAsync(resolved.RelativePath, ct).ConfigureAwait(false);
             // The resolved folder is added as a write root before serialising, so the key changes
             // with the folder as well as with permissions or commands.
             var source = policy.WithTrustedWriteRoot(resolved.FullPath);
             var policyJson = JsonSerializer.Serialize(new { source.Mode, source.Allow, source.Deny });
-            return new Inputs(resolved.RelativePath, resolved.FullPath, commands,
-                CheckoutPreparation.ComputeKey(policyJson, commands), policyJson);
+            return new Inputs(Directory: resolved.RelativePath, Compatibility: resolved.FullPath, Commands: commands,
+                Key: CheckoutPreparation.ComputeKey(policyJson, commands), Authority: policyJson);
         }
 
         private async Task<string?> PreparationAuthorityAsync(

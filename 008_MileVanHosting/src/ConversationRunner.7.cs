@@ -22,7 +22,14 @@ private sealed partial class RunnerCommands
         string Compatibility,
         string Authority,
         string Directory,
-        IReadOnlyList<TaskProjectCommandRevision> Commands);
+        IReadOnlyList<TaskProjectCommandRevision> Commands)
+    {
+        // The key is a digest of the commands, so the list itself (compared by reference) is left out.
+        public bool Equals(Inputs? other) => other is not null && Key == other.Key &&
+            Compatibility == other.Compatibility && Authority == other.Authority && Directory == other.Directory;
+
+        public override int GetHashCode() => HashCode.Combine(Key, Compatibility, Authority, Directory);
+    }
 
     private async Task<CheckoutPreparationPlan> PlanPreparationAsync(
         TaskCommandBinding binding,
@@ -341,55 +348,15 @@ private sealed partial class RunnerCommands
         TaskProjectCommandRevision expected,
         CancellationToken ct = default)
     {
-        return RunReviewedAsync(binding, expected, null, null, ct);
+        return StartProjectAsync(binding, expected, null, ct);
     }
-
-    private Task<BackgroundShellInfo> RunReviewedAsync(
-        TaskCommandBinding binding,
-        TaskProjectCommandRevision expected,
-        Guid? invocation,
-        Func<CancellationToken, Task>? validatePreparation,
-        CancellationToken ct)
-        => StartBoundAsync(binding, async validate =>
-    {
-        // With no reviewed invocation, the stored command only has to exist. With one, both the
-        // definition revision and the invocation must still match.
-        async Task<TaskProjectCommandRevision> RequireReviewed(CancellationToken token)
-        {
-            var current = await new TaskProjectCommandStore(_paths, binding).LoadAsync(token).ConfigureAwait(false);
-            if (current is null || (invocation is { } reviewed &&
-                (current.DefinitionRevision != expected.DefinitionRevision || current.Invocation != reviewed)))
-                throw new InvalidOperationException("The scheduled project command changed before launch.");
-            return current;
-        }
-        // Preparation is validated before the first review check, so a moved checkout fails before
-        // the stored command is read.
-        if (validatePreparation is not null)
-        {
-            await validate(ct).ConfigureAwait(false);
-            await validatePreparation(ct).ConfigureAwait(false);
-        }
-        // The revision is checked before validation, again after it, and a third time under the
-        // gate. A save that lands during an await cannot slip into the launch.
-        var revision = await RequireReviewed(ct).ConfigureAwait(false);
-        await validate(ct).ConfigureAwait(false);
-        revision = await RequireReviewed(ct).ConfigureAwait(false);
-        lock (_runner._gate)
-        {
-            if (_runner._disposed) throw new InvalidOperationException("The task closed before starting the command.");
-            // Awaiting is not allowed inside a lock, so the final check blocks synchronously. The
-            // disposal check, this check and the start happen under one hold of the gate.
-            revision = RequireReviewed(CancellationToken.None).GetAwaiter().GetResult();
-            return _shells.StartProject(binding, revision.Definition, expected.Invocation);
-        }
-    }, ct);
 
     private sealed partial class OwnerStore(
         RunnerCommands commands,
         TaskCommandBinding binding,
         Inputs baseline,
-        bool agent,
-        Func<bool> grant)
+        bool agent = false,
+        Func<bool>? grant = null)
         : ICheckoutPreparationCommitStore, IAgentProcedureStore
     {
         private RunnerCommands _commands = commands;
@@ -397,6 +364,11 @@ private sealed partial class RunnerCommands
         private Inputs _baseline = baseline;
         private bool _agent = agent;
         private Func<bool> _grant = grant;
+        private readonly RunnerCommands _procedure = commands;
+        private readonly TaskCommandBinding _workspace = binding;
+        private readonly Inputs _guard = baseline;
+        private readonly bool _compatibility = agent;
+        private readonly Func<bool>? _factCheck = grant;
         private readonly FileAppProcedureStore _files =
             FileAppProcedureStore.ForTask(commands._paths, binding.TaskId);
 
@@ -435,9 +407,8 @@ private sealed partial class RunnerCommands
                 // start mutation.
                 await _files.CompareExchangeAsync(key, version, replacement, CancellationToken.None).ConfigureAwait(false);
                 var result = await _files.GetAsync(key, CancellationToken.None).ConfigureAwait(false);
-                return result.Version == version + 1 &&
-                    Same(result.Procedure, replacement.Procedure) &&
-                    result.StartMutation?.Equals(replacement.StartMutation) == true;
+                return result?.Version == version + 1 &&
+                    result.Revisions.SequenceEqual(replacement.Revisions);
             }, ct);
     }
 }

@@ -95,12 +95,12 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 .CreateLinkedTokenSource(
                     options.Token,
                     options.AgentOperation
-                        ? _runner._turnCancellation.Token
+                        ? _runner._turnCts?.Token ?? CancellationToken.None
                         : CancellationToken.None);
             var token = linked.Token;
             // Admission is held for the whole preparation run, including every command it
             // launches.
-            using var admission = EnterOwner(checkCancellation: true);
+            using var admission = EnterOwner(start: true);
             return await _procedure.RunAsync(
                     _workspace,
                     _version,
@@ -127,17 +127,17 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                         // Each command re-runs the preparation check with the caller's
                         // authorization before it starts. The result is only returned after
                         // waiting for that shell to finish.
-                        var start = await RunReviewedAsync(
+                        var start = await StartProjectAsync(
                                 _workspace,
                                 command,
-                                id,
                                 v => CheckPreparationAsync(
                                     _workspace,
                                     _input,
                                     options.AgentOperation,
                                     options.Authorize,
                                     v),
-                                t)
+                                t,
+                                id)
                             .ConfigureAwait(false);
                         return await _shells.WaitForProjectAsync(
                                 TaskId,
@@ -218,7 +218,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 CancellationToken ct)
             {
                 using var admission =
-                    EnterOwner(checkCancellation: true);
+                    EnterOwner(start: true);
                 var (workspace, binding) = await ResolveAsync(ct)
                     .ConfigureAwait(false);
                 // The binding shown to the user must still match. Otherwise the action is refused

@@ -58,6 +58,25 @@ public static class MileVanPermissions
         => RepositoryPermissionRules.InspectAsync(repositoryRoot,
             services.GetService<ICodingRepositorySettingsApprovalStore>(), ct);
 
+    /// <summary>
+    /// Binds a task turn to its permissions: the request's workspace (else the one the resolver gives the
+    /// conversation) and the policy of <paramref name="mode"/>, made no looser than the task's own mode
+    /// (<paramref name="binding"/>), under <paramref name="rules"/> (else the configured ones) merged with that
+    /// workspace's repository rules.
+    /// </summary>
+    public static async Task<SydeTor.Coding.Routing.CodingTurnRequest> BindTaskTurnAsync(
+        SydeTor.Coding.Routing.CodingTurnRequest request, CodingPermissionMode mode, IServiceProvider services,
+        ICodingWorkspaceResolver? workspaces, CodingPermissionRules? rules = null,
+        WorkspaceSessionInfo? binding = null, CancellationToken cancellationToken = default)
+    {
+        var workspace = request.Workspace ?? (workspaces is null
+            ? null
+            : await workspaces.ResolveAsync(request.ConversationId, cancellationToken).ConfigureAwait(false));
+        var policy = await PolicyAsync(ForSession(mode, binding), services, rules, workspace?.FullRoot,
+            cancellationToken).ConfigureAwait(false);
+        return request with { Workspace = workspace, Permissions = policy };
+    }
+
     /// <summary>The one text every door shows for repository rules asking.</summary>
     public static string DescribeApprovalRequest(RepositoryPermissionInspection inspection)
     {

@@ -22,26 +22,6 @@ public sealed partial class ConversationRunner
 {
     private sealed partial class RunnerCommands : ITaskProjectCommandControl, ITaskCommandControl, ITaskTerminalControl, ITaskCheckoutPreparation
     {
-        private async Task<CheckoutPreparationPlan> PlanPreparationAsync(TaskCommandBinding binding,
-            IReadOnlyList<CheckoutPreparationChoice> choices,
-            CancellationToken ct)
-        {
-            using var scope = _runner._services.CreateScope();
-            var session = (await ResolveAsync(ct).ConfigureAwait(false)).Session;
-            var preferences = new AppPreferencesStore(_paths).ReadForTaskControl();
-            var request = await MileVanPermissions.BindTaskTurnAsync(new CodingTurnRequest
-            {
-                ConversationId = TaskId,
-                UserMessage = "Prepare checkout",
-                Workspace = new CodingWorkspace { RepositoryRoot = binding.WorkingDirectory, TaskWorktree = binding.Worktree }
-            }, MileVanPermissions.ForSession(preferences.Mode, session), scope.ServiceProvider,
-                scope.ServiceProvider.GetService<ICodingWorkspaceResolver>(), binding: session,
-                cancellationToken: ct).ConfigureAwait(false);
-            return await CheckoutPreparationPlanner.PlanAsync(scope.ServiceProvider, MileVanTurnPolicy.Apply(
-                request, request.Permissions, "milevan-app"), choices,
-                generate => _runner.GenerateAsync(TaskId, generate, ct), ct).ConfigureAwait(false);
-        }
-
         private async Task<(Guid LeaseId, Task<CheckoutPreparationResult> Result)> StartPreparationAsync(
             TaskCommandBinding binding, long version,
             IReadOnlyList<string> selected, CancellationToken ct, Func<bool>? grant, string? directory)
@@ -80,7 +60,7 @@ public sealed partial class ConversationRunner
                 {
                     var started = _preparations.Start(input.Directory, _closing.Token,
                         (publish, cancel) => PreparePreparationAsync(binding, version, input, agent,
-                        selected, grant, publish, admission, admission.Source, cancel));
+                        selected, grant, publish, admission, cancel));
                     // The owner is recorded only after Start returns, so a failed start leaves the
                     // previous owner unchanged.
                     _preparationOwner = binding;
@@ -93,6 +73,7 @@ public sealed partial class ConversationRunner
                     // task's preparation ownership.
                     admission.Dispose();
                     OwnerStore.ReleaseLease(binding, _runner._taskOwner.Generation);
+                    if (--_runner._commandStarts == 0) _runner._commandsAdmitted!.TrySetResult();
                     throw;
                 }
             }
@@ -137,7 +118,7 @@ public sealed partial class ConversationRunner
             // Rules are read in read-only mode for the normalized folder. Only an explicit Deny
             // blocks; any other verdict lets the command continue.
             var policy = await MileVanPermissions.PolicyAsync(CodingPermissionMode.ReadOnly, _runner._services,
-                workspacePath: workingRoot, cancellationToken: ct).ConfigureAwait(false);
+                repositoryRoot: workingRoot, ct: ct).ConfigureAwait(false);
             if (policy.Decide("shell.background.start", ToolSideEffect.ShellNetwork).Verdict ==
                 CodingPermissionVerdict.Deny)
                 throw new InvalidOperationException("Permission rules for this checkout block background commands.");
@@ -149,7 +130,7 @@ public sealed partial class ConversationRunner
         private Task<BackgroundShellInfo> StartProjectAsync(TaskCommandBinding binding,
             TaskProjectCommandRevision expected, Func<CancellationToken, Task>? validatePreparation, CancellationToken ct,
             Guid? invocation = null) =>
-            StartCheckedAsync(async validate =>
+            StartBoundAsync(binding, async validate =>
             {
                 var store = new TaskProjectCommandStore(_paths, binding);
                 var reviewed = store.RequireCurrent(expected, expected.Candidate);

@@ -63,6 +63,19 @@ internal sealed class TaskProjectCommandStore(
         }
     }
 
+    /// <summary>
+    /// Every command discovered now in <paramref name="relativeDirectory"/> of the checkout, each as its saved
+    /// revision (revision 0 when never saved).
+    /// </summary>
+    public async Task<IReadOnlyList<TaskProjectCommandRevision>> ReadAsync(
+        string relativeDirectory, CancellationToken ct)
+    {
+        var found = await new ProjectCommandDiscovery().DiscoverAsync(
+            binding.WorkingDirectory, relativeDirectory, ct).ConfigureAwait(false);
+        var entries = Entries();
+        return found.Candidates.Select(c => Read(c, entries.GetValueOrDefault(Key(c)))).ToArray();
+    }
+
     public TaskProjectCommandRevision Load(ProjectCommandCandidate candidate)
         => Read(candidate, Entries().GetValueOrDefault(Key(candidate)));
 

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using SydeTor.Agent.Procedures;
 using SydeTor.Coding.Commands;
+using SydeTor.Coding.Routing;
 using SydeTor.Coding.Tools.BackgroundShell;
 
 namespace SydeTor.Coding.Projects;
@@ -79,7 +80,86 @@ public sealed class CheckoutPreparation(IAgentProcedureStore store, AgentProcedu
             return new Entry("inspected", pending.InvocationId, DateTimeOffset.UtcNow, compatibility, null, binding.TaskId);
         }, ct);
 
-    private async Task AppendAsync(long expectedVersion, Func<CheckoutPreparationState, Entry> change, CancellationToken ct)
+    /// <summary>
+    /// Runs one preparation at <paramref name="expectedVersion"/>: reuses the compatible setup in use when
+    /// <paramref name="allowReplay"/> is set, else asks <paramref name="plan"/> for the commands among the eligible
+    /// <paramref name="commands"/>, then runs each through <paramref name="run"/> (recorded as pending first, so an
+    /// interrupted command needs inspection) and records the setup as verified once every command succeeded.
+    /// <paramref name="check"/> runs before planning and before each command.
+    /// </summary>
+    public async Task<CheckoutPreparationResult> RunAsync(
+        TaskCommandBinding binding,
+        long expectedVersion,
+        string compatibility,
+        IReadOnlyList<TaskProjectCommandRevision> commands,
+        Func<IReadOnlyList<CheckoutPreparationChoice>, CancellationToken, Task<CheckoutPreparationPlan>> plan,
+        Func<TaskProjectCommandRevision, Guid, CancellationToken, Task<(BackgroundShellInfo Run, CodingTestEvidence? Evidence)>> run,
+        Func<CancellationToken, Task> check,
+        IProgress<CheckoutPreparationActivity>? progress,
+        CancellationToken ct,
+        bool allowReplay)
+    {
+        var history = await store.GetAsync(key, ct).ConfigureAwait(false);
+        var state = Read(history, compatibility);
+        if (state.Version != expectedVersion)
+            throw new InvalidOperationException("The preparation changed. Refresh it and try again.");
+        if (state.NeedsInspection)
+            throw new InvalidOperationException("Inspect the interrupted command first.");
+        var eligible = commands.Where(Eligible).ToDictionary(c => c.Candidate.Id, StringComparer.Ordinal);
+        var active = state.Revisions.FirstOrDefault(r => r.Id == state.ActiveRevisionId);
+        var replay = allowReplay && active is { Compatible: true } && active.Commands.All(eligible.ContainsKey);
+        await check(ct).ConfigureAwait(false);
+        CheckoutPreparationPlan chosen;
+        if (replay)
+            chosen = new CheckoutPreparationPlan(active!.Commands, active.StartingRoute, active.ActualRoute);
+        else
+        {
+            progress?.Report(new CheckoutPreparationActivity(Guid.Empty, "", "planning", 0, 0, "Planning the preparation.", null));
+            chosen = await plan(eligible.Values.Select(c => new CheckoutPreparationChoice(
+                c.Candidate.Id, c.Candidate.SourcePath, c.Candidate.Purpose, c.Definition.ExpectedEvidence)).ToArray(), ct).ConfigureAwait(false);
+        }
+        if (chosen.Commands.Count == 0)
+            throw new InvalidOperationException("The preparation plan names no command.");
+        var unknown = chosen.Commands.FirstOrDefault(id => !eligible.ContainsKey(id));
+        if (unknown is not null)
+            throw new InvalidOperationException($"The preparation plan names a command that is not a saved, reviewed one: {unknown}.");
+        var version = expectedVersion;
+        CodingTestEvidence? evidence = null;
+        for (var i = 0; i < chosen.Commands.Count; i++)
+        {
+            var command = eligible[chosen.Commands[i]];
+            await check(ct).ConfigureAwait(false);
+            progress?.Report(new CheckoutPreparationActivity(Guid.Empty, "", "running", i + 1, chosen.Commands.Count,
+                $"Running {command.Candidate.DisplayName}.", null));
+            var invocation = Guid.NewGuid();
+            version = await AppendAsync(version, _ => new Entry("pending", invocation, DateTimeOffset.UtcNow, compatibility,
+                null, command.Candidate.DisplayName), ct).ConfigureAwait(false);
+            var (finished, produced) = await run(command, invocation, ct).ConfigureAwait(false);
+            version = await AppendAsync(version, _ => new Entry("inspected", invocation, DateTimeOffset.UtcNow, compatibility,
+                null, binding.TaskId), ct).ConfigureAwait(false);
+            if (finished.Status != BackgroundShellStatus.Exited || finished.ExitCode != 0)
+                throw new InvalidOperationException($"{command.Candidate.DisplayName} did not succeed: {finished.ProjectCommandResult ?? "exit code " + finished.ExitCode}");
+            if (produced is not null)
+            {
+                if (produced.Status != CodingTestRunStatus.Passed)
+                    throw new InvalidOperationException($"{command.Candidate.DisplayName} did not pass: {produced.Message ?? produced.Status.ToString()}");
+                evidence = produced;
+            }
+        }
+        var revisionId = replay ? active!.Id : Guid.NewGuid();
+        await AppendAsync(version, _ => replay
+            ? new Entry("activate", revisionId, DateTimeOffset.UtcNow, compatibility)
+            : new Entry("verified", revisionId, DateTimeOffset.UtcNow, compatibility, chosen.Commands, null,
+                chosen.StartingRoute, chosen.ActualRoute), ct).ConfigureAwait(false);
+        return new CheckoutPreparationResult(replay, evidence)
+        {
+            RevisionId = revisionId,
+            StartingRoute = chosen.StartingRoute,
+            ActualRoute = chosen.ActualRoute,
+        };
+    }
+
+    private async Task<long> AppendAsync(long expectedVersion, Func<CheckoutPreparationState, Entry> change, CancellationToken ct)
     {
         var history = await store.GetAsync(key, ct).ConfigureAwait(false);
         var version = history?.Version ?? 0;
@@ -94,6 +174,7 @@ public sealed class CheckoutPreparation(IAgentProcedureStore store, AgentProcedu
             : await store.CompareExchangeAsync(key, version, replacement, ct).ConfigureAwait(false);
         if (!stored)
             throw new InvalidOperationException("The preparation changed. Refresh it and try again.");
+        return version + 1;
     }
 
     private static CheckoutPreparationState Read(AgentProcedureHistory? history, string compatibility)

@@ -88,6 +88,7 @@ public sealed partial class BackgroundShellManager
             var evidence = ReadEvidence(runId, report, exit, shell.StopRequested, started,
                 new CodingTestCommandIdentity(definition.Executable, arguments, directory, environmentFingerprint),
                 definition.ExpectedEvidence);
+            shell.ProjectEvidence = evidence;
             shell.ProjectCommandResult = evidence.Counts is { } counts
                 ? $"{evidence.Status}: {counts.Passed} passed, {counts.Failed + counts.Errors} failed, {counts.Skipped} skipped."
                 : $"{evidence.Status}: {evidence.Message}";
@@ -108,6 +109,21 @@ public sealed partial class BackgroundShellManager
                 publish(kept);
             });
         }
+    }
+
+    /// <summary>
+    /// Waits until the task's project command <paramref name="id"/>, started for <paramref name="invocation"/>,
+    /// has exited; returns its final state and the test evidence its report gave (null without a report).
+    /// </summary>
+    public async Task<(BackgroundShellInfo Run, CodingTestEvidence? Evidence)> WaitForProjectAsync(
+        string taskId, string id, Guid invocation, CancellationToken ct)
+    {
+        var shell = FindForTask(taskId, id);
+        if (shell.ProjectInvocation != invocation)
+            throw new InvalidOperationException("That command does not belong to this preparation step.");
+        await shell.Exited.Task.WaitAsync(ct).ConfigureAwait(false);
+        lock (shell.Gate)
+            return (shell.Snapshot(), shell.ProjectEvidence);
     }
 
     /// <summary>Reads a TRX or JUnit report into test evidence; a missing or unreadable report says so in the status.</summary>

@@ -433,6 +433,7 @@ public sealed partial class BackgroundShellManager : IDisposable
         public int Rows { get; set; }
         public Guid? ProjectInvocation { get; init; }
         public string? ProjectCommandResult { get; set; }
+        public Routing.CodingTestEvidence? ProjectEvidence { get; set; }
         /// <summary>Runs under <see cref="Gate"/> once the process has exited, before the exit is published.</summary>
         public Action OnExit { get; init; } = () => { };
         public StringBuilder Output { get; } = new();
