@@ -43,6 +43,13 @@ public sealed record CodingPermissionPolicy
             : new(CodingPermissionVerdict.Allow, null);
     }
 
+    /// <summary>Folders outside the workspace that the turn is trusted to write in (full paths).</summary>
+    public IReadOnlyList<string> TrustedWriteRoots { get; init; } = [];
+
+    /// <summary>This policy with <paramref name="root"/> trusted for writes as well.</summary>
+    public CodingPermissionPolicy WithTrustedWriteRoot(string root) =>
+        this with { TrustedWriteRoots = [.. TrustedWriteRoots, Path.GetFullPath(root)] };
+
     /// <summary>The policy for <paramref name="mode"/> under <paramref name="rules"/> (none when null).</summary>
     public static CodingPermissionPolicy From(CodingPermissionMode mode, CodingPermissionRules? rules) =>
         new() { Mode = mode, Rules = rules ?? new() };

@@ -41,6 +41,9 @@ public sealed record CodingLane(string Name, string Provider, string Model)
     /// <summary>Whether the lane can start a turn now; the route status sets it when it lists the lanes.</summary>
     public CodingRouteAvailability Availability { get; init; }
 
+    /// <summary>The route on this computer proven to serve the lane's model, or null when none is.</summary>
+    public CodingLocalInferenceRoute? LocalInferenceRoute { get; init; }
+
     /// <summary>True when the provider runs its own CLI agent loop instead of the harness's.</summary>
     public bool IsNative => Provider.EndsWith(NativeProviderSuffix, StringComparison.OrdinalIgnoreCase);
 

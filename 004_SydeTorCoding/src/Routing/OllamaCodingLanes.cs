@@ -66,6 +66,8 @@ public static class OllamaCodingLanes
         {
             ArtifactBinding = string.IsNullOrWhiteSpace(model.Digest) ? null : new OllamaArtifactBinding(endpoint, model.Name, model.Digest),
             ModelLocation = model.IsOnDevice ? CodingModelLocations.ReviewedEndpoint(Provider, endpoint) : CodingModelLocation.Unknown,
+            LocalInferenceRoute = model.IsOnDevice && CodingModelLocations.ReviewedEndpoint(Provider, endpoint) == CodingModelLocation.ThisComputer
+                ? new CodingLocalInferenceRoute(Provider, model.Name, endpoint) : null,
             ReducedRefusal = lane.ReducedRefusal || classification.ReducedRefusal,
             PreferOnDecline = lane.PreferOnDecline
                 || (preferOnDecline && classification.ReducedRefusal && preference?.UseOnDecline != false),
