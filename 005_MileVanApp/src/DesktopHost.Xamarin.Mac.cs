@@ -14,7 +14,6 @@ using SydeTor.LlmRouting.LocalRuntime;
 using SydeTor.RemoteControl;
 using SydeTor.RemoteControl.Agent;
 using SydeTor.Secrets;
-using SydeTor.Secrets.Apple;
 using Foundation;
 
 namespace MileVan.App;

@@ -33,4 +33,20 @@ public static class SelfImprovementCapture
             $"A person typed the command /{name}, which no command handles. The commands offered were: {known}.",
             "unknown-command:" + name, "unknown-command", conversationId));
     }
+
+    /// <summary>
+    /// An exception that nothing caught (an unobserved task or the app domain's last resort), filed as a defect
+    /// while self-improvement is on: its type and the first frames of its stack, never its message, which may
+    /// hold the person's data; repeats of the same failure count on one item.
+    /// </summary>
+    public static void Unhandled(SelfImprovementReporter? reporter, Exception? exception, string context)
+    {
+        if (reporter is null || !reporter.Options.Enabled || exception is null) return;
+        var failure = exception is AggregateException { InnerExceptions.Count: 1 } single ? single.InnerExceptions[0] : exception;
+        var type = failure.GetType().FullName ?? failure.GetType().Name;
+        var frames = (failure.StackTrace ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Take(8).ToArray();
+        reporter.Report(new SelfImprovementReport(SelfImprovementKind.Defect, $"Unhandled {failure.GetType().Name}",
+            $"{context} {type}" + (frames.Length > 0 ? "\n" + string.Join("\n", frames) : ""),
+            "unhandled:" + type + ":" + frames.FirstOrDefault(), "unhandled-exception", null));
+    }
 }

@@ -3,8 +3,10 @@
 // synchronization context that posts to it) until Terminate ends it, asking the delegate first as
 // AppKit does. SIGINT and SIGTERM ask the app to terminate the same way.
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Foundation;
+using ObjCRuntime;
 
 namespace AppKit;
 
@@ -115,6 +117,20 @@ public sealed class NSApplication : NSObject
     /// <summary>Shows the standard About panel; there is no screen to show it on here.</summary>
     public void OrderFrontStandardAboutPanel(NSObject? sender)
     {
+    }
+
+    /// <summary>
+    /// Sends <paramref name="action"/> to <paramref name="target"/>: true when the target has a method exported
+    /// under that selector, which is then run with <paramref name="sender"/>. There is no responder chain here,
+    /// so an action without a target is handled by no one.
+    /// </summary>
+    public bool SendAction(Selector action, NSObject? target, NSObject? sender)
+    {
+        var method = target?.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            .FirstOrDefault(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == action.Name);
+        if (method is null) return false;
+        method.Invoke(target, method.GetParameters().Length == 1 ? [sender] : []);
+        return true;
     }
 
     /// <summary>Starts a request for the user's attention and returns its id.</summary>

@@ -79,7 +79,7 @@ public sealed class AppDelegate : NSApplicationDelegate
         appMenu.AddItem(new NSMenuItem("Check for Updates…", async (_, _) =>
         {
             if (_services is not null)
-                await _services.GetRequiredService<MileVanUpdates>().CheckAsync(surfaceErrors: true);
+                await _services.GetRequiredService<MileVanUpdates>().CheckAsync(manual: true);
         }));
         appMenu.AddItem(NSMenuItem.SeparatorItem);
         appMenu.AddItem(new NSMenuItem("Settings…", ",", (_, _) => _view?.Navigate("/settings")));

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace SydeTor.LlmRouting.LocalRuntime;
 
@@ -148,6 +149,13 @@ public sealed class OllamaSetupClient(IHttpClientFactory? httpClientFactory = nu
             ? new(OllamaToolProbeVerdict.Passed, $"{model} made a correct tool call.", DateTimeOffset.UtcNow)
             : new(OllamaToolProbeVerdict.Failed, $"{model} did not make the requested tool call.", DateTimeOffset.UtcNow);
     }
+
+    /// <summary>
+    /// Registers the "Ollama" client that this client asks its factory for, with no timeout, since a pull streams
+    /// its progress for as long as the download runs.
+    /// </summary>
+    public static void ConfigureHttpClient(IServiceCollection services)
+        => services.AddHttpClient("Ollama", client => client.Timeout = Timeout.InfiniteTimeSpan);
 
     private HttpClient Client() => httpClientFactory?.CreateClient("Ollama") ?? Shared;
 }
