@@ -1,29 +1,8 @@
-using MileVan.Hosting;
-using SydeTor.Coding.Ide;
-
 namespace MileVan;
 
-/// <summary>The task-creation form of the command line (--preview-task, --create-task) that TaskCreationCommand reads.</summary>
+/// <summary>The task-creation form of the command line (--preview-task, --create-task).</summary>
 public sealed partial class CliOptions
 {
-    /// <summary>Prepare for --preview-task, Create for --create-task.</summary>
-    public IdeTaskCreationAction Action => PreviewTask ? IdeTaskCreationAction.Prepare : IdeTaskCreationAction.Create;
-
-    /// <summary>The absolute project folder given with --repo.</summary>
-    public string? Workspace => Repo;
-
-    /// <summary>The profile folder the task is saved in (MILEVAN_HOME, else ~/.milevan).</summary>
-    public string? DataDirectory { get; private set; }
-
-    /// <summary>The --operation-id, which names the task so a repeated request after a lost reply finds it again.</summary>
-    public Guid? ConversationId => CreationOperation;
-
-    /// <summary>The new task's title; no flag of the command line sets it.</summary>
-    public string? Title { get; private set; }
-
-    /// <summary>Whether the task gets a new worktree on a branch of its own (--from-branch and --base without --checkout).</summary>
-    public bool NewBranch => StartingBranch is not null && ExistingCheckout is null;
-
     /// <summary>
     /// Parses --preview-task --repo &lt;absolute-folder&gt; or --create-task --repo &lt;absolute-folder&gt;
     /// [--operation-id &lt;UUID&gt;] [--from-branch &lt;refs/heads/name&gt; --base &lt;commit&gt;] [--checkout &lt;path&gt;].
@@ -83,8 +62,8 @@ public sealed partial class CliOptions
             o.Error = "--preview-task takes only --repo <absolute-folder>.";
         else if ((o.StartingBranch is null) != (o.BaseCommit is null))
             o.Error = "Use --from-branch <refs/heads/name> and --base <commit> together.";
-        else
-            o.DataDirectory = new MileVanDataPaths().RootDirectory;
+        else if (o.StartingBranch is not null && o.ExistingCheckout is not null)
+            o.Error = "Start the task either from --from-branch and --base or from --checkout.";
         return o;
     }
 }
