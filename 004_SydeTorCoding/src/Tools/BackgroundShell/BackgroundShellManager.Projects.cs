@@ -66,6 +66,8 @@ public sealed partial class BackgroundShellManager
             start.Environment.OrderBy(e => e.Key, StringComparer.Ordinal).Select(e => e.Key + "=" + e.Value)))));
         var kind = reviewed.Candidate.Purpose == ProjectCommandPurpose.Run
             ? BackgroundShellKind.Project : BackgroundShellKind.ProjectBuildTestCommand;
+        // The source a test run reads, so its evidence can tell later whether it still describes the checkout.
+        var source = report is null ? null : await TrySnapshotAsync(binding.WorkingDirectory).ConfigureAwait(false);
         var started = DateTime.UtcNow;
         Shell shell = null!;
         var command = definition.Executable + " " + string.Join(' ', arguments.Select(a => a.Contains(' ') ? "\"" + a + "\"" : a));
@@ -95,7 +97,15 @@ public sealed partial class BackgroundShellManager
             var output = Encoding.UTF8.GetBytes(shell.Output.ToString());
             _ = Task.Run(async () =>
             {
-                var kept = evidence with { CommandOutputSha256 = Convert.ToHexString(SHA256.HashData(output)) };
+                var after = source is null ? null : await TrySnapshotAsync(binding.WorkingDirectory).ConfigureAwait(false);
+                var kept = evidence with
+                {
+                    CommandOutputSha256 = Convert.ToHexString(SHA256.HashData(output)),
+                    Source = source,
+                    SourceAfter = after,
+                    Status = evidence.Status == CodingTestRunStatus.Passed && source is not null && after != source
+                        ? CodingTestRunStatus.SourceChangedDuringTests : evidence.Status,
+                };
                 if (artifacts is not null)
                 {
                     var bytes = File.Exists(report) ? await File.ReadAllBytesAsync(report).ConfigureAwait(false) : [];
@@ -124,6 +134,15 @@ public sealed partial class BackgroundShellManager
         await shell.Exited.Task.WaitAsync(ct).ConfigureAwait(false);
         lock (shell.Gate)
             return (shell.Snapshot(), shell.ProjectEvidence);
+    }
+
+    private static async Task<CodingTestSourceSnapshot?> TrySnapshotAsync(string directory)
+    {
+        try { return await CodingTestEvidenceSource.SnapshotAsync(directory, CancellationToken.None).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        {
+            return null;
+        }
     }
 
     /// <summary>Reads a TRX or JUnit report into test evidence; a missing or unreadable report says so in the status.</summary>
