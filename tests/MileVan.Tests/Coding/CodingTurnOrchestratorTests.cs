@@ -85,6 +85,7 @@ public sealed class CodingTurnOrchestratorTests : IDisposable
         var done = Assert.IsType<TurnCompleted>(events[^1]);
         Assert.Null(done.Error);
         Assert.Equal("The tool said: " + call.Result, done.FinalText);
+        Assert.Equal(CodingAcceptanceStatus.Unverified, Assert.Single(events.OfType<CodingAcceptanceEvaluated>()).Result.Status);
         Assert.Equal("local", Assert.Single(events.OfType<CodingLaneSelected>()).Lane.Name);
     }
 
