@@ -185,7 +185,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
 
     public Task<bool> ApprovePlanAsync(string laneName,
        CodingPermissionMode permissionMode = CodingPermissionMode.Autonomous, bool? allowHandOff = null,
-       string? modelOverride = null, string? expectedProposalId = null)
+       string? modelOverride = null, string? expectedProposalId = null, string? logicalRunId = null)
     {
         lock (_gate)
         {
@@ -195,7 +195,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             if (!PlanAwaitingApproval
                 || expectedProposalId is not null && expectedProposalId != _proposalId
                 || !TrySendCore("Plan approved. Implement the approved plan now, step by step, updating the task list as you go, and verify the result.",
-                    laneName, permissionMode, allowHandOff, modelOverride, false, null, null))
+                    laneName, permissionMode, allowHandOff, modelOverride, false, null, null, logicalRunId: logicalRunId))
                 return Task.FromResult(false);
             ChangePlanMode(false);
             return Task.FromResult(true);

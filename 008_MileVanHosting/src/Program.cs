@@ -176,7 +176,7 @@ namespace MileVan.Hosting
                     // Turn failures are swallowed so that the admission is always released. The
                     // outcome is reported through _editResult and the run state, not through this
                     // task.
-                    try { await cms.RunTurnAsync(runId, request, cancellation, cancellation); }
+                    try { Complete(runId, await cms.RunTurnAsync(runId, request, cancellation, cancellation)); }
                     catch { }
                     finally { admission.Dispose(); }
                 });

@@ -35,6 +35,10 @@ public sealed class UiPermissionBroker : IPermissionBroker
     /// </summary>
     public IReadOnlyCollection<string> PendingRequestIds => _pending.Keys.ToList();
 
+    /// <summary>Whether <paramref name="requestId"/> is still waiting for an answer and was asked for <paramref name="conversationId"/>.</summary>
+    public bool IsPendingFor(string requestId, string conversationId) =>
+        _pending.ContainsKey(requestId) && _pendingRequests.TryGetValue(requestId, out var request) && request.SessionId == conversationId;
+
     public IDisposable Subscribe(Action<PendingPermissionRequest> onRequest)
     {
         lock (_gate) _subscribers.Add(onRequest);

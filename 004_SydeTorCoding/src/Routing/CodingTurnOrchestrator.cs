@@ -94,7 +94,7 @@ public sealed class CodingTurnOrchestrator(
         var inspector = new CodingHostToolBridgeHost(workspaces, profiles, options, turns, permissions);
 
         var history = sessions is null ? [] : await sessions.LoadAsync(request.ConversationId, ct).ConfigureAwait(false);
-        var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, request.UserMessage) };
+        var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, request.SelectionEdit?.Prompt(request.UserMessage) ?? request.UserMessage) };
         var toolCalls = 0;
         long tokens = 0;
         var changed = false;

@@ -65,6 +65,9 @@ public sealed record CodingTurnRequest
     /// <summary>The turn runs with nobody watching (a schedule tick, an agent).</summary>
     public bool UnattendedAgentTurn { get; init; }
 
+    /// <summary>The editor selection the turn rewrites; its answer is the replacement text.</summary>
+    public CodingSelectionEdit? SelectionEdit { get; init; }
+
     /// <summary>No host tool is offered to the lane for this turn.</summary>
     public bool HostToolsWithheld { get; init; }
 
