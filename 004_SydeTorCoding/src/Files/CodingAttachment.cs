@@ -14,4 +14,8 @@ public sealed record CodingAttachment(
 {
     /// <summary>True for image media types, which lanes send as image parts.</summary>
     public bool IsImage => MediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The file's name, as goal messages and the desktop show it.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string FileName => Name;
 }

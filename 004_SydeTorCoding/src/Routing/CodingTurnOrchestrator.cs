@@ -238,7 +238,8 @@ public sealed class CodingTurnOrchestrator(
 
     /// <summary>
     /// The lanes the turn may use, in order: the fixed route or the requested (else default) lane,
-    /// then, unless route fallback is off or hand-off is not allowed, the hand-off candidates, up to the
+    /// then, unless route fallback is off or hand-off is not allowed, the hand-off candidates (those on this
+    /// computer first when the request prefers local fallbacks), up to the
     /// lanes' per-request limit.
     /// A local-only turn keeps the lanes that run on this computer.
     /// </summary>
@@ -251,7 +252,8 @@ public sealed class CodingTurnOrchestrator(
         if (!string.IsNullOrWhiteSpace(request.ModelOverride)) start = start with { Model = request.ModelOverride };
         var route = new List<CodingLane> { start };
         if (HandsOff(request, set))
-            route.AddRange(CodingRoutingPolicy.HandOffCandidates(set.Lanes, route, LaneOutcomeKind.Failed));
+            route.AddRange(CodingRoutingPolicy.HandOffCandidates(set.Lanes, route, LaneOutcomeKind.Failed)
+                .OrderBy(lane => request.PreferLocalFallbacks && lane.ModelLocation != CodingModelLocation.ThisComputer));
         return [.. route
             .Where(lane => !request.LocalInferenceOnly || lane.ModelLocation == CodingModelLocation.ThisComputer)
             .Take(Math.Max(1, set.MaxLanesPerRequest))];

@@ -80,6 +80,9 @@ public sealed record CodingTurnRequest
     /// <summary>End the turn at a refusal instead of handing it on.</summary>
     public bool StopOnRefusal { get; init; }
 
+    /// <summary>Hand-off tries the lanes on this computer before the others.</summary>
+    public bool PreferLocalFallbacks { get; init; }
+
     /// <summary>Do not fall back to another route when the chosen one fails.</summary>
     public bool DisableRouteFallback { get; init; }
 

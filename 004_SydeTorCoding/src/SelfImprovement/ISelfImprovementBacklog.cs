@@ -22,12 +22,12 @@ public interface ISelfImprovementBacklog
         CancellationToken ct = default);
 
     /// <summary>
-    /// change maps the current item to its replacement; a non-null expectedRevision guards the
+    /// change maps the current item to its replacement (null keeps it); a non-null expectedRevision guards the
     /// update.
     /// </summary>
     Task<SelfImprovementItem> UpdateAsync(
         string id,
-        Func<SelfImprovementItem, SelfImprovementItem> change,
+        Func<SelfImprovementItem, SelfImprovementItem?> change,
         long? expectedRevision = null,
         CancellationToken ct = default);
 

@@ -64,7 +64,7 @@ public sealed class JsonFileSelfImprovementBacklog : ISelfImprovementBacklog
     /// <remarks>A change that returns null writes nothing and gives back the current item.</remarks>
     public Task<SelfImprovementItem> UpdateAsync(
         string id,
-        Func<SelfImprovementItem, SelfImprovementItem> change,
+        Func<SelfImprovementItem, SelfImprovementItem?> change,
         long? expectedRevision = null,
         CancellationToken ct = default)
         => MutateAsync(items =>

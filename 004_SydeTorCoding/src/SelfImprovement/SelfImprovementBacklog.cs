@@ -27,4 +27,8 @@ public enum SelfImprovementStage
     Merged = 3,
     NeedsHuman = 4,
     Dismissed = 5,
+    /// <summary>A verified repair is installed; the goal it was filed for waits to resume.</summary>
+    InstalledAwaitingResume = 6,
+    /// <summary>Alias of <see cref="Queued"/>: a harness failure that was detected and awaits a repair.</summary>
+    Detected = Queued,
 }

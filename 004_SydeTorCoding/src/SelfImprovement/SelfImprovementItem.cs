@@ -54,6 +54,9 @@ public sealed record SelfImprovementItem
     public DateTime LastSeenUtc { get; init; }
 
     public DateTime? LastAttemptUtc { get; init; }
+
+    /// <summary>The stopped goal this item repairs, when a goal's failure filed it.</summary>
+    public Goals.GoalRepairLink? GoalRepair { get; init; }
 }
 
 /// <summary>Self-improvement settings (Coding:SelfImprovement).</summary>
@@ -95,6 +98,12 @@ public sealed class SelfImprovementOptions
 
     /// <summary>Apply repairs of installed goals without asking.</summary>
     public bool AutoApplyGoalRepairs { get; set; }
+
+    /// <summary>File the harness defects that stop goals.</summary>
+    public bool CaptureDefects { get; set; } = true;
+
+    /// <summary>File the harness features that goals are found to need.</summary>
+    public bool CaptureFeatureRequests { get; set; } = true;
 }
 
 /// <summary>What one cycle is given besides its item: the checkout, the settings, and a callback for its session.</summary>

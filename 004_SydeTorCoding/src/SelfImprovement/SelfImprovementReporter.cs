@@ -3,14 +3,16 @@ using Microsoft.Extensions.Logging;
 namespace SydeTor.Coding.SelfImprovement;
 
 /// <summary>One observation for the backlog: what kind, its title and details, the fingerprint repeats merge on,
-/// where it came from and the conversation it was made in.</summary>
+/// where it came from and the conversation it was made in; a goal's failure adds its blocker and the goal to resume.</summary>
 public sealed record SelfImprovementReport(
     SelfImprovementKind Kind,
     string Title,
     string Details,
     string Fingerprint,
     string Source,
-    string? ConversationId);
+    string? ConversationId,
+    Goals.CodingBlocker? Blocker = null,
+    Goals.GoalRepairLink? GoalRepair = null);
 
 /// <summary>
 /// Files what the harness observes about itself into the self-improvement backlog: a new fingerprint becomes a
@@ -46,6 +48,7 @@ public sealed class SelfImprovementReporter(
                 Details = report.Details,
                 Source = report.Source,
                 ConversationId = report.ConversationId,
+                GoalRepair = report.GoalRepair,
                 CreatedUtc = now,
                 LastSeenUtc = now,
             },

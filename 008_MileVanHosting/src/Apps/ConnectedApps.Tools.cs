@@ -283,7 +283,7 @@ public sealed partial class ConnectedApps
     }
 
     public Task<string> CallToolAsync(string app, string tool, JsonObject input,
-        string request, string operationId, CancellationToken ct = default)
+        string request, string? operationId, CancellationToken ct = default)
         => CallToolCoreAsync(app, tool, input, request, operationId, false, ct);
 
     /// <summary>Runs a connected tool only when its preserved metadata declares a read.</summary>

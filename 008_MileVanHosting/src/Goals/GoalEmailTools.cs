@@ -50,7 +50,7 @@ public sealed class GoalEmailTools : IHostedService, IRuntimeCapabilityRegistrat
                     accountId, input.Sender, since, deadline, input.SubjectContains, input.ThreadKey);
                 var observed = GoalEmailCoordinator.Decode(await apps.CallToolAsync(
                     input.App, "message_watch.wait", GoalEmailCoordinator.Input(criteria),
-                    "Read the mailbox for this goal's authorized email dependency.", cancellation: cancellation).ConfigureAwait(false));
+                    "Read the mailbox for this goal's authorized email dependency.", null, cancellation).ConfigureAwait(false));
                 // Any status other than these three, or a profile identity that is not 64
                 // characters long, refuses registration before anything is stored.
                 if (observed["status"]?.GetValue<string>() is not ("waiting" or "matched" or "expired")

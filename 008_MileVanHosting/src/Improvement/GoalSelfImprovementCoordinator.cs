@@ -88,7 +88,7 @@ public sealed class GoalSelfImprovementCoordinator : ICodingGoalBlockerObserver
         // lowercase hex fingerprint, so repeats land on one backlog item. Without a blocker, the
         // cause is the defect fingerprint or a fixed inspection label; with one, it is kind and
         // component.
-        var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{Source}\n{goal.Id:D}\n{link.WorkIntentDigest}\n{(blocked is null ? defect?.Fingerprint ?? "outcome-inspection-contract" : blocked.Kind + ":" + blocked.Component)}"))).ToLowerInvariant();
+        var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{Source}\n{goal.Id:D}\n{link.IntentDigest}\n{(blocked is null ? defect?.Fingerprint ?? "outcome-inspection-contract" : blocked.Kind + ":" + blocked.Component)}"))).ToLowerInvariant();
         // SingleOrDefault throws if two items ever share a fingerprint.
         var existing = (await reporter.Backlog.ListAsync(ct).ConfigureAwait(false)).SingleOrDefault(i => i.Fingerprint == fingerprint);
         existing ??= await reporter.ReportAsync(new(blocked?.Kind == CodingBlockerKind.HarnessFeature ? SelfImprovementKind.FeatureRequest : SelfImprovementKind.Defect, blocked is not null ? $"Goal blocked: {blocked.Kind} in {blocked.Component}" : inspection ? "Goal recovery needs an outcome inspection contract" : "Goal stopped on a harness defect", "A saved goal stopped before achieving its objective. Reproduce the harness failure using synthetic inputs, repair the generic contract and verify it with independent tests. The original conversation retains all tool receipts. Do not send messages, repeat commands from the original goal, clear uncertain receipts, replace its objective, or resume paused/cancelled work. A code change alone never proves an external operation's outcome. Continue the same goal only after the repaired build is verified and all effect holds are independently resolved." + (blocked is null ? "" : $" Host blocker: {blocked.Kind}; component {blocked.Component}; evidence {blocked.EvidenceId}. Exact tool receipts remain in the originating goal."),
@@ -99,7 +99,7 @@ public sealed class GoalSelfImprovementCoordinator : ICodingGoalBlockerObserver
         // Only Detected or InstalledAwaitingResume items with a newer goal version and unchanged
         // intent are touched. Any other stage, or a replay of the same version, returns the item
         // unchanged.
-        switch (existing.Stage) { case SelfImprovementStage.Detected or SelfImprovementStage.InstalledAwaitingResume when previous.GoalVersion < goal.Version && previous.WorkIntentDigest == link.WorkIntentDigest: break; default: return existing; }
+        switch (existing.Stage) { case SelfImprovementStage.Detected or SelfImprovementStage.InstalledAwaitingResume when previous.GoalVersion < goal.Version && previous.IntentDigest == link.IntentDigest: break; default: return existing; }
         // If the installed fix still verifies and the goal stopped again, the fix did not hold, so
         // the item drops back to Detected.
         var recurring = existing.Stage == SelfImprovementStage.InstalledAwaitingResume && await installed.VerifyAsync(existing, ct).ConfigureAwait(false) is not null;
@@ -126,7 +126,7 @@ public sealed class GoalSelfImprovementCoordinator : ICodingGoalBlockerObserver
             // this item at the current version and intent. It is returned as is rather than
             // resumed a second time.
             var scheduled = current.Status == ContinualObjectiveStatus.Paused && current.LeaseToken is null && activation is not null &&
-                activation.ItemId == item.Id && activation.ScheduledVersion == current.Version &&
+                activation.RepairItemId == item.Id && activation.GoalVersion == current.Version &&
                 activation.IntentDigest == GoalRepairLink.Intent(current) && activation.IntentDigest == item.GoalRepair.IntentDigest;
             if (!scheduled && !item.GoalRepair.CanResume(current, DateTimeOffset.UtcNow)) continue;
             if (await installed.VerifyAsync(item, ct).ConfigureAwait(false) is not { } evidence || !Allowed()) continue;

@@ -1,4 +1,5 @@
 using SydeTor.Coding.SelfImprovement;
+using SydeTor.Coding.Goals;
 
 namespace MileVan.Hosting.Improvement;
 

@@ -24,7 +24,7 @@ public sealed record CurrentTurnContext
     public string? GoalMessageLeaseToken { get; init; }
 
     /// <summary>The connected accounts the turn may read from; null allows all.</summary>
-    public IReadOnlyCollection<string>? AllowedSourceAccountIds { get; init; }
+    public IReadOnlyCollection<Guid>? AllowedSourceAccountIds { get; init; }
 
     /// <summary>State that lives as long as this turn's tool calls.</summary>
     public CurrentTurnToolAccessState ToolAccessState { get; init; } = new();
