@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using SydeTor.Abstractions.Diagnostics;
 using SydeTor.Coding;
 using SydeTor.Coding.Routing;
 using SydeTor.Missions;

@@ -5,9 +5,10 @@ namespace SydeTor.Coding.Tools;
 
 /// <summary>
 /// Where a coding tool works: the running turn's workspace root, else the configured repository.
-/// Every path a tool takes is resolved under that root and refused when it leads outside it.
+/// Every path a tool takes is resolved under that root and refused when it leads outside it or, for a
+/// tool given the <paramref name="sandbox"/>, into one of its protected paths.
 /// </summary>
-internal sealed class CodingToolWorkspace(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns)
+internal sealed class CodingToolWorkspace(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns, SandboxOptions? sandbox = null)
 {
     /// <summary>Folders no search walks into.</summary>
     private static readonly HashSet<string> Skipped = new(StringComparer.OrdinalIgnoreCase) { ".git", "bin", "obj", "node_modules" };
@@ -24,6 +25,8 @@ internal sealed class CodingToolWorkspace(IOptions<CodingOptions> options, ICurr
         var relative = Path.GetRelativePath(root, full);
         if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal) || Path.IsPathRooted(relative))
             throw new ArgumentException($"{path} is outside the workspace.");
+        if (sandbox?.Protects(full) == true)
+            throw new ArgumentException($"{path} is protected application data.");
         return full;
     }
 

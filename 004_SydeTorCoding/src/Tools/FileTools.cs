@@ -10,13 +10,13 @@ namespace SydeTor.Coding.Tools;
 /// code.edit_file: replaces an exact piece of a file's text, or creates the file when no old text
 /// is given and it does not exist yet.
 /// </summary>
-public sealed class EditFileTool(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns = null)
+public sealed class EditFileTool(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns = null, IOptions<SandboxOptions>? sandbox = null)
 {
     public sealed record Input(string Path, string OldText, string NewText, bool ReplaceAll = false);
 
     public sealed record Output(string Path, int Replacements);
 
-    private readonly CodingToolWorkspace _workspace = new(options, turns);
+    private readonly CodingToolWorkspace _workspace = new(options, turns, sandbox?.Value);
 
     public ToolDescriptor Descriptor => ToolDescriptor.Create<Input, Output>(
         "code.edit_file", "coding",

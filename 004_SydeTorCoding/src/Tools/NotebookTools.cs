@@ -35,14 +35,14 @@ public sealed class NotebookReadTool(IOptions<CodingOptions> options, ICurrentTu
 }
 
 /// <summary>notebook.edit: replaces, inserts or deletes one cell of a Jupyter notebook.</summary>
-public sealed class NotebookEditTool(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns = null)
+public sealed class NotebookEditTool(IOptions<CodingOptions> options, ICurrentTurnContextAccessor? turns = null, IOptions<SandboxOptions>? sandbox = null)
 {
     /// <summary><paramref name="Mode"/> is replace, insert (before <paramref name="CellIndex"/>) or delete.</summary>
     public sealed record Input(string Path, int CellIndex, string? NewSource = null, string? CellType = null, string Mode = "replace");
 
     public sealed record Output(string Path, int Cells);
 
-    private readonly CodingToolWorkspace _workspace = new(options, turns);
+    private readonly CodingToolWorkspace _workspace = new(options, turns, sandbox?.Value);
 
     public ToolDescriptor Descriptor => ToolDescriptor.Create<Input, Output>(
         "notebook.edit", "coding", "Edit one cell of a Jupyter notebook: replace its source, insert a new cell before it, or delete it.",

@@ -89,7 +89,7 @@ public sealed partial class BackgroundShellManager
             }
             var evidence = ReadEvidence(runId, report, exit, shell.StopRequested, started,
                 new CodingTestCommandIdentity(definition.Executable, arguments, directory, environmentFingerprint),
-                definition.ExpectedEvidence);
+                definition.ExpectedEvidence == ProjectCommandExpectedEvidence.Trx ? CodingTestReportKind.Trx : CodingTestReportKind.JUnit);
             shell.ProjectEvidence = evidence;
             shell.ProjectCommandResult = evidence.Counts is { } counts
                 ? $"{evidence.Status}: {counts.Passed} passed, {counts.Failed + counts.Errors} failed, {counts.Skipped} skipped."
@@ -146,11 +146,10 @@ public sealed partial class BackgroundShellManager
     }
 
     /// <summary>Reads a TRX or JUnit report into test evidence; a missing or unreadable report says so in the status.</summary>
-    private static CodingTestEvidence ReadEvidence(
+    internal static CodingTestEvidence ReadEvidence(
         Guid runId, string report, int exitCode, bool stopped, DateTime started,
-        CodingTestCommandIdentity command, ProjectCommandExpectedEvidence expected)
+        CodingTestCommandIdentity command, CodingTestReportKind kind)
     {
-        var kind = expected == ProjectCommandExpectedEvidence.Trx ? CodingTestReportKind.Trx : CodingTestReportKind.JUnit;
         CodingTestEvidence Evidence(CodingTestRunStatus status, CodingTestCounts? counts, string? message, byte[]? raw) => new()
         {
             RunId = runId,
