@@ -19,6 +19,8 @@ public enum ToolCallState
     /// Used by a call that has started and has no terminal report yet.
     /// </summary>
     Running,
+    /// <summary>The name some views give <see cref="Running"/>: requested and not yet reported.</summary>
+    Requested = Running,
     Completed,
     Failed,
     /// <summary>

@@ -30,12 +30,12 @@ public sealed class FileWorkingContextCheckpointStore : IWorkingContextCheckpoin
 
     public FileWorkingContextCheckpointStore(
         MileVanDataPaths paths,
-        WorkingContextRetentionPolicy? policy = null,
+        WorkingContextRetentionPolicy? retentionPolicy = null,
         TimeProvider? time = null,
         ILogger<FileWorkingContextCheckpointStore>? logger = null)
     {
         _directory = Path.Combine(paths.SessionsDirectory, "context");
-        _policy = policy ?? new WorkingContextRetentionPolicy();
+        _policy = retentionPolicy ?? new WorkingContextRetentionPolicy();
         _time = time ?? TimeProvider.System;
         _logger = logger ?? NullLogger<FileWorkingContextCheckpointStore>.Instance;
         Directory.CreateDirectory(_directory);

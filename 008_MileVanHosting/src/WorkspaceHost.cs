@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MileVan.Hosting.Agents;
 using SydeTor.Abstractions;
+using SydeTor.Agent.Abstractions;
 using SydeTor.Coding;
 using SydeTor.Coding.Routing;
 using SydeTor.PersonalMemory;

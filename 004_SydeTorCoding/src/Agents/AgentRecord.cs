@@ -8,7 +8,10 @@ public enum AgentState
     Idle = 2,
     Failed = 3,
     Cancelled = 4,
-    Interrupted = 5
+    Interrupted = 5,
+
+    /// <summary>The name some callers give <see cref="Cancelled"/>.</summary>
+    Canceled = Cancelled,
 }
 
 /// <summary>
@@ -62,6 +65,9 @@ public sealed record AgentRecord
     public string? Activity { get; init; }
 
     public int ToolCalls { get; init; }
+
+    /// <summary>The latest look at the agent's runtime its host reported, or null.</summary>
+    public SydeTor.Abstractions.Agents.AgentRuntimeObservation? RuntimeStatus { get; init; }
 
     public int Turns { get; init; }
 

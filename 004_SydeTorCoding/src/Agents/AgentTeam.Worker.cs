@@ -40,6 +40,23 @@ public sealed partial class AgentTeam
         Notify();
     }
 
+    /// <summary>
+    /// Records the host's latest look at an agent's runtime (kept in memory only). An older look
+    /// than the one recorded is ignored.
+    /// </summary>
+    public void ReportRuntime(string conversationId, SydeTor.Abstractions.Agents.AgentRuntimeObservation observation)
+    {
+        lock (_gate)
+        {
+            if (!_records.TryGetValue(conversationId, out var record) || record.Owner != _instance
+                || record.RuntimeStatus?.Sequence >= observation.Sequence)
+                return;
+            _records[conversationId] = record with { RuntimeStatus = observation };
+        }
+
+        Notify();
+    }
+
     public void ReportTurnStarted(string conversationId)
     {
         lock (_gate)

@@ -24,6 +24,12 @@ public sealed record CodingSchedule
 
     public string? Model { get; init; }
 
+    /// <summary>When the schedule fires.</summary>
+    public required ScheduleRecurrence Recurrence { get; init; }
+
+    /// <summary>Whether its runs may use native CLI lanes.</summary>
+    public bool AllowNativeLanes { get; init; }
+
     /// <summary>IANA or Windows time zone the recurrence is read in.</summary>
     public string TimeZone { get; init; } = TimeZoneInfo.Local.Id;
 

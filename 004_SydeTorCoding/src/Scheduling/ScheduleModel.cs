@@ -38,4 +38,10 @@ public enum ScheduleRunOutcome
     Failed = 3,
     Cancelled = 4,
     Interrupted = 5,
+
+    /// <summary>The name some hosts give <see cref="Succeeded"/>.</summary>
+    Completed = Succeeded,
+
+    /// <summary>The name some hosts give <see cref="Cancelled"/>.</summary>
+    Canceled = Cancelled,
 }

@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using SydeTor.Coding.Agents;
 using SydeTor.Coding.SelfImprovement;
 
 namespace MileVan.Hosting.Improvement;
@@ -48,5 +50,22 @@ public static class SelfImprovementCapture
         reporter.Report(new SelfImprovementReport(SelfImprovementKind.Defect, $"Unhandled {failure.GetType().Name}",
             $"{context} {type}" + (frames.Length > 0 ? "\n" + string.Join("\n", frames) : ""),
             "unhandled:" + type + ":" + frames.FirstOrDefault(), "unhandled-exception", null));
+    }
+
+    /// <summary>
+    /// An agent whose hand-off blocked, filed in the background as a defect (its reason and what needs attention)
+    /// while self-improvement is on; a repeat of the same reason counts on the same item.
+    /// </summary>
+    public static Task HandoffBlockedAsync(IServiceProvider services, AgentRecord record)
+    {
+        var reporter = services.GetService<SelfImprovementReporter>();
+        if (reporter is null || !reporter.Options.Enabled || record.Handoff is not { State: AgentHandoffState.Blocked } handoff)
+            return Task.CompletedTask;
+        var reason = string.IsNullOrWhiteSpace(handoff.Reason) ? "no reason given" : handoff.Reason.Trim();
+        reporter.Report(new SelfImprovementReport(SelfImprovementKind.Defect, "An agent's hand-off blocked",
+            $"The hand-off of agent \"{record.Title}\" blocked after {handoff.Attempts} attempt(s): {reason}."
+                + (string.IsNullOrWhiteSpace(handoff.Attention) ? "" : " Needs attention: " + handoff.Attention.Trim()),
+            "handoff-blocked:" + reason, "agent-handoff", record.RootId));
+        return Task.CompletedTask;
     }
 }

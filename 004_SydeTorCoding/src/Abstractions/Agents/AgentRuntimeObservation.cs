@@ -1,0 +1,23 @@
+using SydeTor.Coding.Agents;
+
+namespace SydeTor.Abstractions.Agents;
+
+/// <summary>
+/// One look at a worker's runtime: its order among looks, when it was taken, whether the runtime is
+/// there and what it does, whether it can resume, how many answers or approvals it waits for (and
+/// what, in words), who reported it and when the worker was last active.
+/// </summary>
+public sealed record AgentRuntimeObservation(
+    long Sequence,
+    DateTime ObservedUtc,
+    AgentPresence Presence,
+    AgentActivity Activity,
+    AgentResumability Resumability,
+    int NeedsInputCount,
+    string? Waiting,
+    string Source,
+    DateTime LastActivityUtc)
+{
+    /// <summary>The model routes seen carrying the worker's turns.</summary>
+    public IReadOnlyList<AgentModelRoute> ModelRoutes { get; init; } = [];
+}
