@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using SydeTor.Coding.Instructions;
 using SydeTor.Coding.Projects;
 
 namespace MileVan.Hosting.Scheduling;
