@@ -55,8 +55,7 @@ public sealed class CodingActionRunner(
         var action = await store.GetAsync(request.ActionId, request.Scope, request.RepositoryRoot, ct).ConfigureAwait(false);
         if (action is null)
             return new(runId, CodingActionRunStatus.Failed, "That action no longer exists.", null, null, clock.Elapsed);
-        if (action.Scope == CodingActionScope.Project && !request.BypassRepoApproval
-            && !await store.IsProjectActionApprovedAsync(request.RepositoryRoot, action.Id, action.ContentSha256, ct).ConfigureAwait(false))
+        if (action.Scope == CodingActionScope.Project && action.NeedsRepoApproval && !request.BypassRepoApproval)
             return new(runId, CodingActionRunStatus.NeedsApproval, $"Approve \"{action.Name}\" from this repository before it runs.", null, null, clock.Elapsed);
 
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
