@@ -4,7 +4,8 @@ namespace SydeTor.Coding.Permissions;
 /// How much a turn asks before its tools act, loosest first. <see cref="Default"/>,
 /// <see cref="Never"/> (the legacy "no approval"), <see cref="Allow"/>, <see cref="ReadOnly"/> (the
 /// mode rules are read under, where only a deny rule refuses) and <see cref="Shared"/> (no mode of the
-/// turn's own) all read as <see cref="Auto"/>, and <see cref="Strict"/> as <see cref="Ask"/>, so the
+/// turn's own) all read as <see cref="Auto"/>, as does <see cref="Automatic"/>; <see cref="Balanced"/> reads
+/// as <see cref="AskRisky"/>, <see cref="Strict"/> and <see cref="Cautious"/> as <see cref="Ask"/>, so the
 /// stricter of two modes is the larger value.
 /// </summary>
 public enum CodingPermissionMode
@@ -25,5 +26,8 @@ public enum CodingPermissionMode
     Guided = Auto,
     Allow = Auto,
     ReadOnly = Auto,
-    Strict = Ask
+    Strict = Ask,
+    Automatic = Auto,
+    Balanced = AskRisky,
+    Cautious = Ask
 }

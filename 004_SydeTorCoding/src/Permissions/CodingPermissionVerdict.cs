@@ -10,5 +10,14 @@ public enum CodingPermissionVerdict
     Ask,
 
     /// <summary>A deny rule switches the tool off.</summary>
-    Deny
+    Deny,
+
+    /// <summary>Same as <see cref="Ask"/>.</summary>
+    RequiresApproval = Ask,
+
+    /// <summary>Same as <see cref="Deny"/>.</summary>
+    Denied = Deny,
+
+    /// <summary>Same as <see cref="Deny"/>.</summary>
+    Block = Deny
 }
