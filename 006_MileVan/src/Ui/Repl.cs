@@ -1303,7 +1303,7 @@ public sealed class Repl
         {
             Console.WriteLine("Next turn:   compacts the working context first");
         }
-        var children = _runner.Agents?.Team.Children(_conversationId, recursive: true) ?? Array.Empty<SydeTor.Coding.Agents.AgentRecord>();
+        var children = _runner.Agents?.Team.Children(_conversationId, true) ?? Array.Empty<SydeTor.Coding.Agents.AgentRecord>();
         if (children.Count > 0)
         {
             Console.WriteLine($"Agents:      {children.Count(a => !a.IsTerminal)} working, {children.Count(a => a.IsTerminal)} finished (/agents)");
@@ -1322,7 +1322,7 @@ public sealed class Repl
         }
         // Everything this session started, not just direct children: helpers
         // run their own helpers.
-        var agents = host.Team.Children(_conversationId, recursive: true);
+        var agents = host.Team.Children(_conversationId, true);
         if (agents.Count == 0)
         {
             Console.WriteLine("This session has started no agents.");
@@ -1350,7 +1350,7 @@ public sealed class Repl
                 $"  {took.TotalSeconds:0}s, {agent.ToolCalls} tools" +
                 $"{(agent.Activity is { } activity && !agent.IsTerminal ? $"  {activity}" : "")}" +
                 $"{(agent.Worktree is { } worktree ? $"  worktree {worktree.Branch}" : "")}");
-            PrintAgentRows(host.Team.Children(agent.Id, recursive: true), indent + 1, host);
+            PrintAgentRows(host.Team.Children(agent.Id, true), indent + 1, host);
         }
     }
 
