@@ -102,6 +102,12 @@ public sealed class MileVanDataPaths
     /// <summary>Status of the last goal repair activation.</summary>
     public string RepairActivationStatusFilePath => Path.Combine(RootDirectory, "goals", "repair-activation.json");
 
+    /// <summary>The repairs installed into this app and the goals they were made for.</summary>
+    public string InstalledRepairBindingsFilePath => Path.Combine(SelfImprovementDirectory, "installed-repairs.json");
+
+    /// <summary>The installed app's own data root, when the host runs from an install; null uses <see cref="RootDirectory"/>.</summary>
+    public string? InstallRoot { get; init; }
+
     /// <summary>Whether <paramref name="root"/> is the chat folder rather than a project.</summary>
     public bool IsChatWorkspace(string? root) =>
         root is not null && string.Equals(

@@ -12,6 +12,9 @@ namespace SydeTor.Coding.Goals;
 /// <param name="LinkedAtUtc">When the link was made.</param>
 public sealed record GoalRepairLink(Guid GoalId, long GoalVersion, string IntentDigest, string? ParkedFailure, DateTimeOffset LinkedAtUtc)
 {
+    /// <summary>The self-improvement item that carries the repair, once one was filed.</summary>
+    public string? ItemId { get; init; }
+
     /// <summary>The link for <paramref name="goal"/> as it stands.</summary>
     public static GoalRepairLink From(ContinualObjectiveSnapshot goal, DateTimeOffset now) =>
         new(goal.Id, goal.Version, Intent(goal), Failure(goal), now);

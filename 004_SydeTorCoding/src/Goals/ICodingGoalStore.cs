@@ -22,6 +22,9 @@ public interface ICodingGoalStore : IContinualObjectiveStore
     /// <summary>Settles the receipts that earlier attempts left in flight through read-only <paramref name="evidence"/>, under the live lease.</summary>
     Task<bool> ReconcileAsync(Guid id, string leaseToken, string evidence, DateTimeOffset now, CancellationToken ct = default);
 
+    /// <summary>Every saved goal.</summary>
+    Task<IReadOnlyList<ContinualObjectiveSnapshot>> ListAsync(CancellationToken ct = default);
+
     /// <summary>Removes the conversation's goals; it can never have a goal again.</summary>
     Task DeleteConversationAsync(string conversationId, CancellationToken ct = default);
 }

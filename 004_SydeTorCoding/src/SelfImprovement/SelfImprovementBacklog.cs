@@ -29,6 +29,8 @@ public enum SelfImprovementStage
     Dismissed = 5,
     /// <summary>A verified repair is installed; the goal it was filed for waits to resume.</summary>
     InstalledAwaitingResume = 6,
+    /// <summary>A verified fix is being installed and proven by relaunch.</summary>
+    Verifying = 7,
     /// <summary>Alias of <see cref="Queued"/>: a harness failure that was detected and awaits a repair.</summary>
     Detected = Queued,
 }

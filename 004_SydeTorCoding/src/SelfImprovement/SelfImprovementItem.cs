@@ -57,7 +57,23 @@ public sealed record SelfImprovementItem
 
     /// <summary>The stopped goal this item repairs, when a goal's failure filed it.</summary>
     public Goals.GoalRepairLink? GoalRepair { get; init; }
+
+    /// <summary>The worker that holds the item while a cycle works on it.</summary>
+    public string? Owner { get; init; }
+
+    /// <summary>The last automatic installation of this item's fix that failed.</summary>
+    public SelfImprovementActivationFailure? ActivationFailure { get; init; }
 }
+
+/// <summary>An automatic installation of a verified fix that failed, after which the previous app was restored.</summary>
+/// <param name="AttemptId">The installation attempt.</param>
+/// <param name="Commit">The commit it installed.</param>
+/// <param name="ExitCode">The build's exit code.</param>
+/// <param name="FailurePhase">The phase it failed in.</param>
+/// <param name="FinishedUtc">When it ended.</param>
+/// <param name="Message">What happened, for the next repair.</param>
+public sealed record SelfImprovementActivationFailure(string AttemptId, string Commit, int ExitCode, string FailurePhase,
+    DateTime FinishedUtc, string Message);
 
 /// <summary>Self-improvement settings (Coding:SelfImprovement).</summary>
 public sealed class SelfImprovementOptions

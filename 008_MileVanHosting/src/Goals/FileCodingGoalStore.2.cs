@@ -268,6 +268,9 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
             return Task.FromResult(changed);
         }, true, ct, false);
 
+    public Task<IReadOnlyList<ContinualObjectiveSnapshot>> ListAsync(CancellationToken ct = default) =>
+        WithGoalsAsync(rows => Task.FromResult<IReadOnlyList<ContinualObjectiveSnapshot>>([.. rows]), ct);
+
     internal Task<T> WithGoalsAsync<T>(
         Func<IReadOnlyList<ContinualObjectiveSnapshot>, Task<T>> action,
         CancellationToken ct = default)

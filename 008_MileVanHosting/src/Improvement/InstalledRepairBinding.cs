@@ -30,4 +30,20 @@ public sealed record InstalledRepairBinding(
     /// decides Quest-goal achievement from installed-release evidence.
     /// </summary>
     public GoalRepairLink? GoalRepair { get; init; }
+
+    /// <summary>The app data root the binding was made for.</summary>
+    public string AppRoot { get; init; } = "";
+}
+
+/// <summary>The installed repair bindings file: a JSON array of <see cref="InstalledRepairBinding"/>.</summary>
+public static class InstalledRepairBindingStore
+{
+    /// <summary>The bindings saved at <paramref name="path"/>; none when the file does not exist.</summary>
+    public static async Task<IReadOnlyList<InstalledRepairBinding>> LoadAsync(string path, CancellationToken ct = default)
+    {
+        if (!File.Exists(path)) return [];
+        await using var stream = File.OpenRead(path);
+        return await System.Text.Json.JsonSerializer.DeserializeAsync<InstalledRepairBinding[]>(stream,
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web), ct).ConfigureAwait(false) ?? [];
+    }
 }

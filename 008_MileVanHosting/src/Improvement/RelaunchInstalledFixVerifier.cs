@@ -162,7 +162,7 @@ public sealed class RelaunchInstalledFixVerifier(MileVanDataPaths paths) : ISelf
         if (currentProcess.StartTime.ToUniversalTime() < earliestProcessStartUtc) return false;
         Assembly[] hosting = [typeof(GoalSelfImprovementCoordinator).Assembly,
             typeof(SydeTor.Coding.Goals.CodingGoalOrchestrator).Assembly,
-            typeof(SydeTor.Agent.Continual.ContinualObjectiveProcessor).Assembly];
+            typeof(SydeTor.Agent.Continual.ContinualObjectiveStateMachine).Assembly];
         foreach (var assembly in hosting)
             if (!await MatchesLoadedAsync(assembly, root, hashes, ct).ConfigureAwait(false))
                 return false;

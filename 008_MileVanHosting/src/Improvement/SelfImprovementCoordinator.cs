@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Security.Cryptography;
-using SydeTor.Abstractions.SelfImprovement;
 using SydeTor.Coding;
-using SydeTor.Coding.LearnedProcedures;
 using SydeTor.Coding.SelfImprovement;
 
 namespace MileVan.Hosting.Improvement;
@@ -100,4 +98,23 @@ public sealed record RelaunchStatus(
 
     public DateTime? StartupAcknowledgedAtUtc { get; init; }
     public int? StartedProcessId { get; init; }
+
+    /// <summary>The recovery phase a repair activation reached.</summary>
+    public RelaunchPhase? Phase { get; init; }
+
+    /// <summary>How the activation ended ("rejected" when the repaired build was not installed).</summary>
+    public string? Result { get; init; }
+
+    /// <summary>The process the activation was to replace.</summary>
+    public int TargetProcessId { get; init; }
+
+    /// <summary>The app root that was running before the activation, kept as its rollback target.</summary>
+    public string? PreviousArtifactRoot { get; init; }
+}
+
+/// <summary>Where a repair activation stopped.</summary>
+public enum RelaunchPhase
+{
+    /// <summary>The repaired build failed, so the previous app was restored.</summary>
+    RepairBuildFailed,
 }
