@@ -33,7 +33,7 @@ public sealed class ConversationRunnerPool(IServiceProvider services) : IConvers
             lazy = _runners.GetOrAdd(conversationId, id => new Lazy<Task<ConversationRunner>>(() =>
                 Task.Run(async () =>
                 {
-                    var runner = new ConversationRunner(services, id, createIfMissing: true);
+                    var runner = new ConversationRunner(services, id);
                     try
                     {
                         // CancellationToken.None because the creation is shared; one caller's

@@ -156,7 +156,7 @@ public sealed partial class MileVanAgentHost : IAgentTeamHost
             return true;
         }
 
-        return await runner.EnqueueAsync(message, selectedLane, permissions, preferences.HandOffOnRefusal,
+        return await runner.AddQueuedPromptAsync(message, selectedLane, permissions, preferences.HandOffOnRefusal,
                 selectedModel, null)
             .ConfigureAwait(false);
     }
