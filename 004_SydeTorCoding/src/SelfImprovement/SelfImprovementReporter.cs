@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Extensions.Logging;
 
 namespace SydeTor.Coding.SelfImprovement;
@@ -55,6 +57,39 @@ public sealed class SelfImprovementReporter(
             current => current with { Occurrences = current.Occurrences + 1, LastSeenUtc = now },
             ct).ConfigureAwait(false);
         Reported?.Invoke(this, true);
+        return item;
+    }
+
+    /// <summary>
+    /// Files a defect that a person described (the desktop's /bug): its first line as the title, the whole text as
+    /// the details; the same description again counts on the same item. Filed whether or not automatic reports are on.
+    /// </summary>
+    public async Task<SelfImprovementItem> SubmitBugAsync(string description, string? conversationId, CancellationToken ct = default)
+    {
+        var text = description?.Trim();
+        if (string.IsNullOrEmpty(text)) throw new ArgumentException("Describe the problem.", nameof(description));
+        var firstLine = text.Split('\n', 2)[0].Trim();
+        var title = firstLine.Length > 80 ? firstLine[..79] + "…" : firstLine;
+        var fingerprint = "user-bug:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToLowerInvariant())))[..16];
+        var now = DateTime.UtcNow;
+        var (item, _) = await Backlog.UpsertByFingerprintAsync(
+            fingerprint,
+            () => new SelfImprovementItem
+            {
+                Id = Guid.NewGuid().ToString("N"),
+                Fingerprint = fingerprint,
+                Kind = SelfImprovementKind.Defect,
+                Stage = SelfImprovementStage.Queued,
+                Title = title,
+                Details = text,
+                Source = "user-bug",
+                ConversationId = conversationId,
+                CreatedUtc = now,
+                LastSeenUtc = now,
+            },
+            current => current with { Occurrences = current.Occurrences + 1, LastSeenUtc = now },
+            ct).ConfigureAwait(false);
+        Reported?.Invoke(this, false);
         return item;
     }
 

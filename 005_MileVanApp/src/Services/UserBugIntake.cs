@@ -1,5 +1,4 @@
 using SydeTor.Coding.SelfImprovement;
-using SydeTor.Coding.SelfImprovement.Github;
 
 namespace MileVan.App.Services;
 
