@@ -7,8 +7,8 @@ public enum MemoryAuthority
     Inferred
 }
 
-/// <summary>Where a memory was seen: the conversation and turn, when, and the words it came from.</summary>
-public sealed record MemoryEvidence(string Source, DateTimeOffset ObservedAt, string? ConversationId = null, string? Quote = null);
+/// <summary>Where a memory was seen (<c>chat-turn</c>, <c>memory-control</c>, ...), in which conversation, when, and the words it came from.</summary>
+public sealed record MemoryEvidence(string SourceKind, DateTimeOffset ObservedAt, string? ConversationId = null, string? Quote = null);
 
 /// <summary>
 /// One remembered fact about the person. <see cref="Version"/> grows with every change, so edits

@@ -72,7 +72,7 @@ public sealed partial class PersonalMemoryService
         return results;
     }
 
-    /// <summary>The facts that best match <paramref name="query"/> (words in common), newest first on ties; suppressed and expired facts are never recalled.</summary>
+    /// <summary>The facts that best match <paramref name="query"/> (words in common), newest first on ties; suppressed and expired facts, and inferred ones not yet confirmed, are never recalled.</summary>
     public async Task<IReadOnlyList<MemoryFact>> RecallAsync(MemoryScope scope, string? query, int? limit = null, CancellationToken ct = default)
     {
         if (!await _availability.IsEnabledAsync(scope, ct).ConfigureAwait(false) || !_options.Enabled)
@@ -81,7 +81,7 @@ public sealed partial class PersonalMemoryService
         var words = Words(query);
         var document = await _store.ReadAsync(scope, ct).ConfigureAwait(false);
         return document.Facts
-            .Where(f => !f.Suppressed && (f.ExpiresAt is null || f.ExpiresAt > now))
+            .Where(f => !f.Suppressed && (f.ExpiresAt is null || f.ExpiresAt > now) && f.Authority == MemoryAuthority.UserStated)
             .Select(f => (Fact: f, Score: words.Count == 0 ? 1 : Words(f.Text).Count(words.Contains)))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
@@ -163,7 +163,7 @@ public sealed partial class PersonalMemoryService
             Kind = string.IsNullOrWhiteSpace(kind) ? "preference" : kind.Trim().ToLowerInvariant(),
             Authority = authority,
             Confidence = confidence,
-            Evidence = [new MemoryEvidence(explicitRequest ? "user" : "capture", now, turn.ConversationId, Quote(turn.AuthenticatedUserMessage))],
+            Evidence = [new MemoryEvidence("chat-turn", now, turn.ConversationId, Quote(turn.AuthenticatedUserMessage))],
             CreatedAt = now,
             UpdatedAt = now,
         };

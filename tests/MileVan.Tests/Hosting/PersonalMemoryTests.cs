@@ -60,6 +60,38 @@ public sealed class PersonalMemoryTests
     }
 
     [Fact]
+    public async Task An_inferred_memory_waits_as_a_suggestion_until_confirmed_and_a_dismissed_one_is_not_suggested_again()
+    {
+        using var profile = new TempProfile();
+        var scope = MileVanMemoryScope.ForCurrentUser();
+        var store = new FilePersonalMemoryStore(profile.Paths);
+        var now = DateTimeOffset.UtcNow;
+        await store.WriteAsync(scope, PersonalMemoryDocument.Empty with
+        {
+            Facts =
+            [
+                new MemoryFact { Id = "a", Text = "I prefer short answers.", History = ["I like short answers."], CreatedAt = now, UpdatedAt = now },
+                new MemoryFact { Id = "b", Text = "I work on a billing service.", Kind = "project", Authority = MemoryAuthority.Inferred, CreatedAt = now, UpdatedAt = now },
+                new MemoryFact { Id = "c", Text = "I deploy on Fridays.", Kind = "project", Authority = MemoryAuthority.Inferred, CreatedAt = now, UpdatedAt = now },
+            ],
+        });
+        var service = new MileVanMemoryTools(store, new PersonalMemoryOptions(), new Switch(true), new MileVanMemoryTurns(scope), new PersonalMemoryWriteGate()).Service;
+
+        var inventory = await service.GetInventoryAsync(scope);
+        Assert.Equal(["b", "c"], inventory.Suggestions.Select(s => s.Id).Order());
+        Assert.Equal([MemoryItemState.Active, MemoryItemState.Superseded], inventory.Items.Select(i => i.State));
+        Assert.True(inventory.Items[0].InDigest);
+        Assert.DoesNotContain("billing", inventory.Digest.Rendered);
+        Assert.Empty(await service.RecallAsync(scope, "billing"));
+
+        Assert.True((await service.ConfirmSuggestionAsync(scope, "b", 1)).Succeeded);
+        Assert.True((await service.DismissSuggestionAsync(scope, "c", 1)).Succeeded);
+        Assert.Equal("I work on a billing service.", Assert.Single(await service.RecallAsync(scope, "billing")).Text);
+        Assert.Contains("billing", (await service.GetInventoryAsync(scope)).Digest.Rendered);
+        Assert.Empty((await service.GetInventoryAsync(scope)).Suggestions);
+    }
+
+    [Fact]
     public async Task Maintenance_merges_facts_with_the_same_words_once_memory_changed()
     {
         using var profile = new TempProfile();
