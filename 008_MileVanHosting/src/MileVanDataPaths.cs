@@ -6,7 +6,8 @@ namespace MileVan.Hosting;
 /// </summary>
 public sealed class MileVanDataPaths
 {
-    /// <summary>Opens the profile at <paramref name="rootDirectory"/>, or the default one, creating its folder.</summary>
+    /// <summary>Opens the profile at <paramref name="rootDirectory"/>, or the default one, creating its folder and its
+    /// sessions folder (which task owners claim under and never recreate).</summary>
     public MileVanDataPaths(string? rootDirectory = null)
         : this(rootDirectory ?? DefaultRoot(), create: true)
     {
@@ -15,7 +16,7 @@ public sealed class MileVanDataPaths
     private MileVanDataPaths(string rootDirectory, bool create)
     {
         RootDirectory = Path.GetFullPath(rootDirectory);
-        if (create) Directory.CreateDirectory(RootDirectory);
+        if (create) Directory.CreateDirectory(SessionsDirectory);
     }
 
     /// <summary>Opens a profile folder that must already exist; nothing is created for it.</summary>

@@ -179,11 +179,12 @@ public sealed class CodingTurnOrchestrator(
                     await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
                     if (request.RequireWorkspaceChange && !changed)
                         yield return new CodingLaneNotice(turnId, lane.Name, "The request asked for a change, but no file was changed.", null);
+                    yield return new TurnCompleted(turnId) { FinalText = response.Text, Duration = clock.Elapsed };
+                    // The verdict follows the answer it judges.
                     yield return new CodingAcceptanceEvaluated(turnId, changed
                         ? await VerifyAsync(request.ConversationId, workspace, ct).ConfigureAwait(false)
                             ?? CodingAcceptanceResult.Unverified("No acceptance checks are registered.")
                         : CodingAcceptanceResult.Unverified("No file changed, so there was nothing to check."));
-                    yield return new TurnCompleted(turnId) { FinalText = response.Text, Duration = clock.Elapsed };
                     yield break;
                 }
 

@@ -82,7 +82,7 @@ public sealed class CodingTurnOrchestratorTests : IDisposable
         Assert.Equal("code.glob", call.ToolName);
         Assert.False(call.IsError);
         Assert.Contains("notes.txt", call.Result);
-        var done = Assert.IsType<TurnCompleted>(events[^1]);
+        var done = Assert.Single(events.OfType<TurnCompleted>());
         Assert.Null(done.Error);
         Assert.Equal("The tool said: " + call.Result, done.FinalText);
         Assert.Equal(CodingAcceptanceStatus.Unverified, Assert.Single(events.OfType<CodingAcceptanceEvaluated>()).Result.Status);
