@@ -222,7 +222,7 @@ public partial class Session : IDisposable
                 : Lanes.FirstOrDefault(l => string.Equals(l.Name, lane, StringComparison.OrdinalIgnoreCase))?.Model;
             bool accepted = _sendMode == "steer"
                 ? await runner.SteerAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, model, attachments)
-                : await runner.EnqueueAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, model, attachments);
+                : await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, model, attachments);
             CompleteComposerSend(accepted, raw ?? text, attachments, generation, revision, send);
             return;
         }

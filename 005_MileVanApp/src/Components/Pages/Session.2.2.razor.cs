@@ -128,7 +128,7 @@ public partial class Session : ComponentBase, IDisposable
                     : Lanes.FirstOrDefault(l => l.Name == lane)?.Model;
                 var queued = _sendMode == "steer"
                     ? await runner.SteerAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured)
-                    : await runner.EnqueueAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured);
+                    : await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured);
                 // Attachments are cleared only once the runner has accepted the message.
                 if (queued) _attachments = [];
                 else
@@ -180,7 +180,7 @@ public partial class Session : ComponentBase, IDisposable
             {
                 // A failed enqueue restores the draft rather than dropping the
                 // user's text.
-                if (!await runner.EnqueueAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, attachments))
+                if (!await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, attachments))
                     _draft = text;
                 else _attachments = [];
                 return;

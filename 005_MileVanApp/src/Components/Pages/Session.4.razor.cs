@@ -656,7 +656,7 @@ public partial class Session : ComponentBase, IDisposable
         if (!runner.TrySend(text, lane, preferences.Mode,
             preferences.HandOffOnRefusal, model, false, attachments))
         {
-            CompleteComposerSend(await runner.EnqueueAsync(
+            CompleteComposerSend(await runner.AddQueuedPromptAsync(
                 text, lane, preferences.Mode, preferences.HandOffOnRefusal,
                 model, attachments), restoreText, attachments, composerGeneration,
                 draftRevision, draftSend);
