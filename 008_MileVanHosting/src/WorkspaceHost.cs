@@ -178,12 +178,12 @@ public sealed class WorkspaceHost : IAsyncDisposable
     /// <summary>
     /// The normal path takes hook ownership for the conversation; OpenControlledSession does not.
     /// </summary>
-    public ConversationRunner OpenSession(string conversationId) => new(_provider, conversationId, updateHookOwnership: true);
+    public ConversationRunner OpenSession(string conversationId) => new(_provider, conversationId);
 
     /// <summary>Create a session that requires an already opened hook session and does not
     /// take over hook ownership (the normal path opens by <see cref="OpenSession"/>).</summary>
     internal ConversationRunner OpenControlledSession(string conversationId)
-        => new(_provider, conversationId, updateHookOwnership: false) { RequireOpenedHookSession = true };
+        => new(_provider, conversationId) { RequireOpenedHookSession = true };
 
     /// <summary>
     /// Stop accepting new work, wait for in-flight orchestration/local-command
