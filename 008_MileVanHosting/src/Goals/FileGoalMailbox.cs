@@ -40,6 +40,38 @@ public sealed class FileGoalMailbox : IGoalMailbox
         public List<Contact> Contacts { get; set; } = [];
         public List<GoalInboxMessage> Messages { get; set; } = [];
         public List<GoalReply> Replies { get; set; } = [];
+        public List<Acceptance> Acceptances { get; set; } = [];
+    }
+
+    /// <summary>A completion the judge accepted: the instructions it saw and the lease, evidence and output it judged.</summary>
+    private sealed record Acceptance(Guid GoalId, IReadOnlyList<GoalInstructionSource> Sources, string LeaseToken,
+        string EvidenceDigest, string OutputDigest, DateTimeOffset RecordedUtc);
+
+    /// <summary>The digest of what a goal's completion rests on: the goal, its version and its receipts.</summary>
+    public static string AcceptanceEvidenceDigest(ContinualObjectiveSnapshot goal) =>
+        Hash(string.Join("\n", new[] { goal.Id.ToString("N"), goal.Version.ToString(System.Globalization.CultureInfo.InvariantCulture) }
+            .Concat(goal.Receipts.Select(ContinualReceiptResolutionPolicy.Fingerprint))));
+
+    /// <summary>
+    /// Records that the judge accepted the goal's output against <paramref name="instructions"/>; false, and nothing
+    /// recorded, when an instruction arrived since, or the goal's lease or evidence moved.
+    /// </summary>
+    public async Task<bool> TryRecordAcceptanceAsync(GoalInstructionSnapshot instructions, string leaseToken, string evidenceDigest,
+        string outputDigest, CancellationToken ct = default)
+    {
+        var goal = await _goals.GetAsync(instructions.GoalId, ct).ConfigureAwait(false);
+        if (goal is null || goal.LeaseToken != leaseToken || AcceptanceEvidenceDigest(goal) != evidenceDigest) return false;
+        var current = await GetInstructionSnapshotAsync(instructions.GoalId, ct).ConfigureAwait(false);
+        return await ChangeAsync(inbox =>
+        {
+            var sources = new List<GoalInstructionSource> { current.Sources[0] };
+            foreach (var message in inbox.Messages.Where(m => m.GoalId == goal.Id && m.Kind == GoalMessageKind.Instruction).OrderBy(m => m.Sequence))
+                sources.Add(new GoalInstructionSource(message.Id, sources.Count, message.CreatedUtc, Hash(message.Text)));
+            if (!sources.SequenceEqual(instructions.Sources)) return false;
+            inbox.Acceptances.RemoveAll(saved => saved.GoalId == goal.Id);
+            inbox.Acceptances.Add(new Acceptance(goal.Id, sources, leaseToken, evidenceDigest, outputDigest, DateTimeOffset.UtcNow));
+            return true;
+        }, ct).ConfigureAwait(false);
     }
 
     /// <summary>How many instruction messages the goal has received.</summary>
