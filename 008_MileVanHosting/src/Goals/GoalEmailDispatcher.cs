@@ -30,7 +30,7 @@ public sealed class GoalEmailDispatcher(WorkspaceSessionCatalog sessions,
         // Holds the lease until the runner has no active or queued work; the handler unsubscribes
         // itself and releases on the thread pool rather than inside the event.
         Action<TurnResult>? release = null;
-        release = _ =>
+        release = turn =>
         {
             if (!runner.HasActiveOrQueuedWork)
             {

@@ -46,7 +46,7 @@ public sealed class MileVanScheduledRunHost(
             : request.FiredUtc;
         var session = await sessions.CreateAsync(
             request.RepositoryRoot, SessionTitle(request.Title, fired),
-            lane, ct, model, current: false).ConfigureAwait(false);
+            lane, ct, model).ConfigureAwait(false);
         ScheduledRunnerLease lease;
         try
         {
