@@ -1,16 +1,11 @@
 using SydeTor.Abstractions.Collaboration;
 using SydeTor.Coding;
 using SydeTor.Coding.Files;
-using SydeTor.Coding.Models;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Routing;
-using SydeTor.Coding.Runs;
 using SydeTor.Chat.Components;
-using MileVan.App.Harness;
 using MileVan.App.Components.Chat;
 using MileVan.App.Services;
-using MileVan.App.Support;
-using MileVan.App.Workspaces;
 using SydeTor.Skills.Models;
 using MileVan.Hosting;
 using Microsoft.AspNetCore.Components;

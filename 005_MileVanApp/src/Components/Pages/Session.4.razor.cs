@@ -3,25 +3,16 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.Extensions.DependencyInjection;
 
-using MileVan.App.Commands;
-using MileVan.App.Diagnostics;
 using MileVan.App.Services;
-using MileVan.App.Windowing;
 using MileVan.Hosting;
 using SydeTor.Agent.Runtime;
-using SydeTor.Chat.Composer;
 using SydeTor.Coding.Agents;
-using SydeTor.Coding.Cloud;
-using SydeTor.Coding.Events;
 using SydeTor.Coding.Files;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Routing;
-using SydeTor.Coding.Semantic;
-using SydeTor.Coding.Tasks;
 using SydeTor.Coding.Tools;
 using SydeTor.Coding.Web;
 using SydeTor.PersonalMemory;
-using SydeTor.PersonalMemory.Semantics;
 using SydeTor.Skills;
 using System.Text.Json.Nodes;
 

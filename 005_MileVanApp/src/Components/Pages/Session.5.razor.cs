@@ -1,12 +1,9 @@
 using SydeTor.Coding;
 using MileVan.Hosting;
 using SydeTor.Secrets;
-using MeMemory = SydeTor.PersonalMemory.PersonalMemory;
 using SydeTor.HarnessLearning;
 using SydeTor.PersonalMemory;
-using MileVan.App.Scripting;
 using MileVan.App.Services;
-using MileVan.App.UI;
 using System.Net.Http.Json;
 using SydeTor.LlmRouting;
 using SydeTor.Chat;
