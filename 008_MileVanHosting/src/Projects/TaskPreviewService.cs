@@ -270,6 +270,9 @@ public sealed class TaskPreviewService : ITaskPreviewChecks, ITaskPreviewControl
         }
     }
 
+    public TaskPreviewService(CodingAppRuntime runtime, WorkspaceSessionCatalog sessions, MileVanDataPaths paths, Func<bool> computerEnabled)
+        : this(sessions, paths, computerEnabled, runtime.LaunchPreviewAsync, () => new PlaywrightTaskPreviewBrowser()) { }
+
     internal TaskPreviewService(
         WorkspaceSessionCatalog sessions, MileVanDataPaths paths, Func<bool> computerEnabled,
         Func<CodingAppProject, string, Func<CancellationToken, Task>, CancellationToken, Task<CodingAppRuntime.PreviewProcess>> launch,
