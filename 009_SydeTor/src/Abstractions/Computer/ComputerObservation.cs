@@ -10,7 +10,7 @@ public sealed record ComputerObservation(
     string SurfaceId,
     string ObservationId,
     string Url,
-    DateTimeOffset CapturedAtUtc,
+    DateTimeOffset CapturedAt,
     int Width,
     int Height,
     double DeviceScaleFactor)
