@@ -12,6 +12,8 @@ public enum SelfImprovementKind
 {
     Defect = 0,
     FeatureRequest = 1,
+    /// <summary>Alias of <see cref="Defect"/>.</summary>
+    Bug = Defect,
 }
 
 /// <summary>
@@ -33,4 +35,8 @@ public enum SelfImprovementStage
     Verifying = 7,
     /// <summary>Alias of <see cref="Queued"/>: a harness failure that was detected and awaits a repair.</summary>
     Detected = Queued,
+    /// <summary>Alias of <see cref="Verified"/>: a verified fix waits on its branch to be merged.</summary>
+    ProposedForReview = Verified,
+    /// <summary>Alias of <see cref="Merged"/>: merged into the source checkout; the rebuilt app is not installed yet.</summary>
+    MergedPendingInstall = Merged,
 }

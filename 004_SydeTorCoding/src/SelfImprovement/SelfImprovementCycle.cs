@@ -42,4 +42,6 @@ public enum SelfImprovementCycleOutcome
     Failed = 1,
     Unverifiable = 2,
     Cancelled = 3,
+    /// <summary>Alias of <see cref="Failed"/>: the cycle ended without a verified fix, and a person should look.</summary>
+    NeedsAttention = Failed,
 }

@@ -29,6 +29,19 @@ public sealed record SelfImprovementItem
     /// <summary>Conversation the report was made in, when there was one.</summary>
     public string? ConversationId { get; init; }
 
+    /// <summary>Whether the conversation the details were taken from was recorded (<see cref="DetailsConversationId"/>).</summary>
+    public bool DetailsSourceRecorded { get; init; }
+
+    /// <summary>The conversation the details were taken from; null when they came from none.</summary>
+    public string? DetailsConversationId { get; init; }
+
+    /// <summary>
+    /// An item saved before details sources were recorded still has one source when it was reported once: the
+    /// conversation it was made in.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool HasUnambiguousLegacySource => !DetailsSourceRecorded && Occurrences <= 1;
+
     /// <summary>Session the last cycle worked in.</summary>
     public string? SessionId { get; init; }
 
@@ -42,6 +55,9 @@ public sealed record SelfImprovementItem
     public string? Branch { get; init; }
 
     public string? Commit { get; init; }
+
+    /// <summary>The worktree the verified fix was left in, until it is merged.</summary>
+    public string? WorktreePath { get; init; }
 
     /// <summary>How many cycles worked on it.</summary>
     public int Attempts { get; init; }

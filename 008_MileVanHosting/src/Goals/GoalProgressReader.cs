@@ -52,7 +52,7 @@ public sealed class GoalProgressReader : ICodingGoalProgressReader
         var reportPage = await _reports.ListAsync(goalId, 0, 30, ct).ConfigureAwait(false);
         // Activity is newest first, 100 entries per page; a null page becomes an empty list with
         // zero counts below.
-        var activity = await _ledger.ReadAsync(goalId, Math.Max(0, activityOffset), 100, descending: true, ct).ConfigureAwait(false);
+        var activity = await _ledger.ReadAsync(goalId, Math.Max(0, activityOffset), 100, includeObservations: true, ct).ConfigureAwait(false);
         // Without a backlog, the goal shows no repair items.
         var repairs = _repairs is null
             ? (IReadOnlyList<SelfImprovementItem>)Array.Empty<SelfImprovementItem>()

@@ -179,7 +179,7 @@ public sealed class MileVanSelfImprovementCycleHost(
 					lane,
 					ct,
 					model,
-					fallbackWorkingDirectory: worktree.WorkingRoot)
+					workingRoot: worktree.WorkingRoot)
 				.ConfigureAwait(false);
 			sessionId = session.Id;
 			await sessions.SetTemporaryAsync(session.Id, true, ct).ConfigureAwait(false);
@@ -232,8 +232,6 @@ public sealed class MileVanSelfImprovementCycleHost(
 							preferencesNow.Mode,
 							preferencesNow.HandOffOnRefusal,
 							model,
-							allowLaneFallback: false,
-							approvalPolicy: null,
 							origin: TurnOrigin.SelfImprovement(item.Id, settings.AllowNativeLanes)))
 						{
 							// The general catch below turns this into a NeedsAttention result.

@@ -110,6 +110,9 @@ public sealed record RelaunchStatus(
 
     /// <summary>The app root that was running before the activation, kept as its rollback target.</summary>
     public string? PreviousArtifactRoot { get; init; }
+
+    /// <summary>The signing identity the repaired app is expected to carry when it starts.</summary>
+    public string? ExpectedIdentity { get; init; }
 }
 
 /// <summary>Where a repair activation stopped.</summary>
