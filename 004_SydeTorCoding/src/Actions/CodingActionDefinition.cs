@@ -11,6 +11,13 @@ public sealed record CodingActionStep(
     string? Name = null,
     bool Background = false);
 
+/// <summary>A value an action asks for: its name (the <c>{name}</c> placeholder), a hint, the allowed choices and the value used when none is given.</summary>
+public sealed record CodingActionParameter(
+    string Name,
+    string? Description = null,
+    IReadOnlyList<string>? Choices = null,
+    string? DefaultValue = null);
+
 /// <summary>A saved coding action: what it runs and where it is pinned. Store-owned fields (revision, times, source path) are set on save.</summary>
 public sealed record CodingActionDefinition
 {
@@ -31,6 +38,9 @@ public sealed record CodingActionDefinition
     public string? Script { get; init; }
 
     public string? BuiltInHandler { get; init; }
+
+    /// <summary>The values its <c>{name}</c> placeholders take, as the run asks for them.</summary>
+    public IReadOnlyList<CodingActionParameter>? Parameters { get; init; }
 
     public IReadOnlyList<CodingActionPlacement> Placements { get; init; } = [];
 

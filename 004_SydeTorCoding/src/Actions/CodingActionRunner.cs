@@ -48,6 +48,11 @@ public sealed class CodingActionRunner(
         }
     }
 
+    /// <summary>
+    /// Runs an action. A project action whose content is not approved, or a run missing a value its parameters or
+    /// <c>{name}</c> placeholders ask for, ends at once as NeedsApproval (with the hash to approve) or NeedsInput
+    /// (with the missing parameters); either is kept among the recent runs like any other.
+    /// </summary>
     public async Task<CodingActionRunResult> RunAsync(CodingActionRunRequest request, CancellationToken ct = default)
     {
         var runId = Guid.NewGuid().ToString("N");
@@ -55,23 +60,37 @@ public sealed class CodingActionRunner(
         var action = await store.GetAsync(request.ActionId, request.Scope, request.RepositoryRoot, ct).ConfigureAwait(false);
         if (action is null)
             return new(runId, CodingActionRunStatus.Failed, "That action no longer exists.", null, null, clock.Elapsed);
+        var progress = new CodingActionRunProgress(runId, action.Id, action.Name, request.SessionId, CodingActionRunStatus.Running, DateTime.UtcNow)
+        {
+            Scope = action.Scope,
+            RepositoryRoot = request.RepositoryRoot
+        };
         if (action.Scope == CodingActionScope.Project && action.NeedsRepoApproval && !request.BypassRepoApproval)
-            return new(runId, CodingActionRunStatus.NeedsApproval, $"Approve \"{action.Name}\" from this repository before it runs.", null, null, clock.Elapsed);
+        {
+            var message = $"Approve \"{action.Name}\" from this repository before it runs.";
+            Track(progress with { Status = CodingActionRunStatus.NeedsApproval, Summary = message, ApprovalSha256 = action.ContentSha256, FinishedUtc = DateTime.UtcNow });
+            return new(runId, CodingActionRunStatus.NeedsApproval, message, null, null, clock.Elapsed);
+        }
+        var arguments = new Dictionary<string, string>(request.Arguments ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+        foreach (var parameter in action.Definition.Parameters ?? [])
+            if (parameter.DefaultValue is { } fallback && string.IsNullOrEmpty(arguments.GetValueOrDefault(parameter.Name)))
+                arguments[parameter.Name] = fallback;
+        var missing = MissingParameters(action.Definition, arguments);
+        if (missing.Count > 0)
+        {
+            var message = $"\"{action.Name}\" needs {string.Join(", ", missing.Select(p => p.Name))}.";
+            Track(progress with { Status = CodingActionRunStatus.NeedsInput, Summary = message, MissingParameters = missing, FinishedUtc = DateTime.UtcNow });
+            return new(runId, CodingActionRunStatus.NeedsInput, message, null, null, clock.Elapsed);
+        }
 
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var progress = new CodingActionRunProgress(runId, action.Id, action.Name, request.SessionId, CodingActionRunStatus.Running, DateTime.UtcNow);
-        lock (_gate)
-        {
-            _active[runId] = cancel;
-            _runs.Insert(0, progress);
-            if (_runs.Count > KeptRuns) _runs.RemoveAt(_runs.Count - 1);
-        }
-        RunChanged?.Invoke(progress);
+        lock (_gate) _active[runId] = cancel;
+        Track(progress);
 
         CodingActionRunResult result;
         try
         {
-            result = await ExecuteAsync(runId, action.Definition, request, cancel.Token).ConfigureAwait(false) with { Elapsed = clock.Elapsed };
+            result = await ExecuteAsync(runId, action.Definition, request with { Arguments = arguments }, cancel.Token).ConfigureAwait(false) with { Elapsed = clock.Elapsed };
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
@@ -82,15 +101,51 @@ public sealed class CodingActionRunner(
             result = new(runId, CodingActionRunStatus.Failed, $"\"{action.Name}\" failed.", null, error.Message, clock.Elapsed);
         }
 
-        var finished = progress with { Status = result.Status, Output = result.Output ?? "", Summary = result.Message, Error = result.Error, FinishedUtc = DateTime.UtcNow };
+        lock (_gate) _active.Remove(runId);
+        Update(runId, run => run with
+        {
+            Status = result.Status, Output = result.Output ?? "", Summary = result.Message, Error = result.Error,
+            StepLabel = null, FinishedUtc = DateTime.UtcNow
+        });
+        return result;
+    }
+
+    /// <summary>The declared parameters without a value, then the <c>{name}</c> placeholders that nothing declares or fills.</summary>
+    private static IReadOnlyList<CodingActionParameter> MissingParameters(CodingActionDefinition action, IReadOnlyDictionary<string, string> arguments)
+    {
+        var declared = action.Parameters ?? [];
+        var text = (action.Steps ?? []).SelectMany(step => step.Arguments ?? [])
+            .Append(action.Kind == CodingActionKind.SubAgent ? action.Script ?? "" : "");
+        var placeholders = text.SelectMany(t => System.Text.RegularExpressions.Regex.Matches(t, @"(?<!\{)\{([A-Za-z_][A-Za-z0-9_-]*)\}(?!\})"))
+            .Select(m => m.Groups[1].Value)
+            .Where(name => !declared.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Select(name => new CodingActionParameter(name));
+        return declared.Concat(placeholders).Where(p => string.IsNullOrEmpty(arguments.GetValueOrDefault(p.Name))).ToArray();
+    }
+
+    /// <summary>Keeps a new run among the recent ones and reports it.</summary>
+    private void Track(CodingActionRunProgress run)
+    {
         lock (_gate)
         {
-            _active.Remove(runId);
-            var index = _runs.FindIndex(r => r.RunId == runId);
-            if (index >= 0) _runs[index] = finished;
+            _runs.Insert(0, run);
+            if (_runs.Count > KeptRuns) _runs.RemoveAt(_runs.Count - 1);
         }
-        RunChanged?.Invoke(finished);
-        return result;
+        RunChanged?.Invoke(run);
+    }
+
+    /// <summary>Changes a kept run and reports the change.</summary>
+    private void Update(string runId, Func<CodingActionRunProgress, CodingActionRunProgress> change)
+    {
+        CodingActionRunProgress changed;
+        lock (_gate)
+        {
+            var index = _runs.FindIndex(r => r.RunId == runId);
+            if (index < 0) return;
+            changed = _runs[index] = change(_runs[index]);
+        }
+        RunChanged?.Invoke(changed);
     }
 
     private async Task<CodingActionRunResult> ExecuteAsync(string runId, CodingActionDefinition action, CodingActionRunRequest request, CancellationToken ct)
@@ -102,8 +157,12 @@ public sealed class CodingActionRunner(
             case CodingActionKind.CommandSequence:
                 var secrets = new ShellSecretReferences(credentials());
                 var output = new StringBuilder();
-                foreach (var step in action.Steps ?? [])
+                var steps = action.Steps ?? [];
+                for (var index = 0; index < steps.Count; index++)
                 {
+                    var step = steps[index];
+                    var label = $"Step {index + 1} of {steps.Count}: {step.Name ?? step.Executable}";
+                    Update(runId, run => run with { StepLabel = label });
                     var argv = new List<string>();
                     foreach (var argument in step.Arguments ?? [])
                         argv.Add(await secrets.ExpandAsync(Fill(argument, arguments), ct).ConfigureAwait(false) ?? "");
@@ -126,6 +185,7 @@ public sealed class CodingActionRunner(
                 return new(runId, CodingActionRunStatus.Succeeded, $"\"{action.Name}\" finished.", value, null, default);
             case CodingActionKind.SubAgent:
                 var model = llm() ?? throw new InvalidOperationException("No model is available for this action.");
+                Update(runId, run => run with { LlmCalls = run.LlmCalls + 1, StepLabel = "Asking the model…" });
                 var answer = await model.CompleteAsync(new CodingActionLlmRequest(Fill(action.Script ?? action.Description ?? action.Name, arguments),
                     arguments.TryGetValue("input", out var input) ? input : null, SessionLane: request.SessionLane, SessionModel: request.SessionModel), ct).ConfigureAwait(false);
                 return new(runId, CodingActionRunStatus.Succeeded, $"\"{action.Name}\" answered.", answer, null, default);

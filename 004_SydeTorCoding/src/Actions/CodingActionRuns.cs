@@ -55,6 +55,24 @@ public sealed record CodingActionRunProgress(
 
     public DateTime? FinishedUtc { get; init; }
 
+    /// <summary>Where the action is kept.</summary>
+    public CodingActionScope Scope { get; init; }
+
+    /// <summary>The repository the run was asked for, which a project action is read from and approved in.</summary>
+    public string? RepositoryRoot { get; init; }
+
+    /// <summary>How many model calls the run made.</summary>
+    public int LlmCalls { get; init; }
+
+    /// <summary>The step running now, while the run is active.</summary>
+    public string? StepLabel { get; init; }
+
+    /// <summary>The content hash to approve, when the run waits for approval of a project action.</summary>
+    public string? ApprovalSha256 { get; init; }
+
+    /// <summary>The values the run needs before it can start, when it waits for input.</summary>
+    public IReadOnlyList<CodingActionParameter>? MissingParameters { get; init; }
+
     public bool IsActive => Status == CodingActionRunStatus.Running;
 }
 

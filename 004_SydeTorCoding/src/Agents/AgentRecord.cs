@@ -12,6 +12,12 @@ public enum AgentState
 
     /// <summary>The name some callers give <see cref="Cancelled"/>.</summary>
     Canceled = Cancelled,
+
+    /// <summary>The name some views give <see cref="Idle"/>: its last turn finished.</summary>
+    Completed = Idle,
+
+    /// <summary>The name some views give <see cref="Running"/>.</summary>
+    Working = Running,
 }
 
 /// <summary>

@@ -30,6 +30,8 @@ public enum GoalResultState
 {
     /// <summary>It happened.</summary>
     Done,
+    /// <summary>Alias of <see cref="Done"/>: no state beyond having happened.</summary>
+    None = Done,
     /// <summary>Sent or submitted; awaiting acceptance.</summary>
     Pending,
     /// <summary>Its public form was read back.</summary>

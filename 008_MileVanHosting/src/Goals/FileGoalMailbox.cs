@@ -247,7 +247,16 @@ public sealed class FileGoalMailbox : IGoalMailbox
         var saved = inbox.Contacts.FirstOrDefault(contact => contact.GoalId == goal.Id);
         var name = saved?.Name is { Length: > 0 } given ? given : goal.ObjectiveSummary.Length <= 60 ? goal.ObjectiveSummary : goal.ObjectiveSummary[..60];
         return new GoalContact(goal.Id, goal.ConversationId, name, saved?.Handle is { Length: > 0 } handle ? handle : "goal-" + goal.Id.ToString("N")[..8],
-            saved?.Revision ?? 0);
+            saved?.Revision ?? 0)
+        {
+            Status = goal.Status,
+            StatusDetail = goal.IsManualHold ? "Paused by you. Only Resume restarts its work."
+                : goal.PausedByParentId is not null ? "Paused with the goal it belongs to."
+                : goal.Status is ContinualObjectiveStatus.RetryScheduled or ContinualObjectiveStatus.RetryWaiting && goal.NextAttemptAtUtc is { } next
+                    ? $"Its next attempt is due at {next.ToLocalTime():g}."
+                : null,
+            Blocker = goal.ExternalDependency ?? goal.TargetClarification ?? goal.ConstraintConflict ?? goal.IntegrationConflict ?? goal.LastFailure,
+        };
     }
 
     private static long NextSequence(Inbox inbox, Guid goalId) =>

@@ -24,11 +24,15 @@ public sealed class CodingActionRunnerTests
 
         Assert.Equal(CodingActionRunStatus.NeedsApproval, (await runner.RunAsync(request)).Status);
 
-        var edited = (await store.GetAsync("greet", null, repo))!;
-        await store.ApproveProjectActionAsync(repo, edited.Id, edited.ContentSha256);
+        // The waiting run carries what the run card approves with.
+        var waiting = Assert.Single(runner.RecentRuns);
+        await store.ApproveProjectActionAsync(waiting.RepositoryRoot!, waiting.ActionId, waiting.ApprovalSha256!);
+        var unfilled = await runner.RunAsync(request with { Arguments = null });
         var result = await runner.RunAsync(request);
 
+        Assert.Equal("who", Assert.Single(runner.RecentRuns.Single(r => r.RunId == unfilled.RunId).MissingParameters!).Name);
         Assert.Equal((CodingActionRunStatus.Succeeded, "hello there"), (result.Status, result.Output!.Trim()));
-        Assert.Equal(CodingActionRunStatus.Succeeded, Assert.Single(runner.RecentRuns).Status);
+        Assert.Equal([CodingActionRunStatus.Succeeded, CodingActionRunStatus.NeedsInput, CodingActionRunStatus.NeedsApproval],
+            runner.RecentRuns.Select(r => r.Status));
     }
 }

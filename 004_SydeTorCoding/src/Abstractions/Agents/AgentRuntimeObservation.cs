@@ -20,4 +20,7 @@ public sealed record AgentRuntimeObservation(
 {
     /// <summary>The model routes seen carrying the worker's turns.</summary>
     public IReadOnlyList<AgentModelRoute> ModelRoutes { get; init; } = [];
+
+    /// <summary>What the worker waits for from the person, in words; null while it needs no input.</summary>
+    public string? NeedsInputReason => NeedsInputCount > 0 ? Waiting ?? $"{NeedsInputCount} answer(s) or approval(s) pending." : null;
 }

@@ -28,7 +28,7 @@ public class CodingVerificationCard : ComponentBase, IDisposable
 
     [Parameter]
     [EditorRequired]
-    public CodingAcceptanceResult Result { get; set; } = CodingAcceptanceResult.Unverified;
+    public CodingAcceptanceResult Result { get; set; } = CodingAcceptanceResult.Unverified(string.Empty);
 
     [Parameter]
     [EditorRequired]

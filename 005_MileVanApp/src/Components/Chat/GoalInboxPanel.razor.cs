@@ -330,7 +330,7 @@ public partial class GoalInboxPanel : ComponentBase, IDisposable
             if (goal != _selected) return;
             // Present each stable identity once. A delivery recorded between two
             // page reads is not repeated under the same Id.
-            var known = _resultEntries.Select(result => result.Id).ToHashSet(StringComparer.Ordinal);
+            var known = _resultEntries.Select(result => result.Id).ToHashSet();
             _resultEntries.AddRange(page.Results.Where(result => known.Add(result.Id)));
             _results = page;
         }
@@ -378,7 +378,7 @@ public partial class GoalInboxPanel : ComponentBase, IDisposable
             var page = await Task.Run(() => ledger.ListAsync(goal, offset, ReportsPage, _lifetime.Token));
             if (goal != _selected) return;
             // A page edge can repeat the same record.
-            var known = _reportEntries.Select(report => report.Id).ToHashSet(StringComparer.Ordinal);
+            var known = _reportEntries.Select(report => report.Id).ToHashSet();
             _reportEntries.AddRange(page.Reports.Where(report => known.Add(report.Id)));
             _reports = page;
         }

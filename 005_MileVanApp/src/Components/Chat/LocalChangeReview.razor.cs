@@ -513,12 +513,12 @@ public partial class LocalChangeReview : ComponentBase, IDisposable
             current,
             viewed,
             viewedCurrent,
-            _loading ? ReviewFindingsFreshness.Checking
+            _loading ? ReviewFindingsFreshness.Unknown
                 : shown.Freshness switch
                 {
                     StructuredReviewFreshness.Current => ReviewFindingsFreshness.Current,
                     StructuredReviewFreshness.Stale => ReviewFindingsFreshness.Stale,
-                    _ => ReviewFindingsFreshness.Checking,
+                    _ => ReviewFindingsFreshness.Unknown,
                 },
             _findingProjections.GetValueOrDefault(shown.Side));
     }
@@ -556,25 +556,25 @@ public partial class LocalChangeReview : ComponentBase, IDisposable
                 .ToArray());
 
     /// <summary>
-    /// Any outcome not listed shows as Invalid.
+    /// Any outcome not listed shows as Malformed.
     /// </summary>
     private static ReviewOpinionState ProjectOutcome(
         StructuredReviewOutcome outcome)
         => outcome switch
         {
             StructuredReviewOutcome.NoRelevantFindings =>
-                ReviewOpinionState.NoRelevantFindings,
+                ReviewOpinionState.Empty,
             StructuredReviewOutcome.FindingsPresent =>
-                ReviewOpinionState.FindingsPresent,
+                ReviewOpinionState.Findings,
             StructuredReviewOutcome.Insufficient =>
-                ReviewOpinionState.Insufficient,
+                ReviewOpinionState.Unavailable,
             StructuredReviewOutcome.Abstained =>
-                ReviewOpinionState.Abstained,
+                ReviewOpinionState.Refused,
             StructuredReviewOutcome.Cancelled =>
-                ReviewOpinionState.Cancelled,
+                ReviewOpinionState.Unavailable,
             StructuredReviewOutcome.NeedsCommandOutput =>
-                ReviewOpinionState.NeedsCommandOutput,
-            _ => ReviewOpinionState.Invalid,
+                ReviewOpinionState.Held,
+            _ => ReviewOpinionState.Malformed,
         };
 
     /// <summary>
@@ -610,10 +610,10 @@ public partial class LocalChangeReview : ComponentBase, IDisposable
                 fallback.Lane?.Model,
                 fallback.State switch
                 {
-                    CodingRefusalFallbackState.Ready => "Off",
-                    CodingRefusalFallbackState.Disabled => "Preference off",
-                    CodingRefusalFallbackState.Unavailable => "Not configured",
-                    CodingRefusalFallbackState.Invalid => "Unavailable",
+                    CodingRefusalFallbackState.Off => "Off",
+                    CodingRefusalFallbackState.NotPreferred => "Preference off",
+                    CodingRefusalFallbackState.NotConfigured => "Not configured",
+                    CodingRefusalFallbackState.Unavailable => "Unavailable",
                     _ => "Not checked",
                 })
             : "Not checked";

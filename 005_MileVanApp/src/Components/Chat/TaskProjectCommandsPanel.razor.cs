@@ -333,7 +333,7 @@ public partial class TaskProjectCommandsPanel :
         var run = await Task.Run(() => commands.List().SingleOrDefault(run =>
             run.Id == runId && run.Owner == commands.TaskId &&
             run.Kind == BackgroundShellKind.ProjectBuildTestCommand &&
-            run.ProjectInvocation == pending.InvocationId), ct).ConfigureAwait(true);
+            run.ProjectInvocation.ToString() == pending.InvocationId), ct).ConfigureAwait(true);
         // Everything captured before the await is checked again, including whether the Control
         // instance was replaced.
         if (_disposed || ct.IsCancellationRequested || !Active || !IsCurrent() || !ReferenceEquals(commands, Control) || run is null)
@@ -373,32 +373,20 @@ public partial class TaskProjectCommandsPanel :
         {
             var binding = await BindAsync(ct).ConfigureAwait(false);
             var state = await preparation
-                .GetPreparationStateAsync(binding, RelativeDirectory, ct).ConfigureAwait(false);
+                .GetPreparationAsync(binding, RelativeDirectory, ct).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
-            return new(new CheckoutPreparationStateView(state.Version)
-            {
-                Profile = state.Profile is null ? null : new(
-                    state.Profile.Status.ToString(), state.Profile.Summary, state.Profile.Version, state.Profile.RunId)
-                {
-                    StartingRoute = Route(state.Profile.StartingRoute),
-                    ActualRoute = Route(state.Profile.ActualRoute)
-                },
-                CheckoutAssurance = state.CheckoutAssurance is null ? null : new(
-                    state.CheckoutAssurance.Status.ToString(),
-                    state.CheckoutAssurance.Summary,
-                    state.CheckoutAssurance.UpdatedAt)
-                {
-                    StartingRoute = Route(state.CheckoutAssurance.StartingRoute),
-                    ActualRoute = Route(state.CheckoutAssurance.ActualRoute)
-                },
-                Run = Activity(state.Run),
-                Revisions = state.Revisions.Select(revision => new CheckoutPreparationRevisionView(
+            // An interrupted command can be inspected from its saved record whenever one is pending.
+            return new(state.Version, state.ActiveRevisionId, state.NeedsInspection, state.NeedsInspection,
+                state.PendingCommand is { } pending
+                    ? new(pending.Label, pending.InvocationId.ToString(), pending.CommandRunId)
+                    : null,
+                state.Revisions.Select(revision => new CheckoutPreparationRevisionView(
                     revision.Id, revision.VerifiedAt, revision.Compatible)
                 {
                     StartingRoute = Route(revision.StartingRoute),
                     ActualRoute = Route(revision.ActualRoute)
-                }).ToArray()
-            }, Activity(state.Run), Result(state.LastResult));
+                }).ToArray(),
+                Activity(state.Activity));
         }
 
         public async Task<CheckoutPreparationActivityView?> ReadActivityAsync(CancellationToken ct)

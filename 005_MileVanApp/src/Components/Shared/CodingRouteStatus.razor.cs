@@ -207,9 +207,9 @@ public class CodingRouteStatus : ComponentBase, IDisposable
 
     private string FallbackLabel => Status.Fallback.State switch
     {
-        CodingRefusalFallbackState.Available when Status.Fallback.Lane is { } lane => DisplayRoute(lane.Name, lane.Provider, lane.Model),
+        CodingRefusalFallbackState.Configured when Status.Fallback.Lane is { } lane => DisplayRoute(lane.Name, lane.Provider, lane.Model),
         CodingRefusalFallbackState.Off => "Off",
-        CodingRefusalFallbackState.PreferenceOff => "Preference off",
+        CodingRefusalFallbackState.NotPreferred => "Preference off",
         CodingRefusalFallbackState.NotConfigured => "Not configured",
         CodingRefusalFallbackState.Unavailable => "Unavailable",
         _ => "Not checked"
@@ -395,7 +395,7 @@ public class CodingRouteStatus : ComponentBase, IDisposable
                 builder.CloseElement();
             }
 
-            if (fallback.InventoryCheckedAt is { } checkedAt)
+            if (fallback.CheckedAt is { } checkedAt)
             {
                 builder.OpenElement(47, "p");
                 builder.AddMarkupContent(48, "<strong>Inventory checked</strong> · ");
