@@ -2,6 +2,7 @@ using MileVan.App.Services;
 using SydeTor.Agent.Communication;
 using SydeTor.Chat.Components;
 using SydeTor.Coding.Agents;
+using SydeTor.Coding.Goals;
 using SydeTor.Coding.Observability;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
