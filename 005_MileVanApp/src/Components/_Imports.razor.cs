@@ -3,6 +3,6 @@ namespace MileVan.App.Components;
 /// <summary>
 /// Empty class that only gives the imports file a type in this namespace.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
 }

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MileVan.App.Services;
-using MileVan.App.Util;
 using SydeTor.Coding.Agents;
 
 /// <summary>
