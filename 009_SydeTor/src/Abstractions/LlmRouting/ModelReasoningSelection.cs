@@ -12,4 +12,8 @@ public sealed record ModelReasoningSelection(string Base, string Effort)
         var at = model.LastIndexOf('@');
         return at <= 0 || at == model.Length - 1 ? new(model, "") : new(model[..at], model[(at + 1)..]);
     }
+
+    /// <summary>The model id with <paramref name="effort"/> after "@"; an empty effort gives the model id alone.</summary>
+    public static string Combine(string model, string effort) =>
+        string.IsNullOrWhiteSpace(effort) ? model : model + "@" + effort;
 }
