@@ -45,7 +45,7 @@ public sealed record CodingActionRunProgress(
     string ActionName,
     string? SessionId,
     CodingActionRunStatus Status,
-    DateTime StartedUtc)
+    DateTimeOffset StartedUtc)
 {
     public string Output { get; init; } = "";
 

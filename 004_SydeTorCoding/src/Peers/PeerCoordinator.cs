@@ -3,7 +3,10 @@ namespace SydeTor.Coding.Peers;
 /// <summary>Finds the paired devices that meet a request, least busy first, and hands work to the best.</summary>
 public sealed class PeerCoordinator(IPeerWorkBridge bridge)
 {
-    /// <summary>The online peers that meet <paramref name="requirements"/>, least busy first; a peer that does not answer is left out.</summary>
+    /// <summary>
+    /// The online peers, those that meet <paramref name="requirements"/> first, least busy first; each other one (one that does
+    /// not meet them or does not answer) with its reason.
+    /// </summary>
     public async Task<IReadOnlyList<PeerCandidate>> DiscoverAsync(PeerRequirements requirements, CancellationToken ct)
     {
         var peers = (await bridge.ListPeersAsync(ct).ConfigureAwait(false))
@@ -14,20 +17,25 @@ public sealed class PeerCoordinator(IPeerWorkBridge bridge)
             try
             {
                 var capabilities = await bridge.CapabilitiesAsync(peer.DeviceId, ct).ConfigureAwait(false);
-                if (Meets(capabilities, requirements)) candidates.Add(new PeerCandidate(peer, capabilities));
+                candidates.Add(new PeerCandidate(peer, capabilities)
+                {
+                    Reason = Meets(capabilities, requirements) ? null : "Does not meet this request's platform, hardware, model or job requirements.",
+                });
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException error)
             {
+                candidates.Add(new PeerCandidate(peer, null) { Reason = "Did not answer: " + error.Message });
             }
         }
-        return candidates.OrderBy(c => c.Capabilities.ActiveWork).ThenBy(c => c.Peer.DisplayName, StringComparer.OrdinalIgnoreCase).ToArray();
+        return candidates.OrderByDescending(c => c.Matches).ThenBy(c => c.Capabilities?.ActiveWork ?? int.MaxValue)
+            .ThenBy(c => c.Peer.DisplayName, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
     /// <summary>Hands <paramref name="assignment"/> to the least busy peer that meets <paramref name="requirements"/>.</summary>
     /// <exception cref="InvalidOperationException">No paired peer meets the requirements.</exception>
     public async Task<PeerWorkHandle> DelegateAsync(PeerRequirements requirements, PeerAssignment assignment, CancellationToken ct)
     {
-        var best = (await DiscoverAsync(requirements, ct).ConfigureAwait(false)).FirstOrDefault()
+        var best = (await DiscoverAsync(requirements, ct).ConfigureAwait(false)).FirstOrDefault(c => c.Matches)
             ?? throw new InvalidOperationException("No paired peer meets these requirements. Use peers.list to see what each peer offers.");
         return await bridge.AssignAsync(assignment with { DeviceId = best.Peer.DeviceId, ExecutionMode = requirements.ExecutionMode }, ct).ConfigureAwait(false);
     }

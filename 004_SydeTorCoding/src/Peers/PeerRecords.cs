@@ -71,8 +71,15 @@ public sealed record PeerRequirements(
     string ExecutionMode,
     int? MinLogicalProcessors);
 
-/// <summary>A peer that meets a request, with what it can do.</summary>
-public sealed record PeerCandidate(PeerIdentity Peer, PeerCapabilities Capabilities);
+/// <summary>A paired peer looked at for a request: what it can do (null when it did not answer) and, when it cannot take the work, why.</summary>
+public sealed record PeerCandidate(PeerIdentity Peer, PeerCapabilities? Capabilities)
+{
+    /// <summary>Why the peer cannot take the work; null when it meets the request.</summary>
+    public string? Reason { get; init; }
+
+    /// <summary>Whether the peer meets the request.</summary>
+    public bool Matches => Reason is null;
+}
 
 /// <summary>Work handed to a peer.</summary>
 public sealed record PeerAssignment

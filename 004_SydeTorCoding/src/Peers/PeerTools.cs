@@ -63,10 +63,11 @@ public static class PeerTools
             ToolDescriptor.Create<ListInput, IReadOnlyList<PeerCandidate>>("peers.list", "peers",
                 "List paired computers that match optional requirements, least busy first, with OS, architecture, CPU, RAM, GPUs, providers, models and jobs.",
                 ToolCostClass.RemoteNetwork, ToolSideEffect.Network,
-                (input, ct) =>
+                async (input, ct) =>
                 {
                     Gate();
-                    return coordinator.DiscoverAsync(new PeerRequirements(input.Platform, input.Architecture, null, null, input.Gpu, input.Provider, input.Model, input.LocalInference, null, null, "headless", null), ct);
+                    return (await coordinator.DiscoverAsync(new PeerRequirements(input.Platform, input.Architecture, null, null, input.Gpu, input.Provider, input.Model, input.LocalInference, null, null, "headless", null), ct).ConfigureAwait(false))
+                        .Where(c => c.Matches).ToArray();
                 },
                 ["peers", "swarm", "devices"], idempotent: true),
             ToolDescriptor.Create<DelegateInput, PeerWorkHandle>("peers.delegate", "peers",

@@ -44,4 +44,10 @@ public enum ScheduleRunOutcome
 
     /// <summary>The name some hosts give <see cref="Cancelled"/>.</summary>
     Canceled = Cancelled,
+
+    /// <summary>The name some views give <see cref="Cancelled"/>: stopped before it finished.</summary>
+    Stopped = Cancelled,
+
+    /// <summary>The name some views give <see cref="Running"/> for a run this process is not running (another one is).</summary>
+    AlreadyRunning = Running,
 }

@@ -39,4 +39,12 @@ public enum SelfImprovementStage
     ProposedForReview = Verified,
     /// <summary>Alias of <see cref="Merged"/>: merged into the source checkout; the rebuilt app is not installed yet.</summary>
     MergedPendingInstall = Merged,
+    /// <summary>Alias of <see cref="InProgress"/>: the worker is on it.</summary>
+    Running = InProgress,
+    /// <summary>Alias of <see cref="Verified"/>: a verified fix waits on its branch.</summary>
+    Fixed = Verified,
+    /// <summary>Alias of <see cref="NeedsHuman"/>.</summary>
+    NeedsAttention = NeedsHuman,
+    /// <summary>Alias of <see cref="Queued"/>: observed and waiting for the worker.</summary>
+    Observed = Queued,
 }

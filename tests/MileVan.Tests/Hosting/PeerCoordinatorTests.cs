@@ -36,7 +36,7 @@ public class PeerCoordinatorTests
         var tools = PeerTools.Create(coordinator, bridge, () => true, () => "scope-a").ToDictionary(t => t.ToolId);
 
         Assert.Equal(["box", "pc", "mac"], (await coordinator.DiscoverAsync(new(null, null, null, null, false, null, null, false, null, null, "headless", null), default)).Select(c => c.Peer.DeviceId));
-        Assert.Equal(["pc"], (await coordinator.DiscoverAsync(new(null, "x64", null, null, false, null, null, false, null, "build", "job", null), default)).Select(c => c.Peer.DeviceId));
+        Assert.Equal(["pc"], (await coordinator.DiscoverAsync(new(null, "x64", null, null, false, null, null, false, null, "build", "job", null), default)).Where(c => c.Matches).Select(c => c.Peer.DeviceId));
 
         var handle = (PeerWorkHandle)(await tools["peers.delegate"].Invoke(new PeerTools.DelegateInput("build it", Gpu: true, MinMemoryBytes: 16L << 30), default))!;
         Assert.Equal(("mac", "scope-a"), (handle.DeviceId, bridge.Assigned.Single().ScopeId));

@@ -23,4 +23,17 @@ public sealed record AgentRuntimeObservation(
 
     /// <summary>What the worker waits for from the person, in words; null while it needs no input.</summary>
     public string? NeedsInputReason => NeedsInputCount > 0 ? Waiting ?? $"{NeedsInputCount} answer(s) or approval(s) pending." : null;
+
+    /// <summary>What the worker is doing, in a few words: waiting for the person, gone, or its activity.</summary>
+    public string Label =>
+        NeedsInputCount > 0 ? "Needs your input"
+        : Presence == AgentPresence.Absent ? (Resumability == AgentResumability.Resumable ? "Not running (can resume)" : "Not running")
+        : Activity switch
+        {
+            AgentActivity.Running => "Working",
+            AgentActivity.WaitingForModel => "Waiting for the model",
+            AgentActivity.WaitingForTool => "Running a tool",
+            AgentActivity.Idle => "Idle",
+            _ => "Status unknown",
+        };
 }
