@@ -18,6 +18,9 @@ public enum AgentState
 
     /// <summary>The name some views give <see cref="Running"/>.</summary>
     Working = Running,
+
+    /// <summary>The name some views give <see cref="Queued"/>: waiting to start.</summary>
+    Waiting = Queued,
 }
 
 /// <summary>

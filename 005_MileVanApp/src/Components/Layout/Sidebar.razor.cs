@@ -5,6 +5,7 @@ using MileVan.App.Components.Chat;
 using MileVan.App.Components.Shared;
 using MileVan.App.Services;
 using MileVan.Hosting;
+using SydeTor.Abstractions.Agents;
 using SydeTor.Coding.Actions;
 using SydeTor.Coding.Agents;
 using SydeTor.Coding.History;
