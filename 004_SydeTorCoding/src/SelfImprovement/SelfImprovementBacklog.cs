@@ -47,4 +47,12 @@ public enum SelfImprovementStage
     NeedsAttention = NeedsHuman,
     /// <summary>Alias of <see cref="Queued"/>: observed and waiting for the worker.</summary>
     Observed = Queued,
+    /// <summary>Alias of <see cref="InProgress"/>: a repair is assigned to a cycle.</summary>
+    Assigned = InProgress,
+    /// <summary>Alias of <see cref="Merged"/>: the repair is saved into the source checkout.</summary>
+    Saved = Merged,
+    /// <summary>Alias of <see cref="InstalledAwaitingResume"/>.</summary>
+    Installed = InstalledAwaitingResume,
+    /// <summary>Alias of <see cref="NeedsHuman"/>: the repair is parked until a person looks at it.</summary>
+    Parked = NeedsHuman,
 }
