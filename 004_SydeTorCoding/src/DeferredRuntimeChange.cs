@@ -15,7 +15,7 @@ public sealed class DeferredRuntimeChange
     private bool _heldAfterFailure;
 
     /// <summary>One attempt to apply the change as it stood when the attempt began.</summary>
-    public sealed class Attempt
+    internal sealed class Attempt
     {
         internal Attempt(long revision) => Revision = revision;
 
@@ -44,12 +44,6 @@ public sealed class DeferredRuntimeChange
         lock (_gate) _heldAfterFailure = false;
     }
 
-    /// <summary>Begins an attempt for the change as it stands now, whatever else runs.</summary>
-    public Attempt Start()
-    {
-        lock (_gate) return _running = new Attempt(_requested);
-    }
-
     /// <summary>
     /// Begins an attempt when a change is pending, none is running and no failed attempt holds it; null otherwise.
     /// </summary>
@@ -64,9 +58,9 @@ public sealed class DeferredRuntimeChange
 
     /// <summary>
     /// Ends <paramref name="attempt"/>: applied settles what it began with, failed holds the change until the
-    /// activity changes, neither leaves it pending. True when a newer request arrived meanwhile.
+    /// activity changes. True when a newer request arrived meanwhile.
     /// </summary>
-    public bool Finish(Attempt attempt, bool applied, bool failed)
+    internal bool Finish(Attempt attempt, bool applied, bool failed)
     {
         lock (_gate)
         {

@@ -64,5 +64,11 @@ public sealed class ConversationRunAdmission
         }
     }
 
+    /// <summary>What the admission allows now: new runs are admitted unless a restart holds them back.</summary>
+    public AdmissionPolicy Policy { get { lock (_gate) return new(!_blocked); } }
+
+    /// <summary>A reading of the admission: whether a new run would be admitted.</summary>
+    public readonly record struct AdmissionPolicy(bool AdmitsNewRuns);
+
     public static ConversationRunAdmission Shared { get; } = new();
 }

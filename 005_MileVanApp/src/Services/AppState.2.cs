@@ -18,6 +18,7 @@ using SydeTor.Coding.Computer;
 using SydeTor.LlmRouting;
 using SydeTor.LlmRouting.Configuration;
 using SydeTor.Agent.AppControl;
+using SydeTor.Agent.Runtime;
 using MileVan.Hosting;
 using MileVan.Hosting.Improvement;
 using MileVan.Hosting.Goals;
@@ -177,7 +178,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 appServices.AddSingleton(Vault);
                 appServices.AddSingleton(KeyStore);
                 appServices.AddSingleton(SecretIntake);
-                appServices.AddSingleton<IApiKeyProvider>(ApiKeys);
+                appServices.AddSingleton<ILlmApiKeyProvider>(ApiKeys);
             });
 
         MemoryStore = new FilePersonalMemoryStore(paths);
@@ -200,20 +201,8 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         Agents = new AgentTeam(new JsonFileAgentTeamStore(paths.AgentsDirectory), () => agentTeamOptions,
             loggerFactory.CreateLogger<AgentTeam>(), null, null, _runtimeWork);
         ScheduledRuns = new ScheduledRunWorkspaces(OpenScheduledRunnerAsync,
-            async (root, ct) =>
-            {
-                // The job session must exist before the background host starts for this root.
-                await _taskWorkspaces.EnsureJobSessionAsync(
-                    ScheduledRunWorkspaces.JobSessionId(root)).ConfigureAwait(false);
-                MileVan.Hosting.Jobs.BackgroundJobHost job = new(root);
-                // The background job starts only when a token is available. Otherwise the
-                // workspace host still starts without it.
-                if (job.EnsureA2aToken() is not null) job.Start();
-                return await WorkspaceHost.StartAsync(
-                    paths, preferences, WorkspaceOverrides(root, preferences, paths, background: true),
-                    configureWorkspaceServices: configureWorkspaceServices,
-                    cancellationToken: ct).ConfigureAwait(false);
-            }, loggerFactory.CreateLogger<ScheduledRunWorkspaces>(), _runtimeWork);
+            (root, ct) => WorkspaceHost.CreateAsync(HostOptions(root, background: true), ConfigureLogging, ct),
+            loggerFactory.CreateLogger<ScheduledRunWorkspaces>(), _runtimeWork);
         ScheduledRuns.Changed += OnSettingsActivityChanged;
         EditorOwners.OwnerPublished += OnEditorOwnerPublished;
         CodingSchedulerOptions schedulerOptions = new();
@@ -236,7 +225,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         if (SelfImprovementAvailable)
         {
             SelfImprovementReporter = new SelfImprovementReporter(SelfImprovementBacklog, SelfImprovementOptions,
-                null, loggerFactory.CreateLogger<SelfImprovementReporter>());
+                loggerFactory.CreateLogger<SelfImprovementReporter>());
             SelfImprovementReporter.Reported += OnReported;
             SelfImprovementGate = new SelfImprovementIdleGate(SelfImprovementOptions);
             SelfImprovementGate.AddSource(this);
@@ -256,12 +245,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 null, null, nativeRebuildProduct);
         }
 
-        Workspaces = new WorkspaceHostManager(paths, _ => MileVanHostOptions.Fleet, builder =>
-        {
-            // Operational host logs mean: failures while keeping serving.
-            builder.SetMinimumLevel(LogLevel.Warning);
-            configureWorkspaceServices?.Invoke(builder.Services);
-        });
+        Workspaces = new WorkspaceHostManager(paths, root => HostOptions(root, background: false), ConfigureLogging);
         Workspaces.Changed += OnWorkspaceActivityChanged;
         sessions.Changed += () => PreviewChanged?.Invoke();
         preferences.Changed += OnPreferencesChanged;
@@ -281,6 +265,85 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         Instance = this;
         _emailWatchTask = Task.Run(EmailWatchLoop);
         _scheduledRecovery = Task.Run(RecoverOwnedScheduledRunsAsync);
+
+        // Background hosts keep their own in-memory agent team and resolve runners through the
+        // scheduled workspaces; the visible host shares the app's team and runners.
+        MileVanHostOptions HostOptions(string root, bool background) => new()
+        {
+            RepositoryRoot = root,
+            DataPaths = paths,
+            Configuration = MileVanHostComposer.BuildConfiguration(
+                paths,
+                WorkspaceOverrides(root, preferences, paths, background)),
+            SelfImprovement = SelfImprovementAvailable,
+            ConfigureServices = services =>
+            {
+                services.AddSingleton(Sessions);
+                if (macDesktop is not null)
+                {
+                    services.AddSingleton(macDesktop);
+                }
+                services.AddSingleton(preferences);
+                services.AddSingleton(userSettings);
+                services.AddSingleton(_settingsActivation);
+                // The broker is registered both as the interface and as the concrete type, so both
+                // resolutions return this one instance and its grants.
+                services.AddSingleton<IPermissionBroker>(_broker);
+                services.AddSingleton(_broker);
+                services.AddSingleton(KeyStore);
+                services.AddSingleton(protector);
+                services.AddSingleton(Vault);
+                services.AddSingleton(credentialStore);
+                services.AddSingleton(vaultKeys);
+                services.AddSingleton(SecretIntake);
+                services.AddSingleton(PasswordImporter);
+                services.AddSingleton<IPersonalMemoryStore>(MemoryStore);
+                services.AddSingleton<IRepoMemoryProposalStore>(RepoMemoryProposals);
+                services.AddSingleton(Schedules);
+                services.AddSingleton<ICodingGoalRuntimeHandoff>(this);
+                if (taskPreviewAgent is not null)
+                {
+                    services.AddSingleton(taskPreviewAgent);
+                }
+                if (SelfImprovementAvailable)
+                {
+                    services.AddSingleton(SelfImprovementBacklog);
+                }
+
+                if (SelfImprovementReporter is not null)
+                {
+                    services.AddSingleton(SelfImprovementReporter);
+                }
+
+                if (WorkspaceOverridesForSessions is not null)
+                {
+                    services.AddSingleton(WorkspaceOverridesForSessions);
+                }
+
+                RegisterActionsInWorkspace(services);
+                if (background)
+                {
+                    // Each background host gets a throwaway in-memory agent store, so its agents
+                    // never reach the shared team or its files.
+                    services.AddSingleton<IAgentTeamStore>(new InMemoryAgentTeamStore());
+                    services.AddSingleton<IConversationRunnerSource>(ScheduledRuns);
+                }
+                else
+                {
+                    // Only the visible host shares the app's agent team and resolves runners
+                    // through this AppState.
+                    services.AddSingleton(Agents);
+                    services.AddSingleton<IConversationRunnerSource>(this);
+                }
+            },
+        };
+
+        void ConfigureLogging(ILoggingBuilder builder)
+        {
+            // Operational host logs mean: failures while keeping serving.
+            builder.SetMinimumLevel(LogLevel.Warning);
+            configureWorkspaceServices?.Invoke(builder.Services);
+        }
     }
 
     private async Task<ConversationRunner?> OpenScheduledRunnerAsync(

@@ -1,48 +1,28 @@
 using System.Security.Cryptography;
 using MileVan.Hosting.Agents;
-using MileVan.Hosting.History;
 using System.Collections.Concurrent;
 using SydeTor.Services;
 using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
-using SydeTor.Abstractions.Memory;
-using SydeTor.Abstractions.Runtime;
 using SydeTor.Agent.Continual;
 using SydeTor.Chat.Components;
 using SydeTor.Coding;
 using SydeTor.Coding.Agents;
 using SydeTor.Coding.Goals;
-using SydeTor.Coding.Sandbox;
-using SydeTor.Coding.Artifacts;
 using SydeTor.Coding.Files;
-using SydeTor.Coding.Hooks;
-using SydeTor.Coding.Instructions;
 using SydeTor.Coding.Memory;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Routing;
 using SydeTor.Coding.SelfImprovement;
-using SydeTor.Coding.SessionState;
-using SydeTor.Coding.Shell;
-using SydeTor.Coding.Todos;
 using SydeTor.Coding.Tools.BackgroundShell;
-using SydeTor.Coding.Tools.Web;
-using SydeTor.Coding.Work;
-using SydeTor.Git;
 using SydeTor.LlmRouting.Configuration;
 using MileVan.Hosting;
-using SydeTor.Coding.SelfImprovement.Cycling;
-using MileVan.Hosting.SelfImprovement;
 using MileVan.Hosting.Goals;
 using MileVan.Hosting.Supervision;
 using MileVan.Hosting.Memory;
-using MileVan.Hosting.Observability;
-using MileVan.Hosting.Repair;
 using SydeTor.Secrets;
 using SydeTor.Agent.Communication;
 using SydeTor.Coding.Observability;
-using SydeTor.Agent.Tools;
-using MileVan.Hosting.WebChat;
-using MileVan.Mobile;
 
 namespace MileVan.App.Services;
 
@@ -121,7 +101,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 || goal.TargetClarification is not null
                 || goal.ConstraintConflict is not null
                 || goal.IntegrationConflict is not null
-                || Agents.WorkingCount > 0
+                || Agents.RunningCount > 0
                 || Schedules.ActiveRunCount > 0
                 || ScheduledRuns.TryGetRunner(request.ConversationId) is not null
                 || !_runners.TryGetValue(request.ConversationId, out var runner)
@@ -476,7 +456,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             // that was just opened or already current.
             var repositoryRoot = RepositoryRoot;
             var (lane, model, override_) = DefaultSessionModel();
-            var session = await Sessions.CreateAsync(repositoryRoot, lane: lane, model: model, ct: ct, laneOverride: override_).ConfigureAwait(false);
+            var session = await Sessions.CreateAsync(repositoryRoot, laneName: lane, model: model, ct: ct, userSelected: override_).ConfigureAwait(false);
             // Remember it as the last session.
             Preferences.Update(preferences => preferences.LastSessionId = session.Id);
             return session;
@@ -523,7 +503,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
 
     /// <summary>Read-only snapshot for the Setup checklist.</summary>
     public Task<SetupStatus> ReadSetupStatusAsync(CancellationToken ct = default) =>
-        SetupStatus.ReadAsync(Paths, new UserSettingsFile(Paths), ApiKeys.HasConfiguredApiKeyAsync, cancellationToken: ct, preferences: Preferences.Current, ollamaLanes: RuntimeSettingsReloadPending ? null : Workspace?.Services.GetService<OllamaCodingLaneSource>());
+        SetupStatus.ReadAsync(Paths, new UserSettingsFile(Paths), ApiKeys.HasConfiguredApiKeyAsync, ct: ct, preferences: Preferences.Current, live: RuntimeSettingsReloadPending ? null : Workspace?.Services.GetService<OllamaCodingLaneSource>());
 
     /// <summary>Opens (or reuses) the live runner for a session. Null when that session can't be found.</summary>
     public async Task<ConversationRunner?> GetRunnerAsync(string sessionId, CancellationToken ct = default)
@@ -578,7 +558,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             lock (_gate)
                 if (_loading.Count > 0 || _runners.Values.Any(r => r.HasActiveOrQueuedWork))
                     return true;
-            return IsOpeningWorkspace || Agents.WorkingCount > 0 || (Workspace?.Services
+            return IsOpeningWorkspace || Agents.RunningCount > 0 || (Workspace?.Services
                 .GetService<BackgroundShellManager>()?.RunningCount ?? 0) > 0;
         }
     }
@@ -605,7 +585,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     void OnShellActivityChanged(BackgroundShellChange change)
     {
         // Output updates are high-frequency telemetry; only other shell changes count as activity.
-        if (change.Kind != BackgroundShellChangeKind.OutputUpdated)
+        if (change.Kind != BackgroundShellChangeKind.Output)
         {
             Changed?.Invoke();
             ApplyPendingSettings();

@@ -24,7 +24,12 @@ namespace MileVan.App.Services;
 /// <summary>Application-owned projection of the currently open workspace, repository selector, and background services.</summary>
 public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSource, SydeTor.Coding.SelfImprovement.ISelfImprovementActivitySource, ICodingGoalRuntimeHandoff
 {
-    private sealed record RuntimeGoalHandoff(ContinualObjectiveSnapshot Goal, CodingTurnRequest Request, Guid Scope, Func<bool> IsCurrent);
+    private sealed record RuntimeGoalHandoff(ContinualObjectiveSnapshot Goal, CodingTurnRequest Request, Guid Scope, Func<bool> IsCurrent)
+    {
+        /// <summary>Whether the continuation is still admitted when its turn starts: the captured turn is still current.</summary>
+        public Task<bool> CompleteAsync(CancellationToken ct) =>
+            ct.IsCancellationRequested ? Task.FromCanceled<bool>(ct) : Task.FromResult(IsCurrent());
+    }
 
     /// <summary>
     /// Returns null for any other handler name so another handler can take the action. The callback
@@ -164,10 +169,9 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         // Does nothing until the supervisor has been started. A blank handoff digest is passed as
         // null.
         if (SupervisorRuntime is null) return;
-        await SupervisorRuntime.ConfigureAsync(generation, mode, goalIds,
-            string.IsNullOrWhiteSpace(handoffDigest) ? null : SupervisionDigest.Of(handoffDigest),
-            External(mode, externalOwner), ct).ConfigureAwait(false);
-        await RefreshSupervisionAsync(ct).ConfigureAwait(false);
+        await ControlSupervisionAsync(mode, generation, goalIds,
+            string.IsNullOrWhiteSpace(handoffDigest) ? null : handoffDigest,
+            External(mode, externalOwner)?.Owner, ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     /// <summary>
     /// Returns the conversation runner for one session, opening and loading it on first use.
     /// </summary>
-    public async Task<ConversationRunner?> GetRunnerAsync(string sessionId, CancellationToken ct)
+    private async Task<ConversationRunner?> OpenRunnerCoreAsync(string sessionId, CancellationToken ct)
     {
         // The runtime-work scope is held for the whole call, including history load and start
         // hooks, so those steps run inside it.
@@ -113,7 +113,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     /// Every running conversation stops and its session closes, and the old workspace's
     /// agent host is detached.
     /// </remarks>
-    public async Task<bool> OpenWorkspaceAsync(string repositoryRoot, CancellationToken ct)
+    private async Task<bool> OpenWorkspaceCoreAsync(string repositoryRoot, CancellationToken ct)
     {
         ReportUserActivity();
         lock (_gate) _runtimeGoalHandoffs.Clear();
@@ -127,7 +127,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             // The old host is detached and its sessions forgotten before the runners close.
             if (Workspace?.Services.GetService<MileVanAgentHost>() is { } agentHost)
             {
-                Agents.DetachHost(agentHost, forgetSessions: true);
+                Agents.DetachHost(agentHost, true);
             }
 
             // With null, every runner closes before the new repository opens.

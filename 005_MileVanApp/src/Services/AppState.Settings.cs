@@ -57,7 +57,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 await agentRunner.DisposeAsync().ConfigureAwait(false);
 
             var forgottenAgent = await Agents.ForgetWithCleanupAsync(sessionId, ct, true).ConfigureAwait(false);
-            var agentWorktree = forgottenAgent.Worktree;
+            var agentWorktree = forgottenAgent.Cleanup;
             if (agentWorktree is not null && !agentWorktree.Removed)
                 warnings.Add(agentWorktree.Message);
         }
@@ -91,7 +91,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         if (info is not null && Workspace?.Services.GetService(typeof(TurnCheckpointService)) is TurnCheckpointService checkpoints)
         {
             // A checkpoint failure is only logged, but cancellation still propagates.
-            try { await Task.Run(() => checkpoints.DeleteConversation(info.ConversationId), ct).ConfigureAwait(false); }
+            try { await Task.Run(() => checkpoints.DeleteConversation(info.Id), ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 DesktopHost.LogToFile($"Could not delete undo checkpoints of {sessionId}: {ex.Message}");
@@ -102,7 +102,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         await Sessions.DeleteAsync(sessionId, ct).ConfigureAwait(false);
         await Task.Run(() =>
         {
-            var directory = Path.Combine(Paths.HarnessHome, "sessions", sessionId);
+            var directory = Path.Combine(Paths.RootDirectory, "sessions", sessionId);
             if (Directory.Exists(directory)) Directory.Delete(directory, recursive: true);
         }, ct).ConfigureAwait(false);
 

@@ -12,12 +12,19 @@ namespace MileVan.Hosting.Settings;
 /// </summary>
 public sealed class SettingsActivation
 {
+    private volatile string? _failure;
     public event Action? ReloadRequested;
-    public void RequestReload() => ReloadRequested?.Invoke();
+    public void RequestReload() { _failure = null; ReloadRequested?.Invoke(); }
     public bool AppliesWhenIdle { get; set; }
-    public string Message => AppliesWhenIdle
+    /// <summary>Records that saved settings could not be applied; <see cref="Message"/> tells it until the next reload request.</summary>
+    public Task ReportFailureAsync(string message, string details)
+    {
+        _failure = string.IsNullOrWhiteSpace(details) ? message : message + Environment.NewLine + details.Split('\n')[0].Trim();
+        return Task.CompletedTask;
+    }
+    public string Message => _failure ?? (AppliesWhenIdle
         ? "Saved. Runtime changes apply automatically after active work and queued messages finish."
-        : "Saved. Runtime changes apply when the repository is reopened (or the console restarts).";
+        : "Saved. Runtime changes apply when the repository is reopened (or the console restarts).");
 }
 
 /// <summary>Shared byte-snapshot JSON persistence. All settings writers use this serializer.</summary>

@@ -1,0 +1,119 @@
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using MileVan.Hosting;
+using MileVan.Hosting.Agents;
+using MileVan.Hosting.Apps;
+using MileVan.Hosting.Goals;
+using SydeTor.Coding.Goals;
+using SydeTor.Coding.SelfImprovement;
+
+namespace MileVan.App.Services;
+
+/// <summary>The background work the constructor starts: email watches, scheduled runs, repairs and the worker's state.</summary>
+public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSource, ISelfImprovementActivitySource, ICodingGoalRuntimeHandoff
+{
+    /// <summary>Raised when the session catalog changes, so previews of sessions refresh.</summary>
+    public event Action? PreviewChanged;
+
+    /// <summary>A new backlog report: an automatic one wakes the worker, any one refreshes the UI.</summary>
+    private void OnReported(object? sender, bool automatic)
+    {
+        if (automatic) SelfImprovement?.Wake();
+        Changed?.Invoke();
+    }
+
+    /// <summary>Keeps the worker's latest status beside the backlog, so the next start shows where it stopped.</summary>
+    private async Task SaveRungAsync()
+    {
+        if (SelfImprovement is not { } worker) return;
+        try
+        {
+            Directory.CreateDirectory(Paths.SelfImprovementDirectory);
+            var state = new JsonObject { ["status"] = worker.Status, ["activeSessionId"] = worker.ActiveSessionId, ["savedUtc"] = DateTime.UtcNow };
+            await File.WriteAllTextAsync(Path.Combine(Paths.SelfImprovementDirectory, "worker.json"), state.ToJsonString(),
+                _learningLifetime.Token).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
+        {
+            DesktopHost.LogToFile($"Could not save the self-improvement status: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// At a safe point, re-reads which goals have a harness repair on the backlog, so
+    /// <see cref="GoalRepairProgress"/> reports each goal's latest repair. One pass runs at a time.
+    /// </summary>
+    private void TryApplyGoalRepair()
+    {
+        if (_disposing || SelfImprovementBacklog is not { } backlog || Interlocked.Exchange(ref _applyingGoalRepair, 1) == 1) return;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                var items = await backlog.ListAsync(_learningLifetime.Token).ConfigureAwait(false);
+                var repairs = items.Where(item => item.GoalRepair is not null)
+                    .GroupBy(item => item.GoalRepair!.GoalId)
+                    .ToDictionary(group => group.Key, group => group.OrderByDescending(item => item.LastSeenUtc).First());
+                lock (_gate) _goalRepairs = repairs;
+                Changed?.Invoke();
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                DesktopHost.LogToFile($"Could not read the goal repairs: {ex.Message}");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _applyingGoalRepair, 0);
+            }
+        });
+    }
+
+    /// <summary>The hidden chat folder that conversations without a project (and what they learn) work in.</summary>
+    private Task EnsureSelfLearningWorkspaceAsync()
+    {
+        Directory.CreateDirectory(Paths.ChatWorkspaceDirectory);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Watches the mailboxes that waiting goals depend on, through the open workspace's connected apps, and
+    /// continues a goal once its email arrives. A mailbox that cannot be read is shown as the notification error.
+    /// </summary>
+    private async Task EmailWatchLoop()
+    {
+        var dispatcher = new GoalEmailDispatcher(Sessions, ScheduledRuns, Goals.EmailOwnerProfileIdentity);
+        var coordinator = new GoalEmailCoordinator(Goals, ReadMailboxAsync, dispatcher.DispatchAsync);
+        try
+        {
+            await coordinator.RunAsync(_learningLifetime.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    private async Task<string> ReadMailboxAsync(string app, JsonObject input, CancellationToken ct)
+    {
+        try
+        {
+            var apps = Workspace?.Services.GetService<ConnectedApps>()
+                ?? throw new InvalidOperationException("Open a project or chat to read goal email.");
+            var result = await apps.CallToolAsync(app, "message_watch.wait", input,
+                "Read the mailbox for a waiting goal's authorized email dependency.", null, ct).ConfigureAwait(false);
+            if (EmailNotificationError.Length > 0) { EmailNotificationError = string.Empty; Changed?.Invoke(); }
+            return result;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            EmailNotificationError = "Goal email could not be read: " + ex.Message;
+            Changed?.Invoke();
+            throw;
+        }
+    }
+
+    /// <summary>Starts the schedules' timers once the app is composed, so runs due while it was closed fire now.</summary>
+    private Task RecoverOwnedScheduledRunsAsync()
+    {
+        if (!_disposing) Schedules.Start();
+        return Task.CompletedTask;
+    }
+}
