@@ -237,6 +237,9 @@ public sealed class WorkspaceHostManager(
 
     public WorkspaceHost? Current { get; private set; }
 
+    /// <summary>Whether an open, reload or close is swapping the current host now.</summary>
+    public bool IsRefreshing => _gate.CurrentCount == 0;
+
     public MileVanDataPaths DataPaths { get; } = paths;
 
     /// <summary>

@@ -134,7 +134,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         // The runtime counts as idle only with no active or queued work and no workspace refresh
         // running. The stop callback stops agents before closing runners.
         SupervisorRuntime = new SupervisorRuntime(Supervision, DesktopPlatform.InvokeAsync,
-            async ct => { await Agents.StopAllAsync(ct: ct).ConfigureAwait(false); await CloseRunnersAsync(ct: ct).ConfigureAwait(false); },
+            ct => SupervisionCheckpointAsync(supervisor, ct),
             () => !HasActiveOrQueuedWork && !Workspaces.IsRefreshing,
             async ct => await startupAcknowledgment.WaitAsync(ct).ConfigureAwait(false), attention.CheckAsync);
     }

@@ -4,6 +4,7 @@ using MileVan.Hosting;
 using MileVan.Hosting.Agents;
 using MileVan.Hosting.Apps;
 using MileVan.Hosting.Goals;
+using MileVan.Hosting.Supervision;
 using SydeTor.Coding.Goals;
 using SydeTor.Coding.SelfImprovement;
 
@@ -108,6 +109,20 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             Changed?.Invoke();
             throw;
         }
+    }
+
+    /// <summary>
+    /// The supervisor's periodic checkpoint: releases idle supervised runners, runs one supervision pass,
+    /// refreshes the shown state and, while this process owns the profile, checks goal maintenance.
+    /// </summary>
+    private async Task SupervisionCheckpointAsync(GoalSupervisor supervisor, CancellationToken ct)
+    {
+        if (_disposing) return;
+        await PruneSupervisedRunnersAsync().ConfigureAwait(false);
+        await supervisor.TickAsync(ct).ConfigureAwait(false);
+        await RefreshSupervisionAsync(ct).ConfigureAwait(false);
+        if (SupervisorRuntime?.OwnsProfile == true && _goalMaintenance is not null)
+            await _goalMaintenance.CheckAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>Starts the schedules' timers once the app is composed, so runs due while it was closed fire now.</summary>
