@@ -37,6 +37,28 @@ public sealed class CodingActionRunner(
         lock (_gate) return _runs.FirstOrDefault(r => r.SessionId == sessionId);
     }
 
+    /// <summary>The runs still running, newest first.</summary>
+    public IReadOnlyList<CodingActionRunProgress> ActiveRuns { get { lock (_gate) return [.. _runs.Where(r => r.IsActive)]; } }
+
+    /// <summary>Whether a run of the action <paramref name="actionId"/> in <paramref name="scope"/> is running.</summary>
+    public bool IsActionRunning(string actionId, CodingActionScope scope) => LatestForAction(actionId, scope)?.IsActive == true;
+
+    /// <summary>The newest run of the action <paramref name="actionId"/> in <paramref name="scope"/>, or null.</summary>
+    public CodingActionRunProgress? LatestForAction(string actionId, CodingActionScope scope)
+    {
+        lock (_gate) return _runs.FirstOrDefault(r => r.ActionId == actionId && r.Scope == scope);
+    }
+
+    /// <summary>Stops every running run of the action <paramref name="actionId"/> in <paramref name="scope"/>; false when none ran.</summary>
+    public async Task<bool> StopByActionAsync(string actionId, CodingActionScope scope)
+    {
+        string[] running;
+        lock (_gate) running = [.. _runs.Where(r => r.IsActive && r.ActionId == actionId && r.Scope == scope).Select(r => r.RunId)];
+        var stopped = false;
+        foreach (var runId in running) stopped |= await StopAsync(runId).ConfigureAwait(false);
+        return stopped;
+    }
+
     /// <summary>Stops a running run; false when it is not running.</summary>
     public Task<bool> StopAsync(string runId)
     {
