@@ -23,6 +23,9 @@ public sealed record SecretEntry
 
     /// <summary>When the row was last written.</summary>
     public DateTimeOffset UpdatedUtc { get; init; }
+
+    /// <summary>When the value was last read for use, or null when it never was.</summary>
+    public DateTimeOffset? LastUsedUtc { get; init; }
 }
 
 /// <summary>A secret's value and the fields that describe it, for a write.</summary>

@@ -10,7 +10,7 @@ namespace SydeTor.Secrets;
 /// </summary>
 public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
 {
-    private const string Columns = "name, kind, site, username_hint, encrypted, created_at, updated_at";
+    private const string Columns = "name, kind, site, username_hint, encrypted, created_at, updated_at, last_used_at";
 
     private readonly string _connectionString;
     private readonly ISecretProtector _protector;
@@ -110,11 +110,18 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
         command.Parameters.AddWithValue("$name", Key(name));
         await using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         if (!await reader.ReadAsync(ct).ConfigureAwait(false)) return null;
-        return new SecretLogin(
+        var login = new SecretLogin(
             reader.GetString(0),
             _protector.Unprotect(reader.GetString(1)),
             reader.IsDBNull(2) ? null : _protector.Unprotect(reader.GetString(2)),
             reader.IsDBNull(3) ? null : reader.GetString(3));
+        // A value read for use marks the row as used (the settings' "Last used" column).
+        await using var used = connection.CreateCommand();
+        used.CommandText = "UPDATE secrets SET last_used_at = $now WHERE name = $name";
+        used.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.UtcTicks);
+        used.Parameters.AddWithValue("$name", login.Name);
+        await used.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        return login;
     }
 
     /// <inheritdoc />
@@ -220,6 +227,7 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
         IsEncrypted = reader.GetBoolean(4),
         CreatedUtc = new DateTimeOffset(reader.GetInt64(5), TimeSpan.Zero),
         UpdatedUtc = new DateTimeOffset(reader.GetInt64(6), TimeSpan.Zero),
+        LastUsedUtc = reader.IsDBNull(7) ? null : new DateTimeOffset(reader.GetInt64(7), TimeSpan.Zero),
     };
 
     private async Task<SqliteConnection> OpenAsync(CancellationToken ct)
@@ -245,9 +253,17 @@ public sealed class SqliteSecretVault : ISecretVault, IConditionalSecretVault
                         notes TEXT NULL,
                         encrypted INTEGER NOT NULL,
                         created_at INTEGER NOT NULL,
-                        updated_at INTEGER NOT NULL);
+                        updated_at INTEGER NOT NULL,
+                        last_used_at INTEGER NULL);
                     """;
                 await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                // A vault made before rows kept their last use gets the column.
+                command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('secrets') WHERE name = 'last_used_at'";
+                if (Convert.ToInt64(await command.ExecuteScalarAsync(ct).ConfigureAwait(false)) == 0)
+                {
+                    command.CommandText = "ALTER TABLE secrets ADD COLUMN last_used_at INTEGER NULL";
+                    await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                }
                 _initialized = true;
             }
         }

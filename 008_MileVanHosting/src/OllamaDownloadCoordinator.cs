@@ -19,7 +19,7 @@ public sealed record OllamaDownloadSnapshot(Guid Id,
     /// final.
     /// </summary>
     public bool IsRunning => Phase is OllamaDownloadPhase.Preparing or
-                             OllamaDownloadPhase.Downloading or OllamaDownloadPhase.Cancelling;
+                             OllamaDownloadPhase.Downloading or OllamaDownloadPhase.Finalizing or OllamaDownloadPhase.Cancelling;
 }
 
 /// <summary>
@@ -170,7 +170,7 @@ public sealed class OllamaDownloadCoordinator : IAsyncDisposable
                 if (faulted is not null) ExceptionDispatchInfo.Capture(faulted).Throw();
 
                 PublishProgress(operation, snapshot with
-                { Message = "Checking the installed model's exact artifact…" });
+                { Phase = OllamaDownloadPhase.Finalizing, Message = "Checking the installed model's exact artifact…" });
                 // Verification runs inside the using block, so the pull is disposed only after
                 // FinishPullAsync returns.
                 var verified = await _store.FinishPullAsync(pull, _client,

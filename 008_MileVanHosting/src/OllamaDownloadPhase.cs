@@ -10,6 +10,7 @@ public enum OllamaDownloadPhase
     /// </summary>
     Preparing,
     Downloading,
+    Finalizing,
     Cancelling,
     Downloaded,
     Cancelled,

@@ -39,13 +39,13 @@ public class MemorySettings : ComponentBase, IDisposable
     /// <summary>
     /// At most one fact is edited at a time. _editText holds its draft until save or cancel.
     /// </summary>
-    private Guid? _editing;
+    private string? _editing;
     private string _editText = "";
     /// <summary>
     /// This holds the id of the one fact whose Forget confirmation is showing, or null when none
     /// is.
     /// </summary>
-    private Guid? _confirmForget;
+    private string? _confirmForget;
     private string? _message;
     private bool _messageIsError;
 

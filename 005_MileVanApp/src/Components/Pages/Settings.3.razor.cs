@@ -23,7 +23,7 @@ public partial class Settings : ComponentBase, IDisposable
         var problem = ValidateLanes();
         if (problem is not null)
         {
-            Show(problem, isError: true);
+            Show(problem, error: true);
             return;
         }
 
@@ -55,7 +55,7 @@ public partial class Settings : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            Show("Could not save lanes: " + ex.Message, isError: true);
+            Show("Could not save lanes: " + ex.Message, error: true);
         }
         finally
         {
@@ -90,7 +90,7 @@ public partial class Settings : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            Show("Could not reset lanes: " + ex.Message, isError: true);
+            Show("Could not reset lanes: " + ex.Message, error: true);
         }
         finally
         {
@@ -209,16 +209,16 @@ public partial class Settings : ComponentBase, IDisposable
                              ?? new GoalReceiptCompaction(State.Goals, State.Preferences,
                                  State.Workspace?.Services.GetService<GoalReceiptCompactionOptions>()
                                  ?? new GoalReceiptCompactionOptions());
-            var report = await Task.Run(() => compaction.RunOnceAsync(force: true));
-            if (report is null) Show("Trimming is already running.", isError: false);
-            else if (report.Error is not null) Show("Trimming couldn't finish: " + report.Error, isError: true);
+            var report = await Task.Run(() => compaction.RunOnceAsync(manual: true));
+            if (report is null) Show("Trimming is already running.", error: false);
+            else if (report.Error is not null) Show("Trimming couldn't finish: " + report.Error, error: true);
             // Storage is reloaded even when no report came back, so the panel reflects whatever
             // the running pass has done.
             await LoadGoalStorageAsync();
         }
         catch (Exception ex)
         {
-            Show("Trimming couldn't finish: " + ex.Message, isError: true);
+            Show("Trimming couldn't finish: " + ex.Message, error: true);
         }
         finally
         {
@@ -226,22 +226,22 @@ public partial class Settings : ComponentBase, IDisposable
         }
     }
 
-    private void Show(string text, bool isError)
+    private void Show(string text, bool error)
     {
         _message = text;
-        _messageIsError = isError;
+        _messageIsError = error;
     }
 
     private void ShowRuntimeSaved(bool ok, string success, string failure)
     {
         if (!ok)
         {
-            Show(failure, isError: true);
+            Show(failure, error: true);
             return;
         }
 
         // A pending runtime reload message replaces the plain success text.
-        Show(State.RuntimeSettingsReloadPending ? State.RuntimeSettingsReloadMessage : success, isError: false);
+        Show(State.RuntimeSettingsReloadPending ? State.RuntimeSettingsReloadMessage : success, error: false);
     }
 
     private void LoadSelfImprovement()
@@ -258,12 +258,12 @@ public partial class Settings : ComponentBase, IDisposable
         // 720 minutes is 12 hours.
         if (_selfImprovementIdleMinutes is < 1 or > 720)
         {
-            Show("Quiet minutes must be between 1 and 720.", isError: true);
+            Show("Quiet minutes must be between 1 and 720.", error: true);
             return;
         }
         if (_selfImprovement.MaxAttemptsPerItem is < 1 or > 10)
         {
-            Show("Attempts per item must be between 1 and 10.", isError: true);
+            Show("Attempts per item must be between 1 and 10.", error: true);
             return;
         }
 
@@ -273,13 +273,13 @@ public partial class Settings : ComponentBase, IDisposable
         // shape so each failure gets its own message.
         if (repositoryRoot is not null && !Directory.Exists(repositoryRoot))
         {
-            Show("The source repository folder does not exist.", isError: true);
+            Show("The source repository folder does not exist.", error: true);
             return;
         }
         if (repositoryRoot is not null && !MileVanSourceRepository.IsMileVanRepository(repositoryRoot))
         {
             Show("That folder is not a Lanverel Code checkout "
-                 + "(MileVan.Hosting and SydeTor/SydeTor.Coding were not found in it).", isError: true);
+                 + "(MileVan.Hosting and SydeTor/SydeTor.Coding were not found in it).", error: true);
             return;
         }
 
@@ -304,7 +304,7 @@ public partial class Settings : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
-            Show("Could not save self-improvement settings: " + ex.Message, isError: true);
+            Show("Could not save self-improvement settings: " + ex.Message, error: true);
         }
         finally
         {

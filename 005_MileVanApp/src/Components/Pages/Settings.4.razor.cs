@@ -206,7 +206,7 @@ public partial class Settings : ComponentBase, IDisposable
                 __builder2.OpenElement(104, "button");
                 __builder2.AddAttribute(105, "type", "button");
                 __builder2.AddAttribute(106, "class", "sc-btn");
-                __builder2.AddAttribute(107, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, UseCurrentDefaultsAsync));
+                __builder2.AddAttribute(107, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, UseSessionModelAsDefaultAsync));
                 __builder2.AddContent(108, "Use current session selections");
                 __builder2.CloseElement();
             }
@@ -392,7 +392,7 @@ public partial class Settings : ComponentBase, IDisposable
                 // A lane counts as a CLI lane when it is native or its provider belongs to a
                 // subscription CLI.
                 var cliLanes = State.Workspace.Lanes
-                    .Where(l => l.IsNative || SubscriptionCliCatalog.IsSubscriptionCliProvider(l.Provider)).ToList();
+                    .Where(l => l.IsNative || SubscriptionCliProviders.IsSubscriptionCliProvider(l.Provider)).ToList();
                 if (cliLanes.Count > 0)
                 {
                     __builder2.AddMarkupContent(195, "<span>Active CLI lanes: </span>");
@@ -1106,7 +1106,7 @@ public partial class Settings : ComponentBase, IDisposable
                     // Only the environment variable names are rendered; their values never reach
                     // the page. The note further down warns that these values are saved as plain
                     // text.
-                    __builder2.AddContent(621, string.Join(", ", entry.Launch?.EnvironmentVariables.Keys ?? (IEnumerable<string>)Array.Empty<string>()));
+                    __builder2.AddContent(621, string.Join(", ", entry.Launch?.EnvironmentVariables.Select(v => v.Key) ?? (IEnumerable<string>)Array.Empty<string>()));
                     __builder2.CloseElement();
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(622, "\n                            ");

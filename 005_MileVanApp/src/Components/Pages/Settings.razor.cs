@@ -64,7 +64,7 @@ public partial class Settings : ComponentBase, IDisposable
     }
 
     private bool DefaultFavoriteAvailable(ModelFavorite favorite) => AvailableLanes()
-        .Any(l => l.Name == favorite.RouteName && l.Provider == favorite.Provider);
+        .Any(l => l.Name == favorite.Lane && l.Provider == favorite.Provider);
 
     private async Task LoadDefaultFavoritesAsync()
     {
@@ -91,7 +91,7 @@ public partial class Settings : ComponentBase, IDisposable
     {
         // Favorites whose route or provider is no longer listed cannot become the default.
         if (!DefaultFavoriteAvailable(favorite)) throw new InvalidOperationException("This provider is unavailable.");
-        _defaultModelLane = favorite.RouteName; _defaultModel = favorite.Model;
+        _defaultModelLane = favorite.Lane; _defaultModel = favorite.Model;
         await RefreshDefaultModelsAsync();
     }
 

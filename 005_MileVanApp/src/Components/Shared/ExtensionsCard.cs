@@ -209,7 +209,7 @@ public class ExtensionsCard : ComponentBase
                 builder.CloseElement();
                 builder.OpenElement(37, "div");
                 builder.AddAttribute(38, "class", "sc-mono sc-muted");
-                builder.AddContent(39, skill.SkillFilePath);
+                builder.AddContent(39, skill.Path);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.AddMarkupContent(40, "<span class=\"sc-chip\">skill</span>");

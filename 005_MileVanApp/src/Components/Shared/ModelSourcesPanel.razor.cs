@@ -293,9 +293,9 @@ public partial class ModelSourcesPanel : ComponentBase, IDisposable
             // Prefer the loaded workspace's key provider and fall back to the app vault when no
             // workspace exists.
             var keys = App.Workspace?.Services.GetService<ILlmApiKeyProvider>() ?? App.ApiKeys;
-            var models = await Task.Run(() => new ConfiguredModelCatalog(
+            var models = (await Task.Run(() => new ConfiguredModelCatalog(
                 services.GetRequiredService<IHttpClientFactory>(), keys)
-                .DiscoverAsync(source));
+                .DiscoverAsync(source))).Models;
             // Drop the catalog if the user edited anything while discovery ran.
             if (feedback != _draftFeedbackRevision || Draft() != source) return;
             _models = models;

@@ -756,9 +756,9 @@ public class OllamaSetupPanel : ComponentBase, IDisposable
                     builder.AddMarkupContent(201, "Current layer · ");
                     builder.AddContent(202, percent.ToString("F0"));
                     builder.AddMarkupContent(203, "% · ");
-                    builder.AddContent(204, Size(progress.Completed));
+                    builder.AddContent(204, Size(progress.Completed.GetValueOrDefault()));
                     builder.AddContent(205, " / ");
-                    builder.AddContent(206, Size(progress.Total));
+                    builder.AddContent(206, Size(progress.Total.GetValueOrDefault()));
                     builder.CloseElement();
                 }
                 else
@@ -971,8 +971,8 @@ public class OllamaSetupPanel : ComponentBase, IDisposable
                     builder.OpenElement(311, "time");
                     // The machine-readable attribute uses the round-trip format. The visible text
                     // is fixed to UTC.
-                    builder.AddAttribute(312, "datetime", savedTest.CompletedUtc.ToString("O"));
-                    builder.AddContent(313, savedTest.CompletedUtc.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss 'UTC'"));
+                    builder.AddAttribute(312, "datetime", savedTest.ObservedAtUtc.ToString("O"));
+                    builder.AddContent(313, savedTest.ObservedAtUtc.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss 'UTC'"));
                     builder.CloseElement();
                     builder.AddMarkupContent(314, " · ");
                     builder.AddContent(315, savedTest.Duration.TotalSeconds.ToString("F1"));

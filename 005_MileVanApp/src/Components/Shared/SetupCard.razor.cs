@@ -145,7 +145,7 @@ public partial class SetupCard : ComponentBase, IAsyncDisposable
                     {
                         // Keeps the last good status if there is one. Otherwise it uses an empty
                         // status so the markup still has something to render.
-                        Status ??= new([], [], []);
+                        Status ??= new([], [], [], 0);
                         _observed = identity;
                         _message = "Could not check saved connections. Try again or open provider settings.";
                         return;
@@ -224,12 +224,12 @@ public partial class SetupCard : ComponentBase, IAsyncDisposable
     };
     private static string FallbackLabel(SetupStatus status) => status.Fallback.State switch
     {
-        Hosting.CodingRefusalFallbackState.Available => status.Fallback.Lane is { } lane ? $"Found in last check · {lane.Model}" : "Configured",
-        Hosting.CodingRefusalFallbackState.Disabled => "Handoff off",
-        Hosting.CodingRefusalFallbackState.NoEligibleRoute => "Preference off",
-        Hosting.CodingRefusalFallbackState.RequiredUnavailable => "Unavailable",
-        Hosting.CodingRefusalFallbackState.AwaitingNonCatastrophicSignal when status.HasSavedFallbackChoice => "Configured · inventory unchecked",
-        Hosting.CodingRefusalFallbackState.AwaitingNonCatastrophicSignal => "Inventory unchecked",
+        Hosting.CodingRefusalFallbackState.Configured => status.Fallback.Lane is { } lane ? $"Found in last check · {lane.Model}" : "Configured",
+        Hosting.CodingRefusalFallbackState.Off => "Handoff off",
+        Hosting.CodingRefusalFallbackState.NotPreferred => "Preference off",
+        Hosting.CodingRefusalFallbackState.Unavailable => "Unavailable",
+        Hosting.CodingRefusalFallbackState.Unchecked when status.HasSavedFallbackChoice => "Configured · inventory unchecked",
+        Hosting.CodingRefusalFallbackState.Unchecked => "Inventory unchecked",
         _ => "Not configured in local setup"
     };
     private static string Location(SydeTor.Coding.Routing.CodingModelLocation location) => location switch

@@ -1,7 +1,7 @@
 namespace SydeTor.LlmRouting.Configuration;
 
 /// <summary>A model server the person added: an Ollama, LM Studio, OpenRouter or other OpenAI-compatible endpoint.</summary>
-public sealed class ConfiguredModelSource
+public sealed record ConfiguredModelSource
 {
     /// <summary>The kinds a source may be.</summary>
     public static readonly IReadOnlyList<string> Kinds = ["Ollama", "LMStudio", "OpenRouter", "Compatible"];

@@ -15,4 +15,7 @@ public sealed record LocalModelClassification(LocalModelBehavior Behavior)
 {
     /// <summary>The model is expected to decline fewer requests than the default lanes.</summary>
     public bool ReducedRefusal => Behavior == LocalModelBehavior.Abliterated;
+
+    /// <summary>What the classification rests on, in words for the person.</summary>
+    public string Evidence { get; init; } = "";
 }

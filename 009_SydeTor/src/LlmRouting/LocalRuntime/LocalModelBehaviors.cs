@@ -14,7 +14,13 @@ public static class LocalModelBehaviors
                 (model ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase)
                 || (family ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase))
             ? LocalModelBehavior.Abliterated
-            : LocalModelBehavior.Ollama);
+            : LocalModelBehavior.Ollama)
+        {
+            Evidence = ReducedRefusalMarkers.FirstOrDefault(marker => (model ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase)
+                || (family ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase)) is { } found
+                ? $"Its name says \"{found}\"; that is the publisher's description, not a tested result."
+                : "Its name carries no abliterated or uncensored marker.",
+        };
 
     /// <summary>
     /// The endpoint reduced to scheme, lower-case host, port and path without a trailing slash, so
@@ -37,5 +43,7 @@ public static class LocalModelBehaviors
 
     /// <summary>The person's classification of the installed artifact when saved, else the one its name implies.</summary>
     public static LocalModelClassification Classify(string? endpoint, OllamaInstalledModel model, IReadOnlyList<LocalModelPreference>? preferences)
-        => Preference(endpoint, model, preferences) is { } saved ? new(saved.Behavior) : Classify(model.Name);
+        => Preference(endpoint, model, preferences) is { } saved
+            ? new(saved.Behavior) { Evidence = "You set this for the installed version." }
+            : Classify(model.Name);
 }

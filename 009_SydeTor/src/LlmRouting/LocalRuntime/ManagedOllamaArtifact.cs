@@ -57,6 +57,14 @@ public sealed record ManagedOllamaArtifact(
     /// <summary>Whether <paramref name="installed"/> on <paramref name="endpoint"/> is this row's installed artifact.</summary>
     public bool MatchesInstalled(string? endpoint, OllamaInstalledModel installed) =>
         Matches(endpoint, installed.Name) && SameDigest(InstalledDigest, installed.Digest);
+
+    /// <summary>
+    /// Whether <paramref name="installed"/> on <paramref name="endpoint"/> may serve requests: a model the host did not
+    /// pull may; a pulled one only once its admitted digest is the installed artifact's, never while its pull is unconfirmed.
+    /// </summary>
+    public static bool Allows(IEnumerable<ManagedOllamaArtifact> artifacts, string? endpoint, OllamaInstalledModel installed) =>
+        artifacts.LastOrDefault(a => a.Matches(endpoint, installed.Name)) is not { } managed
+        || (managed.State != ManagedOllamaState.Observed && SameDigest(managed.AdmittedDigest, installed.Digest));
 }
 
 /// <summary>One exact installed artifact a lane or request is bound to.</summary>

@@ -20,7 +20,11 @@ public sealed record OllamaInstalledModel(string Name, string Digest, long SizeB
 }
 
 /// <summary>One line of a pull's streamed progress.</summary>
-public sealed record OllamaPullProgress(string Status, string? Digest = null, long? Total = null, long? Completed = null);
+public sealed record OllamaPullProgress(string Status, string? Digest = null, long? Total = null, long? Completed = null)
+{
+    /// <summary>The share of the current layer received, 0 to 100, when its size is known.</summary>
+    public double? Percent => Total is > 0 && Completed is { } done ? Math.Clamp(done * 100.0 / Total.Value, 0, 100) : null;
+}
 
 /// <summary>The outcome of a short test chat with a model.</summary>
 public sealed record OllamaModelTest(string Model, bool Success, string Message);

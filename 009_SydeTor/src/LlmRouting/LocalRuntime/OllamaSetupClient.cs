@@ -113,11 +113,12 @@ public sealed class OllamaSetupClient(IHttpClientFactory? httpClientFactory = nu
     public async Task<OllamaToolProbeResult> ProbeExactAsync(
         string endpoint, string model, string expectedDigest, Action checkSource, CancellationToken ct = default)
     {
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         endpoint = ValidateEndpoint(endpoint);
         var installed = (await InventoryAsync(endpoint, ct).ConfigureAwait(false)).Models
             .SingleOrDefault(m => ManagedOllamaArtifact.ModelKey(m.Name) == ManagedOllamaArtifact.ModelKey(model));
         if (installed is null || !ManagedOllamaArtifact.SameDigest(installed.Digest, expectedDigest))
-            return new(OllamaToolProbeVerdict.Unavailable, $"{model} is not installed at the tested version.", DateTimeOffset.UtcNow);
+            return new(OllamaToolProbeVerdict.Unavailable, $"{model} is not installed at the tested version.", DateTimeOffset.UtcNow) { Duration = System.Diagnostics.Stopwatch.GetElapsedTime(started) };
         checkSource();
 
         var nonce = Guid.NewGuid().ToString("N")[..8];
@@ -141,13 +142,13 @@ public sealed class OllamaSetupClient(IHttpClientFactory? httpClientFactory = nu
             },
         }, ct).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
-            return new(OllamaToolProbeVerdict.Unavailable, $"{model} did not answer ({(int)response.StatusCode}).", DateTimeOffset.UtcNow);
+            return new(OllamaToolProbeVerdict.Unavailable, $"{model} did not answer ({(int)response.StatusCode}).", DateTimeOffset.UtcNow) { Duration = System.Diagnostics.Stopwatch.GetElapsedTime(started) };
         var answer = await response.Content.ReadFromJsonAsync<JsonObject>(ct).ConfigureAwait(false);
         var call = (answer?["message"]?["tool_calls"] as JsonArray)?.FirstOrDefault()?["function"];
         var arguments = call?["arguments"] is JsonValue text && text.TryGetValue<string>(out var raw) ? JsonNode.Parse(raw) : call?["arguments"];
         return (string?)call?["name"] == "record_value" && (string?)arguments?["value"] == nonce
             ? new(OllamaToolProbeVerdict.Passed, $"{model} made a correct tool call.", DateTimeOffset.UtcNow)
-            : new(OllamaToolProbeVerdict.Failed, $"{model} did not make the requested tool call.", DateTimeOffset.UtcNow);
+            : new(OllamaToolProbeVerdict.Failed, $"{model} did not make the requested tool call.", DateTimeOffset.UtcNow) { Duration = System.Diagnostics.Stopwatch.GetElapsedTime(started) };
     }
 
     /// <summary>

@@ -26,6 +26,9 @@ public sealed record OllamaToolProbeKey(string Endpoint, string Model, string Di
 /// <summary>A tool test's outcome.</summary>
 public sealed record OllamaToolProbeResult(OllamaToolProbeVerdict Verdict, string Message, DateTimeOffset ObservedAtUtc)
 {
+    /// <summary>How long the test took.</summary>
+    public TimeSpan Duration { get; init; }
+
     /// <summary>The outcome as a model test line.</summary>
     public OllamaModelTest AsModelTest() => new("", Verdict == OllamaToolProbeVerdict.Passed, Message);
 }
