@@ -57,4 +57,30 @@ public sealed class AppLibraryTests
             Assert.Throws<InvalidOperationException>(() => store.AcquireRunLease(appId));
         store.AcquireRunLease(appId).Dispose();
     }
+
+    [Fact]
+    public async Task Run_app_starts_the_launch_plan_until_stopped_and_then_shows_its_saved_launch_steps()
+    {
+        using var profile = new TempProfile();
+        var store = new CodingAppLibraryStore(profile.Paths, Path.Combine(profile.Paths.RootDirectory, "Apps"));
+        var app = store.Create("Site", "A page", store.Read().AppsFolder!);
+        Directory.CreateDirectory(Path.Combine(app.Root, ".milevan"));
+        File.WriteAllText(Path.Combine(app.Root, ".milevan", "launch.json"),
+            """{"command":"python3","arguments":["-m","http.server","{port}","--bind","127.0.0.1"],"readyWhen":"http","url":"http://127.0.0.1:{port}/"}""");
+        var procedures = new FileAppProcedureStore(profile.Paths);
+        var runtime = new CodingAppRuntime(procedures, profile.Paths.RootDirectory, procedures.AcquireRunLease);
+
+        await runtime.StartAsync(app, approvedPlan: "{}");
+        Assert.Equal(CodingAppRunState.Failed, runtime.Status(app.Id).State);
+        await runtime.StartAsync(app);
+        var running = runtime.Status(app.Id);
+        Assert.Equal((CodingAppRunState.Running, false), (running.State, running.Replayed));
+        using (var http = new HttpClient()) (await http.GetAsync(running.Url)).EnsureSuccessStatusCode();
+        await runtime.StopAsync(app.Id);
+        Assert.False(runtime.IsBusy(app.Id));
+
+        await runtime.StartAsync(app);
+        Assert.True(runtime.Status(app.Id).Replayed);
+        await runtime.StopAsync(app.Id);
+    }
 }
