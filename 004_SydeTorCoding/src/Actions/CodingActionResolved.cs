@@ -24,4 +24,15 @@ public sealed record CodingActionResolved(
     /// <summary>The first effective placement on <paramref name="surface"/>, or null when the action is not pinned there.</summary>
     public CodingActionPlacement? FindPlacement(CodingActionPlacementSurface surface)
         => EffectivePlacements.FirstOrDefault(p => p.Surface == surface);
+
+    /// <summary>
+    /// Whether the action is offered on <paramref name="surface"/> now: it is not hidden and one of its placements
+    /// there holds in <paramref name="context"/> (after commits or pushes: once the work has left changes behind).
+    /// </summary>
+    public bool MatchesSurface(CodingActionPlacementSurface surface, CodingActionSurfaceContext context)
+        => !Hidden && EffectivePlacements.Any(p => p.Surface == surface && p.When switch
+        {
+            CodingActionCondition.AfterCommitsOrPushes => context.HasPostWorkChanges,
+            _ => true,
+        });
 }
