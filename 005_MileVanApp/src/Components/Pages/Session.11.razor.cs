@@ -53,7 +53,7 @@ public partial class Session : IDisposable
 
     async Task SendAsync(string? raw)
     {
-        HarnessRunner? runner = _runner;
+        ConversationRunner? runner = _runner;
         string text = (raw ?? "").Trim();
         // An empty message is allowed when files are attached.
         if (DestinationDeliveryBlocked || _attachmentsBusy || text.Length == 0 && _attachments.Count == 0) return;
@@ -142,7 +142,7 @@ public partial class Session : IDisposable
             SetComposerText("", false);
         }
 
-        if (text.StartsWith('/') && attachments.Length == 0 && await TryRunSlashActionAsync(text))
+        if (text.StartsWith('/') && attachments.Length == 0 && await TryRunActionSlashCommandAsync(text))
         {
             send?.Complete(true, false);
             return;
@@ -156,7 +156,7 @@ public partial class Session : IDisposable
         }
         else if (text.StartsWith('/')
                  && (attachments.Length == 0 || CodingGoalCommand.IsInvocation(text) || IsVaultCommand(text))
-                 && await TryRunCommandAsync(text, attachments, send))
+                 && await TryHandleSlashCommandAsync(text, attachments, send))
         {
             send?.Complete(true, false);
             if (attachments.Length != 0 && IsVaultCommand(text))

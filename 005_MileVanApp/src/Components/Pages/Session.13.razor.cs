@@ -88,7 +88,7 @@ namespace MileVan.App.Components.Pages
             AddNote("warn", "No lane named '" + arg + "'. Use /lanes to list them.");
             break;
           }
-          await SetLaneAsync(lane.Name);
+          await SelectLaneAsync(lane.Name);
           AddNote("info", "Lane set to " + lane.Name + ".");
           break;
         }
@@ -202,7 +202,7 @@ namespace MileVan.App.Components.Pages
             : "A turn is running. Ask again when it has finished.");
           break;
         case "cost":
-          await ShowCostAsync();
+          await ShowUsageAsync();
           break;
         case "export":
           await ExportTranscriptAsync(arg);

@@ -74,7 +74,7 @@ public partial class Session : ComponentBase, IDisposable
                     if (arg.Length == 0) { AddNote("info", $"Current lane: {(_lane.Length > 0 ? _lane : "none")}. Usage: /lane <name>"); break; }
                     var match = Lanes.FirstOrDefault(l => string.Equals(l.Name, arg, StringComparison.OrdinalIgnoreCase));
                     if (match is null) { AddNote("warn", $"No lane named '{arg}'. Use /lanes to list them."); break; }
-                    await SetLaneAsync(match.Name);
+                    await SelectLaneAsync(match.Name);
                     AddNote("info", $"Lane set to {match.Name}.");
                     break;
                 }
@@ -155,7 +155,7 @@ public partial class Session : ComponentBase, IDisposable
                         : "A turn is running. Ask again when it has finished.");
                     break;
                 case "cost":
-                    await ShowCostAsync();
+                    await ShowUsageAsync();
                     break;
                 case "export":
                     await ExportTranscriptAsync(arg);
@@ -263,7 +263,7 @@ public partial class Session : ComponentBase, IDisposable
         private async Task OnLaneChanged(ChangeEventArgs e)
         {
             var name = e.Value?.ToString();
-            if (!string.IsNullOrEmpty(name)) await SetLaneAsync(name);
+            if (!string.IsNullOrEmpty(name)) await SelectLaneAsync(name);
         }
 
         private async Task RefreshModelsAsync()
