@@ -29,5 +29,10 @@ public enum CodingPermissionMode
     Strict = Ask,
     Automatic = Auto,
     Balanced = AskRisky,
-    Cautious = Ask
+    Cautious = Ask,
+
+    /// <summary>The names the chat screen's approval toggle cycles through: ask for risky calls, ask for all, never ask.</summary>
+    Normal = AskRisky,
+    Safety = Ask,
+    Yolo = Auto
 }

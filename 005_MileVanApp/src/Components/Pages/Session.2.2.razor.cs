@@ -18,6 +18,125 @@ namespace MileVan.App.Components.Pages;
 
 public partial class Session : ComponentBase, IDisposable
     {
+        private async Task OnSendAsync(string raw)
+        {
+            // The runner is read once so every later check and call uses the same instance even if
+            // _runner is replaced during an await.
+            var runner = _runner;
+            var text = (raw ?? "").Trim();
+            // Nothing is sent while attachments are still loading, or when both the text and the
+            // attachment list are empty.
+            if (_attachmentsBusy || (text.Length == 0 && _attachments.Count == 0)) return;
+
+            // Snapshot of the attachments taken before any await, so later changes to _attachments
+            // do not alter what this send carries.
+            var captured = _attachments.ToArray();
+            // Bug-report intake runs before the runner null check, so a report can be filed even
+            // without a runner.
+            if (UserBugIntake.IsCommand(text))
+            {
+                if (captured.Length > 0)
+                {
+                    AddNote("warn", "Remove attachments before filing a bug report. Your draft was kept.");
+                    return;
+                }
+
+                // The draft is captured before the await so ShouldClearDraft can tell whether the
+                // user typed something new while the report was being saved.
+                var draftAtAdmission = _draft;
+                var bugResult = await App.UserBugIntake.SubmitAsync(App.SelfImprovementReporter, text, SessionId);
+                if (bugResult.Outcome == UserBugIntakeOutcome.Saved)
+                {
+                    if (UserBugIntake.ShouldClearDraft(draftAtAdmission, _draft)) _draft = "";
+                    AddNote("info", "Bug report saved: " + bugResult.Item!.Id,
+                        "Current stage: " + bugResult.Item.Stage + ". It was saved locally without starting a model turn.");
+                }
+                else if (bugResult.Outcome != UserBugIntakeOutcome.NoCommand)
+                    AddNote("warn", bugResult.Message ?? "Bug report was not saved. Your draft was kept.");
+                return;
+            }
+            // Past this point the draft is cleared, so without a runner the method returns while
+            // the text is still in the composer.
+            if (runner is null) return;
+            // An attachment-only send gets a default prompt, because the guard above only lets
+            // empty text through when attachments exist.
+            if (text.Length == 0) text = "Inspect the attached files.";
+            _draft = "";
+
+            // A custom command expands into a prompt and skips command dispatch.
+            var expandedCommand = false;
+            // A custom command replaces the text with its expansion; expandedCommand then keeps
+            // the built-in command dispatch below from running on the result.
+            if (text.StartsWith('/'))
+            {
+                var expanded = ExpandCustomCommand(text);
+                if (expanded is { Length: > 0 })
+                {
+                    text = expanded;
+                    expandedCommand = true;
+                }
+            }
+
+            // Slash commands are meta-actions, never sent to a model. When files
+            // are attached, leave any literal command text as the prompt.
+            if (!expandedCommand && captured.Length == 0 && text.StartsWith('/') && await TryRunCommandAsync(text)) return;
+
+            // An empty _lane becomes null, so "no lane selected" is always passed on as null and
+            // never as an empty string.
+            var lane = string.IsNullOrEmpty(_lane) ? null : _lane;
+            if (text.StartsWith('@'))
+            {
+                // The prefix needs a name and a following word; with space > 1, "@x hi" yields the
+                // name "x", while "@ hi" or a bare "@name" is sent unchanged as ordinary text.
+                var space = text.IndexOfAny(new[] { ' ', '\t', '\n' });
+                if (space > 1)
+                {
+                    var name = text[1..space];
+                    var rest = text[(space + 1)..].Trim();
+                    var match = Lanes.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
+                    // A known lane with an empty remainder is left alone and the whole text goes
+                    // out as the prompt; only an unknown lane name stops the send.
+                    if (match is not null && rest.Length > 0)
+                    {
+                        lane = match.Name;
+                        // A matched @lane is also stored on the session as the user's lane, not
+                        // just used for this one message.
+                        await App.Sessions.SetUserLaneAsync(SessionId, match.Name, match.Model);
+                        text = rest;
+                    }
+                    else if (match is null)
+                    {
+                        AddNote("warn", $"No lane named '{name}'. Use /lanes to list them.");
+                        return;
+                    }
+                }
+            }
+
+            if (runner.IsRunning)
+            {
+                var preferences = App.Preferences.Current;
+                // The composer's model is used only when the target lane is the selected one; a
+                // delegated @lane uses that lane's configured model, or null when no lane matches.
+                var queueLane = string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
+                    ? _model
+                    : Lanes.FirstOrDefault(l => l.Name == lane)?.Model;
+                var queued = _sendMode == "steer"
+                    ? await runner.SteerAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured)
+                    : await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured);
+                // Attachments are cleared only once the runner has accepted the message.
+                if (queued) _attachments = [];
+                else
+                {
+                    // On rejection, the raw input is put back rather than the trimmed or expanded
+                    // text, so the user sees exactly what they typed.
+                    _draft = raw ?? text;
+                    AddNote("warn", "The message was not submitted. It remains in the composer; try again after the current turn settles.");
+                }
+                return;
+            }
+            await StartTurnAsync(text, lane, captured);
+        }
+
 
         /// <summary>Client commands that never reach a model; returns true when consumed.</summary>
         private async Task<bool> TryRunCommandAsync(string text)
