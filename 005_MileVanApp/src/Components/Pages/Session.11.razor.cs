@@ -94,7 +94,7 @@ public partial class Session : IDisposable
                 AddNote("info", $"Bug report saved: {result.Item.Id}",
                     $"Current stage: {result.Item.Stage}. It was saved locally without starting a model turn.");
             }
-            else if (result.Outcome != UserBugIntakeOutcome.None)
+            else if (result.Outcome != UserBugIntakeOutcome.NotHandled)
             {
                 send?.Complete(false, true);
                 if (_disposed || generation != _composerGeneration) return;

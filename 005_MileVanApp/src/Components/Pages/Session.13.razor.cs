@@ -61,7 +61,7 @@ namespace MileVan.App.Components.Pages
         case "lanes":
           AddNote("info", "Lanes", Lanes.Count == 0
             ? "No lanes are configured. Add one in Settings."
-            : string.Join("\n", Lanes.Select(l => l.Name + " (" + (l.IsNative ? "native CLI" : l.ModelId) + ")")));
+            : string.Join("\n", Lanes.Select(l => l.Name + " (" + (l.IsNative ? "native CLI" : l.Model) + ")")));
           break;
         case "auto":
         {

@@ -51,7 +51,7 @@ public partial class Session : ComponentBase, IDisposable
                     AddNote("info", "Bug report saved: " + bugResult.Item!.Id,
                         "Current stage: " + bugResult.Item.Stage + ". It was saved locally without starting a model turn.");
                 }
-                else if (bugResult.Outcome != UserBugIntakeOutcome.NoCommand)
+                else if (bugResult.Outcome != UserBugIntakeOutcome.NotHandled)
                     AddNote("warn", bugResult.Message ?? "Bug report was not saved. Your draft was kept.");
                 return;
             }
@@ -503,9 +503,9 @@ public partial class Session : ComponentBase, IDisposable
 
         private static string NoticeKindName(NoticeKind kind) => kind switch
         {
-            NoticeKind.Lane => "lane",
-            NoticeKind.Handoff => "handoff",
-            NoticeKind.Exhausted => "exhausted",
+            NoticeKind.LaneSelected => "lane",
+            NoticeKind.HandOff => "handoff",
+            NoticeKind.LanesExhausted => "exhausted",
             NoticeKind.Error => "error",
             NoticeKind.Cancelled => "cancelled",
             NoticeKind.Compaction => "compaction",

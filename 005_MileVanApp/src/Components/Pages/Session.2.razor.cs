@@ -99,7 +99,7 @@ public partial class Session : IDisposable
         _progressBroker = workspace.Services.GetService<IAgentToolProgressBroker>();
         if (_progressBroker is not null) _progressBroker.Updated += OnStepProgress;
         // Elapsed time is a clock, not progress events: it advances between updates from a one-second timer.
-        _stepClock = new System.Threading.Timer(OnStepClockTick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+        _stepClock = new System.Threading.Timer(RefreshMessage, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
     void DetachCards()
     {
@@ -164,9 +164,9 @@ public partial class Session : IDisposable
     static PermissionCardDecision? PermissionDecision(PermissionEntry entry) => entry.Approved switch
     {
         null => null,
-        false => PermissionCardDecision.Reject,
-        _ when entry.Scope == PermissionGrantScope.Conversation => PermissionCardDecision.Conversation,
-        _ => PermissionCardDecision.Turn,
+        false => PermissionCardDecision.Deny,
+        _ when entry.Scope == PermissionGrantScope.Conversation => PermissionCardDecision.AlwaysAllow,
+        _ => PermissionCardDecision.ApproveOnce,
     };
     void AnswerQuestion(QuestionEntry entry, string text, IReadOnlyList<string> selected)
         => _runner?.AnswerQuestion(entry.RequestId, text, selected);
@@ -175,9 +175,9 @@ public partial class Session : IDisposable
     {
         // A conversation-wide choice on a request that doesn't allow one falls back to the turn
         // scope.
-        var scope = decision == PermissionCardDecision.Conversation && CanGrantForConversation(entry)
+        var scope = decision == PermissionCardDecision.AlwaysAllow && CanGrantForConversation(entry)
             ? PermissionGrantScope.Conversation : PermissionGrantScope.Turn;
-        _runner?.Respond(entry.RequestId, decision != PermissionCardDecision.Reject, scope);
+        _runner?.Respond(entry.RequestId, decision != PermissionCardDecision.Deny, scope);
     }
     /// <summary>
     /// While a turn runs, any decided request can be changed. When idle, only a conversation grant
@@ -219,7 +219,7 @@ public partial class Session : IDisposable
         {
             switch (entries[i])
             {
-                case NoticeEntry { Kind: NoticeKind.Error or NoticeKind.Failed } notice: return notice.Id;
+                case NoticeEntry { Kind: NoticeKind.Error or NoticeKind.LanesExhausted } notice: return notice.Id;
                 case UserEntry { IsContinuation: false }:
                 case AssistantEntry { IsStreaming: false, Text.Length: > 0 }: return null;
             }
@@ -244,7 +244,7 @@ public partial class Session : IDisposable
         }
         if (_runner.QueuePaused && _runner.QueuedMessages.Count > 0)
             actions.Add(new("Run queued follow-ups", EventCallback.Factory.Create(this, ResumeQueueAsync)) { Disabled = DestinationDeliveryBlocked, Style = ChatNoticeActionStyle.Secondary });
-        if (notice.Kind == NoticeKind.Failed)
+        if (notice.Kind == NoticeKind.LanesExhausted)
             actions.Add(new("Lane settings", EventCallback.Factory.Create(this, () => Nav.NavigateTo("/settings"))) { Title = "Check the configured lanes and keys", Style = ChatNoticeActionStyle.Secondary });
         return actions;
     }
@@ -252,7 +252,7 @@ public partial class Session : IDisposable
         => StartTurnAsync(request.Text, string.IsNullOrEmpty(_lane) ? null : _lane, request.Attachments);
     void EditRequest(UserEntry request) => SetComposerText(request.Text);
     static string RecoveryTitle(NoticeEntry notice) =>
-        notice.Kind == NoticeKind.Failed ? "No lane could finish this" : "Let’s get this moving again";
+        notice.Kind == NoticeKind.LanesExhausted ? "No lane could finish this" : "Let’s get this moving again";
 
     // ---- composer + context ----
 
