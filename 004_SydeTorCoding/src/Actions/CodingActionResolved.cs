@@ -21,6 +21,9 @@ public sealed record CodingActionResolved(
 
     public bool IsDefaultInstalled => Definition.IsDefaultInstalled;
 
+    /// <summary>Whether the action runs from the composer as <c>/id</c> (its id is its slash name): any action not hidden.</summary>
+    public bool SupportsSlash => !Hidden;
+
     /// <summary>The first effective placement on <paramref name="surface"/>, or null when the action is not pinned there.</summary>
     public CodingActionPlacement? FindPlacement(CodingActionPlacementSurface surface)
         => EffectivePlacements.FirstOrDefault(p => p.Surface == surface);

@@ -31,6 +31,24 @@ public partial class Session : ComponentBase, IDisposable
         await loadModels;
     }
 
+    /// <summary>
+    /// Saves the route and model a task starts its next turn with. A choice made against an older starting-preference
+    /// revision than the stored one is refused with a note (the route changed since it was shown); false then, and when
+    /// the task no longer exists.
+    /// </summary>
+    private async Task<bool> SaveStartingChoiceAsync(string sessionId, string lane, string model, long? observedRevision)
+    {
+        var stored = await App.Sessions.GetAsync(sessionId);
+        if (stored is null) return false;
+        if (observedRevision is { } seen && seen != stored.StartingPreferenceRevision)
+        {
+            AddNote("warn", "The task's starting route changed since it was shown. Review it and choose again.");
+            return false;
+        }
+        await App.Sessions.SetUserLaneAsync(sessionId, lane, model);
+        return true;
+    }
+
     /// <summary>Shows this session's reported usage and the tracked API
     /// usage as a note.</summary>
     private async Task ShowSessionUsageAsync()
