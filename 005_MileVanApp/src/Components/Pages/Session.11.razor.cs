@@ -118,7 +118,7 @@ public partial class Session : IDisposable
         async Task<bool> SendWithLeadingFileAsync()
         {
             leadingFile = true;
-            return await PrepareLeadingFileAsync(runner);
+            return HasContextCheckout && await IsLeadingFileMentionAsync(runner, text);
         }
 
         if (!text.StartsWith('/') && await TrySendGoalMessageAsync(text, attachments, send, SendWithLeadingFileAsync)) return;
@@ -263,5 +263,52 @@ public partial class Session : IDisposable
             _modelsLoading = false;
         }
         return true;
+    }
+
+    /// <summary>
+    /// Runs a typed <c>/goal</c> command on this task's runner: start (with the attachments), status, pause, resume or
+    /// cancel. A start or resume that the runner refuses (plan first is on, or another goal is unfinished) leaves the
+    /// composer's text in place and says why.
+    /// </summary>
+    private async Task RunGoalCommandAsync(
+        string arguments,
+        IReadOnlyList<CodingAttachment> attachments,
+        SessionComposerDraftStore.Send? draftSend)
+    {
+        if (_runner is not { } runner) return;
+        var command = CodingGoalCommand.Parse(arguments);
+        var preferences = App.Preferences.Current;
+        var lane = string.IsNullOrEmpty(_lane) ? "" : _lane;
+        var model = _model.Length > 0 ? _model : null;
+        switch (command.Kind)
+        {
+            case CodingGoalCommandKind.Invalid:
+                draftSend?.Complete(false);
+                AddNote("warn", command.Error ?? "That /goal command is not recognized.");
+                break;
+            case CodingGoalCommandKind.Status:
+                AddNote("info", runner.GoalStatusText);
+                break;
+            case CodingGoalCommandKind.Pause:
+                await runner.PauseGoalAsync();
+                break;
+            case CodingGoalCommandKind.Clear:
+                await runner.CancelGoalAsync();
+                break;
+            case CodingGoalCommandKind.Resume:
+                if (!CanDeliverTo(runner) || !runner.ResumeGoal(lane, preferences.Mode, preferences.HandOffOnRefusal, model))
+                    AddNote("warn", "The goal could not be resumed: there is none to resume, plan first is on, or the task is busy.");
+                break;
+            case CodingGoalCommandKind.Start:
+                if (!CanDeliverTo(runner) || !await runner.StartGoalAsync(
+                        command.Objective!, lane, preferences.Mode, preferences.HandOffOnRefusal, model, attachments))
+                {
+                    draftSend?.Complete(false);
+                    AddNote("warn", "The goal was not started: end the unfinished goal or turn off plan first, then try again.");
+                }
+                break;
+        }
+        _forceScroll = true;
+        StateHasChanged();
     }
 }

@@ -379,6 +379,15 @@ public partial class Session : ComponentBase, IDisposable
     private UndoPrompt _undoPrompt;
     private bool _undoBusy;
 
+    /// <summary>Why a send waits, while this task's inference setting is being saved or was left unconfirmed.</summary>
+    private string _destinationDeliveryMessage =>
+        _destinationDeliveryBlocks.TryGetValue(SessionId, out var saving) && saving
+            ? "Wait for the inference setting to be saved before sending."
+            : "Reopen this task to confirm its inference setting before sending.";
+
+    /// <summary>Closes a saved side-by-side comparison that was reopened from the transcript.</summary>
+    private void CloseSideBySideResults() => _sideBySideResults = null;
+
     private ITaskPreviewService? TaskPreviewService
         => PreviewServices.GetService<ITaskPreviewService>();
 
