@@ -47,6 +47,9 @@ static class Program
         // Delegation/control flags are an internal contract with the running
         // supervisor. They must not degrade into launching an even-more-ambiguous
         // full workspace after authentication or path checks reject them.
+        // The watchdog that WatchdogRegistration installs starts the app with these arguments.
+        if (args is ["--supervisor-watchdog", var profile])
+            return SupervisorWatchdog.RunSafeAsync(profile).GetAwaiter().GetResult();
         if (args.Any(a => a.StartsWith("--supervisor-", StringComparison.Ordinal))) return 2;
         // Any value, even an empty one, requires MILEVAN_HOME and a successful restart
         // authorization before start-up continues.

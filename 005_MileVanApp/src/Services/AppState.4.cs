@@ -136,7 +136,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         SupervisorRuntime = new SupervisorRuntime(Supervision, DesktopPlatform.InvokeAsync,
             ct => SupervisionCheckpointAsync(supervisor, ct),
             () => !HasActiveOrQueuedWork && !Workspaces.IsRefreshing,
-            async ct => await startupAcknowledgment.WaitAsync(ct).ConfigureAwait(false), attention.CheckAsync);
+            ct => SupervisorRepairStartup.VerifyAsync(Paths, startupAcknowledgment, ct), attention.CheckAsync);
     }
 
     private async Task<IReadOnlyList<SupervisedGoal>> ReadLocalObservationBindingsAsync(CancellationToken ct)
