@@ -30,6 +30,24 @@ public class SupervisionTests
     }
 
     [Fact]
+    public async Task One_app_host_owns_a_profiles_supervision_heartbeat_and_records_its_intentional_close()
+    {
+        using var profile = new TempProfile();
+        Directory.CreateDirectory(profile.Paths.RootDirectory);
+        var store = new SupervisionStore(profile.Paths);
+        await using var host = new SupervisorRuntime(store, ui => ui(), _ => Task.CompletedTask);
+        await using var second = new SupervisorRuntime(new SupervisionStore(profile.Paths), ui => ui(), _ => Task.CompletedTask);
+        Assert.Equal((true, false, "Another app host owns this profile's supervision."), (host.OwnsProfile, second.OwnsProfile, second.Error));
+
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while ((await store.ReadAsync()).Host is null && DateTime.UtcNow < deadline) await Task.Delay(50);
+        Assert.Equal(Environment.ProcessId, (await store.ReadAsync()).Host?.ProcessId);
+        Assert.False(await second.ExitAsync(SupervisorExit.IntentionalClose));
+        Assert.True(await host.ExitAsync(SupervisorExit.IntentionalClose));
+        Assert.Equal(SupervisorExit.IntentionalClose, (await store.ReadAsync()).Exit);
+    }
+
+    [Fact]
     public async Task Attention_is_notified_once_per_condition_and_cleared_with_it()
     {
         using var profile = new TempProfile();
