@@ -289,6 +289,13 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// The session's workspace (null while its task checkout is unavailable) and the reader of its working-tree
+    /// changes, for the app's file views and editor links.
+    /// </summary>
+    public Task<(CodingWorkspace? Workspace, WorkingTreeChangesReader? WorkingTreeChanges)> ResolveWorkspaceFilesAsync(CancellationToken ct = default)
+        => ReviewContextAsync(ct);
+
     private async Task<(CodingWorkspace? Workspace, WorkingTreeChangesReader? WorkingTreeChanges)> ReviewContextAsync(CancellationToken ct)
     {
         // Reviewed changes come only from the bound worktree, and are absent until that worktree exists.
