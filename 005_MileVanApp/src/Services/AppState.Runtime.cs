@@ -16,6 +16,23 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     /// <summary>Raised when the session catalog changes, so previews of sessions refresh.</summary>
     public event Action? PreviewChanged;
 
+    /// <summary>
+    /// Closes the open project (or chat folder): its runners and workspace close, and the next start opens none.
+    /// Waits for an open or settings reload in progress, so the two cannot interleave.
+    /// </summary>
+    public async Task CloseProjectAsync(CancellationToken ct = default)
+    {
+        await _workspaceGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await ResetWorkspaceStateAfterDeleteAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            _workspaceGate.Release();
+        }
+    }
+
     /// <summary>A new backlog report: an automatic one wakes the worker, any one refreshes the UI.</summary>
     private void OnReported(object? sender, bool automatic)
     {
