@@ -45,6 +45,19 @@ public class SqliteSecretVaultTests
     }
 
     [Fact]
+    public async Task A_value_read_for_use_records_the_credentials_last_use()
+    {
+        using var profile = new TempProfile();
+        var root = profile.Paths.RootDirectory;
+        var vault = Open(root, new FileKeyStore(root));
+        await vault.SetAsync(new SecretWriteRequest { Name = "api", Value = "v" });
+        Assert.Null(Assert.Single(await vault.ListAsync()).LastUsedUtc);
+
+        Assert.Equal("v", await vault.GetValueAsync("api"));
+        Assert.NotNull(Assert.Single(await Open(root, new FileKeyStore(root)).ListAsync()).LastUsedUtc);
+    }
+
+    [Fact]
     public async Task Without_a_key_store_values_carry_a_plaintext_marker_or_are_refused_where_encryption_is_required()
     {
         using var profile = new TempProfile();
