@@ -31,14 +31,14 @@ public sealed class SelfImprovementReporter(
     /// <summary>The settings as they stand now.</summary>
     public SelfImprovementOptions Options => options();
 
-    /// <summary>Raised after a report is filed; the flag tells an automatic report (true) from one a person made.</summary>
-    public event EventHandler<bool>? Reported;
+    /// <summary>Raised after a report is filed, with its item and whether the filing created it (false when it counted again).</summary>
+    public event Action<SelfImprovementItem, bool>? Reported;
 
     /// <summary>Files an automatic report and returns the backlog item it created or counted again.</summary>
     public async Task<SelfImprovementItem> ReportAsync(SelfImprovementReport report, CancellationToken ct = default)
     {
         var now = DateTime.UtcNow;
-        var (item, _) = await Backlog.UpsertByFingerprintAsync(
+        var (item, created) = await Backlog.UpsertByFingerprintAsync(
             report.Fingerprint,
             () => new SelfImprovementItem
             {
@@ -58,7 +58,7 @@ public sealed class SelfImprovementReporter(
             },
             current => current with { Occurrences = current.Occurrences + 1, LastSeenUtc = now },
             ct).ConfigureAwait(false);
-        Reported?.Invoke(this, true);
+        Reported?.Invoke(item, created);
         return item;
     }
 
@@ -74,7 +74,7 @@ public sealed class SelfImprovementReporter(
         var title = firstLine.Length > 80 ? firstLine[..79] + "…" : firstLine;
         var fingerprint = "user-bug:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToLowerInvariant())))[..16];
         var now = DateTime.UtcNow;
-        var (item, _) = await Backlog.UpsertByFingerprintAsync(
+        var (item, created) = await Backlog.UpsertByFingerprintAsync(
             fingerprint,
             () => new SelfImprovementItem
             {
@@ -93,7 +93,7 @@ public sealed class SelfImprovementReporter(
             },
             current => current with { Occurrences = current.Occurrences + 1, LastSeenUtc = now },
             ct).ConfigureAwait(false);
-        Reported?.Invoke(this, false);
+        Reported?.Invoke(item, created);
         return item;
     }
 

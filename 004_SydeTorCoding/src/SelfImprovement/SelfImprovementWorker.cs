@@ -20,6 +20,7 @@ public sealed class SelfImprovementWorker(
     private readonly TimeProvider _time = time ?? TimeProvider.System;
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _wake = new(0, 1);
+    private readonly SemaphoreSlim _one = new(1, 1);
     private CancellationTokenSource? _cycle;
     private Task _loop = Task.CompletedTask;
     private string _status = "Not started.";
@@ -117,7 +118,46 @@ public sealed class SelfImprovementWorker(
             SetStatus("The source repository could not be found.");
             return;
         }
+        if (!await _one.WaitAsync(0, ct).ConfigureAwait(false))
+            return;
+        try { await RunItemAsync(item, root, settings, ct).ConfigureAwait(false); }
+        finally { _one.Release(); }
+    }
 
+    /// <summary>
+    /// Starts a cycle for the item <paramref name="id"/> now, without waiting for idle time or the next check; refused
+    /// while a cycle runs, while new runs are not admitted, or when the item is not queued or waiting for a person.
+    /// </summary>
+    public async Task<SelfImprovementRunStart> RunNowAsync(string id, CancellationToken ct = default)
+    {
+        if (!admitsNewRuns())
+            return new(false, "New runs are not admitted now.");
+        var item = (await backlog.ListAsync(ct).ConfigureAwait(false)).FirstOrDefault(i => i.Id == id);
+        if (item is null)
+            return new(false, "This item is no longer in the backlog.");
+        if (item.Stage is not (SelfImprovementStage.Queued or SelfImprovementStage.NeedsHuman))
+            return new(false, "Only a queued item or one that needs you can run now.");
+        var root = host.ResolveRepositoryRoot();
+        if (string.IsNullOrWhiteSpace(root))
+            return new(false, "The source repository could not be found.");
+        if (!await _one.WaitAsync(0, ct).ConfigureAwait(false))
+            return new(false, "A cycle is already running.");
+        var settings = options();
+        _ = Task.Run(async () =>
+        {
+            try { await RunItemAsync(item, root, settings, _stop.Token).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                logger?.LogWarning(ex, "Self-improvement run of {Title} failed.", item.Title);
+                SetStatus("The last pass failed: " + ex.Message);
+            }
+            finally { _one.Release(); }
+        });
+        return new(true);
+    }
+
+    private async Task RunItemAsync(SelfImprovementItem item, string root, SelfImprovementOptions settings, CancellationToken ct)
+    {
         item = await backlog.UpdateAsync(item.Id, i => i with
         {
             Stage = SelfImprovementStage.InProgress,

@@ -33,10 +33,10 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         }
     }
 
-    /// <summary>A new backlog report: an automatic one wakes the worker, any one refreshes the UI.</summary>
-    private void OnReported(object? sender, bool automatic)
+    /// <summary>A new backlog report: an automatic one (not a person's /bug) wakes the worker, any one refreshes the UI.</summary>
+    private void OnReported(SelfImprovementItem item, bool created)
     {
-        if (automatic) SelfImprovement?.Wake();
+        if (item.Source != "user-bug") SelfImprovement?.Wake();
         Changed?.Invoke();
     }
 

@@ -215,7 +215,7 @@ public sealed partial class Actions : ComponentBase, IDisposable
     private async Task RunActionAsync(CodingActionResolved action, Dictionary<string, string>? args = null, bool bypassApproval = false)
     {
         _error = null;
-        var result = await State.RunActionAsync(action, triggerKind: null, input: null, selectedPath: null, selectedText: null, arguments: args, bypassApproval: bypassApproval);
+        var result = await State.RunActionAsync(action, arguments: args, bypassApproval: bypassApproval);
         // Null when the run is not in RecentRuns, which hides the run card.
         _activeRun = State.ActionRunner.RecentRuns.FirstOrDefault(r => r.RunId == result.RunId);
     }

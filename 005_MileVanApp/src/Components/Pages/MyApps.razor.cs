@@ -187,7 +187,7 @@ public partial class MyApps : IDisposable
 
     private Task WorkAsync(string id, bool newChat = false) => PerformAsync("Opening your chat…", async () =>
     {
-        var session = await Apps.WorkAsync(id, newChat: newChat);
+        var session = await Apps.WorkAsync(id, newSession: newChat);
         Nav.NavigateTo(AppNavigation.SessionUrl(session.Id));
     });
 
@@ -219,7 +219,7 @@ public partial class MyApps : IDisposable
         catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException) { plan = null; }
         if (plan is null)
         {
-            var session = await Apps.WorkAsync(id, CodingAppPrompts.SetupRun, newChat: true);
+            var session = await Apps.WorkAsync(id, CodingAppPrompts.SetupRun, newSession: true);
             Nav.NavigateTo(AppNavigation.SessionUrl(session.Id));
             return;
         }
