@@ -49,6 +49,18 @@ public partial class Session : ComponentBase, IDisposable
         return true;
     }
 
+    /// <summary>The route picker's provider change, against the starting-preference revision it was shown with.</summary>
+    private Task OnLaneChanged(ChangeEventArgs e, long revision)
+        => e.Value?.ToString() is { Length: > 0 } name ? SelectLane(name, revision) : Task.CompletedTask;
+
+    /// <summary>The route picker's model change: saved for the lane unless the revision moved, then shown.</summary>
+    private async Task SaveModelAsync(string lane, string model, long revision)
+    {
+        if (!await SaveStartingChoiceAsync(SessionId, lane, model, revision)) return;
+        if (string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)) _model = model;
+        _session = await App.Sessions.GetAsync(SessionId) ?? _session;
+    }
+
     /// <summary>Shows this session's reported usage and the tracked API
     /// usage as a note.</summary>
     private async Task ShowSessionUsageAsync()

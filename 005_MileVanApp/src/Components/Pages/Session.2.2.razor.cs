@@ -350,7 +350,7 @@ public partial class Session : ComponentBase, IDisposable
                 // Task.Run moves the review off the caller's context, so the UI is refreshed
                 // afterwards through InvokeAsync.
                 result = await Task.Run(() => review.ReviewAsync(new ModelPanelReviewRequest(
-                    start.Question, SessionId: SessionId, Models: models, Judge: judge)));
+                    start.Question, null, null, SessionId, models, judge)));
             }
             catch (Exception error)
             {

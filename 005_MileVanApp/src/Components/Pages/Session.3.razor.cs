@@ -414,7 +414,7 @@ public partial class Session : ComponentBase, IDisposable
         // The fingerprint uses lengths and state, not content. A change that keeps both lengths
         // and the state reuses the cached targets.
         var fingerprint = HashCode.Combine(tool.InputJson.Length, tool.Result?.Length ?? -1, tool.State);
-        if (_editorTargets.TryGetValue(tool.Id, out var cached) && cached.Fingerprint == fingerprint)
+        if (_editorTargets.TryGetValue(tool.Id, out var cached) && cached.Revision == fingerprint)
             return cached.Targets;
         var targets = ToolFileReferences.Extract(tool.InputJson, tool.Result);
         _editorTargets[tool.Id] = (fingerprint, targets);
