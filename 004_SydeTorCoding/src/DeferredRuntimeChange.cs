@@ -25,8 +25,17 @@ public sealed class DeferredRuntimeChange
     /// <summary>Whether a requested change has not been applied yet (also while an attempt applies it).</summary>
     public bool IsPending { get { lock (_gate) return _requested > _applied; } }
 
-    /// <summary>Whether a change waits, and whether an attempt is applying it now.</summary>
-    public (bool Pending, bool Applying) Status { get { lock (_gate) return (_requested > _applied, _running is not null); } }
+    /// <summary>Whether a change waits, whether an attempt is applying it now, and whether the last attempt failed.</summary>
+    public ChangeStatus Status { get { lock (_gate) return new(_requested > _applied, _running is not null, _heldAfterFailure); } }
+
+    /// <summary>
+    /// Where the change stands: pending, applying, failed (held until the activity changes); transient while it
+    /// waits or applies without having failed.
+    /// </summary>
+    public readonly record struct ChangeStatus(bool Pending, bool Applying, bool Failed)
+    {
+        public bool Transient => (Pending || Applying) && !Failed;
+    }
 
     /// <summary>Asks for the change to be applied at the next idle moment.</summary>
     public void Request()

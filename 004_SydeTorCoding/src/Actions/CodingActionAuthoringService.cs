@@ -6,8 +6,8 @@ namespace SydeTor.Coding.Actions;
 /// <summary>What a person asked an action to be, where, and on which route the model writes it.</summary>
 public sealed record CodingActionAuthoringRequest(string Prompt, string? RepositoryRoot, string? SessionLane, string? SessionModel);
 
-/// <summary>How authoring ended: whether an action was saved, a sentence, the saved action and how long it took.</summary>
-public sealed record CodingActionAuthoringResult(bool Success, string Message, CodingActionResolved? Action, TimeSpan Elapsed);
+/// <summary>How authoring ended: whether an action was saved, a sentence, the saved action, how long it took and, on failure, the detail.</summary>
+public sealed record CodingActionAuthoringResult(bool Success, string Message, CodingActionResolved? Action, TimeSpan Elapsed, string? Error = null);
 
 /// <summary>
 /// Builds an action from a person's description: the model answers with the action's JSON, which is read,
@@ -42,12 +42,13 @@ public sealed class CodingActionAuthoringService(
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new(false, "The model could not be reached: " + ex.Message, null, clock.Elapsed);
+            return new(false, "The model could not be reached.", null, clock.Elapsed, ex.Message);
         }
 
         var definition = Read(reply);
         if (definition is null || !CodingActionIds.IsValid(definition.Id))
-            return new(false, "The model's answer was not a usable action. Rephrase the request and try again.", null, clock.Elapsed);
+            return new(false, "The model's answer was not a usable action. Rephrase the request and try again.", null, clock.Elapsed,
+                reply.Length > 400 ? reply[..400] + "…" : reply);
         if (definition.Kind == CodingActionKind.CommandSequence && definition.Steps is not { Count: > 0 }
             || definition.Kind == CodingActionKind.CSharpScript && string.IsNullOrWhiteSpace(definition.Script)
             || definition.Kind == CodingActionKind.BuiltIn)

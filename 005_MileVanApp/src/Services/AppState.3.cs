@@ -416,7 +416,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     }
 
     public bool RuntimeSettingsReloadPending => _settingsReload.IsPending;
-    internal (bool Pending, bool Applying) RuntimeSettingsReloadStatus => _settingsReload.Status;
+    internal DeferredRuntimeChange.ChangeStatus RuntimeSettingsReloadStatus => _settingsReload.Status;
     public string? RuntimeSettingsReloadMessage => _settingsActivation.Message;
     public Task<bool> ReloadWorkspaceAsync(CancellationToken ct = default)
     {
