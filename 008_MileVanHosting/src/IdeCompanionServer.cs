@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
@@ -26,18 +24,9 @@ public sealed class IdeCompanionServer(string profileId, IdeCompanionTasks tasks
     public Task StartAsync()
     {
         if (_endpoint is not null) return Task.CompletedTask;
-        var token = _discovery.GetOrCreateToken(_app, () => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
-        var endpoint = new LoopbackJsonEndpoint("/companion", token, HandleAsync, logger);
-        endpoint.Start();
-        var record = new AppControlEndpoint(_app, "Desktop tasks", endpoint.Url, token, Environment.ProcessId, profileId,
-            typeof(IdeCompanionServer).Assembly.GetName().Version?.ToString(), DateTimeOffset.UtcNow)
-        { ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime() };
-        if (!_discovery.Publish(record))
-        {
-            endpoint.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            throw new InvalidOperationException("The companion endpoint could not be published.");
-        }
-        _endpoint = endpoint;
+        _endpoint = _discovery.Serve(_app, "/companion", HandleAsync, logger, (url, token) => new AppControlEndpoint(_app, "Desktop tasks",
+            url, token, Environment.ProcessId, profileId, typeof(IdeCompanionServer).Assembly.GetName().Version?.ToString(), DateTimeOffset.UtcNow))?.Endpoint
+            ?? throw new InvalidOperationException("The companion endpoint could not be published.");
         return Task.CompletedTask;
     }
 

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
@@ -28,18 +26,9 @@ public sealed class IdeBridgeServer(string app, string displayName, string? vers
     public bool Start()
     {
         if (_endpoint is not null) return true;
-        var token = _discovery.GetOrCreateToken(app, () => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
-        var endpoint = new LoopbackJsonEndpoint("/ide-bridge", token, HandleAsync, logger);
-        endpoint.Start();
-        var record = new AppControlEndpoint(app, displayName, endpoint.Url, token, Environment.ProcessId,
-            _discovery.Directory, version, DateTimeOffset.UtcNow) { ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime() };
-        if (!_discovery.Publish(record))
-        {
-            endpoint.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            return false;
-        }
-        _endpoint = endpoint;
-        return true;
+        _endpoint = _discovery.Serve(app, "/ide-bridge", HandleAsync, logger, (url, token) => new AppControlEndpoint(app, displayName,
+            url, token, Environment.ProcessId, _discovery.Directory, version, DateTimeOffset.UtcNow))?.Endpoint;
+        return _endpoint is not null;
     }
 
     private async Task<LoopbackJsonResult> HandleAsync(JsonObject input, CancellationToken ct)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -50,20 +49,11 @@ public sealed class LocalTaskControlServer : IAsyncDisposable
     public Task StartAsync()
     {
         if (_endpoint is not null) return Task.CompletedTask;
-        var token = _discovery.GetOrCreateToken(_app, () => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
-        var endpoint = new LoopbackJsonEndpoint("/task-control", token, HandleAsync, _logger);
-        endpoint.Start();
-        var published = new AppControlEndpoint(_app, "Task " + _control.Binding.TaskId, endpoint.Url, token,
-            Environment.ProcessId, _control.Binding.ProfileId,
-            typeof(LocalTaskControlServer).Assembly.GetName().Version?.ToString(), DateTimeOffset.UtcNow)
-        { ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime() };
-        if (!_discovery.Publish(published))
-        {
-            endpoint.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            throw new InvalidOperationException("The task endpoint could not be published.");
-        }
-        _endpoint = endpoint;
-        Published = published;
+        var served = _discovery.Serve(_app, "/task-control", HandleAsync, _logger, (url, token) => new AppControlEndpoint(_app,
+            "Task " + _control.Binding.TaskId, url, token, Environment.ProcessId, _control.Binding.ProfileId,
+            typeof(LocalTaskControlServer).Assembly.GetName().Version?.ToString(), DateTimeOffset.UtcNow))
+            ?? throw new InvalidOperationException("The task endpoint could not be published.");
+        (_endpoint, Published) = served;
         return Task.CompletedTask;
     }
 

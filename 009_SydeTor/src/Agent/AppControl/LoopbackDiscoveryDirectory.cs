@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging;
 
 namespace SydeTor.Agent.AppControl;
 
@@ -36,6 +39,23 @@ public sealed class LoopbackDiscoveryDirectory(string directory)
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Opens a loopback endpoint at <paramref name="path"/> under the token kept for <paramref name="app"/> and publishes
+    /// the record <paramref name="record"/> makes from its URL and token; null, the endpoint closed again, when the record
+    /// cannot be written.
+    /// </summary>
+    public (LoopbackJsonEndpoint Endpoint, AppControlEndpoint Record)? Serve(string app, string path,
+        Func<JsonObject, CancellationToken, Task<LoopbackJsonResult>> handler, ILogger logger, Func<string, string, AppControlEndpoint> record)
+    {
+        var token = GetOrCreateToken(app, () => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
+        var endpoint = new LoopbackJsonEndpoint(path, token, handler, logger);
+        endpoint.Start();
+        var published = record(endpoint.Url, token) with { ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime() };
+        if (Publish(published)) return (endpoint, published);
+        endpoint.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        return null;
     }
 
     /// <summary>Removes the record of <paramref name="app"/> when <paramref name="processId"/> published it.</summary>
