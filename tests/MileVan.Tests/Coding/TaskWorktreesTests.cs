@@ -7,7 +7,7 @@ namespace MileVan.Tests.Coding;
 
 public sealed class TaskWorktreesTests
 {
-    private static string Git(string dir, params string[] args)
+    internal static string Git(string dir, params string[] args)
     {
         var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);

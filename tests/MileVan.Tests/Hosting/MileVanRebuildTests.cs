@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using MileVan.Hosting.Improvement;
+using MileVan.Tests.Coding;
 using SydeTor.Coding.SelfImprovement;
 
 namespace MileVan.Tests.Hosting;
@@ -12,14 +12,14 @@ public sealed class MileVanRebuildTests
         using var profile = new TempProfile();
         var repo = Path.Combine(profile.Paths.RootDirectory, "repo");
         Directory.CreateDirectory(repo);
-        Git(repo, "init", "-q", "-b", "main");
-        Git(repo, "config", "user.email", "t@example.com");
-        Git(repo, "config", "user.name", "t");
+        TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
+        TaskWorktreesTests.Git(repo, "config", "user.email", "t@example.com");
+        TaskWorktreesTests.Git(repo, "config", "user.name", "t");
         File.WriteAllText(Path.Combine(repo, "a.txt"), "a");
-        Git(repo, "add", "-A");
-        Git(repo, "commit", "-qm", "start");
+        TaskWorktreesTests.Git(repo, "add", "-A");
+        TaskWorktreesTests.Git(repo, "commit", "-qm", "start");
         var worktree = Path.Combine(profile.Paths.RootDirectory, "wt");
-        Git(repo, "worktree", "add", "-q", "-b", "milevan/fix", worktree);
+        TaskWorktreesTests.Git(repo, "worktree", "add", "-q", "-b", "milevan/fix", worktree);
         File.WriteAllText(Path.Combine(worktree, "fix.txt"), "fixed");
         var commit = await SelfImprovementGit.CommitAllAsync(worktree, "Fix: it");
         var backlog = new JsonFileSelfImprovementBacklog(profile.Paths.SelfImprovementDirectory);
@@ -41,14 +41,5 @@ public sealed class MileVanRebuildTests
         Assert.Equal((SelfImprovementStage.MergedPendingInstall, null), (merged.Stage, merged.WorktreePath));
         Assert.True(File.Exists(Path.Combine(repo, "fix.txt")));
         Assert.False(Directory.Exists(worktree));
-    }
-
-    private static void Git(string directory, params string[] args)
-    {
-        var start = new ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, process.StandardError.ReadToEnd());
     }
 }
