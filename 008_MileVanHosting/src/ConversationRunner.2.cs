@@ -42,6 +42,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
     private readonly object _gate = new();
     private readonly Dictionary<string, ToolCallEntry> _openTools = new();
     private readonly List<QueuedTurn> _queue = new();
+    private readonly List<ConversationUpdate> _scheduleUpdates = new();
     private string _jobState = "Idle";
     private IReadOnlyList<CodingAttachment> _jobAttachments = Array.Empty<CodingAttachment>();
     private readonly LiveFileActivityTracker _liveFiles = new();
@@ -225,6 +226,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
     public string? ActiveModel { get { lock (_gate) return _editActivity is { } edit ? edit.Selected?.Model : _chatModel; } private set => _chatModel = value; }
     public IReadOnlyList<AgentModelRoute> ObservedModelRoutes { get { lock (_gate) return _observedModelRoutes; } }
 
+    /// <summary>The budget of the run in flight: this task's ledger, on the model it runs; null while idle.</summary>
+    public TaskBudget? ActiveBudget => IsRunning ? new(ConversationId, ActiveModel) : null;
+
     #region General status
 
     /// <summary>Running, Interrupted, or Idle — exposed so remote clients show their own status dot.</summary>
@@ -235,6 +239,12 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
     /// <summary>True while the last run was interrupted and the operator has not responded —
     /// a remote client renders Resume/Discard buttons off this.</summary>
     public bool HasInterruptedWork { get { lock (_gate) return _editActivity == null && _jobState == "Interrupted" && _jobRequest != null; } }
+
+    /// <summary>The saved job's state while it waits to be recovered (Interrupted); null when nothing does.</summary>
+    public string? DurableConversation => HasInterruptedWork ? JobState : null;
+
+    /// <summary>What the schedules' runs did in this conversation, oldest first.</summary>
+    public IReadOnlyList<ConversationUpdate> ScheduleUpdates { get { lock (_gate) return [.. _scheduleUpdates]; } }
 
     #endregion General status
 

@@ -457,6 +457,9 @@ public sealed partial class ConversationRunner
                 foreach (var stop in await MileVanTurnHooks.AfterTurnAsync(_services, ConversationId,
                              result.Completed, result.Cancelled, result.Error).ConfigureAwait(false))
                     AddNotice(NoticeKind.Info, stop);
+                if (origin?.Metadata?.GetValueOrDefault("milevan.schedule") is { } schedule)
+                    lock (_gate) _scheduleUpdates.Add(new(Guid.NewGuid().ToString("N"), schedule,
+                        result.Cancelled ? "Stopped before it finished." : result.Error ?? (result.Completed ? "Finished." : "Did not finish."), DateTime.UtcNow));
                 await FinishTurnAsync(result).ConfigureAwait(false);
             }
         }

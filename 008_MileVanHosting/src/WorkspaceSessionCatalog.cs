@@ -398,7 +398,11 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     }
 
     public async Task<WorkspaceSessionInfo?> GetAsync(string id, CancellationToken ct = default)
-        => (await LoadAsync(ct).ConfigureAwait(false)).Sessions.FirstOrDefault(s => s.Id == id);
+        => Located((await LoadAsync(ct).ConfigureAwait(false)).Sessions.FirstOrDefault(s => s.Id == id));
+
+    /// <summary>The record with its event log path under this profile's sessions folder.</summary>
+    WorkspaceSessionInfo? Located(WorkspaceSessionInfo? session) =>
+        session is null ? null : session with { EventLogPath = Path.Combine(_paths.SessionsDirectory, "events", session.Id + ".jsonl") };
 
     /// <summary>
     /// Returns the topmost ancestor, or id itself when the chain cannot be followed: a missing or
@@ -653,7 +657,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     }
 
     public async Task<WorkspaceSessionInfo?> ObserveAsync(string id, CancellationToken ct = default)
-        => File.Exists(_path) ? (await ParseAsync(ct).ConfigureAwait(false)).Sessions.SingleOrDefault(s => s.Id == id) : null;
+        => File.Exists(_path) ? Located((await ParseAsync(ct).ConfigureAwait(false)).Sessions.SingleOrDefault(s => s.Id == id)) : null;
 
     public async Task<IReadOnlyList<WorkspaceSessionInfo>> ObserveListAsync(string? repositoryRoot = null, CancellationToken ct = default)
     {

@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using SydeTor.Abstractions.Collaboration;
 using SydeTor.Abstractions.LlmRouting.Decisions;
 using SydeTor.Coding.Agents;
@@ -293,4 +296,16 @@ public sealed record WorkspaceSessionInfo(string Id, string Title, string Reposi
             _permissionMode = value;
         }
     }
+
+    /// <summary>The task's epoch: when this record of the task was made, so a task made again under its id starts another.</summary>
+    [JsonIgnore] public long TaskEpoch => CreatedUtc.Ticks;
+
+    /// <summary>The provider budget of the task's runs: its own ledger, when it has one; null otherwise.</summary>
+    [JsonIgnore] public TaskBudget? TaskBudget => HasModelBudgetAccount ? new(Id) : null;
+
+    /// <summary>The task's event log (review threads and other task events); set by the catalog that read the record.</summary>
+    [JsonIgnore] public string? EventLogPath { get; init; }
+
+    /// <summary>A hash of the record as saved; it changes whenever a saved member does.</summary>
+    [JsonIgnore] public string DescriptorVersion => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(this)));
 }
