@@ -1,11 +1,34 @@
+using MileVan.Hosting;
+using SydeTor.Coding.Agents;
+using SydeTor.Coding.Ide;
+
 namespace MileVan;
 
 /// <summary>The task-creation form of the command line (--preview-task, --create-task).</summary>
 public sealed partial class CliOptions
 {
+    /// <summary>What the creation form asks for: a prepare preview (--preview-task) or a task (--create-task).</summary>
+    public IdeTaskCreationAction Action => PreviewTask ? IdeTaskCreationAction.Prepare : IdeTaskCreationAction.Create;
+
+    /// <summary>The project folder (--repo).</summary>
+    public string? Workspace => Repo;
+
+    /// <summary>The profile folder that MILEVAN_HOME names (else ~/.milevan).</summary>
+    public string DataDirectory => MileVanDataPaths.DefaultRoot();
+
+    /// <summary>The conversation the task is saved under: the operation id (--operation-id), which a retry reuses.</summary>
+    public Guid? ConversationId => CreationOperation;
+
+    /// <summary>The task's title; no flag names one, so the task takes the catalog's default title.</summary>
+    public string? Title { get; }
+
+    /// <summary>The branch and commit a new worktree starts from (--from-branch with --base).</summary>
+    public TaskBranch? NewBranch => StartingBranch is null || BaseCommit is null ? null : new(StartingBranch, BaseCommit);
+
     /// <summary>
     /// Parses --preview-task --repo &lt;absolute-folder&gt; or --create-task --repo &lt;absolute-folder&gt;
-    /// [--operation-id &lt;UUID&gt;] [--from-branch &lt;refs/heads/name&gt; --base &lt;commit&gt;] [--checkout &lt;path&gt;].
+    /// [--operation-id &lt;UUID&gt;] [--from-branch &lt;refs/heads/name&gt; --base &lt;commit&gt; [--checkout &lt;path&gt;]]
+    /// (a checkout is inspected on that branch and commit, not made a task).
     /// Like Parse, the first problem sets Error and returns.
     /// </summary>
     private static CliOptions ParseCreation(string[] args, CliOptions o)
@@ -62,8 +85,8 @@ public sealed partial class CliOptions
             o.Error = "--preview-task takes only --repo <absolute-folder>.";
         else if ((o.StartingBranch is null) != (o.BaseCommit is null))
             o.Error = "Use --from-branch <refs/heads/name> and --base <commit> together.";
-        else if (o.StartingBranch is not null && o.ExistingCheckout is not null)
-            o.Error = "Start the task either from --from-branch and --base or from --checkout.";
+        else if (o.ExistingCheckout is not null && o.StartingBranch is null)
+            o.Error = "Give the checkout's branch and commit with --from-branch and --base.";
         return o;
     }
 }

@@ -11,10 +11,8 @@ using MileVan.Hosting.Memory;
 using MileVan.Hosting.Secrets;
 using MileVan.Ui;
 using SydeTor.Abstractions.LlmRouting;
-using SydeTor.Abstractions.Processes;
 using SydeTor.Coding;
 using SydeTor.Coding.Agents;
-using SydeTor.Coding.Ide;
 using SydeTor.Coding.Checkpoints;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Routing;
@@ -49,7 +47,18 @@ internal partial class Program
         string repo = Path.GetFullPath(cli.Repo ?? Environment.CurrentDirectory);
         if (cli.McpServer) return await UntilCancelledAsync(ct => MileVanMcpServer.RunAsync(paths, repo, ct)).ConfigureAwait(false);
         if (cli.McpHttpServer is not null) return await UntilCancelledAsync(ct => MileVanHttpMcpRelay.RunAsync(paths, cli.McpHttpServer, ct)).ConfigureAwait(false);
-        if (cli.PreviewTask || cli.CreateTask) return await UntilCancelledAsync(ct => CreateTaskAsync(cli, paths, ct)).ConfigureAwait(false);
+        if (cli.PreviewTask || cli.CreateTask)
+        {
+            try
+            {
+                return await UntilCancelledAsync(ct => TaskCreationCommand.RunAsync(cli, paths, Console.Out, Console.Error, ct)).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
+            {
+                Console.Error.WriteLine(exception.Message);
+                return 1;
+            }
+        }
         if (cli.ServeTask is not null) return await UntilCancelledAsync(ct => ServeAsync(cli, paths, repo, ct)).ConfigureAwait(false);
         if (cli.BenchOpen is not null)
         {
@@ -204,45 +213,6 @@ internal partial class Program
         if (matches.Count != 1)
             Console.Error.WriteLine(matches.Count == 0 ? $"No session '{cli.Resume}'." : $"'{cli.Resume}' matches {matches.Count} sessions; give more of the id.");
         return matches.Count == 1 ? matches[0].Id : null;
-    }
-
-    /// <summary>
-    /// --preview-task prints the checked choices a task of the project can start from as one JSON line; --create-task
-    /// saves the task on the choice its flags name (the project's destination, a branch and commit for a new worktree,
-    /// or a registered checkout) under the operation ID, and prints the task's ID, binding and effective checkout.
-    /// </summary>
-    private static async Task<int> CreateTaskAsync(CliOptions cli, MileVanDataPaths paths, CancellationToken ct)
-    {
-        JsonSerializerOptions json = new(JsonSerializerDefaults.Web);
-        WorkspaceSessionCatalog catalog = new(paths);
-        TaskWorkspaceService service = new(catalog, paths);
-        try
-        {
-            TaskCreationPreview preview = await service.PreviewCreationAsync(cli.Repo!, ct).ConfigureAwait(false);
-            if (cli.PreviewTask)
-            {
-                Console.WriteLine(JsonSerializer.Serialize(preview, json));
-                return 0;
-            }
-            TaskBranch? branch = preview.Branches.FirstOrDefault(b => b.Ref == cli.StartingBranch && string.Equals(b.Commit, cli.BaseCommit, StringComparison.OrdinalIgnoreCase));
-            TaskCreationCheckout? checkout = preview.Checkouts.FirstOrDefault(c => cli.ExistingCheckout is not null
-                && PhysicalPathIdentity.Resolve(c.Path) == PhysicalPathIdentity.Resolve(cli.ExistingCheckout));
-            if (cli.StartingBranch is not null && branch is null || cli.ExistingCheckout is not null && checkout is null)
-            {
-                Console.Error.WriteLine("That starting point is not among the project's checked choices. --preview-task lists them.");
-                return 1;
-            }
-            WorkspaceSessionInfo session = await service.CreateWithProfileDefaultsAsync(cli.Repo!, cli.CreationOperation ?? Guid.NewGuid(),
-                new TaskCreationSelection(preview.SourceId, preview.Destination, branch, checkout), ct).ConfigureAwait(false);
-            string root = session.TaskWorktree?.Worktree.WorkingRoot ?? session.WorkingRoot ?? session.RepositoryRoot;
-            Console.WriteLine(JsonSerializer.Serialize(await new IdeCompanionTasks(catalog, paths, _ => null).FindAsync(root, session.Id, ct).ConfigureAwait(false), json));
-            return 0;
-        }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
-        {
-            Console.Error.WriteLine(exception.Message);
-            return 1;
-        }
     }
 
     /// <summary>--serve: the saved task's owner opened in the checkout and its controls served to authenticated local

@@ -116,7 +116,7 @@ public sealed class MileVanDataPaths
             ChatWorkspaceDirectory,
             OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 
-    private static string DefaultRoot() =>
+    internal static string DefaultRoot() =>
         Environment.GetEnvironmentVariable("MILEVAN_HOME") is { Length: > 0 } home
             ? home
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".milevan");

@@ -184,6 +184,16 @@ public sealed class TaskWorkspaceService
         // awaits it first, and a sweep failure surfaces from each of them.
         _snapshotScratchRecovery = Task.Run(() => ManagedScratch.Sweep(Path.Combine(_paths.RootDirectory, "task-worktree-snapshots")));
     }
+    /// <summary>A service over the profile's catalog, bound to <paramref name="workspace"/>'s folder.</summary>
+    public TaskWorkspaceService(CodingWorkspaceRuntimeBinding workspace) : this(new WorkspaceSessionCatalog(workspace.Paths), workspace.Paths) => _workspace = workspace;
+    private readonly CodingWorkspaceRuntimeBinding? _workspace;
+    internal WorkspaceSessionCatalog Sessions => _sessions;
+    internal MileVanDataPaths Paths => _paths;
+    /// <summary>The local branches a task of the bound workspace can start from.</summary>
+    public async Task<IReadOnlyList<TaskBranch>> ListBranchManagementAsync(CancellationToken ct = default) =>
+        (await ChoicesAsync(_workspace!.Root, ct).ConfigureAwait(false)).Branches;
+    /// <summary>The checked choices of the bound workspace as they stand now.</summary>
+    public Task<TaskCreationPreview> GetExecutionStateAsync(CancellationToken ct = default) => PreviewCreationAsync(_workspace!.Root, ct);
     private string SnapshotScratchRoot => Path.Combine(_paths.RootDirectory, "task-worktree-snapshots");
     public async Task<TaskWorktreeChoices> ReadChoicesAsync(string projectPath, CancellationToken ct = default)
     {

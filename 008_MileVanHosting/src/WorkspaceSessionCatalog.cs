@@ -55,6 +55,10 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
     Document? _cached;
     (DateTime mtime, long size) _cachedStamp;
     public WorkspaceSessionCatalog(MileVanDataPaths paths, ILogger<WorkspaceSessionCatalog>? logger = null) { _paths = paths; _path = paths.SessionIndexPath; _logger = logger; }
+    /// <summary>A catalog of <paramref name="host"/>'s profile kept in its own index file at <paramref name="path"/>.</summary>
+    public WorkspaceSessionCatalog(MileVanHost host, string path) : this(host.Paths) { _path = path; Host = host; }
+    /// <summary>The host this catalog was opened through, if any.</summary>
+    public MileVanHost? Host { get; }
     public event Action? Changed;
 
     static (int Id, long StartTicks) ReadBudgetProcess()
@@ -537,6 +541,10 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
         }, ct, committed: null, skipSave: () => replay, requireReadable: creation is not null).ConfigureAwait(false);
         return session;
     }
+
+    /// <summary>The latest session of <paramref name="workspace"/>, created on its first activation.</summary>
+    public async Task<WorkspaceSessionInfo> ActivateAsync(string workspace, CancellationToken ct = default)
+        => (await ListAsync(workspace, ct).ConfigureAwait(false)).FirstOrDefault() ?? await CreateAsync(workspace, ct: ct).ConfigureAwait(false);
 
     public Task RememberRepositoryAsync(string repositoryRoot, CancellationToken ct = default)
         // General chat uses an app-owned absolute workspace. That location is

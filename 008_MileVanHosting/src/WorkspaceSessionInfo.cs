@@ -249,6 +249,10 @@ public sealed record WorkspaceSessionInfo(string Id, string Title, string Reposi
         }
     }
 
+    /// <summary>The folder the session's work runs in: its task checkout, else its working folder, else its repository.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string HostWorkspaceRoot => TaskWorktree?.Worktree.WorkingRoot ?? WorkingRoot ?? RepositoryRoot;
+
     public TaskWorktreeBinding? TaskWorktree
     {
         get

@@ -6,7 +6,7 @@ namespace SydeTor.Coding.Ide;
 /// written files; inspect it), <c>retired</c> (the task was deleted) or <c>conflict</c> (the operation id was
 /// used for another request).
 /// </summary>
-public sealed class TaskCreationException(string code, string message) : InvalidOperationException(message)
+public sealed class TaskCreationException(string code, string message) : TaskPreparationFailedException(message, code)
 {
     /// <summary>What kind of refusal this is.</summary>
     public string Code { get; } = code;

@@ -1,5 +1,7 @@
 extern alias milevan;
 
+using System.Text.Json;
+using MileVan.Tests.Coding;
 using Ollama.Stub;
 
 namespace MileVan.Tests.Cli;
@@ -31,6 +33,40 @@ public sealed class MilevanStartTests
             Console.SetOut(console);
             Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
             Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+        }
+    }
+
+    /// <summary>--preview-task and --create-task through the start: the checked choices printed as one JSON line, then a
+    /// task made on a new worktree from the previewed branch and commit, its id and checkout printed.</summary>
+    [Fact]
+    public async Task The_task_command_previews_a_projects_choices_and_creates_a_task_on_one()
+    {
+        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+        TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
+        TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "--allow-empty", "-m", "first");
+        var commit = TaskWorktreesTests.Git(repo, "rev-parse", "HEAD");
+        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
+        var console = Console.Out;
+        try
+        {
+            var preview = new StringWriter();
+            Console.SetOut(preview);
+            Assert.Equal(0, await milevan::Program.Main(["--preview-task", "--repo", repo]));
+            var branch = JsonDocument.Parse(preview.ToString()).RootElement.GetProperty("executionState").GetProperty("branches")[0];
+            Assert.Equal(commit, branch.GetProperty("commit").GetString());
+
+            var created = new StringWriter();
+            Console.SetOut(created);
+            Assert.Equal(0, await milevan::Program.Main(["--create-task", "--repo", repo, "--from-branch", "refs/heads/main", "--base", commit]));
+            var task = JsonDocument.Parse(created.ToString()).RootElement.GetProperty("task");
+            Assert.Contains(task.GetProperty("id").GetString()!, TaskWorktreesTests.Git(repo, "worktree", "list"));
+            Assert.StartsWith(home, task.GetProperty("workingRoot").GetString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
         }
     }
 }

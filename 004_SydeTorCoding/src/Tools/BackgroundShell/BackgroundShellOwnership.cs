@@ -97,7 +97,7 @@ public sealed class BackgroundShellOwnership
         var path = FileFor(owner);
         if (workers.Count == 0)
         {
-            File.Delete(path);
+            if (File.Exists(path)) File.Delete(path);
             return;
         }
         Directory.CreateDirectory(_directory);
