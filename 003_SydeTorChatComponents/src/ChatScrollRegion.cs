@@ -33,6 +33,9 @@ public class ChatScrollRegion : ComponentBase, IAsyncDisposable
     [Parameter] public object? ContentRevision { get; set; }
     [Parameter] public string JumpLabel { get; set; } = "Jump to latest";
 
+    /// <summary>Whether the region follows the newest content (false once the reader scrolled away from the bottom).</summary>
+    public bool IsFollowing => _following;
+
     private string? _conversationSeen;
     private object? _revisionSeen;
     private bool _scrollPending;

@@ -46,6 +46,7 @@ public sealed class SessionComposerDraftStore(int capacity) : IDisposable
     private readonly object _gate = new();
     private readonly Dictionary<ComposerDraftKey, Draft> _drafts = new();
     private readonly Dictionary<(string Conversation, string Sha256), Retained> _retained = new();
+    private readonly Dictionary<string, string> _dropped = new(StringComparer.Ordinal);
     private long _clock;
     private bool _disposed;
 
@@ -82,11 +83,36 @@ public sealed class SessionComposerDraftStore(int capacity) : IDisposable
         lock (_gate) return _drafts.ContainsKey(key);
     }
 
-    /// <summary>Drops every draft (the workspace changed); their unsent copies are released once no one holds them.</summary>
-    public void Clear() => Remove(_ => true);
+    /// <summary>
+    /// Drops every draft (the workspace changed); their unsent copies are released once no one holds them. The text
+    /// of each stays <see cref="Recoverable"/> by its conversation.
+    /// </summary>
+    public void Clear()
+    {
+        lock (_gate)
+            foreach (var (key, draft) in _drafts.Where(d => d.Value.Text.Length > 0))
+                _dropped[key.ConversationId] = draft.Text;
+        Remove(_ => true);
+    }
 
     /// <summary>Drops the drafts of a deleted session.</summary>
-    public void RemoveConversation(string conversationId) => Remove(key => key.ConversationId == conversationId);
+    public void RemoveConversation(string conversationId)
+    {
+        Forget(conversationId);
+        Remove(key => key.ConversationId == conversationId);
+    }
+
+    /// <summary>The text that <see cref="Clear"/> dropped from the drafts of <paramref name="conversationId"/>, or null.</summary>
+    public string? Recoverable(string conversationId)
+    {
+        lock (_gate) return _dropped.GetValueOrDefault(conversationId);
+    }
+
+    /// <summary>Lets go of the dropped text of <paramref name="conversationId"/> (it was put back or discarded).</summary>
+    public void Forget(string conversationId)
+    {
+        lock (_gate) _dropped.Remove(conversationId);
+    }
 
     /// <summary>
     /// Registers an imported copy of <paramref name="file"/>; disposing the result releases the caller's hold,

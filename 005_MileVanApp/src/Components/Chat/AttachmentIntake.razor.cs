@@ -27,6 +27,8 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
     private DotNetObjectReference<AttachmentIntake>? _reference;
     private readonly Dictionary<string,string> _thumbnails = new();
     private bool _busy, _disposed;
+    /// <summary>Advanced by <see cref="ResumeAfterReset"/>; an import begun before it publishes nothing.</summary>
+    private int _generation;
     private string? _error;
 
     [Inject] private AppState App { get; set; } = default!;
@@ -44,6 +46,14 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
     private string _inputId => PickerId ?? _generatedInputId;
 
     public Task PickAsync() => JS.InvokeVoidAsync("milevan.pickFiles", _inputId).AsTask();
+
+    /// <summary>After the chat cleared its attachments: imports still running publish nothing, and the last error and previews go.</summary>
+    public void ResumeAfterReset()
+    {
+        _generation++;
+        _error = null;
+        _thumbnails.Clear();
+    }
     private CodingAttachmentOptions Limits => App.Workspace?.CodingOptions.AttachmentLimits ?? new();
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -161,6 +171,7 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
         var apply = ApplyFiles;
         var changed = FilesChanged;
         var conversationId = SessionId;
+        var generation = _generation;
         var added = Files.ToList();
         await SetBusyAsync(true);
         _error = null;
@@ -196,7 +207,7 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
             }
             // A component disposed mid-import publishes nothing, since its parent no longer
             // listens.
-            if (!_disposed) await PublishFilesAsync(expectedRevision, added, apply, changed);
+            if (!_disposed && generation == _generation) await PublishFilesAsync(expectedRevision, added, apply, changed);
         }
         catch (Exception ex) { _error = ex.Message; }
         finally
@@ -215,6 +226,7 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
         var apply = ApplyFiles;
         var changed = FilesChanged;
         var conversationId = SessionId;
+        var generation = _generation;
         var added = Files.ToList();
         await SetBusyAsync(true);
         _error = null;
@@ -241,7 +253,7 @@ public class AttachmentIntake : ComponentBase, IAsyncDisposable
                 await using var stream = File.OpenRead(path);
                 added.Add(await ImportFileAsync(conversationId, Path.GetFileName(path), stream, imports, apply is not null));
             }
-            if (!_disposed) await PublishFilesAsync(expectedRevision, added, apply, changed);
+            if (!_disposed && generation == _generation) await PublishFilesAsync(expectedRevision, added, apply, changed);
         }
         catch (Exception ex) { _error = $"Could not paste files: {ex.Message}"; }
         finally

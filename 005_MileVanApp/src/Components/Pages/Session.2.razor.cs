@@ -256,6 +256,9 @@ public partial class Session : IDisposable
 
     // ---- composer + context ----
 
+    /// <summary>The chat whose dropped draft the recovery card offers; its text goes back after what the composer holds.</summary>
+    DraftRecoveryContext? DraftRecoveryContext => _session is null ? null
+        : new(this, _session.Id, text => SetComposerText(_draft.Length == 0 ? text : _draft + "\n" + text));
     void BindComposerDraft()
     {
         if (_session is null || App.Workspace is not { } host) return;

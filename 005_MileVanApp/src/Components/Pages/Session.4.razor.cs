@@ -426,6 +426,11 @@ public partial class Session : ComponentBase, IDisposable
             });
         });
     }
+    /// <summary>Shown while the reader scrolled away from the newest message.</summary>
+    private bool _showJumpToLatest => _scroll is { IsFollowing: false };
+
+    private Task JumpToLatest() => _scroll?.ScrollToBottomAsync(force: true) ?? Task.CompletedTask;
+
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         if (_runner is null || _scroll is null) return;
