@@ -11,7 +11,9 @@ public enum ToolCallCardState
     Running,
     Completed,
     Failed,
-    Unknown
+    Unknown,
+    /// <summary>The name the transcript gives <see cref="Unknown"/>: a call that never reported an end.</summary>
+    Blocked = Unknown
 }
 
 public enum ChatIcon

@@ -28,6 +28,8 @@ public enum ToolCallState
     /// with no lifecycle events.
     /// </summary>
     Unknown,
+    /// <summary>The name some views give <see cref="Unknown"/>: stopped before it reported an end.</summary>
+    Blocked = Unknown,
     InProgress = Running,
     Succeeded = Completed,
 }

@@ -409,6 +409,15 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
         session is null ? null : session with { EventLogPath = Path.Combine(_paths.SessionsDirectory, "events", session.Id + ".jsonl") };
 
     /// <summary>
+    /// The conversations forked from <paramref name="session"/> and the one it was forked from, newest first, as the
+    /// index was last read (no disk read, so a render may call it).
+    /// </summary>
+    public IReadOnlyList<WorkspaceSessionInfo> RelevantForkVisits(WorkspaceSessionInfo session)
+        => _cached is { } cached
+            ? [.. cached.Sessions.Where(s => s.Id == session.ForkedFromSessionId || s.ForkedFromSessionId == session.Id).OrderByDescending(s => s.LastActivityUtc)]
+            : [];
+
+    /// <summary>
     /// Returns the topmost ancestor, or id itself when the chain cannot be followed: a missing or
     /// duplicated session, an invalid parent id, or a cycle. For example, A with parent B, where B
     /// has no parent, gives B; A→B→A gives A.

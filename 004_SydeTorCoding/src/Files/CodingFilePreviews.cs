@@ -71,4 +71,8 @@ public static class CodingFilePreviews
             .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
+
+    /// <summary>The files that a tool call's input names (as <see cref="Ide.ToolFileReferences"/> finds them), each once.</summary>
+    public static IEnumerable<string> References(string inputJson) =>
+        Ide.ToolFileReferences.Extract(inputJson, null).Select(target => target.Path);
 }
