@@ -34,4 +34,19 @@ public sealed class SessionComposerDraftStoreTests
         store.RemoveConversation("task-1");
         Assert.Null(editor.Read());
     }
+
+    [Fact]
+    public void A_workspace_change_keeps_the_dropped_text_until_it_is_taken_back_and_a_deleted_chat_keeps_none()
+    {
+        using var store = new SessionComposerDraftStore(4);
+        store.Open(new("/repo", Guid.NewGuid(), "task-1"), "half a thought").Dispose();
+        store.Open(new("/repo", Guid.NewGuid(), "task-2"), "other").Dispose();
+
+        store.Clear();
+
+        Assert.Equal("half a thought", store.Recoverable("task-1"));
+        store.Forget("task-1");
+        store.RemoveConversation("task-2");
+        Assert.Equal<string?>([null, null], [store.Recoverable("task-1"), store.Recoverable("task-2")]);
+    }
 }
