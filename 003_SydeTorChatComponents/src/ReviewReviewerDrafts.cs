@@ -27,6 +27,9 @@ public sealed class ReviewReviewerDrafts
         }
     }
 
+    /// <summary>These drafts as seen by review work that ends with <paramref name="cancellationToken"/>.</summary>
+    public ReviewReviewerScope Current(CancellationToken cancellationToken = default) => new(this, cancellationToken);
+
     /// <summary>Forgets one task's choices.</summary>
     public void Remove(string taskId)
     {
@@ -39,3 +42,6 @@ public sealed class ReviewReviewerDrafts
         lock (_gate) _choices.Clear();
     }
 }
+
+/// <summary>The reviewer drafts a change review reads, and the token that ends the work it starts.</summary>
+public sealed record ReviewReviewerScope(ReviewReviewerDrafts Drafts, CancellationToken CancellationToken);

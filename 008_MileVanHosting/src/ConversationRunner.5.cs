@@ -325,6 +325,11 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         }
     }
 
+    private readonly CancellationTokenSource _lifetime = new();
+
+    /// <summary>Cancelled once the runner is disposed, so work started for it (a change review) ends with it.</summary>
+    public CancellationToken CancellationToken => _lifetime.Token;
+
     public void Dispose()
     {
         lock (_gate)
@@ -342,6 +347,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         // Closing commands and dropping subscriptions before declining questions keeps new
         // requests from arriving during teardown.
         _commands?.Close();
+        _lifetime.Cancel();
         _brokerSubscription?.Dispose();
         _questionSubscription?.Dispose();
         DeclinePendingQuestions();

@@ -47,6 +47,15 @@ public sealed class CodingTurnOrchestrator(
         "code.edit_file", "notebook.edit", "git.commit", "shell.exec",
     };
 
+    /// <summary>
+    /// Whether a native lane may review: a runner drives it under the configured containment, and the
+    /// permission policy asks or forbids nothing, which a native CLI running its own tools cannot honour.
+    /// </summary>
+    public static bool CanAdmitReviewer(
+        CodingLane lane, IEnumerable<INativeLaneRunner> runners, NativeAgentOptions native, CodingPermissionPolicy? policy = null) =>
+        policy?.Restricts != true
+        && runners.Any(r => r.Supports(lane) && r.SupportsContainment(native.DefaultContainment ?? NativeLaneContainment.None));
+
     private static readonly JsonSerializerOptions ToolJson = ToolUseAgentEngine.CreateToolJsonOptions();
 
     public IReadOnlyList<CodingLane> Lanes => laneSource.GetLanes().Lanes;

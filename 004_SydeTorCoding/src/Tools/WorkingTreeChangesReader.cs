@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Options;
@@ -77,6 +78,21 @@ public sealed partial class WorkingTreeChangesReader(IOptions<CodingOptions> opt
                 + await AgentWorktrees.GitAsync(root, ct, "diff", "--no-color", "--", full).ConfigureAwait(false);
         }
         return diff.Length <= MaxCharacters ? new(diff, false) : new(diff[..MaxCharacters], true);
+    }
+
+    /// <summary>
+    /// SHA-256 (hex) of <paramref name="path"/>'s committed bytes at HEAD (its name before a rename when
+    /// <paramref name="originalPath"/> is set; null when HEAD has none) and of its working-tree bytes (null when absent).
+    /// </summary>
+    public async Task<(string? Previous, string? Current)> GetFileHashesAsync(
+        string? workingDirectory, string path, string? originalPath, CancellationToken ct)
+    {
+        var root = Root(workingDirectory);
+        var (exit, committed, _) = await TaskWorktrees.RunAsync(root, ct, null,
+            "show", "HEAD:" + (originalPath ?? path).Replace('\\', '/')).ConfigureAwait(false);
+        var full = Path.GetFullPath(path, root);
+        return (exit == 0 ? Convert.ToHexString(SHA256.HashData(committed)) : null,
+            File.Exists(full) ? Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(full, ct).ConfigureAwait(false))) : null);
     }
 
     private string Root(string? workingDirectory) =>

@@ -69,6 +69,9 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
 
     internal SydeTor.Chat.Components.ReviewReviewerDrafts Reviewers { get; } = new();
 
+    /// <summary>The change reviews of the app's tasks and the review threads opened on them.</summary>
+    internal CodingReviews Reviews { get; } = new();
+
     // Session open/resume is idempotent: rapid clicks must wait for the same load.
     private readonly Dictionary<string, Task> _loading = new();
 

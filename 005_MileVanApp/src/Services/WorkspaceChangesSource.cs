@@ -29,7 +29,16 @@ public sealed class WorkspaceChangesSource(
         // The validation callback is awaited before each git call, never after.
         if (validateWorkspace is not null)
             await validateWorkspace(ct).ConfigureAwait(false);
-        return ToSnapshot(await Reader.GetStatusAsync(root, ct).ConfigureAwait(false));
+        var snapshot = ToSnapshot(await Reader.GetStatusAsync(root, ct).ConfigureAwait(false));
+        // Each file carries its checkout and the hashes of its committed and working bytes, so a
+        // review of it can tell whether it still stands at the revision it saw.
+        var files = new List<ChangedFile>(snapshot.Files.Count);
+        foreach (var file in snapshot.Files)
+        {
+            var (previous, current) = await Reader.GetFileHashesAsync(root, file.Path, file.OriginalPath, ct).ConfigureAwait(false);
+            files.Add(file with { RepositoryRoot = root, PreviousSha256 = previous, Sha256 = current });
+        }
+        return snapshot with { Files = files };
     }
 
     public async Task<ChangesDiff> GetDiffAsync(ChangedFile file, CancellationToken ct)

@@ -7,6 +7,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using SydeTor.Coding.Routing;
 using SydeTor.Abstractions.LlmRouting;
+using MileVan.App.Services;
+using SydeTor.Coding.Review;
 
 namespace MileVan.App.Components.Pages;
 
@@ -234,4 +236,163 @@ public partial class Session : ComponentBase, IDisposable
         builder.SetKey((reviewRunner, file.Path));
         builder.CloseComponent();
     };
+
+    /// <summary>
+    /// Stores the task's reviewer picks while they are still <paramref name="expected"/> and the review
+    /// belongs to the page's current runner; a pick from a replaced runner or an older render is dropped.
+    /// </summary>
+    private void ChangeReviewers(
+        ConversationRunner reviewRunner, string reviewTask, ReviewReviewerChoices expected, ReviewReviewerChoices choices)
+    {
+        if (ReferenceEquals(reviewRunner, _runner))
+            App.Reviewers.Change(reviewTask, expected, choices);
+    }
+
+    // One reply to a review's threads is saved at a time.
+    private readonly ReviewReplyGuard _reviewThreadReplyGuard = new();
+
+    /// <summary>Review actions wait while a turn runs.</summary>
+    private bool ActionButtonsDisabled => _runner.IsRunning;
+
+    /// <summary>A task with a goal can have its workspace assessed against it.</summary>
+    private bool WorkspaceAssessmentMode => _runner.Goal is not null;
+
+    /// <summary>
+    /// The change review of the task's checkout for its epoch and goal, when it read the file at exactly
+    /// these committed and working bytes; null otherwise, so a changed file shows no stale review.
+    /// </summary>
+    private static CodingReviewRun? CurrentReview(
+        AppState app, string task, long epoch, SydeTor.Agent.Continual.ContinualObjectiveSnapshot? goal,
+        string repositoryRoot, string relativePath, string? previousSha256, string? sha256)
+        => app.Reviews.Current(task, epoch, goal?.Id, repositoryRoot) is { } run
+            && run.Covers(relativePath, previousSha256, sha256) ? run : null;
+
+    private async Task CreateReviewThreadAsync(
+        CodingReviewRun run, ChangedFile file, ReviewThreadCreate create, CancellationToken cancellation)
+    {
+        await App.Reviews.CreateThreadAsync(_session?.EventLogPath, run, file, create, cancellation);
+        StateHasChanged();
+    }
+
+    private async Task ResolveReviewThreadAsync(
+        CodingReviewRun run, ChangedFile file, ReviewThreadResolve resolve, CancellationToken cancellation)
+    {
+        await App.Reviews.ResolveThreadAsync(_session?.EventLogPath, run, resolve, cancellation);
+        StateHasChanged();
+    }
+
+    private async Task ReplyToReviewThreadAsync(CodingReviewRun run, ReviewThreadReply reply, CancellationToken cancellation)
+    {
+        await App.Reviews.ReplyAsync(_session?.EventLogPath, run, reply, cancellation);
+        StateHasChanged();
+    }
+
+    private Task StartReviewAsync() => StartCodingReviewAsync(CodingReviewMode.Review);
+
+    private Task StartWorkspaceAssessmentAsync() => StartCodingReviewAsync(CodingReviewMode.Assessment);
+
+    private Task RetryReviewAsync(CodingReviewRun run) => StartCodingReviewAsync(run.Mode);
+
+    private Task RestartReviewAsync(CodingReviewRun run) => StartCodingReviewAsync(run.Mode);
+
+    private void CancelReviewAsync(CodingReviewRun run) => App.Reviews.Cancel(run.RunId);
+
+    /// <summary>Sends the review's findings to the task's agent as the next message.</summary>
+    private Task FixWithReviewAgentAsync(CodingReviewRun run) => OnSendAsync(ReviewFixPrompt(run));
+
+    /// <summary>Queues the review's findings for the agent, to run after the current work.</summary>
+    private async Task FixInBackgroundAsync(CodingReviewRun run)
+    {
+        var preferences = App.Preferences.Current;
+        var queued = await _runner.AddQueuedPromptAsync(ReviewFixPrompt(run), _lane, preferences.Mode,
+            preferences.HandOffOnRefusal, _model);
+        AddNote(queued ? "info" : "warn", queued
+            ? "The review's fix was queued; the agent takes it up after the current work."
+            : "The review's fix could not be queued.");
+    }
+
+    private static string ReviewFixPrompt(CodingReviewRun run) =>
+        "Fix the problems that this review of the task's changes found, then say what you changed:\n\n" + run.Result;
+
+    /// <summary>
+    /// Reviews the task's uncommitted changes (or assesses them against the goal) with the picked
+    /// reviewers, or the task's lane and model when none is picked. The answers are published on the
+    /// run; the run is cancelled with the runner or from the review control.
+    /// </summary>
+    private async Task StartCodingReviewAsync(CodingReviewMode mode)
+    {
+        if (_session is not { } session || _workingRoot is not { } root || ActionButtonsDisabled) return;
+        var completion = App.Workspace?.Services.GetService(typeof(IModelPanelCompletion)) as IModelPanelCompletion;
+        var picks = App.Reviewers.Read(SessionId);
+        var reviewers = (picks.Primary is null
+                ? [(_lane, _model)]
+                : new[] { picks.Primary, picks.UseSecond ? picks.Second : null }.OfType<ReviewReviewerPick>().Select(p => (p.Lane, (string?)p.Model)))
+            .Select(p => Lanes.FirstOrDefault(l => l.Name == p.Item1 && !l.IsNative) is { } lane
+                ? lane with { Model = string.IsNullOrWhiteSpace(p.Item2) ? lane.Model : p.Item2 } : null)
+            .ToList();
+        if (completion is null || reviewers.Count == 0 || reviewers.Any(r => r is null))
+        {
+            AddNote("warn", "Choose an API model to review with; a native agent lane works on the checkout itself.");
+            return;
+        }
+        var goal = _runner.Goal;
+        var runner = _runner;
+        ChangesSnapshot snapshot;
+        var material = new System.Text.StringBuilder();
+        try
+        {
+            snapshot = await _changesSource.GetStatusAsync(runner.CancellationToken);
+            if (snapshot.Error is { } failed) throw new InvalidOperationException(failed);
+            foreach (var file in snapshot.Files.Take(50))
+                material.Append((await _changesSource.GetDiffAsync(file, runner.CancellationToken)).Text).Append('\n');
+        }
+        catch (Exception error) when (error is InvalidOperationException or IOException or OperationCanceledException)
+        {
+            AddNote("warn", "The changes could not be read for review.", error.Message);
+            return;
+        }
+        var question = mode == CodingReviewMode.Assessment && goal is not null
+            ? "Assess whether these changes meet the task's goal: " + goal.ObjectiveText
+                + "\nSay what is done, what is missing and what is wrong, each with its file."
+            : "Review these uncommitted changes. List each problem with its file and line, why it matters and how to fix it; say plainly if you find none.";
+        var prompt = question + "\n\n" + (material.Length > 100_000 ? material.ToString(0, 100_000) : material.ToString());
+        var run = new CodingReviewRun(Guid.NewGuid().ToString("N"), SessionId, session.TaskEpoch, goal?.Id, root, mode,
+            snapshot.Files, reviewers.Select(r => r!.Name + " / " + r.Model).ToList());
+        var token = App.Reviews.Begin(run, runner.CancellationToken);
+        _ = Task.Run(async () =>
+        {
+            string? result = null, error = null;
+            try
+            {
+                var answers = await Task.WhenAll(reviewers.Select(r => completion.CompleteAsync(r!, prompt, 4_000, token)));
+                result = string.Join("\n\n", answers);
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
+            {
+                App.Reviews.Cancel(run.RunId);
+            }
+            catch (Exception failure)
+            {
+                error = failure.Message;
+            }
+            App.Reviews.Finish(run.RunId, result, error);
+            if (!_disposed) await InvokeAsync(StateHasChanged);
+        });
+    }
+
+    /// <summary>Claims of the reply in flight for each review run.</summary>
+    private sealed class ReviewReplyGuard
+    {
+        private readonly HashSet<string> _claimed = new(StringComparer.Ordinal);
+
+        public bool TryClaim(string runId)
+        {
+            lock (_claimed) return _claimed.Add(runId);
+        }
+
+        public void Release(string runId)
+        {
+            lock (_claimed) _claimed.Remove(runId);
+        }
+    }
 }
