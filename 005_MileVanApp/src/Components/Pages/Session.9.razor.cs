@@ -321,7 +321,8 @@ public partial class Session : ComponentBase, IDisposable
     /// </summary>
     private async Task StartCodingReviewAsync(CodingReviewMode mode)
     {
-        if (_session is not { } session || _workingRoot is not { } root || ActionButtonsDisabled) return;
+        if (_session is not { } session || _workingRoot is not { } root || _changesSource is not { } source || ActionButtonsDisabled)
+            return;
         var completion = App.Workspace?.Services.GetService(typeof(IModelPanelCompletion)) as IModelPanelCompletion;
         var picks = App.Reviewers.Read(SessionId);
         var reviewers = (picks.Primary is null
@@ -341,10 +342,10 @@ public partial class Session : ComponentBase, IDisposable
         var material = new System.Text.StringBuilder();
         try
         {
-            snapshot = await _changesSource.GetStatusAsync(runner.CancellationToken);
+            snapshot = await source.GetStatusAsync(runner.CancellationToken);
             if (snapshot.Error is { } failed) throw new InvalidOperationException(failed);
             foreach (var file in snapshot.Files.Take(50))
-                material.Append((await _changesSource.GetDiffAsync(file, runner.CancellationToken)).Text).Append('\n');
+                material.Append((await source.GetDiffAsync(file, runner.CancellationToken)).Text).Append('\n');
         }
         catch (Exception error) when (error is InvalidOperationException or IOException or OperationCanceledException)
         {
