@@ -175,6 +175,13 @@ public sealed class WorkspaceHost : IAsyncDisposable
         }
     }
 
+    /// <summary>The models this workspace's lanes can be set to.</summary>
+    public WorkspaceModelSelections Selections => new(_provider, _catalogLifetime);
+
+    /// <summary>The saved session <paramref name="id"/>, or null when there is none.</summary>
+    public Task<WorkspaceSessionInfo?> GetSessionAsync(string id, CancellationToken ct = default) =>
+        _provider.GetRequiredService<WorkspaceSessionCatalog>().GetAsync(id, ct);
+
     /// <summary>
     /// The normal path takes hook ownership for the conversation; OpenControlledSession does not.
     /// </summary>

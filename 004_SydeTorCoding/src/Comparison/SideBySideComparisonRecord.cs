@@ -37,6 +37,27 @@ public sealed record SideBySideComparisonRecord
 
     private static bool Answered(SideBySidePaneSnapshot pane) => !string.IsNullOrWhiteSpace(pane.Text);
 
+    /// <summary>
+    /// The message that carries the conversation on from <paramref name="choice"/>: the compared prompt with the
+    /// chosen answer, or with both answers to combine the best of them.
+    /// </summary>
+    public string ContinuationPrompt(SideBySideContinueChoice choice)
+    {
+        var prompt = new StringBuilder("This prompt was run side by side:\n\n").Append(Prompt).Append("\n\n");
+        var panes = choice switch
+        {
+            SideBySideContinueChoice.Left => new[] { Left },
+            SideBySideContinueChoice.Right => [Right],
+            _ => [Left, Right],
+        };
+        prompt.Append(panes.Length == 1
+            ? "Continue from this answer; take it as your own and carry the work on."
+            : "Continue from the best of both answers: combine what each got right.");
+        foreach (var pane in panes)
+            prompt.Append("\n\n## ").Append(pane.Label).Append(" (").Append(pane.ModelDisplay ?? pane.LaneName).Append(")\n\n").Append(pane.Text);
+        return prompt.ToString();
+    }
+
     /// <summary>The comparison as a Markdown report: the prompt, a statistics table and both answers.</summary>
     public string ToMarkdownReport()
     {

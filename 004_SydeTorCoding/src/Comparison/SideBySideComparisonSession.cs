@@ -61,18 +61,21 @@ public sealed class SideBySideComparisonSession
     }
 
     /// <summary>The comparison as it stands, as a Markdown report.</summary>
-    public string ToMarkdownReport()
+    public string ToMarkdownReport() => ToRecord("").ToMarkdownReport();
+
+    /// <summary>The comparison as it stands, as the record saved under <paramref name="id"/> in the conversation.</summary>
+    public SideBySideComparisonRecord ToRecord(string id)
     {
         var (left, right) = Snapshot();
         return new SideBySideComparisonRecord
         {
-            Id = "",
+            Id = id,
             StartedUtc = _startedUtc,
             ModeLabel = Request.Mode == SideBySideComparisonMode.ContextEngineAbTest ? "Context Engine test" : "Model comparison",
             Prompt = Request.Prompt,
             Left = left,
             Right = right,
-        }.ToMarkdownReport();
+        };
     }
 
     private async Task RunAsync(Side side, SideBySidePaneRunner runner)

@@ -93,6 +93,7 @@ public sealed class CodingTurnOrchestrator(
             WorkspaceRoot = workspace.FullRoot,
             IsUnattended = request.UnattendedAgentTurn,
             CommunicationScopeUserInitiated = request.CommunicationScope?.Origin == AgentCommunicationScope.UserRequestedOrigin,
+            ContextEngineEnabled = request.ContextEngineEnabled,
         };
         var limits = request.ExecutionLimits ?? coding.ExecutionLimits;
         var maxIterations = limits.MaxIterations > 0 ? limits.MaxIterations : coding.MaxIterations;

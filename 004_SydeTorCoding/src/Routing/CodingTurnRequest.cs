@@ -39,6 +39,9 @@ public sealed record CodingTurnRequest
     /// <summary>Read-only planning turn.</summary>
     public bool PlanMode { get; init; }
 
+    /// <summary>Whether the context engine serves this turn (a side-by-side pane's setting); null leaves it to the settings.</summary>
+    public bool? ContextEngineEnabled { get; init; }
+
     /// <summary>Compact the working context before the model is called.</summary>
     public bool CompactWorkingContextFirst { get; init; }
 

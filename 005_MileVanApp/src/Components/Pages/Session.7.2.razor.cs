@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MileVan.Hosting;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.ToolUseEngine;
+using SydeTor.Coding.Prompting;
 using SydeTor.Coding.Routing;
 
 namespace MileVan.App.Components.Pages;
@@ -33,6 +34,36 @@ public partial class Session : ComponentBase, IDisposable
             AddNote("warn", $"Could not write the export: {ex.Message}");
         }
     }
+
+    /// <summary>
+    /// Writes this session's transcript as Markdown: to <paramref name="path"/> (a relative path resolves against
+    /// <paramref name="root"/>), or under the suggested file name in <paramref name="root"/> when no path is given.
+    /// Null when the session has no messages yet; otherwise the file written.
+    /// </summary>
+    private async Task<string?> WriteTranscriptExportAsync(IAgentSessionStore store, string? title, string? root, string path)
+    {
+        var messages = await store.LoadAsync(SessionId);
+        if (messages.Count == 0) return null;
+        var folder = root ?? App.Paths.RootDirectory;
+        var requested = path.Trim().Trim('"');
+        var target = requested.Length == 0
+            ? Path.Combine(folder, TranscriptExporter.SuggestFileName(title))
+            : Path.GetFullPath(requested, folder);
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        await File.WriteAllTextAsync(target, TranscriptExporter.ToMarkdown(messages, title));
+        return target;
+    }
+
+    /// <summary>The lane's model catalog, read in a scope of its own so the catalog's scoped services end with the call.</summary>
+    private static async Task<LlmModelCatalog> FetchModelCatalogAsync(WorkspaceHost host, CodingLane lane)
+    {
+        using var scope = host.Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<CodingModelCatalog>().GetCatalogAsync(lane);
+    }
+
+    /// <summary>The tracked usage today (from midnight UTC) and overall.</summary>
+    private static async Task<(LlmCostSummary Today, LlmCostSummary Overall)> LoadUsageSummariesAsync(ILlmUsageTracker tracker) =>
+        (await tracker.GetCostSummaryAsync(startDate: DateTime.UtcNow.Date), await tracker.GetCostSummaryAsync());
 
     private async Task LoadModelsAsync()
     {

@@ -388,6 +388,78 @@ public partial class Session : ComponentBase, IDisposable
     /// <summary>Closes a saved side-by-side comparison that was reopened from the transcript.</summary>
     private void CloseSideBySideResults() => _sideBySideResults = null;
 
+    /// <summary>
+    /// Runs <paramref name="request"/> in the split view, both sides at once beside this conversation. Once both
+    /// sides ended, the comparison is saved in the conversation, where the transcript reopens it.
+    /// </summary>
+    private void StartSideBySide(SideBySideComparisonRequest request)
+    {
+        if (_runner is not { } runner || App.Workspace is not { } host || !CanDeliverTo(runner) || runner.IsRunning || ComparisonInProgress)
+        {
+            AddNote("warn", "Wait for the current turn or comparison to finish, then compare again.");
+            return;
+        }
+        CloseSideBySide();
+        var comparison = new SideBySideComparisonSession(request, SideBySideTurnRunner.For(host.Services, SessionId));
+        _sideBySide = comparison;
+        _sideBySideRunner = runner;
+        _ = SaveSideBySideAsync(comparison, runner);
+    }
+
+    private async Task SaveSideBySideAsync(SideBySideComparisonSession comparison, ConversationRunner runner)
+    {
+        await comparison.Completion;
+        runner.RecordSideBySideComparison(comparison.ToRecord(Guid.NewGuid().ToString("N")));
+        if (!_disposed) await InvokeAsync(StateHasChanged);
+    }
+
+    /// <summary>Closes the split view; a side still running is stopped.</summary>
+    private void CloseSideBySide()
+    {
+        _sideBySide?.CancelAll();
+        _sideBySide = null;
+        _sideBySideRunner = null;
+    }
+
+    /// <summary>Closes the split view and carries the conversation on from the chosen answer.</summary>
+    private Task ContinueFromActiveSideBySideAsync(SideBySideContinueChoice choice)
+    {
+        if (_sideBySide is not { } comparison || _sideBySideRunner is not { } runner) return Task.CompletedTask;
+        var record = comparison.ToRecord("");
+        CloseSideBySide();
+        return ContinueFromSideBySideAsync(runner, record, choice);
+    }
+
+    /// <summary>Closes a reopened comparison and carries the conversation on from the chosen answer.</summary>
+    private Task ContinueFromSavedSideBySideAsync((SideBySideComparisonRecord Record, SideBySideContinueChoice Side) pick)
+    {
+        _sideBySideResults = null;
+        return _runner is { } runner ? ContinueFromSideBySideAsync(runner, pick.Record, pick.Side) : Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Sends the comparison's continuation as the next message: on the chosen side's lane and model, or on the
+    /// current ones to combine both answers. A busy runner queues it.
+    /// </summary>
+    private async Task ContinueFromSideBySideAsync(ConversationRunner runner, SideBySideComparisonRecord record, SideBySideContinueChoice choice)
+    {
+        if (!CanDeliverTo(runner) || !record.CanContinue(choice)) return;
+        var pane = choice == SideBySideContinueChoice.Right ? record.Right : record.Left;
+        var lane = choice == SideBySideContinueChoice.Combine ? _lane : pane.LaneName ?? _lane;
+        var model = choice == SideBySideContinueChoice.Combine ? _model : pane.ModelDisplay;
+        var text = record.ContinuationPrompt(choice);
+        var preferences = App.Preferences.Current;
+        if (!runner.TrySend(text, lane, preferences.Mode, preferences.HandOffOnRefusal, model)
+            && !await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, model, []))
+        {
+            AddNote("warn", "The conversation could not take the comparison's answer now. Try again once it is idle.");
+            return;
+        }
+        _notes.Clear();
+        _forceScroll = true;
+        StateHasChanged();
+    }
+
     private ITaskPreviewService? TaskPreviewService
         => PreviewServices.GetService<ITaskPreviewService>();
 
