@@ -6,7 +6,11 @@ namespace MileVan.Hosting;
 public sealed record ModelCompareStart(
     string Question,
     IReadOnlyList<ModelPanelPick> Models,
-    ModelPanelPick Judge);
+    ModelPanelPick Judge)
+{
+    /// <summary>The model asked first (null: its lane's own model).</summary>
+    public string? Model => Models.FirstOrDefault()?.Model;
+}
 
 /// <summary>Deterministic per-machine memory of compare-model choices.</summary>
 public static class ModelCompareChoices

@@ -12,6 +12,7 @@ using SydeTor.Coding.Goals;
 using SydeTor.Coding.Files;
 using SydeTor.Coding.Memory;
 using SydeTor.Coding.Permissions;
+using SydeTor.Coding.Review;
 using SydeTor.Coding.Routing;
 using SydeTor.Coding.SelfImprovement;
 using SydeTor.Coding.Tools.BackgroundShell;
@@ -75,6 +76,14 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     public void ClearError()
     {
         LastError = null;
+        Changed?.Invoke();
+    }
+
+    /// <summary>Shows <paramref name="message"/> in the app's toast (the one <see cref="LastError"/> feeds) until dismissed; an error is also logged.</summary>
+    public void SetMessage(string message, bool error)
+    {
+        if (error) DesktopHost.LogToFile(message);
+        LastError = message;
         Changed?.Invoke();
     }
 
@@ -376,6 +385,9 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         ? "No project"
         : AppNavigation.FolderName(root);
 
+    /// <summary>A message as the app-wide toast shows it: after the name of the open project it concerns, if any.</summary>
+    public string Describe(string message) => HasProject ? $"{ProjectName(RepositoryRoot)}: {message}" : message;
+
     public bool IsOpeningWorkspace { get; private set; }
     public string? LastError { get; private set; }
 
@@ -481,6 +493,15 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         return (lane, model, preferences.DefaultLane is not null);
     }
 
+    /// <summary>The lane a new chat starts on (<see cref="DefaultSessionModel"/>) with the model it runs; null when no such lane is configured.</summary>
+    public CodingLane? GetActiveModel()
+    {
+        var (lane, model, _) = DefaultSessionModel();
+        return Workspace?.Lanes.FirstOrDefault(l => l.Name == lane) is { } found
+            ? found with { Model = model ?? found.Model }
+            : null;
+    }
+
     public async Task<WorkspaceSessionInfo> StartChatAsync(string request, CancellationToken ct = default)
     {
         // This rejects blank input before any session is created.
@@ -539,6 +560,29 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         lock (_gate)
             return _runners.GetValueOrDefault(sessionId);
     }
+
+    /// <summary>The plan proposals that open conversations wait to have approved.</summary>
+    public PlanProposals PlanWorkflow => new(this);
+
+    /// <summary>A plan proposal still awaiting approval: its conversation, and its id as the event a review of it is filed under.</summary>
+    public sealed record PlanProposal(string ConversationId, string Event);
+
+    /// <summary>Finds pending plan proposals among the open runners.</summary>
+    public sealed class PlanProposals(AppState state)
+    {
+        /// <summary>The proposal <paramref name="proposalId"/> while an open runner still awaits its approval; null once approved, withdrawn or replaced.</summary>
+        public PlanProposal? CurrentProposal(string proposalId)
+        {
+            ConversationRunner[] runners;
+            lock (state._gate) runners = [.. state._runners.Values];
+            return runners.FirstOrDefault(r => r.PendingProposalId == proposalId) is { } runner
+                ? new PlanProposal(runner.ConversationId, proposalId)
+                : null;
+        }
+    }
+
+    /// <summary>The model panel of the open workspace, which compares models' answers; null without one.</summary>
+    public ModelPanelReviewService? Pipeline => Workspace?.Services.GetService<ModelPanelReviewService>();
 
     /// <summary>True while any cached session is mid-turn — a project switch would drop its transcript.</summary>
     public bool AnyTurnRunning { get { lock (_gate) return _runners.Values.Any(r => r.IsRunning); } }

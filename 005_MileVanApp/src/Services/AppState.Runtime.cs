@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MileVan.Hosting;
 using MileVan.Hosting.Agents;
@@ -107,6 +108,41 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             await coordinator.RunAsync(_learningLifetime.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
+    }
+
+    /// <summary>The email watches of the open tasks' goals, as the chat screen shows them.</summary>
+    public EmailWatchers Watchers => new(this);
+
+    /// <summary>Shows which emails a task's goal waits for, from its open runner (no file or mailbox read).</summary>
+    public sealed class EmailWatchers(AppState state)
+    {
+        /// <summary>A line for each armed, unacknowledged wait of the task's goal, and the mailbox error if one stands; null when it waits for none.</summary>
+        public RenderFragment? WatchersTaskPrompt(string sessionId)
+        {
+            if (state.TryGetRunner(sessionId)?.Goal is not { } goal) return null;
+            var waits = CodingGoalPayload.Read(goal).EmailWaits.Where(w => w.State == "Armed" && !w.Acknowledged).ToArray();
+            if (waits.Length == 0) return null;
+            var error = state.EmailNotificationError;
+            return builder =>
+            {
+                foreach (var wait in waits)
+                {
+                    builder.OpenElement(0, "div");
+                    builder.AddAttribute(1, "class", "sess-job-status");
+                    builder.AddAttribute(2, "role", "status");
+                    builder.AddContent(3, $"Waiting for an email from {wait.Criteria.Sender} until {wait.Criteria.DeadlineUtc.LocalDateTime:g}, then: {wait.PendingStep}");
+                    builder.CloseElement();
+                }
+                if (error.Length > 0)
+                {
+                    builder.OpenElement(4, "div");
+                    builder.AddAttribute(5, "class", "sess-job-status");
+                    builder.AddAttribute(6, "role", "alert");
+                    builder.AddContent(7, error);
+                    builder.CloseElement();
+                }
+            };
+        }
     }
 
     private async Task<string> ReadMailboxAsync(string app, JsonObject input, CancellationToken ct)

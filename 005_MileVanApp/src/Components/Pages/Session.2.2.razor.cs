@@ -322,6 +322,9 @@ public partial class Session : ComponentBase, IDisposable
         /// Runs the panel review off the UI thread while a pending note is shown, then replaces
         /// that note with the outcome or the error.
         /// </summary>
+        /// <summary>The composer's draft, which a model comparison takes as its material; null when empty.</summary>
+        private string? DraftModelComparisonContext() => String.IsNullOrWhiteSpace(_draft) ? null : _draft.Trim();
+
         private async Task RunComparisonAsync(ModelCompareStart start)
         {
             var review = App.Workspace?.Services.GetService(typeof(ModelPanelReviewService)) as ModelPanelReviewService;

@@ -99,6 +99,10 @@ public partial class Session : ComponentBase, IDisposable
     }
     private IReadOnlyList<CodingLane> Lanes => App.Workspace?.Lanes ?? [];
 
+    /// <summary>Whether the context engine is on for a new side-by-side pane: off when configuration turns it off, else the app preference.</summary>
+    private bool EffectiveContextEngineEnabled =>
+        (App.Workspace?.CodingOptions.ContextEngine.Enabled ?? true) && App.Preferences.Current.ContextEngineEnabled;
+
     // Show the session's pinned model even when the open repository doesn't
     // declare it (e.g. the session's repo was since edited on disk): models that
     // were offered when the session was pinned still resolve for new turns, so
@@ -504,7 +508,7 @@ public partial class Session : ComponentBase, IDisposable
         // is not rewritten.
         if (_disposed || _draftEditor is not null && _draftEditor.Read() is null)
             return Task.CompletedTask;
-        SetComposerText(value, announce: true);
+        SetComposerText(value, userEdit: true);
         if (GoalDraft.Pending is not null) GoalDraft.SourceText = value;
         return Task.CompletedTask;
     }

@@ -105,6 +105,18 @@ public partial class Session : ComponentBase, IDisposable
             handler => RunSessionBuiltInActionAsync(targetSessionId, handler));
     }
 
+    /// <summary>
+    /// Opens Build / Run / Test for the host. False when the page is gone, shows another session than
+    /// the one it registered for, or cannot show the commands now.
+    /// </summary>
+    private async Task<bool> RunSessionBuiltInActionAsync(string targetSessionId, string? requestSessionId)
+    {
+        if (_disposed || SessionId != targetSessionId || !CanShowProjectCommands) return false;
+        // The host may call in from any thread, so the open and the redraw go through the dispatcher.
+        await InvokeAsync(() => { OpenProjectCommandsFromHost(); StateHasChanged(); });
+        return true;
+    }
+
     private void OnActionsChanged()
     {
         if (_disposed) return;
