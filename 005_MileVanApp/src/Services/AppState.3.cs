@@ -13,6 +13,8 @@ using SydeTor.Coding.Files;
 using SydeTor.Coding.Memory;
 using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Review;
+using SydeTor.Coding.Sessions;
+using SydeTor.Abstractions.Budgets;
 using SydeTor.Coding.Routing;
 using SydeTor.Coding.SelfImprovement;
 using SydeTor.Coding.Tools.BackgroundShell;
@@ -583,6 +585,65 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
 
     /// <summary>The model panel of the open workspace, which compares models' answers; null without one.</summary>
     public ModelPanelReviewService? Pipeline => Workspace?.Services.GetService<ModelPanelReviewService>();
+
+    /// <summary>The budget a run is charged to, with the app's active model where it names none; null when it has none.</summary>
+    public TaskBudget? ResolveBudget(TaskBudget? budget) =>
+        budget is { Model: null or "" } && GetActiveModel() is { } active ? budget with { Model = active.Model, IsActiveModel = true } : budget;
+
+    /// <summary>
+    /// Approves the plan proposal <paramref name="proposalId"/> of the conversation's open runner as the run
+    /// <paramref name="run"/>, on its lane (else the session's, else the default) and <paramref name="model"/>, its work
+    /// charged to <paramref name="budget"/>. A proposal that changed or a busy task is shown in the toast.
+    /// </summary>
+    public async Task StartPlanApprovalAsync(string proposalId, string conversationId, SessionIdentity run,
+        string? model, TaskBudget? budget, string sessionId)
+    {
+        var session = await Sessions.ObserveAsync(sessionId).ConfigureAwait(false);
+        var preferences = Preferences.Current;
+        bool approved;
+        // The turn that the approval starts takes the budget scope with it.
+        using (TaskModelBudgetScope.Enter(budget is null ? null : Sessions, budget?.TaskId))
+            approved = TryGetRunner(conversationId) is { } runner && await runner.ApprovePlanAsync(
+                runner.ActiveLane ?? session?.LaneName ?? preferences.DefaultLane ?? "",
+                MileVanPermissions.ForSession(preferences.Mode, session), preferences.HandOffOnRefusal,
+                string.IsNullOrEmpty(model) ? null : model, proposalId, run.ToString()).ConfigureAwait(false);
+        if (!approved)
+            SetMessage("The plan changed or the task is busy. Review the current proposal before approving.", true);
+    }
+
+    /// <summary>
+    /// Has the model panel <paramref name="pipeline"/> answer <paramref name="request"/> for the runner's conversation,
+    /// the draft's text as its material, charged to <paramref name="budget"/>, and shows the outcome in the toast.
+    /// True when the comparison ran.
+    /// </summary>
+    public async Task<bool> BeginModelComparisonAsync(ConversationRunner runner, string? material,
+        ModelCompareStart request, ModelPanelReviewService? pipeline, TaskBudget? budget)
+    {
+        if (pipeline is null)
+        {
+            SetMessage("Comparing models is unavailable in this workspace.", true);
+            return false;
+        }
+        var lanes = Workspace?.Lanes ?? [];
+        // Each choice is resolved against the lanes as they are now, not as the dialog saw them.
+        var models = request.Models.Select(p => ModelCompareChoices.ForRequest(p, lanes)).ToList();
+        var judge = ModelCompareChoices.ForRequest(request.Judge, lanes);
+        ModelPanelReviewResult result;
+        try
+        {
+            using (TaskModelBudgetScope.Enter(budget is null ? null : Sessions, budget?.TaskId))
+                result = await Task.Run(() => pipeline.ReviewAsync(new ModelPanelReviewRequest(
+                    request.Question, material, null, runner.ConversationId, models, judge))).ConfigureAwait(false);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            SetMessage(Describe("The model comparison failed: " + error.Message), true);
+            return false;
+        }
+        // The panel's summary opens with its verdict, then each model's answer.
+        SetMessage(Describe(result.Summary), !result.Success);
+        return result.Success;
+    }
 
     /// <summary>True while any cached session is mid-turn — a project switch would drop its transcript.</summary>
     public bool AnyTurnRunning { get { lock (_gate) return _runners.Values.Any(r => r.IsRunning); } }
