@@ -342,6 +342,45 @@ public partial class Session
                 __builder.SetKey(question.Id);
                 __builder.CloseComponent();
                 break;
+            case SideBySideComparisonEntry sbsEntry:
+            {
+                var cmp = sbsEntry.Comparison;
+                __builder.OpenElement(470, "article");
+                __builder.AddAttribute(471, "class", "sess-sbs-card");
+                __builder.AddAttribute(472, "aria-label", "Side-by-side comparison result");
+                __builder.SetKey(sbsEntry.Id);
+                __builder.OpenElement(473, "div");
+                __builder.AddAttribute(474, "class", "sess-sbs-card__header");
+                __builder.OpenElement(475, "span");
+                __builder.AddAttribute(476, "class", "sess-split__mode-badge");
+                __builder.AddContent(477, cmp.ModeLabel);
+                __builder.CloseElement();
+                __builder.OpenElement(478, "span");
+                __builder.AddAttribute(479, "class", "sess-muted");
+                __builder.AddAttribute(480, "title", AppNavigation.FullTime(sbsEntry.AtUtc));
+                __builder.AddContent(481, AppNavigation.ClockTime(sbsEntry.AtUtc));
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.OpenElement(482, "p");
+                __builder.AddAttribute(483, "class", "sess-sbs-card__prompt");
+                __builder.AddContent(484, cmp.Prompt);
+                __builder.CloseElement();
+                __builder.OpenElement(485, "p");
+                __builder.AddAttribute(486, "class", "sess-sbs-card__stats");
+                __builder.AddContent(487, FormatSideBySideCardSummary(cmp));
+                __builder.CloseElement();
+                __builder.OpenElement(488, "div");
+                __builder.AddAttribute(489, "class", "sess-sbs-card__actions");
+                __builder.OpenElement(490, "button");
+                __builder.AddAttribute(491, "type", "button");
+                __builder.AddAttribute(492, "class", "sess-sbs-card__link");
+                __builder.AddAttribute(493, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenSideBySideResultsAsync(cmp)));
+                __builder.AddMarkupContent(494, "Open side-by-side results &amp; statistics");
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.CloseElement();
+                break;
+            }
         }
     };
 }

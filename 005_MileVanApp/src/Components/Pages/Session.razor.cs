@@ -425,6 +425,19 @@ public partial class Session : ComponentBase, IDisposable
         if (!_disposed) await InvokeAsync(StateHasChanged);
     }
 
+    /// <summary>Reopens a saved comparison from its card in the transcript; nothing reruns.</summary>
+    private Task OpenSideBySideResultsAsync(SideBySideComparisonRecord record)
+    {
+        _sideBySideResults = record;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>A saved comparison's card line: each side's route, how it ended, its time and its tokens.</summary>
+    private static string FormatSideBySideCardSummary(SideBySideComparisonRecord record) =>
+        string.Join(" · ", new[] { record.Left, record.Right }.Select(pane =>
+            $"{pane.Label}: {pane.ModelDisplay ?? pane.LaneName} {pane.Status}, {pane.Elapsed.TotalSeconds:0.0}s"
+            + (pane.TotalTokens > 0 ? $", {pane.TotalTokens:N0} tokens" : "")));
+
     /// <summary>Closes the split view; a side still running is stopped.</summary>
     private void CloseSideBySide()
     {
