@@ -338,6 +338,12 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     /// <summary>Desktop-lifetime web composer drafts.</summary>
     public SessionComposerDraftHost ComposerDrafts { get; }
 
+    /// <summary>What a chat's screen uses beside its runner: the recovery of the composer text a workspace change dropped.</summary>
+    public ConversationScreenServices ConversationServices => new(new ComposerDraftRecovery(ComposerDrafts.Store));
+
+    /// <summary>The services of a chat's screen (<see cref="ConversationServices"/>).</summary>
+    public sealed record ConversationScreenServices(ComposerDraftRecovery DraftRecovery);
+
     void InitializeWebChatDrafts()
     {
         ContextChoices = new ContextInspectorChoices<ComposerDraftKey>(ComposerDrafts.Store.Contains);
