@@ -7,7 +7,6 @@ using SydeTor.LlmRouting;
 
 namespace MileVan.App.Components.Pages;
 
-[Route("/session/{SessionId}")]
 public partial class Session : ComponentBase, IDisposable
 {
     #region Session Change

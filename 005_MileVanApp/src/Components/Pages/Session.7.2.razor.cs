@@ -8,7 +8,6 @@ using SydeTor.Coding.Routing;
 
 namespace MileVan.App.Components.Pages;
 
-[Route("/session/{SessionId}")]
 public partial class Session : ComponentBase, IDisposable
 {
     private async Task ExportTranscriptAsync(string path)

@@ -23,7 +23,6 @@ using SydeTor.Chat.Components;
 namespace MileVan.App.Components.Pages;
 
 /// <summary>Codex/Claude-style chat panel; the work consequence of the left-nav sessions.</summary>
-[Route("/session/{SessionId}")]
 public partial class Session : ComponentBase, IDisposable
 {
     private CodingActionRunProgress? _sessionActionRun;
