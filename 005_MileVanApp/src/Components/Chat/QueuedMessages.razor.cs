@@ -34,6 +34,9 @@ public class QueuedMessages : ComponentBase
     /// </summary>
     [Parameter] public bool IsRunning { get; set; }
 
+    /// <summary>Holds "Steer now" (shown, not clickable) while the destination cannot take a message.</summary>
+    [Parameter] public bool SteerDisabled { get; set; }
+
     /// <summary>Remove a queued prompt by id.</summary>
     [Parameter] public EventCallback<string> OnRemove { get; set; }
 
@@ -194,6 +197,7 @@ public class QueuedMessages : ComponentBase
                     builder.OpenElement(63, "button");
                     builder.AddAttribute(64, "type", "button");
                     builder.AddAttribute(65, "class", "sess-btn");
+                    builder.AddAttribute(65, "disabled", SteerDisabled);
                     builder.AddAttribute(66, "title", "Stop the current turn and continue with this correction, preserving saved work");
                     builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnSteer.InvokeAsync(item.Id)));
                     builder.AddContent(68, "Steer now");

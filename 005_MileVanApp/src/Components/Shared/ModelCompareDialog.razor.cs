@@ -15,6 +15,8 @@ public partial class ModelCompareDialog : ComponentBase, IDisposable
     [Inject] private AppState App { get; set; } = null!;
     [Parameter] public EventCallback<ModelCompareStart> OnStart { get; set; }
     [Parameter] public IReadOnlyList<CodingLane> Lanes { get; set; } = Array.Empty<CodingLane>();
+    /// <summary>Why a comparison cannot start now (shown, and the start held), or null.</summary>
+    [Parameter] public string? StartBlockedReason { get; set; }
     private string _question = "";
     private string _search = "";
     private string _judgeKey = "";
@@ -28,10 +30,10 @@ public partial class ModelCompareDialog : ComponentBase, IDisposable
     private IReadOnlyList<CodingLane> ApiLanes =>
         Lanes.Where(l => !l.IsNative).ToList();
     private int CatalogCount => _catalog.Values.Sum(m => m.Count);
-    private string? Problem => string.IsNullOrWhiteSpace(_question) ? "Write the prompt every model should answer."
+    private string? Problem => StartBlockedReason ?? (string.IsNullOrWhiteSpace(_question) ? "Write the prompt every model should answer."
         : _selected.Count < 2 ? "Pick at least two models."
         : JudgePick is null ? "Choose a judge."
-        : null;
+        : null);
     private ModelPanelPick? JudgePick
     {
         get
