@@ -11,7 +11,7 @@ namespace MileVan.Tests.App;
 
 /// <summary>The desktop app's pages rendered on the services its start composes, with a local model stand-in.</summary>
 [Collection(nameof(MilevanStartTests))]
-public sealed class SessionScreenTests
+public sealed class PagesTests
 {
     /// <summary>The chat screen on a repository: a message typed and sent in its composer gets the model's reply in its transcript.</summary>
     [Fact]
@@ -48,5 +48,38 @@ public sealed class SessionScreenTests
             Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
             Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
         }
+    }
+
+    /// <summary>The Settings page on the app's services: an attachment limit saved through it is shown again when the page opens anew.</summary>
+    [Fact]
+    public async Task A_setting_saved_on_the_settings_page_is_read_back_when_it_opens_again()
+    {
+        Environment.SetEnvironmentVariable("MILEVAN_HOME", Directory.CreateTempSubdirectory("milevan-home-").FullName);
+        try
+        {
+            await using var services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
+            await using var context = new BunitContext();
+            context.JSInterop.Mode = JSRuntimeMode.Loose;
+            context.Services.AddFallbackServiceProvider(services);
+
+            var page = context.Render<Settings>();
+            Open(page);
+            page.WaitForElement("#sc-count-limit", TimeSpan.FromSeconds(30)).Change(7);
+            page.FindAll("button").Single(b => b.TextContent == "Save attachment settings").Click();
+            page.WaitForElement(".sc-notice--info", TimeSpan.FromSeconds(30));
+            Assert.Empty(page.FindAll(".sc-notice--error"));
+
+            var reopened = context.Render<Settings>();
+            Open(reopened);
+            reopened.WaitForAssertion(() => Assert.Equal("7", reopened.Find("#sc-count-limit").GetAttribute("value")), TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+        }
+
+        // The Attachments tile opens its dialog, which draws the section's fields.
+        static void Open(IRenderedComponent<Settings> page) => page.WaitForElements(".sc-settings-tile", TimeSpan.FromSeconds(30))
+            .Single(tile => tile.QuerySelector(".sc-settings-tile__heading")?.TextContent == "Attachments").Click();
     }
 }
