@@ -197,7 +197,7 @@ public class QueuedMessages : ComponentBase
                     builder.OpenElement(63, "button");
                     builder.AddAttribute(64, "type", "button");
                     builder.AddAttribute(65, "class", "sess-btn");
-                    builder.AddAttribute(65, "disabled", SteerDisabled);
+                    builder.AddAttribute(69, "disabled", SteerDisabled);
                     builder.AddAttribute(66, "title", "Stop the current turn and continue with this correction, preserving saved work");
                     builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnSteer.InvokeAsync(item.Id)));
                     builder.AddContent(68, "Steer now");
