@@ -1,6 +1,8 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Components;
 using MileVan.App;
+using MileVan.App.Components;
 using MileVan.App.Components.Pages;
 using MileVan.App.Services;
 using MileVan.Tests.Cli;
@@ -50,7 +52,10 @@ public sealed class PagesTests
         }
     }
 
-    /// <summary>The Settings page on the app's services: an attachment limit saved through it is shown again when the page opens anew.</summary>
+    /// <summary>
+    /// The Settings page, reached through the app's router and layout on the app's services: an attachment limit saved
+    /// through it is shown again when the page opens anew.
+    /// </summary>
     [Fact]
     public async Task A_setting_saved_on_the_settings_page_is_read_back_when_it_opens_again()
     {
@@ -62,14 +67,15 @@ public sealed class PagesTests
             context.JSInterop.Mode = JSRuntimeMode.Loose;
             context.Services.AddFallbackServiceProvider(services);
 
-            var page = context.Render<Settings>();
+            context.Services.GetRequiredService<NavigationManager>().NavigateTo("/settings");
+            var page = context.Render<Routes>();
             Open(page);
             page.WaitForElement("#sc-count-limit", TimeSpan.FromSeconds(30)).Change(7);
             page.FindAll("button").Single(b => b.TextContent == "Save attachment settings").Click();
             page.WaitForElement(".sc-notice--info", TimeSpan.FromSeconds(30));
             Assert.Empty(page.FindAll(".sc-notice--error"));
 
-            var reopened = context.Render<Settings>();
+            var reopened = context.Render<Routes>();
             Open(reopened);
             reopened.WaitForAssertion(() => Assert.Equal("7", reopened.Find("#sc-count-limit").GetAttribute("value")), TimeSpan.FromSeconds(30));
         }
@@ -79,7 +85,7 @@ public sealed class PagesTests
         }
 
         // The Attachments tile opens its dialog, which draws the section's fields.
-        static void Open(IRenderedComponent<Settings> page) => page.WaitForElements(".sc-settings-tile", TimeSpan.FromSeconds(30))
+        static void Open(IRenderedComponent<Routes> page) => page.WaitForElements(".sc-settings-tile", TimeSpan.FromSeconds(30))
             .Single(tile => tile.QuerySelector(".sc-settings-tile__heading")?.TextContent == "Attachments").Click();
     }
 }
