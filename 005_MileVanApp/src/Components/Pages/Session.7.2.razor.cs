@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MileVan.Hosting;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.ToolUseEngine;
+using SydeTor.Coding;
 using SydeTor.Coding.Prompting;
 using SydeTor.Coding.Routing;
 
@@ -28,29 +29,23 @@ public partial class Session : ComponentBase, IDisposable
             var result = await Task.Run(() => WriteTranscriptExportAsync(store, title, root, path));
             AddNote("info", result is null ? "Nothing to export yet." : $"Transcript exported to {result}");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
         {
             AddNote("warn", $"Could not write the export: {ex.Message}");
         }
     }
 
     /// <summary>
-    /// Writes this session's transcript as Markdown: to <paramref name="path"/> (a relative path resolves against
-    /// <paramref name="root"/>), or under the suggested file name in <paramref name="root"/> when no path is given.
-    /// Null when the session has no messages yet; otherwise the file written.
+    /// Writes this session's transcript as Markdown through <see cref="SessionTranscriptExport"/>: to <paramref name="path"/>
+    /// (a relative path resolves against the session's working folder), or under the suggested file name in
+    /// <paramref name="root"/> when no path is given. Null when the session has no messages yet; otherwise the file written.
     /// </summary>
     private async Task<string?> WriteTranscriptExportAsync(IAgentSessionStore store, string? title, string? root, string path)
     {
-        var messages = await store.LoadAsync(SessionId);
-        if (messages.Count == 0) return null;
-        var folder = root ?? App.Paths.RootDirectory;
-        var requested = path.Trim().Trim('"');
-        var target = requested.Length == 0
-            ? Path.Combine(folder, TranscriptExporter.SuggestFileName(title))
-            : Path.GetFullPath(requested, folder);
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        await File.WriteAllTextAsync(target, TranscriptExporter.ToMarkdown(messages, title));
-        return target;
+        using var scope = App.Workspace!.Services.CreateScope();
+        var resolver = scope.ServiceProvider.GetService<ICodingWorkspaceResolver>();
+        return (await SessionTranscriptExport.WriteAsync(App.Sessions, store, SessionId, path, root ?? App.Paths.RootDirectory,
+            async ct => resolver is null ? null : await resolver.ResolveAsync(SessionId, ct)))?.Path;
     }
 
     /// <summary>The lane's model catalog, read in a scope of its own so the catalog's scoped services end with the call.</summary>
