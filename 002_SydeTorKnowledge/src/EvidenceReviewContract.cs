@@ -73,7 +73,7 @@ public static class EvidenceStatementRelationContract
         // Reparsed against the original passage. Single throws unless exactly one grounded finding
         // comes back.
         return EvidenceCaseReview.Parse(
-            JsonSerializer.Serialize(new { readableText = true, findings = new[] { finding } }), original)
+            JsonSerializer.Serialize(new { reviewed = true, findings = new[] { finding } }), original)
             .Single();
     }
 }
