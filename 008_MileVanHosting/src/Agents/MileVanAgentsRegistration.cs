@@ -1,6 +1,9 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
+using SydeTor.Agent.Abstractions;
+using SydeTor.Agent.Runtime;
 using SydeTor.Coding;
 using SydeTor.Coding.Agents;
 
@@ -29,6 +32,7 @@ public static class MileVanAgentsRegistration
             => new ConversationRunnerPool(sp));
         services.TryAddSingleton<MileVanAgentHost>();
         services.AddHostedService<AgentHostActivation>();
+        services.AddHostedService<AgentToolRegistration>();
         // PostConfigure runs after every Configure callback, so a later Configure of
         // AdditionalInstructions cannot drop the guidance. The section is bound again here only to
         // read Enabled.
@@ -55,4 +59,18 @@ public static class MileVanAgentsRegistration
         });
         return services;
     }
+}
+
+/// <summary>Registers the agents tools at host start; each call acts for the current turn's conversation.</summary>
+internal sealed class AgentToolRegistration(
+    ICapabilityCatalog catalog, AgentTeam team, ICurrentTurnContextAccessor turns) : IHostedService, IRuntimeCapabilityRegistration
+{
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        foreach (var tool in AgentTool.Create(team, () => turns.Current?.ConversationId))
+            catalog.Register(tool);
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -36,6 +36,38 @@ public sealed class MilevanStartTests
         }
     }
 
+    /// <summary>The REPL through the start: a turn's agents.spawn starts an agent whose own turn runs on the local model, a later
+    /// turn's agents.wait returns its answer, /agents lists it with its state, and a spawn without a task is refused.</summary>
+    [Fact]
+    public async Task An_agent_spawned_in_one_turn_is_waited_for_in_the_next_and_listed()
+    {
+        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+        await app.StartAsync();
+        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
+        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
+        var (console, input) = (Console.Out, Console.In);
+        var output = new StringWriter();
+        Console.SetOut(output);
+        Console.SetIn(new StringReader("agents_spawn {\"task\":\"say hi\"}\nagents_wait {}\n/agents\nagents_spawn {\"task\":\"\"}\n/quit\n"));
+        try
+        {
+            Assert.Equal(0, await milevan::Program.Main(["--repo", repo]));
+            Assert.Contains("\"state\":\"idle\"", output.ToString());
+            Assert.Contains("\"result\":\"You said: You are an agent", output.ToString());
+            Assert.Matches(@"[0-9a-f]{8}  idle +say hi", output.ToString());
+            Assert.Contains("Describe the agent's task.", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Console.SetIn(input);
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+        }
+    }
+
     /// <summary>--preview-task and --create-task through the start: the checked choices printed as one JSON line, then a
     /// task made on a new worktree from the previewed branch and commit, its id and checkout printed.</summary>
     [Fact]
