@@ -407,6 +407,8 @@ public static class MileVanHostComposer
         // A host-tool call made during a conversation is tracked as a bridged call of that conversation.
         services.AddSydeTorHostToolBridge((sp, conversationId) =>
             sp.GetService<MileVanMemoryTurns>()?.BeginBridgedCall(conversationId));
+        // The Codex CLI's native lane; the MCP server it hands the CLI reaches the host's tools through that bridge.
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<INativeLaneRunner, CodexNativeLaneRunner>());
 
         services.AddMileVanWebTools(configuration);
 

@@ -124,6 +124,7 @@ public sealed class CodingTurnOrchestrator(
                     yield return new CodingLaneSkipped(turnId, lane, "No native runner supports this lane.");
                     continue;
                 }
+                TurnCompleted? ended = null;
                 await foreach (var native in runner.RunAsync(new NativeLaneTurn
                 {
                     TurnId = turnId,
@@ -135,7 +136,17 @@ public sealed class CodingTurnOrchestrator(
                     Attachments = request.Attachments,
                     ExternalCancellation = ct,
                 }, deadline.Token).ConfigureAwait(false))
+                {
+                    changed |= native is ToolCallCompleted { IsError: false, SideEffect: ToolSideEffect.LocalWrite or ToolSideEffect.ProcessExec };
+                    ended = native as TurnCompleted ?? ended;
                     yield return native;
+                }
+                // The verdict follows the native agent's answer, as it follows a model's below.
+                if (ended is { Error: null, Aborted: false })
+                    yield return new CodingAcceptanceEvaluated(turnId, changed
+                        ? await VerifyAsync(request.ConversationId, workspace, ct).ConfigureAwait(false)
+                            ?? CodingAcceptanceResult.Unverified("No acceptance checks are registered.")
+                        : CodingAcceptanceResult.Unverified("No file changed, so there was nothing to check."));
                 yield break;
             }
 
