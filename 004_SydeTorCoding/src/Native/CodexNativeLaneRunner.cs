@@ -32,7 +32,8 @@ public sealed class CodexNativeLaneRunner(
 	IAgentSessionStore sessions,
 	IOptions<CodingOptions> coding,
 	ILogger<CodexNativeLaneRunner> logger,
-	ISecretVault? vault = null) : INativeLaneRunner
+	ISecretVault? vault = null,
+	HostToolBridgeBroker? hostTools = null) : INativeLaneRunner
 {
 	public const string ProviderId = "CodexNative";
 
@@ -112,7 +113,8 @@ public sealed class CodexNativeLaneRunner(
 			options.NativeAgents,
 			confinementSupported,
 			confinementSupported,
-			OperatingSystem.IsWindows());
+			OperatingSystem.IsWindows(),
+			hostTools?.GetEndpoint());
 		psi.Environment[NativeLaneSupport.AgentSurfaceEnvironmentVariable]
 			= nameof(TurnStartingEvent.AgentSurfaceKind.Code);
 		if (!string.IsNullOrWhiteSpace(turn.TaskRunId))
@@ -546,7 +548,8 @@ public sealed class CodexNativeLaneRunner(
 		NativeAgentOptions native,
 		bool ignoreUserConfigSupported = false,
 		bool ignoreRulesSupported = false,
-		bool? windows = null)
+		bool? windows = null,
+		string? hostToolsEndpoint = null)
 	{
 		var args = new List<string>
 		{
@@ -592,7 +595,8 @@ public sealed class CodexNativeLaneRunner(
 				native.McpServer,
 				turn.RepositoryRoot,
 				native.ExternalMcpServers,
-				turn.ConversationId));
+				turn.ConversationId,
+				hostToolsEndpoint));
 
 		// "resume <id>" continues the provider thread saved by an earlier turn.
 		if (!string.IsNullOrWhiteSpace(threadId))

@@ -181,10 +181,12 @@ internal static class NativeLaneSupport
 
     /// <summary>
     /// The <c>-c mcp_servers...</c> overrides that attach the repository MCP server and the external
-    /// ones. The repository server learns the conversation through its environment.
+    /// ones. The repository server learns the conversation, and the host tool bridge's endpoint when
+    /// there is one, through its environment.
     /// </summary>
     public static IEnumerable<string> CodexMcpOverrides(
-        McpServerLaunch? server, string root, IReadOnlyList<McpServerLaunch> externals, string conversationId)
+        McpServerLaunch? server, string root, IReadOnlyList<McpServerLaunch> externals, string conversationId,
+        string? hostToolsEndpoint = null)
     {
         var arguments = new List<string>();
         foreach (var launch in Servers(server, externals).Where(s => s.IsConfigured))
@@ -205,7 +207,11 @@ internal static class NativeLaneSupport
             arguments.AddRange(["-c", $"{key}.args=[{string.Join(", ", launch.Arguments.Select(Toml))}]"]);
             var environment = new Dictionary<string, string>(launch.Environment, StringComparer.Ordinal);
             if (ReferenceEquals(launch, server))
+            {
                 environment[ConversationIdEnvironmentVariable] = conversationId;
+                if (hostToolsEndpoint is not null)
+                    environment[HostToolBridgeBroker.PipeEnvironmentVariable] = hostToolsEndpoint;
+            }
             if (environment.Count > 0)
                 arguments.AddRange(["-c", $"{key}.env={{ {string.Join(", ", environment.Select(e => TomlKey(e.Key) + " = " + Toml(e.Value)))} }}"]);
         }
