@@ -68,6 +68,39 @@ public sealed class MilevanStartTests
         }
     }
 
+    /// <summary>--lane codex through the start, the Codex stand-in on PATH: its turn calls code_grep on the milevan MCP
+    /// server it was handed, which reaches the host's tool through the bridge, and the answer quotes the tool's result.</summary>
+    [Fact]
+    public async Task The_codex_lane_reaches_the_hosts_tools_through_the_mcp_server_and_the_bridge()
+    {
+        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+        await app.StartAsync();
+        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+        File.WriteAllText(Path.Combine(repo, "greet.txt"), "say hello world");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
+        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
+        Environment.SetEnvironmentVariable("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
+        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + path);
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, await milevan::Program.Main(["--repo", repo, "--lane", "codex", "-p", """code_grep {"pattern":"hello"}"""]));
+            Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("CODEX_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+        }
+    }
+
     /// <summary>--preview-task and --create-task through the start: the checked choices printed as one JSON line, then a
     /// task made on a new worktree from the previewed branch and commit, its id and checkout printed.</summary>
     [Fact]
