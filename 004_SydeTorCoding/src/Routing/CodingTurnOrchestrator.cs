@@ -143,10 +143,7 @@ public sealed class CodingTurnOrchestrator(
                 }
                 // The verdict follows the native agent's answer, as it follows a model's below.
                 if (ended is { Error: null, Aborted: false })
-                    yield return new CodingAcceptanceEvaluated(turnId, changed
-                        ? await VerifyAsync(request.ConversationId, workspace, ct).ConfigureAwait(false)
-                            ?? CodingAcceptanceResult.Unverified("No acceptance checks are registered.")
-                        : CodingAcceptanceResult.Unverified("No file changed, so there was nothing to check."));
+                    yield return new CodingAcceptanceEvaluated(turnId, await VerdictAsync(changed, request.ConversationId, workspace, ct).ConfigureAwait(false));
                 yield break;
             }
 
@@ -202,10 +199,7 @@ public sealed class CodingTurnOrchestrator(
                         yield return new CodingLaneNotice(turnId, lane.Name, "The request asked for a change, but no file was changed.", null);
                     yield return new TurnCompleted(turnId) { FinalText = response.Text, Duration = clock.Elapsed };
                     // The verdict follows the answer it judges.
-                    yield return new CodingAcceptanceEvaluated(turnId, changed
-                        ? await VerifyAsync(request.ConversationId, workspace, ct).ConfigureAwait(false)
-                            ?? CodingAcceptanceResult.Unverified("No acceptance checks are registered.")
-                        : CodingAcceptanceResult.Unverified("No file changed, so there was nothing to check."));
+                    yield return new CodingAcceptanceEvaluated(turnId, await VerdictAsync(changed, request.ConversationId, workspace, ct).ConfigureAwait(false));
                     yield break;
                 }
 
@@ -358,14 +352,14 @@ public sealed class CodingTurnOrchestrator(
         }
     }
 
-    /// <summary>The repository's acceptance checks on the changed workspace, through the verifier the host registers (scoped); null when it registers none.</summary>
-    private async Task<CodingAcceptanceResult?> VerifyAsync(string conversationId, CodingWorkspace workspace, CancellationToken ct)
+    /// <summary>The turn's verdict: the repository's acceptance checks on the changed workspace, through the verifier the host registers (scoped).</summary>
+    private async Task<CodingAcceptanceResult> VerdictAsync(bool changed, string conversationId, CodingWorkspace workspace, CancellationToken ct)
     {
-        if (scopes is null) return null;
-        await using var scope = scopes.CreateAsyncScope();
-        return scope.ServiceProvider.GetService<ICodingAcceptanceVerifier>() is { } verifier
+        if (!changed) return CodingAcceptanceResult.Unverified("No file changed, so there was nothing to check.");
+        await using var scope = scopes?.CreateAsyncScope();
+        return scope?.ServiceProvider.GetService<ICodingAcceptanceVerifier>() is { } verifier
             ? await verifier.VerifyAsync(new CodingAcceptanceContext { ConversationId = conversationId, Workspace = workspace }, ct).ConfigureAwait(false)
-            : null;
+            : CodingAcceptanceResult.Unverified("No acceptance checks are registered.");
     }
 
     private Task SaveAsync(string conversationId, IReadOnlyList<ChatMessage> messages) =>
