@@ -424,6 +424,7 @@ public sealed class CodingGoalOrchestrator
             UserMessage = message,
             AuthenticatedOriginalUserMessage = goal.ObjectiveText,
             GoalId = goal.Id,
+            GoalLeaseToken = goal.LeaseToken,
             IsContinuation = continuing,
             LocalInferenceOnly = template.LocalInferenceOnly || CodingGoalPayload.Read(goal).LocalInferenceOnly,
             Attachments = template.Attachments.Count > 0 ? template.Attachments : CodingGoalPayload.Read(goal).Attachments,

@@ -94,6 +94,8 @@ public sealed class CodingTurnOrchestrator(
             IsUnattended = request.UnattendedAgentTurn,
             CommunicationScopeUserInitiated = request.CommunicationScope?.Origin == AgentCommunicationScope.UserRequestedOrigin,
             ContextEngineEnabled = request.ContextEngineEnabled,
+            GoalMessageGoalId = request.GoalId,
+            GoalMessageLeaseToken = request.GoalLeaseToken,
         };
         var limits = request.ExecutionLimits ?? coding.ExecutionLimits;
         var maxIterations = limits.MaxIterations > 0 ? limits.MaxIterations : coding.MaxIterations;

@@ -59,6 +59,9 @@ public sealed record CodingTurnRequest
     /// <summary>The goal this turn works on, if any.</summary>
     public Guid? GoalId { get; init; }
 
+    /// <summary>The lease of the goal worker running this turn, proving it is the live worker.</summary>
+    public string? GoalLeaseToken { get; init; }
+
     /// <summary>Exact provider the turn must use, when the route is fixed.</summary>
     public string? RouteProvider { get; init; }
 

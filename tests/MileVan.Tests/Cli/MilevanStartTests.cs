@@ -1,7 +1,10 @@
 extern alias milevan;
+using SydeTor.Agent.Communication;
 
 using System.Text.Json;
+using MileVan.Hosting.Goals;
 using MileVan.Tests.Coding;
+using MileVan.Tests.Hosting;
 using Ollama.Stub;
 
 namespace MileVan.Tests.Cli;
@@ -99,6 +102,49 @@ public sealed class MilevanStartTests
             Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
             Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
         }
+    }
+
+    /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's
+    /// goal_messages.read returns that message.</summary>
+    [Fact]
+    public async Task A_goal_turn_reads_the_message_sent_to_its_inbox()
+    {
+        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+        await app.StartAsync();
+        using var profile = new TempProfile();
+        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+        Environment.SetEnvironmentVariable("MILEVAN_HOME", profile.Paths.RootDirectory);
+        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
+        IEnumerable<string> Typed()
+        {
+            yield return "/goal goal_messages_read {\"afterSequence\":0}";
+            var goals = new FileCodingGoalStore(profile.Paths);
+            var goal = goals.WithGoalsAsync(rows => Task.FromResult(rows.Single())).GetAwaiter().GetResult();
+            new FileGoalMailbox(profile.Paths, goals).SendAsync(goal.Id, new GoalMessageCommand("m1", "Mention the new CLI",
+                GoalMessageKind.Instruction, new GoalMessageOrigin("chat", "u1", "owner"))).GetAwaiter().GetResult();
+            yield return "/goal resume";
+        }
+        var (console, input) = (Console.Out, Console.In);
+        var output = new StringWriter();
+        Console.SetOut(output);
+        Console.SetIn(new Lines(Typed().GetEnumerator()));
+        try
+        {
+            Assert.Equal(0, await milevan::Program.Main(["--repo", repo]));
+            Assert.Contains("Mention the new CLI", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Console.SetIn(input);
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+        }
+    }
+
+    private sealed class Lines(IEnumerator<string> lines) : TextReader
+    {
+        public override string? ReadLine() => lines.MoveNext() ? lines.Current : null;
     }
 
     /// <summary>--preview-task and --create-task through the start: the checked choices printed as one JSON line, then a
