@@ -227,7 +227,7 @@ public sealed partial class PersonalMemoryService
 
     private static string Quote(string message) => message.Length <= 200 ? message : message[..200];
 
-    [GeneratedRegex(@"\bremember(?:\s+that)?\s*:?\s+(?<fact>[^.!?\n]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\bremember(?:\s+that)?\s*:?\s+(?<fact>[^\n]+?)(?=[.!?](?:\s|$)|\n|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ExplicitRemember();
 
     [GeneratedRegex(@"[\p{L}\p{N}]+")]

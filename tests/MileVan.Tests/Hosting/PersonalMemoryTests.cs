@@ -52,11 +52,11 @@ public sealed class PersonalMemoryTests
         Assert.Empty(await service.CaptureTurnAsync(new MemoryTurnContext(scope, true, "remember that I use vim")));
         Assert.False(Assert.Single(await off.CaptureTurnAsync(new MemoryTurnContext(scope, false, "remember that I use vim"))).Captured);
 
-        var captured = Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "Remember that I use vim. Now fix the bug.")));
-        Assert.Equal("I use vim.", captured.Fact!.Text);
+        var captured = Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "Remember that I use vim in tools/vim.sh. Now fix the bug.")));
+        Assert.Equal("I use vim in tools/vim.sh.", captured.Fact!.Text);
         Assert.True((await service.ForgetAsync(scope, captured.Fact.Id, captured.Fact.Version)).Succeeded);
         Assert.Equal(MemoryEditOutcome.NotFound, (await service.ForgetAsync(scope, captured.Fact.Id, captured.Fact.Version)).Outcome);
-        Assert.True(Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "remember that I use vim"))).Captured);
+        Assert.True(Assert.Single(await service.CaptureTurnAsync(new MemoryTurnContext(scope, false, "remember that I use vim in tools/vim.sh"))).Captured);
     }
 
     [Fact]
