@@ -106,6 +106,14 @@ public sealed class CodingTurnOrchestrator(
         var inspector = new CodingHostToolBridgeHost(workspaces, profiles, options, turns, permissions);
 
         var history = sessions is null ? [] : await sessions.LoadAsync(request.ConversationId, ct).ConfigureAwait(false);
+        if (request.CompactWorkingContextFirst)
+        {
+            yield return new WorkingContextCompactionStarted(turnId, WorkingContextCompactionReason.UserRequested);
+            var compacted = await CompactAsync(request.ConversationId, history, ct).ConfigureAwait(false);
+            yield return new WorkingContextCompactionCompleted(turnId, WorkingContextCompactionReason.UserRequested,
+                compacted.Count != history.Count, Characters(history), Characters(compacted));
+            history = compacted;
+        }
         var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, request.SelectionEdit?.Prompt(request.UserMessage) ?? request.UserMessage) };
         var toolCalls = 0;
         long tokens = 0;
@@ -363,6 +371,21 @@ public sealed class CodingTurnOrchestrator(
             ? await verifier.VerifyAsync(new CodingAcceptanceContext { ConversationId = conversationId, Workspace = workspace }, ct).ConfigureAwait(false)
             : CodingAcceptanceResult.Unverified("No acceptance checks are registered.");
     }
+
+    /// <summary>The history as the host's summarizer (scoped) condenses it, saved as the conversation's transcript when it changed; unchanged when it registers none.</summary>
+    private async Task<List<ChatMessage>> CompactAsync(string conversationId, List<ChatMessage> history, CancellationToken ct)
+    {
+        if (scopes is null) return history;
+        await using var scope = scopes.CreateAsyncScope();
+        if (scope.ServiceProvider.GetService<IWorkingContextSummarizer>() is not { } summarizer) return history;
+        var compacted = (await summarizer.SummarizeAsync(history, ct).ConfigureAwait(false)).ToList();
+        if (compacted.Count == history.Count || sessions is null) return compacted;
+        await sessions.ClearAsync(conversationId).ConfigureAwait(false);
+        await sessions.AppendRangeAsync(conversationId, compacted, ct).ConfigureAwait(false);
+        return compacted;
+    }
+
+    private static long Characters(IEnumerable<ChatMessage> messages) => messages.Sum(m => (long)ChatTranscriptJson.Serialize(m.Parts).Length);
 
     private Task SaveAsync(string conversationId, IReadOnlyList<ChatMessage> messages) =>
         sessions?.AppendRangeAsync(conversationId, messages, CancellationToken.None) ?? Task.CompletedTask;

@@ -1,6 +1,7 @@
 using SydeTor.Abstractions.Budgets;
 using SydeTor.Agent.Continual;
 using SydeTor.Agent.Runtime;
+using SydeTor.Agent.ToolUseEngine;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Coding;
 using SydeTor.Coding.Agents;
@@ -767,6 +768,11 @@ public sealed partial class TurnRunner : IDisposable
                             Console.Error.WriteLine(ConversationRunner.FormatGoal(finalGoal));
                         }
                         _renderer.Render(ev);
+                        // The PreCompact hooks run before the turn compacts (it waits on this event).
+                        if (ev is WorkingContextCompactionStarted compacting && Services is not null)
+                            foreach (string warning in await MileVanTurnHooks.PreCompactAsync(Services, conversationId,
+                                compacting.Reason == WorkingContextCompactionReason.UserRequested ? "manual" : "auto", ct).ConfigureAwait(false))
+                                Console.Error.WriteLine($"[hooks] {warning}");
                         // Exhaustion without reassessment turns off failure logging for this turn;
                         // see the note further down.
                         if (ev is CodingLanesExhausted { ReassessModel: false })

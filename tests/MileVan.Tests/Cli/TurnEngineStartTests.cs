@@ -1,0 +1,90 @@
+extern alias milevan;
+
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using MileVan.Tests.Coding;
+using Ollama.Stub;
+
+namespace MileVan.Tests.Cli;
+
+/// <summary>The turn engine's jobs run through milevan's own start on the Ollama stand-in.</summary>
+[Collection(nameof(MilevanStartTests))]
+public sealed class TurnEngineStartTests
+{
+    /// <summary>/compact, then a message: the compaction lines print and the model gets the earlier exchanges as one summary.</summary>
+    [Fact]
+    public async Task Compact_sends_the_next_message_with_the_earlier_exchanges_summarised()
+    {
+        await using var milevan = await Milevan.StartAsync();
+        var run = await milevan.RunAsync("first about apples\nsecond about pears\nthird about plums\n/compact\nfourth\n/quit\n", "--repo", milevan.Repo);
+        Assert.Contains("[compacting context…]", run.Output);
+        Assert.Contains("[context compacted:", run.Output);
+        var last = milevan.Requests[^1];
+        Assert.Contains("Summary of the earlier part of this conversation", last);
+        Assert.Contains("- Asked: first about apples", last);
+    }
+
+    /// <summary>A profile, a scratch repository and the stand-in model, with the chat requests it gets; milevan runs in-process.</summary>
+    private sealed class Milevan : IAsyncDisposable
+    {
+        private readonly WebApplication _model;
+
+        private Milevan(WebApplication model) => _model = model;
+
+        public string Home { get; } = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+
+        public string Repo { get; } = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+
+        public List<string> Requests { get; } = [];
+
+        public static async Task<Milevan> StartAsync()
+        {
+            var model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+            var milevan = new Milevan(model);
+            model.Use(async (HttpContext context, RequestDelegate next) =>
+            {
+                if (context.Request.Path.Value?.EndsWith("/chat", StringComparison.Ordinal) == true
+                    || context.Request.Path.Value?.EndsWith("/completions", StringComparison.Ordinal) == true)
+                {
+                    context.Request.EnableBuffering();
+                    using var reader = new StreamReader(context.Request.Body, Encoding.UTF8, leaveOpen: true);
+                    var body = await reader.ReadToEndAsync();
+                    lock (milevan.Requests) milevan.Requests.Add(body);
+                    context.Request.Body.Position = 0;
+                }
+                await next(context);
+            });
+            await model.StartAsync();
+            TaskWorktreesTests.Git(milevan.Repo, "init", "-q", "-b", "main");
+            return milevan;
+        }
+
+        /// <summary>milevan with <paramref name="args"/> and <paramref name="input"/> on standard input: its exit code and what it printed (both streams).</summary>
+        public async Task<(int Exit, string Output)> RunAsync(string input, params string[] args)
+        {
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", Home);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", _model.Urls.Single());
+            var (stdin, stdout, stderr) = (Console.In, Console.Out, Console.Error);
+            var output = new StringWriter();
+            Console.SetIn(new StringReader(input));
+            var both = TextWriter.Synchronized(output);
+            Console.SetOut(both);
+            Console.SetError(both);
+            try
+            {
+                return (await milevan::Program.Main(args), output.ToString());
+            }
+            finally
+            {
+                Console.SetIn(stdin);
+                Console.SetOut(stdout);
+                Console.SetError(stderr);
+                Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+                Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+            }
+        }
+
+        public async ValueTask DisposeAsync() => await _model.DisposeAsync();
+    }
+}
