@@ -21,7 +21,8 @@ namespace SydeTor.Coding.Routing;
 /// Runs a coding turn on a lane: the model is called through the router with the tools the turn's
 /// profile offers, every tool call it asks for passes the turn's permission policy and runs in the
 /// turn's workspace, the results go back to the model, and the turn ends with the model's answer.
-/// A lane that fails hands the turn to the next one when hand-off is allowed; a native lane runs
+/// A lane that fails hands the turn to the next one when route fallback is allowed, a lane that declines
+/// (harness.decline) when hand-off on refusal is; a native lane runs
 /// its own agent loop.
 /// </summary>
 public sealed class CodingTurnOrchestrator(
@@ -119,11 +120,13 @@ public sealed class CodingTurnOrchestrator(
         long tokens = 0;
         var changed = false;
         var discovered = false;
+        string? declined = null;
         for (var attempt = 0; attempt < route.Count; attempt++)
         {
             var lane = route[attempt];
             if (attempt > 0)
-                yield return new CodingLaneHandOff(turnId, route[attempt - 1], lane, "The previous lane failed.");
+                yield return new CodingLaneHandOff(turnId, route[attempt - 1], lane, declined is null ? "The previous lane failed." : "The previous lane declined: " + declined);
+            declined = null;
             yield return new CodingLaneSelected(turnId, lane, attempt + 1);
             yield return new TurnStarted(turnId, lane.Provider, lane.Model);
             if (lane.IsNative)
@@ -225,10 +228,22 @@ public sealed class CodingTurnOrchestrator(
                             ? ($"No tool named {call.Name} is offered in this turn.", true)
                             : await RunToolAsync(tool, call.Input, context, inspector, deadline.Token).ConfigureAwait(false);
                     changed |= !isError && tool is not null && MutatingToolIds.Contains(tool.ToolId);
+                    if (!isError && tool?.ToolId == "harness.decline") declined = call.Input["reason"]?.ToString();
                     yield return new ToolCallCompleted(turnId, call.Id, tool?.ToolId ?? call.Name, text, isError, started.Elapsed) { SideEffect = tool?.SideEffect };
                     results.Add(new ToolResultPart(call.Id, text, isError));
                 }
                 added.Add(new ChatMessage(ChatRole.Tool, results));
+                // A refusal hands the request, as the person sent it, to the lane preferred on decline, unless the turn stops at refusals.
+                if (declined is not null && !request.StopOnRefusal && (request.AllowHandOff ?? set.HandOffOnRefusal) && attempt + 1 < set.MaxLanesPerRequest
+                    && CodingRoutingPolicy.HandOffCandidates(set.Lanes, route.GetRange(0, attempt + 1), LaneOutcomeKind.Refused)
+                        .FirstOrDefault(l => !request.LocalInferenceOnly || l.ModelLocation == CodingModelLocation.ThisComputer) is { } next)
+                {
+                    route.RemoveAll(l => l.Name.Equals(next.Name, StringComparison.OrdinalIgnoreCase));
+                    route.Insert(attempt + 1, next);
+                    added.RemoveRange(1, added.Count - 1);
+                    break;
+                }
+                declined = null;
                 if (limits.MaxCumulativeTokens > 0 && tokens > limits.MaxCumulativeTokens)
                 {
                     await SaveAsync(request.ConversationId, added).ConfigureAwait(false);

@@ -25,6 +25,19 @@ public sealed class TurnEngineStartTests
         Assert.Contains("- Asked: first about apples", last);
     }
 
+    /// <summary>A lane that declines (harness.decline) hands the request to the next lane; with --no-handoff the turn stays on it.</summary>
+    [Fact]
+    public async Task A_declining_lane_hands_the_turn_on_unless_no_handoff_is_given()
+    {
+        await using var milevan = await Milevan.StartAsync("alpha", "beta");
+        const string decline = "harness_decline {\"reason\":\"not mine\"}";
+        var handed = await milevan.RunAsync("", "--repo", milevan.Repo, "-p", decline);
+        Assert.Contains("[hand-off: ollama-alpha:latest → ollama-beta:latest — The previous lane declined: not mine]", handed.Output);
+        var kept = await milevan.RunAsync("", "--repo", milevan.Repo, "--no-handoff", "-p", decline);
+        Assert.DoesNotContain("[hand-off:", kept.Output);
+        Assert.DoesNotContain("ollama-beta", kept.Output);
+    }
+
     /// <summary>A profile, a scratch repository and the stand-in model, with the chat requests it gets; milevan runs in-process.</summary>
     private sealed class Milevan : IAsyncDisposable
     {
@@ -38,9 +51,9 @@ public sealed class TurnEngineStartTests
 
         public List<string> Requests { get; } = [];
 
-        public static async Task<Milevan> StartAsync()
+        public static async Task<Milevan> StartAsync(params string[] models)
         {
-            var model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+            var model = StubServer.Build(new Uri("http://127.0.0.1:0"), models.Length > 0 ? models : ["stub-model"]);
             var milevan = new Milevan(model);
             model.Use(async (HttpContext context, RequestDelegate next) =>
             {
