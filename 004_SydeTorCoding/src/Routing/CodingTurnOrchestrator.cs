@@ -45,7 +45,7 @@ public sealed class CodingTurnOrchestrator(
     /// <summary>Tools whose successful call changes the workspace.</summary>
     public static IReadOnlySet<string> MutatingToolIds { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        "code.edit_file", "notebook.edit", "git.commit", "shell.exec",
+        "code.edit_file", "notebook.edit", "git.commit", "shell.exec", "fs.write_file", "fs.multi_edit",
     };
 
     /// <summary>

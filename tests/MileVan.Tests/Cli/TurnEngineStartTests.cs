@@ -38,6 +38,21 @@ public sealed class TurnEngineStartTests
         Assert.DoesNotContain("ollama-beta", kept.Output);
     }
 
+    /// <summary>The file primitives offered to a turn: fs.write_file creates a file, fs.read_file returns it, and a write of an
+    /// existing file that the turn did not read is refused.</summary>
+    [Fact]
+    public async Task The_file_primitives_write_and_read_repository_files_and_refuse_an_unread_overwrite()
+    {
+        await using var milevan = await Milevan.StartAsync();
+        await milevan.RunAsync("", "--repo", milevan.Repo, "-p", "fs_write_file {\"path\":\"notes/todo.txt\",\"content\":\"buy milk\"}");
+        Assert.Equal("buy milk", File.ReadAllText(Path.Combine(milevan.Repo, "notes", "todo.txt")));
+        var read = await milevan.RunAsync("", "--repo", milevan.Repo, "-p", "fs_read_file {\"path\":\"notes/todo.txt\"}");
+        Assert.Contains("\"content\":\"buy milk\"", read.Output);
+        var overwrite = await milevan.RunAsync("", "--repo", milevan.Repo, "-p", "fs_write_file {\"path\":\"notes/todo.txt\",\"content\":\"stale\"}");
+        Assert.Contains("was not read in this turn", overwrite.Output);
+        Assert.Equal("buy milk", File.ReadAllText(Path.Combine(milevan.Repo, "notes", "todo.txt")));
+    }
+
     /// <summary>A profile, a scratch repository and the stand-in model, with the chat requests it gets; milevan runs in-process.</summary>
     private sealed class Milevan : IAsyncDisposable
     {
