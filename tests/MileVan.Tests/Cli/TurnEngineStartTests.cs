@@ -53,6 +53,23 @@ public sealed class TurnEngineStartTests
         Assert.Equal("buy milk", File.ReadAllText(Path.Combine(milevan.Repo, "notes", "todo.txt")));
     }
 
+    /// <summary>Under /budget, a request to a lane with no known price is held with the reason, and a request to the local
+    /// model (no provider charge) is admitted and answered.</summary>
+    [Fact]
+    public async Task A_capped_task_holds_a_request_it_cannot_bound_and_admits_the_local_model()
+    {
+        await using var milevan = await Milevan.StartAsync();
+        milevan.Settings["CodingLanes__Lanes__0__Name"] = "paid";
+        milevan.Settings["CodingLanes__Lanes__0__Provider"] = "OpenAI";
+        milevan.Settings["CodingLanes__Lanes__0__Model"] = "stub-model";
+        milevan.Settings["LlmProviders__OpenAI__Endpoint"] = milevan.Address + "v1";
+        var run = await milevan.RunAsync("/key openai test-key\n/budget 0.0001\nto the paid lane\n/lane ollama-stub-model:latest\nto the local lane\n/quit\n",
+            "--repo", milevan.Repo, "--json");
+        Assert.Contains("Held: OpenAI/stub-model has no known price", run.Output);
+        Assert.DoesNotContain("You said: to the paid lane", run.Output);
+        Assert.Contains("You said: to the local lane", run.Output);
+    }
+
     /// <summary>A profile, a scratch repository and the stand-in model, with the chat requests it gets; milevan runs in-process.</summary>
     private sealed class Milevan : IAsyncDisposable
     {
@@ -65,6 +82,12 @@ public sealed class TurnEngineStartTests
         public string Repo { get; } = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
 
         public List<string> Requests { get; } = [];
+
+        /// <summary>Settings given to milevan as MILEVAN_ environment variables.</summary>
+        public Dictionary<string, string> Settings { get; } = [];
+
+        /// <summary>The stand-in's address, ending in a slash.</summary>
+        public string Address => _model.Urls.Single() + "/";
 
         public static async Task<Milevan> StartAsync(params string[] models)
         {
@@ -93,6 +116,7 @@ public sealed class TurnEngineStartTests
         {
             Environment.SetEnvironmentVariable("MILEVAN_HOME", Home);
             Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", _model.Urls.Single());
+            foreach (var (key, value) in Settings) Environment.SetEnvironmentVariable("MILEVAN_" + key, value);
             var (stdin, stdout, stderr) = (Console.In, Console.Out, Console.Error);
             var output = new StringWriter();
             Console.SetIn(new StringReader(input));
@@ -110,6 +134,7 @@ public sealed class TurnEngineStartTests
                 Console.SetError(stderr);
                 Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
                 Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+                foreach (var key in Settings.Keys) Environment.SetEnvironmentVariable("MILEVAN_" + key, null);
             }
         }
 

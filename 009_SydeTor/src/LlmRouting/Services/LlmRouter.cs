@@ -1,9 +1,11 @@
+using SydeTor.Abstractions.Budgets;
 using SydeTor.Abstractions.LlmRouting;
 
 namespace SydeTor.LlmRouting.Services;
 
 /// <summary>Sends each call to the provider and model the request overrides name or, failing those, to the
-/// first enabled provider row that has a default model; records each call in the usage ledger and the routing audit.</summary>
+/// first enabled provider row that has a default model; charges each call to the flow's task budget
+/// (<see cref="TaskModelBudgetScope"/>); records each call in the usage ledger and the routing audit.</summary>
 public sealed class LlmRouter(
     ILlmProviderRegistry registry,
     ILlmSettingsProvider? settings = null,
@@ -35,7 +37,25 @@ public sealed class LlmRouter(
             DisableToolCalls = request.DisableToolCalls,
         };
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, options.RequestCancellationToken);
-        var response = await provider.ChatWithToolsAsync(routed, linked.Token).ConfigureAwait(false);
+        (decimal Input, decimal Output) price = default;
+        var charge = await TaskModelBudgetScope.AdmitAsync(async quoteCt =>
+        {
+            (var quote, price) = await QuoteAsync(provider, model ?? "", quoteCt).ConfigureAwait(false);
+            return quote;
+        }, ct).ConfigureAwait(false);
+        ChatToolUseResponse response;
+        try
+        {
+            response = await provider.ChatWithToolsAsync(routed, linked.Token).ConfigureAwait(false);
+        }
+        catch when (charge is not null)
+        {
+            await TaskModelBudgetScope.ReleaseAsync(charge).ConfigureAwait(false);
+            throw;
+        }
+        if (charge is not null)
+            await TaskModelBudgetScope.RecordAsync(charge, new TaskModelUsage(
+                (response.InputTokens * price.Input + response.OutputTokens * price.Output) / 1_000_000m)).ConfigureAwait(false);
 
         if (audit is not null)
         {
@@ -66,6 +86,25 @@ public sealed class LlmRouter(
         }
 
         return response;
+    }
+
+    /// <summary>
+    /// The most a request to <paramref name="model"/> may cost, with its prices per million tokens: nothing on a
+    /// credential-free provider (a server on this computer or a subscription CLI); on a provider whose catalog prices
+    /// the model, its whole context window at the dearer of its two prices. A model with no known price cannot be
+    /// bounded, so a capped task's request to it is held.
+    /// </summary>
+    private static async Task<(TaskModelQuote Quote, (decimal Input, decimal Output) Price)> QuoteAsync(ILlmProvider provider, string model, CancellationToken ct)
+    {
+        if (provider is ICredentialFreeLlmProvider)
+            return (new(provider.ProviderName, model, 0m, "No provider charge: a server on this computer or a subscription."), default);
+        var details = provider is ILlmModelCatalogProvider catalog
+            ? (await catalog.GetModelCatalogAsync(ct).ConfigureAwait(false)).Details.FirstOrDefault(d => d.Id.Equals(model, StringComparison.OrdinalIgnoreCase))
+            : null;
+        if (details is not { InputPricePerMillionUsd: { } input, OutputPricePerMillionUsd: { } output, ContextTokens: { } context })
+            throw new MissionBudgetExceededException($"Held: {provider.ProviderName}/{model} has no known price, so its requests cannot be kept within this task's cap.");
+        return (new(provider.ProviderName, model, context * Math.Max(input, output) / 1_000_000m,
+            $"At most {context} tokens (the model's context) at up to {Math.Max(input, output)} USD per million."), (input, output));
     }
 
     private async Task<(ILlmProvider Provider, string? Model)> ChooseAsync(LlmRouterOptions options)
