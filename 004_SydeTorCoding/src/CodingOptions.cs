@@ -146,18 +146,15 @@ public sealed class CodingOptions
     public int MaxNativeHandoffCharacters { get; set; } = 262_144;
 
     /// <summary>
-    /// Optional context-injector registry entries, in host-declared order, added AFTER
-    /// the compiled subscription fails open for the matching lifecycle event. Seeds for
-    /// future non-instruction injectors; instruction roots and native-handoff context
-    /// are injected independently (they must appear even with zero declarations).
+    /// The context injectors (keyed <c>IContextInjector</c> services) a turn on an API lane runs, in
+    /// host-declared order; each adds its text to the turn's message in a block tagged with its name.
+    /// Instruction roots are in the system prompt independently.
     /// </summary>
     public List<string> AdditionalInjectorNames { get; set; } = [];
 
     /// <summary>
-    /// Native-lane context injectors, in host-declared order, added AFTER the compiled
-    /// per-agent subscription fails open (earlier-wins). The built-in
-    /// NativeRepositoryContextInjector runs first and unconditionally; an entry that
-    /// subscribes to the same event may tighten its budget.
+    /// The context injectors a turn on a native lane runs, in host-declared order, as
+    /// <see cref="AdditionalInjectorNames"/> are for API lanes.
     /// </summary>
     public List<string> NativeLaneInjectorNames { get; set; } = [];
 

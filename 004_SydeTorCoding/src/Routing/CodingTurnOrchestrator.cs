@@ -115,7 +115,8 @@ public sealed class CodingTurnOrchestrator(
                 compacted.Count != history.Count, Characters(history), Characters(compacted));
             history = compacted;
         }
-        var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, request.SelectionEdit?.Prompt(request.UserMessage) ?? request.UserMessage) };
+        var message = request.SelectionEdit?.Prompt(request.UserMessage) ?? request.UserMessage;
+        var added = new List<ChatMessage> { ChatMessage.Text(ChatRole.User, message) };
         var toolCalls = 0;
         long tokens = 0;
         var changed = false;
@@ -127,6 +128,8 @@ public sealed class CodingTurnOrchestrator(
             if (attempt > 0)
                 yield return new CodingLaneHandOff(turnId, route[attempt - 1], lane, declined is null ? "The previous lane failed." : "The previous lane declined: " + declined);
             declined = null;
+            added[0] = ChatMessage.Text(ChatRole.User, await InjectAsync(lane.IsNative ? coding.NativeLaneInjectorNames : coding.AdditionalInjectorNames,
+                request, message, context, ct).ConfigureAwait(false));
             yield return new CodingLaneSelected(turnId, lane, attempt + 1);
             yield return new TurnStarted(turnId, lane.Provider, lane.Model);
             if (lane.IsNative)
@@ -385,6 +388,33 @@ public sealed class CodingTurnOrchestrator(
         return scope?.ServiceProvider.GetService<ICodingAcceptanceVerifier>() is { } verifier
             ? await verifier.VerifyAsync(new CodingAcceptanceContext { ConversationId = conversationId, Workspace = workspace }, ct).ConfigureAwait(false)
             : CodingAcceptanceResult.Unverified("No acceptance checks are registered.");
+    }
+
+    /// <summary>
+    /// The message with what each named context injector (the host's keyed <see cref="IContextInjector"/>, scoped, run
+    /// in the turn's context) adds for the turn, each in a block tagged with its name; unchanged when they add nothing.
+    /// </summary>
+    private async Task<string> InjectAsync(IEnumerable<string> names, CodingTurnRequest request, string message, CurrentTurnContext context, CancellationToken ct)
+    {
+        if (scopes is null) return message;
+        await using var scope = scopes.CreateAsyncScope();
+        var injection = new ContextInjectionRequest(request.ConversationId, request.AuthenticatedOriginalUserMessage ?? request.UserMessage);
+        var previous = turns.Current;
+        turns.Current = context;
+        try
+        {
+            foreach (var name in names)
+            {
+                if (scope.ServiceProvider.GetKeyedService<IContextInjector>(name) is { } injector
+                    && await injector.InjectAsync(injection, ct).ConfigureAwait(false) is { Length: > 0 } text)
+                    message += $"\n\n<context source=\"{name}\">\n{text.Trim()}\n</context>";
+            }
+            return message;
+        }
+        finally
+        {
+            turns.Current = previous;
+        }
     }
 
     /// <summary>The history as the host's summarizer (scoped) condenses it, saved as the conversation's transcript when it changed; unchanged when it registers none.</summary>

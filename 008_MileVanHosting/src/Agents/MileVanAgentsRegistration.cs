@@ -33,6 +33,11 @@ public static class MileVanAgentsRegistration
         services.TryAddSingleton<MileVanAgentHost>();
         services.AddHostedService<AgentHostActivation>();
         services.AddHostedService<AgentToolRegistration>();
+        // The "codingAgents" injector: the agents this conversation started whose results it has not had yet, with their state.
+        services.AddKeyedSingleton<IContextInjector>("codingAgents", (sp, _) => new ContextInjector((request, _) =>
+            Task.FromResult(sp.GetRequiredService<AgentTeam>().Children(request.ConversationId, includeDelivered: false) is { Count: > 0 } agents
+                ? "Your agents:\n" + string.Join("\n", agents.Select(a => $"- {a.Title} (agentId {a.Id}): {a.State}"))
+                : null)));
         // PostConfigure runs after every Configure callback, so a later Configure of
         // AdditionalInstructions cannot drop the guidance. The section is bound again here only to
         // read Enabled.

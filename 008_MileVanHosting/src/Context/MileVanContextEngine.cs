@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
+using SydeTor.Abstractions.Context;
 using SydeTor.Agent.Abstractions;
 using SydeTor.Agent.Catalog;
 using SydeTor.Agent.Runtime;
@@ -87,6 +88,18 @@ public static class MileVanContextEngineExtensions
                 sp.GetService<IConfiguration>()));
         services.TryAddSingleton<ICodingContextPackEngine, CodingContextPackEngine>();
         services.AddHostedService<MileVanContextToolRegistration>();
+        // The "codingContextEngine" injector: the engine's coding-turn pack for the turn's words in its checkout, when the
+        // engine serves the turn (configuration switch, then the turn's own setting, else the host's availability).
+        services.AddKeyedSingleton<IContextInjector>("codingContextEngine", (sp, _) => new ContextInjector(async (request, ct) =>
+        {
+            var settings = sp.GetRequiredService<IOptions<CodingOptions>>().Value.ContextEngine;
+            if (sp.GetRequiredService<ActiveCodingWorkspaces>().Get(request.ConversationId) is not { } workspace || string.IsNullOrWhiteSpace(request.UserMessage)
+                || !settings.Enabled || !(AsyncLocalCurrentTurnContextAccessor.Ambient?.ContextEngineEnabled
+                    ?? await sp.GetRequiredService<ICodingContextEngineAvailability>().IsEnabledAsync(ct).ConfigureAwait(false)))
+                return null;
+            var pack = await sp.GetRequiredService<ICodingContextPackEngine>().BuildAsync(workspace.FullRoot, request.UserMessage, settings, ct).ConfigureAwait(false);
+            return pack.Items.Count == 0 ? null : KnowledgeContextPackFormatter.Render(pack, "coding-context", 1);
+        }));
         // PostConfigure runs after every Configure, so these names are added whatever the
         // configuration sets.
         services.PostConfigure<CodingOptions>(coding =>

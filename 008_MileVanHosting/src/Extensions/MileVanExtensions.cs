@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using SydeTor.Agent.Abstractions;
+using SydeTor.Agent.Runtime;
 using SydeTor.Coding;
 using SydeTor.Coding.Extensions;
 using SydeTor.Coding.Permissions;
@@ -39,6 +40,15 @@ public static class MileVanExtensions
             if (!coding.AdditionalInjectorNames.Contains("codingSkills", StringComparer.OrdinalIgnoreCase))
                 coding.AdditionalInjectorNames.Add("codingSkills");
         });
+        // The "codingSkills" injector: the skills of the turn's checkout and the data folder, by name and description.
+        services.AddKeyedSingleton<IContextInjector>("codingSkills", (sp, _) => new ContextInjector((request, _) =>
+        {
+            var coding = sp.GetRequiredService<IOptions<CodingOptions>>().Value;
+            var skills = CodingSkillCatalog.Discover(sp.GetRequiredService<ActiveCodingWorkspaces>().Get(request.ConversationId)?.FullRoot ?? coding.RepositoryRoot,
+                coding.UserExtensionsDirectory);
+            return Task.FromResult(skills.Count == 0 ? null
+                : "Skills (read one with skills.read before doing the task it covers):\n" + string.Join("\n", skills.Select(s => $"- {s.Name}: {s.Description}")));
+        }));
         services.AddHostedService<SkillsToolRegistration>();
         services.AddCodingHooks();
         return services;

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using SydeTor.Agent.Runtime;
 using SydeTor.Coding;
 using SydeTor.Coding.Memory;
 using SydeTor.Coding.Routing;
@@ -148,6 +149,20 @@ public static class MileVanPersonalMemoryRegistration
         // RepoMemory — the second recall surface: its proposal store, plus enrollment on both
         // injector lists so coding turns actually receive the memories.
         services.TryAddSingleton<IRepoMemoryProposalStore>(_ => new FileRepoMemoryProposalStore(paths));
+
+        // The two injectors those names enroll: the memories recalled for the turn's words in its scope (none in a
+        // temporary chat), and the repository memory entries a person applied.
+        services.AddKeyedSingleton<IContextInjector>("personal-memory", (sp, _) => new ContextInjector(async (request, ct) =>
+            sp.GetRequiredService<MileVanMemoryTurns>().Resolve(request) is { Incognito: false } turn
+            && await sp.GetRequiredService<PersonalMemoryService>().RecallAsync(turn.Scope, request.UserMessage, ct: ct).ConfigureAwait(false) is { Count: > 0 } facts
+                ? "What you remember about the person:\n" + string.Join("\n", facts.Select(f => "- " + f.Text))
+                : null));
+        services.AddKeyedSingleton<IContextInjector>("repoMemory", (sp, _) => new ContextInjector(async (request, ct) =>
+            sp.GetRequiredService<ActiveCodingWorkspaces>().Get(request.ConversationId) is { } workspace
+            && (await sp.GetRequiredService<IRepoMemoryProposalStore>().ListAsync(workspace.FullRoot, includeClosed: true, ct).ConfigureAwait(false))
+                .Where(p => p.Status == RepoMemoryProposalStatus.Applied).ToList() is { Count: > 0 } entries
+                ? "Repository memory:\n" + string.Join("\n", entries.Select(e => "- " + e.Entry.Trim()))
+                : null));
 
         // PostConfigure runs after every Configure and after binding, so these names survive
         // whatever configuration supplies.

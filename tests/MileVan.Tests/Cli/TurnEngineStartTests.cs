@@ -70,6 +70,20 @@ public sealed class TurnEngineStartTests
         Assert.Contains("You said: to the local lane", run.Output);
     }
 
+    /// <summary>A memory saved in one session is in the next session's turn (the personal-memory injector); a temporary chat gets none.</summary>
+    [Fact]
+    public async Task A_remembered_fact_reaches_the_next_sessions_turn_but_not_a_temporary_chat()
+    {
+        await using var milevan = await Milevan.StartAsync();
+        await milevan.RunAsync("", "--repo", milevan.Repo, "-p", "memory_remember {\"text\":\"My favourite colour is teal\"}");
+        var next = await milevan.RunAsync("", "--repo", milevan.Repo, "-p", "which colour do I like?");
+        Assert.Contains("<context source=\"personal-memory\">", next.Output);
+        Assert.Contains("- My favourite colour is teal.", next.Output);
+        var temporary = await milevan.RunAsync("", "--repo", milevan.Repo, "--temporary", "-p", "which colour do I like?");
+        Assert.Contains("You said: which colour do I like?", temporary.Output);
+        Assert.DoesNotContain("teal", temporary.Output);
+    }
+
     /// <summary>A profile, a scratch repository and the stand-in model, with the chat requests it gets; milevan runs in-process.</summary>
     private sealed class Milevan : IAsyncDisposable
     {
