@@ -289,7 +289,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                     // OpenWorkspaceAsync is expected to return the inverse of _disposing. A start
                     // during disposal, or a failed start when not disposing, both throw so the
                     // catch marks the attempt failed.
-                    if (started != _disposing)
+                    if (started == _disposing)
                         throw new InvalidOperationException(started
                             ? "Application environment became ready while settings were applying."
                             : "Chat workspace unexpectedly could not start.");
