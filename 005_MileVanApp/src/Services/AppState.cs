@@ -181,7 +181,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         // These lambdas are read when an action runs, not now. The shell manager must be assigned
         // before any action starts background work, or the null-forgiving access fails.
         var backgroundStarter = new MileVanActionBackgroundStarter(() => _activityShells!);
-        var llmCallback = new MileVanActionLlmCallback(() => _secretServices);
+        var llmCallback = new MileVanActionLlmCallback(() => Workspace?.Services);
         var builtInHandler = new DesktopBuiltInActionHandler(this);
         ActionRunner = new CodingActionRunner(ActionStore, ActionScriptHost,
             () => credentialStore, () => llmCallback, () => backgroundStarter, () => builtInHandler);

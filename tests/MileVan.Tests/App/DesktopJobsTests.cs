@@ -37,6 +37,20 @@ public sealed class DesktopJobsTests
         await desktop.SendAsync("hello after the settings");
     }
 
+    /// <summary>Actions' "Build action" reaches the model the chats use: the stand-in's answer (which restates the request) is read, not "could not be reached".</summary>
+    [Fact]
+    public async Task Build_action_asks_the_chats_model()
+    {
+        await using var desktop = await Desktop.StartAsync();
+        desktop.Navigate("/actions");
+        var page = desktop.Context.Render<Routes>();
+        page.WaitForElement(".sc-actions-prompt input", TimeSpan.FromSeconds(30)).Input("Create a global action that runs git status");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Build action").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("The model's answer was not a usable action",
+            page.Find(".sc-actions-prompt .sc-notice").TextContent), TimeSpan.FromSeconds(60));
+    }
+
     /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
     private sealed class Desktop : IAsyncDisposable
     {
