@@ -290,6 +290,17 @@ public sealed partial class ConversationRunner
                 // An unreadable session is treated as temporary, so nothing of it is remembered.
                 catch (Exception) when (!ct.IsCancellationRequested) { temporary = true; }
             }
+            // The turn's record in the conversation store, which history, work summaries and forks read.
+            var conversations = _services.GetService<IConversationStore>();
+            ChatTurnInfo? recorded = null;
+            try
+            {
+                if (conversations is not null)
+                    recorded = isContinuation
+                        ? await conversations.AppendContinuationTurnAsync(ConversationId, message, ct).ConfigureAwait(false)
+                        : await conversations.AppendUserTurnAsync(ConversationId, message, ct: ct).ConfigureAwait(false);
+            }
+            catch (Exception) { _logger.LogWarning("Could not record the turn for {Conversation}.", ConversationId); }
             var memoryTurns = _services.GetService<MileVanMemoryTurns>();
             var memoryTurn = isContinuation ? null
                 : memoryTurns?.Create(ConversationId, temporary, message, Guid.NewGuid().ToString("N"));
@@ -457,6 +468,9 @@ public sealed partial class ConversationRunner
                 foreach (var stop in await MileVanTurnHooks.AfterTurnAsync(_services, ConversationId,
                              result.Completed, result.Cancelled, result.Error).ConfigureAwait(false))
                     AddNotice(NoticeKind.Info, stop);
+                if (recorded is not null)
+                    try { await conversations!.CompleteAssistantTurnAsync(recorded.Id, result.FinalText, null, DateTime.UtcNow - started).ConfigureAwait(false); }
+                    catch (Exception) { _logger.LogWarning("Could not record the reply for {Conversation}.", ConversationId); }
                 if (origin?.Metadata?.GetValueOrDefault("milevan.schedule") is { } schedule)
                     lock (_gate) _scheduleUpdates.Add(new(Guid.NewGuid().ToString("N"), schedule,
                         result.Cancelled ? "Stopped before it finished." : result.Error ?? (result.Completed ? "Finished." : "Did not finish."), DateTime.UtcNow));

@@ -696,6 +696,9 @@ public sealed partial class TurnRunner : IDisposable
             goalId.HasValue ? null : message,
             Guid.NewGuid().ToString("N"));
         TurnCheckpoint checkpoint = null;
+        // The turn's record in the conversation store, which history, work summaries and forks read.
+        var conversations = Services?.GetService<IConversationStore>();
+        ChatTurnInfo recorded = null;
         long? prefilterRevision = null;
         bool modelSelectionLogging = true;
         IDisposable externalTurn = Agents?.BeginExternalTurn(conversationId);
@@ -730,6 +733,10 @@ public sealed partial class TurnRunner : IDisposable
                 }
                 await ReadSelectedWorkspaceAsync(conversationId, ct).ConfigureAwait(false);
                 LastSelectionConsumed = true;
+                if (conversations is not null)
+                    recorded = goalId.HasValue
+                        ? await conversations.AppendContinuationTurnAsync(conversationId, message, ct).ConfigureAwait(false)
+                        : await conversations.AppendUserTurnAsync(conversationId, message, ct: ct).ConfigureAwait(false);
 
                 // For goal turns this sequence is replaced below. Only the goal orchestrator's
                 // events are rendered.
@@ -813,6 +820,9 @@ public sealed partial class TurnRunner : IDisposable
             // turn's changes are recorded.
             if (checkpoint is not null)
                 await CompleteCheckpointAsync(conversationId, checkpoint).ConfigureAwait(false);
+            if (recorded is not null)
+                await conversations.CompleteAssistantTurnAsync(recorded.Id, _renderer.FinalText, null,
+                    DateTime.UtcNow - recorded.CreatedUtc).ConfigureAwait(false);
             externalTurn?.Dispose();
             // CancellationToken.None so the team hears the outcome even after cancellation.
             if (Agents is not null)

@@ -51,6 +51,20 @@ public sealed class DesktopJobsTests
             page.Find(".sc-actions-prompt .sc-notice").TextContent), TimeSpan.FromSeconds(60));
     }
 
+    /// <summary>A chat's turn is recorded: /history lists the chat with its one turn, and a search over responses finds the reply.</summary>
+    [Fact]
+    public async Task A_chat_turn_shows_in_history_with_its_reply()
+    {
+        await using var desktop = await Desktop.StartAsync();
+        var session = await desktop.SendAsync("hello for the history");
+
+        desktop.Navigate("/history");
+        var page = desktop.Context.Render<Routes>();
+        page.WaitForAssertion(() => Assert.Contains("1 turn", page.Find(".sc-history__meta").TextContent), TimeSpan.FromSeconds(30));
+        var turns = await new MileVan.Hosting.FileConversationStore(desktop.App.Paths).LoadTurnsAsync(session);
+        Assert.Equal("You said: hello for the history", Assert.Single(turns).AssistantText);
+    }
+
     /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
     private sealed class Desktop : IAsyncDisposable
     {
