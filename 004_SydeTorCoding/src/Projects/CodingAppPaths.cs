@@ -41,7 +41,7 @@ public static class CodingAppPaths
         var prefix = normalizedRoot.EndsWith(Path.DirectorySeparatorChar)
             ? normalizedRoot
             : normalizedRoot + Path.DirectorySeparatorChar;
-        if (!full.StartsWith(prefix, Comparison))
+        if (!string.Equals(full, normalizedRoot, Comparison) && !full.StartsWith(prefix, Comparison))
             throw new ArgumentException("The path must stay inside the app folder.", nameof(relativePath));
         return full;
     }

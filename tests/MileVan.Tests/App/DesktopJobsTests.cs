@@ -65,6 +65,23 @@ public sealed class DesktopJobsTests
         Assert.Equal("You said: hello for the history", Assert.Single(turns).AssistantText);
     }
 
+    /// <summary>My Apps: an app's Files list its project folder itself.</summary>
+    [Fact]
+    public async Task An_apps_project_folder_lists_its_files()
+    {
+        await using var desktop = await Desktop.StartAsync();
+        File.WriteAllText(Path.Combine(desktop.Repository, "notes.txt"), "hello");
+        var app = desktop.Services.GetRequiredService<MyAppsService>().Library.Add(desktop.Repository);
+        desktop.Navigate("/apps/" + app.Id);
+        var page = desktop.Context.Render<Routes>();
+        var folder = page.WaitForElement(".sc-apps__files button", TimeSpan.FromSeconds(30));
+        Assert.Equal("Project folder", folder.TextContent);
+        folder.Click();
+
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".sc-apps__file"), b => b.TextContent == "notes.txt"), TimeSpan.FromSeconds(30));
+        Assert.Empty(page.FindAll(".sc-notice--error"));
+    }
+
     /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
     private sealed class Desktop : IAsyncDisposable
     {
