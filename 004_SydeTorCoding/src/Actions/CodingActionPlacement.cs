@@ -4,7 +4,6 @@ namespace SydeTor.Coding.Actions;
 public enum CodingActionPlacementSurface
 {
     CommandPalette,
-    ConversationBar,
     ResultsFooter,
     ToolsRail,
     AgentTool,

@@ -82,6 +82,19 @@ public sealed class DesktopJobsTests
         Assert.Empty(page.FindAll(".sc-notice--error"));
     }
 
+    /// <summary>Actions' "Pin left" pins an action to the sidebar, which then lists it under Pinned actions.</summary>
+    [Fact]
+    public async Task An_action_pinned_left_shows_in_the_sidebar()
+    {
+        await using var desktop = await Desktop.StartAsync();
+        desktop.Navigate("/actions");
+        var page = desktop.Context.Render<Routes>();
+        page.WaitForElement("button[title='Toggle pin in left sidebar']", TimeSpan.FromSeconds(30)).Click();
+
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".sc-sidebar__action-btn .sc-sidebar__title"),
+            title => title.TextContent == "Build, run & test"), TimeSpan.FromSeconds(30));
+    }
+
     /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
     private sealed class Desktop : IAsyncDisposable
     {

@@ -107,7 +107,7 @@ public sealed partial class Actions : ComponentBase, IDisposable
     /// </summary>
     private static string FormatSurfaceLabel(CodingActionPlacementSurface surface) => surface switch
     {
-        CodingActionPlacementSurface.ConversationBar => "Left panel",
+        CodingActionPlacementSurface.Sidebar => "Left panel",
         CodingActionPlacementSurface.ResultsFooter => "End of results",
         CodingActionPlacementSurface.ToolsRail => "Tools rail",
         CodingActionPlacementSurface.AgentTool => "Agent tool",
