@@ -1,7 +1,7 @@
 // Stand-in for AppKit's modal panels (NSAlert, NSOpenPanel), the shared workspace (NSWorkspace)
 // and the general pasteboard (NSPasteboard). No one sits at this host to answer a panel: an alert
-// returns its default (first) button, as Return would, and an open panel returns Cancel with
-// nothing chosen. NSWorkspace hands a URL to the system's opener; the pasteboard holds nothing,
+// returns its default (first) button, as Return would, and an open panel chooses the path named by
+// APPLE_STUB_OPEN_PANEL (else it returns Cancel with nothing chosen). NSWorkspace hands a URL to the system's opener; the pasteboard holds nothing,
 // as no other app shares it here.
 using System.ComponentModel;
 using System.Diagnostics;
@@ -98,11 +98,12 @@ public sealed class NSOpenPanel : NSObject
     /// <summary>The first chosen item, if any.</summary>
     public NSUrl? Url => Urls.FirstOrDefault();
 
-    /// <summary>Shows the panel; with no one here to choose, it is cancelled with nothing chosen.</summary>
+    /// <summary>Shows the panel; with no one here to choose, it chooses the path named by APPLE_STUB_OPEN_PANEL, else it is cancelled with nothing chosen.</summary>
     public nint RunModal()
     {
-        Urls = [];
-        return (nint)NSModalResponse.Cancel;
+        var path = Environment.GetEnvironmentVariable("APPLE_STUB_OPEN_PANEL");
+        Urls = string.IsNullOrEmpty(path) ? [] : [NSUrl.FromFilename(path)];
+        return (nint)(Urls.Length == 0 ? NSModalResponse.Cancel : NSModalResponse.OK);
     }
 }
 

@@ -1,3 +1,4 @@
+using AppKit;
 using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
@@ -5,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MileVan.App;
 using MileVan.App.Components;
 using MileVan.App.Components.Pages;
+using MileVan.App.Components.Shared;
 using MileVan.App.Services;
 using MileVan.Tests.Cli;
 using MileVan.Tests.Coding;
@@ -93,6 +95,33 @@ public sealed class DesktopJobsTests
 
         page.WaitForAssertion(() => Assert.Contains(page.FindAll(".sc-sidebar__action-btn .sc-sidebar__title"),
             title => title.TextContent == "Build, run & test"), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>Open… answers with the folder that the open panel stand-in is given, and the app opens it as its project.</summary>
+    [Fact]
+    public async Task Open_opens_the_folder_chosen_in_the_open_panel()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        var folder = Directory.CreateTempSubdirectory("milevan-open-").FullName;
+        TaskWorktreesTests.Git(folder, "init", "-q", "-b", "main");
+        Environment.SetEnvironmentVariable("APPLE_STUB_OPEN_PANEL", folder);
+        try
+        {
+            var picker = desktop.Context.Render<RepositoryPicker>();
+            // The panel runs on the app's main thread: here, the renderer's.
+            await picker.InvokeAsync(() =>
+            {
+                NSApplication.Init();
+                picker.FindAll("button").Single(b => b.TextContent == "Open…").Click();
+            });
+
+            picker.WaitForAssertion(() => Assert.Equal(Path.GetFileName(folder), picker.Find(".sc-repo__name").TextContent), TimeSpan.FromSeconds(60));
+            Assert.Equal(folder, desktop.App.RepositoryRoot);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APPLE_STUB_OPEN_PANEL", null);
+        }
     }
 
     /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
