@@ -18,7 +18,7 @@ public static class CodingServiceCollectionExtensions
     /// Adds the coding options (<paramref name="configure"/>) and lane options (<paramref name="configureLanes"/>),
     /// the capability catalog with the coding tools (registered when the host starts), the turn context,
     /// active workspaces and permissions, the profile and workspace resolvers, the configured lanes as
-    /// the lane source (a later registration may replace it), the catalog lifetime, the turn orchestrator and the turn checkpoints that undo reads.
+    /// the lane source (a later registration may replace it), the catalog lifetime, the turn orchestrator, the turn checkpoints that undo reads and the working-tree changes reader of the change review.
     /// </summary>
     public static IServiceCollection AddSydeTorCoding(
         this IServiceCollection services,
@@ -40,6 +40,7 @@ public static class CodingServiceCollectionExtensions
         services.TryAddSingleton<CodingModelCatalog>();
         services.TryAddSingleton<ICodingTurnOrchestrator, CodingTurnOrchestrator>();
         services.TryAddSingleton<TurnCheckpointService>();
+        services.TryAddSingleton<WorkingTreeChangesReader>();
         foreach (var tool in new[]
                  {
                      typeof(EditFileTool), typeof(GrepTool), typeof(GlobTool), typeof(GitStatusTool), typeof(GitDiffTool),

@@ -1,9 +1,13 @@
+using System.Text;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using MileVan.App;
 using MileVan.App.Components;
+using MileVan.App.Components.Chat;
 using MileVan.App.Components.Pages;
+using MileVan.App.Components.Shared;
 using MileVan.App.Services;
 using MileVan.Tests.Cli;
 using MileVan.Tests.Coding;
@@ -87,5 +91,85 @@ public sealed class PagesTests
         // The Attachments tile opens its dialog, which draws the section's fields.
         static void Open(IRenderedComponent<Routes> page) => page.WaitForElements(".sc-settings-tile", TimeSpan.FromSeconds(30))
             .Single(tile => tile.QuerySelector(".sc-settings-tile__heading")?.TextContent == "Attachments").Click();
+    }
+
+    /// <summary>
+    /// The changes panel opened from the chat screen's header lists the repository's changed and untracked files, and
+    /// its review stages a file in the repository.
+    /// </summary>
+    [Fact]
+    public async Task The_changes_panel_lists_the_working_tree_and_stages_a_file()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var page = screen.Page;
+        await page.InvokeAsync(() => page.FindAll(".sess-header__actions button").First(b => b.TextContent.Contains("Changes")).Click());
+
+        page.WaitForAssertion(() => Assert.Equal(["M hello.txt", "?? notes/todo.txt"],
+            page.FindAll(".chat-changes__file").Select(f => String.Join(" ", f.TextContent.Split('\n', StringSplitOptions.TrimEntries)))), TimeSpan.FromSeconds(30));
+        await page.InvokeAsync(() => page.FindAll(".chat-changes__file").First().Click());
+        page.WaitForAssertion(() => Assert.DoesNotContain("Reading the reviewed revision", page.Find("section[aria-label=Unstaged]").ParentElement!.TextContent), TimeSpan.FromSeconds(30));
+        await page.InvokeAsync(() => page.FindAll("section[aria-label=Unstaged] button").Single(b => b.TextContent == "Stage file").Click());
+
+        page.WaitForAssertion(() => Assert.Equal("M  hello.txt", TaskWorktreesTests.Git(screen.Repo, "status", "--porcelain", "hello.txt")), TimeSpan.FromSeconds(30));
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("section[aria-label=Staged] button").Where(b => b.TextContent == "Unstage file")), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>
+    /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
+    /// services the app's start composes, with the Ollama stand-in as the model.
+    /// </summary>
+    private sealed class ChatScreen : IAsyncDisposable
+    {
+        private readonly List<IAsyncDisposable> _owned = [];
+        public required string Repo { get; init; }
+        public string Home { get; private set; } = null!;
+        public string SessionId { get; private set; } = null!;
+        public BunitContext Context { get; private set; } = null!;
+        public IRenderedComponent<Session> Page { get; private set; } = null!;
+
+        public static async Task<ChatScreen> OpenAsync()
+        {
+            var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+            TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
+            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello\n");
+            TaskWorktreesTests.Git(repo, "add", ".");
+            TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "-m", "first");
+            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello, changed\n");
+            Directory.CreateDirectory(Path.Combine(repo, "notes"));
+            File.WriteAllText(Path.Combine(repo, "notes", "todo.txt"), "todo\n");
+            var screen = new ChatScreen { Repo = repo };
+            var model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
+            screen._owned.Add(model);
+            await model.StartAsync();
+            screen.Home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", screen.Home);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", model.Urls.Single());
+            var services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
+            screen._owned.Insert(0, services);
+            var app = services.GetRequiredService<AppState>();
+            Assert.True(await app.OpenWorkspaceAsync(repo), app.LastError);
+            screen.SessionId = (await app.NewSessionAsync()).Id;
+            screen.Context = new BunitContext();
+            screen._owned.Insert(0, screen.Context);
+            screen.Context.JSInterop.Mode = JSRuntimeMode.Loose;
+            screen.Context.Services.AddFallbackServiceProvider(services);
+            screen.Page = screen.Context.Render<Session>(parameters => parameters.Add(p => p.SessionId, screen.SessionId));
+            screen.Page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30));
+            return screen;
+        }
+
+        /// <summary>Types <paramref name="text"/> in the composer and sends it.</summary>
+        public void Send(string text)
+        {
+            Page.Find("textarea.chat-composer__input").Input(text);
+            Page.Find("button.chat-composer__send").Click();
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            foreach (var owned in _owned) await owned.DisposeAsync();
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+        }
     }
 }

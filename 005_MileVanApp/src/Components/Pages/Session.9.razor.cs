@@ -230,7 +230,7 @@ public partial class Session : ComponentBase, IDisposable
         }));
         builder.AddComponentParameter(9, "ReviewStartBlockedReason",
             DestinationDeliveryBlocked ? "Wait for the inference setting to be confirmed." : null);
-        builder.AddComponentParameter(10, "OnApplied", EventCallback.Factory.Create(this, () => { _refreshToken++; }));
+        builder.AddComponentParameter(10, "OnApplied", EventCallback.Factory.Create(this, () => { _refreshToken++; _changesReviewRefresh++; }));
         // Keying by runner and path gives each file under each runner its own component instance.
         // Without it, a review could be reused across runners or files in the list.
         builder.SetKey((reviewRunner, file.Path));
