@@ -115,6 +115,22 @@ public sealed class PagesTests
     }
 
     /// <summary>
+    /// The chat screen hands its pieces its own session id: the budget control reads this chat's budget, and a file
+    /// attached in the composer is kept under this chat's id.
+    /// </summary>
+    [Fact]
+    public async Task The_chat_screens_pieces_work_on_its_own_session()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var budget = screen.Page.FindComponent<TaskModelBudgetControl>();
+        budget.WaitForAssertion(() => Assert.Contains("No cap.", budget.Markup), TimeSpan.FromSeconds(30));
+
+        screen.Page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("a note", "note.txt"));
+        var folder = Path.Combine(screen.Home, "sessions", "attachments", screen.SessionId);
+        screen.Page.WaitForAssertion(() => Assert.Equal("a note", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories)))), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>
     /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
     /// services the app's start composes, with the Ollama stand-in as the model.
     /// </summary>
