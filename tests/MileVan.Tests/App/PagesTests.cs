@@ -130,6 +130,27 @@ public sealed class PagesTests
         screen.Page.WaitForAssertion(() => Assert.Equal("a note", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories)))), TimeSpan.FromSeconds(30));
     }
 
+    /// <summary>The composer's send reaches the slash commands of the page's full handler: /greeting answers, /actions opens its page.</summary>
+    [Fact]
+    public async Task The_composer_runs_greeting_and_actions()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        screen.Send("/greeting");
+        screen.Page.WaitForAssertion(() => Assert.Contains("Hello! Tell me what you'd like to work on", screen.Page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(30));
+        screen.Send("/actions");
+        screen.Page.WaitForAssertion(() => Assert.EndsWith("/actions", screen.Context.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>/plan turns plan first on and says so.</summary>
+    [Fact]
+    public async Task Plan_says_what_it_turned_on()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        screen.Send("/plan");
+        screen.Page.WaitForAssertion(() => Assert.Contains("Plan first is on", screen.Page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(30));
+        Assert.Equal("true", screen.Page.FindAll("button").Single(b => b.TextContent == "Plan first").GetAttribute("aria-pressed"));
+    }
+
     /// <summary>
     /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
     /// services the app's start composes, with the Ollama stand-in as the model.

@@ -298,7 +298,7 @@ public partial class Session : ComponentBase, IDisposable
     private void CancelReviewAsync(CodingReviewRun run) => App.Reviews.Cancel(run.RunId);
 
     /// <summary>Sends the review's findings to the task's agent as the next message.</summary>
-    private Task FixWithReviewAgentAsync(CodingReviewRun run) => OnSendAsync(ReviewFixPrompt(run));
+    private Task FixWithReviewAgentAsync(CodingReviewRun run) => SendAsync(ReviewFixPrompt(run));
 
     /// <summary>Queues the review's findings for the agent, to run after the current work.</summary>
     private async Task FixInBackgroundAsync(CodingReviewRun run)

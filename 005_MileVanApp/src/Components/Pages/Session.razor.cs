@@ -277,7 +277,7 @@ public partial class Session : ComponentBase, IDisposable
     private async Task FixSessionActionWithAgentAsync(CodingActionRunProgress run)
     {
         var prompt = AppState.BuildFailureHandoffPrompt(run);
-        await OnSendAsync(prompt);
+        await SendAsync(prompt);
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ public partial class Session : ComponentBase, IDisposable
         // The pending prompt is taken before the delivery check, so when there is no runner that
         // can accept it, it is not sent from here.
         if (!string.IsNullOrWhiteSpace(prompt) && _runner is not null && CanDeliverTo(_runner))
-            _ = InvokeAsync(() => OnSendAsync(prompt));
+            _ = InvokeAsync(() => SendAsync(prompt));
     }
 
     private string? _recoveryNoticeId;
