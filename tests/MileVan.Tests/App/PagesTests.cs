@@ -151,6 +151,28 @@ public sealed class PagesTests
         Assert.Equal("true", screen.Page.FindAll("button").Single(b => b.TextContent == "Plan first").GetAttribute("aria-pressed"));
     }
 
+    /// <summary>The header offers the task terminal; a new terminal shows its shell's output and runs what is typed into it.</summary>
+    [Fact]
+    public async Task The_terminal_shows_the_shells_output_and_takes_input()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var display = screen.Context.JSInterop.SetupModule("./js/task-terminal.js").SetupModule("create", _ => true);
+        display.Setup<bool>("write", _ => true).SetResult(true);
+        display.Setup<bool>("setInput", _ => true).SetResult(true);
+        var page = screen.Page;
+        page.WaitForAssertion(() => page.FindAll("button.sess-menu__item").Single(b => b.TextContent == "Terminal").Click(), TimeSpan.FromSeconds(30));
+        page.WaitForAssertion(() => Assert.False(page.Find(".sess-terminal button.sess-btn--primary").HasAttribute("disabled")), TimeSpan.FromSeconds(30));
+        page.Find(".sess-terminal button.sess-btn--primary").Click();
+
+        page.WaitForAssertion(() => Assert.Single(display.Invocations["setInput"], call => call.Arguments[1] is true), TimeSpan.FromSeconds(30));
+        var key = (string)display.Invocations["setInput"].Last().Arguments[0]!;
+        var panel = page.FindComponent<TaskTerminalPanel>().Instance;
+        Assert.True(await page.InvokeAsync(() => panel.WriteTerminal(key, Encoding.UTF8.GetBytes("echo typed-$((6*7)) in $PWD\r"))));
+
+        page.WaitForAssertion(() => Assert.Contains("typed-42 in " + screen.Repo, String.Concat(display.Invocations["write"]
+            .Select(call => Encoding.UTF8.GetString((byte[])call.Arguments[1]!)))), TimeSpan.FromSeconds(30));
+    }
+
     /// <summary>
     /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
     /// services the app's start composes, with the Ollama stand-in as the model.

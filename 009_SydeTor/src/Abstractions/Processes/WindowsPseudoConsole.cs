@@ -1,8 +1,11 @@
 namespace SydeTor.Abstractions.Processes;
 
-/// <summary>The Windows pseudo console (ConPTY) that an embedded task terminal needs.</summary>
+/// <summary>The console that an embedded task terminal runs on.</summary>
 public static class WindowsPseudoConsole
 {
-    /// <summary>True on Windows 10 1809 (build 17763) and later, where the pseudo console API exists.</summary>
-    public static bool IsSupported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763);
+    /// <summary>
+    /// True where the task terminal's back end (BackgroundShellManager) can run its shell on pipes: cmd.exe on
+    /// Windows, /bin/sh -i elsewhere.
+    /// </summary>
+    public static bool IsSupported => OperatingSystem.IsWindows() || File.Exists("/bin/sh");
 }
