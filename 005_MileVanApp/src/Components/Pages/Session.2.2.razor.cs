@@ -18,6 +18,304 @@ namespace MileVan.App.Components.Pages;
 
 public partial class Session : ComponentBase, IDisposable
     {
+        private async Task OnSendAsync(string raw)
+        {
+            // The runner is read once so every later check and call uses the same instance even if
+            // _runner is replaced during an await.
+            var runner = _runner;
+            var text = (raw ?? "").Trim();
+            // Nothing is sent while attachments are still loading, or when both the text and the
+            // attachment list are empty.
+            if (_attachmentsBusy || (text.Length == 0 && _attachments.Count == 0)) return;
+
+            // Snapshot of the attachments taken before any await, so later changes to _attachments
+            // do not alter what this send carries.
+            var captured = _attachments.ToArray();
+            // Bug-report intake runs before the runner null check, so a report can be filed even
+            // without a runner.
+            if (UserBugIntake.IsCommand(text))
+            {
+                if (captured.Length > 0)
+                {
+                    AddNote("warn", "Remove attachments before filing a bug report. Your draft was kept.");
+                    return;
+                }
+
+                // The draft is captured before the await so ShouldClearDraft can tell whether the
+                // user typed something new while the report was being saved.
+                var draftAtAdmission = _draft;
+                var bugResult = await App.UserBugIntake.SubmitAsync(App.SelfImprovementReporter, text, SessionId);
+                if (bugResult.Outcome == UserBugIntakeOutcome.Saved)
+                {
+                    if (UserBugIntake.ShouldClearDraft(draftAtAdmission, _draft)) _draft = "";
+                    AddNote("info", "Bug report saved: " + bugResult.Item!.Id,
+                        "Current stage: " + bugResult.Item.Stage + ". It was saved locally without starting a model turn.");
+                }
+                else if (bugResult.Outcome != UserBugIntakeOutcome.NotHandled)
+                    AddNote("warn", bugResult.Message ?? "Bug report was not saved. Your draft was kept.");
+                return;
+            }
+            // Past this point the draft is cleared, so without a runner the method returns while
+            // the text is still in the composer.
+            if (runner is null) return;
+            // An attachment-only send gets a default prompt, because the guard above only lets
+            // empty text through when attachments exist.
+            if (text.Length == 0) text = "Inspect the attached files.";
+            _draft = "";
+
+            // A custom command expands into a prompt and skips command dispatch.
+            var expandedCommand = false;
+            // A custom command replaces the text with its expansion; expandedCommand then keeps
+            // the built-in command dispatch below from running on the result.
+            if (text.StartsWith('/'))
+            {
+                var expanded = ExpandCustomCommand(text);
+                if (expanded is { Length: > 0 })
+                {
+                    text = expanded;
+                    expandedCommand = true;
+                }
+            }
+
+            // Slash commands are meta-actions, never sent to a model. When files
+            // are attached, leave any literal command text as the prompt.
+            if (!expandedCommand && captured.Length == 0 && text.StartsWith('/') && await TryRunCommandAsync(text)) return;
+
+            // An empty _lane becomes null, so "no lane selected" is always passed on as null and
+            // never as an empty string.
+            var lane = string.IsNullOrEmpty(_lane) ? null : _lane;
+            if (text.StartsWith('@'))
+            {
+                // The prefix needs a name and a following word; with space > 1, "@x hi" yields the
+                // name "x", while "@ hi" or a bare "@name" is sent unchanged as ordinary text.
+                var space = text.IndexOfAny(new[] { ' ', '\t', '\n' });
+                if (space > 1)
+                {
+                    var name = text[1..space];
+                    var rest = text[(space + 1)..].Trim();
+                    var match = Lanes.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
+                    // A known lane with an empty remainder is left alone and the whole text goes
+                    // out as the prompt; only an unknown lane name stops the send.
+                    if (match is not null && rest.Length > 0)
+                    {
+                        lane = match.Name;
+                        // A matched @lane is also stored on the session as the user's lane, not
+                        // just used for this one message.
+                        await App.Sessions.SetUserLaneAsync(SessionId, match.Name, match.Model);
+                        text = rest;
+                    }
+                    else if (match is null)
+                    {
+                        AddNote("warn", $"No lane named '{name}'. Use /lanes to list them.");
+                        return;
+                    }
+                }
+            }
+
+            if (runner.IsRunning)
+            {
+                var preferences = App.Preferences.Current;
+                // The composer's model is used only when the target lane is the selected one; a
+                // delegated @lane uses that lane's configured model, or null when no lane matches.
+                var queueLane = string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
+                    ? _model
+                    : Lanes.FirstOrDefault(l => l.Name == lane)?.Model;
+                var queued = _sendMode == "steer"
+                    ? await runner.SteerAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured)
+                    : await runner.AddQueuedPromptAsync(text, lane, preferences.Mode, preferences.HandOffOnRefusal, queueLane, captured);
+                // Attachments are cleared only once the runner has accepted the message.
+                if (queued) _attachments = [];
+                else
+                {
+                    // On rejection, the raw input is put back rather than the trimmed or expanded
+                    // text, so the user sees exactly what they typed.
+                    _draft = raw ?? text;
+                    AddNote("warn", "The message was not submitted. It remains in the composer; try again after the current turn settles.");
+                }
+                return;
+            }
+            await StartTurnAsync(text, lane, captured);
+        }
+
+
+        /// <summary>Client commands that never reach a model; returns true when consumed.</summary>
+        private async Task<bool> TryRunCommandAsync(string text)
+        {
+            var space = text.IndexOfAny(new[] { ' ', '\t', '\n' });
+            // The command name is lower-cased to match built-ins case-insensitively; for example
+            // "/Lane fast" gives command "lane" and arg "fast".
+            var command = (space < 0 ? text[1..] : text[1..space]).ToLowerInvariant();
+            var arg = space < 0 ? "" : text[(space + 1)..].Trim();
+            if (!BuiltInSlashCommands.Any(c => c.Name == command))
+            {
+                // An unknown name with no arguments and no further slash is treated as a mistyped
+                // command; anything else, such as "/usr/bin" or "/foo bar", falls through as a
+                // prompt.
+                if (space < 0 && !command.Contains('/'))
+                {
+                    _draft = text;
+                    AddNote("warn", $"Unknown command /{command}. Type /help for the list.");
+                    SelfImprovementCapture.UnknownCommand(App.SelfImprovementReporter, text,
+                        _slashCommands.Select(c => c.Name), SessionId);
+                    return true;
+                }
+                return false;
+            }
+
+            switch (command)
+            {
+                case "help":
+                {
+                    // Custom commands are reloaded on each /help so that files added since the
+                    // page opened show up in the list.
+                    await LoadCustomCommandsAsync(App.Workspace?.RepositoryRoot);
+                    var builtIn = string.Join("\n", BuiltInSlashCommands.Select(c => "/" + c.Name + " - " + c.Description));
+                    var custom = _customCommands.Count == 0
+                        ? "\nCustom commands: add markdown files to .milevan/commands/ or the Lanverel Code data folder's commands/."
+                        : "\n\nCustom commands\n" + string.Join("\n", _customCommands.Select(c => $"/{c.Name} - {c.Description} ({ExtensionFiles.Label(c.Source)})"));
+                    AddNote("info", "Commands", builtIn + "\n@<lane> <message> - run one message on a specific lane" + custom);
+                    break;
+                }
+                case "lanes":
+                    AddNote("info", "Lanes", Lanes.Count == 0
+                        ? "No lanes are configured. Add one in Settings."
+                        : string.Join("\n", Lanes.Select(l => $"{(l.Name == _lane ? "* " : "  ")}{l.Name} ({l.Route})")));
+                    break;
+                case "auto":
+                    await App.Sessions.RequestReassessmentAsync(SessionId);
+                    // The session is re-read after the reassessment request, and the old value is
+                    // kept if the lookup returns null.
+                    _session = await App.Sessions.GetAsync(SessionId) ?? _session;
+                    AddNote("info", "Automatic selection will reassess your next message when enabled in Settings.");
+                    break;
+                case "lane":
+                {
+                    if (arg.Length == 0) { AddNote("info", $"Current lane: {(_lane.Length > 0 ? _lane : "none")}. Usage: /lane <name>"); break; }
+                    var match = Lanes.FirstOrDefault(l => string.Equals(l.Name, arg, StringComparison.OrdinalIgnoreCase));
+                    if (match is null) { AddNote("warn", $"No lane named '{arg}'. Use /lanes to list them."); break; }
+                    await SelectLaneAsync(match.Name);
+                    AddNote("info", $"Lane set to {match.Name}.");
+                    break;
+                }
+                case "new":
+                    await NewSessionAsync();
+                    break;
+                case "fork":
+                    await ForkSessionAsync();
+                    break;
+                case "clear":
+                    _runner?.ClearTranscript();
+                    _notes.Clear();
+                    break;
+                case "plan":
+                    TogglePlanMode();
+                    AddNote("info", _runner?.PlanMode == true
+                        ? "Plan first is on: the next turns investigate read-only and end with a plan to approve."
+                        : "Plan first is off.");
+                    break;
+                // "compare" and "review" are aliases that open the same comparison dialog, with
+                // arg as its initial prompt.
+                case "compare" or "review":
+                {
+                    // Only API model lanes can answer a plain prompt, so a
+                    // comparison needs two of them; native CLI lanes are agents.
+                    var apiLanes = Lanes.Count(l => !l.IsNative);
+                    // Counts only non-native lanes; for example, one API lane plus two native CLI
+                    // lanes is still fewer than two, so the dialog is not opened.
+                    if (apiLanes < 2)
+                    {
+                        AddNote("warn", "Comparing models needs at least two API model lanes (native CLI lanes cannot answer a plain prompt). Add provider keys in Settings.");
+                        break;
+                    }
+                    if (_compare is not null) await _compare.OpenAsync(arg);
+                    break;
+                }
+                case "diff":
+                    _showChanges = true;
+                    _refreshToken++;
+                    break;
+                case "status":
+                    _showChanges = true;
+                    _refreshToken++;
+                    break;
+                case "undo" or "rewind":
+                    await UndoLastTurnAsync();
+                    break;
+                case "secrets" or "secret" or "forget":
+                    await HandleSecretCommandAsync(text);
+                    break;
+                case "import-passwords":
+                    await ImportPasswordsAsync(arg);
+                    break;
+                case "settings":
+                    Nav.NavigateTo("/settings");
+                    break;
+                case "agents":
+                    Nav.NavigateTo("/agents");
+                    break;
+                case "schedules":
+                    Nav.NavigateTo("/schedules");
+                    break;
+                case "self-improvement":
+                    Nav.NavigateTo("/self-improvement");
+                    break;
+                case "hooks" or "mcp":
+                    Nav.NavigateTo("/settings");
+                    break;
+                case "memory":
+                    Nav.NavigateTo("/settings/memory");
+                    break;
+                case "compact":
+                    if (_runner is null) break;
+                    // RequestCompaction returns false while a turn is running; compaction then
+                    // applies to the next message instead.
+                    AddNote("info", _runner.RequestCompaction()
+                        ? "The next message compacts the conversation context first (API lanes; native CLIs manage their own context)."
+                        : "A turn is running. Ask again when it has finished.");
+                    break;
+                case "cost":
+                    await ShowUsageAsync();
+                    break;
+                case "export":
+                    await ExportTranscriptAsync(arg);
+                    break;
+                case "init":
+                    // /init sends its fixed instruction to the current lane as a normal turn, with
+                    // no attachments.
+                    await StartTurnAsync(
+                        "Set up this repository's agent instructions. First look for an existing " +
+                            "AGENTS.md or CLAUDE.md at the repository root and read it; if one exists, " +
+                            "improve it rather than replacing it, keeping every existing rule. Then " +
+                            "examine the repository (README, build files, project layout, test projects, " +
+                            "scripts, CI configuration) and write a concise AGENTS.md at the root that " +
+                            "tells a coding agent: what the project is and how it is laid out; the exact " +
+                            "commands to build, run and test (and which test lanes matter); code style and " +
+                            "conventions that are not obvious from the code; where configuration and " +
+                            "secrets come from, without recording any secret; and the rules an agent must " +
+                            "follow before committing. Keep it under about 150 lines, use headings and " +
+                            "bullet lists, state only what you verified in the repository, and do not " +
+                            "invent commands. If CLAUDE.md exists and AGENTS.md does not, create AGENTS.md " +
+                            "and leave CLAUDE.md as a one-line pointer to it only if you were asked to; " +
+                            "otherwise do not touch CLAUDE.md. Finish by listing what you wrote and " +
+                            "anything you could not verify.",
+                        string.IsNullOrEmpty(_lane) ? null : _lane,
+                        Array.Empty<CodingAttachment>());
+                    break;
+                case "history":
+                    Nav.NavigateTo(AppNavigation.HistoryUrl(arg), false);
+                    break;
+                case "summary":
+                    Nav.NavigateTo(AppNavigation.HistoryUrl(null, arg.Length > 0 ? arg : "past week"), false);
+                    break;
+            }
+            // Every consumed command re-renders and scrolls to the bottom so its note becomes
+            // visible.
+            StateHasChanged();
+            _forceScroll = true;
+            return true;
+        }
+
+
         private void AddNote(string kind, string text, string? details = null) => _notes.Add(new Note(kind, text, details));
 
         /// <summary>
