@@ -8,8 +8,8 @@ public enum CodingActionPlacementSurface
     ToolsRail,
     AgentTool,
     Sidebar,
-    Rail,
-    AfterResult
+    Rail = ToolsRail,
+    AfterResult = ResultsFooter
 }
 
 /// <summary>When a placed action is offered on its surface.</summary>

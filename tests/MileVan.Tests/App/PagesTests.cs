@@ -174,6 +174,22 @@ public sealed class PagesTests
     }
 
     /// <summary>
+    /// The built-in action pinned to the end of results ("Build, run &amp; test", after commits or pushes) shows as a
+    /// button in the chat screen's footer once a turn has ended with changes in the working tree.
+    /// </summary>
+    [Fact]
+    public async Task An_action_pinned_to_the_end_of_results_shows_in_the_footer()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var page = screen.Page;
+        screen.Send("hello for the footer");
+        page.WaitForAssertion(() => Assert.Contains("You said: hello for the footer", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
+        await page.InvokeAsync(() => page.FindAll(".sess-header__actions button").First(b => b.TextContent.Contains("Changes")).Click());
+
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".sess-footer button"), b => b.TextContent == "Build, run & test"), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>
     /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
     /// services the app's start composes, with the Ollama stand-in as the model.
     /// </summary>
