@@ -45,7 +45,7 @@ public static class CodingServiceCollectionExtensions
                  {
                      typeof(EditFileTool), typeof(GrepTool), typeof(GlobTool), typeof(GitStatusTool), typeof(GitDiffTool),
                      typeof(GitCommitTool), typeof(GitLogTool), typeof(CredentialsListTool), typeof(HarnessDeclineTool),
-                     typeof(NotebookReadTool), typeof(NotebookEditTool),
+                     typeof(NotebookReadTool), typeof(NotebookEditTool), typeof(ShellExecTool),
                  })
             services.TryAddSingleton(tool);
         services.AddHostedService<CodingToolRegistrar>();

@@ -3,6 +3,7 @@ using SydeTor.Agent.Communication;
 
 using System.Text.Json;
 using MileVan.Hosting.Goals;
+using MileVan.Hosting;
 using MileVan.Tests.Coding;
 using MileVan.Tests.Hosting;
 using Ollama.Stub;
@@ -178,6 +179,76 @@ public sealed class MilevanStartTests
         {
             Console.SetOut(console);
             Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+        }
+    }
+
+    /// <summary>A turn that edits a file passes the acceptance gate (ShellExecTool is a service) and prints its answer.</summary>
+    [Fact]
+    public async Task A_turn_that_edits_a_file_prints_its_answer()
+    {
+        await using var cli = await Cli.StartAsync();
+        var (exit, output) = await cli.MainAsync("", "-p", """code_edit_file {"path":"c.md","oldText":"","newText":"x"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("The tool returned", output);
+        Assert.Equal("x", File.ReadAllText(Path.Combine(cli.Repo, "c.md")));
+    }
+
+    /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
+    /// Program.Main through the environment.</summary>
+    private sealed class Cli : IAsyncDisposable
+    {
+        private readonly Microsoft.AspNetCore.Builder.WebApplication _ollama;
+
+        private Cli(Microsoft.AspNetCore.Builder.WebApplication ollama, string home, string repo) =>
+            (_ollama, Sessions, Repo) = (ollama, new WorkspaceSessionCatalog(new MileVanDataPaths(home)), repo);
+
+        public WorkspaceSessionCatalog Sessions { get; }
+
+        public string Repo { get; }
+
+        public static async Task<Cli> StartAsync(params string[] models)
+        {
+            var ollama = StubServer.Build(new Uri("http://127.0.0.1:0"), models.Length > 0 ? models : ["stub-model"]);
+            await ollama.StartAsync();
+            var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
+            var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
+            TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
+            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello\n");
+            TaskWorktreesTests.Git(repo, "add", ".");
+            TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "-m", "first");
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", ollama.Urls.Single());
+            return new Cli(ollama, home, repo);
+        }
+
+        /// <summary>Program.Main in the repository with <paramref name="input"/> as standard input: its exit code and its
+        /// standard output and error together.</summary>
+        public Task<(int Exit, string Output)> MainAsync(string input, params string[] args) => MainAsync(new StringReader(input), args);
+
+        public async Task<(int Exit, string Output)> MainAsync(TextReader input, params string[] args)
+        {
+            var (stdout, stderr, stdin) = (Console.Out, Console.Error, Console.In);
+            var output = new StringWriter();
+            Console.SetOut(output);
+            Console.SetError(output);
+            Console.SetIn(input);
+            try
+            {
+                return (await milevan::Program.Main(args.Contains("--repo") ? args : ["--repo", Repo, .. args]), output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                Console.SetError(stderr);
+                Console.SetIn(stdin);
+            }
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
+            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
+            await _ollama.DisposeAsync();
         }
     }
 }
