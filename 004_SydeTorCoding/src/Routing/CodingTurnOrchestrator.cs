@@ -268,6 +268,7 @@ public sealed class CodingTurnOrchestrator(
             }
             if (attempt + 1 < route.Count) continue;
             await SaveAsync(request.ConversationId, added).ConfigureAwait(false);
+            yield return new TurnErrored(turnId, failure!.Message);
             yield return new TurnCompleted(turnId,
                 Error: "provider-error",
                 ErrorMessage: failure?.Message,

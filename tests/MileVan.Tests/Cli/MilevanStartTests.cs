@@ -193,6 +193,16 @@ public sealed class MilevanStartTests
         Assert.Equal("x", File.ReadAllText(Path.Combine(cli.Repo, "c.md")));
     }
 
+    /// <summary>A model call the server refuses prints the server's reason.</summary>
+    [Fact]
+    public async Task A_failing_model_call_prints_its_reason()
+    {
+        await using var cli = await Cli.StartAsync();
+        var (exit, output) = await cli.MainAsync("", "--model", "nosuch-model", "-p", "hi");
+        Assert.Equal(1, exit);
+        Assert.Contains("error: Ollama: 404", output);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
