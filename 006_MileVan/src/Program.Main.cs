@@ -101,6 +101,11 @@ internal partial class Program
             return await Repl.RunCliInstallAsync(services.GetRequiredService<SubscriptionCliInstaller>(), cli.InstallCli).ConfigureAwait(false) ? 0 : 1;
 
         ICodingTurnOrchestrator orchestrator = services.GetRequiredService<ICodingTurnOrchestrator>();
+        if (cli.Lane is not null && orchestrator.ResolveLane(cli.Lane) is null)
+        {
+            Console.Error.WriteLine($"Unknown lane '{cli.Lane}'. Use --list-lanes to list lanes.");
+            return 2;
+        }
         CodingPermissionPolicy.TryParse(cli.PermissionMode ?? "auto", out CodingPermissionMode mode);
         TurnRunner runner = new(
             orchestrator,

@@ -94,6 +94,11 @@ public static partial class FileMentions
                 sources.Add(new ContextSourceView("File", "Included", "file:" + relative, relative, text.Length,
                     StartLine: 1, EndLine: text.Split('\n').Length));
             }
+            else
+            {
+                notes.Add($"{relative} does not exist, so it was not attached.");
+                sources.Add(new ContextSourceView("File", "Skipped: missing", Label: relative));
+            }
         }
         return new FileMentionExpansion(message + attached, mentions, notes) { Sources = sources };
     }

@@ -61,8 +61,8 @@ public sealed class CodingTurnOrchestrator(
 
     public IReadOnlyList<CodingLane> Lanes => laneSource.GetLanes().Lanes;
 
-    public CodingLane ResolveLane(string name) =>
-        laneSource.GetLanes().Resolve(name) ?? throw new InvalidOperationException("No coding lane is configured.");
+    public CodingLane? ResolveLane(string name) =>
+        laneSource.GetLanes().Resolve(name);
 
     public async IAsyncEnumerable<TurnEvent> RunAsync(
         CodingTurnRequest request,

@@ -20,8 +20,8 @@ public sealed record CodingLaneSet(
     public CodingLane? Find(string? name)
         => string.IsNullOrWhiteSpace(name) ? null : Lanes.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>The named lane, else the default lane, else the first lane.</summary>
-    public CodingLane? Resolve(string? name) => Find(name) ?? Find(DefaultLane) ?? Lanes.FirstOrDefault();
+    /// <summary>The named lane (null when no lane has the name); with no name, the default lane, else the first lane.</summary>
+    public CodingLane? Resolve(string? name) => string.IsNullOrWhiteSpace(name) ? Find(DefaultLane) ?? Lanes.FirstOrDefault() : Find(name);
 }
 
 /// <summary>Where turns get their lanes: the configured ones, refreshed with what is installed.</summary>

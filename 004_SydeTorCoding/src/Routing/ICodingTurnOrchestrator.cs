@@ -8,7 +8,7 @@ public interface ICodingTurnOrchestrator
     /// ResolveLane takes a name; Lanes lists the lanes an orchestrator knows.
     /// </summary>
     IReadOnlyList<CodingLane> Lanes { get; }
-    CodingLane ResolveLane(string name);
+    CodingLane? ResolveLane(string name);
     /// <summary>
     /// Streams turn events as they arrive rather than returning one final result; ct ends the
     /// stream.

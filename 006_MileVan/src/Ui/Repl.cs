@@ -1,6 +1,7 @@
 using System.Text;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Coding.Goals;
+using SydeTor.Coding.Prompting;
 using SydeTor.Coding.Routing;
 using SydeTor.LlmRouting.Configuration;
 
@@ -514,7 +515,11 @@ public sealed class Repl
         var explicitLane = _explicitLane;
         var message = line;
 
-        if (line.StartsWith('@'))
+        // A leading @path that names no lane but a file or folder of the workspace is a file mention (as the app
+        // reads it): the turn attaches it.
+        if (line.StartsWith('@') && !(FileMentions.LeadingReference(line) is { Length: > 0 } path
+            && _orchestrator.ResolveLane(path) is null
+            && Path.Combine(await CurrentRootAsync().ConfigureAwait(false), path) is var full && (File.Exists(full) || Directory.Exists(full))))
         {
             // Only space and tab end the lane name. "@name" with nothing after it gives an empty
             // message and the usage line.

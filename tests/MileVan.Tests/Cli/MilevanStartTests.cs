@@ -203,6 +203,19 @@ public sealed class MilevanStartTests
         Assert.Contains("error: Ollama: 404", output);
     }
 
+    /// <summary>An unknown lane is reported (at the start and in the REPL); a leading @path of a file attaches it, and a
+    /// missing one gets a note.</summary>
+    [Fact]
+    public async Task An_unknown_lane_is_reported_and_a_leading_file_mention_attaches_the_file()
+    {
+        await using var cli = await Cli.StartAsync();
+        Assert.Equal(2, (await cli.MainAsync("", "--lane", "nosuch", "-p", "hi")).Exit);
+        var (_, output) = await cli.MainAsync("/lane nosuch\n@nosuch hi\n@hello.txt what is in it?\nlook at @missing.txt\n");
+        Assert.Equal(2, output.Split("Unknown lane 'nosuch'").Length - 1);
+        Assert.Contains("<file path=\"hello.txt\">", output);
+        Assert.Contains("[@] missing.txt does not exist", output);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
