@@ -756,6 +756,7 @@ public sealed class Repl
                 // Reuse this instance's project root as the selection proof.
                 await _runner.SelectTaskAsync(
                     newConversationId,
+                    requireSaved: false,
                     projectRootProof: _projectRoot,
                     beforeDifferentSelection: async () =>
                     {

@@ -216,6 +216,16 @@ public sealed class MilevanStartTests
         Assert.Contains("[@] missing.txt does not exist", output);
     }
 
+    /// <summary>/new starts a conversation of its own: the next message goes into a second session.</summary>
+    [Fact]
+    public async Task New_starts_another_conversation()
+    {
+        await using var cli = await Cli.StartAsync();
+        var (_, output) = await cli.MainAsync("first\n/new\nsecond\n");
+        Assert.Contains("Started a new conversation.", output);
+        Assert.Equal(2, (await cli.Sessions.ListAsync()).Count);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
