@@ -226,6 +226,16 @@ public sealed class MilevanStartTests
         Assert.Equal(2, (await cli.Sessions.ListAsync()).Count);
     }
 
+    /// <summary>/compare names the discovered lanes (ollama-model:tag) whole.</summary>
+    [Fact]
+    public async Task Compare_takes_discovered_lanes_by_their_whole_names()
+    {
+        await using var cli = await Cli.StartAsync("stub-model", "other-model");
+        var (_, output) = await cli.MainAsync("/compare --models ollama-stub-model:latest,ollama-other-model:latest which?\n");
+        Assert.Contains("## ollama-other-model:latest", output);
+        Assert.DoesNotContain("No lane is named", output);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
