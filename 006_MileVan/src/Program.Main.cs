@@ -68,11 +68,19 @@ internal partial class Program
                 Console.Error.WriteLine("--profile requires a GUID.");
                 return 2;
             }
-            return await UntilCancelledAsync(async ct =>
+            try
             {
-                Console.WriteLine(JsonSerializer.Serialize(await SessionOpenBenchmark.RunAsync(paths, cli.BenchOpen, profile, ct).ConfigureAwait(false)));
-                return 0;
-            }).ConfigureAwait(false);
+                return await UntilCancelledAsync(async ct =>
+                {
+                    Console.WriteLine(JsonSerializer.Serialize(await SessionOpenBenchmark.RunAsync(paths, cli.BenchOpen, profile, ct).ConfigureAwait(false)));
+                    return 0;
+                }).ConfigureAwait(false);
+            }
+            catch (ArgumentException exception)
+            {
+                Console.Error.WriteLine(exception.Message);
+                return 1;
+            }
         }
 
         await using WorkspaceHost host = await WorkspaceHost.CreateAsync(HostOptions(cli, paths, repo)).ConfigureAwait(false);
@@ -98,7 +106,17 @@ internal partial class Program
             }).ConfigureAwait(false);
         }
         if (cli.InstallCli is not null)
-            return await Repl.RunCliInstallAsync(services.GetRequiredService<SubscriptionCliInstaller>(), cli.InstallCli).ConfigureAwait(false) ? 0 : 1;
+        {
+            try
+            {
+                return await Repl.RunCliInstallAsync(services.GetRequiredService<SubscriptionCliInstaller>(), cli.InstallCli).ConfigureAwait(false) ? 0 : 1;
+            }
+            catch (ArgumentException exception)
+            {
+                Console.Error.WriteLine(exception.Message);
+                return 1;
+            }
+        }
 
         ICodingTurnOrchestrator orchestrator = services.GetRequiredService<ICodingTurnOrchestrator>();
         if (cli.Lane is not null && orchestrator.ResolveLane(cli.Lane) is null)

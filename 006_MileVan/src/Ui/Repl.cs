@@ -1925,7 +1925,8 @@ public sealed class Repl
                     var status = row.Status.Stage switch
                     {
                         SydeTor.LlmRouting.Services.SubscriptionCliStage.Ready => "ready",
-                        SydeTor.LlmRouting.Services.SubscriptionCliStage.Installed =>
+                        SydeTor.LlmRouting.Services.SubscriptionCliStage.Installed or SydeTor.LlmRouting.Services.SubscriptionCliStage.NeedsLogin
+                            or SydeTor.LlmRouting.Services.SubscriptionCliStage.AuthUnknown =>
                             $"installed (sign in: /login {row.Descriptor.NativeLaneName})",
                         SydeTor.LlmRouting.Services.SubscriptionCliStage.WrongPlatform => "wrong architecture (reinstall)",
                         SydeTor.LlmRouting.Services.SubscriptionCliStage.DesktopOnly => "desktop app detected (install CLI)",

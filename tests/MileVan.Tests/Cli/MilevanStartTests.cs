@@ -236,6 +236,40 @@ public sealed class MilevanStartTests
         Assert.DoesNotContain("No lane is named", output);
     }
 
+    /// <summary>An unknown CLI to install and a session id outside the profile are reported, exit 1.</summary>
+    [Fact]
+    public async Task Install_cli_and_bench_open_report_a_wrong_name()
+    {
+        await using var cli = await Cli.StartAsync();
+        var (exit, output) = await cli.MainAsync("", "--install-cli", "nosuchcli");
+        Assert.Equal((1, true), (exit, output.Contains("No subscription CLI is named nosuchcli")));
+        (exit, output) = await cli.MainAsync("", "--bench-open", "../x");
+        Assert.Equal((1, true), (exit, output.Contains("Invalid conversation id")));
+    }
+
+    /// <summary>/install lists a CLI that is installed but not signed in as installed.</summary>
+    [Fact]
+    public async Task Install_lists_a_cli_waiting_for_sign_in_as_installed()
+    {
+        await using var cli = await Cli.StartAsync();
+        var bin = Directory.CreateTempSubdirectory("milevan-bin-").FullName;
+        File.WriteAllText(Path.Combine(bin, "claude"), "#!/bin/sh\necho 1.0.0\n");
+        File.SetUnixFileMode(Path.Combine(bin, "claude"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (path, home) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("HOME"));
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("HOME", bin);
+        try
+        {
+            var (_, output) = await cli.MainAsync("/install\n");
+            Assert.Contains("installed (sign in: /login claude)", output);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
