@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -239,7 +240,7 @@ internal partial class Program
     }
 
     /// <summary>--serve: the saved task's owner opened in the checkout and its controls served to authenticated local
-    /// clients until Ctrl+C or the console command shutdown; closing drains its work and releases the owner.</summary>
+    /// clients until Ctrl+C, SIGTERM or the console command shutdown; closing drains its work and releases the owner.</summary>
     private static async Task<int> ServeAsync(CliOptions cli, MileVanDataPaths paths, string checkout, CancellationToken ct)
     {
         try
@@ -250,11 +251,14 @@ internal partial class Program
             await using LocalTaskControlServer server = new(control, HeadlessTaskHost.DiscoveryDirectory, NullLogger.Instance);
             await server.StartAsync().ConfigureAwait(false);
             Console.WriteLine($"Serving task {cli.ServeTask} in {host.RepositoryRoot}. Ctrl+C or shutdown stops it.");
-            // Ends on Ctrl+C or the console command shutdown; when standard input closes, Ctrl+C alone ends it.
-            Task<string?> read = Console.In.ReadLineAsync();
-            Task cancelled = Task.Delay(Timeout.Infinite, ct);
+            // Ends on Ctrl+C, SIGTERM or the console command shutdown; when standard input closes, Ctrl+C or SIGTERM alone
+            // ends it. The line is read off this thread (Console.In reads synchronously), so a signal ends the wait.
+            TaskCompletionSource terminated = new();
+            using PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; terminated.TrySetResult(); });
+            Task<string?> read = Task.Run(Console.ReadLine);
+            Task cancelled = Task.WhenAny(Task.Delay(Timeout.Infinite, ct), terminated.Task);
             while (await Task.WhenAny(read, cancelled).ConfigureAwait(false) == read && await read.ConfigureAwait(false) is { } typed && typed.Trim() != "shutdown")
-                read = Console.In.ReadLineAsync();
+                read = Task.Run(Console.ReadLine);
             if (read.IsCompletedSuccessfully && read.Result is null) await cancelled.ConfigureAwait(false);
             return 0;
         }

@@ -1,6 +1,8 @@
 extern alias milevan;
 using SydeTor.Agent.Communication;
 
+using System.Diagnostics;
+using System.IO.Pipes;
 using System.Text.Json;
 using MileVan.Hosting.Goals;
 using MileVan.Hosting;
@@ -268,6 +270,26 @@ public sealed class MilevanStartTests
             Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("HOME", home);
         }
+    }
+
+    /// <summary>--serve, its standard input open, ends on SIGTERM and withdraws its discovery record.</summary>
+    [Fact]
+    public async Task Serve_ends_on_sigterm_and_withdraws_its_record()
+    {
+        await using var cli = await Cli.StartAsync();
+        var commit = TaskWorktreesTests.Git(cli.Repo, "rev-parse", "HEAD");
+        var (_, created) = await cli.MainAsync("", "--create-task", "--repo", cli.Repo, "--from-branch", "refs/heads/main", "--base", commit);
+        var task = JsonDocument.Parse(created).RootElement.GetProperty("task");
+        var id = task.GetProperty("id").GetString()!;
+        bool Published() => Directory.EnumerateFiles(HeadlessTaskHost.DiscoveryDirectory, "*.json").Any(f => File.ReadAllText(f).Contains(id));
+        // Standard input stays open (nothing written) until the test ends and closes its writing end.
+        using var input = new AnonymousPipeServerStream(PipeDirection.Out);
+        var serving = cli.MainAsync(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, input.ClientSafePipeHandle)), "--serve", "--repo", task.GetProperty("workingRoot").GetString()!, "--task", id);
+        for (var i = 0; i < 300 && !Published() && !serving.IsCompleted; i++) await Task.Delay(100);
+        Assert.True(Published());
+        Process.Start("kill", ["-TERM", Environment.ProcessId.ToString()])!.WaitForExit();
+        Assert.Equal(0, (await serving.WaitAsync(TimeSpan.FromSeconds(30))).Exit);
+        Assert.False(Published());
     }
 
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
