@@ -124,6 +124,7 @@ public sealed partial class TurnRunner : IDisposable
         // returns after the workspace check.
         if (Sessions is null || selected is not { Identity: null } || workspace is null) return;
         await Sessions.EnsureAsync(id, workspace.FullRoot, ct).ConfigureAwait(false);
+        if (Temporary) await Sessions.SetTemporaryAsync(id, true, ct).ConfigureAwait(false);
         WorkspaceSessionInfo session = await Sessions.GetAsync(id, ct).ConfigureAwait(false);
         // The freshly created session must be a plain repository session rooted exactly at the
         // workspace. A worktree or separate working root means something else created it first.

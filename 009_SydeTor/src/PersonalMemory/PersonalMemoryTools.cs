@@ -70,6 +70,8 @@ public static class PersonalMemoryTools
             {
                 if (turns.Resolve(null) is not { } turn)
                     return NoTurn();
+                if (turn.Incognito)
+                    return new(false, "This is a temporary chat; memory is not read.", []);
                 var facts = await service.RecallAsync(turn.Scope, input.Query, input.Limit, ct).ConfigureAwait(false);
                 return new(true, facts.Count == 0 ? "Nothing remembered matches." : $"{facts.Count} memories.", [.. facts.Select(View)]);
             },

@@ -292,6 +292,18 @@ public sealed class MilevanStartTests
         Assert.False(Published());
     }
 
+    /// <summary>--temporary saves a temporary session, and memory_recall reads no memory in it.</summary>
+    [Fact]
+    public async Task A_temporary_session_is_saved_as_temporary_and_recalls_no_memory()
+    {
+        await using var cli = await Cli.StartAsync();
+        await cli.MainAsync("", "-p", """memory_remember {"text":"I like green tea"}""");
+        var (_, output) = await cli.MainAsync("", "--temporary", "-p", "memory_recall {}");
+        Assert.Contains("memory is not read", output);
+        Assert.DoesNotContain("green tea", output);
+        Assert.Single(await cli.Sessions.ListAsync(), s => s.Temporary);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
