@@ -738,6 +738,9 @@ public sealed partial class TurnRunner : IDisposable
                     recorded = goalId.HasValue
                         ? await conversations.AppendContinuationTurnAsync(conversationId, message, ct).ConfigureAwait(false)
                         : await conversations.AppendUserTurnAsync(conversationId, message, ct: ct).ConfigureAwait(false);
+                // As the desktop runner does: the session's last activity, lane and (while a placeholder) title.
+                if (Sessions is not null)
+                    await Sessions.TouchAsync(conversationId, request.LaneName, message, ct).ConfigureAwait(false);
 
                 // For goal turns this sequence is replaced below. Only the goal orchestrator's
                 // events are rendered.

@@ -304,6 +304,19 @@ public sealed class MilevanStartTests
         Assert.Single(await cli.Sessions.ListAsync(), s => s.Temporary);
     }
 
+    /// <summary>A turn touches its session: it takes its title from the first message, and -c continues the session used last.</summary>
+    [Fact]
+    public async Task A_turn_touches_its_session_and_continue_takes_the_one_used_last()
+    {
+        await using var cli = await Cli.StartAsync();
+        await cli.MainAsync("", "-p", "first about alpha");
+        var alpha = (await cli.Sessions.ListAsync()).Single().Id;
+        await cli.MainAsync("", "-p", "then about beta");
+        await cli.MainAsync("", "-r", alpha, "-p", "more about alpha");
+        var (_, output) = await cli.MainAsync("", "-c");
+        Assert.Contains($"Resumed session {alpha[..8]} \"first about alpha\"", output);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
