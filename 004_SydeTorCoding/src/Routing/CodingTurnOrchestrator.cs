@@ -75,8 +75,11 @@ public sealed class CodingTurnOrchestrator(
         var route = Route(request, set);
         if (route.Count == 0)
         {
-            yield return new CodingLanesExhausted(turnId, "No coding lane is configured. Add a lane or a model source.", ReassessModel: false);
-            yield return new TurnCompleted(turnId, Error: "no-lane", ErrorMessage: "No coding lane is configured.") { Duration = clock.Elapsed };
+            // A name that names no lane resolves to none: say so, rather than that no lane is configured.
+            var unknown = set.Lanes.Count > 0 && request.RouteProvider is not { Length: > 0 } && request.LaneName is { Length: > 0 } name && set.Find(name) is null
+                ? $"No lane is named {name}." : null;
+            yield return new CodingLanesExhausted(turnId, unknown ?? "No coding lane is configured. Add a lane or a model source.", ReassessModel: false);
+            yield return new TurnCompleted(turnId, Error: "no-lane", ErrorMessage: unknown ?? "No coding lane is configured.") { Duration = clock.Elapsed };
             yield break;
         }
 

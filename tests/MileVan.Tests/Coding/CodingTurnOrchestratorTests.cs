@@ -107,4 +107,16 @@ public sealed class CodingTurnOrchestratorTests : IDisposable
         Assert.True(Assert.Single(events.OfType<ToolCallCompleted>()).IsError);
         Assert.False(File.Exists(Path.Combine(_root, "a.txt")));
     }
+
+    [Fact]
+    public async Task A_turn_on_a_lane_that_is_not_there_runs_on_none_and_says_so()
+    {
+        using var model = Model("code_glob", """{"pattern":"*.txt"}""");
+        await using var provider = Services(model.Endpoint);
+
+        var events = await RunAsync(provider, new CodingTurnRequest { ConversationId = "c3", UserMessage = "hi", LaneName = "gone" });
+
+        Assert.Empty(events.OfType<CodingLaneSelected>());
+        Assert.Equal("No lane is named gone.", Assert.Single(events.OfType<TurnCompleted>()).ErrorMessage);
+    }
 }
