@@ -205,6 +205,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
             // Drain first so in-flight work finishes before its services stop. The finally still
             // stops and disposes everything if the drain throws.
             await _catalogLifetime.StopAndDrainAsync().ConfigureAwait(false);
+            if (_provider.GetService<Memory.MileVanMemoryCapture>() is { } capture) await capture.DrainAsync().ConfigureAwait(false);
         }
         finally
         {

@@ -317,6 +317,16 @@ public sealed class MilevanStartTests
         Assert.Contains($"Resumed session {alpha[..8]} \"first about alpha\"", output);
     }
 
+    /// <summary>A fact remembered in a -p turn is saved before the program ends: the next run's memory_recall finds it.</summary>
+    [Fact]
+    public async Task A_fact_remembered_in_a_prompt_is_recalled_by_the_next_run()
+    {
+        await using var cli = await Cli.StartAsync();
+        await cli.MainAsync("", "-p", "Remember that the deploy script lives in tools/deploy.sh.");
+        var (_, output) = await cli.MainAsync("", "-p", """memory_recall {"query":"deploy"}""");
+        Assert.Contains("tools/deploy.sh", output);
+    }
+
     /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
     /// Program.Main through the environment.</summary>
     private sealed class Cli : IAsyncDisposable
