@@ -1,16 +1,11 @@
 using AppKit;
 using Bunit;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using MileVan.App;
 using MileVan.App.Components;
-using MileVan.App.Components.Pages;
 using MileVan.App.Components.Shared;
 using MileVan.App.Services;
 using MileVan.Tests.Cli;
 using MileVan.Tests.Coding;
-using Ollama.Stub;
 
 namespace MileVan.Tests.App;
 
@@ -104,73 +99,16 @@ public sealed class DesktopJobsTests
         await using var desktop = await Desktop.StartAsync(open: false);
         var folder = Directory.CreateTempSubdirectory("milevan-open-").FullName;
         TaskWorktreesTests.Git(folder, "init", "-q", "-b", "main");
-        Environment.SetEnvironmentVariable("APPLE_STUB_OPEN_PANEL", folder);
-        try
+        desktop.Set("APPLE_STUB_OPEN_PANEL", folder);
+        var picker = desktop.Context.Render<RepositoryPicker>();
+        // The panel runs on the app's main thread: here, the renderer's.
+        await picker.InvokeAsync(() =>
         {
-            var picker = desktop.Context.Render<RepositoryPicker>();
-            // The panel runs on the app's main thread: here, the renderer's.
-            await picker.InvokeAsync(() =>
-            {
-                NSApplication.Init();
-                picker.FindAll("button").Single(b => b.TextContent == "Open…").Click();
-            });
+            NSApplication.Init();
+            picker.FindAll("button").Single(b => b.TextContent == "Open…").Click();
+        });
 
-            picker.WaitForAssertion(() => Assert.Equal(Path.GetFileName(folder), picker.Find(".sc-repo__name").TextContent), TimeSpan.FromSeconds(60));
-            Assert.Equal(folder, desktop.App.RepositoryRoot);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("APPLE_STUB_OPEN_PANEL", null);
-        }
-    }
-
-    /// <summary>The app composed as its start composes it, on a fresh profile, with a scratch repository and the model stand-in.</summary>
-    private sealed class Desktop : IAsyncDisposable
-    {
-        private WebApplication _model = null!;
-
-        public ServiceProvider Services { get; private set; } = null!;
-        public AppState App { get; private set; } = null!;
-        public BunitContext Context { get; } = new();
-        public string Repository { get; } = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-
-        public static async Task<Desktop> StartAsync(bool open = true)
-        {
-            var desktop = new Desktop { _model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]) };
-            await desktop._model.StartAsync();
-            TaskWorktreesTests.Git(desktop.Repository, "init", "-q", "-b", "main");
-            TaskWorktreesTests.Git(desktop.Repository, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "--allow-empty", "-m", "first");
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", Directory.CreateTempSubdirectory("milevan-home-").FullName);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", desktop._model.Urls.Single());
-            desktop.Services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
-            desktop.App = desktop.Services.GetRequiredService<AppState>();
-            desktop.Context.JSInterop.Mode = JSRuntimeMode.Loose;
-            desktop.Context.Services.AddFallbackServiceProvider(desktop.Services);
-            if (open) Assert.True(await desktop.App.OpenWorkspaceAsync(desktop.Repository), desktop.App.LastError);
-            return desktop;
-        }
-
-        public void Navigate(string uri) => Context.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-
-        /// <summary>Sends a message from a new chat's screen and waits for the model's reply there; returns the chat's id.</summary>
-        public async Task<string> SendAsync(string message)
-        {
-            var session = await App.NewSessionAsync();
-            var page = Context.Render<Session>(parameters => parameters.Add(p => p.SessionId, session.Id));
-            page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30)).Input(message);
-            page.Find("button.chat-composer__send").Click();
-            page.WaitForAssertion(() => Assert.Contains("You said: " + message, page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
-            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".chat-composer__send--stop")), TimeSpan.FromSeconds(30));
-            return session.Id;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Context.DisposeAsync();
-            await Services.DisposeAsync();
-            await _model.DisposeAsync();
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        picker.WaitForAssertion(() => Assert.Equal(Path.GetFileName(folder), picker.Find(".sc-repo__name").TextContent), TimeSpan.FromSeconds(60));
+        Assert.Equal(folder, desktop.App.RepositoryRoot);
     }
 }

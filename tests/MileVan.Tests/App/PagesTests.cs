@@ -3,15 +3,12 @@ using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
-using MileVan.App;
 using MileVan.App.Components;
 using MileVan.App.Components.Chat;
 using MileVan.App.Components.Pages;
 using MileVan.App.Components.Shared;
-using MileVan.App.Services;
 using MileVan.Tests.Cli;
 using MileVan.Tests.Coding;
-using Ollama.Stub;
 
 namespace MileVan.Tests.App;
 
@@ -23,37 +20,9 @@ public sealed class PagesTests
     [Fact]
     public async Task A_message_sent_from_the_chat_screen_gets_its_reply_in_the_transcript()
     {
-        await using var model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-        await model.StartAsync();
-        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
-        TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "--allow-empty", "-m", "first");
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", model.Urls.Single());
-        try
-        {
-            await using var services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
-            var app = services.GetRequiredService<AppState>();
-            Assert.True(await app.OpenWorkspaceAsync(repo), app.LastError);
-            var session = await app.NewSessionAsync();
-            await using var context = new BunitContext();
-            context.JSInterop.Mode = JSRuntimeMode.Loose;
-            context.Services.AddFallbackServiceProvider(services);
-
-            var page = context.Render<Session>(parameters => parameters.Add(p => p.SessionId, session.Id));
-            page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30)).Input("hello from the screen");
-            page.Find("button.chat-composer__send").Click();
-
-            page.WaitForAssertion(() => Assert.Contains("You said: hello from the screen", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
-            // The turn ends: the composer offers Send again, not Stop.
-            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".chat-composer__send--stop")), TimeSpan.FromSeconds(30));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        await using var desktop = await Desktop.StartAsync();
+        // SendAsync waits for the reply in the transcript, then for the turn's end (the composer offers Send again, not Stop).
+        await desktop.SendAsync("hello from the screen");
     }
 
     /// <summary>
@@ -63,30 +32,18 @@ public sealed class PagesTests
     [Fact]
     public async Task A_setting_saved_on_the_settings_page_is_read_back_when_it_opens_again()
     {
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", Directory.CreateTempSubdirectory("milevan-home-").FullName);
-        try
-        {
-            await using var services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
-            await using var context = new BunitContext();
-            context.JSInterop.Mode = JSRuntimeMode.Loose;
-            context.Services.AddFallbackServiceProvider(services);
+        await using var desktop = await Desktop.StartAsync(open: false);
+        desktop.Navigate("/settings");
+        var page = desktop.Context.Render<Routes>();
+        Open(page);
+        page.WaitForElement("#sc-count-limit", TimeSpan.FromSeconds(30)).Change(7);
+        page.FindAll("button").Single(b => b.TextContent == "Save attachment settings").Click();
+        page.WaitForElement(".sc-notice--info", TimeSpan.FromSeconds(30));
+        Assert.Empty(page.FindAll(".sc-notice--error"));
 
-            context.Services.GetRequiredService<NavigationManager>().NavigateTo("/settings");
-            var page = context.Render<Routes>();
-            Open(page);
-            page.WaitForElement("#sc-count-limit", TimeSpan.FromSeconds(30)).Change(7);
-            page.FindAll("button").Single(b => b.TextContent == "Save attachment settings").Click();
-            page.WaitForElement(".sc-notice--info", TimeSpan.FromSeconds(30));
-            Assert.Empty(page.FindAll(".sc-notice--error"));
-
-            var reopened = context.Render<Routes>();
-            Open(reopened);
-            reopened.WaitForAssertion(() => Assert.Equal("7", reopened.Find("#sc-count-limit").GetAttribute("value")), TimeSpan.FromSeconds(30));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-        }
+        var reopened = desktop.Context.Render<Routes>();
+        Open(reopened);
+        reopened.WaitForAssertion(() => Assert.Equal("7", reopened.Find("#sc-count-limit").GetAttribute("value")), TimeSpan.FromSeconds(30));
 
         // The Attachments tile opens its dialog, which draws the section's fields.
         static void Open(IRenderedComponent<Routes> page) => page.WaitForElements(".sc-settings-tile", TimeSpan.FromSeconds(30))
@@ -190,61 +147,32 @@ public sealed class PagesTests
     }
 
     /// <summary>
-    /// The chat screen of a new chat on a scratch repository (hello.txt changed, notes/todo.txt untracked), on the
-    /// services the app's start composes, with the Ollama stand-in as the model.
+    /// The chat screen of a new chat on the desktop's scratch repository (hello.txt changed, notes/todo.txt untracked).
     /// </summary>
     private sealed class ChatScreen : IAsyncDisposable
     {
-        private readonly List<IAsyncDisposable> _owned = [];
-        public required string Repo { get; init; }
-        public string Home { get; private set; } = null!;
+        private Desktop _desktop = null!;
+        public string Repo => _desktop.Repository;
+        public string Home => _desktop.Home;
         public string SessionId { get; private set; } = null!;
-        public BunitContext Context { get; private set; } = null!;
+        public BunitContext Context => _desktop.Context;
         public IRenderedComponent<Session> Page { get; private set; } = null!;
 
         public static async Task<ChatScreen> OpenAsync()
         {
-            var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-            TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
-            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello\n");
-            TaskWorktreesTests.Git(repo, "add", ".");
-            TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "-m", "first");
-            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello, changed\n");
-            Directory.CreateDirectory(Path.Combine(repo, "notes"));
-            File.WriteAllText(Path.Combine(repo, "notes", "todo.txt"), "todo\n");
-            var screen = new ChatScreen { Repo = repo };
-            var model = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-            screen._owned.Add(model);
-            await model.StartAsync();
-            screen.Home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", screen.Home);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", model.Urls.Single());
-            var services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
-            screen._owned.Insert(0, services);
-            var app = services.GetRequiredService<AppState>();
-            Assert.True(await app.OpenWorkspaceAsync(repo), app.LastError);
-            screen.SessionId = (await app.NewSessionAsync()).Id;
-            screen.Context = new BunitContext();
-            screen._owned.Insert(0, screen.Context);
-            screen.Context.JSInterop.Mode = JSRuntimeMode.Loose;
-            screen.Context.Services.AddFallbackServiceProvider(services);
-            screen.Page = screen.Context.Render<Session>(parameters => parameters.Add(p => p.SessionId, screen.SessionId));
-            screen.Page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30));
+            var screen = new ChatScreen { _desktop = await Desktop.StartAsync(open: false) };
+            File.WriteAllText(Path.Combine(screen.Repo, "hello.txt"), "hello, changed\n");
+            Directory.CreateDirectory(Path.Combine(screen.Repo, "notes"));
+            File.WriteAllText(Path.Combine(screen.Repo, "notes", "todo.txt"), "todo\n");
+            await screen._desktop.OpenAsync();
+            screen.Page = await screen._desktop.OpenChatAsync();
+            screen.SessionId = screen.Page.Instance.SessionId;
             return screen;
         }
 
         /// <summary>Types <paramref name="text"/> in the composer and sends it.</summary>
-        public void Send(string text)
-        {
-            Page.Find("textarea.chat-composer__input").Input(text);
-            Page.Find("button.chat-composer__send").Click();
-        }
+        public void Send(string text) => Desktop.Send(Page, text);
 
-        public async ValueTask DisposeAsync()
-        {
-            foreach (var owned in _owned) await owned.DisposeAsync();
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        public ValueTask DisposeAsync() => _desktop.DisposeAsync();
     }
 }

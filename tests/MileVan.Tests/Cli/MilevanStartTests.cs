@@ -1,4 +1,3 @@
-extern alias milevan;
 using SydeTor.Agent.Communication;
 
 using System.Diagnostics;
@@ -7,8 +6,6 @@ using System.Text.Json;
 using MileVan.Hosting.Goals;
 using MileVan.Hosting;
 using MileVan.Tests.Coding;
-using MileVan.Tests.Hosting;
-using Ollama.Stub;
 
 namespace MileVan.Tests.Cli;
 
@@ -20,26 +17,10 @@ public sealed class MilevanStartTests
     [Fact]
     public async Task A_prompt_runs_one_turn_on_the_local_model_and_prints_its_answer()
     {
-        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-        await app.StartAsync();
-        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            Assert.Equal(0, await milevan::Program.Main(["--repo", repo, "-p", "hello"]));
-            Assert.Contains("You said: hello", output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        await using var cli = await Cli.StartAsync();
+        var (exit, output) = await cli.MainAsync("", "-p", "hello");
+        Assert.Equal(0, exit);
+        Assert.Contains("You said: hello", output);
     }
 
     /// <summary>The REPL through the start: a turn's agents.spawn starts an agent whose own turn runs on the local model, a later
@@ -47,31 +28,13 @@ public sealed class MilevanStartTests
     [Fact]
     public async Task An_agent_spawned_in_one_turn_is_waited_for_in_the_next_and_listed()
     {
-        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-        await app.StartAsync();
-        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
-        var (console, input) = (Console.Out, Console.In);
-        var output = new StringWriter();
-        Console.SetOut(output);
-        Console.SetIn(new StringReader("agents_spawn {\"task\":\"say hi\"}\nagents_wait {}\n/agents\nagents_spawn {\"task\":\"\"}\n/quit\n"));
-        try
-        {
-            Assert.Equal(0, await milevan::Program.Main(["--repo", repo]));
-            Assert.Contains("\"state\":\"idle\"", output.ToString());
-            Assert.Contains("\"result\":\"You said: You are an agent", output.ToString());
-            Assert.Matches(@"[0-9a-f]{8}  idle +say hi", output.ToString());
-            Assert.Contains("Describe the agent's task.", output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Console.SetIn(input);
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        await using var cli = await Cli.StartAsync();
+        var (exit, output) = await cli.MainAsync("agents_spawn {\"task\":\"say hi\"}\nagents_wait {}\n/agents\nagents_spawn {\"task\":\"\"}\n/quit\n");
+        Assert.Equal(0, exit);
+        Assert.Contains("\"state\":\"idle\"", output);
+        Assert.Contains("\"result\":\"You said: You are an agent", output);
+        Assert.Matches(@"[0-9a-f]{8}  idle +say hi", output);
+        Assert.Contains("Describe the agent's task.", output);
     }
 
     /// <summary>--lane codex through the start, the Codex stand-in on PATH: its turn calls code_grep on the milevan MCP
@@ -79,32 +42,15 @@ public sealed class MilevanStartTests
     [Fact]
     public async Task The_codex_lane_reaches_the_hosts_tools_through_the_mcp_server_and_the_bridge()
     {
-        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-        await app.StartAsync();
-        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        File.WriteAllText(Path.Combine(repo, "greet.txt"), "say hello world");
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
-        Environment.SetEnvironmentVariable("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
-        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + path);
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            Assert.Equal(0, await milevan::Program.Main(["--repo", repo, "--lane", "codex", "-p", """code_grep {"pattern":"hello"}"""]));
-            Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.SetEnvironmentVariable("PATH", path);
-            Environment.SetEnvironmentVariable("CODEX_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        await using var cli = await Cli.StartAsync();
+        // greet.txt is the repository's one file that says hello.
+        File.Delete(Path.Combine(cli.Repo, "hello.txt"));
+        File.WriteAllText(Path.Combine(cli.Repo, "greet.txt"), "say hello world");
+        cli.Set("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
+        cli.Set("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output);
     }
 
     /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's
@@ -112,37 +58,19 @@ public sealed class MilevanStartTests
     [Fact]
     public async Task A_goal_turn_reads_the_message_sent_to_its_inbox()
     {
-        await using var app = StubServer.Build(new Uri("http://127.0.0.1:0"), ["stub-model"]);
-        await app.StartAsync();
-        using var profile = new TempProfile();
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", profile.Paths.RootDirectory);
-        Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", app.Urls.Single());
+        await using var cli = await Cli.StartAsync();
         IEnumerable<string> Typed()
         {
             yield return "/goal goal_messages_read {\"afterSequence\":0}";
-            var goals = new FileCodingGoalStore(profile.Paths);
+            var goals = new FileCodingGoalStore(cli.Paths);
             var goal = goals.WithGoalsAsync(rows => Task.FromResult(rows.Single())).GetAwaiter().GetResult();
-            new FileGoalMailbox(profile.Paths, goals).SendAsync(goal.Id, new GoalMessageCommand("m1", "Mention the new CLI",
+            new FileGoalMailbox(cli.Paths, goals).SendAsync(goal.Id, new GoalMessageCommand("m1", "Mention the new CLI",
                 GoalMessageKind.Instruction, new GoalMessageOrigin("chat", "u1", "owner"))).GetAwaiter().GetResult();
             yield return "/goal resume";
         }
-        var (console, input) = (Console.Out, Console.In);
-        var output = new StringWriter();
-        Console.SetOut(output);
-        Console.SetIn(new Lines(Typed().GetEnumerator()));
-        try
-        {
-            Assert.Equal(0, await milevan::Program.Main(["--repo", repo]));
-            Assert.Contains("Mention the new CLI", output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Console.SetIn(input);
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-        }
+        var (exit, output) = await cli.MainAsync(new Lines(Typed().GetEnumerator()));
+        Assert.Equal(0, exit);
+        Assert.Contains("Mention the new CLI", output);
     }
 
     private sealed class Lines(IEnumerator<string> lines) : TextReader
@@ -155,33 +83,18 @@ public sealed class MilevanStartTests
     [Fact]
     public async Task The_task_command_previews_a_projects_choices_and_creates_a_task_on_one()
     {
-        var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-        var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-        TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
-        TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "--allow-empty", "-m", "first");
-        var commit = TaskWorktreesTests.Git(repo, "rev-parse", "HEAD");
-        Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-        var console = Console.Out;
-        try
-        {
-            var preview = new StringWriter();
-            Console.SetOut(preview);
-            Assert.Equal(0, await milevan::Program.Main(["--preview-task", "--repo", repo]));
-            var branch = JsonDocument.Parse(preview.ToString()).RootElement.GetProperty("executionState").GetProperty("branches")[0];
-            Assert.Equal(commit, branch.GetProperty("commit").GetString());
+        await using var cli = await Cli.StartAsync();
+        var commit = TaskWorktreesTests.Git(cli.Repo, "rev-parse", "HEAD");
+        var (exit, preview) = await cli.MainAsync("", "--preview-task");
+        Assert.Equal(0, exit);
+        var branch = JsonDocument.Parse(preview).RootElement.GetProperty("executionState").GetProperty("branches")[0];
+        Assert.Equal(commit, branch.GetProperty("commit").GetString());
 
-            var created = new StringWriter();
-            Console.SetOut(created);
-            Assert.Equal(0, await milevan::Program.Main(["--create-task", "--repo", repo, "--from-branch", "refs/heads/main", "--base", commit]));
-            var task = JsonDocument.Parse(created.ToString()).RootElement.GetProperty("task");
-            Assert.Contains(task.GetProperty("id").GetString()!, TaskWorktreesTests.Git(repo, "worktree", "list"));
-            Assert.StartsWith(home, task.GetProperty("workingRoot").GetString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-        }
+        (exit, var created) = await cli.MainAsync("", "--create-task", "--from-branch", "refs/heads/main", "--base", commit);
+        Assert.Equal(0, exit);
+        var task = JsonDocument.Parse(created).RootElement.GetProperty("task");
+        Assert.Contains(task.GetProperty("id").GetString()!, TaskWorktreesTests.Git(cli.Repo, "worktree", "list"));
+        Assert.StartsWith(cli.Paths.RootDirectory, task.GetProperty("workingRoot").GetString());
     }
 
     /// <summary>A turn that edits a file passes the acceptance gate (ShellExecTool is a service) and prints its answer.</summary>
@@ -257,19 +170,10 @@ public sealed class MilevanStartTests
         var bin = Directory.CreateTempSubdirectory("milevan-bin-").FullName;
         File.WriteAllText(Path.Combine(bin, "claude"), "#!/bin/sh\necho 1.0.0\n");
         File.SetUnixFileMode(Path.Combine(bin, "claude"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var (path, home) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("HOME"));
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("HOME", bin);
-        try
-        {
-            var (_, output) = await cli.MainAsync("/install\n");
-            Assert.Contains("installed (sign in: /login claude)", output);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Environment.SetEnvironmentVariable("HOME", home);
-        }
+        cli.Set("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        cli.Set("HOME", bin);
+        var (_, output) = await cli.MainAsync("/install\n");
+        Assert.Contains("installed (sign in: /login claude)", output);
     }
 
     /// <summary>--serve, its standard input open, ends on SIGTERM and withdraws its discovery record.</summary>
@@ -325,64 +229,5 @@ public sealed class MilevanStartTests
         await cli.MainAsync("", "-p", "Remember that the deploy script lives in tools/deploy.sh.");
         var (_, output) = await cli.MainAsync("", "-p", """memory_recall {"query":"deploy"}""");
         Assert.Contains("tools/deploy.sh", output);
-    }
-
-    /// <summary>The stand-in's models, a fresh profile and a scratch repository (hello.txt committed on main), named to
-    /// Program.Main through the environment.</summary>
-    private sealed class Cli : IAsyncDisposable
-    {
-        private readonly Microsoft.AspNetCore.Builder.WebApplication _ollama;
-
-        private Cli(Microsoft.AspNetCore.Builder.WebApplication ollama, string home, string repo) =>
-            (_ollama, Sessions, Repo) = (ollama, new WorkspaceSessionCatalog(new MileVanDataPaths(home)), repo);
-
-        public WorkspaceSessionCatalog Sessions { get; }
-
-        public string Repo { get; }
-
-        public static async Task<Cli> StartAsync(params string[] models)
-        {
-            var ollama = StubServer.Build(new Uri("http://127.0.0.1:0"), models.Length > 0 ? models : ["stub-model"]);
-            await ollama.StartAsync();
-            var home = Directory.CreateTempSubdirectory("milevan-home-").FullName;
-            var repo = Directory.CreateTempSubdirectory("milevan-repo-").FullName;
-            TaskWorktreesTests.Git(repo, "init", "-q", "-b", "main");
-            File.WriteAllText(Path.Combine(repo, "hello.txt"), "hello\n");
-            TaskWorktreesTests.Git(repo, "add", ".");
-            TaskWorktreesTests.Git(repo, "-c", "user.email=t@example.invalid", "-c", "user.name=t", "commit", "-q", "-m", "first");
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", home);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", ollama.Urls.Single());
-            return new Cli(ollama, home, repo);
-        }
-
-        /// <summary>Program.Main in the repository with <paramref name="input"/> as standard input: its exit code and its
-        /// standard output and error together.</summary>
-        public Task<(int Exit, string Output)> MainAsync(string input, params string[] args) => MainAsync(new StringReader(input), args);
-
-        public async Task<(int Exit, string Output)> MainAsync(TextReader input, params string[] args)
-        {
-            var (stdout, stderr, stdin) = (Console.Out, Console.Error, Console.In);
-            var output = new StringWriter();
-            Console.SetOut(output);
-            Console.SetError(output);
-            Console.SetIn(input);
-            try
-            {
-                return (await milevan::Program.Main(args.Contains("--repo") ? args : ["--repo", Repo, .. args]), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-                Console.SetError(stderr);
-                Console.SetIn(stdin);
-            }
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            Environment.SetEnvironmentVariable("MILEVAN_HOME", null);
-            Environment.SetEnvironmentVariable("MILEVAN_LlmProviders__Ollama__Endpoint", null);
-            await _ollama.DisposeAsync();
-        }
     }
 }
