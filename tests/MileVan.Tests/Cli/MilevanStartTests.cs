@@ -1,11 +1,10 @@
-using SydeTor.Agent.Communication;
-
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
-using MileVan.Hosting.Goals;
 using MileVan.Hosting;
+using MileVan.Hosting.Goals;
 using MileVan.Tests.Coding;
+using SydeTor.Agent.Communication;
 
 namespace MileVan.Tests.Cli;
 
