@@ -9,9 +9,10 @@ namespace SydeTor.Missions;
 /// The file primitives <c>fs.read_file</c>, <c>fs.write_file</c> and <c>fs.multi_edit</c>. Relative paths use the
 /// running turn's workspace, else the worker workspace. A read records the file's digest for the turn
 /// (<see cref="TextFileObservations"/>); a write or edit of an existing file commits only against the digest this
-/// turn read, so a file changed since it was read (or never read) is not overwritten.
+/// turn read, so a file changed since it was read (or never read) is not overwritten. A host that gives
+/// <paramref name="resolve"/> resolves every path through it instead (its workspace rule refuses what it does not allow).
 /// </summary>
-public sealed class WorkspaceFileTools(ISandboxPathResolver sandbox)
+public sealed class WorkspaceFileTools(ISandboxPathResolver sandbox, Func<string, string>? resolve = null)
 {
     public sealed record ReadInput(string Path);
 
@@ -80,7 +81,7 @@ public sealed class WorkspaceFileTools(ISandboxPathResolver sandbox)
         return new WriteOutput(path, content.Length);
     }
 
-    private string Resolve(string path) => Path.GetFullPath(path, AsyncLocalCurrentTurnContextAccessor.Ambient?.WorkspaceRoot ?? sandbox.Root);
+    private string Resolve(string path) => resolve?.Invoke(path) ?? Path.GetFullPath(path, AsyncLocalCurrentTurnContextAccessor.Ambient?.WorkspaceRoot ?? sandbox.Root);
 
     private static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 }

@@ -18,7 +18,7 @@ public static class CodingServiceCollectionExtensions
     /// Adds the coding options (<paramref name="configure"/>) and lane options (<paramref name="configureLanes"/>),
     /// the capability catalog with the coding tools (registered when the host starts), the turn context,
     /// active workspaces and permissions, the profile and workspace resolvers, the configured lanes as
-    /// the lane source (a later registration may replace it), the catalog lifetime, the turn orchestrator, the turn checkpoints that undo reads and the working-tree changes reader of the change review.
+    /// the lane source (a later registration may replace it), the catalog lifetime, the turn orchestrator, the turn checkpoints that undo reads, the working-tree changes reader of the change review and the file primitives on the coding tools' workspace rule.
     /// </summary>
     public static IServiceCollection AddSydeTorCoding(
         this IServiceCollection services,
@@ -41,6 +41,8 @@ public static class CodingServiceCollectionExtensions
         services.TryAddSingleton<ICodingTurnOrchestrator, CodingTurnOrchestrator>();
         services.TryAddSingleton<TurnCheckpointService>();
         services.TryAddSingleton<WorkingTreeChangesReader>();
+        services.TryAddSingleton(sp => new WorkspaceFileTools(sp.GetRequiredService<ISandboxPathResolver>(), new CodingToolWorkspace(
+            sp.GetRequiredService<IOptions<CodingOptions>>(), sp.GetService<ICurrentTurnContextAccessor>(), sp.GetService<IOptions<SandboxOptions>>()?.Value).Resolve));
         foreach (var tool in new[]
                  {
                      typeof(EditFileTool), typeof(GrepTool), typeof(GlobTool), typeof(GitStatusTool), typeof(GitDiffTool),

@@ -45,6 +45,21 @@ public sealed class TurnEngineStartTests
         Assert.Equal("buy milk", File.ReadAllText(Path.Combine(cli.Repo, "notes", "todo.txt")));
     }
 
+    /// <summary>The file primitives resolve paths by the coding tools' workspace rule: a path outside the repository and the
+    /// profile's settings file (the profile inside the repository) are refused with its message and not written.</summary>
+    [Fact]
+    public async Task The_file_primitives_refuse_a_path_outside_the_workspace_and_the_protected_settings()
+    {
+        await using var cli = await Cli.StartAsync();
+        cli.Set("MILEVAN_HOME", Path.Combine(cli.Repo, "profile"));
+        var escape = $"../{Path.GetFileName(cli.Repo)}-escape.txt";
+        var outside = await cli.MainAsync("", "-p", $"fs_write_file {{\"path\":\"{escape}\",\"content\":\"x\"}}");
+        Assert.Contains($"{escape} is outside the workspace.", outside.Output);
+        var settings = await cli.MainAsync("", "-p", "fs_write_file {\"path\":\"profile/config.json\",\"content\":\"{}\"}");
+        Assert.Contains("profile/config.json is protected application data.", settings.Output);
+        Assert.False(File.Exists(Path.Combine(cli.Repo, escape)) || File.Exists(Path.Combine(cli.Repo, "profile", "config.json")));
+    }
+
     /// <summary>Under /budget, a request to a lane with no known price is held with the reason, and a request to the local
     /// model (no provider charge) is admitted and answered.</summary>
     [Fact]
