@@ -68,10 +68,10 @@ public sealed class MileVanDataPaths
     public string ChatWorkspaceDirectory => Path.Combine(RootDirectory, "chat");
 
     /// <summary>The user's configuration overrides (layered over appsettings.json).</summary>
-    public string UserConfigPath => Path.Combine(RootDirectory, "config.json");
+    public string UserConfigPath => Path.Combine(RootDirectory, "settings.json");
 
     /// <summary>LLM provider settings.</summary>
-    public string SettingsPath => Path.Combine(RootDirectory, "settings.json");
+    public string SettingsPath => Path.Combine(RootDirectory, "llm-providers.json");
 
     /// <summary>App preferences.</summary>
     public string PreferencesPath => Path.Combine(RootDirectory, "preferences.json");

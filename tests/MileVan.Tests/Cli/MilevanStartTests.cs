@@ -22,6 +22,22 @@ public sealed class MilevanStartTests
         Assert.Contains("You said: hello", output);
     }
 
+    /// <summary>The profile's settings.json is read at start: its UserPromptSubmit hook's output reaches the turn, and its
+    /// deny rule keeps code.grep from the model.</summary>
+    [Fact]
+    public async Task The_hooks_and_deny_rules_in_the_profiles_settings_json_apply_to_a_prompt()
+    {
+        await using var cli = await Cli.StartAsync();
+        File.WriteAllText(Path.Combine(cli.Paths.RootDirectory, "settings.json"), """
+            { "Coding": { "Hooks": { "Entries": [ { "Event": "UserPromptSubmit", "Command": "echo branch is main" } ] },
+                          "Permissions": { "Deny": [ "code.grep" ] } } }
+            """);
+        var (exit, output) = await cli.MainAsync("", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("You said: code_grep", output);
+        Assert.Contains("branch is main", output);
+    }
+
     /// <summary>The REPL through the start: a turn's agents.spawn starts an agent whose own turn runs on the local model, a later
     /// turn's agents.wait returns its answer, /agents lists it with its state, and a spawn without a task is refused.</summary>
     [Fact]
