@@ -55,9 +55,9 @@ public sealed class TurnEngineStartTests
         var escape = $"../{Path.GetFileName(cli.Repo)}-escape.txt";
         var outside = await cli.MainAsync("", "-p", $"fs_write_file {{\"path\":\"{escape}\",\"content\":\"x\"}}");
         Assert.Contains($"{escape} is outside the workspace.", outside.Output);
-        var settings = await cli.MainAsync("", "-p", "fs_write_file {\"path\":\"profile/config.json\",\"content\":\"{}\"}");
-        Assert.Contains("profile/config.json is protected application data.", settings.Output);
-        Assert.False(File.Exists(Path.Combine(cli.Repo, escape)) || File.Exists(Path.Combine(cli.Repo, "profile", "config.json")));
+        var settings = await cli.MainAsync("", "-p", "fs_write_file {\"path\":\"profile/settings.json\",\"content\":\"{}\"}");
+        Assert.Contains("profile/settings.json is protected application data.", settings.Output);
+        Assert.False(File.Exists(Path.Combine(cli.Repo, escape)) || File.Exists(Path.Combine(cli.Repo, "profile", "settings.json")));
     }
 
     /// <summary>Under /budget, a request to a lane with no known price is held with the reason, and a request to the local
