@@ -72,6 +72,7 @@ public static class McpCatalogProjection
             SideEffect = readOnly ? ToolSideEffect.Read : ToolSideEffect.External,
             DataAccess = ToolDataAccessClass.External,
             InputType = typeof(JsonElement),
+            InputSchema = tool.InputSchema,
             OutputType = typeof(string),
             Idempotent = tool.Annotations?.IdempotentHint == true,
             Tags = ["mcp", id.Split('.')[0]],

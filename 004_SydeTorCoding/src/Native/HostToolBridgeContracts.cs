@@ -65,11 +65,17 @@ internal static class HostToolBridgeCatalog
         return selected;
     }
 
-    /// <summary>The manifest advertised for <paramref name="tool"/> under <paramref name="name"/>.</summary>
+    /// <summary>
+    /// The manifest advertised for <paramref name="tool"/> under <paramref name="name"/>: its own input schema, else its
+    /// input type's, as an object schema (MCP takes no other).
+    /// </summary>
     public static HostToolManifest Manifest(string name, ToolDescriptor tool) => new(
         name,
         tool.Description,
-        System.Text.Json.Schema.JsonSchemaExporter.GetJsonSchemaAsNode(ToolJson, tool.InputType, new() { TreatNullObliviousAsNonNullable = true }),
+        (tool.InputSchema is { } schema
+            ? JsonNode.Parse(schema.GetRawText())
+            : System.Text.Json.Schema.JsonSchemaExporter.GetJsonSchemaAsNode(ToolJson, tool.InputType, new() { TreatNullObliviousAsNonNullable = true }))
+            as JsonObject ?? new JsonObject { ["type"] = "object" },
         IsReadOnly(tool));
 
     private static string Name(string toolId) =>

@@ -70,6 +70,24 @@ internal sealed class Cli : IAsyncDisposable
         Environment.SetEnvironmentVariable(name, value);
     }
 
+    /// <summary>The Codex stand-in (built beside the tests) first on PATH, with a fresh CODEX_HOME.</summary>
+    public void UseCodex()
+    {
+        Set("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
+        Set("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    /// <summary>The Lanverel stand-in over an empty mailbox, started and connected as the profile's HTTP MCP server
+    /// lanverel (mcp-servers.json, as Settings saves it).</summary>
+    public async Task<WebApplication> ConnectLanverelAsync()
+    {
+        var lanverel = Lanverel.Stub.StubServer.Build(new Uri("http://127.0.0.1:0"),
+            new Lanverel.Stub.Mailbox(Directory.CreateTempSubdirectory("mailbox-").FullName, "work"));
+        await lanverel.StartAsync();
+        File.WriteAllText(Paths.McpServersPath, $$"""{"mcpServers": {"lanverel": {"type": "http", "url": "{{lanverel.Urls.Single()}}/mcp"} } }""");
+        return lanverel;
+    }
+
     /// <summary>Program.Main in the repository with <paramref name="input"/> as standard input: its exit code and its
     /// standard output and error together.</summary>
     public Task<(int Exit, string Output)> MainAsync(string input, params string[] args) => MainAsync(new StringReader(input), args);

@@ -45,11 +45,23 @@ public sealed class MilevanStartTests
         // greet.txt is the repository's one file that says hello.
         File.Delete(Path.Combine(cli.Repo, "hello.txt"));
         File.WriteAllText(Path.Combine(cli.Repo, "greet.txt"), "say hello world");
-        cli.Set("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
-        cli.Set("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        cli.UseCodex();
         var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
         Assert.Equal(0, exit);
         Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output);
+    }
+
+    /// <summary>--lane codex with a connected app's HTTP MCP server configured: the milevan MCP server still lists the
+    /// host's tools (the app's among them, each with an object input schema), so code_grep runs.</summary>
+    [Fact]
+    public async Task The_codex_lane_keeps_the_hosts_tools_when_an_mcp_server_is_configured()
+    {
+        await using var cli = await Cli.StartAsync();
+        await using var lanverel = await cli.ConnectLanverelAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
     }
 
     /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's

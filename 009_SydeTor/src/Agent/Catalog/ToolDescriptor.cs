@@ -22,6 +22,9 @@ public sealed record ToolDescriptor
 
     public ToolDataAccessClass DataAccess { get; init; }
     public required Type InputType { get; init; }
+
+    /// <summary>The input's own JSON schema (an MCP server's tool), when <see cref="InputType"/> does not describe it.</summary>
+    public System.Text.Json.JsonElement? InputSchema { get; init; }
     public required Type OutputType { get; init; }
 
     /// <summary>Runs the tool on an input of <see cref="InputType"/> and returns its output.</summary>
