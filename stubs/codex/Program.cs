@@ -4,7 +4,8 @@
 // from stdin and writes Codex's JSON events (thread.started, turn.started, item.started/item.completed,
 // turn.completed) on stdout. It runs no model: the Ollama stand-in's StubModel computes the answer from the prompt.
 // The MCP servers given as `-c mcp_servers.<name>.command/args/env=...` are started as configured, with only the
-// environment Codex hands a server (a few basic variables and the configured env), and their tools are offered: when
+// environment Codex hands a server (a few basic variables and the configured env), those given as `.url=...` (with
+// `.bearer_token_env_var`) are connected over streamable HTTP, and their tools are offered: when
 // the prompt names one followed by a JSON object, the tool is called over MCP and the answer quotes its result;
 // otherwise the answer restates the prompt. Threads are kept in $CODEX_HOME/sessions (default ~/.codex), so
 // `resume <thread>` continues one. See README "Stand-ins".
@@ -77,14 +78,22 @@ try
             var environment = StdioClientTransportOptions.GetDefaultEnvironmentVariables();
             foreach (var (key, value) in server["env"] as JsonObject ?? [])
                 environment[key] = (string?)value;
-            var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
-            {
-                Name = name,
-                Command = (string?)server["command"] ?? throw new ArgumentException($"mcp_servers.{name} has no command."),
-                Arguments = [.. (server["args"] as JsonArray ?? []).Select(a => (string)a!)],
-                InheritEnvironmentVariables = false,
-                EnvironmentVariables = environment,
-            }));
+            var bearer = (string?)server["bearer_token_env_var"] is { } variable ? Environment.GetEnvironmentVariable(variable) : null;
+            var client = await McpClient.CreateAsync((string?)server["url"] is { } url
+                ? new HttpClientTransport(new HttpClientTransportOptions
+                {
+                    Name = name,
+                    Endpoint = new Uri(url),
+                    AdditionalHeaders = bearer is null ? null : new Dictionary<string, string> { ["Authorization"] = "Bearer " + bearer },
+                })
+                : new StdioClientTransport(new StdioClientTransportOptions
+                {
+                    Name = name,
+                    Command = (string?)server["command"] ?? throw new ArgumentException($"mcp_servers.{name} has no command or url."),
+                    Arguments = [.. (server["args"] as JsonArray ?? []).Select(a => (string)a!)],
+                    InheritEnvironmentVariables = false,
+                    EnvironmentVariables = environment,
+                }));
             servers.Add((name, client, await client.ListToolsAsync()));
         }
         catch (Exception e) when (e is not OperationCanceledException)

@@ -64,6 +64,19 @@ public sealed class MilevanStartTests
         Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
     }
 
+    /// <summary>--lane codex with a connected app's HTTP MCP server configured, which the lane hands Codex by url: the
+    /// app's tool message_watch.wait answers the turn.</summary>
+    [Fact]
+    public async Task A_connected_apps_tool_answers_on_the_codex_lane()
+    {
+        await using var cli = await Cli.StartAsync();
+        await using var lanverel = await cli.ConnectLanverelAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """message_watch.wait {"accountId":"6f1c2a4e-0000-4000-8000-000000000001","sender":"ann@example.com","sinceUtc":"2025-01-01T00:00:00Z","deadlineUtc":"2025-01-02T00:00:00Z"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"status":"expired","complete":true""", output);
+    }
+
     /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's
     /// goal_messages.read returns that message.</summary>
     [Fact]
