@@ -2,7 +2,10 @@
 // sign-in). It speaks the part of the CLI that MileVan's native Codex lane (CodexNativeLaneRunner) drives:
 // `codex exec --help`, `codex --version`, and `codex exec --json [options] [resume <thread>] -`, which reads the prompt
 // from stdin and writes Codex's JSON events (thread.started, turn.started, item.started/item.completed,
-// turn.completed) on stdout. It runs no model: the Ollama stand-in's StubModel computes the answer from the prompt.
+// turn.completed) on stdout; and the form the tool-loop provider (SubscriptionCliProvider) calls,
+// `codex exec --skip-git-repo-check [-m model] -`, which writes the final answer as plain text, or, when the prompt's
+// last user message names a tool the prompt lists followed by a JSON object, a line `TOOL_CALL {"name":..,"arguments":..}`
+// (see PlainPrompt.cs). It runs no model: the Ollama stand-in's StubModel computes the answer from the prompt.
 // The MCP servers given as `-c mcp_servers.<name>.command/args/env=...` are started as configured, with only the
 // environment Codex hands a server (a few basic variables and the configured env), those given as `.url=...` (with
 // `.bearer_token_env_var`) are connected over streamable HTTP, and their tools are offered: when
@@ -43,15 +46,19 @@ catch (ArgumentException e)
     Console.Error.WriteLine("error: " + e.Message);
     return 2;
 }
-if (!exec.Json)
-{
-    Console.Error.WriteLine("This Codex stand-in writes only JSON events: pass --json.");
-    return 2;
-}
 if (exec.Directory is not null)
     Directory.SetCurrentDirectory(exec.Directory);
 
 var prompt = exec.Prompt == "-" ? await Console.In.ReadToEndAsync() : exec.Prompt;
+if (!exec.Json)
+{
+    var (said, listed) = PlainPrompt.Read(prompt);
+    var reply = StubModel.Answer(said, listed);
+    Console.WriteLine(reply.ToolName is { } name
+        ? "TOOL_CALL " + new JsonObject { ["name"] = name, ["arguments"] = reply.Arguments }.ToJsonString()
+        : reply.Text);
+    return 0;
+}
 var home = Environment.GetEnvironmentVariable("CODEX_HOME")
     ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
 var threadId = exec.Resume ?? Guid.NewGuid().ToString();

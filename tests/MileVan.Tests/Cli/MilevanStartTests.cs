@@ -77,6 +77,18 @@ public sealed class MilevanStartTests
         Assert.Contains("""The tool returned: "{"status":"expired","complete":true""", output);
     }
 
+    /// <summary>--lane codex-tools (the Codex CLI as the tool loop's model, its answer plain text): the stand-in's
+    /// TOOL_CALL line runs code_grep in the loop, and its next answer quotes the result.</summary>
+    [Fact]
+    public async Task The_codex_tools_lane_runs_a_tool_through_the_providers_tool_loop()
+    {
+        await using var cli = await Cli.StartAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex-tools", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
+    }
+
     /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's
     /// goal_messages.read returns that message.</summary>
     [Fact]
