@@ -2,9 +2,13 @@
 // sign-in). It speaks the part of the CLI that MileVan's native Codex lane (CodexNativeLaneRunner) drives:
 // `codex exec --help`, `codex --version`, and `codex exec --json [options] [resume <thread>] -`, which reads the prompt
 // from stdin and writes Codex's JSON events (thread.started, turn.started, item.started/item.completed,
-// turn.completed) on stdout. It runs no model: the Ollama stand-in's StubModel computes the answer from the prompt.
+// turn.completed) on stdout; and the form the tool-loop provider (SubscriptionCliProvider) calls,
+// `codex exec --skip-git-repo-check [-m model] -`, which writes the final answer as plain text, or, when the prompt's
+// last user message names a tool the prompt lists followed by a JSON object, a line `TOOL_CALL {"name":..,"arguments":..}`
+// (see PlainPrompt.cs). It runs no model: the Ollama stand-in's StubModel computes the answer from the prompt.
 // The MCP servers given as `-c mcp_servers.<name>.command/args/env=...` are started as configured, with only the
-// environment Codex hands a server (a few basic variables and the configured env), and their tools are offered: when
+// environment Codex hands a server (a few basic variables and the configured env), those given as `.url=...` (with
+// `.bearer_token_env_var`) are connected over streamable HTTP, and their tools are offered: when
 // the prompt names one followed by a JSON object, the tool is called over MCP and the answer quotes its result;
 // otherwise the answer restates the prompt. Threads are kept in $CODEX_HOME/sessions (default ~/.codex), so
 // `resume <thread>` continues one. See README "Stand-ins".
@@ -42,15 +46,19 @@ catch (ArgumentException e)
     Console.Error.WriteLine("error: " + e.Message);
     return 2;
 }
-if (!exec.Json)
-{
-    Console.Error.WriteLine("This Codex stand-in writes only JSON events: pass --json.");
-    return 2;
-}
 if (exec.Directory is not null)
     Directory.SetCurrentDirectory(exec.Directory);
 
 var prompt = exec.Prompt == "-" ? await Console.In.ReadToEndAsync() : exec.Prompt;
+if (!exec.Json)
+{
+    var (said, listed) = PlainPrompt.Read(prompt);
+    var reply = StubModel.Answer(said, listed);
+    Console.WriteLine(reply.ToolName is { } name
+        ? "TOOL_CALL " + new JsonObject { ["name"] = name, ["arguments"] = reply.Arguments }.ToJsonString()
+        : reply.Text);
+    return 0;
+}
 var home = Environment.GetEnvironmentVariable("CODEX_HOME")
     ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex");
 var threadId = exec.Resume ?? Guid.NewGuid().ToString();
@@ -77,14 +85,22 @@ try
             var environment = StdioClientTransportOptions.GetDefaultEnvironmentVariables();
             foreach (var (key, value) in server["env"] as JsonObject ?? [])
                 environment[key] = (string?)value;
-            var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
-            {
-                Name = name,
-                Command = (string?)server["command"] ?? throw new ArgumentException($"mcp_servers.{name} has no command."),
-                Arguments = [.. (server["args"] as JsonArray ?? []).Select(a => (string)a!)],
-                InheritEnvironmentVariables = false,
-                EnvironmentVariables = environment,
-            }));
+            var bearer = (string?)server["bearer_token_env_var"] is { } variable ? Environment.GetEnvironmentVariable(variable) : null;
+            var client = await McpClient.CreateAsync((string?)server["url"] is { } url
+                ? new HttpClientTransport(new HttpClientTransportOptions
+                {
+                    Name = name,
+                    Endpoint = new Uri(url),
+                    AdditionalHeaders = bearer is null ? null : new Dictionary<string, string> { ["Authorization"] = "Bearer " + bearer },
+                })
+                : new StdioClientTransport(new StdioClientTransportOptions
+                {
+                    Name = name,
+                    Command = (string?)server["command"] ?? throw new ArgumentException($"mcp_servers.{name} has no command or url."),
+                    Arguments = [.. (server["args"] as JsonArray ?? []).Select(a => (string)a!)],
+                    InheritEnvironmentVariables = false,
+                    EnvironmentVariables = environment,
+                }));
             servers.Add((name, client, await client.ListToolsAsync()));
         }
         catch (Exception e) when (e is not OperationCanceledException)

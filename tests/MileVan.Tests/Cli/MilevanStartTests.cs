@@ -61,11 +61,48 @@ public sealed class MilevanStartTests
         // greet.txt is the repository's one file that says hello.
         File.Delete(Path.Combine(cli.Repo, "hello.txt"));
         File.WriteAllText(Path.Combine(cli.Repo, "greet.txt"), "say hello world");
-        cli.Set("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
-        cli.Set("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        cli.UseCodex();
         var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
         Assert.Equal(0, exit);
         Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output);
+    }
+
+    /// <summary>--lane codex with a connected app's HTTP MCP server configured: the milevan MCP server still lists the
+    /// host's tools (the app's among them, each with an object input schema), so code_grep runs.</summary>
+    [Fact]
+    public async Task The_codex_lane_keeps_the_hosts_tools_when_an_mcp_server_is_configured()
+    {
+        await using var cli = await Cli.StartAsync();
+        await using var lanverel = await cli.ConnectLanverelAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
+    }
+
+    /// <summary>--lane codex with a connected app's HTTP MCP server configured, which the lane hands Codex by url: the
+    /// app's tool message_watch.wait answers the turn.</summary>
+    [Fact]
+    public async Task A_connected_apps_tool_answers_on_the_codex_lane()
+    {
+        await using var cli = await Cli.StartAsync();
+        await using var lanverel = await cli.ConnectLanverelAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """message_watch.wait {"accountId":"6f1c2a4e-0000-4000-8000-000000000001","sender":"ann@example.com","sinceUtc":"2025-01-01T00:00:00Z","deadlineUtc":"2025-01-02T00:00:00Z"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"status":"expired","complete":true""", output);
+    }
+
+    /// <summary>--lane codex-tools (the Codex CLI as the tool loop's model, its answer plain text): the stand-in's
+    /// TOOL_CALL line runs code_grep in the loop, and its next answer quotes the result.</summary>
+    [Fact]
+    public async Task The_codex_tools_lane_runs_a_tool_through_the_providers_tool_loop()
+    {
+        await using var cli = await Cli.StartAsync();
+        cli.UseCodex();
+        var (exit, output) = await cli.MainAsync("", "--lane", "codex-tools", "-p", """code_grep {"pattern":"hello"}""");
+        Assert.Equal(0, exit);
+        Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
     }
 
     /// <summary>A /goal turn in the REPL runs as the goal's worker: resumed after a message reached its inbox, the goal's
