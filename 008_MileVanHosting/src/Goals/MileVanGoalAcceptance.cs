@@ -51,6 +51,8 @@ internal sealed class MileVanGoalAcceptance(
                 EvaluationUnavailable = true
             };
         }
+        // A native lane's provider (CodexNative) reaches the router under the router's name for it (CodexCli).
+        request = request with { Provider = MileVan.Hosting.Actions.MileVanActionLlmCallback.NormalizeRouterProvider(request.Provider) };
         // Every restriction is asked, and each non-null answer overwrites the previous one, so the
         // last non-null restriction decides the exact route the judge must use.
         foreach (var restrictor in scope.ServiceProvider.GetServices<ICodingGoalRouteRestriction>())
