@@ -52,6 +52,10 @@ public sealed class ActiveCodingWorkspaces
     public bool AdmitsTool(string conversationId, string toolId) =>
         CodingAgentTools.Admits(AllowedTools(conversationId), toolId);
 
+    /// <summary>The goal the conversation's turn works for and the lease its worker holds, when a goal worker runs it.</summary>
+    public (Guid? GoalId, string? LeaseToken) Goal(string conversationId) =>
+        _active.TryGetValue(conversationId, out var entry) ? (entry.GoalId, entry.GoalLeaseToken) : default;
+
     /// <summary>
     /// Entering again for the same conversation overwrites the previous entry; the older handle's
     /// Dispose then removes nothing, because removal matches the exact entry it created.
@@ -61,10 +65,12 @@ public sealed class ActiveCodingWorkspaces
         CodingWorkspace workspace,
         bool planMode = false,
         IReadOnlyList<string>? allowedTools = null,
-        bool unattended = false)
+        bool unattended = false,
+        Guid? goalId = null,
+        string? goalLeaseToken = null)
     {
         // A null allowedTools becomes empty, so a turn entered without a list admits no tools.
-        var entry = new Entry(workspace, planMode, allowedTools ?? [], unattended);
+        var entry = new Entry(workspace, planMode, allowedTools ?? [], unattended, goalId, goalLeaseToken);
         _active[conversationId] = entry;
         return new Exit(this, conversationId, entry);
     }
@@ -73,7 +79,9 @@ public sealed class ActiveCodingWorkspaces
         CodingWorkspace Workspace,
         bool PlanMode,
         IReadOnlyList<string> AllowedTools,
-        bool Unattended);
+        bool Unattended,
+        Guid? GoalId,
+        string? GoalLeaseToken);
 
     /// <summary>
     /// Handle returned by Enter; disposing it ends only its own entry.

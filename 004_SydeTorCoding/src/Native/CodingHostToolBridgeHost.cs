@@ -32,11 +32,14 @@ public sealed class CodingHostToolBridgeHost(
     public IDisposable BeginCall(string conversationId)
     {
         var previous = turns.Current;
+        var (goalId, leaseToken) = workspaces.Goal(conversationId);
         turns.Current = new CurrentTurnContext
         {
             ConversationId = conversationId,
             WorkspaceRoot = workspaces.Get(conversationId)?.FullRoot,
             IsUnattended = workspaces.IsUnattendedTurn(conversationId),
+            GoalMessageGoalId = goalId,
+            GoalMessageLeaseToken = leaseToken,
         };
         return new Restore(turns, previous);
     }

@@ -105,7 +105,8 @@ public sealed class CodingTurnOrchestrator(
         var maxIterations = limits.MaxIterations > 0 ? limits.MaxIterations : coding.MaxIterations;
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(limits.Timeout != Timeout.InfiniteTimeSpan ? limits.Timeout : coding.HardTimeout);
-        using var active = workspaces.Enter(request.ConversationId, workspace, request.PlanMode, [.. tools.Select(t => t.ToolId)], request.UnattendedAgentTurn);
+        using var active = workspaces.Enter(request.ConversationId, workspace, request.PlanMode, [.. tools.Select(t => t.ToolId)], request.UnattendedAgentTurn,
+            request.GoalId, request.GoalLeaseToken);
         using var permitted = permissions.Enter(request.ConversationId, policy);
         var inspector = new CodingHostToolBridgeHost(workspaces, profiles, options, turns, permissions);
 
