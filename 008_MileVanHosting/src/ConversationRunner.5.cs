@@ -486,7 +486,8 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             SydeTor.Agent.Continual.ContinualObjectiveStatus.Paused => "Goal paused — /goal resume to continue",
             SydeTor.Agent.Continual.ContinualObjectiveStatus.Cancelled or
             SydeTor.Agent.Continual.ContinualObjectiveStatus.Replaced => "Goal cancelled",
-            SydeTor.Agent.Continual.ContinualObjectiveStatus.Blocked =>
+            SydeTor.Agent.Continual.ContinualObjectiveStatus.Blocked or
+            SydeTor.Agent.Continual.ContinualObjectiveStatus.WaitingForDependency =>
                 SydeTor.Coding.Goals.CodingGoalPayload.Read(goal).EmailWaitParked
                     ? "Waiting for email — continues automatically when it arrives"
                     : "Goal needs your input — /goal resume after providing it",

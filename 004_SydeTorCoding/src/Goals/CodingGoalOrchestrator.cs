@@ -360,7 +360,9 @@ public sealed class CodingGoalOrchestrator
             case ContinualAcceptanceOutcome.NeedsMore:
                 var repeated = evaluating.LastOutputFingerprint is { } last && last == Fingerprint(answer);
                 var madeProgress = attempt.ToolCalls > 0 && !repeated;
-                if (!madeProgress && evaluating.ConsecutiveNoProgress + 1 >= MaxAttemptsWithoutProgress)
+                // An armed wait that suspends when idle parks the goal: the store turns a scheduled retry into that wait.
+                var parks = CodingGoalPayload.Read(evaluating).EmailWaits.Any(w => w.State == "Armed" && w.SuspendWhenIdle);
+                if (!parks && !madeProgress && evaluating.ConsecutiveNoProgress + 1 >= MaxAttemptsWithoutProgress)
                 {
                     yield return await StopAsync(attempt, new ContinualObjectiveTransition(ContinualObjectiveStatus.Failed)
                     {
@@ -372,7 +374,7 @@ public sealed class CodingGoalOrchestrator
                     yield break;
                 }
                 await _store.ApplyTransitionAsync(goal.Id, lease.LeaseToken,
-                    new ContinualObjectiveTransition(ContinualObjectiveStatus.Continuing, _time.GetUtcNow())
+                    new ContinualObjectiveTransition(parks ? ContinualObjectiveStatus.RetryScheduled : ContinualObjectiveStatus.Continuing, _time.GetUtcNow())
                     {
                         ContinuationFeedback = verdict.Reason,
                         LastOutput = answer,

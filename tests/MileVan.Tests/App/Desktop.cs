@@ -18,6 +18,7 @@ internal sealed class Desktop : IAsyncDisposable
     public BunitContext Context { get; } = new();
     public string Repository => _cli.Repo;
     public string Home => _cli.Paths.RootDirectory;
+    public List<string> Requests => _cli.Requests;
 
     /// <summary>Composes the app; with <paramref name="open"/>, opens the scratch repository as its project.</summary>
     public static async Task<Desktop> StartAsync(bool open = true)

@@ -147,6 +147,40 @@ public sealed class PagesTests
     }
 
     /// <summary>
+    /// A goal whose turn arms a suspend-when-idle email wait (goal_email.watch on the Lanverel stand-in) is parked after that
+    /// turn with no further model calls, shown as waiting (/goal status, the goal's progress page), and the app's email
+    /// watcher runs it again once the stand-in's mailbox holds the matching message.
+    /// </summary>
+    [Fact]
+    public async Task A_goal_waiting_for_an_email_is_parked_until_the_email_watcher_sees_it()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        var mail = Directory.CreateTempSubdirectory("mailbox-").FullName;
+        await using var lanverel = Lanverel.Stub.StubServer.Build(new Uri("http://127.0.0.1:0"), new Lanverel.Stub.Mailbox(mail, "work"));
+        await lanverel.StartAsync();
+        File.WriteAllText(Path.Combine(desktop.Home, "mcp-servers.json"), $$$$"""{"mcpServers":{"lanverel":{"type":"http","url":"{{{{lanverel.Urls.Single()}}}}/mcp"}}}""");
+        await desktop.OpenAsync();
+        var page = await desktop.OpenChatAsync();
+        var (account, since) = (Guid.NewGuid(), DateTimeOffset.UtcNow.AddMinutes(-1));
+        Desktop.Send(page, $$"""/goal goal_email_watch {"key":"w1","accountId":"{{account}}","sender":"beta@example.com","sinceUtc":"{{since:O}}","deadlineUtc":"{{since.AddDays(1):O}}","pendingStep":"Enter the code"}""");
+        var goals = desktop.App.Goals;
+        SydeTor.Agent.Continual.ContinualObjectiveSnapshot? goal = null;
+        page.WaitForAssertion(() => Assert.Equal(SydeTor.Agent.Continual.ContinualObjectiveStatus.WaitingForDependency,
+            (goal = goals.GetLatestForConversationAsync("lanverel-code", page.Instance.SessionId).Result)?.Status), TimeSpan.FromSeconds(60));
+        // The one turn: the tool call, then the answer quoting its result.
+        Assert.Equal(2, desktop.Requests.Count);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".chat-composer__send--stop")), TimeSpan.FromSeconds(30));
+        Desktop.Send(page, "/goal status");
+        page.WaitForAssertion(() => Assert.Contains("Waiting for email", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(30));
+        var progress = desktop.Context.Render<GoalProgress>(parameters => parameters.Add(p => p.GoalId, goal!.Id));
+        progress.WaitForAssertion(() => Assert.Contains("Waiting on something outside", progress.Markup), TimeSpan.FromSeconds(30));
+        Assert.Equal(2, desktop.Requests.Count);
+
+        File.WriteAllText(Path.Combine(mail, "m1.json"), $$"""{"accountId":"{{account}}","messageId":"m1","sender":"beta@example.com","receivedAtUtc":"{{DateTimeOffset.UtcNow:O}}"}""");
+        page.WaitForAssertion(() => Assert.True(desktop.Requests.Count > 2), TimeSpan.FromSeconds(60));
+    }
+
+    /// <summary>
     /// The chat screen of a new chat on the desktop's scratch repository (hello.txt changed, notes/todo.txt untracked).
     /// </summary>
     private sealed class ChatScreen : IAsyncDisposable
