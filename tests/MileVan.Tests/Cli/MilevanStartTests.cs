@@ -128,14 +128,13 @@ public sealed class MilevanStartTests
     }
 
     /// <summary>A /goal turn on the codex lane is the goal's worker through the bridge too: its judge is reached under the
-    /// router's name for the CLI (CodexCli), and resumed after a message was sent to it through the goal mailbox server, its
+    /// router's name for the CLI (CodexCli) and answers, and resumed after a message was sent to it through the goal mailbox server, its
     /// goal_messages.read returns that message.</summary>
     [Fact]
     public async Task A_goal_turn_on_the_codex_lane_is_judged_and_reads_the_message_sent_to_its_inbox()
     {
         await using var cli = await Cli.StartAsync();
-        cli.Set("CODEX_HOME", Directory.CreateTempSubdirectory("codex-home-").FullName);
-        cli.Set("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        cli.UseCodex();
         var goals = new FileCodingGoalStore(cli.Paths);
         string? judged = null;
         IEnumerable<string> Typed()
@@ -155,7 +154,7 @@ public sealed class MilevanStartTests
         }
         var (exit, output) = await cli.MainAsync(new Lines(Typed().GetEnumerator()), "--lane", "codex");
         Assert.Equal(0, exit);
-        Assert.DoesNotContain("'CodexNative'", judged);
+        Assert.StartsWith("The judge's answer could not be read", judged);
         Assert.Contains("Mention the new CLI", output);
     }
 
