@@ -12,9 +12,10 @@ public static class CodingComputerServiceCollectionExtensions
     /// <summary>
     /// Adds the computer options (<paramref name="configure"/>) and, when they enable control, the desktop
     /// tools over a Chromium page: the person's Chrome over its debugging endpoint, else a browser with its
-    /// own (or the person's) profile, sized as the options say. The session is recorded as video in
-    /// <paramref name="capturesDirectory"/> when one is given. Each observation and action checks that
-    /// control is still on.
+    /// own (or the person's) profile, sized as the options say. The page opens on the first observation or
+    /// action; one that cannot open is that call's error, and the next call tries again. The session is
+    /// recorded as video in <paramref name="capturesDirectory"/> when one is given. Each observation and action
+    /// checks that control is still on.
     /// </summary>
     public static IServiceCollection AddCodingComputer(
         this IServiceCollection services,
@@ -29,10 +30,20 @@ public static class CodingComputerServiceCollectionExtensions
         services.TryAddSingleton(sp =>
         {
             var options = sp.GetRequiredService<IOptionsMonitor<CodingComputerOptions>>();
-            var page = OpenPageAsync(options.CurrentValue, capturesDirectory).GetAwaiter().GetResult();
-            return new CodingComputerTools(new PlaywrightComputerSurface(page, _ => options.CurrentValue.Enabled
-                ? Task.CompletedTask
-                : throw new InvalidOperationException("Computer control is turned off (Coding:Computer:Enabled).")));
+            var opening = new SemaphoreSlim(1, 1);
+            PlaywrightComputerSurface? surface = null;
+            return new CodingComputerTools(async ct =>
+            {
+                await opening.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    return surface ??= new PlaywrightComputerSurface(
+                        await OpenPageAsync(options.CurrentValue, capturesDirectory).ConfigureAwait(false), _ => options.CurrentValue.Enabled
+                            ? Task.CompletedTask
+                            : throw new InvalidOperationException("Computer control is turned off (Coding:Computer:Enabled)."));
+                }
+                finally { opening.Release(); }
+            });
         });
         return services;
     }

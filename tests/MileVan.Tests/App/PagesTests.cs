@@ -25,6 +25,20 @@ public sealed class PagesTests
         await desktop.SendAsync("hello from the screen");
     }
 
+    /// <summary>With browser and computer control on and no browser that can open, a chat opens and answers; its
+    /// computer.observe call reports why the browser did not open.</summary>
+    [Fact]
+    public async Task A_chat_answers_with_computer_control_on_and_no_browser()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        desktop.Set("PLAYWRIGHT_BROWSERS_PATH", Directory.CreateTempSubdirectory("no-browsers-").FullName);
+        File.WriteAllText(Path.Combine(desktop.Home, "config.json"), """{"Coding":{"Computer":{"Enabled":true}}}""");
+        await desktop.OpenAsync();
+        var page = await desktop.OpenChatAsync();
+        Desktop.Send(page, "computer_observe {}");
+        page.WaitForAssertion(() => Assert.Contains("The tool returned: \"Executable doesn't exist", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
+    }
+
     /// <summary>
     /// The Settings page, reached through the app's router and layout on the app's services: an attachment limit saved
     /// through it is shown again when the page opens anew.
