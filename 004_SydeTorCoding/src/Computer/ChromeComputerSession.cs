@@ -22,7 +22,7 @@ public sealed class ChromeComputerSession(IOptions<CodingComputerOptions> option
         return browser.Contexts.SelectMany(context => context.Pages).Select(page => page.Url).ToArray();
     }
 
-    private async Task<IBrowser> ConnectAsync()
+    internal async Task<IBrowser> ConnectAsync()
     {
         if (_browser is not null) return _browser;
         var settings = options.Value;

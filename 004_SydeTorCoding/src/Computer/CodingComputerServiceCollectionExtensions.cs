@@ -11,11 +11,11 @@ public static class CodingComputerServiceCollectionExtensions
 {
     /// <summary>
     /// Adds the computer options (<paramref name="configure"/>) and, when they enable control, the desktop
-    /// tools over a Chromium page: the person's Chrome over its debugging endpoint, else a browser with its
-    /// own (or the person's) profile, sized as the options say. The page opens on the first observation or
-    /// action; one that cannot open is that call's error, and the next call tries again. The session is
-    /// recorded as video in <paramref name="capturesDirectory"/> when one is given. Each observation and action
-    /// checks that control is still on.
+    /// tools over a Chromium page: the person's Chrome over its debugging endpoint (the configured one, else the
+    /// one its profile publishes), else a browser with its own profile, sized as the options say. The page opens
+    /// on the first observation or action; one that cannot open is that call's error, and the next call tries
+    /// again. The session is recorded as video in <paramref name="capturesDirectory"/> when one is given. Each
+    /// observation and action checks that control is still on.
     /// </summary>
     public static IServiceCollection AddCodingComputer(
         this IServiceCollection services,
@@ -50,25 +50,31 @@ public static class CodingComputerServiceCollectionExtensions
 
     private static async Task<IPage> OpenPageAsync(CodingComputerOptions options, string? capturesDirectory)
     {
-        var playwright = await Playwright.CreateAsync().ConfigureAwait(false);
         IBrowserContext context;
-        if (!string.IsNullOrWhiteSpace(options.ChromeCdpEndpoint))
+        if (options.UsePersonalChrome || !string.IsNullOrWhiteSpace(options.ChromeCdpEndpoint))
         {
-            var browser = await playwright.Chromium.ConnectOverCDPAsync(options.ChromeCdpEndpoint).ConfigureAwait(false);
-            context = browser.Contexts.FirstOrDefault() ?? await browser.NewContextAsync().ConfigureAwait(false);
+            // Connected as Settings' "Connect to Chrome" connects, leaving the person's Chrome running on its profile.
+            var chrome = new ChromeComputerSession(Options.Create(options));
+            try
+            {
+                var browser = await chrome.ConnectAsync().ConfigureAwait(false);
+                context = browser.Contexts.FirstOrDefault() ?? await browser.NewContextAsync().ConfigureAwait(false);
+            }
+            catch { await chrome.DisposeAsync().ConfigureAwait(false); throw; }
         }
         else
         {
-            var profile = options.UsePersonalChrome
-                ? options.PersonalChromeUserDataDirectory ?? options.BrowserProfileDirectory
-                : options.BrowserProfileDirectory;
-            context = await playwright.Chromium.LaunchPersistentContextAsync(profile ?? "", new BrowserTypeLaunchPersistentContextOptions
+            var playwright = await Playwright.CreateAsync().ConfigureAwait(false);
+            try
             {
-                Channel = options.UsePersonalChrome ? "chrome" : null,
-                Headless = false,
-                ViewportSize = new ViewportSize { Width = options.Width, Height = options.Height },
-                RecordVideoDir = capturesDirectory,
-            }).ConfigureAwait(false);
+                context = await playwright.Chromium.LaunchPersistentContextAsync(options.BrowserProfileDirectory ?? "", new BrowserTypeLaunchPersistentContextOptions
+                {
+                    Headless = false,
+                    ViewportSize = new ViewportSize { Width = options.Width, Height = options.Height },
+                    RecordVideoDir = capturesDirectory,
+                }).ConfigureAwait(false);
+            }
+            catch { playwright.Dispose(); throw; }
         }
         return context.Pages.FirstOrDefault() ?? await context.NewPageAsync().ConfigureAwait(false);
     }

@@ -22,6 +22,25 @@ public sealed class MilevanStartTests
         Assert.Contains("You said: hello", output);
     }
 
+    /// <summary>With the personal Chrome profile chosen, computer.observe connects to the address that profile's running
+    /// browser publishes in its DevToolsActivePort (here one that refuses), as Settings' Connect to Chrome does.</summary>
+    [Fact]
+    public async Task Computer_control_on_the_personal_profile_connects_to_its_running_browser()
+    {
+        await using var cli = await Cli.StartAsync();
+        var profile = Directory.CreateTempSubdirectory("chrome-profile-").FullName;
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        File.WriteAllText(Path.Combine(profile, "DevToolsActivePort"), $"{port}\n/devtools/browser/mine\n");
+        File.WriteAllText(Path.Combine(cli.Paths.RootDirectory, "config.json"), JsonSerializer.Serialize(new
+            { Coding = new { Computer = new { Enabled = true, UsePersonalChrome = true, PersonalChromeUserDataDirectory = profile } } }));
+        var (exit, output) = await cli.MainAsync("", "-p", "computer_observe {}");
+        Assert.Equal(0, exit);
+        Assert.Contains($"ws://127.0.0.1:{port}/devtools/browser/mine", output);
+    }
+
     /// <summary>The REPL through the start: a turn's agents.spawn starts an agent whose own turn runs on the local model, a later
     /// turn's agents.wait returns its answer, /agents lists it with its state, and a spawn without a task is refused.</summary>
     [Fact]
