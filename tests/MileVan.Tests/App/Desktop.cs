@@ -19,10 +19,11 @@ internal sealed class Desktop : IAsyncDisposable
     public string Repository => _cli.Repo;
     public string Home => _cli.Paths.RootDirectory;
 
-    /// <summary>Composes the app; with <paramref name="open"/>, opens the scratch repository as its project.</summary>
-    public static async Task<Desktop> StartAsync(bool open = true)
+    /// <summary>Composes the app on the stand-in's <paramref name="models"/>; with <paramref name="open"/>, opens the scratch
+    /// repository as its project.</summary>
+    public static async Task<Desktop> StartAsync(bool open = true, params string[] models)
     {
-        var desktop = new Desktop { _cli = await Cli.Cli.StartAsync() };
+        var desktop = new Desktop { _cli = await Cli.Cli.StartAsync(models) };
         desktop.Services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
         desktop.App = desktop.Services.GetRequiredService<AppState>();
         desktop.Context.JSInterop.Mode = JSRuntimeMode.Loose;

@@ -111,4 +111,24 @@ public sealed class DesktopJobsTests
         picker.WaitForAssertion(() => Assert.Equal(Path.GetFileName(folder), picker.Find(".sc-repo__name").TextContent), TimeSpan.FromSeconds(60));
         Assert.Equal(folder, desktop.App.RepositoryRoot);
     }
+
+    /// <summary>/compare on two models with a judge picked in its dialog: the panel runs and the toast shows the judge's verdict.</summary>
+    [Fact]
+    public async Task Compare_with_a_judge_shows_the_verdict()
+    {
+        await using var desktop = await Desktop.StartAsync(true, "stub-model", "other-model");
+        desktop.Navigate("/session/" + (await desktop.App.NewSessionAsync()).Id);
+        var page = desktop.Context.Render<Routes>();
+        page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30));
+        Desktop.Send(page.FindComponent<MileVan.App.Components.Pages.Session>(), "/compare which fruit is best?");
+        // The dialog, always drawn, is open once it holds the prompt, and still once its lanes' model lists are read.
+        page.WaitForAssertion(() => Assert.Equal("which fruit is best?", page.Find("#compare-prompt").GetAttribute("value")), TimeSpan.FromSeconds(30));
+        page.WaitForAssertion(() => Assert.StartsWith("Search to add any of", page.Find(".compare-dialog__hint").TextContent), TimeSpan.FromSeconds(30));
+        var judge = page.FindAll("#compare-judge option")
+            .First(option => option.TextContent == "stub-model:latest · ollama-stub-model:latest").GetAttribute("value");
+        page.Find("#compare-judge").Change(judge);
+        page.FindAll("button").Single(b => b.TextContent == "Compare 2 models").Click();
+
+        page.WaitForAssertion(() => Assert.Matches("The models disagreed; the judge .+ picked ", page.Find(".sc-toast__text").TextContent), TimeSpan.FromSeconds(60));
+    }
 }
