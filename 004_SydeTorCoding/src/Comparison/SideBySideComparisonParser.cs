@@ -51,7 +51,7 @@ public static partial class SideBySideComparisonParser
     }
 
     /// <summary>
-    /// <c>/versus lane-a lane-b prompt</c> and <c>/context-engine-test prompt</c>; false for any other command.
+    /// <c>/versus lane-a vs lane-b: prompt</c> (or <c>/versus lane-a lane-b prompt</c>) and <c>/context-engine-test prompt</c>; false for any other command.
     /// A true result carries either the request or an error to show.
     /// </summary>
     public static bool TryParseSlashCommand(string command, string arg, IReadOnlyList<CodingLane> lanes, string? currentLane, string? currentModel,
@@ -63,10 +63,12 @@ public static partial class SideBySideComparisonParser
             return ContextEngine(arg.Trim(), lanes, currentLane, currentModel, out request, out error);
         if (!string.Equals(command, "versus", StringComparison.OrdinalIgnoreCase))
             return false;
-        var parts = arg.Trim().Split((char[]?)null, 3, StringSplitOptions.RemoveEmptyEntries);
+        var versus = VersusCommandText().Match(arg.Trim());
+        var parts = versus.Success ? [versus.Groups["a"].Value, versus.Groups["b"].Value, versus.Groups["prompt"].Value.Trim()]
+            : arg.Trim().Split((char[]?)null, 3, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 3)
         {
-            error = "Usage: /versus <lane> <lane> <prompt>";
+            error = "Usage: /versus <lane> vs <lane>: <prompt>";
             return true;
         }
         return Versus(Find(lanes, parts[0]), Find(lanes, parts[1]), parts[0], parts[1], parts[2], currentLane, currentModel, out request, out error);
@@ -119,6 +121,9 @@ public static partial class SideBySideComparisonParser
 
     [GeneratedRegex(@"^(?:compare\s+)?(?<a>@?[\w.-]+)\s+(?:vs\.?|versus)\s+(?<b>@?[\w.-]+)\s*:\s*(?<prompt>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex VersusText();
+
+    [GeneratedRegex(@"^(?<a>\S+)\s+(?:vs\.?|versus)\s+(?<b>\S+)\s*:\s*(?<prompt>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    private static partial Regex VersusCommandText();
 
     [GeneratedRegex(@"^(?:compare\s+)?context[\s-]?engine\s+on\s+(?:vs\.?|versus)\s+off\s*:\s*(?<prompt>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex ContextEngineText();

@@ -131,4 +131,16 @@ public sealed class DesktopJobsTests
 
         page.WaitForAssertion(() => Assert.Matches("The models disagreed; the judge .+ picked ", page.Find(".sc-toast__text").TextContent), TimeSpan.FromSeconds(60));
     }
+
+    /// <summary>/versus in the form the command list gives (<c>&lt;lane&gt; vs &lt;lane&gt;: &lt;prompt&gt;</c>): both sides answer.</summary>
+    [Fact]
+    public async Task Versus_in_the_command_lists_form_gets_both_answers()
+    {
+        await using var desktop = await Desktop.StartAsync(true, "stub-model", "other-model");
+        var page = await desktop.OpenChatAsync();
+        Desktop.Send(page, "/versus ollama-stub-model:latest vs ollama-other-model:latest: which fruit is best?");
+
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".sess-split__pane")
+            .Count(pane => pane.TextContent.Contains("You said: which fruit is best?"))), TimeSpan.FromSeconds(60));
+    }
 }
