@@ -88,10 +88,11 @@ public sealed class MilevanStartTests
         Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output);
     }
 
-    /// <summary>--lane codex with a connected app's HTTP MCP server configured: the milevan MCP server still lists the
-    /// host's tools (the app's among them, each with an object input schema), so code_grep runs.</summary>
+    /// <summary>--lane codex with a connected app's HTTP MCP server configured, which the lane hands Codex by url: the
+    /// milevan MCP server still lists the host's tools (the app's among them, each with an object input schema), so
+    /// code_grep runs, and the app's tool message_watch.wait answers a turn.</summary>
     [Fact]
-    public async Task The_codex_lane_keeps_the_hosts_tools_when_an_mcp_server_is_configured()
+    public async Task The_codex_lane_keeps_the_hosts_tools_and_reaches_a_connected_apps_tool()
     {
         await using var cli = await Cli.StartAsync();
         await using var lanverel = await cli.ConnectLanverelAsync();
@@ -99,17 +100,7 @@ public sealed class MilevanStartTests
         var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
         Assert.Equal(0, exit);
         Assert.Contains("""The tool returned: "{"matches":[{"path":"hello.txt","line":1,"text":"hello"}]""", output);
-    }
-
-    /// <summary>--lane codex with a connected app's HTTP MCP server configured, which the lane hands Codex by url: the
-    /// app's tool message_watch.wait answers the turn.</summary>
-    [Fact]
-    public async Task A_connected_apps_tool_answers_on_the_codex_lane()
-    {
-        await using var cli = await Cli.StartAsync();
-        await using var lanverel = await cli.ConnectLanverelAsync();
-        cli.UseCodex();
-        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """message_watch.wait {"accountId":"6f1c2a4e-0000-4000-8000-000000000001","sender":"ann@example.com","sinceUtc":"2025-01-01T00:00:00Z","deadlineUtc":"2025-01-02T00:00:00Z"}""");
+        (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """message_watch.wait {"accountId":"6f1c2a4e-0000-4000-8000-000000000001","sender":"ann@example.com","sinceUtc":"2025-01-01T00:00:00Z","deadlineUtc":"2025-01-02T00:00:00Z"}""");
         Assert.Equal(0, exit);
         Assert.Contains("""The tool returned: "{"status":"expired","complete":true""", output);
     }
