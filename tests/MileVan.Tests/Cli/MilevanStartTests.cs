@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.Extensions.Logging.Abstractions;
 using MileVan.Hosting;
 using MileVan.Hosting.Goals;
 using MileVan.Tests.Coding;
@@ -138,7 +136,7 @@ public sealed class MilevanStartTests
     }
 
     /// <summary>A /goal turn on the codex lane is the goal's worker through the bridge too: its judge is reached under the
-    /// router's name for the CLI (CodexCli) and answers, and resumed after a message was sent to it through the goal mailbox server, its
+    /// router's name for the CLI (CodexCli) and answers, and resumed after a message reached its inbox, its
     /// goal_messages.read returns that message.</summary>
     [Fact]
     public async Task A_goal_turn_on_the_codex_lane_is_judged_and_reads_the_message_sent_to_its_inbox()
@@ -152,14 +150,8 @@ public sealed class MilevanStartTests
             yield return "/goal goal_messages_read {\"afterSequence\":0}";
             var goal = goals.WithGoalsAsync(rows => Task.FromResult(rows.Single())).GetAwaiter().GetResult();
             judged = goal.LastFailure;
-            var mailbox = new FileGoalMailbox(cli.Paths, goals);
-            var server = new GoalMailboxServer(mailbox, cli.Paths, NullLogger<GoalMailboxServer>.Instance);
-            server.HandleAsync(new JsonObject
-            {
-                ["operation"] = "send", ["instanceId"] = mailbox.GetIdentityAsync().GetAwaiter().GetResult().InstanceId, ["goalId"] = goal.Id.ToString(),
-                ["message"] = new JsonObject { ["id"] = "a1", ["text"] = "Mention the new CLI", ["kind"] = "Instruction",
-                    ["origin"] = new JsonObject { ["channel"] = "companion", ["externalId"] = "a1", ["author"] = "owner" } },
-            }, default).GetAwaiter().GetResult();
+            new FileGoalMailbox(cli.Paths, goals).SendAsync(goal.Id, new GoalMessageCommand("m1", "Mention the new CLI",
+                GoalMessageKind.Instruction, new GoalMessageOrigin("chat", "u1", "owner"))).GetAwaiter().GetResult();
             yield return "/goal resume";
         }
         var (exit, output) = await cli.MainAsync(new Lines(Typed().GetEnumerator()), "--lane", "codex");
