@@ -84,7 +84,17 @@ internal partial class Program
             }
         }
 
-        await using WorkspaceHost host = await WorkspaceHost.CreateAsync(HostOptions(cli, paths, repo)).ConfigureAwait(false);
+        WorkspaceHost created;
+        try
+        {
+            created = await WorkspaceHost.CreateAsync(HostOptions(cli, paths, repo)).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is DirectoryNotFoundException or InvalidDataException)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 1;
+        }
+        await using WorkspaceHost host = created;
         IServiceProvider services = host.Services;
         if (cli.ListLanes)
         {
@@ -266,7 +276,8 @@ internal partial class Program
         {
             return 0;
         }
-        catch (Exception exception) when (exception is TaskOwnedElsewhereException or TaskControlConflictException or TaskRecoveryRequiredException)
+        catch (Exception exception) when (exception is TaskOwnedElsewhereException or TaskControlConflictException or TaskRecoveryRequiredException
+            or DirectoryNotFoundException or InvalidDataException)
         {
             Console.Error.WriteLine(exception.Message);
             return 1;

@@ -249,6 +249,20 @@ public sealed class MilevanStartTests
         Assert.Equal((1, true), (exit, output.Contains("Invalid conversation id")));
     }
 
+    /// <summary>A missing repository folder (--serve) and a profile settings.json that is not JSON (-p) are reported in
+    /// one line, exit 1.</summary>
+    [Fact]
+    public async Task A_missing_repository_and_a_broken_settings_json_are_reported_in_one_line()
+    {
+        await using var cli = await Cli.StartAsync();
+        var missing = Path.Combine(cli.Repo, "missing");
+        var (exit, output) = await cli.MainAsync("", "--serve", "--repo", missing, "--task", "x");
+        Assert.Equal((1, $"Repository path does not exist: {missing}\n"), (exit, output));
+        File.WriteAllText(cli.Paths.UserConfigPath, """{ "Coding": { "Hooks": { broken""");
+        (exit, output) = await cli.MainAsync("", "-p", "hi");
+        Assert.Equal((1, $"Failed to load configuration from file '{cli.Paths.UserConfigPath}'.\n"), (exit, output));
+    }
+
     /// <summary>/install lists a CLI that is installed but not signed in as installed.</summary>
     [Fact]
     public async Task Install_lists_a_cli_waiting_for_sign_in_as_installed()
