@@ -128,7 +128,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             loggerFactory.CreateLogger<GoalMailboxServer>());
         // Runs on the thread pool so the constructor does not wait for the mailbox server to
         // start.
-        _goalMailboxStart = Task.Run(() => _goalMailboxServer.StartAsync());
+        _goalMailboxStart = StartGoalMailboxAsync(this, loggerFactory);
         _settingsActivation.ReloadRequested += RequestSettingsReload;
         _broker.AutoApprove = false; // settled: disabled everywhere
         var services = new ServiceCollection();
@@ -348,6 +348,24 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             configureWorkspaceServices?.Invoke(builder.Services);
         }
     }
+
+    /// <summary>
+    /// Runs on the thread pool and never rethrows; a start failure is kept in
+    /// GoalMailboxConnectionError, logged, and announced through Changed.
+    /// </summary>
+    private static Task StartGoalMailboxAsync(AppState self, ILoggerFactory loggerFactory) => Task.Run(async () =>
+    {
+        try
+        {
+            await self._goalMailboxServer.StartAsync().ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            self.GoalMailboxConnectionError = exception.Message;
+            loggerFactory.CreateLogger<GoalMailboxServer>().LogError(exception, "Goal conversation connection could not start");
+            self.Changed?.Invoke();
+        }
+    });
 
     private async Task<ConversationRunner?> OpenScheduledRunnerAsync(
         string repositoryRoot, string sessionId, CancellationToken ct)

@@ -14,7 +14,8 @@ internal sealed class Desktop : IAsyncDisposable
     private Cli.Cli _cli = null!;
 
     public ServiceProvider Services { get; private set; } = null!;
-    public AppState App { get; private set; } = null!;
+    /// <summary>The app's state, composed on first use (as the app's first screen composes it).</summary>
+    public AppState App => Services.GetRequiredService<AppState>();
     public BunitContext Context { get; } = new();
     public string Repository => _cli.Repo;
     public string Home => _cli.Paths.RootDirectory;
@@ -26,7 +27,6 @@ internal sealed class Desktop : IAsyncDisposable
     {
         var desktop = new Desktop { _cli = await Cli.Cli.StartAsync(models) };
         desktop.Services = DesktopHost.CreateNativeServices(new DesktopHostOptions { EnableEditorBridge = false });
-        desktop.App = desktop.Services.GetRequiredService<AppState>();
         desktop.Context.JSInterop.Mode = JSRuntimeMode.Loose;
         desktop.Context.Services.AddFallbackServiceProvider(desktop.Services);
         if (open) await desktop.OpenAsync();

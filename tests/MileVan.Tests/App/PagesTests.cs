@@ -9,6 +9,9 @@ using MileVan.App.Components.Pages;
 using MileVan.App.Components.Shared;
 using MileVan.Tests.Cli;
 using MileVan.Tests.Coding;
+using SydeTor.Agent.AppControl;
+using SydeTor.Agent.Communication;
+using SydeTor.Coding.Goals;
 
 namespace MileVan.Tests.App;
 
@@ -192,6 +195,22 @@ public sealed class PagesTests
 
         File.WriteAllText(Path.Combine(mail, "m1.json"), $$"""{"accountId":"{{account}}","messageId":"m1","sender":"beta@example.com","receivedAtUtc":"{{DateTimeOffset.UtcNow:O}}"}""");
         page.WaitForAssertion(() => Assert.True(desktop.Requests.Count > 2), TimeSpan.FromSeconds(60));
+    }
+
+    /// <summary>With the profile's goal inbox published by another live process, the Goals page shows why the inbox could not
+    /// start, and the app's services still dispose.</summary>
+    [Fact]
+    public async Task The_goals_page_shows_why_the_goal_inbox_could_not_start()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        var (inbox, discovery) = ("code-" + CodingGoalTransferPolicy.ProfileDigest(desktop.Home)[..32], new LoopbackDiscoveryDirectory(GoalMailboxDiscovery.Directory));
+        // PID 1 is a live process other than this one.
+        discovery.Publish(new AppControlEndpoint(inbox, "other", "http://127.0.0.1:1/", "token", 1, desktop.Home, null, DateTimeOffset.UtcNow));
+        SpinWait.SpinUntil(() => desktop.App.GoalMailboxConnectionError is not null, TimeSpan.FromSeconds(30));
+        var page = desktop.Context.Render<GoalsInbox>();
+        Assert.Equal("Another process already owns this Code goal inbox.", page.Find("[role=alert]").TextContent);
+        discovery.Withdraw(inbox, 1);
+        // Disposing the desktop (await using) then disposes the app's services past the failed start.
     }
 
     /// <summary>
