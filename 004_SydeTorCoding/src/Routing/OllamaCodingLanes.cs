@@ -40,7 +40,7 @@ public static class OllamaCodingLanes
         var priority = lanes.Count == 0 ? 50 : lanes.Max(l => l.Priority) + 1;
         foreach (var model in installed.Where(m => !merged.Any(l => IsOllama(l) && SameModel(l.Model, m.Name))))
         {
-            var lane = new CodingLane("ollama-" + model.Name, Provider, model.Name)
+            var lane = new CodingLane("ollama-" + model.Name.Replace(':', '-'), Provider, model.Name)
             {
                 Description = "Installed Ollama model (" + endpoint + ")",
                 Priority = priority++,

@@ -125,11 +125,11 @@ public sealed class DesktopJobsTests
         page.WaitForAssertion(() => Assert.Equal("which fruit is best?", page.Find("#compare-prompt").GetAttribute("value")), TimeSpan.FromSeconds(30));
         page.WaitForAssertion(() => Assert.StartsWith("Search to add any of", page.Find(".compare-dialog__hint").TextContent), TimeSpan.FromSeconds(30));
         var judge = page.FindAll("#compare-judge option")
-            .First(option => option.TextContent == "stub-model:latest · ollama-stub-model:latest").GetAttribute("value");
+            .First(option => option.TextContent == "stub-model:latest · ollama-stub-model-latest").GetAttribute("value");
         page.Find("#compare-judge").Change(judge);
         page.FindAll("button").Single(b => b.TextContent == "Compare 2 models").Click();
 
-        page.WaitForAssertion(() => Assert.Matches("The models disagreed; the judge .+ picked ", page.Find(".sc-toast__text").TextContent), TimeSpan.FromSeconds(60));
+        page.WaitForAssertion(() => Assert.Contains("The models disagreed; the judge ollama-stub-model-latest picked ollama-", page.Find(".sc-toast__text").TextContent), TimeSpan.FromSeconds(60));
     }
 
     /// <summary>/versus in the form the command list gives (<c>&lt;lane&gt; vs &lt;lane&gt;: &lt;prompt&gt;</c>): both sides answer.</summary>
@@ -138,7 +138,7 @@ public sealed class DesktopJobsTests
     {
         await using var desktop = await Desktop.StartAsync(true, "stub-model", "other-model");
         var page = await desktop.OpenChatAsync();
-        Desktop.Send(page, "/versus ollama-stub-model:latest vs ollama-other-model:latest: which fruit is best?");
+        Desktop.Send(page, "/versus ollama-stub-model-latest vs ollama-other-model-latest: which fruit is best?");
 
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".sess-split__pane")
             .Count(pane => pane.TextContent.Contains("You said: which fruit is best?"))), TimeSpan.FromSeconds(60));

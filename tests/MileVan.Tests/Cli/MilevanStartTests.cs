@@ -228,14 +228,14 @@ public sealed class MilevanStartTests
         Assert.Equal(2, (await cli.Sessions.ListAsync()).Count);
     }
 
-    /// <summary>/compare names the discovered lanes (ollama-model:tag) whole.</summary>
+    /// <summary>/compare with --judge on the discovered lanes, named as --list-lanes prints them: the verdict names them so.</summary>
     [Fact]
-    public async Task Compare_takes_discovered_lanes_by_their_whole_names()
+    public async Task Compare_with_a_judge_takes_and_names_the_discovered_lanes()
     {
         await using var cli = await Cli.StartAsync("stub-model", "other-model");
-        var (_, output) = await cli.MainAsync("/compare --models ollama-stub-model:latest,ollama-other-model:latest which?\n");
-        Assert.Contains("## ollama-other-model:latest", output);
-        Assert.DoesNotContain("No lane is named", output);
+        var (_, output) = await cli.MainAsync("/compare --models ollama-stub-model-latest,ollama-other-model-latest --judge ollama-other-model-latest which?\n");
+        Assert.Contains("the judge ollama-other-model-latest picked ollama-", output);
+        Assert.Contains("## ollama-other-model-latest", output);
     }
 
     /// <summary>An unknown CLI to install and a session id outside the profile are reported, exit 1.</summary>

@@ -24,7 +24,7 @@ public sealed class TurnEngineStartTests
         await using var cli = await Cli.StartAsync("alpha", "beta");
         const string decline = "harness_decline {\"reason\":\"not mine\"}";
         var handed = await cli.MainAsync("", "-p", decline);
-        Assert.Contains("[hand-off: ollama-alpha:latest → ollama-beta:latest — The previous lane declined: not mine]", handed.Output);
+        Assert.Contains("[hand-off: ollama-alpha-latest → ollama-beta-latest — The previous lane declined: not mine]", handed.Output);
         var kept = await cli.MainAsync("", "--no-handoff", "-p", decline);
         Assert.DoesNotContain("[hand-off:", kept.Output);
         Assert.DoesNotContain("ollama-beta", kept.Output);
@@ -70,7 +70,7 @@ public sealed class TurnEngineStartTests
         cli.Set("MILEVAN_CodingLanes__Lanes__0__Provider", "OpenAI");
         cli.Set("MILEVAN_CodingLanes__Lanes__0__Model", "stub-model");
         cli.Set("MILEVAN_LlmProviders__OpenAI__Endpoint", cli.Address + "v1");
-        var run = await cli.MainAsync("/key openai test-key\n/budget 0.0001\nto the paid lane\n/lane ollama-stub-model:latest\nto the local lane\n/quit\n", "--json");
+        var run = await cli.MainAsync("/key openai test-key\n/budget 0.0001\nto the paid lane\n/lane ollama-stub-model-latest\nto the local lane\n/quit\n", "--json");
         Assert.Contains("Held: OpenAI/stub-model has no known price", run.Output);
         Assert.DoesNotContain("You said: to the paid lane", run.Output);
         Assert.Contains("You said: to the local lane", run.Output);

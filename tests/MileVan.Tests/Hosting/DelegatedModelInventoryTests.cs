@@ -26,13 +26,13 @@ public sealed class DelegatedModelInventoryTests
         var sources = new ModelSourcesStore(profile.Paths);
         var lanes = new OllamaCodingLaneSource(Options.Create(new CodingLaneOptions()), ollama, sources, new OllamaSetupClient(), NullLogger<OllamaCodingLaneSource>.Instance);
         var health = new LaneHealthTracker();
-        health.Report("ollama-gemma:2b", "connection refused");
+        health.Report("ollama-gemma-2b", "connection refused");
         var inventory = new DelegatedModelInventory(lanes, new OllamaSetupClient(), ollama, sources, health);
 
         var eligible = await inventory.GetEligibleAsync("c1", "task", [
-            new ModelDecisionCandidate("a", "ollama-qwen3:8b", "qwen3:8b", "Qwen."),
-            new ModelDecisionCandidate("b", "ollama-plain:1b", "plain:1b", "Plain."),
-            new ModelDecisionCandidate("c", "ollama-gemma:2b", "gemma:2b", "Gemma."),
+            new ModelDecisionCandidate("a", "ollama-qwen3-8b", "qwen3:8b", "Qwen."),
+            new ModelDecisionCandidate("b", "ollama-plain-1b", "plain:1b", "Plain."),
+            new ModelDecisionCandidate("c", "ollama-gemma-2b", "gemma:2b", "Gemma."),
             new ModelDecisionCandidate("d", "cloud", "qwen3:8b", "Cloud.")], CancellationToken.None);
 
         var offered = Assert.Single(eligible);

@@ -31,8 +31,8 @@ public sealed class OllamaCodingLaneSourceTests
 
         var lanes = await source.GetLanesAsync("c1");
 
-        Assert.Equal(["cloud", "ollama-qwen3:8b", "ollama-qwen3-abliterated:8b"], lanes.Lanes.Select(l => l.Name));
-        var local = lanes.Find("ollama-qwen3-abliterated:8b")!;
+        Assert.Equal(["cloud", "ollama-qwen3-8b", "ollama-qwen3-abliterated-8b"], lanes.Lanes.Select(l => l.Name));
+        var local = lanes.Find("ollama-qwen3-abliterated-8b")!;
         Assert.True(local.PreferOnDecline);
         Assert.Equal("d2", local.ArtifactBinding!.Digest);
         var (_, fallback) = source.ReadRouteOptions("cloud", "", handOffEnabled: true);

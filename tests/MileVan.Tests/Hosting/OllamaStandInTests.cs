@@ -29,7 +29,7 @@ public sealed class OllamaStandInTests
         Assert.Contains(progress, p => p.Total > 0 && p.Completed == p.Total);
         var source = new OllamaCodingLaneSource(Options.Create(new CodingLaneOptions()), Options.Create(new OllamaProviderOptions { Endpoint = endpoint }),
             new ModelSourcesStore(profile.Paths), setup, NullLogger<OllamaCodingLaneSource>.Instance);
-        Assert.Equal(["ollama-stub-model:latest", "ollama-coder:latest"], (await source.GetLanesAsync("c1")).Lanes.Select(l => l.Name));
+        Assert.Equal(["ollama-stub-model-latest", "ollama-coder-latest"], (await source.GetLanesAsync("c1")).Lanes.Select(l => l.Name));
 
         var provider = new OllamaProvider(Options.Create(new OllamaProviderOptions { Endpoint = endpoint, DefaultModel = "coder" }), new PlainHttpClientFactory(), setup);
         var readFile = new ChatToolDefinition("read_file", "Reads a file.", new JsonObject { ["type"] = "object" });
