@@ -14,8 +14,9 @@ public static class CodingComputerServiceCollectionExtensions
     /// tools over a Chromium page: the person's Chrome over its debugging endpoint (the configured one, else the
     /// one its profile publishes), else a browser with its own profile, sized as the options say. The page opens
     /// on the first observation or action; one that cannot open is that call's error, and the next call tries
-    /// again. The session is recorded as video in <paramref name="capturesDirectory"/> when one is given. Each
-    /// observation and action checks that control is still on.
+    /// again, as it does once the page closed with its browser (which is let go). The session is recorded as video
+    /// in <paramref name="capturesDirectory"/> when one is given. Each observation and action checks that control
+    /// is still on.
     /// </summary>
     public static IServiceCollection AddCodingComputer(
         this IServiceCollection services,
@@ -32,13 +33,15 @@ public static class CodingComputerServiceCollectionExtensions
             var options = sp.GetRequiredService<IOptionsMonitor<CodingComputerOptions>>();
             var opening = new SemaphoreSlim(1, 1);
             PlaywrightComputerSurface? surface = null;
+            (IPage Page, Func<ValueTask> Release) opened = default;
             return new CodingComputerTools(async ct =>
             {
                 await opening.WaitAsync(ct).ConfigureAwait(false);
                 try
                 {
+                    if (opened.Page is { IsClosed: true }) { surface = null; await opened.Release().ConfigureAwait(false); }
                     return surface ??= new PlaywrightComputerSurface(
-                        await OpenPageAsync(options.CurrentValue, capturesDirectory).ConfigureAwait(false), _ => options.CurrentValue.Enabled
+                        (opened = await OpenPageAsync(options.CurrentValue, capturesDirectory).ConfigureAwait(false)).Page, _ => options.CurrentValue.Enabled
                             ? Task.CompletedTask
                             : throw new InvalidOperationException("Computer control is turned off (Coding:Computer:Enabled)."));
                 }
@@ -48,9 +51,10 @@ public static class CodingComputerServiceCollectionExtensions
         return services;
     }
 
-    private static async Task<IPage> OpenPageAsync(CodingComputerOptions options, string? capturesDirectory)
+    private static async Task<(IPage, Func<ValueTask>)> OpenPageAsync(CodingComputerOptions options, string? capturesDirectory)
     {
         IBrowserContext context;
+        Func<ValueTask> release;
         if (options.UsePersonalChrome || !string.IsNullOrWhiteSpace(options.ChromeCdpEndpoint))
         {
             // Connected as Settings' "Connect to Chrome" connects, leaving the person's Chrome running on its profile.
@@ -61,6 +65,7 @@ public static class CodingComputerServiceCollectionExtensions
                 context = browser.Contexts.FirstOrDefault() ?? await browser.NewContextAsync().ConfigureAwait(false);
             }
             catch { await chrome.DisposeAsync().ConfigureAwait(false); throw; }
+            release = chrome.DisposeAsync;
         }
         else
         {
@@ -75,7 +80,8 @@ public static class CodingComputerServiceCollectionExtensions
                 }).ConfigureAwait(false);
             }
             catch { playwright.Dispose(); throw; }
+            release = () => { playwright.Dispose(); return ValueTask.CompletedTask; };
         }
-        return context.Pages.FirstOrDefault() ?? await context.NewPageAsync().ConfigureAwait(false);
+        return (context.Pages.FirstOrDefault() ?? await context.NewPageAsync().ConfigureAwait(false), release);
     }
 }

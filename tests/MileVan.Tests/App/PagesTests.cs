@@ -39,6 +39,39 @@ public sealed class PagesTests
         page.WaitForAssertion(() => Assert.Contains("The tool returned: \"Executable doesn't exist", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
     }
 
+    /// <summary>With computer control on the personal profile's running Chromium, a chat's computer.observe sees it, and sees
+    /// it again once that browser quit and started anew on another DevToolsActivePort.</summary>
+    [Fact]
+    public async Task Computer_control_connects_again_after_the_personal_profiles_browser_restarted()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        var profile = Directory.CreateTempSubdirectory("chrome-profile-").FullName;
+        File.WriteAllText(Path.Combine(desktop.Home, "settings.json"), System.Text.Json.JsonSerializer.Serialize(new
+            { Coding = new { Computer = new { Enabled = true, UsePersonalChrome = true, PersonalChromeUserDataDirectory = profile } } }));
+        await desktop.OpenAsync();
+        var page = await desktop.OpenChatAsync();
+        System.Diagnostics.Process Chromium()
+        {
+            File.Delete(Path.Combine(profile, "DevToolsActivePort"));
+            var started = System.Diagnostics.Process.Start("chromium", ["--headless", "--no-sandbox", "--remote-debugging-port=0", "--user-data-dir=" + profile]);
+            while (!File.Exists(Path.Combine(profile, "DevToolsActivePort"))) Thread.Sleep(100);
+            return started;
+        }
+        var chromium = Chromium();
+        try
+        {
+            Desktop.Send(page, "computer_observe {}");
+            page.WaitForAssertion(() => Assert.Contains("\"sessionId\"", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".chat-composer__send--stop")), TimeSpan.FromSeconds(30));
+            chromium.Kill(true);
+            chromium.WaitForExit();
+            chromium = Chromium();
+            Desktop.Send(page, "computer_observe {}");
+            page.WaitForAssertion(() => Assert.Equal(2, page.Find(".chat-scroll").TextContent.Split("\"sessionId\"").Length - 1), TimeSpan.FromSeconds(60));
+        }
+        finally { chromium.Kill(true); }
+    }
+
     /// <summary>
     /// The Settings page, reached through the app's router and layout on the app's services: an attachment limit saved
     /// through it is shown again when the page opens anew.
