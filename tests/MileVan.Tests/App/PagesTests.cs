@@ -57,7 +57,7 @@ public sealed class PagesTests
         {
             File.Delete(Path.Combine(profile, "DevToolsActivePort"));
             var started = System.Diagnostics.Process.Start("chromium", ["--headless", "--no-sandbox", "--remote-debugging-port=0", "--user-data-dir=" + profile]);
-            while (!File.Exists(Path.Combine(profile, "DevToolsActivePort"))) Thread.Sleep(100);
+            SpinWait.SpinUntil(() => File.Exists(Path.Combine(profile, "DevToolsActivePort")), TimeSpan.FromSeconds(30));
             return started;
         }
         var chromium = Chromium();
