@@ -112,7 +112,8 @@ public sealed class DesktopJobsTests
         Assert.Equal(folder, desktop.App.RepositoryRoot);
     }
 
-    /// <summary>/compare on two models with a judge picked in its dialog: the panel runs and the toast shows the judge's verdict.</summary>
+    /// <summary>/compare on two models with a judge picked in its dialog: the panel runs and the toast shows the judge's verdict;
+    /// a second /compare in the chat opens the dialog again.</summary>
     [Fact]
     public async Task Compare_with_a_judge_shows_the_verdict()
     {
@@ -130,24 +131,9 @@ public sealed class DesktopJobsTests
         page.FindAll("button").Single(b => b.TextContent == "Compare 2 models").Click();
 
         page.WaitForAssertion(() => Assert.Contains("The models disagreed; the judge ollama-stub-model-latest picked ollama-", page.Find(".sc-toast__text").TextContent), TimeSpan.FromSeconds(60));
-    }
 
-    /// <summary>A second /compare in the same chat opens the dialog with its own prompt and compares it.</summary>
-    [Fact]
-    public async Task A_second_compare_in_a_chat_opens_the_dialog_and_compares()
-    {
-        await using var desktop = await Desktop.StartAsync(true, "stub-model", "other-model");
-        desktop.Navigate("/session/" + (await desktop.App.NewSessionAsync()).Id);
-        var page = desktop.Context.Render<Routes>();
-        page.WaitForElement("textarea.chat-composer__input", TimeSpan.FromSeconds(30));
-        var session = page.FindComponent<MileVan.App.Components.Pages.Session>();
-        Desktop.Send(session, "/compare which fruit is best?");
-        page.WaitForAssertion(() => Assert.StartsWith("Search to add any of", page.Find(".compare-dialog__hint").TextContent), TimeSpan.FromSeconds(30));
-        page.Find("#compare-judge").Change(page.FindAll("#compare-judge option").First(o => o.TextContent.StartsWith("stub-model")).GetAttribute("value"));
-        page.FindAll("button").Single(b => b.TextContent == "Compare 2 models").Click();
-        page.WaitForElement(".sc-toast__text", TimeSpan.FromSeconds(60));
-
-        Desktop.Send(session, "/compare name a colour");
+        // A second /compare in the same chat opens the dialog with its own prompt and compares it.
+        Desktop.Send(page.FindComponent<MileVan.App.Components.Pages.Session>(), "/compare name a colour");
         page.WaitForAssertion(() => Assert.Equal("name a colour", page.Find("#compare-prompt").GetAttribute("value")), TimeSpan.FromSeconds(30));
         page.FindAll("button").Single(b => b.TextContent == "Compare 2 models").Click();
         page.WaitForAssertion(() => Assert.Contains(desktop.Requests, r => r.Contains("name a colour")), TimeSpan.FromSeconds(60));
