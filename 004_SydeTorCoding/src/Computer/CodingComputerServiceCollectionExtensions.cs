@@ -39,7 +39,7 @@ public static class CodingComputerServiceCollectionExtensions
                 await opening.WaitAsync(ct).ConfigureAwait(false);
                 try
                 {
-                    if (opened.Page is { IsClosed: true }) { surface = null; await opened.Release().ConfigureAwait(false); }
+                    if (opened.Page is { IsClosed: true }) { var closed = opened; (surface, opened) = (null, default); await closed.Release().ConfigureAwait(false); }
                     return surface ??= new PlaywrightComputerSurface(
                         (opened = await OpenPageAsync(options.CurrentValue, capturesDirectory).ConfigureAwait(false)).Page, _ => options.CurrentValue.Enabled
                             ? Task.CompletedTask
