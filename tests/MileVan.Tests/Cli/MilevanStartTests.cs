@@ -71,21 +71,6 @@ public sealed class MilevanStartTests
         Assert.Contains("Describe the agent's task.", output);
     }
 
-    /// <summary>--lane codex through the start, the Codex stand-in on PATH: its turn calls code_grep on the milevan MCP
-    /// server it was handed, which reaches the host's tool through the bridge, and the answer quotes the tool's result.</summary>
-    [Fact]
-    public async Task The_codex_lane_reaches_the_hosts_tools_through_the_mcp_server_and_the_bridge()
-    {
-        await using var cli = await Cli.StartAsync();
-        // greet.txt is the repository's one file that says hello.
-        File.Delete(Path.Combine(cli.Repo, "hello.txt"));
-        File.WriteAllText(Path.Combine(cli.Repo, "greet.txt"), "say hello world");
-        cli.UseCodex();
-        var (exit, output) = await cli.MainAsync("", "--lane", "codex", "-p", """code_grep {"pattern":"hello"}""");
-        Assert.Equal(0, exit);
-        Assert.Contains("""The tool returned: "{"matches":[{"path":"greet.txt","line":1,"text":"say hello world"}]""", output);
-    }
-
     /// <summary>--lane codex with a connected app's HTTP MCP server configured, which the lane hands Codex by url: the
     /// milevan MCP server still lists the host's tools (the app's among them, each with an object input schema), so
     /// code_grep runs, and the app's tool message_watch.wait answers a turn.</summary>
