@@ -54,7 +54,10 @@ public sealed class PlaywrightComputerSurface
             // All actions are validated before any runs, so a bad action late in the batch never
             // leaves earlier ones half-applied.
             foreach(var action in batch.Actions)
+            {
                 Validate(action);
+                ValidateForSurface(action);
+            }
 
             var expectedLayout=layout;
             foreach(var action in batch.Actions)
@@ -68,9 +71,9 @@ public sealed class PlaywrightComputerSurface
                 dispatched=true;
                 // The action runs on a linked token so that a timeout can cancel it without
                 // cancelling the caller's token; the batch's own wait below is still bounded by
-                // TimeoutMs.
+                // TimeoutMs, counted after a wait action's own wait.
                 inFlight=RunActionAsync(action,current.DeviceScaleFactor,operationCancellation.Token);
-                await inFlight.WaitAsync(TimeSpan.FromMilliseconds(TimeoutMs),ct);
+                await inFlight.WaitAsync(TimeSpan.FromMilliseconds(TimeoutMs+(action.Type=="wait"?action.WaitMilliseconds:0)),ct);
                 completed++;
                 dispatched=false;
                 await authorize(ct);
@@ -110,6 +113,17 @@ public sealed class PlaywrightComputerSurface
         if(!double.IsFinite(action.ScrollX) || !double.IsFinite(action.ScrollY) || action.Path.Count > 256 || action.Path.Any(static p=>!double.IsFinite(p.X)||!double.IsFinite(p.Y))
            || action.Keys.Count > 16 || action.Text?.Length > 16000 || action.WaitMilliseconds is < 0 or > 15000)
             throw new ArgumentException("Invalid action parameters.");
+    }
+    private void ValidateForSurface(ComputerAction a)
+    {
+        _=a.Button switch{null or "left" or "right" or "middle" or "wheel"=>0,_=>throw new ArgumentException("Unknown button.")};
+        if(a.Type is "click" or "double_click" or "move" or "scroll"){ScaleX(a.X!.Value,1);ScaleY(a.Y!.Value,1);}
+        if(a.Type=="keypress"&&a.Keys.Select(Key).ToArray().Length==0)throw new ArgumentException("Keys required.");
+        if(a.Type=="drag")
+        {
+            if(a.Path.Count<2)throw new ArgumentException("Drag path required.");
+            foreach(var p in a.Path){ScaleX(p.X,1);ScaleY(p.Y,1);}
+        }
     }
     private async Task RunActionAsync(ComputerAction a,double scale,CancellationToken ct)
     {
