@@ -572,7 +572,7 @@ public static class ContextQueryAnalyzer
         }
 
         var anchors = ExtractStrictAnchors(query, isSuppressedTerm);
-        if (anchors.HasStrictNamedAnchors || IsExactTopicLookup(query))
+        if (anchors.HasStrictNamedAnchors || IsExactTopicLookup(StripSyntheticAnnotations(query)))
         {
             return true;
         }
