@@ -49,9 +49,10 @@ public sealed partial class EvidenceConnectionIndex
             _pendingLine = null;
         }
         int lineStart = 0;
-        // The page carries over between passages of one source, so lines after a page marker in an
-        // earlier passage still get that page.
-        string currentPage = _lastPage.TryGetValue(passage.SourceId, out string? lastPage) ? lastPage : null;
+        // The page carries over between passages of one source version, so lines after a page marker
+        // in an earlier passage still get that page.
+        string pageKey = passage.SourceId.Length.ToString(CultureInfo.InvariantCulture) + ":" + passage.SourceId + passage.Version;
+        string? currentPage = _lastPage.TryGetValue(pageKey, out string? lastPage) ? lastPage : null;
         while (lineStart < text.Length)
         {
             ct.ThrowIfCancellationRequested();
@@ -70,7 +71,7 @@ public sealed partial class EvidenceConnectionIndex
             if (pageMatch.Success)
             {
                 currentPage = pageMatch.Groups["page"].Value;
-                _lastPage[passage.SourceId] = currentPage;
+                _lastPage[pageKey] = currentPage;
                 if (!_pages.TryGetValue(passage.SourceId, out var pages))
                     _pages[passage.SourceId] = pages = [];
                 // Entries are appended in offset order, which Location relies on when it takes the
