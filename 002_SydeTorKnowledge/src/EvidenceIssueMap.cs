@@ -136,9 +136,9 @@ public sealed record EvidenceIssueMap(
                 })
                 .Select(group => Interleave(group.GroupBy(id => findings[id].SourceId)
                     .Select(rows => rows.AsEnumerable())));
-            // The stance lanes are round-robined as well. Contradicts [a, b] and supports [c]
-            // yield a, c, b.
-            return new EvidenceIssueBucket(name, Interleave(lanes).ToArray(),
+            // The stance lanes are concatenated in order. Contradicts [a, b] and supports [c]
+            // yield a, b, c.
+            return new EvidenceIssueBucket(name, lanes.SelectMany(lane => lane).ToArray(),
                 stances.ToDictionary(g => g.Key, g => g.Count()),
                 ids.Select(id => findings[id].SourceId).Distinct(StringComparer.Ordinal).Count());
         }
