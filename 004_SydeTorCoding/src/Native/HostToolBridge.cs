@@ -204,15 +204,17 @@ public sealed class HostToolBridgeBroker : IAsyncDisposable, IDisposable
         // Images come from the unwrapped result when it carries them; the text is the result as
         // returned, or its JSON.
         var unwrapped = ToolResultAnnotations.Unwrap(output);
-        // Images are taken from the unwrapped value, but the text is serialized from the original
-        // output.
+        // Images and text are both taken from the unwrapped value.
         var images = unwrapped is IToolResultImages withImages
             ? [.. withImages.Images.Select(i => new HostToolImage(i.Base64Data, i.MediaType))]
             : new List<HostToolImage>();
         // A string result is passed through verbatim rather than as a quoted JSON string.
-        var json2 = output is null ? "null"
-            : output is string s ? s
-            : JsonSerializer.Serialize(output, output.GetType(), ToolJson);
+        var json2 = unwrapped is null ? "null"
+            : unwrapped is string s ? s
+            : JsonSerializer.Serialize(unwrapped, unwrapped.GetType(), ToolJson);
+        // An annotated result's notes follow its text, one a line.
+        if (output is ToolResultAnnotations.Annotated { Notes.Count: > 0 } annotated)
+            json2 += "\n" + string.Join("\n", annotated.Notes);
         return new HostToolResult(json2, images, IsFailure(unwrapped));
     }
 
