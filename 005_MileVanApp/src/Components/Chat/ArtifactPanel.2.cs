@@ -63,9 +63,9 @@ public class ArtifactPanel : ComponentBase, IDisposable
             if (generation == _generation) { _preview = preview; _path = fullPath; }
         }
         catch (OperationCanceledException) { }
-        catch (Exception exception) when (generation == _generation)
+        catch (Exception exception)
         {
-            _error = exception.Message; _preview = null;
+            if (generation == _generation) { _error = exception.Message; _preview = null; }
         }
         finally { if (generation == _generation) _loading = false; }
     }
