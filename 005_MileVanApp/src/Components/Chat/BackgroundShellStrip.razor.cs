@@ -335,7 +335,7 @@ public class BackgroundShellStrip : ComponentBase, IDisposable
         }
         finally
         {
-            if (CanUse(scope))
+            if (ReferenceEquals(_scope, scope))
             {
                 _starting = false;
                 QueueRefresh(scope);
@@ -367,7 +367,7 @@ public class BackgroundShellStrip : ComponentBase, IDisposable
         }
         finally
         {
-            if (CanUse(scope))
+            if (ReferenceEquals(_scope, scope))
             {
                 // A list read that began before the stop or remove is discarded, so the row does
                 // not flash back to its old status.
