@@ -59,11 +59,16 @@ public class RepoHooksPrompt : ComponentBase
         // Captured before offloading so the background read does not touch the component's
         // parameter.
         string root = Workspace.RepositoryRoot;
+        WorkspaceHost requested = Workspace;
         try
         {
             // Offloaded so the repository read does not stall the
             // host's render thread.
-            _inspection = await Task.Run(() => source.InspectRepositoryAsync(root));
+            RepoHookInspection? inspection = await Task.Run(() => source.InspectRepositoryAsync(root));
+            if (ReferenceEquals(requested, _inspected))
+            {
+                _inspection = inspection;
+            }
         }
         catch (Exception ex)
         {
@@ -94,13 +99,18 @@ public class RepoHooksPrompt : ComponentBase
         try
         {
             string root = Workspace!.RepositoryRoot;
+            WorkspaceHost requested = Workspace;
             await Task.Run(() => approvals.ApproveAsync(root, sha!));
             // Re-resolved rather than reused; it throws if the source is gone, and that lands in
             // the catch as a save failure.
             ICodingHookSource? source = Workspace!.Services.GetRequiredService<ICodingHookSource>();
             // The fresh inspection decides visibility: once the approval holds, NeedsApproval is
             // false and the prompt disappears.
-            _inspection = await Task.Run(() => source.InspectRepositoryAsync(root));
+            RepoHookInspection? inspection = await Task.Run(() => source.InspectRepositoryAsync(root));
+            if (ReferenceEquals(requested, _inspected))
+            {
+                _inspection = inspection;
+            }
         }
         catch (Exception ex)
         {
