@@ -60,11 +60,17 @@ public class RepoSettingsPrompt : ComponentBase
         // Captured before offloading so the background read does not touch the component's
         // parameter.
         string root = Workspace.RepositoryRoot;
+        WorkspaceHost requested = Workspace;
         try
         {
             // Offloaded so the repository read does not stall the
             // host's render thread.
-            _inspection = await Task.Run(() => MileVanPermissions.InspectRepositoryAsync(services, root));
+            RepositoryPermissionInspection? inspection = await Task.Run(() => MileVanPermissions.InspectRepositoryAsync(services, root));
+            // Only the read for the workspace still inspected may set the prompt.
+            if (ReferenceEquals(_inspected, requested))
+            {
+                _inspection = inspection;
+            }
         }
         catch (Exception ex)
         {
@@ -96,12 +102,17 @@ public class RepoSettingsPrompt : ComponentBase
         {
             IServiceProvider services = Workspace!.Services;
             string root = Workspace.RepositoryRoot;
+            WorkspaceHost requested = Workspace;
             // Approval comes first, so the following inspection reflects the stored trust; if the
             // save throws, no refresh happens and the old inspection stays.
             await Task.Run(() => approvals.ApproveAsync(root, sha!));
             // The fresh inspection decides visibility: once the approval holds, NeedsApproval is
             // false and the prompt disappears.
-            _inspection = await Task.Run(() => MileVanPermissions.InspectRepositoryAsync(services, root));
+            RepositoryPermissionInspection? inspection = await Task.Run(() => MileVanPermissions.InspectRepositoryAsync(services, root));
+            if (ReferenceEquals(_inspected, requested))
+            {
+                _inspection = inspection;
+            }
         }
         catch (Exception ex)
         {
