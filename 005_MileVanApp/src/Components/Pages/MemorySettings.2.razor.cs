@@ -234,6 +234,10 @@ public class MemorySettings : ComponentBase, IDisposable
                     State.RepoMemoryProposals, proposal.Id, proposal.Version));
             Show(result.Message, error: !result.Ok);
         }
+        catch (Exception ex)
+        {
+            Show($"Could not discard: {ex.Message}", error: true);
+        }
         finally
         {
             _busy = false;
