@@ -136,7 +136,7 @@ public class Schedules : ComponentBase, IDisposable
         // The recurrence is parsed before anything else. A parse error is shown and nothing is
         // created. The time is formatted as 24-hour "HH:mm", for example 08:00 or 17:30, whatever
         // the UI culture.
-        var (authored, parseError) = ScheduleRecurrence.Parse(_preset, _time.ToString("HH:mm"), _minute, _interval, _cron);
+        var (authored, parseError) = ScheduleRecurrence.Parse(_preset, _time.ToString("HH:mm", CultureInfo.InvariantCulture), _minute, _interval, _cron);
         if (authored is null) { _error = parseError; return; }
         var draft = new CodingScheduleEdit
         {
