@@ -610,12 +610,15 @@ public partial class Session : ComponentBase, IDisposable
         _loading = true;
         StateHasChanged();
 
+        string? openError = null;
         if (!await App.OpenWorkspaceAsync(_session.RepositoryRoot))
-            _openError = App.LastError ?? "Could not open the repository.";
+            openError = App.LastError ?? "Could not open the repository.";
         // Clearing this bypasses the session-id check, so the attach runs even when the id has not
         // changed.
         _attachedSessionId = null; // force AttachAsync to run again
         await AttachAsync();
+        // AttachAsync clears the error, so it is set again once the attach has finished.
+        _openError = openError;
     }
 
     private void OnAppChanged()

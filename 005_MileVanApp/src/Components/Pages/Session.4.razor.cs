@@ -344,12 +344,14 @@ public partial class Session : ComponentBase, IDisposable
         _openError = null;
         _loading = true;
         StateHasChanged();
+        string? openError = null;
         if (!await App.OpenWorkspaceAsync(_session.RepositoryRoot))
-            _openError = App.LastError ?? "Could not open the repository.";
+            openError = App.LastError ?? "Could not open the repository.";
         // Attaches again even when opening failed, so the page reflects the actual workspace
-        // state.
+        // state. The attach clears the error, so it is set once the attach has finished.
         _attachedSessionId = null;          // force a re-attach against the (new) workspace
         await AttachAsync();
+        _openError = openError;
     }
 
     // ── subscriptions / callbacks ──
