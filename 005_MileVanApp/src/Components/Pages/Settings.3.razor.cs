@@ -85,8 +85,8 @@ public partial class Settings : ComponentBase, IDisposable
             // detected providers.
             await Task.Run(() => SettingsFile.WriteLanes(new CodingLaneOptions { HandOffOnRefusal = _handOff }));
             LoadLanes();
-            await State.ReloadWorkspaceAsync();
-            ShowRuntimeSaved(true, "Lanes reset to the ones detected on this computer.", "Lanes saved, but the repository failed to reload.");
+            var ok = await State.ReloadWorkspaceAsync();
+            ShowRuntimeSaved(ok, "Lanes reset to the ones detected on this computer.", "Lanes saved, but the repository failed to reload.");
         }
         catch (Exception ex)
         {
