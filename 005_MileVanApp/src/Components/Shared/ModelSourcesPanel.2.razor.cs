@@ -204,12 +204,14 @@ public class ModelSourcesPanel : ComponentBase
             // The file is read again after writing so the list shows what was actually stored.
             // ReloadAsync handles its own errors, so a failed read only sets the status text.
             await ReloadAsync();
+            var readError = _status;
             // With no open workspace there is nothing to reload, and the save counts as
             // successful. Otherwise the result of the workspace reload decides which message is
             // shown.
             var ok = App.Workspace is null || await App.ReloadWorkspaceAsync();
             await OnSaved.InvokeAsync();
-            _status = ok ? "Model source saved. Select it in a session or as the default below." : "Source saved, but the workspace could not reload.";
+            _status = (ok ? "Model source saved. Select it in a session or as the default below." : "Source saved, but the workspace could not reload.")
+                + (readError is null ? "" : " " + readError);
         }
         catch (InvalidOperationException exception) { _status = exception.Message; }
         catch { _status = "Could not save model sources. Your draft has been preserved."; }
@@ -227,9 +229,11 @@ public class ModelSourcesPanel : ComponentBase
             // vault, as the status message says.
             await Store.SaveAsync(_document with { Sources = _document.Sources.Where(s => s.Id != source.Id).ToArray() });
             await ReloadAsync();
+            var readError = _status;
             var ok = App.Workspace is null || await App.ReloadWorkspaceAsync();
             await OnSaved.InvokeAsync();
-            _status = ok ? "Source removed. Its saved key remains in Credentials." : "Source removed, but the workspace could not reload.";
+            _status = (ok ? "Source removed. Its saved key remains in Credentials." : "Source removed, but the workspace could not reload.")
+                + (readError is null ? "" : " " + readError);
         }
         catch (InvalidOperationException exception) { _status = exception.Message; }
         catch { _status = "Could not remove the source."; }
