@@ -106,6 +106,7 @@ public class TaskModelBudgetControl : ComponentBase
     {
         ITaskModelBudgetStore? store = Store;
         if (store is null) return;
+        long generation = _generation;
         // This disables every button and the input until the call ends. The finally block resets
         // it even when an exception escapes.
         _saving = true;
@@ -114,12 +115,14 @@ public class TaskModelBudgetControl : ComponentBase
             TaskModelBudgetView next = await Task.Run(() =>
                 store.AccountUncertainAsync(
                     shown.TaskId, shown.RootTaskId, shown.Revision, attempt));
+            if (generation != _generation) return;
             _view = next;
             _amount = next.LimitUsd?.ToString(CultureInfo.InvariantCulture) ?? "";
             _error = null;
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or TimeoutException or InvalidOperationException or UnauthorizedAccessException or JsonException)
         {
+            if (generation != _generation) return;
             _error = "Could not save the accounted amount. Refresh the budget and review this interrupted request.";
         }
         finally { _saving = false; }
@@ -139,17 +142,19 @@ public class TaskModelBudgetControl : ComponentBase
         if (!clear && (!decimal.TryParse(_amount.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out parsed) || parsed <= 0))
         { _error = "Enter a positive USD amount."; return; }
         if (!clear) limit = parsed;
+        long generation = _generation;
         _saving = true;
         try
         {
             TaskModelBudgetView next = await Task.Run(() =>
                 store.SetBudgetAsync(
                     shown.TaskId, shown.RootTaskId, shown.Revision, limit));
+            if (generation != _generation) return;
             _view = next; _amount = next.LimitUsd?.ToString(CultureInfo.InvariantCulture) ?? "";
             _error = null;
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or TimeoutException or InvalidOperationException or UnauthorizedAccessException)
-        { _error = "Could not change the budget. This task, another computer, or the root task may have changed; refresh and try again."; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or TimeoutException or InvalidOperationException or UnauthorizedAccessException or JsonException)
+        { if (generation != _generation) return; _error = "Could not change the budget. This task, another computer, or the root task may have changed; refresh and try again."; }
         finally { _saving = false; }
     }
 
