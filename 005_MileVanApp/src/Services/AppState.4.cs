@@ -64,7 +64,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     }
 
     private bool SelfImprovementMaintenancePauseRequested() => Preferences.Current.SelfImprovementPaused;
-    private bool SelfImprovementCapacityBusy() => Preferences.Current.SelfImprovementPaused;
+    private bool SelfImprovementCapacityBusy() => HasActiveOrQueuedWork;
     private bool SelfImprovementDispatchPaused() => Preferences.Current.SelfImprovementPaused;
     private bool HasEditorOwners() => EditorOwners.HasOwners;
     private void RememberRepositoryRoot(AppPreferences p) => p.LastRepositoryRoot = Workspaces.Current.RepositoryRoot;
@@ -85,8 +85,11 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             _ollamaDownloads.AdmissionChanged -= NotifySetupChanged;
             await _ollamaDownloads.DisposeAsync().ConfigureAwait(false);
         }
-        await SupervisorRuntime.ExitAsync(SupervisorExit.Stopped).ConfigureAwait(false);
-        await SupervisorRuntime.DisposeAsync().ConfigureAwait(false);
+        if (SupervisorRuntime is not null)
+        {
+            await SupervisorRuntime.ExitAsync(SupervisorExit.Stopped).ConfigureAwait(false);
+            await SupervisorRuntime.DisposeAsync().ConfigureAwait(false);
+        }
         _runtimeWork.ActivityChanged -= OnRuntimeWorkChanged;
         _learningLifetime.Cancel();
         await _scheduledRecovery.ConfigureAwait(false);
