@@ -320,6 +320,12 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     {
         SelfImprovementBacklog = new FileSelfImprovementBacklog(Paths.SelfImprovementBacklogFile);
         SelfImprovementFeedback = new FileSelfImprovementFeedbackInbox(Paths.SelfImprovementFeedbackInbox);
+        SelfImprovementReporter = new SelfImprovementReporter(
+            backlog: SelfImprovementBacklog,
+            backlogLoop: SelfImprovement,
+            feedback: SelfImprovementFeedback,
+            rebuild: SelfImprovementRebuild,
+            work: SelfImprovementGate);
         // The migration receives a single nowUtc captured at this point.
         await new SelfImprovementMigration(
             Paths.SelfImprovementBacklogFile,
@@ -380,9 +386,9 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
             }
         }
 
-        if (TryResolveSave(name, out var save))
+        if (TryResolveSave(name, out var save) && save is not null)
         {
-            return (save!.IsSuccess, save.Response);
+            return (save.IsSuccess, save.Response);
         }
 
         // If there is neither a loaded runner nor a resolved save, the outcome is unknown (null)
@@ -807,10 +813,14 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 var closedUtc = new DateTimeOffset(DateTime.SpecifyKind(goal.UpdatedUtc, DateTimeKind.Utc));
                 // Only a goal whose scheduled activation lies after closedUtc is queued to be
                 // rewritten at the end of the open. For example, a goal scheduled for 12:00 and
-                // closed at 11:00 is queued; one scheduled for 10:00 is not.
+                // closed at 11:00 is queued; one scheduled for 10:00 is not, and is left as it is.
                 if (goal.NextActivationUtc is { } previous && previous > closedUtc)
                 {
                     changes.Add((save.Name, goal));
+                }
+                else
+                {
+                    continue;
                 }
 
                 // The copy must carry every init-only property across. A property added to
@@ -1389,7 +1399,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
         var any = TryResolveSave(topName, out save);
         // With no resolvable save or an empty transcript there is nothing to compact, so null is
         // returned without building a runner.
-        if (!any || save!.Transcript.Count == 0)
+        if (!any || save is null || save.Transcript.Count == 0)
         {
             return null;
         }
@@ -1535,7 +1545,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
 
     public async Task ReloadContinualPolicyAsync(CancellationToken cancellationToken)
     {
-        await using var store = await OpenAttachmentStoreAsync(cancellationToken);
+        var store = await OpenAttachmentStoreAsync(cancellationToken);
         var options = ContinualLanguage.Options;
         var hybridEmbeddingPath = ContinualLanguageHybridDefaults.ResolveComponentPath(options.HybridEmbeddingPath, options.PartitionKey);
         // Hybrid embedding counts as configured only when VectorEvidence is exactly "hybrid"
