@@ -335,21 +335,26 @@ namespace MileVan.Ui
             {
                 // The after-turn hooks get the caller's token; if it is already cancelled, this
                 // call may throw out of the finally block.
-                if (Services is not null)
-                    foreach (var line in await MileVan.Hosting.Extensions.MileVanTurnHooks.AfterTurnAsync(
-                        Services, conversationId, _renderer.Outcome == TurnOutcome.Completed, ct.IsCancellationRequested,
-                        _renderer.Outcome == TurnOutcome.Errored ? "turn failed" : null).ConfigureAwait(false))
-                        Console.Error.WriteLine($"[hooks] {line}");
-
-                // Completion runs even after failure or cancellation, so partial edits are still
-                // recorded for /undo.
-                if (workspace is not null)
-                    await CompleteCheckpointAsync(conversationId, workspace).ConfigureAwait(false);
-                agentCancellation?.Dispose();
-                if (Agents is not null)
-                    await Agents.Team.ReportTurnFinishedAsync(
-                        conversationId, new AgentTurnOutcome(_renderer.Outcome == TurnOutcome.Completed, ct.IsCancellationRequested),
-                        CancellationToken.None).ConfigureAwait(false);
+                try
+                {
+                    if (Services is not null)
+                        foreach (var line in await MileVan.Hosting.Extensions.MileVanTurnHooks.AfterTurnAsync(
+                            Services, conversationId, _renderer.Outcome == TurnOutcome.Completed, ct.IsCancellationRequested,
+                            _renderer.Outcome == TurnOutcome.Errored ? "turn failed" : null).ConfigureAwait(false))
+                            Console.Error.WriteLine($"[hooks] {line}");
+                }
+                finally
+                {
+                    // Completion runs even after failure or cancellation, so partial edits are still
+                    // recorded for /undo.
+                    if (workspace is not null)
+                        await CompleteCheckpointAsync(conversationId, workspace).ConfigureAwait(false);
+                    agentCancellation?.Dispose();
+                    if (Agents is not null)
+                        await Agents.Team.ReportTurnFinishedAsync(
+                            conversationId, new AgentTurnOutcome(_renderer.Outcome == TurnOutcome.Completed, ct.IsCancellationRequested),
+                            CancellationToken.None).ConfigureAwait(false);
+                }
             }
 
             // Approval is armed only after a completed plan turn; failed or cancelled turns leave
