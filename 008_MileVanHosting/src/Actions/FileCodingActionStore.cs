@@ -674,9 +674,17 @@ public sealed class FileCodingActionStore : ICodingActionStore
         try
         {
             // The read happens inside the gate, so concurrent mutations of the same file cannot
-            // drop each other's changes. A file that reads as empty is written back holding only
-            // this mutation.
-            var doc = await ReadJsonAsync<T>(path, ct).ConfigureAwait(false);
+            // drop each other's changes. A missing file is written back holding only this
+            // mutation, and a file that cannot be read or parsed throws without being written.
+            var doc = new T();
+            if (File.Exists(path))
+            {
+                await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    doc = await JsonSerializer.DeserializeAsync<T>(stream, CodingActionJson.Options, ct).ConfigureAwait(false) ?? new T();
+                }
+            }
+
             mutate(doc);
             await WriteAtomicJsonAsync(path, doc, ct).ConfigureAwait(false);
         }
