@@ -1014,7 +1014,18 @@ public sealed class ConversationRunner : IDisposable, IAsyncDisposable
             laneMessage = hookResult.LaneMessage;
 
             // @file mentions contribute real files as additional context, off the UI thread.
-            FileMentionExpansion mentions = await ExpandFileMentionsAsync(laneMessage, ct).ConfigureAwait(false);
+            FileMentionExpansion mentions;
+            try
+            {
+                mentions = await ExpandFileMentionsAsync(laneMessage, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                result.Cancelled = true;
+                AddNotice(NoticeKind.Cancelled, "Stopped.");
+                await FinishAsync(result).ConfigureAwait(false);
+                return;
+            }
             laneMessage = mentions.LaneMessage;
             foreach (string note in mentions.Notes)
             {
@@ -1083,6 +1094,18 @@ public sealed class ConversationRunner : IDisposable, IAsyncDisposable
                     permissionMode = MileVanPermissions.ForSession(permissionMode, info);
                 }
                 catch (Exception) when (!ct.IsCancellationRequested) { temporary = true; }
+                catch (OperationCanceledException)
+                {
+                    result.Cancelled = true;
+                    AddNotice(NoticeKind.Cancelled, "Stopped.");
+                    if (checkpoint is not null)
+                    {
+                        await CompleteCheckpointAsync(checkpoint, result).ConfigureAwait(false);
+                    }
+
+                    await FinishAsync(result).ConfigureAwait(false);
+                    return;
+                }
             }
             MileVan.Hosting.Memory.MileVanMemoryTurns? memoryTurns =
                 _services.GetService<MileVan.Hosting.Memory.MileVanMemoryTurns>();

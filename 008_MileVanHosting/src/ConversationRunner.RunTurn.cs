@@ -289,6 +289,14 @@ public sealed partial class ConversationRunner
                 }
                 // An unreadable session is treated as temporary, so nothing of it is remembered.
                 catch (Exception) when (!ct.IsCancellationRequested) { temporary = true; }
+                catch (OperationCanceledException)
+                {
+                    result.Cancelled = true;
+                    AddNotice(NoticeKind.Cancelled, "Stopped.");
+                    if (checkpoint is not null) await CompleteCheckpointAsync(checkpoint, result).ConfigureAwait(false);
+                    await FinishTurnAsync(result).ConfigureAwait(false);
+                    return;
+                }
             }
             // The turn's record in the conversation store, which history, work summaries and forks read.
             var conversations = _services.GetService<IConversationStore>();
