@@ -67,7 +67,11 @@ public sealed class FileConversationJobStore
     public void Delete(string conversationId)
     {
         lock (_gate)
-            File.Delete(PathFor(conversationId));
+        {
+            var path = PathFor(conversationId);
+            if (File.Exists(path))
+                File.Delete(path);
+        }
     }
 
     private string PathFor(string conversationId)
