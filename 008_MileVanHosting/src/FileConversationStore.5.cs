@@ -58,8 +58,8 @@ public sealed partial class FileConversationStore : IConversationStore
     private async Task WithLockAsync(
         string projectRoot, string conversationId, Func<Task> work)
     {
-        // The key uses the raw conversation id together with the project hash, so every call for
-        // the same pair waits on one gate.
+        // The key uses the sanitized conversation id together with the project hash, so every call
+        // that maps to the same file waits on one gate.
         var key = ConversationKey(projectRoot, conversationId);
         var gate = s_gates.GetOrAdd(key, _ => new SemaphoreSlim(initialCount: 1, maxCount: 1));
         await gate.WaitAsync();
@@ -184,7 +184,7 @@ public sealed partial class FileConversationStore : IConversationStore
         => Path.GetFullPath(projectRoot);
 
     private static string ConversationKey(string projectRoot, string conversationId)
-        => $"{ProjectHash(projectRoot)}|{conversationId}";
+        => $"{ProjectHash(projectRoot)}|{SanitizeId(conversationId)}";
 
     private string ConversationPath(string projectRoot, string conversationId)
     {
