@@ -35,9 +35,9 @@ public sealed partial class FileCodingGoalStore : ICodingGoalStore, IContinualOb
     public Task<bool> ReconcileEmailWaitsAsync(Guid id, CancellationToken ct) => Mutate((d, _) =>
     {
         var row = d.Rows.SingleOrDefault(r => r.Id == id);
-        // The row needs a lease expiry that has already passed. A row with no lease expiry, or
-        // with any other kind of blocker, is skipped.
-        if (row is null || row.Status != ContinualObjectiveStatus.WaitingForUser || row.LeaseExpiresAtUtc is not { } leaseExpires || leaseExpires > _time.GetUtcNow() || row.Mission is not null
+        // A running row needs a lease expiry that has already passed; a parked row needs no lease.
+        // Any other row, or a row with any other kind of blocker, is skipped.
+        if (row is null || !(row.Status == ContinualObjectiveStatus.Running && row.LeaseExpiresAtUtc <= _time.GetUtcNow() || row.Status == ContinualObjectiveStatus.WaitingForDependency && row.LeaseToken is null) || row.Mission is not null
             || row.PausedByParentId is not null || row.ExternalDependency is not null || row.TargetClarification is not null || row.ConstraintConflict is not null || row.IntegrationConflict is not null)
             return Task.FromResult(false);
         var payloadRecord = CodingGoalPayload.Read(row);
