@@ -98,11 +98,12 @@ public sealed class GoalReplyToolRegistration(
                     throw new UnauthorizedAccessException("Only the working goal can acknowledge its messages.");
                 var snapshot = await goals.GetAsync(goalId, cancellation).ConfigureAwait(false);
                 // The reply is accepted only while the goal is Running in this same conversation
-                // with a lease that has not expired. Otherwise it throws, and the inbox is left
-                // untouched.
+                // with the caller's own lease, not yet expired. Otherwise it throws, and the inbox
+                // is left untouched.
                 if (snapshot is null || snapshot.ConversationId != current.ConversationId ||
                     snapshot.Status != ContinualObjectiveStatus.Running ||
                     snapshot.LeaseToken is null ||
+                    snapshot.LeaseToken != current.GoalMessageLeaseToken ||
                     snapshot.LeaseExpiresAtUtc <= DateTimeOffset.UtcNow)
                     throw new UnauthorizedAccessException("This goal's worker is no longer active. Its inbox and pause state were retained.");
                 // Parsing ignores case, so "replied" is accepted. A bad disposition throws here,
