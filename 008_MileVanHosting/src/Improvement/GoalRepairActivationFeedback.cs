@@ -116,6 +116,10 @@ public sealed class GoalRepairActivationFeedback
 /// <summary>Real fresh-process activation proof; tests can supply a deterministic verifier.</summary>
 internal sealed class PreviousAppActivationVerifier : IFailedRepairActivationVerifier
 {
+    /// <summary>
+    /// The previous app runs from its own root when the status names one; a relaunch status
+    /// without one restored it in place, at the artifact root.
+    /// </summary>
     public Task<bool> VerifyAsync(RelaunchStatus failedStatus, CancellationToken ct = default)
-        => RelaunchInstalledFixVerifier.MatchesCurrentProcessAsync(failedStatus.ArtifactRoot, failedStatus.PreviousArtifactHashes, failedStatus.StartedUtc, ct);
+        => RelaunchInstalledFixVerifier.MatchesCurrentProcessAsync(failedStatus.PreviousArtifactRoot ?? failedStatus.ArtifactRoot!, failedStatus.PreviousArtifactHashes, failedStatus.StartedUtc, ct);
 }
