@@ -28,9 +28,10 @@ public static class GoalRepairStartupAcknowledgment
                 .ConfigureAwait(false);
             if (status is null) return false;
             var markerPath = Path.Combine(status.ArtifactRoot, GeneratedAppOut.RepairStartupOwnershipFileName);
-            // A missing marker file throws here, which faults the returned task instead of
-            // returning false.
-            var bytes = await File.ReadAllBytesAsync(markerPath, ct).ConfigureAwait(false);
+            // A missing marker file means the start has not been acknowledged yet.
+            byte[] bytes;
+            try { bytes = await File.ReadAllBytesAsync(markerPath, ct).ConfigureAwait(false); }
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { return false; }
             var marker = JsonSerializer.Deserialize<RepairStartupAcknowledgment>(bytes, new JsonSerializerOptions(GeneratedAppOut.ManifestJson));
             // The hash covers the marker's raw bytes. It must equal the hash the attempt recorded
             // for the marker file.
