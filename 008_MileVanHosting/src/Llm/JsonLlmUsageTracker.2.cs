@@ -130,8 +130,13 @@ public sealed class JsonLlmUsageTracker : ILlmUsageTracker
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // An unreadable or corrupt file yields an empty ledger, and the next write overwrites
-            // the file with only the new rows.
+            // An unreadable or corrupt file is moved aside before an empty ledger is used, so the
+            // next write does not destroy it; if it cannot be moved, the error propagates and the
+            // load is retried on the next call.
+            if (File.Exists(_paths.UsagePath))
+            {
+                File.Move(_paths.UsagePath, _paths.UsagePath + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));
+            }
             _records = new List<LlmUsageRecord>();
         }
         return _records;
