@@ -37,7 +37,8 @@ public sealed class JsonLlmUsageTracker : ILlmUsageTracker
             // PruneLocked and the Take in GetRecentUsageAsync both rely on.
             records.Insert(0, Sanitize(record));
             PruneLocked(records);
-            SaveLocked(records);
+            if (ReferenceEquals(records, _records))
+                SaveLocked(records);
         }
         return Task.CompletedTask;
     }
@@ -148,6 +149,10 @@ public sealed class JsonLlmUsageTracker : ILlmUsageTracker
         {
             // Quarantine unreadable usage state rather than failing every accounted provider call.
             Quarantine(ex);
+            // If the file could not be moved aside, leave it in place uncached so a later call
+            // retries the read and no save replaces it.
+            if (File.Exists(_paths.UsagePath))
+                return [];
             // Caching the empty list stops every later call from retrying the bad file. The next
             // save writes a fresh usage file.
             _records = [];
