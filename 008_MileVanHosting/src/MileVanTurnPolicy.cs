@@ -48,7 +48,9 @@ public static class MileVanTurnPolicy
             // In an edit-lane a confident "done" with no staged file is a defect.
             RequireWorkspaceChange = RequestsFileChange(original),
             ValidateWorkingContextSourceCallsAsync = TrustLocalSources,
-            UserMessage = modelPanel ? ModelPanelReviewPrompts.FrameRequest(request.UserMessage) : request.UserMessage,
+            // The message as given (with its attached files and context) is framed, once.
+            UserMessage = modelPanel && !request.UserMessage.StartsWith(ModelPanelReviewPrompts.FrameRequest(""), StringComparison.Ordinal)
+                ? ModelPanelReviewPrompts.FrameRequest(request.UserMessage) : request.UserMessage,
             AuthenticatedOriginalUserMessage = modelPanel ? original : request.AuthenticatedOriginalUserMessage,
         };
     }
