@@ -61,5 +61,5 @@ public sealed class VaultCredentialStore : ICredentialStore
 
     /// <inheritdoc />
     public Task<bool> TryBindHostOnFirstUseAsync(string name, string host, CancellationToken ct = default)
-        => _vault.TrySetSiteAsync(name, host, overwriteExisting: true, ct);
+        => _vault.TrySetSiteAsync(name, host, overwriteExisting: false, ct);
 }
