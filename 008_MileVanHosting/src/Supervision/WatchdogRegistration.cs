@@ -30,7 +30,7 @@ public static class WatchdogRegistration
         new XElement("plist", new XAttribute("version", "1.0"), new XElement("dict",
             new XElement("key", "Label"), new XElement("string", Label(profile)),
             new XElement("key", "ProgramArguments"), new XElement("array",
-                new[] { executable, "--supervisor-watchdog", profile }.Select(a => new XElement("string", a))),
+                new[] { executable, "--supervisor-watchdog", Path.GetFullPath(profile) }.Select(a => new XElement("string", a))),
             new XElement("key", "RunAtLoad"), new XElement("true"),
             new XElement("key", "AbandonProcessGroup"), new XElement("true"),
             new XElement("key", "KeepAlive"), new XElement("dict",
@@ -55,10 +55,10 @@ public static class WatchdogRegistration
         var label = Array.FindIndex(values, e => e.Name == "key" && e.Value == "Label");
         var program = Array.FindIndex(values, e => e.Name == "key" && e.Value == "ProgramArguments");
         // Plist dictionaries pair each key with the element that follows it. Ownership needs
-        // exactly three program arguments, with the watchdog switch second and this profile string
-        // third, compared as written rather than normalized.
+        // exactly three program arguments, with the watchdog switch second and this profile third,
+        // either as the string written or as its full path.
         if (label < 0 || label + 1 >= values.Length || values[label + 1].Value != Label(profile) ||
-            program < 0 || program + 1 >= values.Length || values[program + 1].Elements("string").Select(e => e.Value).ToArray() is not [_, "--supervisor-watchdog", var owned] || owned != profile)
+            program < 0 || program + 1 >= values.Length || values[program + 1].Elements("string").Select(e => e.Value).ToArray() is not [_, "--supervisor-watchdog", var owned] || (owned != profile && owned != Path.GetFullPath(profile)))
             throw new InvalidDataException("Another registration owns this path.");
     }
 
