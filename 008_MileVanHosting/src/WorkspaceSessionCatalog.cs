@@ -647,7 +647,7 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
         {
             // The ledger is read from disk under the same lease; for a child, this walks up to its
             // root.
-            var budget = doc.Sessions.Any(s => s.Id == id && s.HasModelBudgetAccount)
+            var budget = RootHasBudgetAccount(doc, id)
                 ? await LoadBudgetUnderLeaseAsync(id, ct).ConfigureAwait(false) : null;
             if (budget is not null && budget.View(id).HeldUsd > 0)
                 throw new InvalidOperationException("A provider charge is outstanding. Reconcile the root budget before deleting this task.");
@@ -660,6 +660,23 @@ public sealed class WorkspaceSessionCatalog : ITaskModelBudgetStore, ITaskInfere
         {
             if (doc.DeletedSessionIds.Contains(id)) ownership.MarkDeleting(id);
         }).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Walks the parent chain and reports whether the topmost ancestor carries a ledger marker. A
+    /// missing link, a deleted ancestor or a cycle gives false.
+    /// </summary>
+    static bool RootHasBudgetAccount(Document doc, string id)
+    {
+        var visited = new HashSet<string>(StringComparer.Ordinal);
+        for (var current = id; visited.Add(current); )
+        {
+            var session = doc.Sessions.SingleOrDefault(s => s.Id == current);
+            if (session is null || doc.DeletedSessionIds.Contains(current)) return false;
+            if (session.ParentSessionId is null) return session.HasModelBudgetAccount;
+            current = session.ParentSessionId;
+        }
+        return false;
     }
 
     /// <summary>
