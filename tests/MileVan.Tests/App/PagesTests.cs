@@ -75,6 +75,31 @@ public sealed class PagesTests
         finally { chromium.Kill(true); }
     }
 
+    /// <summary>computer.act on the personal profile's running Chromium checks a whole batch before it runs any of it: a
+    /// batch whose second move lies outside the screenshot moves nothing.</summary>
+    [Fact]
+    public async Task A_computer_act_batch_with_an_action_outside_the_screenshot_runs_none_of_it()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        var profile = Directory.CreateTempSubdirectory("chrome-profile-").FullName;
+        File.WriteAllText(Path.Combine(desktop.Home, "settings.json"), System.Text.Json.JsonSerializer.Serialize(new
+            { Coding = new { Computer = new { Enabled = true, UsePersonalChrome = true, PersonalChromeUserDataDirectory = profile } } }));
+        await desktop.OpenAsync();
+        var page = await desktop.OpenChatAsync();
+        using var chromium = System.Diagnostics.Process.Start("chromium", ["--headless", "--no-sandbox", "--remote-debugging-port=0", "--user-data-dir=" + profile]);
+        try
+        {
+            SpinWait.SpinUntil(() => File.Exists(Path.Combine(profile, "DevToolsActivePort")), TimeSpan.FromSeconds(30));
+            Desktop.Send(page, "computer_observe {}");
+            page.WaitForAssertion(() => Assert.Contains("\"observationId\"", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".chat-composer__send--stop")), TimeSpan.FromSeconds(30));
+            string Id(string name) => System.Text.RegularExpressions.Regex.Match(page.Find(".chat-scroll").TextContent, $"\"{name}\":\"([0-9a-f]+)\"").Groups[1].Value;
+            Desktop.Send(page, $$"""computer_act {"sessionId":"{{Id("sessionId")}}","surfaceId":"{{Id("surfaceId")}}","observationId":"{{Id("observationId")}}","actions":[{"type":"move","x":1,"y":1},{"type":"move","x":100000,"y":1}]}""");
+            page.WaitForAssertion(() => Assert.Contains("\"completedActions\":0,\"error\":\"invalid-action\"", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(60));
+        }
+        finally { chromium.Kill(true); }
+    }
+
     /// <summary>
     /// The Settings page, reached through the app's router and layout on the app's services: an attachment limit saved
     /// through it is shown again when the page opens anew.

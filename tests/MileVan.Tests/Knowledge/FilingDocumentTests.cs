@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Xml.Linq;
 using SydeTor.Knowledge;
 using UglyToad.PdfPig;
 
@@ -36,6 +37,16 @@ public class FilingDocumentTests
         var text = WordEvidenceText.ReadPart(reader.ReadToEnd(), "word/document.xml");
         Assert.Contains("Case No. 24-CV-0117", text);
         Assert.Contains("The landlord kept the full deposit of $1,200 after move-out. (Lease § 4)", text);
+    }
+
+    [Fact]
+    public void A_word_filings_paragraph_defaults_sit_in_its_document_defaults()
+    {
+        using var package = new ZipArchive(new MemoryStream(FilingWordDocument.Render(Draft())));
+        XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        var styles = XDocument.Load(package.GetEntry("word/styles.xml")!.Open()).Root!;
+
+        Assert.Equal(["rPrDefault", "pPrDefault"], styles.Element(w + "docDefaults")!.Elements().Select(e => e.Name.LocalName));
     }
 
     [Fact]
