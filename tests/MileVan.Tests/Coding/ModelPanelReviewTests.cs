@@ -1,4 +1,6 @@
 using Microsoft.Extensions.Options;
+using MileVan.Hosting;
+using SydeTor.Coding.Permissions;
 using SydeTor.Coding.Review;
 using SydeTor.Coding.Routing;
 
@@ -29,6 +31,17 @@ public sealed class ModelPanelReviewTests
         Assert.True(result.Success);
         Assert.Equal(new ModelPanelPick("beta", null), result.Winner);
         Assert.Contains("answer from alpha", result.Summary);
+    }
+
+    [Fact]
+    public void A_review_request_is_framed_once_with_the_files_attached_to_it()
+    {
+        var request = new CodingTurnRequest { ConversationId = "c1", UserMessage = "Review @a.cs\n\n<file a.cs>x</file>", AuthenticatedOriginalUserMessage = "Review @a.cs" };
+        var policy = CodingPermissionPolicy.From(CodingPermissionMode.Auto, null);
+
+        var framed = MileVanTurnPolicy.Apply(MileVanTurnPolicy.Apply(request, policy, "milevan-cli"), policy, "milevan-cli");
+
+        Assert.Equal(ModelPanelReviewPrompts.FrameRequest(request.UserMessage), framed.UserMessage);
     }
 
     [Fact]
