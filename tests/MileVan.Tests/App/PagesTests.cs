@@ -162,6 +162,44 @@ public sealed class PagesTests
         screen.Page.WaitForAssertion(() => Assert.Equal("a note", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*", SearchOption.AllDirectories)))), TimeSpan.FromSeconds(30));
     }
 
+    /// <summary>A budget ledger that no longer parses when the cap is saved shows the control's error instead of failing the click.</summary>
+    [Fact]
+    public async Task Saving_a_cap_on_an_unreadable_budget_ledger_shows_the_error()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var budget = screen.Page.FindComponent<TaskModelBudgetControl>();
+        budget.WaitForAssertion(() => Assert.Contains("No cap.", budget.Markup), TimeSpan.FromSeconds(30));
+        var ledger = Path.Combine(screen.Home, "sessions", "budgets", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(screen.SessionId))) + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(ledger)!);
+        File.WriteAllText(ledger, "{");
+        budget.Find("input[inputmode=decimal]").Change("5");
+        budget.FindAll("button").Single(b => b.TextContent == "Save cap").Click();
+        budget.WaitForAssertion(() => Assert.StartsWith("Could not change the budget.", budget.Find("[role=alert]").TextContent), TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>A shell command whose start ends while the task's strip is not current (the page swapped its session record)
+    /// leaves Run usable once the strip is current again.</summary>
+    [Fact]
+    public async Task The_command_strip_runs_again_after_a_start_that_ended_while_it_was_not_current()
+    {
+        await using var screen = await ChatScreen.OpenAsync();
+        var control = screen.Page.FindComponent<BackgroundShellStrip>().Instance.Control!;
+        var (current, changes) = (true, 0);
+        // The started run's change arrives before its start returns.
+        control.Changed += _ => { if (Interlocked.Increment(ref changes) == 1) current = false; };
+        var strip = screen.Context.Render<BackgroundShellStrip>(parameters => parameters
+            .Add(p => p.SessionId, screen.SessionId).Add(p => p.Control, control).Add(p => p.IsCurrent, () => current));
+        await strip.InvokeAsync(strip.Instance.ToggleCommandFromHost);
+        strip.Find("input[aria-label=Command]").Input("echo one");
+        strip.WaitForAssertion(() => Assert.False(strip.Find("button.sess-btn--primary").HasAttribute("disabled")), TimeSpan.FromSeconds(30));
+        strip.Find("button.sess-btn--primary").Click();
+        strip.WaitForAssertion(() => Assert.False(current), TimeSpan.FromSeconds(30));
+
+        current = true;
+        strip.Find("input[aria-label=Command]").Input("echo two");
+        strip.WaitForAssertion(() => Assert.False(strip.Find("button.sess-btn--primary").HasAttribute("disabled")), TimeSpan.FromSeconds(30));
+    }
+
     /// <summary>The composer's send reaches the slash commands of the page's full handler: /greeting answers, /actions opens its page.</summary>
     [Fact]
     public async Task The_composer_runs_greeting_and_actions()
