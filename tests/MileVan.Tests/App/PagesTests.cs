@@ -309,6 +309,22 @@ public sealed class PagesTests
         // Disposing the desktop (await using) then disposes the app's services past the failed start.
     }
 
+    /// <summary>A chat of another repository offers to open it; when that repository cannot be opened, the card says why.</summary>
+    [Fact]
+    public async Task The_chat_of_a_repository_that_cannot_open_says_why()
+    {
+        await using var desktop = await Desktop.StartAsync();
+        var session = await desktop.App.NewSessionAsync();
+        var other = Directory.CreateTempSubdirectory("milevan-other-").FullName;
+        TaskWorktreesTests.Git(other, "init", "-q", "-b", "main");
+        Assert.True(await desktop.App.OpenWorkspaceAsync(other), desktop.App.LastError);
+        Directory.Move(desktop.Repository, desktop.Repository + "-gone");
+        var page = desktop.Context.Render<Session>(parameters => parameters.Add(p => p.SessionId, session.Id));
+        // The card's button opens the chat's repository, which is gone.
+        page.WaitForElement(".sess-card button.sess-btn--primary", TimeSpan.FromSeconds(30)).Click();
+        page.WaitForAssertion(() => Assert.StartsWith("Repository path does not exist", page.Find(".sess-card .sess-error").TextContent), TimeSpan.FromSeconds(30));
+    }
+
     /// <summary>
     /// The chat screen of a new chat on the desktop's scratch repository (hello.txt changed, notes/todo.txt untracked).
     /// </summary>
