@@ -37,6 +37,16 @@ public sealed class AgentHostTests
         }
     }
 
+    /// <summary>The user presses Stop while the turn looks up its workspace, just before it reads the session.</summary>
+    private sealed class StopOnResolve(string repo, Func<ConversationRunner> runner) : ICodingWorkspaceResolver
+    {
+        public Task<CodingWorkspace> ResolveAsync(string conversationId, CancellationToken ct = default)
+        {
+            runner().Cancel();
+            return Task.FromResult(new CodingWorkspace { RepositoryRoot = repo });
+        }
+    }
+
     [Fact]
     public async Task A_turn_sent_to_a_busy_agent_is_queued_on_its_runner_and_runs_after_the_first()
     {
@@ -64,5 +74,26 @@ public sealed class AgentHostTests
         for (var i = 0; (model.Prompts.Count < 2 || host.IsBusy(agent)) && i < 250; i++) await Task.Delay(20);
         Assert.Equal(["first", "second"], model.Prompts);
         Assert.False(host.IsBusy(agent));
+    }
+
+    [Fact]
+    public async Task A_turn_stopped_before_its_session_is_read_ends_as_stopped_and_frees_the_runner()
+    {
+        using var profile = new TempProfile();
+        var repo = Directory.CreateDirectory(Path.Combine(profile.Paths.RootDirectory, "repo")).FullName;
+        Directory.CreateDirectory(profile.Paths.SessionsDirectory);
+        var catalog = new WorkspaceSessionCatalog(profile.Paths);
+        var session = await catalog.CreateAsync(repo);
+        ConversationRunner? runner = null;
+        await using var services = new ServiceCollection().AddLogging().AddSingleton(profile.Paths).AddSingleton(catalog)
+            .AddSingleton(new FileTaskOwnership(profile.Paths)).AddSingleton<ICodingLaneSource, Lanes>()
+            .AddSingleton<ICodingTurnOrchestrator>(new Gated())
+            .AddSingleton<ICodingWorkspaceResolver>(new StopOnResolve(repo, () => runner!)).BuildServiceProvider();
+        await using var _runner = runner = new ConversationRunner(services, session.Id);
+
+        Assert.True(runner.TrySend("carry on", "local", isContinuation: true));
+        for (var i = 0; runner.IsRunning && i < 250; i++) await Task.Delay(20);
+
+        Assert.Equal((false, "Stopped"), (runner.IsRunning, runner.JobState));
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using MileVan.Hosting.Actions;
 using SydeTor.Coding.Actions;
 
@@ -51,5 +52,19 @@ public sealed class FileCodingActionStoreTests
         Assert.Equal(3, rolled.Definition.Revision);
         Assert.Equal("say one", rolled.Definition.Script);
         Assert.Equal([1L, 2L, 3L], await store.ListRevisionsAsync("note", CodingActionScope.Global, null));
+    }
+
+    [Fact]
+    public async Task An_approval_while_the_approvals_file_does_not_parse_fails_and_leaves_the_file_as_it_was()
+    {
+        using var profile = new TempProfile();
+        var repo = Directory.CreateDirectory(Path.Combine(profile.Paths.RootDirectory, "repo")).FullName;
+        var store = new FileCodingActionStore(profile.Paths);
+        await store.ApproveProjectActionAsync(repo, "lint", "aa");
+        var broken = File.ReadAllText(store.ApprovalsFilePath) + "}";
+        File.WriteAllText(store.ApprovalsFilePath, broken);
+
+        await Assert.ThrowsAnyAsync<JsonException>(() => store.ApproveProjectActionAsync(repo, "format", "bb"));
+        Assert.Equal(broken, File.ReadAllText(store.ApprovalsFilePath));
     }
 }
