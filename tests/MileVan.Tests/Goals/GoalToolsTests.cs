@@ -53,6 +53,10 @@ public sealed class GoalToolsTests
         var message = read["thread"]!["messages"]![0]!;
         Assert.Equal("Mention the new CLI", message["text"]!.ToString());
         Assert.Equal("m1", Assert.Single(read["attachments"]!.AsArray())!["id"]!.ToString());
+        turn.Current = turn.Current with { GoalMessageLeaseToken = "stale" };
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Call("goal_messages.reply", new GoalReplyInput("m1", "m1", "Added to the post.")));
+        Assert.True(FileGoalMailbox.HasPending(profile.Paths, goal.Id));
+        turn.Current = turn.Current with { GoalMessageLeaseToken = lease.LeaseToken };
         var reply = await Call("goal_messages.reply", new GoalReplyInput("m1", "m1", "Added to the post."));
         Assert.Equal("m1", reply["messageId"]!.ToString());
         Assert.False(FileGoalMailbox.HasPending(profile.Paths, goal.Id));

@@ -22,4 +22,20 @@ public class JsonLlmUsageTrackerTests
         Assert.Null(Assert.Single(recent).PromptText);
         Assert.DoesNotContain("hello secret", string.Concat(Directory.GetFiles(profile.Paths.RootDirectory, "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
     }
+
+    [Fact]
+    public async Task An_unreadable_usage_file_that_cannot_be_moved_aside_is_not_overwritten()
+    {
+        using var profile = new TempProfile();
+        File.WriteAllText(profile.Paths.UsagePath, "[{\"Model\":");
+        // Every quarantine name of the next minute is taken, so the file cannot be moved aside.
+        var now = DateTime.UtcNow;
+        for (var second = -2; second < 60; second++)
+            File.WriteAllText(profile.Paths.UsagePath + $".corrupt-{now.AddSeconds(second):yyyyMMddHHmmss}", "");
+        var tracker = new JsonLlmUsageTracker(profile.Paths);
+
+        await tracker.TrackUsageAsync(new LlmUsageRecord { FunctionType = "coding", Model = "m1", TotalTokens = 10 });
+
+        Assert.Equal("[{\"Model\":", File.ReadAllText(profile.Paths.UsagePath));
+    }
 }

@@ -43,4 +43,22 @@ public sealed class LlmRouterBudgetTests
             Assert.Equal("Held: a Priced/m request may cost up to 0.01 USD and 0.0098 USD remains of this task's 0.0105 USD cap.", held.Message);
         }
     }
+
+    /// <summary>A child's request is charged to its root's ledger, so the child stays while that charge is held.</summary>
+    [Fact]
+    public async Task A_child_task_is_not_deleted_while_its_roots_capped_ledger_holds_its_charge()
+    {
+        using var profile = new TempProfile();
+        var catalog = new WorkspaceSessionCatalog(profile.Paths);
+        await catalog.EnsureAsync("task", profile.Paths.RootDirectory);
+        var budget = await catalog.ReadBudgetAsync("task");
+        await catalog.SetBudgetAsync("task", budget.RootTaskId, budget.Revision, 1m);
+        var child = await catalog.CreateAsync(profile.Paths.RootDirectory, parentSessionId: "task");
+        var charge = (await catalog.AdmitChargeAsync(child.Id, Guid.NewGuid(), new TaskModelQuote("Priced", "m", 0.01m, "test"), default))!;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => catalog.DeleteAsync(child.Id));
+        await catalog.ReleaseUnspentAsync(charge, default);
+        await catalog.DeleteAsync(child.Id);
+        Assert.Null(await catalog.GetAsync(child.Id));
+    }
 }
