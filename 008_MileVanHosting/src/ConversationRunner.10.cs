@@ -12,18 +12,18 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
         public async Task CloseAsync()
         {
             Task[] pending;
-            lock (cms._gate)
+            lock (_runner._gate)
             {
                 _closed = true;
                 _debugger?.Close();
                 // Clear the owner only while it still points at this instance, so closing never
                 // releases a debugger another control holds.
-                if (ReferenceEquals(cms._debuggerOwner, this))
-                    cms._debuggerOwner = null;
+                if (ReferenceEquals(_runner._debuggerOwner, this))
+                    _runner._debuggerOwner = null;
                 EditorSelections.TokenRetired -= RetireSelection;
                 _editResult = null;
-                if (cms._running)
-                    cms.Cancel();
+                if (_runner._running)
+                    _runner.Cancel();
                 // Snapshot the pending work while holding the gate, then wait for it outside the
                 // lock, because await cannot be used inside a lock block.
                 pending = _pending.Values.ToArray();

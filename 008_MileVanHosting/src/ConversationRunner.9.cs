@@ -96,14 +96,14 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable {
         TaskEditorContextRef? _editSelection;
         bool _listeningForStage;
         bool _editLocalOnly;
-        private ConversationRunner cms;
-        private TaskControlBinding cmt;
-        private IdeCompanionTasks cmu;
-        private WorkspaceSessionCatalog cmv;
-        private string? cmw;
-        private TaskObservation? cmx;
-        private string? cmy;
-        private string cmz;
+        private ConversationRunner _runner;
+        private TaskControlBinding _binding;
+        private IdeCompanionTasks _tasks;
+        private WorkspaceSessionCatalog _sessions;
+        private string? _recoveryHold;
+        private TaskObservation? _heldObservation;
+        private string? _heldLastRun;
+        private string _ownerKind;
         /// <summary>
         /// Only the journal, the preferences store and the pending map are readonly. The runner,
         /// binding, tasks, sessions, recovery hold, held observation, held last run and owner kind

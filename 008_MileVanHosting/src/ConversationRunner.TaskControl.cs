@@ -103,7 +103,7 @@ public sealed partial class ConversationRunner
             var task = await SessionAsync(ct).ConfigureAwait(false);
             var prefs = _preferences.ReadForTaskControl();
             var (lane, model) = Starting(task);
-            var status = cms.ReadRouteStatus(lane, model, prefs.HandOffOnRefusal);
+            var status = _runner.ReadRouteStatus(lane, model, prefs.HandOffOnRefusal);
             if (status.StartingLane is not { } start || status.StartingModel is not { } chosen)
                 throw new TaskControlConflictException("Choose a model for this task.");
             return new InlineGenerationPlan(start with { Model = chosen },
@@ -118,7 +118,7 @@ public sealed partial class ConversationRunner
         void Complete(string runId, (TurnCompleted Completed, string Text, AgentModelRoute? Route) outcome)
         {
             var (done, text, route) = outcome;
-            lock (cms._gate)
+            lock (_runner._gate)
             {
                 if (_editResult?.RunId != runId) return;
                 _editResult = done is { Aborted: false, Error: null } && text.Trim().Length > 0
@@ -138,18 +138,18 @@ public sealed partial class ConversationRunner
         Task<TaskControlReceipt> Admit(TaskControlCommand command, WorkspaceSessionInfo task, AppPreferences? prefs,
             string fingerprint, CancellationToken ct, TaskModelBudgetView? budget)
         {
-            using var owner = cms.BindTaskOwner();
+            using var owner = _runner.BindTaskOwner();
             TaskControlReceipt claim;
-            lock (cms._gate)
+            lock (_runner._gate)
             {
-                if (_closed || cms._disposed) throw new TaskControlConflictException("This task owner has closed.");
+                if (_closed || _runner._disposed) throw new TaskControlConflictException("This task owner has closed.");
                 // An owner held for recovery still takes a stop or a cancel, nothing else.
-                if (cmw is not null && command.Operation is not ("stop" or "editorEdit.cancel"))
-                    throw new TaskControlConflictException(cmw);
+                if (_recoveryHold is not null && command.Operation is not ("stop" or "editorEdit.cancel"))
+                    throw new TaskControlConflictException(_recoveryHold);
                 var runId = command.Operation switch
                 {
                     "send" or "plan.approve" or "editorEdit.request" => Guid.NewGuid().ToString("N"),
-                    "stop" or "route.switchActive" => cms.ControlledActiveRunId ?? "",
+                    "stop" or "route.switchActive" => _runner.ControlledActiveRunId ?? "",
                     "editorEdit.cancel" => _editResult?.RunId ?? "",
                     _ => "",
                 };
@@ -181,7 +181,7 @@ public sealed partial class ConversationRunner
             {
                 case "stop":
                     if (claim.RunId.Length == 0) return Done(claim, fingerprint, "Rejected", "Nothing is running.");
-                    cms.Cancel();
+                    _runner.Cancel();
                     return Done(claim, fingerprint, "Accepted", "Stop requested.");
                 case "editorEdit.cancel":
                     if (claim.RunId.Length == 0) return Done(claim, fingerprint, "Rejected", "No edit is in progress.");
@@ -190,25 +190,25 @@ public sealed partial class ConversationRunner
                 case "editorEdit.request":
                     return Task.FromResult(StartEdit(command, EditorSelections.Resolve(command.EditorContext!), task, prefs!, claim, fingerprint));
                 case "send":
-                    return cms.TrySendCore(command.Text, lane ?? prefs!.DefaultLane ?? "", MileVanPermissions.ForSession(prefs!.Mode, task),
+                    return _runner.TrySendCore(command.Text, lane ?? prefs!.DefaultLane ?? "", MileVanPermissions.ForSession(prefs!.Mode, task),
                             prefs.HandOffOnRefusal, model, false, null, null, localInferenceOnly: task.LocalInferenceOnly, logicalRunId: claim.RunId)
                         ? Done(claim, fingerprint, "Accepted", "The message was sent.")
                         : Done(claim, fingerprint, "Rejected", "The task is busy. Send again when its work ends.");
                 case "plan.set":
                     if (!bool.TryParse(command.Text, out var enabled))
                         return Done(claim, fingerprint, "Rejected", "Plan mode is set with true or false.");
-                    return CompleteAsync(cms.SavePlanModeAsync(enabled, command.OperationId), claim, fingerprint,
+                    return CompleteAsync(_runner.SavePlanModeAsync(enabled, command.OperationId), claim, fingerprint,
                         enabled ? "Plan mode is on." : "Plan mode is off.");
                 case "plan.approve":
-                    var approved = cms.ApprovePlanAsync(lane ?? prefs!.DefaultLane ?? "", MileVanPermissions.ForSession(prefs!.Mode, task),
+                    var approved = _runner.ApprovePlanAsync(lane ?? prefs!.DefaultLane ?? "", MileVanPermissions.ForSession(prefs!.Mode, task),
                         prefs.HandOffOnRefusal, model, string.IsNullOrWhiteSpace(command.Text) ? null : command.Text, claim.RunId);
                     return CompleteAsync(approved, claim, fingerprint, "The plan was approved.", () => approved.Result);
                 case "route.setStarting":
                     var value = command.Value!;
-                    if (value.Lane is not { } starting || !cms.ReadRouteStatus(starting, value.Model, prefs!.HandOffOnRefusal).Options
+                    if (value.Lane is not { } starting || !_runner.ReadRouteStatus(starting, value.Model, prefs!.HandOffOnRefusal).Options
                             .Any(o => string.Equals(o.Name, starting, StringComparison.OrdinalIgnoreCase)))
                         return Done(claim, fingerprint, "Rejected", "That route is not configured.");
-                    cmv.SetControlStartingUnderLease(task.Id, task.StartingPreferenceRevision, starting, value.Model, command.OperationId);
+                    _sessions.SetControlStartingUnderLease(task.Id, task.StartingPreferenceRevision, starting, value.Model, command.OperationId);
                     return Done(claim, fingerprint, "Accepted", "The starting route was saved.");
                 case "route.switchActive":
                     if (claim.RunId.Length == 0) return Done(claim, fingerprint, "Rejected", "No turn is running.");
@@ -225,12 +225,12 @@ public sealed partial class ConversationRunner
                             return Done(claim, fingerprint, "Rejected", "The budget is an amount in US dollars, or empty for none.");
                         limit = usd;
                     }
-                    cmv.SetBudgetUnderLeaseAsync(task.Id, budget!.RootTaskId, budget.Revision, limit, command.OperationId, ct).GetAwaiter().GetResult();
+                    _sessions.SetBudgetUnderLeaseAsync(task.Id, budget!.RootTaskId, budget.Revision, limit, command.OperationId, ct).GetAwaiter().GetResult();
                     return Done(claim, fingerprint, "Accepted", limit is null ? "The budget cap was removed." : "The budget cap was saved.");
                 case "budget.account":
                     if (!Guid.TryParse(command.Text, out var attempt))
                         return Done(claim, fingerprint, "Rejected", "Name the attempt whose charge is uncertain.");
-                    cmv.AccountUnderLeaseAsync(task.Id, budget!.RootTaskId, budget.Revision, attempt, command.OperationId, ct).GetAwaiter().GetResult();
+                    _sessions.AccountUnderLeaseAsync(task.Id, budget!.RootTaskId, budget.Revision, attempt, command.OperationId, ct).GetAwaiter().GetResult();
                     return Done(claim, fingerprint, "Accepted", "The uncertain charge was counted at its ceiling.");
                 default:
                     return Done(claim, fingerprint, "Rejected", "This task does not take that command.");

@@ -47,20 +47,20 @@ namespace MileVan.Hosting
             {
                 get
                 {
-                    lock (cms._gate)
+                    lock (_runner._gate)
                     {
-                        if (_closed || cms._disposed || cmw != null || cms._taskOwner?.Generation != cmt.OwnerGeneration) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner is unavailable for debugging.");
-                        var shared = cms._debuggerOwner;
+                        if (_closed || _runner._disposed || _recoveryHold != null || _runner._taskOwner?.Generation != _binding.OwnerGeneration) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner is unavailable for debugging.");
+                        var shared = _runner._debuggerOwner;
                         if (shared != null && !ReferenceEquals(shared, this)) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("Another task endpoint owns the debugger.");
-                        _debugger ??= new SydeTor.Coding.TaskControl.TaskDebuggerSession(cmt, async ct =>
+                        _debugger ??= new SydeTor.Coding.TaskControl.TaskDebuggerSession(_binding, async ct =>
                         {
                             await SessionAsync(ct).ConfigureAwait(false);
                             // Ownership is checked again after the await because the gate is
                             // released while the session is looked up, and the owner may have
                             // closed or changed generation meanwhile.
-                            lock (cms._gate) if (_closed || cms._disposed || cms._taskOwner?.Generation != cmt.OwnerGeneration) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("The debugger task owner changed.");
-                        }, async ct => (await MileVanPermissions.PolicyAsync(SydeTor.Coding.Permissions.CodingPermissionMode.Default, cms._services, null, cmt.Checkout, ct).ConfigureAwait(false)).Decide("debugger.inspect", SydeTor.Agent.Catalog.ToolSideEffect.None).Runs, null);
-                        cms._debuggerOwner = this;
+                            lock (_runner._gate) if (_closed || _runner._disposed || _runner._taskOwner?.Generation != _binding.OwnerGeneration) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("The debugger task owner changed.");
+                        }, async ct => (await MileVanPermissions.PolicyAsync(SydeTor.Coding.Permissions.CodingPermissionMode.Default, _runner._services, null, _binding.Checkout, ct).ConfigureAwait(false)).Decide("debugger.inspect", SydeTor.Agent.Catalog.ToolSideEffect.None).Runs, null);
+                        _runner._debuggerOwner = this;
                         return _debugger;
                     }
                 }
@@ -72,7 +72,7 @@ namespace MileVan.Hosting
             /// </summary>
             void RetireSelection(string token)
             {
-                lock (cms._gate)
+                lock (_runner._gate)
                     if (_editSelection?.Token == token && _editResult is { } result)
                         ExpireEdit(result.RunId);
             }
@@ -85,9 +85,9 @@ namespace MileVan.Hosting
             public async Task<SydeTor.Coding.TaskControl.TaskEditorEditResult> ReadEditorEditAsync(string runId, SydeTor.Coding.TaskControl.TaskEditorContextRef selection, CancellationToken ct)
             {
                 await SessionAsync(ct).ConfigureAwait(false);
-                lock (cms._gate)
+                lock (_runner._gate)
                 {
-                    if (_closed || cms._disposed) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner has closed.");
+                    if (_closed || _runner._disposed) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner has closed.");
                     if (_editResult is { } result && result.RunId == runId && _editSelection == selection)
                     {
                         // A selection that no longer resolves also drops the proposal and cancels
@@ -106,12 +106,12 @@ namespace MileVan.Hosting
             /// </summary>
             void ExpireEdit(string runId)
             {
-                lock (cms._gate)
+                lock (_runner._gate)
                 {
                     if (_editResult?.RunId != runId) return;
                     _editResult = null;
                     _editSelection = null;
-                    if (cms._editorEditRunId == runId) cms._turnCts?.Cancel();
+                    if (_runner._editorEditRunId == runId) _runner._turnCts?.Cancel();
                 }
             }
 
@@ -138,7 +138,7 @@ namespace MileVan.Hosting
                 catch (SydeTor.Coding.TaskControl.TaskControlConflictException) { remaining = TimeSpan.Zero; }
                 if (remaining <= TimeSpan.Zero)
                     return Finish(claim, fingerprint, "Rejected", "The selection expired.");
-                var admission = cms._runAdmission.TryEnterTurn();
+                var admission = _runner._runAdmission.TryEnterTurn();
                 if (admission is null) return Finish(claim, fingerprint, "Rejected", "The execution owner is busy.");
                 SydeTor.Coding.TaskControl.TaskControlReceipt accepted;
                 try { accepted = Finish(claim, fingerprint, "Accepted", "Selection edit accepted."); }
@@ -150,7 +150,7 @@ namespace MileVan.Hosting
                     ConversationId = task.Id,
                     UserMessage = command.Text,
                     SelectionEdit = new SydeTor.Coding.Routing.CodingSelectionEdit(document.SelectionText),
-                    Workspace = new CodingWorkspace { RepositoryRoot = cmt.Checkout },
+                    Workspace = new CodingWorkspace { RepositoryRoot = _binding.Checkout },
                     LaneName = lane,
                     ModelOverride = model,
                     LocalInferenceOnly = task.LocalInferenceOnly,
@@ -162,21 +162,21 @@ namespace MileVan.Hosting
                 _editSelection = selection;
                 _editResult = new(runId, "Running", "Preparing an edit proposal.", null, null, null, null, false);
                 _editLocalOnly = task.LocalInferenceOnly;
-                cms._editActivity = new(runId, DateTime.UtcNow, Array.Empty<SydeTor.Coding.Agents.AgentModelRoute>(), null, null, null);
+                _runner._editActivity = new(runId, DateTime.UtcNow, Array.Empty<SydeTor.Coding.Agents.AgentModelRoute>(), null, null, null);
                 // The previous turn's source is disposed before it is replaced. ExpireEdit cancels
                 // through whichever source is current.
-                cms._turnCts?.Dispose();
-                cms._turnCts = new CancellationTokenSource();
-                var cancellation = cms._turnCts.Token;
-                cms._runtimeHandoffEligible = false;
-                cms._completionCommitted = false;
-                cms._running = true;
-                cms._turnTask = Task.Run(async () =>
+                _runner._turnCts?.Dispose();
+                _runner._turnCts = new CancellationTokenSource();
+                var cancellation = _runner._turnCts.Token;
+                _runner._runtimeHandoffEligible = false;
+                _runner._completionCommitted = false;
+                _runner._running = true;
+                _runner._turnTask = Task.Run(async () =>
                 {
                     // Turn failures are swallowed so that the admission is always released. The
                     // outcome is reported through _editResult and the run state, not through this
                     // task.
-                    try { Complete(runId, await cms.RunTurnAsync(runId, request, cancellation, cancellation)); }
+                    try { Complete(runId, await _runner.RunTurnAsync(runId, request, cancellation, cancellation)); }
                     catch { }
                     finally { admission.Dispose(); }
                 });
@@ -191,39 +191,39 @@ namespace MileVan.Hosting
             /// </summary>
             public async Task<SydeTor.Coding.TaskControl.InlineOutcome> GenerateAsync(SydeTor.Coding.TaskControl.InlineRequest request, CancellationToken ct)
             {
-                using var admission = cms._runAdmission.TryEnterTurn();
-                if (admission is null || cmw is not null)
+                using var admission = _runner._runAdmission.TryEnterTurn();
+                if (admission is null || _recoveryHold is not null)
                     return new("held", null, null, false, "The task owner is unavailable for completion.");
-                using var scope = cms._services.CreateScope();
+                using var scope = _runner._services.CreateScope();
                 return await SydeTor.Coding.Routing.CodingInlineCompletion.GenerateAsync(
-                    scope.ServiceProvider, cmt.TaskId, request.Document,
+                    scope.ServiceProvider, _binding.TaskId, request.Document,
                     ct => InlinePlanAsync(request, ct), ct).ConfigureAwait(false);
             }
 
             public OwnedTaskControl(ConversationRunner runner, SydeTor.Coding.TaskControl.TaskControlBinding binding, IdeCompanionTasks tasks, WorkspaceSessionCatalog catalog, MileVanDataPaths paths, string? recoveryHold, TaskObservation? heldObservation, string? heldLastRun, string ownerKind)
             {
-                cms = runner;
-                cmt = binding;
-                cmu = tasks;
-                cmv = catalog;
-                cmw = recoveryHold;
-                cmx = heldObservation;
-                cmy = heldLastRun;
-                cmz = ownerKind;
-                _journal = new FileTaskControlJournal(paths, cmt.TaskId);
+                _runner = runner;
+                _binding = binding;
+                _tasks = tasks;
+                _sessions = catalog;
+                _recoveryHold = recoveryHold;
+                _heldObservation = heldObservation;
+                _heldLastRun = heldLastRun;
+                _ownerKind = ownerKind;
+                _journal = new FileTaskControlJournal(paths, _binding.TaskId);
                 _preferences = new AppPreferencesStore(paths);
                 _pending = new();
-                EditorSelections = new(cmt.Checkout, null);
+                EditorSelections = new(_binding.Checkout, null);
             }
 
-            public SydeTor.Coding.TaskControl.TaskControlBinding Binding { get { return cmt; } }
-            public string OwnerKind { get { return cmz; } }
+            public SydeTor.Coding.TaskControl.TaskControlBinding Binding { get { return _binding; } }
+            public string OwnerKind { get { return _ownerKind; } }
             public SydeTor.Coding.TaskControl.TaskEditorSelections EditorSelections { get; }
             public async Task<string> ReadTitleAsync(CancellationToken ct)
             {
                 var task = await SessionAsync(ct).ConfigureAwait(false);
-                lock (cms._gate)
-                    if (_closed || cms._disposed)
+                lock (_runner._gate)
+                    if (_closed || _runner._disposed)
                         throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner has closed.");
                 // Titles are capped at 160 characters.
                 return task.Title.Length <= 160 ? task.Title : task.Title[..160];
@@ -235,11 +235,11 @@ namespace MileVan.Hosting
             /// </summary>
             public Task OpenSessionHooksAsync(CancellationToken ct)
             {
-                lock (cms._gate)
+                lock (_runner._gate)
                 {
-                    if (_closed || cms._disposed) throw new ObjectDisposedException(nameof(OwnedTaskControl));
-                    if (cmw != null) return Task.CompletedTask;
-                    return _openingHooks ??= cms.RunSessionStartHooksAsync(cms._entries.Count == 0 ? "new" : "resume", ct);
+                    if (_closed || _runner._disposed) throw new ObjectDisposedException(nameof(OwnedTaskControl));
+                    if (_recoveryHold != null) return Task.CompletedTask;
+                    return _openingHooks ??= _runner.RunSessionStartHooksAsync(_runner._entries.Count == 0 ? "new" : "resume", ct);
                 }
             }
             /// <summary>
@@ -248,9 +248,9 @@ namespace MileVan.Hosting
             /// </summary>
             async Task<WorkspaceSessionInfo> SessionAsync(CancellationToken ct)
             {
-                var view = await cmu.FindAsync(cmt.Checkout, cmt.TaskId, ct).ConfigureAwait(false);
-                var task = await cmv.ObserveAsync(cmt.TaskId, ct).ConfigureAwait(false);
-                if (task is null || view?.BindingId != cmt.BindingId)
+                var view = await _tasks.FindAsync(_binding.Checkout, _binding.TaskId, ct).ConfigureAwait(false);
+                var task = await _sessions.ObserveAsync(_binding.TaskId, ct).ConfigureAwait(false);
+                if (task is null || view?.BindingId != _binding.BindingId)
                     throw new SydeTor.Coding.TaskControl.TaskControlConflictException("The task checkout changed. Attach again.");
                 return task;
             }
@@ -285,9 +285,9 @@ namespace MileVan.Hosting
                     prefs.Mode,
                     prefs.HandOffOnRefusal,
                     prefs.ControlRevision,
-                    cms._planRevision,
-                    cms._proposalId,
-                    cms._plan.UpdatedUtc,
+                    _runner._planRevision,
+                    _runner._proposalId,
+                    _runner._plan.UpdatedUtc,
                 })));
             /// <summary>
             /// Sends at most 96 lanes, with each text field clipped to a fixed limit: label 128,
@@ -320,13 +320,13 @@ namespace MileVan.Hosting
             /// </summary>
             IReadOnlyList<SydeTor.Coding.TaskControl.TaskControlInput> Inputs()
             {
-                if (!cms._running || (cms._turnCts?.IsCancellationRequested ?? false))
+                if (!_runner._running || (_runner._turnCts?.IsCancellationRequested ?? false))
                     return Array.Empty<SydeTor.Coding.TaskControl.TaskControlInput>();
-                var permissions = cms._broker;
-                var questions = cms._questions?.PendingRequestIds;
-                return cms._entries.Select(entry => entry switch
+                var permissions = _runner._broker;
+                var questions = _runner._questions?.PendingRequestIds;
+                return _runner._entries.Select(entry => entry switch
                     {
-                        PermissionEntry permission when permission.IsPending && (permissions?.IsPendingFor(permission.RequestId, cmt.TaskId) ?? false)
+                        PermissionEntry permission when permission.IsPending && (permissions?.IsPendingFor(permission.RequestId, _binding.TaskId) ?? false)
                             => PermissionInput(permission),
                         QuestionEntry question when question.IsPending && (questions?.Contains(question.RequestId) ?? false)
                             => new SydeTor.Coding.TaskControl.TaskControlInput(question.RequestId, "question", Clip(question.Question, 2000), Array.Empty<string>(),
@@ -358,7 +358,7 @@ namespace MileVan.Hosting
             {
                 // The binding is compared with the owner generation ignored. A command from an
                 // earlier generation of the same task and checkout is still accepted.
-                if (!SydeTor.Coding.TaskControl.LocalTaskControlServer.Valid(command) || command.Binding! with { OwnerGeneration = cmt.OwnerGeneration } != cmt)
+                if (!SydeTor.Coding.TaskControl.LocalTaskControlServer.Valid(command) || command.Binding! with { OwnerGeneration = _binding.OwnerGeneration } != _binding)
                     throw new SydeTor.Coding.TaskControl.TaskControlConflictException("The command does not identify this task and checkout.");
                 // The fingerprint covers the whole command. Reusing an operation ID with any other
                 // field changed is refused by Prior.
@@ -372,20 +372,20 @@ namespace MileVan.Hosting
                 }
                 // A null RuntimeWork means there is no runtime gate. A gate that exists but cannot
                 // be entered is reported as a conflict.
-                using var admission = cms.RuntimeWork?.TryEnter();
-                if (cms.RuntimeWork is not null && admission is null)
+                using var admission = _runner.RuntimeWork?.TryEnter();
+                if (_runner.RuntimeWork is not null && admission is null)
                     throw new SydeTor.Coding.TaskControl.TaskControlConflictException("The desktop runtime is changing. Refresh the connection.");
                 Task<SydeTor.Coding.TaskControl.TaskControlReceipt> intake;
                 WorkspaceSessionInfo task;
                 SydeTor.Abstractions.Budgets.TaskModelBudgetView? budget;
-                using (await cmv.AcquireControlAdmissionAsync(ct).ConfigureAwait(false))
+                using (await _sessions.AcquireControlAdmissionAsync(ct).ConfigureAwait(false))
                 {
                     var selected = await SessionAsync(ct).ConfigureAwait(false);
                     task = selected;
                     Task<SydeTor.Coding.TaskControl.TaskControlReceipt>? prior;
-                    lock (cms._gate)
+                    lock (_runner._gate)
                     {
-                        if (_closed || cms._disposed) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner has closed.");
+                        if (_closed || _runner._disposed) throw new SydeTor.Coding.TaskControl.TaskControlConflictException("This task owner has closed.");
                         // The journal is read under the gate so that a repeat operation ID finds
                         // the receipt saved by Finish.
                         prior = Prior(command, fingerprint, _journal.Read());
@@ -394,7 +394,7 @@ namespace MileVan.Hosting
                     else
                     {
                         // Only version 2 commands read the budget.
-                        budget = command.Version == 2 ? await cmv.ReadBudgetUnderLeaseAsync(task.Id, ct).ConfigureAwait(false) : null;
+                        budget = command.Version == 2 ? await _sessions.ReadBudgetUnderLeaseAsync(task.Id, ct).ConfigureAwait(false) : null;
                         intake = _preferences.WithControlSettings(prefs => Admit(command, task, prefs, fingerprint, ct, budget));
                     }
                 }
@@ -403,9 +403,9 @@ namespace MileVan.Hosting
                 // failure is logged and does not change the receipt.
                 if (receipt.Operation == "route.setStarting" && receipt.State == "Accepted")
                 {
-                    cms.NotifyRouteSwitch();
-                    try { cmv.NotifyControlSelectionChanged(); }
-                    catch (Exception ex) { cms._logger.LogDebug(ex, "An observer failed after saving the starting route."); }
+                    _runner.NotifyRouteSwitch();
+                    try { _sessions.NotifyControlSelectionChanged(); }
+                    catch (Exception ex) { _runner._logger.LogDebug(ex, "An observer failed after saving the starting route."); }
                 }
                 return receipt;
             }
@@ -424,7 +424,7 @@ namespace MileVan.Hosting
             }
             Task<SydeTor.Coding.TaskControl.TaskControlReceipt> SwitchAsync(SydeTor.Coding.TaskControl.TaskControlReceipt claim, string fingerprint, SydeTor.Coding.TaskControl.TaskControlValue value)
             {
-                var intake = cms.RequestRouteSwitchAsync(claim.RunId, claim.OperationId.ToString("N"), value.Lane, value.Provider, value.Model);
+                var intake = _runner.RequestRouteSwitchAsync(claim.RunId, claim.OperationId.ToString("N"), value.Lane, value.Provider, value.Model);
                 var task = CompleteAsync(intake, claim, fingerprint, "Switch request saved.", () => intake.Result.Status is not RouteSwitchStatus.Rejected);
                 // Only an unfinished switch is recorded as pending. CompleteAsync removes it when
                 // it finishes.
@@ -441,16 +441,16 @@ namespace MileVan.Hosting
                 bool attached;
                 try { await intake.ConfigureAwait(false); attached = true; }
                 catch (Exception) { attached = false; }
-                lock (cms._gate)
+                lock (_runner._gate)
                     try
                     {
-                        using var _ = cms.BindTaskOwner();
+                        using var _ = _runner.BindTaskOwner();
                         // The predicate runs only after the intake awaited successfully, so
                         // reading its Result here does not block or throw.
                         var isAccepted = attached && (accepted?.Invoke() ?? true);
                         var completed = Finish(claim, fingerprint, isAccepted ? "Accepted" : attached ? "Rejected" : "Uncertain",
                             isAccepted ? detail : attached ? "The request was held." : "Durable intake was not confirmed. Inspect the task.");
-                        cms.NotifyRouteSwitch();
+                        _runner.NotifyRouteSwitch();
                         return completed;
                     }
                     finally { _pending.Remove(claim.OperationId); }
