@@ -170,13 +170,13 @@ public sealed class CodingAppLibraryStore
 /// </summary>
 public sealed class FileAppProcedureStore : SydeTor.Agent.Procedures.IAgentProcedureStore
 {
-    private MileVanDataPaths bsp;
-    public FileAppProcedureStore(MileVanDataPaths paths) => bsp = paths;
+    private MileVanDataPaths _paths;
+    public FileAppProcedureStore(MileVanDataPaths paths) => _paths = paths;
 
     private string? TaskDirectory { get; init; }
 
     private string DirectoryPath
-        => TaskDirectory ?? Path.Combine(bsp.RootDirectory, "app-procedures");
+        => TaskDirectory ?? Path.Combine(_paths.RootDirectory, "app-procedures");
 
     internal static FileAppProcedureStore ForTask(MileVanDataPaths paths, string id)
     {
