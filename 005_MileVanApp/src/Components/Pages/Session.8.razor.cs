@@ -17,25 +17,25 @@ public partial class Session
     {
         internal void RenderTranscript(RenderTreeBuilder builder)
         {
-            var entries = dqu._runner.Entries;
+            var entries = Owner._runner.Entries;
             // The welcome screen appears only when there are no entries and no notes. The
             // transcript below is still rendered even when it is empty.
-            if (entries.Count == 0 && dqu._notes.Count == 0)
+            if (entries.Count == 0 && Owner._notes.Count == 0)
             {
                 builder.OpenComponent<SessionWelcome>(252);
-                builder.AddComponentParameter(253, "HasProject", dqu.App.HasProject);
-                builder.AddComponentParameter(254, "OnChoose", EventCallback.Factory.Create<string>(dqu, dqu.UseExampleAsync));
+                builder.AddComponentParameter(253, "HasProject", Owner.App.HasProject);
+                builder.AddComponentParameter(254, "OnChoose", EventCallback.Factory.Create<string>(Owner, Owner.UseExampleAsync));
                 builder.CloseComponent();
             }
             // This is recomputed on every render from the current entries and running state, so
             // the recovery notice follows the latest transcript.
-            dqu._recoveryNoticeId = FindRecoveryNotice(entries, dqu._runner.IsRunning);
+            Owner._recoveryNoticeId = FindRecoveryNotice(entries, Owner._runner.IsRunning);
             builder.OpenComponent<SessionTranscript>(255);
             builder.AddComponentParameter(256, "Entries", entries);
-            builder.AddComponentParameter(257, "EntryContent", new RenderFragment<TranscriptEntry>(dqu.RenderEntry));
+            builder.AddComponentParameter(257, "EntryContent", new RenderFragment<TranscriptEntry>(Owner.RenderEntry));
             // Keying on the session id makes Blazor discard and rebuild the transcript when the
             // session changes, instead of reusing the previous session's component state.
-            builder.SetKey(dqu._session.Id);
+            builder.SetKey(Owner._session.Id);
             builder.CloseComponent();
             // When activity is pinned, the inline panel is skipped. A bare working line then
             // appears only while busy and only if ShowWorkingIndicator allows it for these
@@ -46,22 +46,22 @@ public partial class Session
                 builder.AddComponentParameter(259, "Inline", true);
                 builder.AddComponentParameter(260, "ShowUpdatePreview", useGoalState);
                 builder.AddComponentParameter(261, "Activity", activity);
-                builder.AddComponentParameter(262, "Plan", dqu._runner.Plan);
-                builder.AddComponentParameter(263, "LiveFiles", dqu._runner.LiveFiles);
-                builder.AddComponentParameter(264, "CompletedTools", dqu._runner.CompletedToolCalls);
+                builder.AddComponentParameter(262, "Plan", Owner._runner.Plan);
+                builder.AddComponentParameter(263, "LiveFiles", Owner._runner.LiveFiles);
+                builder.AddComponentParameter(264, "CompletedTools", Owner._runner.CompletedToolCalls);
                 // The phase model is preferred, then the live display name, then the page's
                 // selected model.
-                builder.AddComponentParameter(265, "ModelName", dqu._runner.ActivePhaseModel ?? dqu._runner.LiveModelDisplay ?? dqu._model);
-                builder.AddComponentParameter(266, "ReportedCostUsd", dqu._runner.ReportedCostUsd);
-                builder.AddComponentParameter(267, "Elapsed", dqu._runner.Elapsed);
-                builder.AddComponentParameter(268, "OnOpenFile", EventCallback.Factory.Create<string>(dqu, dqu.OpenArtifact));
-                builder.AddComponentParameter(269, "OnOpenChanges", EventCallback.Factory.Create(dqu, dqu.ToggleChanges));
+                builder.AddComponentParameter(265, "ModelName", Owner._runner.ActivePhaseModel ?? Owner._runner.LiveModelDisplay ?? Owner._model);
+                builder.AddComponentParameter(266, "ReportedCostUsd", Owner._runner.ReportedCostUsd);
+                builder.AddComponentParameter(267, "Elapsed", Owner._runner.Elapsed);
+                builder.AddComponentParameter(268, "OnOpenFile", EventCallback.Factory.Create<string>(Owner, Owner.OpenArtifact));
+                builder.AddComponentParameter(269, "OnOpenChanges", EventCallback.Factory.Create(Owner, Owner.ToggleChanges));
                 // Both goal links exist only in goal mode and only while the runner has a goal.
                 // Otherwise they are null.
                 builder.AddComponentParameter(270, "ReviewUrl",
-                    useGoalState && dqu._runner.Goal is { } reviewGoal ? $"/goals/{reviewGoal.Id:D}/progress" : null);
+                    useGoalState && Owner._runner.Goal is { } reviewGoal ? $"/goals/{reviewGoal.Id:D}/progress" : null);
                 builder.AddComponentParameter(271, "InboxUrl",
-                    useGoalState && dqu._runner.Goal is { } inboxGoal ? $"/goals/{inboxGoal.Id:D}" : null);
+                    useGoalState && Owner._runner.Goal is { } inboxGoal ? $"/goals/{inboxGoal.Id:D}" : null);
                 builder.AddComponentParameter(272, "Controls", activityControls);
                 builder.CloseComponent();
             }
@@ -70,10 +70,10 @@ public partial class Session
                 builder.OpenElement(273, "div");
                 builder.AddAttribute(274, "class", "sess-working");
                 builder.AddMarkupContent(275, "<span class=\"sc-spinner\"></span> ");
-                builder.AddContent(276, dqu._localRuntimeStatus ?? "Working…");
+                builder.AddContent(276, Owner._localRuntimeStatus ?? "Working…");
                 builder.CloseElement();
             }
-            foreach (var note in dqu._notes)
+            foreach (var note in Owner._notes)
             {
                 builder.OpenComponent<ChatNotice>(277);
                 builder.AddComponentParameter(278, "Kind", note.Kind);
@@ -86,45 +86,45 @@ public partial class Session
             }
         }
 
-        internal Task ApprovePlanAsync() => dqu.ApprovePlanAsync(proposalId);
+        internal Task ApprovePlanAsync() => Owner.ApprovePlanAsync(proposalId);
 
-        internal bool IsContextSourceCurrent() => dqu.IsCurrentContextSource(contextSource);
+        internal bool IsContextSourceCurrent() => Owner.IsCurrentContextSource(contextSource);
 
         internal void RenderComposer(RenderTreeBuilder builder)
         {
             builder.OpenComponent<ChatComposer>(441);
             builder.AddComponentParameter(442, "Compact", true);
-            builder.AddComponentParameter(443, "HasAttachments", dqu._attachments.Count > 0);
-            builder.AddComponentParameter(444, "Disabled", dqu.DestinationDeliveryBlocked);
+            builder.AddComponentParameter(443, "HasAttachments", Owner._attachments.Count > 0);
+            builder.AddComponentParameter(444, "Disabled", Owner.DestinationDeliveryBlocked);
             // Sending is blocked while attachments are being processed or a side-by-side
             // comparison is still running. The whole composer is blocked only when delivery is.
-            builder.AddComponentParameter(445, "SendDisabled", dqu._attachmentsBusy || (dqu._sideBySide?.IsRunning ?? false));
-            builder.AddComponentParameter(446, "Value", dqu._draft);
-            builder.AddComponentParameter(447, "ValueChanged", EventCallback.Factory.Create<string>(dqu, dqu.OnDraftChanged));
+            builder.AddComponentParameter(445, "SendDisabled", Owner._attachmentsBusy || (Owner._sideBySide?.IsRunning ?? false));
+            builder.AddComponentParameter(446, "Value", Owner._draft);
+            builder.AddComponentParameter(447, "ValueChanged", EventCallback.Factory.Create<string>(Owner, Owner.OnDraftChanged));
             // Order matters here. Waiting for goal input wins over the goal inbox, which wins over
             // a running turn. While running, the send mode picks between steering and queueing.
             builder.AddComponentParameter(448, "Placeholder",
-                dqu.WaitingForGoalInput ? "Reply to answer and continue this goal…"
-                : dqu.UsesGoalInbox ? "Send an idea or question to this agent…"
-                : dqu._runner.IsRunning ? (dqu._sendMode == "steer" ? "Correct the current task…" : "Queue a follow-up…")
-                : dqu.App.HasProject ? $"Ask {DesktopHost.ApplicationTitle} to work on this project"
+                Owner.WaitingForGoalInput ? "Reply to answer and continue this goal…"
+                : Owner.UsesGoalInbox ? "Send an idea or question to this agent…"
+                : Owner._runner.IsRunning ? (Owner._sendMode == "steer" ? "Correct the current task…" : "Queue a follow-up…")
+                : Owner.App.HasProject ? $"Ask {DesktopHost.ApplicationTitle} to work on this project"
                 : $"Ask {DesktopHost.ApplicationTitle} anything");
-            builder.AddComponentParameter(449, "IsRunning", dqu._runner.IsRunning);
+            builder.AddComponentParameter(449, "IsRunning", Owner._runner.IsRunning);
             // Send stays visible during a run so a message can steer the run or be queued.
             builder.AddComponentParameter(450, "ShowSendWhileRunning", true);
             // The label follows the same precedence as the placeholder above, so the two always
             // describe the same action.
             builder.AddComponentParameter(451, "SendLabel",
-                dqu.WaitingForGoalInput ? "Reply & continue"
-                : dqu.UsesGoalInbox ? "Send to agent inbox"
-                : dqu._runner.IsRunning ? (dqu._sendMode == "steer" ? "Steer now" : "Queue")
+                Owner.WaitingForGoalInput ? "Reply & continue"
+                : Owner.UsesGoalInbox ? "Send to agent inbox"
+                : Owner._runner.IsRunning ? (Owner._sendMode == "steer" ? "Steer now" : "Queue")
                 : "Send");
-            builder.AddComponentParameter(452, "OnSend", EventCallback.Factory.Create<string>(dqu, dqu.OnSendAsync));
-            builder.AddComponentParameter(453, "OnSendDraft", EventCallback.Factory.Create<string>(dqu, dqu.ContextDraftSend));
-            builder.AddComponentParameter(454, "OnStop", EventCallback.Factory.Create(dqu, dqu.StopAsync));
-            builder.AddComponentParameter(455, "SlashCommands", dqu.SlashCommands);
+            builder.AddComponentParameter(452, "OnSend", EventCallback.Factory.Create<string>(Owner, Owner.OnSendAsync));
+            builder.AddComponentParameter(453, "OnSendDraft", EventCallback.Factory.Create<string>(Owner, Owner.ContextDraftSend));
+            builder.AddComponentParameter(454, "OnStop", EventCallback.Factory.Create(Owner, Owner.StopAsync));
+            builder.AddComponentParameter(455, "SlashCommands", Owner.SlashCommands);
             builder.AddAttribute(456, "Toolbar", new RenderFragment(RenderComposerToolbar));
-            builder.AddComponentReferenceCapture(588, value => dqu._composer = (ChatComposer)value);
+            builder.AddComponentReferenceCapture(588, value => Owner._composer = (ChatComposer)value);
             builder.CloseComponent();
         }
 
@@ -135,16 +135,16 @@ public partial class Session
             builder.AddAttribute(459, "class", "sess-composer-icon");
             builder.AddAttribute(460, "title", "Attach files (or paste / drop files)");
             builder.AddAttribute(461, "aria-label", "Attach files");
-            builder.AddAttribute(462, "disabled", dqu._attachmentsBusy);
-            builder.AddAttribute(463, "onclick", EventCallback.Factory.Create<MouseEventArgs>(dqu, () => dqu._attachmentIntake.PickAsync()));
+            builder.AddAttribute(462, "disabled", Owner._attachmentsBusy);
+            builder.AddAttribute(463, "onclick", EventCallback.Factory.Create<MouseEventArgs>(Owner, () => Owner._attachmentIntake.PickAsync()));
             builder.AddContent(464, "+");
             builder.CloseElement();
-            var mode = dqu.App.Preferences.Current.Mode;
+            var mode = Owner.App.Preferences.Current.Mode;
             builder.OpenElement(465, "button");
             builder.AddAttribute(466, "type", "button");
             // The highlight class is added for every mode except Auto.
             builder.AddAttribute(467, "class", "sess-approval " + (mode == CodingPermissionMode.Auto ? "" : "sess-approval--on"));
-            builder.AddAttribute(468, "onclick", EventCallback.Factory.Create<MouseEventArgs>(dqu, dqu.CyclePermissionMode));
+            builder.AddAttribute(468, "onclick", EventCallback.Factory.Create<MouseEventArgs>(Owner, Owner.CyclePermissionMode));
             builder.AddAttribute(469, "title", Settings.ModeNote(mode) + " Click to change; allow and deny rules are in Settings.");
             // Any mode not listed here is shown as "Auto".
             builder.AddContent(470, mode switch
@@ -157,44 +157,44 @@ public partial class Session
             builder.AddMarkupContent(471, "\n                        ");
             builder.OpenElement(472, "button");
             builder.AddAttribute(473, "type", "button");
-            builder.AddAttribute(474, "class", "sess-btn " + (dqu._sideBySide is not null ? "sess-btn--active" : ""));
+            builder.AddAttribute(474, "class", "sess-btn " + (Owner._sideBySide is not null ? "sess-btn--active" : ""));
             builder.AddAttribute(475, "title", "Compare the same prompt in two live panes");
             // A comparison can start only when the current runner accepts delivery, is idle, and
             // no other comparison is in progress.
-            builder.AddAttribute(476, "disabled", !dqu.CanDeliverTo(dqu._runner) || dqu._runner.IsRunning || dqu.ComparisonInProgress);
-            builder.AddAttribute(477, "onclick", EventCallback.Factory.Create<MouseEventArgs>(dqu, dqu.OpenSideBySide));
+            builder.AddAttribute(476, "disabled", !Owner.CanDeliverTo(Owner._runner) || Owner._runner.IsRunning || Owner.ComparisonInProgress);
+            builder.AddAttribute(477, "onclick", EventCallback.Factory.Create<MouseEventArgs>(Owner, Owner.OpenSideBySide));
             builder.AddContent(478, "Side by side");
             builder.CloseElement();
             builder.AddMarkupContent(479, "\n                        ");
             builder.OpenComponent<ComposerModelPicker>(480);
             builder.AddComponentParameter(481, "Model", routePickerModel);
-            builder.AddComponentParameter(482, "ModelChanged", EventCallback.Factory.Create<string>(dqu, ChangeRouteAsync));
+            builder.AddComponentParameter(482, "ModelChanged", EventCallback.Factory.Create<string>(Owner, ChangeRouteAsync));
             builder.AddComponentParameter(483, "Lane", routePickerLane);
-            builder.AddComponentParameter(484, "Workspace", dqu.App.Workspace);
-            builder.AddComponentParameter(485, "Disabled", dqu._modelsLoading || dqu._favoriteBusy || dqu.DestinationDeliveryBlocked);
-            builder.AddComponentParameter(486, "CatalogEfforts", dqu._catalogEfforts);
-            builder.AddComponentParameter(487, "AssistanceSummary", dqu._session?.Assistance.Summary);
-            builder.AddComponentParameter(488, "OnOpening", EventCallback.Factory.Create(dqu, dqu.LoadModelFavoritesAsync));
+            builder.AddComponentParameter(484, "Workspace", Owner.App.Workspace);
+            builder.AddComponentParameter(485, "Disabled", Owner._modelsLoading || Owner._favoriteBusy || Owner.DestinationDeliveryBlocked);
+            builder.AddComponentParameter(486, "CatalogEfforts", Owner._catalogEfforts);
+            builder.AddComponentParameter(487, "AssistanceSummary", Owner._session?.Assistance.Summary);
+            builder.AddComponentParameter(488, "OnOpening", EventCallback.Factory.Create(Owner, Owner.LoadModelFavoritesAsync));
             builder.AddAttribute(489, "ChildContent", new RenderFragment(RenderModelPickerContent));
             builder.AddAttribute(564, "FavoriteControls", new RenderFragment(RenderFavoriteControls));
             builder.AddAttribute(573, "AssistanceControls", new RenderFragment(assistance =>
             {
                 assistance.OpenComponent<ChatAssistanceControl>(574);
                 // Without a session, the control gets revision 0 and default options.
-                assistance.AddComponentParameter(575, "Revision", dqu._session?.AssistanceRevision ?? 0L);
-                assistance.AddComponentParameter(576, "OnEditing", EventCallback.Factory.Create<long>(dqu, dqu.BeginAssistanceEdit));
-                assistance.AddComponentParameter(577, "Value", dqu._session?.Assistance ?? new TurnAssistanceOptions());
-                assistance.AddComponentParameter(578, "ValueChanged", EventCallback.Factory.Create<TurnAssistanceOptions>(dqu, dqu.SaveAssistanceAsync));
-                assistance.AddComponentParameter(579, "Choices", dqu.AssistanceChoices);
-                assistance.AddComponentParameter(580, "ReviewChoices", dqu.ReviewAssistanceChoices);
-                assistance.AddComponentParameter(581, "OnOpening", EventCallback.Factory.Create(dqu, dqu.LoadAssistanceChoicesAsync));
-                assistance.AddComponentParameter(582, "Disabled", dqu._runner.IsRunning);
+                assistance.AddComponentParameter(575, "Revision", Owner._session?.AssistanceRevision ?? 0L);
+                assistance.AddComponentParameter(576, "OnEditing", EventCallback.Factory.Create<long>(Owner, Owner.BeginAssistanceEdit));
+                assistance.AddComponentParameter(577, "Value", Owner._session?.Assistance ?? new TurnAssistanceOptions());
+                assistance.AddComponentParameter(578, "ValueChanged", EventCallback.Factory.Create<TurnAssistanceOptions>(Owner, Owner.SaveAssistanceAsync));
+                assistance.AddComponentParameter(579, "Choices", Owner.AssistanceChoices);
+                assistance.AddComponentParameter(580, "ReviewChoices", Owner.ReviewAssistanceChoices);
+                assistance.AddComponentParameter(581, "OnOpening", EventCallback.Factory.Create(Owner, Owner.LoadAssistanceChoicesAsync));
+                assistance.AddComponentParameter(582, "Disabled", Owner._runner.IsRunning);
                 // Keying by session id recreates the control per session, so an in-progress edit
                 // is not carried into another session.
-                assistance.SetKey(dqu.SessionId);
+                assistance.SetKey(Owner.SessionId);
                 assistance.CloseComponent();
             }));
-            builder.AddComponentReferenceCapture(583, value => dqu._runtimeModelPicker = (ComposerModelPicker)value);
+            builder.AddComponentReferenceCapture(583, value => Owner._runtimeModelPicker = (ComposerModelPicker)value);
             builder.CloseComponent();
             builder.AddMarkupContent(584, "\n                        ");
             builder.OpenComponent<DictateButton>(585);
@@ -211,7 +211,7 @@ public partial class Session
         /// called directly.
         /// </summary>
         internal Task ChangeRouteAsync(string model) =>
-            dqu.ChangeStartingRouteAsync(routePickerRunner, routePickerGeneration,
-                () => dqu.SaveModelAsync(routePickerLaneName, model, routePreferenceRevision));
+            Owner.ChangeStartingRouteAsync(routePickerRunner, routePickerGeneration,
+                () => Owner.SaveModelAsync(routePickerLaneName, model, routePreferenceRevision));
     }
 }

@@ -5,7 +5,7 @@ namespace MileVan.App.Components.Pages;
 
 public partial class Settings : ComponentBase, IDisposable
 {
-    private void cue(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
+    private void RenderLanesCard(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
     {
         // Sequence numbers are fixed per call site so the diff can match elements between renders;
         // every row in the loop reuses the same numbers, and branches must keep distinct ones.

@@ -17,7 +17,7 @@ public partial class Settings : ComponentBase, IDisposable
     /// lane, the unattended-run switches and the save button. Edits only change page state until
     /// SaveSelfImprovementAsync runs.
     /// </summary>
-    private void cup(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
+    private void RenderSelfImprovementCard(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
     {
         __builder2.OpenElement(1275, "section");
         __builder2.AddAttribute(1276, "class", "sc-card");
@@ -210,7 +210,7 @@ public partial class Settings : ComponentBase, IDisposable
     /// Renders the Data card with the data folder, secret vault path with key store status, and log
     /// file location.
     /// </summary>
-    private void cuz(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
+    private void RenderDataCard(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2)
     {
         __builder2.OpenElement(1410, "section");
         __builder2.AddAttribute(1411, "class", "sc-card");
