@@ -242,7 +242,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
                 null, loggerFactory.CreateLogger<SelfImprovementWorker>());
             // The save is not awaited, so the event raiser never blocks on disk I/O. Its failures
             // are not observed here.
-            SelfImprovement.Changed += () => { _ = SaveRungAsync(); OnSettingsActivityChanged(); };
+            SelfImprovement.Changed += () => { _ = SaveSelfImprovementStatusAsync(); OnSettingsActivityChanged(); };
             SelfImprovement.Checkpoint += TryApplyGoalRepair;
             SelfImprovementRebuild = new MileVanRebuild(paths, SelfImprovementOptions, SelfImprovementBacklog, loggerFactory.CreateLogger<MileVanRebuild>(),
                 null, null, nativeRebuildProduct);

@@ -42,7 +42,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
     }
 
     /// <summary>Keeps the worker's latest status beside the backlog, so the next start shows where it stopped.</summary>
-    private async Task SaveRungAsync()
+    private async Task SaveSelfImprovementStatusAsync()
     {
         if (SelfImprovement is not { } worker) return;
         try
