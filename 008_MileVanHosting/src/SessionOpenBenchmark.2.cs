@@ -8,7 +8,7 @@ using SydeTor.Agent.ToolUseEngine;
 
 namespace MileVan.Hosting;
 
-/// <summary>Measured timings for opening an existing conversation (#240).</summary>
+/// <summary>Measured timings for opening an existing conversation.</summary>
 public sealed record SessionOpenReport
 {
     public required string ConversationId { get; init; }
@@ -43,7 +43,7 @@ public static class SessionOpenBenchmark
 {
     /// <summary>Pinned context authority shared with
     /// <see cref="SeedReport.AuthorityDigest"/> so the benchmark restores a seeded
-    /// checkpoint instead of rejecting it as a fork with identical history (U53.5).</summary>
+    /// checkpoint instead of rejecting it as a fork with identical history.</summary>
     public const string AuthorityDigest = "session-open-benchmark";
 
     public static async Task<SessionOpenReport> RunAsync(

@@ -25,7 +25,7 @@ public static class SessionTree
         IReadOnlyList<WorkspaceSessionInfo> sessions,
         Func<string, bool> isCollapsed)
     {
-        // Fork navigation is a bounded index (#240/U52.2b): rows are already
+        // Fork navigation is a bounded index: rows are already
         // recency-ordered, and all structure comes from the same one-pass
         // lookups the handler queries directly. No N² ancestor walks.
         var ids = sessions.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);

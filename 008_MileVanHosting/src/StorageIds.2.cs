@@ -5,7 +5,7 @@ namespace MileVan.Hosting;
 /// already uses a strict grammar; the session/conversation stores historically had
 /// NO charset validation and rejected only <c>/</c> <c>\</c> NUL and rooted ids,
 /// leaving <c>.</c> <c>..</c> and Windows-reserved <c>:</c> <c>?</c> <c>*</c> names
-/// as a path-write layer. One grammar now guards every store. (#232 StorageQuality)
+/// as a path-write layer. One grammar now guards every store.
 /// </summary>
 public static class StorageIds
 {

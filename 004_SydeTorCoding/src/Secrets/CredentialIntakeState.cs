@@ -8,8 +8,7 @@ namespace SydeTor.Coding.Secrets;
 /// Unknown is the honest default for a turn that never gave a <c>store_secret</c> decision:
 /// the model may simply have learned the value by a route this extension cannot see (a sealed
 /// configuration file already known to the server), so neither claiming "stored" nor
-/// "nothing was stored" would be true. Callers must not narrate a confident claim from it
-/// (operator report #171 T8).
+/// "nothing was stored" would be true. Callers must not narrate a confident claim from it.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<CredentialIntakeState>))]
 public enum CredentialIntakeState
