@@ -20,7 +20,7 @@ public sealed class WindowsDpapiKeyStore : IOsKeyStore
 
     /// <summary>Initializes a new instance of the <see cref="WindowsDpapiKeyStore"/> class.</summary>
     public WindowsDpapiKeyStore(ILogger<WindowsDpapiKeyStore> logger, string applicationScope)
-        : this((ILogger)logger, applicationScope, null)
+        : this(logger, applicationScope, null)
     {
     }
 

@@ -840,19 +840,19 @@ public sealed partial class ConversationRunner
         switch (evt)
         {
             case TurnErrored errored:
-                diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.ErrorText, errored.Message, errored.Details, (Exception?)null, (string?)null));
+                diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.ErrorText, errored.Message, errored.Details, null, null));
                 break;
             case ToolCallCompleted completed:
                 if (completed.IsError)
                 {
-                    diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.ToolError, completed.Result, (string?)null, (Exception?)null, completed.ToolName));
+                    diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.ToolError, completed.Result, null, null, completed.ToolName));
                 }
                 break;
             case ToolCallStarted started:
                 var reason = SelfImprovementCapture.DeclineReason(started.ToolName, started.Input);
                 if (reason is not null)
                 {
-                    diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.Decline, reason, (string?)null, (Exception?)null, (string?)null));
+                    diagnostics.Add(new TurnDiagnostic(TurnDiagnosticKind.Decline, reason, null, null, null));
                 }
                 break;
         }

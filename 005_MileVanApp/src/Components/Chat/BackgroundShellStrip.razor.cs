@@ -686,7 +686,7 @@ public class BackgroundShellStrip : ComponentBase, IDisposable
             builder.AddComponentParameter(58, "Control", scope.Control);
             builder.AddComponentParameter(59, "Projects", projects);
             builder.AddComponentParameter(60, "Active", _projectOpen);
-            builder.AddComponentParameter(61, "IsCurrent", (Func<bool>)(() => ProjectPaneIsCurrent(scope, projectCheckout)));
+            builder.AddComponentParameter(61, "IsCurrent", () => ProjectPaneIsCurrent(scope, projectCheckout));
             builder.AddComponentParameter(62, "OnRun", EventCallback.Factory.Create<BackgroundShellInfo>(
                 this, run => ShowProjectRun(scope, projectCheckout, run)));
             // Keyed on scope and checkout revision, so a new attachment or checkout mounts a fresh
@@ -702,7 +702,7 @@ public class BackgroundShellStrip : ComponentBase, IDisposable
             builder.AddComponentParameter(65, "Control", scope.Control);
             builder.AddComponentParameter(66, "AttachmentGeneration", scope.Generation);
             builder.AddComponentParameter(67, "CheckoutRevision", CheckoutRevision);
-            builder.AddComponentParameter(68, "IsCurrent", (Func<bool>)(() => _terminalOpen && CanUse(scope)));
+            builder.AddComponentParameter(68, "IsCurrent", () => _terminalOpen && CanUse(scope));
             builder.SetKey(scope);
             builder.CloseComponent();
         }

@@ -516,7 +516,7 @@ public partial class Settings : ComponentBase, IDisposable
             // The session is disposed after listing tabs; this only tests the settings and keeps
             // no connection.
             await using var browser = new ChromeComputerSession(
-                Microsoft.Extensions.Options.Options.Create(_computer!), (Microsoft.Extensions.Logging.ILogger<ChromeComputerSession>?)null);
+                Microsoft.Extensions.Options.Options.Create(_computer!), null);
             var tabs = await browser.ListAsync();
             _chromeStatus = $"Connected to Chrome ({tabs.Count} open tabs). Save computer settings to use this connection for tasks.";
         }

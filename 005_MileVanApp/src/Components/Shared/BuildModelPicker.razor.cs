@@ -172,7 +172,7 @@ public class BuildModelPicker : ComponentBase, IAsyncDisposable
             builder.OpenComponent<ModelPicker>(16);
             builder.AddComponentParameter(17, "Value", _model);
             builder.AddComponentParameter(18, "ValueChanged", EventCallback.Factory.Create<string>(this, ModelChangedAsync));
-            builder.AddComponentParameter(19, "Models", (IEnumerable<string>)_models);
+            builder.AddComponentParameter(19, "Models", _models);
             builder.CloseComponent();
             builder.CloseElement();
 

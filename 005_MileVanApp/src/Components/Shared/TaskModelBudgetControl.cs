@@ -226,7 +226,7 @@ public class TaskModelBudgetControl : ComponentBase
 
                 builder.OpenElement(32, "p");
                 builder.AddContent(33, "Request ");
-                builder.AddContent(34, (object)liability.Attempt);
+                builder.AddContent(34, liability.Attempt);
                 builder.AddMarkupContent(35, " · Source task ");
                 builder.AddContent(36, liability.SourceTaskId);
                 builder.AddMarkupContent(37, " · ");
