@@ -272,8 +272,7 @@ public sealed class ContextPackEngine : IContextPackEngine
 	{
 		if (_options.TermFrequencyProvider is null || String.IsNullOrWhiteSpace(request.Query))
 			return null;
-		var suppressed = isSuppressed;
-		var lookupTerms = ContextQueryAnalyzer.BuildCorpusFrequencyLookupTerms(request.Query, suppressed);
+		var lookupTerms = ContextQueryAnalyzer.BuildCorpusFrequencyLookupTerms(request.Query, isSuppressed);
 		// Queries whose terms are all filtered out skip the provider call entirely.
 		if (lookupTerms.Count == 0)
 			return null;

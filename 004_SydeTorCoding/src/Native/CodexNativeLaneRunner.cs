@@ -128,8 +128,6 @@ public sealed class CodexNativeLaneRunner(
 
 		var state = new ParseState();
 		var transcript = new List<A.ChatMessage> { userMessage };
-		var capturedState = state;
-		var capturedTranscript = transcript;
 
 		var pumpCt = ct;
 		CancellationTokenSource? linkedCts = null;
@@ -223,22 +221,22 @@ public sealed class CodexNativeLaneRunner(
 
 					// Snapshot taken before handling so a thread.started in this line is noticed
 					// as a change and saved once, not on every later line.
-					var capturedThreadId = capturedState.ThreadId;
+					var capturedThreadId = state.ThreadId;
 					// Events from one line go to a per-line buffer first, so none reach the outer
 					// channel until the transcript flush above has run.
 					var pending = Channel.CreateUnbounded<TurnEvent>();
 
-					HandleEvent(evt, turnId, pending.Writer, capturedTranscript, capturedState);
+					HandleEvent(evt, turnId, pending.Writer, transcript, state);
 
 					// Transcript is flushed before the batch's events reach the reader, so
 					// anything a consumer sees is already stored; persistedCount tracks how many
 					// messages are saved, so only the new ones are written.
-					persistedCount = await NativeLaneSupport.FlushAsync(sessions, turn.ConversationId, capturedTranscript, persistedCount, pumpCt).ConfigureAwait(false);
+					persistedCount = await NativeLaneSupport.FlushAsync(sessions, turn.ConversationId, transcript, persistedCount, pumpCt).ConfigureAwait(false);
 
 					while (pending.Reader.TryRead(out var pendingEvent))
 						await channel.Writer.WriteAsync(pendingEvent, pumpCt).ConfigureAwait(false);
 
-					if (capturedState.ThreadId is { } newThread && newThread != capturedThreadId)
+					if (state.ThreadId is { } newThread && newThread != capturedThreadId)
 						await NativeLaneSupport.WriteStateAsync(
 							conversations, logger, turn.ConversationId, ThreadStateKey, newThread, CancellationToken.None).ConfigureAwait(false);
 				}

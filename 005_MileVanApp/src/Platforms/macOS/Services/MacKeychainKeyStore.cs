@@ -80,16 +80,13 @@ public sealed class MacKeychainKeyStore : IOsKeyStore, IOsKeyStoreStatus
         // Output is 12 + plaintext length + 16 bytes, e.g. a 32-byte key wraps to 60 bytes,
         // matching what UnwrapKey slices.
         var combined = new byte[iv.Length + ciphertext.Length + tag.Length];
-        ReadOnlySpan<byte> ivSav = iv;
-        ReadOnlySpan<byte> ctSav = ciphertext;
-        ReadOnlySpan<byte> tagSav = tag;
 
         var offset = 0;
-        ivSav.CopyTo(combined.AsSpan(offset, ivSav.Length));
-        offset += ivSav.Length;
-        ctSav.CopyTo(combined.AsSpan(offset, ctSav.Length));
-        offset += ctSav.Length;
-        tagSav.CopyTo(combined.AsSpan(offset, tagSav.Length));
+        iv.CopyTo(combined.AsSpan(offset, iv.Length));
+        offset += iv.Length;
+        ciphertext.CopyTo(combined.AsSpan(offset, ciphertext.Length));
+        offset += ciphertext.Length;
+        tag.CopyTo(combined.AsSpan(offset, tag.Length));
         return combined;
     }
 
