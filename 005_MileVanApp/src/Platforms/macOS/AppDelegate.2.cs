@@ -2,6 +2,7 @@ using AppKit;
 using Foundation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using MileVan.App.Design;
 using MileVan.App.Services;
 
 namespace MileVan.App.Platforms.macOS;
@@ -33,12 +34,12 @@ public sealed class AppDelegate : NSApplicationDelegate
             NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Regular;
 
             _window = new NSWindow(
-                new CoreGraphics.CGRect(0, 0, 1320, 860),
+                new CoreGraphics.CGRect(0, 0, LanverelCodeDesign.WindowWidth, LanverelCodeDesign.WindowHeight),
                 NSWindowStyle.Titled | NSWindowStyle.Closable | NSWindowStyle.Miniaturizable | NSWindowStyle.Resizable,
                 NSBackingStore.Buffered,
                 false) {
                 Title = "Lanverel Code",
-                ContentMinSize = new CoreGraphics.CGSize(850, 600),
+                ContentMinSize = new CoreGraphics.CGSize(LanverelCodeDesign.WindowMinWidth, LanverelCodeDesign.WindowMinHeight),
                 // With the default isReleasedWhenClosed = true, closing the
                 // main window while `window` is still referenced (our ref +
                 // Cocoa's deferred-close retain) triggers an over-release

@@ -2,6 +2,7 @@ using AppKit;
 using Foundation;
 using Microsoft.Extensions.DependencyInjection;
 using MileVan.App;
+using MileVan.App.Design;
 using MileVan.App.Services;
 using MileVan.Hosting;
 
@@ -25,13 +26,13 @@ public sealed class AppDelegate : NSApplicationDelegate
             NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Regular;
 
             _window = new NSWindow(
-                new CoreGraphics.CGRect(0, 0, 1320, 860),
+                new CoreGraphics.CGRect(0, 0, LanverelCodeDesign.WindowWidth, LanverelCodeDesign.WindowHeight),
                 NSWindowStyle.Titled | NSWindowStyle.Closable | NSWindowStyle.Miniaturizable | NSWindowStyle.Resizable,
                 NSBackingStore.Buffered,
                 false)
             {
                 Title = DesktopHost.MainWindowTitle,
-                ContentMinSize = new CoreGraphics.CGSize(850, 600),
+                ContentMinSize = new CoreGraphics.CGSize(LanverelCodeDesign.WindowMinWidth, LanverelCodeDesign.WindowMinHeight),
                 ReleasedWhenClosed = false,
                 FrameAutosaveName = "LanverelCodeMainWindow",
                 CollectionBehavior = NSWindowCollectionBehavior.FullScreenPrimary,
