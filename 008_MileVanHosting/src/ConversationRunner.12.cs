@@ -125,9 +125,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                     await desktopControl.StopAndDrainAsync().ConfigureAwait(continueOnCapturedContext: false);
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _logger.LogWarning(ex2, "A closing control receipt requires recovery.");
+                _logger.LogWarning(ex, "A closing control receipt requires recovery.");
             }
             Task? turnTask;
             Task? planSave;
@@ -152,9 +152,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                     await planSave.ConfigureAwait(continueOnCapturedContext: false);
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                _logger.LogWarning(ex3, "A pending plan setting could not be saved.");
+                _logger.LogWarning(ex, "A pending plan setting could not be saved.");
             }
             // A failing turn still lets the journal drain and the session-end task run, and then
             // reaches the outer catch.
@@ -181,9 +181,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                 }
             }
         }
-        catch (Exception ex4)
+        catch (Exception ex)
         {
-            _logger.LogWarning(ex4, "Task shutdown for {Conversation} failed.", ConversationId);
+            _logger.LogWarning(ex, "Task shutdown for {Conversation} failed.", ConversationId);
         }
         finally
         {
@@ -199,9 +199,9 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                         await Task.Run(() => StopOwnedShells(shells)).ConfigureAwait(continueOnCapturedContext: false);
                         break;
                     }
-                    catch (Exception ex5)
+                    catch (Exception ex)
                     {
-                        _logger.LogWarning(ex5, "Task {Conversation} still owns processes awaiting cleanup.", ConversationId);
+                        _logger.LogWarning(ex, "Task {Conversation} still owns processes awaiting cleanup.", ConversationId);
                         await Task.Delay(TimeSpan.FromSeconds(1.0)).ConfigureAwait(continueOnCapturedContext: false);
                     }
                 }

@@ -192,7 +192,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
                     "Choose a planning model for this task.");
             // An option with the same provider and model that has a local inference route is
             // preferred. Otherwise the starting lane is used with its model replaced.
-            var start2 = status.Options.FirstOrDefault(l =>
+            var preferred = status.Options.FirstOrDefault(l =>
                 l.Provider == start.Provider &&
                 l.Model == selectedModel &&
                 l.LocalInferenceRoute is { }) ??
@@ -200,7 +200,7 @@ public sealed partial class ConversationRunner : IDisposable, IAsyncDisposable
             // The starting lane's name is always kept. A fallback lane is offered only when
             // hand-off on refusal is enabled and the fallback is configured.
             return new InlineGenerationPlan(
-                start2 with { Name = start.Name },
+                preferred with { Name = start.Name },
                 settings.HandOffOnRefusal &&
                     status.Fallback.State ==
                         CodingRefusalFallbackState.Configured

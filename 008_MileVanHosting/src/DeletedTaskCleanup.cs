@@ -32,17 +32,17 @@ internal sealed class DeletedTaskCleanup : IHostedService
                     {
                         await _catalog.FinishDeletedTaskCleanupAsync(taskId, null, ct).ConfigureAwait(continueOnCapturedContext: false);
                     }
-                    catch (Exception ex3) when ((ex3 is IOException || ex3 is UnauthorizedAccessException || ex3 is TaskOwnedElsewhereException))
+                    catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException || ex is TaskOwnedElsewhereException))
                     {
-                        _logger.LogWarning(ex3, "Cleanup remains pending for deleted task {Task}.", taskId);
+                        _logger.LogWarning(ex, "Cleanup remains pending for deleted task {Task}.", taskId);
                     }
                 }
             }
-            catch (Exception ex4) when ((ex4 is IOException || ex4 is JsonException || ex4 is InvalidDataException))
+            catch (Exception ex) when ((ex is IOException || ex is JsonException || ex is InvalidDataException))
             {
                 // If the inventory cannot be read, the whole pass is skipped, and this service
                 // makes no retry.
-                _logger.LogWarning(ex4, "The deleted task inventory could not be read.", Array.Empty<object>());
+                _logger.LogWarning(ex, "The deleted task inventory could not be read.", Array.Empty<object>());
             }
         }, ct);
         return item;

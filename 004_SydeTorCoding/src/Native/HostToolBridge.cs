@@ -209,13 +209,13 @@ public sealed class HostToolBridgeBroker : IAsyncDisposable, IDisposable
             ? [.. withImages.Images.Select(i => new HostToolImage(i.Base64Data, i.MediaType))]
             : new List<HostToolImage>();
         // A string result is passed through verbatim rather than as a quoted JSON string.
-        var json2 = unwrapped is null ? "null"
+        var text = unwrapped is null ? "null"
             : unwrapped is string s ? s
             : JsonSerializer.Serialize(unwrapped, unwrapped.GetType(), ToolJson);
         // An annotated result's notes follow its text, one a line.
         if (output is ToolResultAnnotations.Annotated { Notes.Count: > 0 } annotated)
-            json2 += "\n" + string.Join("\n", annotated.Notes);
-        return new HostToolResult(json2, images, IsFailure(unwrapped));
+            text += "\n" + string.Join("\n", annotated.Notes);
+        return new HostToolResult(text, images, IsFailure(unwrapped));
     }
 
     /// <summary>

@@ -169,7 +169,7 @@ public sealed class FileCodingGoalTransfer(MileVanDataPaths source,
           if (document.OfType<JsonObject>().Count(item => item["id"]?.GetValue<string>() == id) != 1)
             throw new InvalidOperationException("A source conversation is missing or ambiguous.");
         }
-        var rows2 = document.OfType<JsonObject>().Where(item => selected.Contains(item["id"]!.GetValue<string>()))
+        var sessionRows = document.OfType<JsonObject>().Where(item => selected.Contains(item["id"]!.GetValue<string>()))
           .Select(item => item.DeepClone()).ToArray();
         var files = new List<CodingGoalTransferFile>();
         long totalBytes = 0;
@@ -212,7 +212,7 @@ public sealed class FileCodingGoalTransfer(MileVanDataPaths source,
               "A current attachment is missing or changed in the selected closure.");
         }
         return new Journal(snapshot, admission, "Captured", files,
-          [.. selected.Order()], rows2, ledgers);
+          [.. selected.Order()], sessionRows, ledgers);
       }
     }, ct).ConfigureAwait(false);
   }
