@@ -20,7 +20,7 @@ internal sealed class DeletedTaskCleanup : IHostedService
     {
         // The returned task is this whole pass, so the host awaits it before startup goes on.
         // Cancelling ct cancels the pass.
-        Task item = Task.Run(async delegate
+        return Task.Run(async delegate
         {
             try
             {
@@ -42,10 +42,9 @@ internal sealed class DeletedTaskCleanup : IHostedService
             {
                 // If the inventory cannot be read, the whole pass is skipped, and this service
                 // makes no retry.
-                _logger.LogWarning(ex, "The deleted task inventory could not be read.", Array.Empty<object>());
+                _logger.LogWarning(ex, "The deleted task inventory could not be read.");
             }
         }, ct);
-        return item;
     }
 
     public Task StopAsync(CancellationToken ct)
