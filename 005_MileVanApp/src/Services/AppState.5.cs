@@ -625,8 +625,7 @@ public sealed partial class AppState : IAsyncDisposable, IConversationRunnerSour
 
         // A discarded or launch-cancelled awaiter is detached from the shared load. The load owns its persistence
         // subscription until it either returns a runner or disposes an exact, not-yet-installed instance.
-        var runner = await loading.WaitAsync(cancellationToken).ConfigureAwait(false);
-        return runner;
+        return await loading.WaitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private async Task ReleasePendingOpenAfterAsync(string name, Task<ConversationRunner> loading)

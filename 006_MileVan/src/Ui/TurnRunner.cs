@@ -428,9 +428,8 @@ public sealed partial class TurnRunner : IDisposable
         // A known conversation without a session yields no lane, distinct from the default lane
         // used when no conversation is given.
         if (conversationId is not null && session is null) return null;
-        var lane = _orchestrator.ResolveLane(
+        return _orchestrator.ResolveLane(
             session?.Selection?.Route ?? session?.LaneName);
-        return lane;
     }
 
     public int MaxIterations { get; init; }
