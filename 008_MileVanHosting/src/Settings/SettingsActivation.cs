@@ -244,7 +244,7 @@ internal static class SettingsJsonFile
     internal static void Merge(JsonObject root, JsonObject changes)
     {
         foreach (var pair in changes)
-            if (pair.Value is JsonObject object_ && Get(root, pair.Key) is JsonObject current) Merge(current, object_);
+            if (pair.Value is JsonObject nestedChanges && Get(root, pair.Key) is JsonObject current) Merge(current, nestedChanges);
             else Set(root, pair.Key, pair.Value);
     }
 }
