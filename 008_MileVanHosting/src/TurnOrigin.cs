@@ -1,10 +1,6 @@
-using SydeTor.Agent.Coding;
-
 namespace MileVan.Hosting;
 
-/// <summary>
-/// Immutable provenance attached to a turn.
-/// </summary>
+/// <summary>Where a chat turn came from; lane controls flow from the client, never from the prompt.</summary>
 public sealed record TurnOrigin(
     string Authority,
     bool Unattended,
@@ -15,33 +11,34 @@ public sealed record TurnOrigin(
     public const string SelfImprovementTrigger = "self-improvement";
 
     /// <summary>
-    /// Unattended is the inverse of allowNativeLanes, so a schedule that allows native lanes
-    /// produces an attended turn.
+    /// Unattended is the inverse of allowNativeLanes, so a schedule that permits native lanes is
+    /// treated as attended.
     /// </summary>
-    public static TurnOrigin Scheduled(string scheduleId, bool allowNativeLanes) => new(
-        ScheduleAuthority,
-        !allowNativeLanes,
-        new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["milevan.trigger"] = "schedule",
-            ["milevan.schedule"] = scheduleId
-        });
+    public static TurnOrigin Scheduled(string scheduleId, bool allowNativeLanes) =>
+        new(
+            ScheduleAuthority,
+            Unattended: !allowNativeLanes,
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["milevan.trigger"] = "schedule",
+                ["milevan.schedule"] = scheduleId,
+            });
 
-    public static TurnOrigin SelfImprovement(string itemId, bool allowNativeLanes) => new(
-        SelfImprovementAuthority,
-        !allowNativeLanes,
-        new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            ["milevan.trigger"] = SelfImprovementTrigger,
-            ["milevan.self-improvement"] = itemId
-        });
+    public static TurnOrigin SelfImprovement(string itemId, bool allowNativeLanes) =>
+        new(
+            SelfImprovementAuthority,
+            Unattended: !allowNativeLanes,
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["milevan.trigger"] = SelfImprovementTrigger,
+                ["milevan.self-improvement"] = itemId,
+            });
 
     /// <summary>
-    /// The authority or the trigger metadata alone is enough. An origin with another authority but
-    /// a "self-improvement" trigger still counts, compared ordinally.
+    /// A turn counts as self-improvement by its authority or by its trigger metadata, so either
+    /// marker alone is enough.
     /// </summary>
     public bool IsSelfImprovement =>
-        Authority == SelfImprovementAuthority ||
-        Metadata?.TryGetValue("milevan.trigger", out var trigger) == true &&
-        trigger == SelfImprovementTrigger;
+        Authority is SelfImprovementAuthority ||
+        Metadata is not null && Metadata.TryGetValue("milevan.trigger", out var value) && value is SelfImprovementTrigger;
 }
