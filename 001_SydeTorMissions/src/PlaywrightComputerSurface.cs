@@ -116,20 +116,20 @@ public sealed class PlaywrightComputerSurface
     }
     private void ValidateForSurface(ComputerAction a)
     {
-        _=a.Button switch{null or "left" or "right" or "middle" or "wheel"=>0,_=>throw new ArgumentException("Unknown button.")};
+        _=Button(a.Button);
         if(a.Type is "click" or "double_click" or "move" or "scroll"){ScaleX(a.X!.Value,1);ScaleY(a.Y!.Value,1);}
         if(a.Type=="keypress"&&a.Keys.Select(Key).ToArray().Length==0)throw new ArgumentException("Keys required.");
         if(a.Type=="drag")
         {
+            // A drag needs a start point plus at least one move; for example, a two-point path
+            // presses at the first point and releases at the second.
             if(a.Path.Count<2)throw new ArgumentException("Drag path required.");
             foreach(var p in a.Path){ScaleX(p.X,1);ScaleY(p.Y,1);}
         }
     }
     private async Task RunActionAsync(ComputerAction a,double scale,CancellationToken ct)
     {
-        // "wheel" maps to the middle button; any unknown button fails the whole action as
-        // invalid-action.
-        var button=a.Button switch{null or "left"=>MouseButton.Left,"right"=>MouseButton.Right,"middle" or "wheel"=>MouseButton.Middle,_=>throw new ArgumentException("Unknown button.")};
+        var button=Button(a.Button);
         switch(a.Type)
         {
             case "click":await page.Mouse.ClickAsync((float)ScaleX(a.X!.Value,scale),(float)ScaleY(a.Y!.Value,scale),new() {Button=button});break;
@@ -143,11 +143,8 @@ public sealed class PlaywrightComputerSurface
             // The focus check runs before typing so text never goes into a password, username,
             // one-time-code or card field in any frame.
             case "type":await RejectSecretFocusAsync(ct);ct.ThrowIfCancellationRequested();await page.Keyboard.InsertTextAsync(a.Text??"");break;
-            case "keypress":await RejectSecretFocusAsync(ct);var keys=a.Keys.Select(Key).ToArray();if(keys.Length==0)throw new ArgumentException("Keys required.");ct.ThrowIfCancellationRequested();await page.Keyboard.PressAsync(string.Join("+",keys));break;
+            case "keypress":await RejectSecretFocusAsync(ct);ct.ThrowIfCancellationRequested();await page.Keyboard.PressAsync(string.Join("+",a.Keys.Select(Key)));break;
             case "drag":
-                // A drag needs a start point plus at least one move; for example, a two-point path
-                // presses at the first point and releases at the second.
-                if(a.Path.Count<2)throw new ArgumentException("Drag path required.");
                 await page.Mouse.MoveAsync(ScaleX(a.Path[0].X,scale),ScaleY(a.Path[0].Y,scale));await page.Mouse.DownAsync();
                 Exception? motion=null;
                 try{foreach(var p in a.Path.Skip(1)){ct.ThrowIfCancellationRequested();await page.Mouse.MoveAsync(ScaleX(p.X,scale),ScaleY(p.Y,scale));} }
@@ -156,6 +153,9 @@ public sealed class PlaywrightComputerSurface
             case "wait":await Task.Delay(a.WaitMilliseconds,ct);break;
         }
     }
+    // "wheel" maps to the middle button; any unknown button fails the whole batch as
+    // invalid-action.
+    private static MouseButton Button(string? button)=>button switch{null or "left"=>MouseButton.Left,"right"=>MouseButton.Right,"middle" or "wheel"=>MouseButton.Middle,_=>throw new ArgumentException("Unknown button.")};
     /// <summary>
     /// Named keys are mapped to Playwright key names; any other key must be a single character,
     /// e.g. "CMD" becomes "Meta" and "a" stays "a".
