@@ -651,15 +651,20 @@ public sealed class FileCodingActionStore : ICodingActionStore
 
         try
         {
-            // Sharing ReadWrite and Delete lets an atomic replace by another writer proceed while
-            // this read is open.
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            return await JsonSerializer.DeserializeAsync<T>(stream, CodingActionJson.Options, ct).ConfigureAwait(false);
+            return await ParseJsonFileAsync<T>(path, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             return null;
         }
+    }
+
+    private static async Task<T?> ParseJsonFileAsync<T>(string path, CancellationToken ct) where T : class
+    {
+        // Sharing ReadWrite and Delete lets an atomic replace by another writer proceed while
+        // this read is open.
+        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return await JsonSerializer.DeserializeAsync<T>(stream, CodingActionJson.Options, ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -676,14 +681,7 @@ public sealed class FileCodingActionStore : ICodingActionStore
             // The read happens inside the gate, so concurrent mutations of the same file cannot
             // drop each other's changes. A missing file is written back holding only this
             // mutation, and a file that cannot be read or parsed throws without being written.
-            var doc = new T();
-            if (File.Exists(path))
-            {
-                await using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    doc = await JsonSerializer.DeserializeAsync<T>(stream, CodingActionJson.Options, ct).ConfigureAwait(false) ?? new T();
-                }
-            }
+            var doc = File.Exists(path) ? await ParseJsonFileAsync<T>(path, ct).ConfigureAwait(false) ?? new T() : new T();
 
             mutate(doc);
             await WriteAtomicJsonAsync(path, doc, ct).ConfigureAwait(false);
