@@ -345,15 +345,17 @@ public sealed class CodingWorkingContextSourceValidator : IWorkingContextSourceV
                 if (pack.HasBlockingAuditFailure)
                     return Reject(checkpoint, "checkpoint-source-audit-missing");
                 var revalidated = await revalidator.RevalidateAsync(pack, ct).ConfigureAwait(false);
-                // A pack passes only if coverage is exactly "validated" and the source count is
-                // unchanged. Otherwise the loop goes on so every changed pack contributes tags.
+                var validIds = revalidated.Sources.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+                // A pack passes only if coverage is exactly "validated", the source count is unchanged
+                // and every retained source id is still present. Otherwise the loop goes on so every
+                // changed pack contributes tags.
                 if (!string.Equals(revalidated.Coverage.SourceValidation, "validated", StringComparison.Ordinal)
-                    || revalidated.Sources.Count != pack.Sources.Count)
+                    || revalidated.Sources.Count != pack.Sources.Count
+                    || pack.Sources.Any(s => !validIds.Contains(s.Id)))
                 {
                     hasInvalidatedPack = true;
                     // Reject when coverage downgrades or the revalidator removes OR replaces a retained source
                     // identity. Collect the retained sources that are no longer present in the revalidated pack.
-                    var validIds = revalidated.Sources.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
                     foreach (var src in pack.Sources) {
                         if (!validIds.Contains(src.Id)) {
                             // Prefers RecordId, then Title, then Id. Blank tags are dropped, and
