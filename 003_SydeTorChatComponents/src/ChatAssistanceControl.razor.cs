@@ -122,16 +122,6 @@ public class ChatAssistanceControl : ComponentBase
         _search = "";
         _reviewSearch = "";
         _problem = null;
-        // When a review-capable list is supplied and no longer contains the pinned reviewer, the
-        // dialog falls back to Auto and says why. When ReviewChoices is null there is nothing to
-        // check against, so the pin is kept.
-        if (_review && !_recommendReviewer && !string.IsNullOrEmpty(_reviewer)
-            && ReviewChoices is not null && ReviewChoices.All(c => c.Key != _reviewer))
-        {
-            _problem = $"Previously pinned reviewer ({Value.Reviewer?.Provider}/{Value.Reviewer?.Model}) cannot run read-only review. Pick Auto or another review model.";
-            _recommendReviewer = true;
-            _reviewer = "";
-        }
         // Order matters. The owner hears the Revision being edited before the dialog shows. The
         // loading note is rendered before OnOpening is awaited, and it is cleared in finally even
         // when OnOpening throws.
@@ -146,6 +136,16 @@ public class ChatAssistanceControl : ComponentBase
         finally
         {
             _loadingChoices = false;
+        }
+        // When a review-capable list is supplied and, once OnOpening has loaded the models, no
+        // longer contains the pinned reviewer, the dialog falls back to Auto and says why. When
+        // ReviewChoices is null there is nothing to check against, so the pin is kept.
+        if (_review && !_recommendReviewer && !string.IsNullOrEmpty(_reviewer)
+            && ReviewChoices is not null && ReviewChoices.All(c => c.Key != _reviewer))
+        {
+            _problem = $"Previously pinned reviewer ({Value.Reviewer?.Provider}/{Value.Reviewer?.Model}) cannot run read-only review. Pick Auto or another review model.";
+            _recommendReviewer = true;
+            _reviewer = "";
         }
     }
 

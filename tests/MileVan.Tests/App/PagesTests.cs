@@ -325,6 +325,24 @@ public sealed class PagesTests
         page.WaitForAssertion(() => Assert.StartsWith("Repository path does not exist", page.Find(".sess-card .sess-error").TextContent), TimeSpan.FromSeconds(30));
     }
 
+    /// <summary>A chat whose review is pinned to a model its lane lists but is not configured with keeps that pin when
+    /// Opinions &amp; review opens (the lane's models load as the dialog opens).</summary>
+    [Fact]
+    public async Task Opinions_and_review_keeps_a_pinned_reviewer_among_the_lanes_loaded_models()
+    {
+        await using var desktop = await Desktop.StartAsync(true, "stub-model", "other-model");
+        var session = await desktop.App.NewSessionAsync();
+        // Each of the stand-in's models has its own lane; a lane's loaded models are all of the stand-in's.
+        var (lane, model) = (desktop.App.Workspace!.Lanes[0], desktop.App.Workspace.Lanes[1].Model);
+        await desktop.App.Sessions.SetAssistanceAsync(session.Id, new() { ReviewBeforeFinishing = true, RecommendReviewer = false,
+            Reviewer = new(lane.Name + "|" + model, lane.Provider, model, lane.Name) }, 0);
+        var page = desktop.Context.Render<Session>(parameters => parameters.Add(p => p.SessionId, session.Id));
+        page.WaitForElement("button.chat-assistance__open", TimeSpan.FromSeconds(30)).Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Loading more models", page.Find("dialog.chat-assistance").TextContent), TimeSpan.FromSeconds(30));
+        Assert.Equal(lane.Name + "|" + model, page.Find("select[aria-label='Review agent']").GetAttribute("value"));
+        Assert.Empty(page.FindAll(".chat-assistance__error"));
+    }
+
     /// <summary>
     /// The chat screen of a new chat on the desktop's scratch repository (hello.txt changed, notes/todo.txt untracked).
     /// </summary>
