@@ -18,6 +18,8 @@ public class PlanChecklist : ComponentBase
 
     [Parameter] public bool AwaitingApproval { get; set; }
 
+    [Parameter] public bool ApprovalDisabled { get; set; }
+
     [Parameter] public EventCallback OnApprove { get; set; }
 
     void Toggle() => _open = !_open;
@@ -106,7 +108,8 @@ public class PlanChecklist : ComponentBase
             // The button shows whenever AwaitingApproval is set; the parent decides what approval
             // does and when to clear the flag.
             builder.AddAttribute(38, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnApprove.InvokeAsync()));
-            builder.AddContent(39, "Approve plan");
+            builder.AddAttribute(39, "disabled", ApprovalDisabled);
+            builder.AddContent(40, "Approve plan");
             builder.CloseElement();
             builder.CloseElement();
         }
