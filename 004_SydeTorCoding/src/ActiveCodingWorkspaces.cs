@@ -81,7 +81,13 @@ public sealed class ActiveCodingWorkspaces
         IReadOnlyList<string> AllowedTools,
         bool Unattended,
         Guid? GoalId,
-        string? GoalLeaseToken);
+        string? GoalLeaseToken)
+    {
+        // Equal by instance, so an older handle's removal never matches a newer, equal entry.
+        public bool Equals(Entry? other) => ReferenceEquals(this, other);
+
+        public override int GetHashCode() => base.GetHashCode();
+    }
 
     /// <summary>
     /// Handle returned by Enter; disposing it ends only its own entry.

@@ -67,4 +67,17 @@ public sealed class HostToolBridgeTests
         Assert.True(refused.IsError);
         Assert.Contains("plan mode", refused.Text);
     }
+
+    [Fact]
+    public void Disposing_an_older_handle_keeps_a_newer_equal_entry_of_the_same_conversation()
+    {
+        var workspaces = new ActiveCodingWorkspaces();
+        var workspace = new CodingWorkspace { RepositoryRoot = Path.GetTempPath() };
+        var older = workspaces.Enter("conv-3", workspace);
+        using var newer = workspaces.Enter("conv-3", workspace);
+
+        older.Dispose();
+
+        Assert.Same(workspace, workspaces.Get("conv-3"));
+    }
 }
