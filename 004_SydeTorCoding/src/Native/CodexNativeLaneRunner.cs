@@ -132,7 +132,7 @@ public sealed class CodexNativeLaneRunner(
 		var pumpCt = ct;
 		CancellationTokenSource? linkedCts = null;
 		// The pump watches both the caller's token and the turn's external token. A linked source
-		// is needed only when both can fire; if either is None the other alone is enough.
+		// is needed only when both can fire; otherwise the caller's token stays, unless it is None.
 		if (turn.ExternalCancellation is { } external && !ReferenceEquals(pumpCt, external))
 		{
 			if (!external.Equals(CancellationToken.None) && !pumpCt.Equals(CancellationToken.None))
@@ -140,7 +140,7 @@ public sealed class CodexNativeLaneRunner(
 				linkedCts = CancellationTokenSource.CreateLinkedTokenSource(pumpCt, external);
 				pumpCt = linkedCts.Token;
 			}
-			else
+			else if (pumpCt.Equals(CancellationToken.None))
 			{
 				pumpCt = external;
 			}

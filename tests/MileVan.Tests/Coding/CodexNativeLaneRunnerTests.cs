@@ -16,8 +16,8 @@ public sealed class CodexNativeLaneRunnerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>A stand-in codex executable: keeps its argv and stdin, then prints the given JSONL and exits.</summary>
-    private string FakeCodex(string output, int exit = 0, string stderr = "")
+    /// <summary>A stand-in codex executable: keeps its argv and stdin, then prints the given JSONL, runs <paramref name="then"/> and exits.</summary>
+    private string FakeCodex(string output, int exit = 0, string stderr = "", string then = "")
     {
         var path = Path.Combine(_dir, "codex");
         File.WriteAllText(path, $"""
@@ -27,6 +27,7 @@ public sealed class CodexNativeLaneRunnerTests : IDisposable
             cat <<'JSON'
             {output}
             JSON
+            {then}
             printf '%s' '{stderr}' >&2
             exit {exit}
             """.Replace("\r", ""));
@@ -104,6 +105,22 @@ public sealed class CodexNativeLaneRunnerTests : IDisposable
         Assert.Equal("Codex exited with status 1.", completed!.Error);
         Assert.Equal(LlmFailureCategory.Authentication, completed.Category);
         Assert.NotNull(completed.Remediation);
+    }
+
+    [Fact]
+    public async Task The_callers_token_stops_a_running_turn_when_the_turns_own_token_is_none()
+    {
+        if (OperatingSystem.IsWindows())
+            return;
+        var runner = Runner(FakeCodex("""{"type":"item.completed","item":{"id":"m1","type":"agent_message","text":"Working."}}""", then: "[ \"$2\" = --help ] || sleep 30"),
+            new Conversations(), new Sessions());
+        using var cts = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+        {
+            await foreach (var evt in runner.RunAsync(Turn("Hello") with { ExternalCancellation = CancellationToken.None }, cts.Token))
+                if (evt is TextChunk) cts.Cancel();
+        });
     }
 
     [Fact]
