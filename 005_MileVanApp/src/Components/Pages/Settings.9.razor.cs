@@ -26,11 +26,11 @@ public partial class Settings : IDisposable
             ? null
             : await State.Sessions.GetAsync(_returnSessionId);
         // An explicit selection wins over the session's lane, and the model falls back from
-        // selection to the lane's stored choice to the first usable configured lane.
+        // selection to the lane's stored choice to the model that lane is configured with.
         var lane = session?.Selection?.Route ?? session?.LaneName;
         var model = session?.Selection?.Model
                     ?? (lane is null ? null : session?.ModelChoices.GetValueOrDefault(lane))
-                    ?? AvailableLanes().FirstOrDefault(configured => configured.IsUsable)?.Model;
+                    ?? AvailableLanes().FirstOrDefault(configured => configured.Name == lane)?.Model;
         // Both a lane and a non-blank model are required, so a whitespace model is treated as no
         // choice.
         if (lane is null || string.IsNullOrWhiteSpace(model))
