@@ -115,9 +115,9 @@ public partial class Session : ComponentBase, IDisposable
             if (runner.IsRunning)
             {
                 var preferences = App.Preferences.Current;
-                // The composer's model is used only when the target lane is the selected one; a
-                // delegated @lane uses that lane's configured model, or null when no lane matches.
-                var queueLane = string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
+                // The composer's model is used when the target lane is the selected one or none is
+                // named; a delegated @lane uses that lane's configured model, or null when no lane matches.
+                var queueLane = lane is null || string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
                     ? _model
                     : Lanes.FirstOrDefault(l => l.Name == lane)?.Model;
                 var queued = _sendMode == "steer"

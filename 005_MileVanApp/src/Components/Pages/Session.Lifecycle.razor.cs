@@ -557,9 +557,9 @@ public partial class Session : ComponentBase, IDisposable
     {
         if (runner is null || !CanDeliverTo(runner)) return;
         var preferences = App.Preferences.Current;
-        // The current lane uses the picker's model. Any other lane uses its configured model, or
-        // null when no lane has that name.
-        var model = string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
+        // The current lane, or no lane, uses the picker's model. Any other lane uses its configured
+        // model, or null when no lane has that name.
+        var model = lane is null || string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
             ? _model
             : Lanes.FirstOrDefault(l => l.Name == lane)?.Model;
         // When the runner cannot start the turn now, the prompt is queued, and the queue's answer

@@ -215,9 +215,9 @@ public partial class Session : IDisposable
         if (runner.IsRunning)
         {
             AppPreferences preferences = App.Preferences.Current;
-            // Use the picker's model for the active lane, otherwise the target lane's default
-            // model.
-            string? model = string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
+            // Use the picker's model for the active lane (or when no lane is selected), otherwise
+            // the target lane's default model.
+            string? model = lane is null || string.Equals(lane, _lane, StringComparison.OrdinalIgnoreCase)
                 ? _model
                 : Lanes.FirstOrDefault(l => string.Equals(l.Name, lane, StringComparison.OrdinalIgnoreCase))?.Model;
             bool accepted = _sendMode == "steer"
