@@ -344,6 +344,38 @@ public sealed class PagesTests
     }
 
     /// <summary>
+    /// The route picker's provider, changed and changed back, is saved each time and shows what the task starts with; a
+    /// change refused because the task's route moved elsewhere leaves the picker as it was.
+    /// </summary>
+    [Fact]
+    public async Task The_route_picker_shows_the_provider_and_model_the_task_starts_with()
+    {
+        await using var desktop = await Desktop.StartAsync(open: false);
+        foreach (var (i, model) in new[] { (0, "stub-model"), (1, "other-model") })
+        {
+            desktop.Set($"MILEVAN_CodingLanes__Lanes__{i}__Name", model);
+            desktop.Set($"MILEVAN_CodingLanes__Lanes__{i}__Provider", "Ollama");
+            desktop.Set($"MILEVAN_CodingLanes__Lanes__{i}__Model", model);
+        }
+        await desktop.OpenAsync();
+        var page = await desktop.OpenChatAsync();
+        var id = page.Instance.SessionId;
+        // The picker's provider (once the change is done with), its model, and the task's stored provider.
+        (string?, string?, string?) Shown() => (page.Find("#session-lane:not([disabled])").GetAttribute("value"),
+            page.Find("input[aria-label=Model]").GetAttribute("value"), desktop.App.Sessions.GetAsync(id).Result!.LaneName);
+        foreach (var lane in new[] { "other-model", "stub-model" })
+        {
+            await page.InvokeAsync(() => page.Find("#session-lane").Change(lane));
+            page.WaitForAssertion(() => Assert.Equal((lane, lane, lane), Shown()), TimeSpan.FromSeconds(30));
+        }
+
+        await desktop.App.Sessions.SetModelAsync(id, "stub-model", "stub-model");
+        await page.InvokeAsync(() => page.Find("#session-lane").Change("other-model"));
+        page.WaitForAssertion(() => Assert.Contains("The task's starting route changed", page.Find(".chat-scroll").TextContent), TimeSpan.FromSeconds(30));
+        Assert.Equal(("stub-model", "stub-model", "stub-model"), Shown());
+    }
+
+    /// <summary>
     /// The chat screen of a new chat on the desktop's scratch repository (hello.txt changed, notes/todo.txt untracked).
     /// </summary>
     private sealed class ChatScreen : IAsyncDisposable

@@ -20,14 +20,12 @@ public partial class Session : ComponentBase, IDisposable
         string? model = null;
         _session?.ModelChoices.TryGetValue(name, out model);
         model ??= Lanes.First(l => l.Name == name).Model;
+        // Persist first: if the revision is busy the choice is refused and the shown lane and model
+        // stay as they were; otherwise the list loads for the lane from the session as saved.
+        if (!await SaveStartingChoiceAsync(SessionId, name, model, revision)) return;
+        _session = await App.Sessions.GetAsync(SessionId) ?? _session;
         _lane = name;
-        // Starts the list load without awaiting, so it runs alongside the save and is awaited only
-        // after it.
-        var loadModels = LoadModelsAsync();
-        // Persist first: if the revision is busy, the server reverts the
-        // model, and loading the list above already snapshotted the old one.
-        await SaveStartingChoiceAsync(SessionId, name, model, revision);
-        await loadModels;
+        await LoadModelsAsync();
     }
 
     /// <summary>
